@@ -1,0 +1,15 @@
+using CyleVex.Core.Dashboard.Models;
+using CyleVex.Models;
+using SkiaSharp;
+
+namespace CyleVex.Core.Dashboard.Rendering.Skia;
+
+public interface ISkiaPodRenderer
+{
+    PodType SupportedType { get; }
+    bool IsAnimating { get; }
+    /// <summary>
+    /// bounds is the pod's area on the canvas.
+    /// </summary>
+    void Render(SKCanvas canvas, SKRect bounds, PodConfiguration config, TelemetryData telemetry, SkiaDashboardRenderContext context);
+}

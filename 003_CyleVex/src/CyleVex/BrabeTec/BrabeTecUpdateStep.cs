@@ -1,0 +1,15 @@
+namespace CyleVex.BrabeTec;
+
+/// <summary>
+/// Stages of a firmware update.
+/// </summary>
+public enum BrabeTecUpdateStep
+{
+    Probe,
+    Unlock,
+    Touch,
+    BootloaderWait,
+    Write,
+    Verify,
+    Reboot
+}

@@ -1,0 +1,9 @@
+namespace CyleVex.BrabeTec;
+
+public interface ISerialPortCatalog
+{
+    /// <summary>
+    /// Returns a fresh snapshot of the COM ports present when called.
+    /// </summary>
+    IReadOnlyList<SerialPortInfo> GetPorts();
+}

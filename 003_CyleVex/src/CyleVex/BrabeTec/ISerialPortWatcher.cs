@@ -1,0 +1,11 @@
+namespace CyleVex.BrabeTec;
+
+public interface ISerialPortWatcher : IDisposable
+{
+    /// <summary>
+    /// Raised for any device arrival or removal, not only for serial ports.
+    /// </summary>
+    event EventHandler? Changed;
+
+    void Start();
+}

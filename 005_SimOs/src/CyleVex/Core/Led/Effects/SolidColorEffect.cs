@@ -1,0 +1,14 @@
+using CyleVex.Models.Data.Commands.Led;
+
+namespace CyleVex.Core.Led.Effects;
+
+/// <summary>
+/// Fills all pixels with one colour.
+/// </summary>
+public sealed record SolidColorEffect : ILedEffect
+{
+    /// <summary>
+    /// Colour applied to every pixel; the effect has no other settings.
+    /// </summary>
+    public required RgbColor Color { get; init; }
+}

@@ -1,0 +1,25 @@
+using System.Text.Json.Serialization;
+using SimOs.Content.Sharing;
+using SimOs.Core.Dashboard.Serialization;
+
+namespace SimOs.Content;
+
+[JsonSourceGenerationOptions(
+    GenerationMode = JsonSourceGenerationMode.Metadata)]
+
+// Layout + Components
+[JsonSerializable(typeof(JsonDashboardLayout))]
+[JsonSerializable(typeof(JsonPodPlacement))]
+[JsonSerializable(typeof(JsonPopupDefinition))]
+[JsonSerializable(typeof(JsonOverlayDefinition))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+
+// License
+[JsonSerializable(typeof(SharePackageLicense))]
+
+
+
+internal sealed partial class ContentJsonContext
+    : JsonSerializerContext
+{
+}

@@ -1,0 +1,119 @@
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Threading;
+using SimOs.Core.Devices.Analog;
+using SimOs.Core.Devices.Authority;
+using SimOs.Core.Devices.Capabilities;
+using SimOs.Core.Devices.Communication;
+using SimOs.Core.Devices.Core;
+using SimOs.Core.Devices.Ixtador;
+using SimOs.Core.Devices.Protocol;
+using SimOs.Core.Devices.Runtime;
+using SimOs.Core.Settings;
+using SimOs.Core.Models.Certification;
+using SimOs.Core.Runtime.OperationalAuthority;
+using SimOs.Core.Services;
+using SimOs.Core.Devices.LegacySettings;
+using SimOs.Core.Devices.Travel;
+using SimOs.Core.Models.Hardware;
+using SimOs.Core.Settings.Persistence;
+using SimOs.Models.Data;
+using SimOs.Models.Enums;
+using SimOs.Shared.Devices;
+using SimOs.Shared.Models.Certification;
+using SimOs.Shared.Models.FacilityLicense;
+
+namespace SimOs.Core.Devices.Adapters;
+
+[DeviceAdapterFor(
+    "IXTADOR GT-MAX32 - simOS",
+    "IXTADOR Hyper P1",
+    "IXTADOR X-29",
+    "IXTADOR Hyper SL",
+    "IXTADOR Formula Pro Elite V2",
+    "IXTADOR GXL Pro V2",
+    "IXTADOR Hyper P1 Rev B",
+    "IXTADOR Formula Pro Elite v1 simOS",
+    "IXTADOR Formula Pro Elite v1 simOS",
+    "IXTADOR Interlock 01",
+    "IXTADOR GXL V1 simOS",
+    "IXTADOR Artemis",
+    "IXTADOR X-29 Plus+",
+    "IXTADOR simOS device")]
+public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkStateSource, IInputModeStateSource, IRuntimeClutchSettingsAdapter, ILaunchGuardDevice, IOnWheelConfigurationWatch, IWheelTypeSwitchTarget, IEepromReadTransport, IEncoderPulseSource, IAnalogTransport
+{
+    internal readonly partial record struct UltraLinkSession;
+    /// <summary>
+    /// Immutable snapshot plus a publication revision, so a newer state can be told apart from an
+    /// older one.
+    /// </summary>
+    sealed record WheelSnapshotState(
+        WheelSettingsSnapshot Snapshot,
+        byte? StatusCode,
+        DateTimeOffset? UpdatedUtc,
+        UltralinkStatus UltraLinkStatus,
+        bool ClutchModeIsRuntimeOverride,
+        bool BitePointIsRuntimeOverride,
+        long PublicationRevision);
+    sealed class OnWheelConfigurationWatchLease : IDisposable
+    {
+        SimOsUsbDeviceAdapter _owner;
+        int _disposed;
+
+        public OnWheelConfigurationWatchLease(SimOsUsbDeviceAdapter owner) =>
+            _owner = owner;
+
+        public void Dispose()
+        {
+            // Interlocked.Exchange makes release run at most once, even if Dispose is called twice
+            // or from two threads at the same time, so the owner's watch count is never released
+            // twice for one lease.
+            if (Interlocked.Exchange(ref _disposed, 1) == 0)
+            {
+                _owner.ReleaseOnWheelConfigurationWatch();
+            }
+        }
+    }
+    /// <summary>
+    /// Keeps both wheel types so a correction can be reported or undone.
+    /// </summary>
+    readonly record struct WheelTypeCorrection(
+        WheelType PreviousWheelType,
+        WheelType CorrectedWheelType);
+    /// <summary>
+    /// IsGranted decides from the adapter's state whether Create is called to register
+    /// CapabilityType.
+    /// </summary>
+    sealed record FirmwareGatedCapability(
+        Type CapabilityType,
+        Func<SimOsUsbDeviceAdapter, bool> IsGranted,
+        Func<IDeviceCapability> Create);
+    readonly record struct PendingClutchSettingReply(
+        IxtadorCcSetAttempt Attempt,
+        byte[] Report);
+    /// <summary>
+    /// A write waits on Completion until a reply arrives; ConfirmsRequestedValue checks a reply
+    /// report against the value that was requested, and PairedGetCommand is the read that goes with
+    /// SetCommand.
+    /// </summary>
+    sealed record PendingClutchSettingWrite(
+        byte SentCommand,
+        byte SetCommand,
+        byte PairedGetCommand,
+        Func<byte[], bool> ConfirmsRequestedValue)
+    {
+        /// <summary>
+        /// RunContinuationsAsynchronously keeps awaiting code from running inline on the thread
+        /// that completes the reply, so the report reader is not held up by the continuation after
+        /// the device confirms.
+        /// </summary>
+        public TaskCompletionSource<PendingClutchSettingReply> Completion { get; } =
+            new(TaskCreationOptions.RunContinuationsAsynchronously);
+    }
+    sealed partial record PendingSettingWrite(byte SetCommand, byte PairedGetCommand)
+    {
+        public TaskCompletionSource<IxtadorCcReply> Completion { get; } =
+            new(TaskCreationOptions.RunContinuationsAsynchronously);
+    }
+}

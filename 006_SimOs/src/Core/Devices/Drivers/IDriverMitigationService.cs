@@ -1,0 +1,1 @@
+namespace SimOs.Core.Devices.Drivers;

@@ -1,0 +1,44 @@
+using System.Text.Json;
+using SimOS.BrabeTec;
+using SimOs.Core.Common;
+using SimOs.Core.Devices.Core.Services.Models.Dashboard;
+using SimOs.Core.Devices.VoCore.Resources.Endpoints;
+using SimOs.Devices.Constants;
+using SimOs.Core.Installer;
+using SimOs.Core.Installer.Services;
+using SimOs.Models.Enums;
+using SimOs.Core.Led.Metadata;
+using SimOs.Models;
+using SimOs.Core.Led;
+using SimOs.Models.Resources;
+using SimOs.Core.Led.Profiles;
+using SimOs.Core.Led.Templates;
+using SimOs.Core.Led.Profiles.Normalization;
+using SimOs.Shared.Logging;
+using SimOs.Tools.Restartables;
+
+namespace SimOs.Core.Installer.Services;
+
+/// <summary>
+/// BeginRunAsync and EndRunAsync bracket an install run; EndRunAsync reports whether SimHub was
+/// brought back.
+/// </summary>
+public interface ISimHubProcessCoordinator
+{
+    bool IsSimHubRunning();
+    Task<bool> RequestCloseAsync();
+    Task<bool> TryRestartAsync();
+    Task<bool> TryStartAsync();
+    Task BeginRunAsync();
+    Task<bool> EndRunAsync();
+}
+
+internal interface ISimHubProcessHost
+{
+    bool IsRunning();
+    /// <summary>
+    /// Gives back the executable path of a closed instance so it can be started again later.
+    /// </summary>
+    bool CloseAll(out string? executablePath);
+    bool Start(string executablePath);
+}

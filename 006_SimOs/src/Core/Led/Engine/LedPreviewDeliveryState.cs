@@ -1,0 +1,18 @@
+using SimOs.Core.Common;
+using SimOs.Core.Devices.Core;
+using SimOs.Core.Led.Devices;
+using SimOs.Core.Led.Diagnostics;
+using SimOs.Core.Led.Profiles;
+using SimOs.Models.Data.Commands.Led;
+
+namespace SimOs.Core.Led.Engine;
+
+/// <summary>
+/// Values run in order, from computed through submitted to confirmed as sent.
+/// </summary>
+public enum LedPreviewDeliveryState
+{
+    Computed,
+    Submitted,
+    ConfirmedSend
+}

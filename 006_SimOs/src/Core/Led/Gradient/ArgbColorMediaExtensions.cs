@@ -1,0 +1,21 @@
+using LandeTorColor = System.Windows.Media.Color;
+
+namespace SimOs.Core.Led.Gradient;
+
+/// <summary>
+/// Conversions between ArgbColor and WPF Color keep channel order A, R, G, B; null maps to null.
+/// </summary>
+public static class ArgbColorMediaExtensions
+{
+    public static LandeTorColor ToMediaColor(this ArgbColor color) =>
+        LandeTorColor.FromArgb(color.A, color.R, color.G, color.B);
+
+    public static ArgbColor ToArgbColor(this LandeTorColor color) =>
+        new(color.A, color.R, color.G, color.B);
+
+    public static LandeTorColor? ToMediaColor(this ArgbColor? color) =>
+        color?.ToMediaColor();
+
+    public static ArgbColor? ToArgbColor(this LandeTorColor? color) =>
+        color?.ToArgbColor();
+}

@@ -1,0 +1,22 @@
+using SimOs.Models;
+using SharedInstalledProgram = SimOs.Shared.InstalledProgram;
+using SharedProgramHelper = SimOs.Shared.ProgramHelper;
+
+namespace SimOs.Core
+{
+    public static class ProgramHelper
+    {
+        /// <summary>
+        /// Passes straight to the shared helper; any matching rules are those of the shared code.
+        /// </summary>
+        public static bool IsInstalledByName(string nameSubstring) => SharedProgramHelper.IsInstalledByName(nameSubstring);
+
+        public static bool IsInstalled(Func<InstalledProgram, bool> predicate) => Enumerate().Any(predicate);
+
+        /// <summary>
+        /// Lazy: the shared enumeration runs again each time the result is iterated, and each item
+        /// is mapped to the app's own InstalledProgram model.
+        /// </summary>
+        public static IEnumerable<InstalledProgram> Enumerate() => from p in SharedProgramHelper.Enumerate() select new InstalledProgram(p.DisplayName, p.DisplayVersion, p.Publisher, p.UninstallString, p.QuietUninstallString, p.InstallLocation, p.Hive, p.View, p.SubkeyPath);
+    }
+}

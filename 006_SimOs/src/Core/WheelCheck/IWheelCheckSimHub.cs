@@ -1,0 +1,13 @@
+namespace SimOs.Core.WheelCheck;
+
+public interface IWheelCheckSimHub
+{
+    bool IsRunning();
+
+    /// <summary>
+    /// Returns whether SimHub was closed.
+    /// </summary>
+    bool Close();
+
+    void Restart();
+}

@@ -1,0 +1,21 @@
+using SimOs.Models.Data.Commands.Constants;
+using System.Runtime.InteropServices;
+
+namespace SimOs.Models.Data.Commands.Bootloader;
+
+/// <summary>
+/// Command to enter firmware upgrade mode
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Pack = 1, Size = CommandConstants.CommandPacketSize)]
+public struct EnterBootLoaderCommand
+{
+    /// <summary>
+    /// Windows reserved byte
+    /// </summary>
+    public byte WindowsReserved;
+    
+    /// <summary>
+    /// Command byte
+    /// </summary>
+    public byte Command;
+}

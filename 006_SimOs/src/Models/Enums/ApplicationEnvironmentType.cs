@@ -1,0 +1,12 @@
+namespace SimOs.Models.Enums;
+
+public enum ApplicationEnvironmentType
+{
+    /// <summary>
+    /// DevMode is a separate value from Development.
+    /// </summary>
+    Release,
+    Development,
+    DevMode,
+    Beta
+}

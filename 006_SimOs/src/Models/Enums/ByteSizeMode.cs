@@ -1,0 +1,10 @@
+namespace SimOs.Models.Enums;
+
+public enum ByteSizeMode
+{
+    /// <summary>
+    /// Storage and Network select different conventions for formatting byte sizes.
+    /// </summary>
+    Storage,
+    Network
+}

@@ -1,0 +1,38 @@
+using System.Windows;
+
+namespace SimOs.Services;
+
+/// <summary>
+/// Provides modal yes/no–style confirmations for actions that discard unsaved edits or destroy data.
+/// </summary>
+public interface IConfirmationDialogService
+{
+    /// <summary>
+    /// Shows a single confirm/cancel dialog with custom copy. Returns true when the user accepts.
+    /// </summary>
+    Task<bool> ConfirmAsync(string title, string message, string? affirmativeText = null, string? cancelText = null);
+
+    /// <summary>
+    /// Shows a destructive-action confirmation, defaulting the dismiss button to "Cancel" so an accidental Enter press is safe.
+    /// </summary>
+    Task<bool> ConfirmDestructiveAsync(string title, string message, string? affirmativeText = null, string? cancelText = null);
+
+    /// <summary>
+    /// Shows the three-way save-changelist dialog used when the user navigates away from a page with unsaved edits.
+    /// </summary>
+    Task<SaveChangesChoice> ConfirmSaveChangesAsync(string title, string message, string discardText, string? saveText = null, string? cancelText = null);
+}
+
+/// <summary>
+/// The user's choice when confirming the save-changelist discard prompt.
+/// </summary>
+public enum SaveChangesChoice
+{
+    /// <summary>
+    /// Save stores the edits and then leaves. Discard leaves without saving. Cancel stays on the
+    /// page with the edits kept.
+    /// </summary>
+    Save,
+    Discard,
+    Cancel
+}

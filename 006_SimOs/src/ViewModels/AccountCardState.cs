@@ -1,0 +1,14 @@
+namespace SimOs.ViewModels;
+
+/// <summary>
+/// Hidden is the first member, so a default-initialised state hides the account card.
+/// </summary>
+public enum AccountCardState
+{
+    Hidden,
+    SafeMode,
+    Unavailable,
+    SignedOut,
+    SigningIn,
+    SignedIn
+}
