@@ -1,4 +1,4 @@
-namespace SimOS.Helper;
+namespace SimOs.Helper;
 
 /// <summary>
 /// A valid result leaves Error null, so callers must check IsValid before reading Error.

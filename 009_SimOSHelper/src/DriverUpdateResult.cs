@@ -1,4 +1,4 @@
-namespace SimOS.Helper;
+namespace SimOs.Helper;
 
 /// <summary>
 /// Result record for driver update operations.

@@ -1,7 +1,7 @@
-namespace SimOS.Helper
+namespace SimOs.Helper
 {
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::SimOS.Helper.PipeRequest))]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::SimOS.Helper.PipeResponse))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::SimOs.Helper.PipeRequest))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::SimOs.Helper.PipeResponse))]
     internal partial class HelperJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
     {
     }

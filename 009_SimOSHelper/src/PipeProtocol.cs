@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace SimOS.Helper;
+namespace SimOs.Helper;
 
 /// <summary>
 /// JSON request from the pipe client for driver commands.

@@ -1,8 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SimOS.Helper;
+using SimOs.Helper;
 
-namespace SimOS.Helper;
+namespace SimOs.Helper;
 
 internal readonly record struct ServiceSuspensionOutcome(bool Success, int ErrorCode, string Message);
 

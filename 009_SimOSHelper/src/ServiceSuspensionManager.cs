@@ -1,8 +1,8 @@
 using System.Text.Json;
 using SimOs.Shared;
-using SimOS.Helper.Security;
+using SimOs.Helper.Security;
 
-namespace SimOS.Helper;
+namespace SimOs.Helper;
 
 /// <summary>
 /// Stops allowlisted services and restores each one to the state it had.

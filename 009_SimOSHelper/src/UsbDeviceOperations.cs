@@ -1,7 +1,7 @@
 using Windows.Win32;
 using Windows.Win32.Devices.DeviceAndDriverInstallation;
 
-namespace SimOS.Helper;
+namespace SimOs.Helper;
 
 internal record UsbOperationResult(
     bool Success,

@@ -1,7 +1,7 @@
 using System.ServiceProcess;
 using Microsoft.Win32;
 
-namespace SimOS.Helper;
+namespace SimOs.Helper;
 
 internal sealed class WindowsServiceControl : IServiceControl
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SimOS.Content.Loader;
+using SimOs.Content.Loader;
 using SimOs.Controls.Designer;
 using SimOs.Controls.Designer.History;
 using SimOs.Controls.Designer.Services;

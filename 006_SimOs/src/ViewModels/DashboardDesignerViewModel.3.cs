@@ -6,7 +6,7 @@ using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SimOs.Core.Dashboard.Models;
-using SimOS.Shared;
+using SimOs.Shared;
 using SimOs.Controls.Designer;
 using SimOs.Controls.Pod;
 using SimOs.Core.Dashboard;

@@ -34,7 +34,7 @@ using SimOs.Models;
 using System.Threading;
 using System.Threading.Tasks;
 using SimOs.Controls.Dialogs.DesignerSettings;
-using SimOS.Dashboard.Rendering.Resources;
+using SimOs.Dashboard.Rendering.Resources;
 using SimOs.Contracts.Display;
 using SimOs.Contracts.Json;
 using SimOs.Core.Services.Display;

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using SimOs.Core.Display;
 using SimOs.Display.Contracts;
 using SimOs.Resources.Strings;
-using SimOS.Dashboard.Settings;
+using SimOs.Dashboard.Settings;
 
 namespace SimOs.ViewModels;
 

@@ -24,8 +24,8 @@ using SimOs.Content.Led;
 using SimOs.Dashboard.Settings;
 using SimOs.Services;
 using SimOs.Services.Sharing;
-using SimOS.BrabeTec;
-using SimOS.BrabeTec.Renderers;
+using SimOs.BrabeTec;
+using SimOs.BrabeTec.Renderers;
 using Wpf.Ui.Controls;
 
 namespace SimOs.ViewModels;

@@ -8,7 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using Wpf.Ui.Abstractions.Controls;
 using Wpf.Ui.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using SimOS.BrabeTec;
+using SimOs.BrabeTec;
 using SimOs.Core.Commands;
 using SimOs.Core.Devices;
 using SimOs.Core.Devices.Adapters;

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SimOs.Shared.Devices;
-using SimOS.UI.Wpf;
+using SimOs.UI.Wpf;
 
 namespace SimOs.ViewModels;
 

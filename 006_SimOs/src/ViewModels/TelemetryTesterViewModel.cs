@@ -9,7 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 
 using Microsoft.Win32;
 
-using SimOS.Shared.Services;
+using SimOs.Shared.Services;
 
 using SimOs.Core.GameTelemetry;
 using SimOs.Core.GameTelemetry.Adapters;

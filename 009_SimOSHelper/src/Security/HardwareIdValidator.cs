@@ -1,4 +1,4 @@
-namespace SimOS.Helper.Security;
+namespace SimOs.Helper.Security;
 
 /// <summary>
 /// Validates that a hardwareId is on the allowed device list.

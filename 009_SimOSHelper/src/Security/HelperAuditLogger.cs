@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace SimOS.Helper.Security;
+namespace SimOs.Helper.Security;
 
 /// <summary>
 /// Structured audit logger for the helper's trust boundary.

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Security.Cryptography;
 
-namespace SimOS.Helper.Security;
+namespace SimOs.Helper.Security;
 
 /// <summary>
 /// Verifies the authenticity and integrity of simulator installers before they

@@ -1,6 +1,6 @@
 using System.IO;
 
-namespace SimOS.Helper.Security;
+namespace SimOs.Helper.Security;
 
 /// <summary>
 /// Validates installer paths before process execution to prevent arbitrary path injection

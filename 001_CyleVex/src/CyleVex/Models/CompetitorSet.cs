@@ -1,4 +1,4 @@
-namespace CyleVex.Models
+namespace SimOs.Models
 {
     /// <summary>
     /// Immutable view over the renderer's current competitor list.

@@ -1,4 +1,4 @@
-namespace CyleVex.Models
+namespace SimOs.Models
 {
     /// <summary>
     /// Every simulated resource, grouped so the renderer can treat fuel, energy

@@ -1,4 +1,4 @@
-namespace CyleVex.Models
+namespace SimOs.Models
 {
     /// <summary>
     /// The current state of one resource: how much is left, how fast it is

@@ -1,12 +1,12 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CyleVex.Models.Data.Commands.Led;
+using SimOs.Models.Data.Commands.Led;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 
-namespace CyleVex.Models;
+namespace SimOs.Models;
 
 public sealed class LovelyCarDataLedProfile
 {

@@ -3,7 +3,7 @@ using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using MessagePack;
 
-namespace CyleVex.Models;
+namespace SimOs.Models;
 
 /// <summary>
 /// Small enum for fuel-to-add display availability.

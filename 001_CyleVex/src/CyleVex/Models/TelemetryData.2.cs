@@ -1,7 +1,7 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 
-namespace CyleVex.Models;
+namespace SimOs.Models;
 
 public sealed partial class TelemetryData : ObservableObject
 {

@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using System;
 
-namespace CyleVex.Models
+namespace SimOs.Models
 {
     public sealed partial class TelemetryData : ObservableObject
     {

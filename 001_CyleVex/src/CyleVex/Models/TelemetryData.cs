@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 
-namespace CyleVex.Models
+namespace SimOs.Models
 {
     public sealed partial class TelemetryData : ObservableObject
     {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 
-#region CyleVex.Models
+#region SimOs.Models
 
-namespace CyleVex.Models;
+namespace SimOs.Models;
 
 /// <summary>
 /// Classifies a raw tire-compound string into a stable UI-level category

@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace CyleVex.BrabeTec;
+namespace SimOs.BrabeTec;
 
 /// <summary>
 /// Speaks the AVR109 block protocol over a serial link. Call Begin first, since it sets BlockSize

@@ -1,4 +1,4 @@
-namespace CyleVex.BrabeTec;
+namespace SimOs.BrabeTec;
 
 /// <summary>
 /// LedCount is null when it is not known.

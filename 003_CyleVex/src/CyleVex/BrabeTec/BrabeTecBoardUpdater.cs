@@ -1,4 +1,4 @@
-namespace CyleVex.BrabeTec;
+namespace SimOs.BrabeTec;
 
 /// <summary>Reads animator status and runs the upload-unlock and AVR109 update procedure.</summary>
 public sealed class BrabeTecBoardUpdater

@@ -1,4 +1,4 @@
-namespace CyleVex.BrabeTec;
+namespace SimOs.BrabeTec;
 
 /// <summary>
 /// Stages of a firmware update.

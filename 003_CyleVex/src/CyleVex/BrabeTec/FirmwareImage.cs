@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Reflection;
 
-namespace CyleVex.BrabeTec;
+namespace SimOs.BrabeTec;
 
 /// <summary>Firmware held as bytes, read from an Intel HEX file or the bundled resource.</summary>
 public sealed class FirmwareImage

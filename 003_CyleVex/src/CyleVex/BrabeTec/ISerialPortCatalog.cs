@@ -1,4 +1,4 @@
-namespace CyleVex.BrabeTec;
+namespace SimOs.BrabeTec;
 
 public interface ISerialPortCatalog
 {

@@ -1,4 +1,4 @@
-namespace CyleVex.BrabeTec;
+namespace SimOs.BrabeTec;
 
 /// <summary>
 /// VendorId and ProductId are 0 when the PNP device ID carries no VID_ or PID_.

@@ -1,6 +1,6 @@
 using System.IO.Ports;
 
-namespace CyleVex.BrabeTec;
+namespace SimOs.BrabeTec;
 
 public sealed class SystemSerialTransport : ISerialTransport
 {

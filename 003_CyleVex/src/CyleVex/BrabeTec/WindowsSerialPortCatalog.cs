@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Management;
 using System.Text.RegularExpressions;
 
-namespace CyleVex.BrabeTec;
+namespace SimOs.BrabeTec;
 
 public sealed partial class WindowsSerialPortCatalog : ISerialPortCatalog
 {

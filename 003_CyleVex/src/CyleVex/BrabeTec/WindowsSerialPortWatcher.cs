@@ -1,6 +1,6 @@
 using System.Management;
 
-namespace CyleVex.BrabeTec;
+namespace SimOs.BrabeTec;
 
 public sealed class WindowsSerialPortWatcher : ISerialPortWatcher
 {

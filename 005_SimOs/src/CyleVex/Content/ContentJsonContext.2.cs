@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace CyleVex.Content;
+namespace SimOs.Content;
 
 /// <summary>
 /// JSON serializer context for source generation.

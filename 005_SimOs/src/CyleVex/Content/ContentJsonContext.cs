@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using CyleVex.Core.Dashboard.Serialization;
-using CyleVex.Content.Sharing;
+using SimOs.Core.Dashboard.Serialization;
+using SimOs.Content.Sharing;
 
-namespace CyleVex.Content;
+namespace SimOs.Content;
 
 /// <summary>
 /// Source-generated JSON context for dashboard layout and share package loading and serialization.

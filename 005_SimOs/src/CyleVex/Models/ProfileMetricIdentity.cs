@@ -1,4 +1,4 @@
-namespace CyleVex.Models;
+namespace SimOs.Models;
 
 /// <summary>
 /// Physical quantity a metric measures.

@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 
 using SimOs.Core.Logging;
 using SimOs.Shared.Settings;
-using SimOS.Shared.Backup;
+using SimOs.Shared.Backup;
 
 namespace SimOs.Services.Backup;
 

@@ -30,8 +30,8 @@ using SimOs.Services;
 using SimOs.Services.IO;
 using SimOs.ViewModels;
 using SimOs.ViewModels.Settings;
-using SimOS.Display.Contracts.Transport;
-using SimOS.Shared.IPC;
+using SimOs.Display.Contracts.Transport;
+using SimOs.Shared.IPC;
 using Wpf.Ui.Controls;
 using WpfControls = System.Windows.Controls;
 

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using CyleVex.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Data;
 
-namespace CyleVex.Core.Conditions;
+namespace SimOs.Core.Conditions;
 
 /// <summary>
 /// Per-boundary-occurrence history for change-operator conditions.

@@ -1,4 +1,4 @@
-namespace CyleVex.Models.Enums;
+namespace SimOs.Models.Enums;
 
 /// <summary>
 /// Clutch engagement mode.

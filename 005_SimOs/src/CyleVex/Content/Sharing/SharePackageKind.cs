@@ -1,4 +1,4 @@
-namespace CyleVex.Content.Sharing;
+namespace SimOs.Content.Sharing;
 
 /// <summary>
 /// Explicit values fix the numbers if the kind is stored as an integer; reordering members would

@@ -1,4 +1,4 @@
-namespace CyleVex.Content.Sharing;
+namespace SimOs.Content.Sharing;
 
 /// <summary>
 /// Size limits on a shared package file.

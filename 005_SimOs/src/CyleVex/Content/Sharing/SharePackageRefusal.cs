@@ -1,4 +1,4 @@
-namespace CyleVex.Content.Sharing;
+namespace SimOs.Content.Sharing;
 
 /// <summary>
 /// Refusals at the package container level, before kind-specific checks.

@@ -1,7 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Serialization;
 
-namespace CyleVex.Core.Conditions;
+namespace SimOs.Core.Conditions;
 
 /// <summary>
 /// Serialized as the lowercase names "fraction" and "percent" rather than the member names, so

@@ -1,8 +1,8 @@
-using CyleVex.Core.Led;
-using CyleVex.Core.Led.Effects;
-using CyleVex.Core.Led.Fonts;
+using SimOs.Core.Led;
+using SimOs.Core.Led.Effects;
+using SimOs.Core.Led.Fonts;
 
-namespace CyleVex.Core.Conditions;
+namespace SimOs.Core.Conditions;
 
 /// <summary>
 /// Comparisons available to SimpleCondition; some take no threshold.

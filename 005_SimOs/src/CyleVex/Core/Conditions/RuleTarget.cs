@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CyleVex.Core.Led.Profiles;
-using CyleVex.Core.Led.Profiles.Defaults;
+using SimOs.Core.Led.Profiles;
+using SimOs.Core.Led.Profiles.Defaults;
 
-namespace CyleVex.Core.Conditions;
+namespace SimOs.Core.Conditions;
 
 /// <summary>
 /// Which LEDs a rule affects; the meaning of Ids depends on Kind, and Role is set only for ByRole.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-namespace CyleVex.Core.Conditions;
+namespace SimOs.Core.Conditions;
 
 /// <summary>
 /// A single comparison of one telemetry property against a numeric or string threshold.

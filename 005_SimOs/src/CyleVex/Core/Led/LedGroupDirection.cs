@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Led;
+namespace SimOs.Core.Led;
 
 /// <summary>
 /// Reversed runs a group's LEDs in the opposite order.

@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 
-namespace CyleVex.Core.Led;
+namespace SimOs.Core.Led;
 
 /// <summary>
 /// Public outcome of resolving explicit Cled-local LED identity against a map.

@@ -1,6 +1,6 @@
-using CyleVex.Core.Led;
+using SimOs.Core.Led;
 
-namespace CyleVex.Core.Led;
+namespace SimOs.Core.Led;
 
 /// <summary>
 /// Outcome of matching profile LED identities to a wheel map; only Resolved is success.

@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Led;
+namespace SimOs.Core.Led;
 
 /// <summary>
 /// Represents the geometric position of an LED as a pair of (X, Y) world coordinates.

@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using SimOS.Shared.UnifiedTracking;
+using SimOs.Shared.UnifiedTracking;
 using SimOs.Core.Dashboard.Models;
 
 namespace SimOs.Core.Dashboard.Editor;

@@ -1,5 +1,5 @@
 using System.IO;
-using SimOS;
+using SimOs;
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.DeviceApis;
 using SimOs.Core.Devices.Programmers;

@@ -1,7 +1,7 @@
 using SimOs.Core.Devices.Adapters;
 using SimOs.Services;
 using SimOs.ViewModels;
-using SimOS.Settings.Services;
+using SimOs.Settings.Services;
 
 namespace SimOs.Core.Diagnostics.Devices;
 

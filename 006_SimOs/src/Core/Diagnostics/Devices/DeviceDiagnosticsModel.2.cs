@@ -12,7 +12,7 @@ using SimOs.Core.Devices.State;
 using SimOs.Core.Expo;
 using SimOs.Firmware;
 using SimOs.Models.Enums;
-using SimOS.Shared.Clutch;
+using SimOs.Shared.Clutch;
 
 namespace SimOs.Core.Diagnostics.Devices;
 

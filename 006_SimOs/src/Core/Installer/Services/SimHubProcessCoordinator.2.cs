@@ -1,5 +1,5 @@
 using System.Text.Json;
-using SimOS.BrabeTec;
+using SimOs.BrabeTec;
 using SimOs.Core.Common;
 using SimOs.Core.Devices.Core.Services.Models.Dashboard;
 using SimOs.Core.Devices.VoCore.Resources.Endpoints;

@@ -1,4 +1,4 @@
-namespace CyleVex.Shared.Devices;
+namespace SimOs.Shared.Devices;
 
 public sealed record ButtonDebugRecord(
     byte Index,

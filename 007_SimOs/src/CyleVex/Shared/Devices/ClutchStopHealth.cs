@@ -1,4 +1,4 @@
-namespace CyleVex.Shared.Devices;
+namespace SimOs.Shared.Devices;
 
 /// <summary>
 /// Raw stop readings and the output range they map to, plus whether learning has completed.

@@ -1,4 +1,4 @@
-namespace CyleVex.Shared.Devices;
+namespace SimOs.Shared.Devices;
 
 /// <summary>
 /// Fault registers captured by the wheel; the other values carry meaning only when Valid is true.

@@ -1,4 +1,4 @@
-namespace CyleVex.Shared.Devices;
+namespace SimOs.Shared.Devices;
 
 /// <summary>
 /// Per-task free stack space, counted in words as reported by the device.

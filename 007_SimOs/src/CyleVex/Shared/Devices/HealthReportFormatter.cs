@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-namespace CyleVex.Shared.Devices;
+namespace SimOs.Shared.Devices;
 
 public static class HealthReportFormatter
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace CyleVex.Shared.Devices;
+namespace SimOs.Shared.Devices;
 
 /// <summary>
 /// Fragment index and count identify one piece of a report split across several frames.

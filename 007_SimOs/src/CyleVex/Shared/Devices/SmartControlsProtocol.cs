@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using System.Diagnostics.CodeAnalysis;
 
-namespace CyleVex.Shared.Devices;
+namespace SimOs.Shared.Devices;
 
 /// <summary>
 /// Encodes and decodes the smart-controls config blob and the capability report that carries it;

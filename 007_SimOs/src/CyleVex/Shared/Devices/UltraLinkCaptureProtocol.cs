@@ -1,6 +1,6 @@
 using System.Linq;
 
-namespace CyleVex.Shared.Devices;
+namespace SimOs.Shared.Devices;
 
 /// <summary>
 /// Builds capture requests and parses responses for the protocol that binds physical encoders to

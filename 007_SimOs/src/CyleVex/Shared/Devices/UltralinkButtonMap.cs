@@ -1,4 +1,4 @@
-namespace CyleVex.Shared.Devices;
+namespace SimOs.Shared.Devices;
 
 /// <summary>
 /// Maps joystick button numbers past the main wheel buttons to encoder turn directions, two buttons

@@ -1,6 +1,6 @@
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Assets;
+namespace SimOs.Core.Dashboard.Assets;
 
 /// <summary>
 /// Shared image-safety predicates that refuse likely decompression bombs before their

@@ -1,7 +1,7 @@
-using CyleVex.Core.Dashboard.Rendering.Skia;
-using CyleVex.Core.Dashboard.Rendering.Skia.Components.Renderers;
+using SimOs.Core.Dashboard.Rendering.Skia;
+using SimOs.Core.Dashboard.Rendering.Skia.Components.Renderers;
 
-namespace CyleVex.Core.Dashboard.Assets;
+namespace SimOs.Core.Dashboard.Assets;
 
 /// <summary>
 /// Process-wide image source for the dashboard renderer. Installing a new source

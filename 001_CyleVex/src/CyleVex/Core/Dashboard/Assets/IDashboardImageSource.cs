@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Assets;
+namespace SimOs.Core.Dashboard.Assets;
 
 /// <summary>
 /// A source of image bytes for components and backgrounds; null means a missing file.

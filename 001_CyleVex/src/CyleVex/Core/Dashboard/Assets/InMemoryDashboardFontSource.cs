@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Assets;
+namespace SimOs.Core.Dashboard.Assets;
 
 /// <summary>
 /// In-memory font source: file names paired by index with their bytes — the font

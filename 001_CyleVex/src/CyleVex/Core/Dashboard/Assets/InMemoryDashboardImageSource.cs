@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Assets;
+namespace SimOs.Core.Dashboard.Assets;
 
 /// <summary>
 /// In-memory image source: a (kind, key) → bytes table. A missing key reads as a

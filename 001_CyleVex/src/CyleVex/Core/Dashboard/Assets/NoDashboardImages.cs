@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Assets;
+namespace SimOs.Core.Dashboard.Assets;
 
 /// <summary>
 /// The no-assets source: every read is a missing file.

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-namespace CyleVex.Core.Dashboard.Data
+namespace SimOs.Core.Dashboard.Data
 {
     /// <summary>
     /// Property feed that stands in for an absent device: it pins the connection and mode

@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Data
+namespace SimOs.Core.Dashboard.Data
 {
     /// <summary>
     /// Can this binding name path carry live values in this runtime? Empty entries, "$"

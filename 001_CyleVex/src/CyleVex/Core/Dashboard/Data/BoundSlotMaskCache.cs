@@ -1,8 +1,8 @@
 using System;
 
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 
-namespace CyleVex.Core.Dashboard.Data
+namespace SimOs.Core.Dashboard.Data
 {
     /// <summary>
     /// Cache of the bound-slot mask, keyed on the layout and registry instances. The mask is

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 
-using CyleVex.Models;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Data
+namespace SimOs.Core.Dashboard.Data
 {
     /// <summary>
     /// Publishes shift and redline thresholds for the car the player is currently driving. LED

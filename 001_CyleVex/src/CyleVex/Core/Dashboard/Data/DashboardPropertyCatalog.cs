@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CyleVex.Core.Dashboard.Data
+namespace SimOs.Core.Dashboard.Data
 {
     /// <summary>
     /// Property descriptions of the auxiliary device feeds (controller, device configuration,

@@ -1,6 +1,6 @@
-using CyleVex.Models;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Data;
+namespace SimOs.Core.Dashboard.Data;
 
 public enum DashboardPropertyFeedKind
 {

@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-using CyleVex.Core.Conditions;
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Conditions;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Models;
 
-namespace CyleVex.Core.Dashboard.Data
+namespace SimOs.Core.Dashboard.Data
 {
     /// <summary>
     /// Resolves the telemetry property names a layout can read into a mask of registry slots, so

@@ -1,6 +1,6 @@
-using CyleVex.Core.Dashboard.Overlays;
+using SimOs.Core.Dashboard.Overlays;
 
-namespace CyleVex.Core.Dashboard.Data;
+namespace SimOs.Core.Dashboard.Data;
 
 /// <summary>
 /// Provides typed PropertyBag access for overlay properties.
@@ -240,14 +240,14 @@ public sealed class OverlayPropertyProvider
     /// Any mode missing from the list below, including values cast from unnamed integers, shows as
     /// "Unknown" instead of throwing.
     /// </summary>
-    private static string GetClutchModeDisplayName(CyleVex.Models.Enums.ClutchMode mode) => mode switch
+    private static string GetClutchModeDisplayName(SimOs.Models.Enums.ClutchMode mode) => mode switch
     {
-        CyleVex.Models.Enums.ClutchMode.Combined => "Combined",
-        CyleVex.Models.Enums.ClutchMode.Separate => "Separate",
-        CyleVex.Models.Enums.ClutchMode.Auto => "Auto Clutch",
-        CyleVex.Models.Enums.ClutchMode.Launch => "Launch Control",
-        CyleVex.Models.Enums.ClutchMode.Button => "Button Mode",
-        CyleVex.Models.Enums.ClutchMode.None => "Disabled",
+        SimOs.Models.Enums.ClutchMode.Combined => "Combined",
+        SimOs.Models.Enums.ClutchMode.Separate => "Separate",
+        SimOs.Models.Enums.ClutchMode.Auto => "Auto Clutch",
+        SimOs.Models.Enums.ClutchMode.Launch => "Launch Control",
+        SimOs.Models.Enums.ClutchMode.Button => "Button Mode",
+        SimOs.Models.Enums.ClutchMode.None => "Disabled",
         _ => "Unknown"
     };
 }

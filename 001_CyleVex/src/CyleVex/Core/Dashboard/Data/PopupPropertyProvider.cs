@@ -1,6 +1,6 @@
-using CyleVex.Core.Dashboard.Popups;
+using SimOs.Core.Dashboard.Popups;
 
-namespace CyleVex.Core.Dashboard.Data;
+namespace SimOs.Core.Dashboard.Data;
 
 /// <summary>
 /// Provides typed PropertyBag access for popup properties.

@@ -1,7 +1,7 @@
-using CyleVex.Core.Conditions;
-using CyleVex.Models;
+using SimOs.Core.Conditions;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Data;
+namespace SimOs.Core.Dashboard.Data;
 
 /// <summary>
 /// Metadata about a discoverable dashboard property.

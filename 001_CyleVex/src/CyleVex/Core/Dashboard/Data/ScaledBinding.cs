@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 
 
-namespace CyleVex.Core.Dashboard.Data;
+namespace SimOs.Core.Dashboard.Data;
 /// <summary>
 /// Handles the `"binding*scale"` template convention: splits a binding into its
 /// expression and the numeric scale that follows the last `*`. A binding without a

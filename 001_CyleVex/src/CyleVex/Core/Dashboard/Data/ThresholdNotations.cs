@@ -1,6 +1,6 @@
-using CyleVex.Core.Conditions;
+using SimOs.Core.Conditions;
 
-namespace CyleVex.Core.Dashboard.Data;
+namespace SimOs.Core.Dashboard.Data;
 
 /// <summary>
 /// Pure conversion between a threshold's stored and shown notation.

@@ -1,6 +1,6 @@
-using CyleVex.Shared.Devices;
+using SimOs.Shared.Devices;
 
-namespace CyleVex.Core.Dashboard.Data;
+namespace SimOs.Core.Dashboard.Data;
 
 /// <summary>
 /// RequestedModes of zero or less means the default mode count once the slot is enabled.

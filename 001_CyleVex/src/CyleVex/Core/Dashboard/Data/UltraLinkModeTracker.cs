@@ -1,8 +1,8 @@
 using System.Globalization;
 using System.Linq;
-using CyleVex.Shared.Devices;
+using SimOs.Shared.Devices;
 
-namespace CyleVex.Core.Dashboard.Data;
+namespace SimOs.Core.Dashboard.Data;
 
 public readonly record struct UltraLinkModeState(
     int EncoderIndex,

@@ -1,7 +1,7 @@
 using System.Collections.Frozen;
 using System.Diagnostics.CodeAnalysis;
 
-namespace CyleVex.Core.Dashboard.Data;
+namespace SimOs.Core.Dashboard.Data;
 
 /// <summary>
 /// Links Ultralink encoder modes to numeric Telemetry properties; the host publishes

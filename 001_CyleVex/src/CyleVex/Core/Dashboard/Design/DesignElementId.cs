@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Design;
+namespace SimOs.Core.Dashboard.Design;
 
 /// <summary>
 /// Canonical design-element identity. A pod component's selection id is

@@ -1,6 +1,6 @@
-namespace CyleVex.Core.Dashboard.Flags;
+namespace SimOs.Core.Dashboard.Flags;
 
-using CyleVex.Models;
+using SimOs.Models;
 
 /// <summary>
 /// Records when each flag color became active and whether it is currently missing, in mutable

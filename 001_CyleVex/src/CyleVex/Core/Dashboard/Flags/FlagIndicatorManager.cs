@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Flags;
+namespace SimOs.Core.Dashboard.Flags;
 
 /// <summary>
 /// Manages the current active flag indicator with thread-safe synchronization.

@@ -1,6 +1,6 @@
-namespace CyleVex.Core.Dashboard.Flags;
+namespace SimOs.Core.Dashboard.Flags;
 
-using CyleVex.Models;
+using SimOs.Models;
 
 /// <summary>
 /// The full, mutable presentation slot for flags, shared across resolve calls: which flag is

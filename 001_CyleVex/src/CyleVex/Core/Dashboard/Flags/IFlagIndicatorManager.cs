@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Flags;
+namespace SimOs.Core.Dashboard.Flags;
 
 /// <summary>
 /// Manages a single active flag indicator with activation tracking.

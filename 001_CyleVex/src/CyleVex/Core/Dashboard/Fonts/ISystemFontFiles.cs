@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Fonts;
+namespace SimOs.Core.Dashboard.Fonts;
 
 /// <summary>
 /// Platform seam for host font files. `Resolve` maps one family to its faces;

@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Xml.Linq;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Fonts;
+namespace SimOs.Core.Dashboard.Fonts;
 
 /// <summary>
 /// A single glyph extracted from an SVG font: the path geometry and its bounding box.

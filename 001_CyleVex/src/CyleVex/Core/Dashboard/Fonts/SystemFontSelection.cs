@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace CyleVex.Core.Dashboard.Fonts;
+namespace SimOs.Core.Dashboard.Fonts;
 
 /// <summary>Pure selection logic for installed system fonts: decides which families
 /// ship at all, under the byte budget, deduplicated by file.</summary>

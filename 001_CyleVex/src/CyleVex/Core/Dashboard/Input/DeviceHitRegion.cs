@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Input;
+namespace SimOs.Core.Dashboard.Input;
 
 /// <summary>
 /// Z-order band for hit regions.

@@ -1,8 +1,8 @@
-using CyleVex.Core.Dashboard.Assets;
+using SimOs.Core.Dashboard.Assets;
 
 using MessagePack;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Key indices fix the wire order; renumbering breaks decoding on the other side of the slot.

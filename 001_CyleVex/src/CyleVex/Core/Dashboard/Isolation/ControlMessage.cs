@@ -1,6 +1,6 @@
 using MessagePack;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Ordered control signals on a slot. Warp is not here - it rides in the

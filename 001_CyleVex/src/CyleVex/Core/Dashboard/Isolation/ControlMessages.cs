@@ -1,7 +1,7 @@
 using MessagePack;
-using CyleVex.Display.Contracts;
+using SimOs.Display.Contracts;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>Handshake: protocol version, process id and whether the process runs in an AppContainer.</summary>
 [MessagePackObject]

@@ -1,6 +1,6 @@
 using System.Linq;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// A <see cref="System.TimeProvider"/> whose clock is set from the host's, so

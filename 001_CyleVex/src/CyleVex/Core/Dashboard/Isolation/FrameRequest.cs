@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
-using CyleVex.Models;
+using SimOs.Models;
 
 using MessagePack;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Everything a slot needs to draw one frame. Telemetry, the values it resolves

@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Input;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Input;
 
 using MessagePack;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Per-frame hit regions from the renderer back to the host. Empty array for a

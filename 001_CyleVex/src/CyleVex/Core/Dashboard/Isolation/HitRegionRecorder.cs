@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using CyleVex.Core.Dashboard.Input;
+using SimOs.Core.Dashboard.Input;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// The worker-side hit-region sink: it collects the regions the unchanged hit-testing paths record during

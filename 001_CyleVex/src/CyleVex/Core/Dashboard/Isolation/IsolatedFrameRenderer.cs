@@ -1,18 +1,18 @@
 using System;
 using System.Collections.Generic;
-using CyleVex.Core.Dashboard.Flags;
-using CyleVex.Core.Dashboard.Fonts;
-using CyleVex.Core.Dashboard.Input;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Overlays;
-using CyleVex.Core.Dashboard.Popups;
-using CyleVex.Core.Dashboard.Rendering.Frames;
-using CyleVex.Core.Dashboard.Rendering.Skia;
-using CyleVex.Core.Dashboard.Serialization;
-using CyleVex.Display.Contracts;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Flags;
+using SimOs.Core.Dashboard.Fonts;
+using SimOs.Core.Dashboard.Input;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Overlays;
+using SimOs.Core.Dashboard.Popups;
+using SimOs.Core.Dashboard.Rendering.Frames;
+using SimOs.Core.Dashboard.Rendering.Skia;
+using SimOs.Core.Dashboard.Serialization;
+using SimOs.Display.Contracts;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// The actual guest renderer the worker process runs: a <see cref="DashboardFrameRenderer"/> driven by

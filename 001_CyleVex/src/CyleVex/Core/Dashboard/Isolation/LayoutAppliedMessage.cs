@@ -1,6 +1,6 @@
 using MessagePack;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Reports that a slot finished applying a layout, or that the apply failed.

@@ -1,6 +1,6 @@
 using MessagePack;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Carries slot log output to the host; Level is a plain int on the wire.

@@ -1,6 +1,6 @@
 using MessagePack;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 // Native metadata probes, run inside the slot so a native crash kills the slot
 // rather than the host. The host cannot ask for these in-process - that is the

@@ -1,7 +1,7 @@
 using MessagePack;
 using MessagePack.Resolvers;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Constants shared by the host and the <c>CyleVex.RenderWorker</c> process. They travel inside

@@ -2,9 +2,9 @@ using System;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using CyleVex.Display.Contracts;
+using SimOs.Display.Contracts;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Byte layout of the shared-memory slot connecting the host to a render worker.

@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// What the render slot reports back for one rendered frame.

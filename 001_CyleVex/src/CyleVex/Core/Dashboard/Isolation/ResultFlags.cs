@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Outcome flags of a render pass.

@@ -1,11 +1,11 @@
 using MessagePack;
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Core.Dashboard.Flags;
-using CyleVex.Core.Dashboard.Overlays;
-using CyleVex.Core.Dashboard.Popups;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Flags;
+using SimOs.Core.Dashboard.Overlays;
+using SimOs.Core.Dashboard.Popups;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// The complete state required to render one dashboard state snapshot.

@@ -1,10 +1,10 @@
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Core.Dashboard.Flags;
-using CyleVex.Core.Dashboard.Overlays;
-using CyleVex.Core.Dashboard.Popups;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Flags;
+using SimOs.Core.Dashboard.Overlays;
+using SimOs.Core.Dashboard.Popups;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Host only. Reads the manager/property coordinator state on the host tick and gathers it into a

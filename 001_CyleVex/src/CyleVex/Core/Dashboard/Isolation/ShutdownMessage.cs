@@ -1,6 +1,6 @@
 using MessagePack;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// No fields: the type alone tells the slot to stop.

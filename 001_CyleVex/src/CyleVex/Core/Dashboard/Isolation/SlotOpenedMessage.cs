@@ -1,6 +1,6 @@
 using MessagePack;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// A slot's answer to an open request; <see cref="Error"/> is empty when the

@@ -1,7 +1,7 @@
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Slot side. Resolution needs SimHub's property engine and can never be re-run here, so the host resolves

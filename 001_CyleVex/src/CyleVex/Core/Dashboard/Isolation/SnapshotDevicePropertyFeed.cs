@@ -1,6 +1,6 @@
-using CyleVex.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Data;
 
-namespace CyleVex.Core.Dashboard.Isolation;
+namespace SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Slot side. Reads one snapshot per frame shared by all three device feeds. A provider holds two member

@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Overlays;
+namespace SimOs.Core.Dashboard.Overlays;
 
 /// <summary>
 /// Manages the set of active overlay notifications. Multiple overlays may be

@@ -1,6 +1,6 @@
 using System.Timers;
 
-namespace CyleVex.Core.Dashboard.Overlays;
+namespace SimOs.Core.Dashboard.Overlays;
 
 /// <summary>
 /// Holds at most one overlay per OverlayType, each with its own one-shot dismiss timer.
@@ -189,7 +189,7 @@ public sealed class OverlayManager : IOverlayManager, IDisposable
 		{
 			return;
 		}
-		CyleVex.Core.Dashboard.Overlays.OverlayType stateType = state.Type;
+		SimOs.Core.Dashboard.Overlays.OverlayType stateType = state.Type;
 		// AutoReset false makes it fire once; the Elapsed handler runs on a thread-pool thread and
 		// takes the lock through DismissOverlay.
 		var timer = new System.Timers.Timer(state.AutoDismissMs.Value)

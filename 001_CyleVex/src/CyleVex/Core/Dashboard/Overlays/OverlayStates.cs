@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Overlays;
+namespace SimOs.Core.Dashboard.Overlays;
 
 public interface IOverlayState
 {
@@ -7,7 +7,7 @@ public interface IOverlayState
 	/// </summary>
 	string? DefinitionId => null;
 
-	CyleVex.Core.Dashboard.Overlays.OverlayType Type { get; }
+	SimOs.Core.Dashboard.Overlays.OverlayType Type { get; }
 
 	string Title { get; }
 
@@ -37,7 +37,7 @@ public sealed record SimpleValueOverlayState : IOverlayState
 	/// AdjustDirection is stored as given; nothing here limits its range.
 	/// </summary>
 	public int AdjustDirection { get; init; }
-	public CyleVex.Core.Dashboard.Overlays.OverlayType Type { get; init; } = CyleVex.Core.Dashboard.Overlays.OverlayType.BitePoint;
+	public SimOs.Core.Dashboard.Overlays.OverlayType Type { get; init; } = SimOs.Core.Dashboard.Overlays.OverlayType.BitePoint;
 
 
 	public string Title { get; init; } = string.Empty;
@@ -59,9 +59,9 @@ public sealed record ClutchModeOverlayState : IOverlayState
 	public string? DefinitionId { get; init; } = null;
 
 
-	public CyleVex.Models.Enums.ClutchMode ClutchMode { get; init; }
+	public SimOs.Models.Enums.ClutchMode ClutchMode { get; init; }
 
-	public CyleVex.Core.Dashboard.Overlays.OverlayType Type => CyleVex.Core.Dashboard.Overlays.OverlayType.ClutchMode;
+	public SimOs.Core.Dashboard.Overlays.OverlayType Type => SimOs.Core.Dashboard.Overlays.OverlayType.ClutchMode;
 
 	public string Title => "CLUTCH MODE";
 
@@ -80,7 +80,7 @@ public sealed record BitePointOverlayState : IOverlayState
 	public string? DefinitionId { get; init; } = null;
 
 
-	public CyleVex.Models.Enums.ClutchMode ClutchMode { get; init; }
+	public SimOs.Models.Enums.ClutchMode ClutchMode { get; init; }
 
 	/// <summary>
 	/// Starts at 50.0 when not set.
@@ -92,7 +92,7 @@ public sealed record BitePointOverlayState : IOverlayState
 
 	public bool IsAdjusting { get; init; }
 
-	public CyleVex.Core.Dashboard.Overlays.OverlayType Type => CyleVex.Core.Dashboard.Overlays.OverlayType.BitePoint;
+	public SimOs.Core.Dashboard.Overlays.OverlayType Type => SimOs.Core.Dashboard.Overlays.OverlayType.BitePoint;
 
 	public string Title => "CONFIGURATION OVERLAY";
 

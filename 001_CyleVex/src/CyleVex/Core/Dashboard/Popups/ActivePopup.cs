@@ -1,7 +1,7 @@
 using System;
-using CyleVex.Core.Led.Gradient;
+using SimOs.Core.Led.Gradient;
 
-namespace CyleVex.Core.Dashboard.Popups
+namespace SimOs.Core.Dashboard.Popups
 {
     /// <summary>
     /// Represents an active popup instance being displayed on the dashboard.

@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Popups;
+namespace SimOs.Core.Dashboard.Popups;
 
 /// <summary>
 /// Thread-safe list of pop-ups; listeners are told only when the list actually changes.

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-namespace CyleVex.Core.Dashboard.Rendering;
+namespace SimOs.Core.Dashboard.Rendering;
 
 /// <summary>
 /// Platform-neutral formatting rules shared by live dashboard rendering and editor preview rendering.

@@ -1,4 +1,4 @@
-namespace CyleVex.Content.Dashboard.Sharing;
+namespace SimOs.Content.Dashboard.Sharing;
 
 /// <summary>
 /// One substituted font reference: the face a dashboard asked for and the curated face that stands in for it.

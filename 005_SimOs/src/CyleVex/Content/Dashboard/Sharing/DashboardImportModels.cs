@@ -1,4 +1,4 @@
-namespace CyleVex.Content.Dashboard.Sharing;
+namespace SimOs.Content.Dashboard.Sharing;
 
 /// <summary>
 /// Why a dashboard could not be exported as a package.

@@ -1,7 +1,7 @@
 using System.Text.Json.Nodes;
-using CyleVex.Core.Rendering;
+using SimOs.Core.Rendering;
 
-namespace CyleVex.Content.Dashboard.Sharing;
+namespace SimOs.Content.Dashboard.Sharing;
 
 /// <summary>
 /// The curation step: re-points the font family references an imported dashboard carries onto curated faces, and

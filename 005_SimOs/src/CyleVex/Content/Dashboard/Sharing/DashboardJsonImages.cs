@@ -1,8 +1,8 @@
 using System.Text.Json.Nodes;
-using CyleVex.Core.Dashboard.Assets;
-using CyleVex.Core.Rendering;
+using SimOs.Core.Dashboard.Assets;
+using SimOs.Core.Rendering;
 
-namespace CyleVex.Content.Dashboard.Sharing;
+namespace SimOs.Content.Dashboard.Sharing;
 
 /// <summary>
 /// One image reference found in a dashboard document: where it points, and whether the renderer will actually draw it.

@@ -1,8 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 
-namespace CyleVex.Content.Dashboard.Sharing;
+namespace SimOs.Content.Dashboard.Sharing;
 
 /// <summary>
 /// Where an imported dashboard came from, so a package stamped once can be recognised when it arrives again.

@@ -4,14 +4,14 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CyleVex.Core.Dashboard.Assets;
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Migration;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Serialization;
-using CyleVex.Content.Sharing;
+using SimOs.Core.Dashboard.Assets;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Migration;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Serialization;
+using SimOs.Content.Sharing;
 
-namespace CyleVex.Content.Dashboard.Sharing;
+namespace SimOs.Content.Dashboard.Sharing;
 
 /// <summary>
 /// Exports and imports dashboard layouts as share packages.

@@ -1,4 +1,4 @@
-namespace CyleVex.Content.Dashboard.Sharing;
+namespace SimOs.Content.Dashboard.Sharing;
 
 /// <summary>
 /// Complexity limits on a shared dashboard's designer models.

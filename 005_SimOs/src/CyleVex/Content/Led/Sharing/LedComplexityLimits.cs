@@ -1,4 +1,4 @@
-namespace CyleVex.Content.Led.Sharing;
+namespace SimOs.Content.Led.Sharing;
 
 /// <summary>
 /// Complexity limits on a shared LED payload's rule document.

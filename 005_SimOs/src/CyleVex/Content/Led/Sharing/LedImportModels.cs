@@ -1,6 +1,6 @@
-using CyleVex.Core.Dashboard.Validation;
+using SimOs.Core.Dashboard.Validation;
 
-namespace CyleVex.Content.Led.Sharing;
+namespace SimOs.Content.Led.Sharing;
 
 /// <summary>
 /// Why an LED package was refused entirely.

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using CyleVex.Core.Conditions;
-using CyleVex.Core.Led.Effects;
-using CyleVex.Core.Led.Profiles;
-using CyleVex.Core.Led.Profiles.Authoring;
-namespace CyleVex.Content.Led.Sharing; public sealed record LedRuleSet
+using SimOs.Core.Conditions;
+using SimOs.Core.Led.Effects;
+using SimOs.Core.Led.Profiles;
+using SimOs.Core.Led.Profiles.Authoring;
+namespace SimOs.Content.Led.Sharing; public sealed record LedRuleSet
 {
     /// <summary>
     /// A rule set carries its rules together with the wheel key, optional map identity, sections

@@ -1,6 +1,6 @@
 using System.Buffers.Binary;
 
-namespace CyleVex.Core.Dashboard.Assets;
+namespace SimOs.Core.Dashboard.Assets;
 
 public static class DashboardRasterImage
 {

@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Assets;
+namespace SimOs.Core.Dashboard.Assets;
 
 public enum DashboardImageKind
 {

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace CyleVex.Core.Dashboard.Components;
+namespace SimOs.Core.Dashboard.Components;
 
 /// <summary>
 /// Element kinds in a component tree; Container nests others, which is what MaxComponentDepth

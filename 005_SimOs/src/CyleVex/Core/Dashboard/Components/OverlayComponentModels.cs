@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace CyleVex.Core.Dashboard.Components;
+namespace SimOs.Core.Dashboard.Components;
 
 /// <summary>
 /// How a component's colors blend with what lies beneath.

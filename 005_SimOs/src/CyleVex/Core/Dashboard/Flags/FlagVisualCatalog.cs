@@ -1,6 +1,6 @@
-using CyleVex.Models.Data.Commands.Led;
+using SimOs.Models.Data.Commands.Led;
 
-namespace CyleVex.Core.Dashboard.Flags;
+namespace SimOs.Core.Dashboard.Flags;
 
 /// <summary>
 /// Static catalog of visual configurations for all flag types.

@@ -1,6 +1,6 @@
-using CyleVex.Models.Data.Commands.Led;
+using SimOs.Models.Data.Commands.Led;
 
-namespace CyleVex.Core.Dashboard.Flags;
+namespace SimOs.Core.Dashboard.Flags;
 
 /// <summary>
 /// Configuration for a flag type's LED visual appearance.

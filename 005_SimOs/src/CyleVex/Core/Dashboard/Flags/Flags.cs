@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Flags;
+namespace SimOs.Core.Dashboard.Flags;
 
 /// <summary>
 /// Racing flag states; None is no flag.

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace CyleVex.Core.Dashboard.Models;
+namespace SimOs.Core.Dashboard.Models;
 
 /// <summary>
 /// Star shares leftover space proportionally; Fixed uses an exact size.

@@ -1,7 +1,7 @@
 using System;
 using System.Text.Json.Serialization;
 
-namespace CyleVex.Core.Dashboard.Models;
+namespace SimOs.Core.Dashboard.Models;
 
 public enum BackgroundImageStretch
 {

@@ -1,8 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Overlays;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Overlays;
 
-namespace CyleVex.Core.Dashboard.Models;
+namespace SimOs.Core.Dashboard.Models;
 
 /// <summary>
 /// Style overrides for a single element inside an overlay.

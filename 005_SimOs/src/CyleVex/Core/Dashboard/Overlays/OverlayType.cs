@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Overlays;
+namespace SimOs.Core.Dashboard.Overlays;
 
 /// <summary>
 /// Built-in overlay kinds; None means no overlay.

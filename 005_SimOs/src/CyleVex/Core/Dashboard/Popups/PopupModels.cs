@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Popups;
+namespace SimOs.Core.Dashboard.Popups;
 
 /// <summary>
 /// Popup urgency, from Low to Critical.

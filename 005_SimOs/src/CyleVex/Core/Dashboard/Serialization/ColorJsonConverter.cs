@@ -1,8 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CyleVex.Core.Led.Gradient;
+using SimOs.Core.Led.Gradient;
 
-namespace CyleVex.Core.Dashboard.Serialization;
+namespace SimOs.Core.Dashboard.Serialization;
 
 /// <summary>
 /// Writes colours as #RRGGBB when fully opaque, otherwise as #AARRGGBB. For example, opaque red is

@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-namespace CyleVex.Core.Dashboard.Serialization;
+namespace SimOs.Core.Dashboard.Serialization;
 
 /// <summary>
 /// Structural pre-check of the raw document, run before inheritance is resolved. All property names

@@ -2,9 +2,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 
-namespace CyleVex.Core.Dashboard.Serialization;
+namespace SimOs.Core.Dashboard.Serialization;
 
 internal static class DashboardLayoutDocumentResolver
 {

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using CyleVex.Content;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Content;
+using SimOs.Core.Dashboard.Models;
 
-namespace CyleVex.Core.Dashboard.Serialization;
+namespace SimOs.Core.Dashboard.Serialization;
 
 internal static class DashboardLayoutJson
 {

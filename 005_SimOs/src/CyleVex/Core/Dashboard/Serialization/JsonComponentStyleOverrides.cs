@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace CyleVex.Core.Dashboard.Serialization;
+namespace SimOs.Core.Dashboard.Serialization;
 
 /// <summary>
 /// Per-component style overrides for a saved dashboard. Every member is nullable so that a null

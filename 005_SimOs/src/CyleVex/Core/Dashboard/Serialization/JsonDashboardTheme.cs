@@ -1,6 +1,6 @@
-namespace CyleVex.Core.Dashboard.Serialization;
+namespace SimOs.Core.Dashboard.Serialization;
 
-using CyleVex.Core.Led.Gradient;
+using SimOs.Core.Led.Gradient;
 
 /// <summary>
 /// Colour palette for a saved dashboard. Each colour is nullable, and a null colour leaves that

@@ -1,8 +1,8 @@
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Led.Gradient;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Led.Gradient;
 
-namespace CyleVex.Core.Dashboard.Templates;
+namespace SimOs.Core.Dashboard.Templates;
 
 /// <summary>
 /// Built-in popup templates. Every call builds fresh instances, so callers may change a returned

@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Validation;
+namespace SimOs.Core.Dashboard.Validation;
 
 /// <summary>
 /// Kinds of issues found when linting a dashboard document.

@@ -1,8 +1,8 @@
 using System.Text.Json.Serialization;
-using CyleVex.Core.Led.Fonts;
-using CyleVex.Core.Led.Gradient;
+using SimOs.Core.Led.Fonts;
+using SimOs.Core.Led.Gradient;
 
-namespace CyleVex.Core.Led.Effects;
+namespace SimOs.Core.Led.Effects;
 
 /// <summary>
 /// How a gradient spreads over LEDs: per group, across all of them, or by position.

@@ -1,6 +1,6 @@
-using CyleVex.Models.Data.Commands.Led;
+using SimOs.Models.Data.Commands.Led;
 
-namespace CyleVex.Core.Led.Effects;
+namespace SimOs.Core.Led.Effects;
 
 /// <summary>
 /// Fills all pixels with one colour.

@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Led.Fonts;
+namespace SimOs.Core.Led.Fonts;
 
 /// <summary>
 /// Matrix text or glyphs use one color or a gradient.

@@ -1,7 +1,7 @@
-using CyleVex.Core.Led;
-using CyleVex.Core.Led.Effects;
+using SimOs.Core.Led;
+using SimOs.Core.Led.Effects;
 
-namespace CyleVex.Core.Led.Gradient;
+namespace SimOs.Core.Led.Gradient;
 
 /// <summary>
 /// Custom means the direction is set by other values rather than one of the eight presets.

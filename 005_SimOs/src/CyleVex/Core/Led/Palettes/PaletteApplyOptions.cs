@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Led.Palettes;
+namespace SimOs.Core.Led.Palettes;
 
 /// <summary>
 /// Controls how a color palette is applied to a cluster.

@@ -1,6 +1,6 @@
-using CyleVex.Models.Data.Commands.Led;
+using SimOs.Models.Data.Commands.Led;
 
-namespace CyleVex.Core.Led.Profiles;
+namespace SimOs.Core.Led.Profiles;
 
 /// <summary>
 /// Represents the state of an LED group.

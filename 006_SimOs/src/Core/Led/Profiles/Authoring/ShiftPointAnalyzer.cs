@@ -1,4 +1,4 @@
-using SimOS.Models;
+using SimOs.Models;
 
 namespace SimOs.Core.Led.Profiles.Authoring;
 

@@ -1,4 +1,4 @@
-namespace CyleVex.Core.GameTelemetry.AccBroadcasting;
+namespace SimOs.Core.GameTelemetry.AccBroadcasting;
 
 /// <summary>Result of a registration request, as answered by ACC.</summary>
 internal sealed record AccRegistrationResult(

@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.Collections.Immutable;
-using CyleVex.Core.Dashboard.Input;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Rendering.Skia;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Input;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Rendering.Skia;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Rendering.Frames;
+namespace SimOs.Core.Dashboard.Rendering.Frames;
 
 /// <summary>
 /// Frame-level inputs the Render orchestrator needs beyond the per-component

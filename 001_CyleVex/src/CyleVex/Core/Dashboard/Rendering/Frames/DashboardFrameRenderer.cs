@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Rendering.Skia;
-using CyleVex.Display.Contracts;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Rendering.Skia;
+using SimOs.Display.Contracts;
+using SimOs.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Frames;
+namespace SimOs.Core.Dashboard.Rendering.Frames;
 
 /// <summary>
 /// Result of one frame. The default value (all false) means nothing was drawn, so the destination

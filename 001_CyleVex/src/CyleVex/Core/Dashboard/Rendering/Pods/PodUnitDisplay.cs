@@ -1,8 +1,8 @@
 using System;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Rendering.Pods;
+namespace SimOs.Core.Dashboard.Rendering.Pods;
 
 /// <summary>
 /// Maps a binding's canonical value to the user's preferred unit and label.

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Drawing utilities for Skia-based dashboard rendering.

@@ -1,9 +1,9 @@
 using System;
-using CyleVex.Core.Dashboard.Input;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Input;
+using SimOs.Core.Dashboard.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Virtual dashboard-content-space to device-pixel transform for a frame.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Output geometry from the design-space Skia frame. The backend can use the

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Design-time view options passed to the Skia renderer; a null set or map means that filter or

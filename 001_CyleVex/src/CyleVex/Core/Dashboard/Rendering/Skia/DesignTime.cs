@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// How a pod is drawn at design time relative to the current selection.

@@ -1,8 +1,8 @@
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 public interface ISkiaPodRenderer
 {

@@ -1,10 +1,10 @@
 using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using CyleVex.Core.Dashboard.Overlays;
-using CyleVex.Models.Enums;
+using SimOs.Core.Dashboard.Overlays;
+using SimOs.Models.Enums;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 public static partial class OverlayDataResolver
 {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Shared grid column/row size calculator.

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Concurrent;
-using CyleVex.Core.Dashboard.Assets;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Assets;
+using SimOs.Core.Dashboard.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 public static class SkiaBackgroundRenderer
 {

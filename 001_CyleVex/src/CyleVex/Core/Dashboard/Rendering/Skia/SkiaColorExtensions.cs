@@ -1,8 +1,8 @@
 using System;
-using CyleVex.Core.Led.Gradient;
+using SimOs.Core.Led.Gradient;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 public static class SkiaColorExtensions
 {

@@ -1,12 +1,12 @@
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Core.Dashboard.Flags;
-using CyleVex.Core.Dashboard.Input;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Overlays;
-using CyleVex.Core.Dashboard.Popups;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Flags;
+using SimOs.Core.Dashboard.Input;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Overlays;
+using SimOs.Core.Dashboard.Popups;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Orchestrates all dashboard layer renderers in the correct order.

@@ -1,8 +1,8 @@
-using CyleVex.Core.Dashboard.Input;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Input;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Provides rendering context for layer renderers including current time,

@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Renders Resolution Studio's decoupled selection, grid, and dirty annotations.

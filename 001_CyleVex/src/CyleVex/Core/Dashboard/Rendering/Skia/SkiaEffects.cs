@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Provides advanced SkiaSharp image filters and paint effects for dashboard rendering.

@@ -1,8 +1,8 @@
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Flags;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Flags;
+using SimOs.Core.Dashboard.Models;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia
+namespace SimOs.Core.Dashboard.Rendering.Skia
 {
     /// <summary>
     /// Draws the active flag as the same shape in all four screen corners, mirrored so each one
@@ -160,7 +160,7 @@ namespace CyleVex.Core.Dashboard.Rendering.Skia
             canvas.Restore();
         }
 
-        private static SKColor ToSkiaColor(CyleVex.Models.Data.Commands.Led.RgbColor color) => new(
+        private static SKColor ToSkiaColor(SimOs.Models.Data.Commands.Led.RgbColor color) => new(
             color.R,
             color.G,
             color.B);

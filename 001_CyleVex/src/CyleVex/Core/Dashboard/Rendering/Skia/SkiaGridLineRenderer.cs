@@ -1,7 +1,7 @@
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia
+namespace SimOs.Core.Dashboard.Rendering.Skia
 {
     /// <summary>
     /// Draws the theme-selected row and column divider lines of the active grid as one filled path,

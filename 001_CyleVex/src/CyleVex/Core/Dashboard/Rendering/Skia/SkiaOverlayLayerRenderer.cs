@@ -1,15 +1,15 @@
 using System;
 using System.Collections.Generic;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Overlays;
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Core.Dashboard.Rendering.Skia.Components;
-using CyleVex.Core.Dashboard.Templates;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Overlays;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Rendering.Skia.Components;
+using SimOs.Core.Dashboard.Templates;
+using SimOs.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 public sealed class SkiaOverlayLayerRenderer : IDisposable
 {
@@ -36,7 +36,7 @@ public sealed class SkiaOverlayLayerRenderer : IDisposable
         _propertyFeed = propertyFeed ?? AbsentDevicePropertyFeed.Instance;
     }
 
-    public CyleVex.Core.Dashboard.Input.IComponentHitRegionSink? HitRegionSink { get; set; }
+    public SimOs.Core.Dashboard.Input.IComponentHitRegionSink? HitRegionSink { get; set; }
 
     public bool HasActiveOverlay
     {

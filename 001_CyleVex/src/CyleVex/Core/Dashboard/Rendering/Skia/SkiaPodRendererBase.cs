@@ -2,11 +2,11 @@ using System.Collections.Frozen;
 using System.Globalization;
 using System.Linq.Expressions;
 using System.Reflection;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Base class for SkiaSharp pod renderers.
@@ -102,7 +102,7 @@ public abstract class SkiaPodRendererBase : ISkiaPodRenderer
     }
 
     protected static bool IsFieldProvided(TelemetryData? telemetry, string? binding)
-        => CyleVex.Core.GameTelemetry.TelemetryFieldAvailability.IsProvided(telemetry, binding);
+        => SimOs.Core.GameTelemetry.TelemetryFieldAvailability.IsProvided(telemetry, binding);
 
     /// <summary>
     /// Cycle state is keyed by the primary DataBinding, not the pod. An index at or past the end of

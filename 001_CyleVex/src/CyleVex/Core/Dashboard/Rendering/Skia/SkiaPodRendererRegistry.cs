@@ -1,7 +1,7 @@
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Rendering.Skia.Pods;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Registry of SkiaSharp pod renderers by pod type.

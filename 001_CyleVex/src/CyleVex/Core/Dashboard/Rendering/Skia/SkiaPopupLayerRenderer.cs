@@ -1,17 +1,17 @@
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Core.Dashboard.Input;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Popups;
-using CyleVex.Core.Dashboard.Rendering.Skia.Components;
-using CyleVex.Core.Dashboard.Templates;
-using CyleVex.Core.Led.Gradient;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Input;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Popups;
+using SimOs.Core.Dashboard.Rendering.Skia.Components;
+using SimOs.Core.Dashboard.Templates;
+using SimOs.Core.Led.Gradient;
+using SimOs.Models;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Owns the component walker and render tree, which Dispose releases. Not built for concurrent

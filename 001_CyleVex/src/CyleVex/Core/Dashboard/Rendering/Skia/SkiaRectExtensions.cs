@@ -1,7 +1,7 @@
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Maps rects given as fractions of the display to pixels; a rect {0.25, 0.5, 0.5, 0.25} on 800×600

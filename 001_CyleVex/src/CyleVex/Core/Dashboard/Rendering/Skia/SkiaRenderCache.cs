@@ -1,12 +1,12 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using CyleVex.Core.Dashboard.Assets;
-using CyleVex.Core.Dashboard.Fonts;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Led.Gradient;
+using SimOs.Core.Dashboard.Assets;
+using SimOs.Core.Dashboard.Fonts;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Led.Gradient;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Process-wide caches of Skia objects shared by every renderer. Entries handed out are owned by

@@ -1,9 +1,9 @@
 using System.Runtime.CompilerServices;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// Base class for retained/picture-cached pod renderers. Subclasses produce a fingerprint

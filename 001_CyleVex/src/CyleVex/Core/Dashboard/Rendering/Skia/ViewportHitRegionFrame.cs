@@ -1,6 +1,6 @@
-using CyleVex.Core.Dashboard.Input;
+using SimOs.Core.Dashboard.Input;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia;
+namespace SimOs.Core.Dashboard.Rendering.Skia;
 
 /// <summary>
 /// A hit-region frame that maps bounds through a viewport on Record, forwarding everything else

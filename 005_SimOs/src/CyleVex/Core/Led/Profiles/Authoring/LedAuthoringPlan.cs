@@ -1,6 +1,6 @@
-using CyleVex.Core.Led;
+using SimOs.Core.Led;
 
-namespace CyleVex.Core.Led.Profiles.Authoring;
+namespace SimOs.Core.Led.Profiles.Authoring;
 
 public enum LedCoverageIntent
 {

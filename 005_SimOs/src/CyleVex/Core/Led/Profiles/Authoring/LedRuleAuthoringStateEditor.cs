@@ -1,9 +1,9 @@
 using System.Text.Json;
-using CyleVex.Core.Led.Effects;
-using CyleVex.Core.Led.Profiles.Serialization;
-using CyleVex.Models.Data.Commands.Led;
+using SimOs.Core.Led.Effects;
+using SimOs.Core.Led.Profiles.Serialization;
+using SimOs.Models.Data.Commands.Led;
 
-namespace CyleVex.Core.Led.Profiles.Authoring;
+namespace SimOs.Core.Led.Profiles.Authoring;
 
 /// <summary>Small immutable editing operations for a per-map authoring draft.</summary>
 public static partial class LedRuleAuthoringStateEditor

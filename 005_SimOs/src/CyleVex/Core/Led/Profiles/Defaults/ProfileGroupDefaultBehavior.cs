@@ -1,4 +1,4 @@
-namespace CyleVex.Core.Led.Profiles.Defaults;
+namespace SimOs.Core.Led.Profiles.Defaults;
 
 /// <summary>
 /// Role a LED group plays, used to pick its default behavior.

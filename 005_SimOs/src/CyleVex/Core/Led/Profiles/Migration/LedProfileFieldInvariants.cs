@@ -1,9 +1,9 @@
-using CyleVex.Core.Conditions;
-using CyleVex.Core.Led.Effects;
-using CyleVex.Core.Led.Gradient;
-using CyleVex.Core.Led.Profiles.Serialization;
+using SimOs.Core.Conditions;
+using SimOs.Core.Led.Effects;
+using SimOs.Core.Led.Gradient;
+using SimOs.Core.Led.Profiles.Serialization;
 
-namespace CyleVex.Core.Led.Profiles.Migration;
+namespace SimOs.Core.Led.Profiles.Migration;
 
 /// <summary>
 /// Result of one normalization pass: the profile, unchanged by reference when nothing was clamped,

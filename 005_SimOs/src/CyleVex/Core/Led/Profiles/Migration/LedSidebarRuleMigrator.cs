@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyleVex.Core.Conditions;
-using CyleVex.Core.Led.Effects;
-using CyleVex.Models.Data.Commands.Led;
+using SimOs.Core.Conditions;
+using SimOs.Core.Led.Effects;
+using SimOs.Models.Data.Commands.Led;
 
-namespace CyleVex.Core.Led.Profiles.Migration;
+namespace SimOs.Core.Led.Profiles.Migration;
 
 /// <summary>
 /// Collapses the three sidebar authoring rules

@@ -1,10 +1,10 @@
-using CyleVex.Core.Conditions;
-using CyleVex.Core.Led.Effects;
-using CyleVex.Core.Led.Profiles.Defaults;
-using CyleVex.Core.Led.Profiles.Serialization;
-using CyleVex.Models.Data.Commands.Led;
+using SimOs.Core.Conditions;
+using SimOs.Core.Led.Effects;
+using SimOs.Core.Led.Profiles.Defaults;
+using SimOs.Core.Led.Profiles.Serialization;
+using SimOs.Models.Data.Commands.Led;
 
-namespace CyleVex.Core.Led.Profiles.Migration;
+namespace SimOs.Core.Led.Profiles.Migration;
 
 public sealed record RpmBarColorListNormalizationResult(
     LedProfile Profile,

@@ -1,9 +1,9 @@
 using System;
 using System.Globalization;
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Components;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Manages the lifecycle of a single active animation instance.

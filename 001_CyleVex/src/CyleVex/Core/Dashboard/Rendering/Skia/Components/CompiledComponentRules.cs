@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using CyleVex.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Components;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Cached split of a component's flat rules and bands into compiled conditional rules.

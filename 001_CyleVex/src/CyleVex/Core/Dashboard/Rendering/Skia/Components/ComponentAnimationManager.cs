@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using CyleVex.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Components;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Manages animation controllers per component ID.

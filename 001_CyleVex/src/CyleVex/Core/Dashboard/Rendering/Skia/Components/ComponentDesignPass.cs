@@ -1,7 +1,7 @@
-using CyleVex.Core.Dashboard.Design;
+using SimOs.Core.Dashboard.Design;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Immutable per-pod design context for one Skia component-render pass.

@@ -1,8 +1,8 @@
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Rendering.Skia.Components.Renderers;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Rendering.Skia.Components.Renderers;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Draws cached glow and shadow bitmaps behind a component; each effect is rasterized once and

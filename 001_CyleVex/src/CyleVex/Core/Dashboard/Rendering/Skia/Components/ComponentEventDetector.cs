@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Detects telemetry-derived events from TelemetryData by diffing against the previous tick.

@@ -1,12 +1,12 @@
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Rendering.Skia.Components.Renderers;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Rendering.Skia.Components.Renderers;
+using SimOs.Models;
 using SkiaSharp;
 using System.Globalization;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Stateful renderer that draws single dashboard components, binding them to the

@@ -1,12 +1,12 @@
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Conditions;
-using CyleVex.Core.Dashboard.Input;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Conditions;
+using SimOs.Core.Dashboard.Input;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Models;
 using SkiaSharp;
 using System.Collections.Generic;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Bounded drawing state supplied by the renderer for one component.

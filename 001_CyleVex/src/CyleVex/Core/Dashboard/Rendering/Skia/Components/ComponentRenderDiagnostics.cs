@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Threading;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Reports dashboard render-tree faults through a single installable sink.

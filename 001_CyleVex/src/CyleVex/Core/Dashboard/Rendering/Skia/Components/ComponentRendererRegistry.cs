@@ -1,9 +1,9 @@
 using System.Collections.Frozen;
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Core.Dashboard.Rendering.Skia.Components.Renderers;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Rendering.Skia.Components.Renderers;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Maps component types to their renderers.

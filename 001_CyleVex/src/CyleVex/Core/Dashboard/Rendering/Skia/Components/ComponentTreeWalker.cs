@@ -1,15 +1,15 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using CyleVex.Core.Conditions;
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Core.Dashboard.Input;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Display.Contracts;
-using CyleVex.Models;
+using SimOs.Core.Conditions;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Input;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Display.Contracts;
+using SimOs.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Walks the component tree, resolving styles and bindings, then dispatching
@@ -1325,7 +1325,7 @@ public sealed class ComponentTreeWalker : IDisposable
         var format = formatString ?? metadata.FormatString;
 
         // Placeholder for unavailable telemetry
-        if (!CyleVex.Core.GameTelemetry.TelemetryFieldAvailability.IsProvided(_frameTelemetry, binding))
+        if (!SimOs.Core.GameTelemetry.TelemetryFieldAvailability.IsProvided(_frameTelemetry, binding))
         {
             return DashboardValueFormatter.TryFormatUnavailable(format, out var unavailableText)
                 ? unavailableText

@@ -4,16 +4,16 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using CyleVex.Core.Conditions;
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Rendering;
-using CyleVex.Core.GameTelemetry;
-using CyleVex.Core.Led.Gradient;
-using CyleVex.Models;
+using SimOs.Core.Conditions;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Rendering;
+using SimOs.Core.GameTelemetry;
+using SimOs.Core.Led.Gradient;
+using SimOs.Models;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Evaluates a list of <see cref="ConditionalRule"/>s and produces a

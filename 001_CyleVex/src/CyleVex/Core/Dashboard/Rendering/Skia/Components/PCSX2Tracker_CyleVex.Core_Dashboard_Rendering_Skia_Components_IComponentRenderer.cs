@@ -1,8 +1,8 @@
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Core.Layout;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Core.Layout;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Contract for every dashboard component renderer.

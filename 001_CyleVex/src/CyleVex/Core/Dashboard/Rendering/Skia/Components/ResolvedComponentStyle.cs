@@ -1,9 +1,9 @@
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Models;
 using SkiaSharp;
 using System;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// All style-relevant property values the renderer needs for a component, with theme defaults

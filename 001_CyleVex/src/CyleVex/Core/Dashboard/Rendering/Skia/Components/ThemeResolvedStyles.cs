@@ -1,8 +1,8 @@
 using System.Runtime.CompilerServices;
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Models;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Caches theme-resolved styles keyed weakly on both the style and the theme, so entries disappear

@@ -1,7 +1,7 @@
-using CyleVex.Core.Dashboard.Rendering.Skia.Adapters;
+using SimOs.Core.Dashboard.Rendering.Skia.Adapters;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Ring buffer over a fixed 2048-slot array; logical index 0 is the oldest sample, and Version

@@ -1,8 +1,8 @@
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Rendering.Skia.Adapters;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Rendering.Skia.Adapters;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components;
 
 /// <summary>
 /// Draws a visible failure marker without importing framework-specific primitives,

@@ -1,9 +1,9 @@
 using System;
 using System.Globalization;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Pods;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
 /// <summary>
 /// Renders a signed time delta in seconds; positive values get a leading plus and negative ones
@@ -17,7 +17,7 @@ public sealed class SkiaDeltaDisplayPodRenderer : SkiaRetainedPodRendererBase
         SKCanvas canvas,
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         var theme = context.Theme;
@@ -118,7 +118,7 @@ public sealed class SkiaDeltaDisplayPodRenderer : SkiaRetainedPodRendererBase
     protected override int ComputeRenderHash(
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         var hash = new HashCode();

@@ -1,10 +1,10 @@
 using System;
 using System.Linq;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Rendering.Pods;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Rendering.Pods;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Pods;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
 /// <summary>
 /// Shows two bound values joined by a separator, e.g. "120 / 45", with optional per-value format
@@ -18,7 +18,7 @@ public sealed class SkiaDualValuePodRenderer : SkiaRetainedPodRendererBase
         SKCanvas canvas,
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         var theme = context.Theme;
@@ -149,7 +149,7 @@ public sealed class SkiaDualValuePodRenderer : SkiaRetainedPodRendererBase
     protected override int ComputeRenderHash(
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         var hash = new HashCode();

@@ -1,7 +1,7 @@
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Pods;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
 /// <summary>
 /// Skia-native renderer for Empty pods (null/placeholder pods).
@@ -17,7 +17,7 @@ public sealed class SkiaEmptyPodRenderer : SkiaRetainedPodRendererBase
         SKCanvas canvas,
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         DrawPodBackground(canvas, bounds, context.Theme, config.StyleOverrides);

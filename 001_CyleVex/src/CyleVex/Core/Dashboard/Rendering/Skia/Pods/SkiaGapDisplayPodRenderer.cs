@@ -1,8 +1,8 @@
 using System;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Pods;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
 /// <summary>
 /// Skia-native renderer for GAP (Relative) Display pod.
@@ -21,7 +21,7 @@ public sealed class SkiaGapDisplayPodRenderer : SkiaRetainedPodRendererBase
         SKCanvas canvas,
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         var theme = context.Theme;
@@ -151,7 +151,7 @@ public sealed class SkiaGapDisplayPodRenderer : SkiaRetainedPodRendererBase
     protected override int ComputeRenderHash(
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         var hash = new HashCode();

@@ -1,8 +1,8 @@
 using System;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Pods;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
 /// <summary>
 /// Draws the current gear, preferring the vector gear path and falling back to text.
@@ -15,7 +15,7 @@ public sealed class SkiaGearIndicatorPodRenderer : SkiaRetainedPodRendererBase
         SKCanvas canvas,
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         var theme = context.Theme;
@@ -51,7 +51,7 @@ public sealed class SkiaGearIndicatorPodRenderer : SkiaRetainedPodRendererBase
     protected override int ComputeRenderHash(
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         var hash = new HashCode();

@@ -1,11 +1,11 @@
 using System;
 using System.Globalization;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Core.Dashboard.Rendering.Pods;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Rendering.Pods;
+using SimOs.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Pods;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
 /// <summary>
 /// Draws a large gear with a speed row and unit under it.
@@ -18,7 +18,7 @@ public sealed class SkiaGearWithSpeedPodRenderer : SkiaRetainedPodRendererBase
         SKCanvas canvas,
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         var theme = context.Theme;
@@ -92,7 +92,7 @@ public sealed class SkiaGearWithSpeedPodRenderer : SkiaRetainedPodRendererBase
     protected override int ComputeRenderHash(
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         var hash = new HashCode();
@@ -108,7 +108,7 @@ public sealed class SkiaGearWithSpeedPodRenderer : SkiaRetainedPodRendererBase
     }
 
     internal static (string Value, string Unit) GetSpeedDisplay(
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         MeasurementPreferences preferences)
     {
         if (!IsFieldProvided(telemetry, "Speed"))

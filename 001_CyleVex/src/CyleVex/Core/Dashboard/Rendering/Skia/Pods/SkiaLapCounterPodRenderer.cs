@@ -1,8 +1,8 @@
 using System;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Pods;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
 /// <summary>
 /// Skia-native renderer for Lap Counter pods.
@@ -19,7 +19,7 @@ public sealed class SkiaLapCounterPodRenderer : SkiaRetainedPodRendererBase
         SKCanvas canvas,
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         var theme = context.Theme;
@@ -89,7 +89,7 @@ public sealed class SkiaLapCounterPodRenderer : SkiaRetainedPodRendererBase
     /// <summary>
     /// Returns the fixed total, an estimate for timed races, or zero when unknown.
     /// </summary>
-    private static int GetTotalLaps(CyleVex.Models.TelemetryData telemetry)
+    private static int GetTotalLaps(SimOs.Models.TelemetryData telemetry)
     {
         if (telemetry.TotalLaps > 0)
         {
@@ -126,7 +126,7 @@ public sealed class SkiaLapCounterPodRenderer : SkiaRetainedPodRendererBase
     protected override int ComputeRenderHash(
         SKRect bounds,
         PodConfiguration config,
-        CyleVex.Models.TelemetryData telemetry,
+        SimOs.Models.TelemetryData telemetry,
         SkiaDashboardRenderContext context)
     {
         var hash = new HashCode();

@@ -1,10 +1,10 @@
 using System;
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Models;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Models;
 using System.Collections.Generic;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Pods;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
 /// <summary>
 /// Skia-based renderer for multi-value grid pod (2-6 bindings in a grid).
@@ -134,7 +134,7 @@ public sealed class SkiaMultiValueGridPodRenderer : SkiaRetainedPodRendererBase
         // Only floating-point values pass through unit conversion; integers, strings and nulls are
         // formatted as they are.
         object? convertedValue = (rawValue is float or double)
-            ? CyleVex.Core.Dashboard.Rendering.Pods.PodUnitDisplay.Resolve(
+            ? SimOs.Core.Dashboard.Rendering.Pods.PodUnitDisplay.Resolve(
                 binding, Convert.ToDouble(rawValue), preferences).Item1
             : rawValue!;
 

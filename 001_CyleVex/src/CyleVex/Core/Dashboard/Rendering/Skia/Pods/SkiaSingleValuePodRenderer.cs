@@ -1,12 +1,12 @@
 using System;
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Shared.Extensions;
-using CyleVex.Models;
-using CyleVex.Core.Dashboard.Rendering.Pods;
-using CyleVex.Core.Dashboard.Rendering.Skia;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Shared.Extensions;
+using SimOs.Models;
+using SimOs.Core.Dashboard.Rendering.Pods;
+using SimOs.Core.Dashboard.Rendering.Skia;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Pods;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
 /// <summary>
 /// Renders single-value pods (e.g., Speed, FuelRemaining, Gear).
@@ -34,7 +34,7 @@ public sealed class SkiaSingleValuePodRenderer : SkiaRetainedPodRendererBase
         var format = SkiaPodRendererBase.GetFormatString(binding);
         // Only float and double values go through unit conversion to the user's measurement
         // preferences; integers, strings and other types are formatted as they come.
-        var displayValue = SkiaPodRendererBase.FormatValue((value is float or double) ? CyleVex.Core.Dashboard.Rendering.Pods.PodUnitDisplay.Resolve(binding, Convert.ToDouble(value), context.MeasurementPreferences).Value : value, format);
+        var displayValue = SkiaPodRendererBase.FormatValue((value is float or double) ? SimOs.Core.Dashboard.Rendering.Pods.PodUnitDisplay.Resolve(binding, Convert.ToDouble(value), context.MeasurementPreferences).Value : value, format);
         var label = SkiaPodRendererBase.GetLabel(config, binding);
         bool showLabel = overrides?.ShowLabel != false;
         bool showHeaderBar = overrides?.ShowHeaderBar == true;
@@ -58,14 +58,14 @@ public sealed class SkiaSingleValuePodRenderer : SkiaRetainedPodRendererBase
             var labelHeaderBounds = new SKRect(bounds.Left, bounds.Top, bounds.Right, contentBounds.Top);
             // We use default foreground if not overridden
             var headerColor = overrides?.HeaderForegroundColor?.ToSkColor();
-            CyleVex.Core.Dashboard.Rendering.DashRenderKit.DrawCenteredText(canvas, label, labelHeaderBounds, labelFontSize, theme, headerColor, isLabel: true);
+            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawCenteredText(canvas, label, labelHeaderBounds, labelFontSize, theme, headerColor, isLabel: true);
             // The label has already gone into the header, so clearing this stops it being drawn a
             // second time inside the content area.
             showLabel = false;
         }
 
         // Main value text in the middle
-        CyleVex.Core.Dashboard.Rendering.DashRenderKit.DrawCenteredText(canvas, displayValue, contentBounds, valueFontSize, theme, valueColor);
+        SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawCenteredText(canvas, displayValue, contentBounds, valueFontSize, theme, valueColor);
 
         // Label inside the content area when no header bar is shown
         if (showLabel)
@@ -77,7 +77,7 @@ public sealed class SkiaSingleValuePodRenderer : SkiaRetainedPodRendererBase
                 contentBounds.Top,
                 contentBounds.Right,
                 contentBounds.Top + labelFontSize * 1.5f);
-            CyleVex.Core.Dashboard.Rendering.DashRenderKit.DrawCenteredText(canvas, label, labelBounds, labelFontSize, theme, null, isLabel: true);
+            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawCenteredText(canvas, label, labelBounds, labelFontSize, theme, null, isLabel: true);
         }
     }
 

@@ -1,12 +1,12 @@
 using System;
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Shared.Extensions;
-using CyleVex.Models;
-using CyleVex.Core.Dashboard.Rendering.Pods;
-using CyleVex.Core.Dashboard.Rendering.Skia;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Shared.Extensions;
+using SimOs.Models;
+using SimOs.Core.Dashboard.Rendering.Pods;
+using SimOs.Core.Dashboard.Rendering.Skia;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Pods;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
 /// <summary>
 /// Renders speed display pods with large speed value.
@@ -31,7 +31,7 @@ public sealed class SkiaSpeedDisplayPodRenderer : SkiaRetainedPodRendererBase
         // Options may be null or may lack the key; either way speedUnitSource stays null and
         // ResolveSpeed decides the unit.
         config.Options?.TryGetValue("speedUnitSource", out speedUnitSource);
-        var (displaySpeed, unit) = CyleVex.Core.Dashboard.Rendering.Pods.PodUnitDisplay.ResolveSpeed(
+        var (displaySpeed, unit) = SimOs.Core.Dashboard.Rendering.Pods.PodUnitDisplay.ResolveSpeed(
             speedUnitSource, telemetry.Speed, telemetry.SpeedUnitOfMeasurement, context.MeasurementPreferences);
         // Speed is shown with no decimals, using the invariant culture so the digits do not depend
         // on the machine locale.
@@ -108,6 +108,6 @@ public sealed class SkiaSpeedDisplayPodRenderer : SkiaRetainedPodRendererBase
         bool isLabel = false)
     {
         // Labels are drawn without horizontal centring and values with it.
-        CyleVex.Core.Dashboard.Rendering.DashRenderKit.DrawCenteredText(canvas, text, bounds, fontSize, theme, colorOverride, isLabel, centerX: !isLabel);
+        SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawCenteredText(canvas, text, bounds, fontSize, theme, colorOverride, isLabel, centerX: !isLabel);
     }
 }

@@ -1,10 +1,10 @@
 using System;
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Models;
-using CyleVex.Models;
-using CyleVex.Core.Dashboard.Rendering.Skia;
+using SimOs.Core.Dashboard.Models;
+using SimOs.Models;
+using SimOs.Core.Dashboard.Rendering.Skia;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Pods;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
 /// <summary>
 /// Renders vertical progress bar pods (for pedals, arbitrary values).
@@ -50,7 +50,7 @@ public sealed class SkiaVerticalBarsPodRenderer : SkiaRetainedPodRendererBase
                 contentBounds.Left + spacing + barWidth,
                 barTop + barHeight);
 
-            CyleVex.Core.Dashboard.Rendering.DashRenderKit.DrawVerticalBar(
+            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawVerticalBar(
                 canvas,
                 brakeBarBounds,
                 telemetry.BrakePercentage,
@@ -64,7 +64,7 @@ public sealed class SkiaVerticalBarsPodRenderer : SkiaRetainedPodRendererBase
                 contentBounds.Left + spacing + barWidth + spacing + barWidth,
                 barTop + barHeight);
 
-            CyleVex.Core.Dashboard.Rendering.DashRenderKit.DrawVerticalBar(
+            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawVerticalBar(
                 canvas,
                 throttleBarBounds,
                 telemetry.ThrottlePercentage,
@@ -77,8 +77,8 @@ public sealed class SkiaVerticalBarsPodRenderer : SkiaRetainedPodRendererBase
             float thrLabelX = throttleBarBounds.Left + barWidth / 2;
             float labelY = barTop + barHeight + 2;
 
-            CyleVex.Core.Dashboard.Rendering.DashRenderKit.DrawText(canvas, "BRK", brkLabelX, labelY, labelHeight, theme, null, true, SKTextAlign.Center);
-            CyleVex.Core.Dashboard.Rendering.DashRenderKit.DrawText(canvas, "THR", thrLabelX, labelY, labelHeight, theme, null, true, SKTextAlign.Center);
+            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawText(canvas, "BRK", brkLabelX, labelY, labelHeight, theme, null, true, SKTextAlign.Center);
+            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawText(canvas, "THR", thrLabelX, labelY, labelHeight, theme, null, true, SKTextAlign.Center);
         }
         else
         {
@@ -123,10 +123,10 @@ public sealed class SkiaVerticalBarsPodRenderer : SkiaRetainedPodRendererBase
             }
 
             var barBounds = new SKRect(barLeft, barTop, barLeft + barWidth, barTop + barHeight);
-            CyleVex.Core.Dashboard.Rendering.DashRenderKit.DrawVerticalBar(canvas, barBounds, percentage, barColor, cornerRadius);
+            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawVerticalBar(canvas, barBounds, percentage, barColor, cornerRadius);
 
             float labelX = barLeft + barWidth / 2;
-            CyleVex.Core.Dashboard.Rendering.DashRenderKit.DrawText(canvas, label, labelX, barTop + barHeight + 2, labelHeight, theme, null, true, SKTextAlign.Center);
+            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawText(canvas, label, labelX, barTop + barHeight + 2, labelHeight, theme, null, true, SKTextAlign.Center);
         }
     }
 

@@ -1,7 +1,7 @@
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Data;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components.Renderers;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components.Renderers;
 
 /// <summary>
 /// Renders a horizontal or vertical progress bar from MinValue to MaxValue for the current value,

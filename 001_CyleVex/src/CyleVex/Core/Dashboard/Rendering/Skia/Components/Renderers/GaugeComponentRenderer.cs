@@ -1,8 +1,8 @@
 using System;
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Data;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components.Renderers;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components.Renderers;
 
 public sealed class GaugeComponentRenderer : IComponentRenderer
 {

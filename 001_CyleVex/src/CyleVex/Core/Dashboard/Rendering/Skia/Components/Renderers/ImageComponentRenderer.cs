@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Assets;
-using CyleVex.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Assets;
+using SimOs.Core.Dashboard.Data;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components.Renderers;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components.Renderers;
 
 public sealed class ImageComponentRenderer : IComponentRenderer
 {

@@ -1,7 +1,7 @@
-using CyleVex.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Data;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components.Renderers;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components.Renderers;
 
 /// <summary>
 /// Draws a circular progress ring.

@@ -1,8 +1,8 @@
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Models;
 using SkiaSharp;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components.Renderers;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components.Renderers;
 
 /// <summary>
 /// Draws multi-line text with per-alignment positioning.

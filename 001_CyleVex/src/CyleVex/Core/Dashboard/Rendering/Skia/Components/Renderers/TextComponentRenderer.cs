@@ -1,11 +1,11 @@
 using System;
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Data;
-using CyleVex.Core.Dashboard.Fonts;
-using CyleVex.Core.Dashboard.Models;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Fonts;
+using SimOs.Core.Dashboard.Models;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components.Renderers;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components.Renderers;
 
 /// <summary>
 /// Renders a text readout: optional authored surface, then the value (and unit) sized by FillCell

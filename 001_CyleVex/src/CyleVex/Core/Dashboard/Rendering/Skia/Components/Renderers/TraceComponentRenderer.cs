@@ -1,10 +1,10 @@
 using System;
 using System.Buffers;
 using SkiaSharp;
-using CyleVex.Core.Dashboard.Components;
-using CyleVex.Core.Dashboard.Data;
+using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Data;
 
-namespace CyleVex.Core.Dashboard.Rendering.Skia.Components.Renderers;
+namespace SimOs.Core.Dashboard.Rendering.Skia.Components.Renderers;
 
 /// <summary>
 /// Draws time histories as vertical column extrema with connecting polylines.
