@@ -48,7 +48,7 @@ public static class UltraLinkCaptureProtocol
     public static bool RequiresOwner(UltraLinkCaptureOperation operation)
     {
         var owned = operation == UltraLinkCaptureOperation.Start ||
-            operation == UltraLinkCaptureOperation.Accept ||
+            operation == UltraLinkCaptureOperation.Apply ||
             operation == UltraLinkCaptureOperation.Cancel;
         return owned;
     }
@@ -204,9 +204,9 @@ public sealed class UltraLinkCaptureSnapshot
     {
         get
         {
-            var active = State == UltraLinkCaptureState.AwaitingAcceleration ||
-                State == UltraLinkCaptureState.AwaitingRotary ||
-                State == UltraLinkCaptureState.AwaitingRelease ||
+            var active = State == UltraLinkCaptureState.WaitingForSource ||
+                State == UltraLinkCaptureState.WaitingForSecondButton ||
+                State == UltraLinkCaptureState.Saving ||
                 State == UltraLinkCaptureState.Captured;
             return active;
         }
@@ -216,8 +216,8 @@ public sealed class UltraLinkCaptureSnapshot
     {
         get
         {
-            var waiting = State == UltraLinkCaptureState.AwaitingAcceleration ||
-                State == UltraLinkCaptureState.AwaitingRotary;
+            var waiting = State == UltraLinkCaptureState.WaitingForSource ||
+                State == UltraLinkCaptureState.WaitingForSecondButton;
             return waiting;
         }
     }

@@ -26,6 +26,12 @@ public static class HealthReportProtocol
     public const int TaskCount = 6;
     public const int FragmentCount = 6;
     public const int ExpanderCount = 4;
+    public const byte TaskSection = 0;
+    public const byte AcquisitionSection = 1;
+    public const byte I2cSection = 2;
+    public const byte LedTransportSection = 3;
+    public const byte FirstExpanderPairSection = 4;
+    public const byte SecondExpanderPairSection = 5;
     private const int VersionOffset = 2;
     private const int FragmentIndexOffset = 3;
     private const int FragmentCountOffset = 4;

@@ -59,15 +59,6 @@ public sealed record PowerCalibration
     public bool Matches(PowerCalibrationIdentity identity) => Identity == identity;
 }
 
-public enum PowerEstimateAvailability
-{
-    /// <summary>Indeterminate: no complete effective-profile calibration yet.</summary>
-    Unknown,
-    /// <summary>Known measurement condition, not empty profile, or reference-scale conversion.</summary>
-    Unavailable,
-    Available,
-}
-
 /// <summary>
 /// Typed power result. Missing calibration and false/unknown measurement conditions are
 /// deliberately not numeric zero.

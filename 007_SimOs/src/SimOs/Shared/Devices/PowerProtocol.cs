@@ -335,17 +335,17 @@ public static class PowerProtocol {
 		}
 
 		calibration = new PowerCalibration(
-			Version: blob[BlobVersionOffset],
-			Identity: new PowerCalibrationIdentity(blob[BlobLedProfileIdOffset], blob[BlobLedCountOffset]),
-			IsValid: blob[BlobValidOffset] != 0,
-			BaseCurrentMilliamps: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobBaseCurrentOffset..]),
-			RedCoefficientMicroamps: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobRedCoefficientOffset..]),
-			GreenCoefficientMicroamps: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobGreenCoefficientOffset..]),
-			BlueCoefficientMicroamps: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobBlueCoefficientOffset..]),
-			ReferenceSupplyMillivolts: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobReferenceSupplyOffset..]),
-			AccessoryCurrentMilliamps: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobAccessoryCurrentOffset..]),
-			GroupCount: blob[BlobGroupCountOffset],
-			SaturationMilliamps: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobSaturationOffset..])
+			version: blob[BlobVersionOffset],
+			identity: new PowerCalibrationIdentity(blob[BlobLedProfileIdOffset], blob[BlobLedCountOffset]),
+			isValid: blob[BlobValidOffset] != 0,
+			baseCurrentMilliamps: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobBaseCurrentOffset..]),
+			redCoefficientMicroamps: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobRedCoefficientOffset..]),
+			greenCoefficientMicroamps: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobGreenCoefficientOffset..]),
+			blueCoefficientMicroamps: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobBlueCoefficientOffset..]),
+			referenceSupplyMillivolts: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobReferenceSupplyOffset..]),
+			accessoryCurrentMilliamps: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobAccessoryCurrentOffset..]),
+			groupCount: blob[BlobGroupCountOffset],
+			saturationMilliamps: BinaryPrimitives.ReadUInt16LittleEndian(blob[BlobSaturationOffset..])
 		);
 		return true;
 	}
