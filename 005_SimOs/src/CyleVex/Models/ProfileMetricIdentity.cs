@@ -27,4 +27,5 @@ public enum MeasurementUnit
     MilesPerHour,
     Fraction,
     Percent,
+    KilometersPerHour = KilometresPerHour,
 }

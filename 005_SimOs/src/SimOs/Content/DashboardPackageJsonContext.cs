@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 using SimOs.Content.Sharing;
 using SimOs.Core.Dashboard.Serialization;
 
@@ -15,7 +16,20 @@ namespace SimOs.Content;
 [JsonSerializable(typeof(Dictionary<string, string>))]
 [JsonSerializable(typeof(SharePackageLicense))]
 [JsonSourceGenerationOptions(GenerationMode = JsonSourceGenerationMode.Metadata)]
-internal sealed partial class ContentJsonContext : JsonSerializerContext;
+internal sealed partial class ContentJsonContext : JsonSerializerContext
+{
+    internal static JsonTypeInfo<T> TypeInfo<T>(JsonSerializerOptions options)
+    {
+        return (JsonTypeInfo<T>)options.GetTypeInfo(typeof(T));
+    }
+
+    internal static JsonSerializerOptions Resolving(JsonSerializerOptions options)
+    {
+        options.TypeInfoResolver = Default;
+        options.MakeReadOnly();
+        return options;
+    }
+}
 
 /// <summary>Serializes a dashboard package payload to JSON using the source-generated context.</summary>
 internal static class ContentJsonSerializer

@@ -36,6 +36,8 @@ public enum RuleTargetKind
     Group,
     Selection,
     ByRole,
+    Id,
+    SectionLeds,
 }
 
 /// <summary>

@@ -6,7 +6,7 @@ namespace SimOs.Core.Conditions;
 
 /// <summary>
 /// A rule applies the Then effect to Target while When holds; IsEnabled defaults to true and Source
-/// to UserDefined.
+/// to User.
 /// </summary>
 public sealed record ConditionalRule<TEffect>
 {
@@ -20,7 +20,7 @@ public sealed record ConditionalRule<TEffect>
     public int? RedisplayAfterMs { get; init; }
     public bool AllowCoDisplay { get; init; }
     public bool IsEnabled { get; init; } = true;
-    public RuleSource Source { get; init; } = RuleSource.UserDefined;
+    public RuleSource Source { get; init; } = RuleSource.User;
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? SectionId { get; init; }
 

@@ -38,4 +38,6 @@ public enum LogicOp
 {
     All,
     Any,
+    And = All,
+    Or = Any,
 }

@@ -64,8 +64,8 @@ public static class LedMapIdentityResolver
         {
             return new LedIdentityResolution(
                 index.HasInvalidIdentityData
-                    ? LedIdentityResolutionStatus.UnmatchedLedIdentityInInvalidMap
-                    : LedIdentityResolutionStatus.UnmatchedLedIdentity
+                    ? LedIdentityResolutionStatus.InvalidLedIdentityData
+                    : LedIdentityResolutionStatus.LedIdentityNotFound
             );
         }
 

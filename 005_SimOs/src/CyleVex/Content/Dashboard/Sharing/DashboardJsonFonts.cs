@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using SimOs.Core.Rendering;
 
 namespace SimOs.Content.Dashboard.Sharing;
 

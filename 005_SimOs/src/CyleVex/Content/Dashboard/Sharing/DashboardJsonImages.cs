@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using SimOs.Core.Dashboard.Assets;
-using SimOs.Core.Rendering;
 
 namespace SimOs.Content.Dashboard.Sharing;
 

@@ -238,7 +238,7 @@ public static class DashboardShare
             ?? throw new JsonException("The payload is empty.");
         if (DashboardFeatureScan.Scan(model) is { } finding)
         {
-            return Refuse(finding.Issue is DashboardFeatureIssue.Unknown
+            return Refuse(finding.Issue is DashboardScanIssue.UnknownFeature
                     ? DashboardImportRefusal.MissingCapability
                     : DashboardImportRefusal.TooComplex, finding.Detail, sha);
         }
@@ -344,7 +344,7 @@ public static class DashboardShare
         // been stripped and the id and mode rewritten.
         if (DashboardFeatureScan.Scan(importedJson) is { } protectedReference)
         {
-            return Refuse(protectedReference.Issue is DashboardFeatureIssue.Unknown
+            return Refuse(protectedReference.Issue is DashboardScanIssue.UnknownFeature
                     ? DashboardImportRefusal.MissingCapability
                     : DashboardImportRefusal.TooComplex, protectedReference.Detail, sha);
         }

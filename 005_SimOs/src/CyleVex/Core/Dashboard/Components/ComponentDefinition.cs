@@ -22,6 +22,12 @@ public enum ComponentType
     ProgressRing,
     StackedText,
     Container,
+    Pixel = Icon,
+    Block = Shape,
+    TraceHistory = Trace,
+    Chart = Trace,
+    LinearLevelBar = Bar,
+    CycleContainer = Container,
 }
 
 /// <summary>
@@ -54,6 +60,7 @@ public enum AnimationType
     Pulse,
     ColorTransition,
     ScaleBounce,
+    FadeInOut,
 }
 
 public enum EasingType

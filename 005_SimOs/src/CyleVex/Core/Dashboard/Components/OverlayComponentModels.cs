@@ -27,4 +27,5 @@ public enum ButtonAction
     DismissOverlay,
     Cycle,
     Custom,
+    None,
 }

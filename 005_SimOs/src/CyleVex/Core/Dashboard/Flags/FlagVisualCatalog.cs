@@ -8,16 +8,15 @@ namespace SimOs.Core.Dashboard.Flags;
 public static class FlagVisualCatalog
 {
     /// <summary>
-    /// TelemetryProperty uses nameof, so renaming a dashboard field breaks the build instead of
-    /// silently leaving a flag unmapped. A default RgbColor() as the secondary colour is used by
-    /// single-colour patterns.
+    /// TelemetryProperty names the telemetry flag field. A default RgbColor() as the secondary
+    /// colour is used by single-colour patterns.
     /// </summary>
     private static readonly IReadOnlyList<FlagVisualConfig> definitions = new List<FlagVisualConfig>
     {
         new FlagVisualConfig(
             FlagType.Green,
             "Green",
-            nameof(AbstractDashboard.FlagGreen),
+            "FlagGreen",
             new RgbColor(0, 220, 0),
             new RgbColor(),
             FlagPattern.Flash,
@@ -26,7 +25,7 @@ public static class FlagVisualCatalog
         new FlagVisualConfig(
             FlagType.Yellow,
             "Yellow",
-            nameof(AbstractDashboard.FlagYellow),
+            "FlagYellow",
             new RgbColor(255, 220, 0),
             new RgbColor(),
             FlagPattern.Flash),
@@ -34,7 +33,7 @@ public static class FlagVisualCatalog
         new FlagVisualConfig(
             FlagType.Blue,
             "Blue",
-            nameof(AbstractDashboard.FlagBlue),
+            "FlagBlue",
             new RgbColor(0, 100, 255),
             new RgbColor(),
             FlagPattern.Flash),
@@ -42,7 +41,7 @@ public static class FlagVisualCatalog
         new FlagVisualConfig(
             FlagType.White,
             "White",
-            nameof(AbstractDashboard.FlagWhite),
+            "FlagWhite",
             new RgbColor(255, 255, 255),
             new RgbColor(),
             FlagPattern.Flash,
@@ -51,7 +50,7 @@ public static class FlagVisualCatalog
         new FlagVisualConfig(
             FlagType.Black,
             "Black",
-            nameof(AbstractDashboard.FlagBlack),
+            "FlagBlack",
             new RgbColor(0, 0, 0),
             new RgbColor(255, 255, 255),
             FlagPattern.Pulse),
@@ -59,7 +58,7 @@ public static class FlagVisualCatalog
         new FlagVisualConfig(
             FlagType.Red,
             "Red",
-            nameof(AbstractDashboard.FlagRed),
+            "FlagRed",
             new RgbColor(255, 0, 0),
             new RgbColor(),
             FlagPattern.Flash),
@@ -67,7 +66,7 @@ public static class FlagVisualCatalog
         new FlagVisualConfig(
             FlagType.Orange,
             "Orange",
-            nameof(AbstractDashboard.FlagOrange),
+            "FlagOrange",
             new RgbColor(255, 140, 0),
             new RgbColor(0, 0, 0),
             FlagPattern.Segmented),
@@ -75,7 +74,7 @@ public static class FlagVisualCatalog
         new FlagVisualConfig(
             FlagType.Checkered,
             "Checkered",
-            nameof(AbstractDashboard.FlagCheckered),
+            "FlagCheckered",
             new RgbColor(0, 0, 0),
             new RgbColor(255, 255, 255),
             FlagPattern.Checkered,
@@ -84,7 +83,7 @@ public static class FlagVisualCatalog
         new FlagVisualConfig(
             FlagType.Debris,
             "Debris",
-            nameof(AbstractDashboard.FlagDebris),
+            "FlagDebris",
             new RgbColor(255, 0, 0),
             new RgbColor(255, 255, 0),
             FlagPattern.Alternating),
@@ -92,7 +91,7 @@ public static class FlagVisualCatalog
         new FlagVisualConfig(
             FlagType.Disqualification,
             "Disqualification",
-            nameof(AbstractDashboard.FlagDisqualification),
+            "FlagDisqualification",
             new RgbColor(0, 0, 0),
             new RgbColor(255, 255, 255),
             FlagPattern.Cross,
@@ -101,7 +100,7 @@ public static class FlagVisualCatalog
         new FlagVisualConfig(
             FlagType.Furled,
             "Furled",
-            nameof(AbstractDashboard.FlagFurled),
+            "FlagFurled",
             new RgbColor(255, 255, 255),
             new RgbColor(),
             FlagPattern.Flash)

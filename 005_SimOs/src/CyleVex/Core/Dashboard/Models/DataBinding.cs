@@ -9,6 +9,7 @@ public enum GridSizeMode
 {
     Star,
     Fixed,
+    Auto = Star,
 }
 
 /// <summary>
@@ -118,6 +119,8 @@ public enum HorizontalContentAlignment
     Start,
     Center,
     End,
+    Left = Start,
+    Right = End,
 }
 
 public enum VerticalContentAlignment
@@ -126,4 +129,7 @@ public enum VerticalContentAlignment
     Start,
     Center,
     End,
+    Top = Start,
+    Middle = Center,
+    Bottom = End,
 }

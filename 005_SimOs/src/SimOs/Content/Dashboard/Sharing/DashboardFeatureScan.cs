@@ -220,7 +220,7 @@ internal static class DashboardFeatureScan
             {
                 Length(colorway.Id, 64, "colorway id");
                 Length(colorway.Name, 128, "colorway name");
-                foreach (var color in colorway.Colors?.Keys ?? Array.Empty<string>())
+                foreach (var color in colorway.Colors?.Keys ?? Enumerable.Empty<string>())
                 {
                     if (!DashboardThemeColorTokens.IsKnownName(color))
                     {
@@ -361,7 +361,7 @@ internal static class DashboardFeatureScan
             Blur(style.Shadow?.BlurRadius);
             Blur(style.Glow?.BlurRadius);
             Length(style.IconPathOverride, 8192, "iconPathOverride");
-            foreach (var path in style.IconMap?.Values ?? Array.Empty<string>())
+            foreach (var path in style.IconMap?.Values ?? Enumerable.Empty<string>())
             {
                 Length(path, 8192, "iconMap");
             }

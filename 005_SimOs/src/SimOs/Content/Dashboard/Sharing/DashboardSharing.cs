@@ -3,7 +3,6 @@ using SimOs.Content.Dashboard;
 using SimOs.Content.Sharing;
 using SimOs.Core.Dashboard;
 using SimOs.Core.Dashboard.Models;
-using SimOs.Core.Dashboard.Status;
  
 namespace SimOs.Content.Dashboard.Sharing;
  

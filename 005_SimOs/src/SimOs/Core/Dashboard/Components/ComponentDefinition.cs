@@ -127,7 +127,7 @@ public sealed record ComponentDefinition
     public DashboardGridDefinition Grid { get; init; }
 
     /// <summary>Gets the children components.</summary>
-    public IReadOnlyList<ComponentDefinition>? Children { get; init; }
+    public IReadOnlyList<ComponentDefinition>? Children { get; set; }
 
     /// <summary>Gets the style overrides.</summary>
     public ComponentStyleOverrides? Style { get; init; }
@@ -142,7 +142,7 @@ public sealed record ComponentDefinition
     public IReadOnlyList<ConditionalRuleBand>? Bands { get; init; }
 
     /// <summary>Gets the zone markers.</summary>
-    public IReadOnlyList<ZoneMarkerDefinition>? ZoneMarkers { get; init; }
+    public IReadOnlyList<ZoneMarkerDefinition>? ZoneMarkers { get; set; }
 
     /// <summary>Gets the triggers.</summary>
     public IReadOnlyList<EventTrigger>? Triggers { get; init; }

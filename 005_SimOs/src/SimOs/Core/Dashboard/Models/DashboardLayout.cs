@@ -97,9 +97,9 @@ public sealed record DashboardLayout
     public IReadOnlyList<ComponentDefinition> FreeformComponents { get; init; } = Array.Empty<ComponentDefinition>();
 
     /// <summary>
-    /// Decides how the layout reacts to a change of display size; Layout is the default.
+    /// Decides how the layout reacts to a change of display size; Fixed is the default.
     /// </summary>
-    public DashboardResizeMode ResizeMode { get; init; } = DashboardResizeMode.Layout;
+    public DashboardResizeMode ResizeMode { get; init; } = DashboardResizeMode.Fixed;
 
     public IReadOnlyList<GuideDefinition> Guides { get; init; } = Array.Empty<GuideDefinition>();
 

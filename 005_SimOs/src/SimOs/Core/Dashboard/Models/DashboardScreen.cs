@@ -19,5 +19,5 @@ public sealed record DashboardScreen
     /// <summary>
     /// Holds stored settings this model does not map.
     /// </summary>
-    public IReadOnlyDictionary<string, JsonElement> ExtensionData { get; init; }
+    public IReadOnlyDictionary<string, JsonElement> ExtensionData { get; set; }
 }

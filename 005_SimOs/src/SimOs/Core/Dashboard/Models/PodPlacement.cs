@@ -135,7 +135,7 @@ public sealed record PodPlacement
     /// <summary>
     /// Pod-specific extended configuration options.
     /// </summary>
-    public IReadOnlyDictionary<string, JsonElement>? ExtensionData { get; init; }
+    public IReadOnlyDictionary<string, JsonElement>? ExtensionData { get; set; }
 
 
     

@@ -29,7 +29,7 @@ public sealed record PopupDefinition
     /// <summary>
     /// With no configuration, popups wait for a manual dismiss.
     /// </summary>
-    public DismissConfig DismissBehavior { get; init; } = new() { Behavior = SimOs.Core.Dashboard.Models.DismissBehavior.Manual };
+    public DismissConfig DismissBehavior { get; set; } = new() { Behavior = SimOs.Core.Dashboard.Models.DismissBehavior.Manual };
 
     /// <summary>Compute the final (X, Y) origin for this popup given display dimensions.</summary>
     public (double X, double Y) ComputePosition(double displayWidth, double displayHeight)

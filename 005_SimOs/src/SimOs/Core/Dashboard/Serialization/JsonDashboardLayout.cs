@@ -1,6 +1,4 @@
 using System.Text.Json.Serialization;
-using SimOs.Core.Bindings.Execution;
-using SimOs.Core.Display;
 using SimOs.Core.Led.Gradient;
 
 namespace SimOs.Core.Dashboard.Serialization;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 using SimOs.Core.Conditions;
-using SimOs.Core.Dashboard.Content;
 
 namespace SimOs.Core.Dashboard.Serialization;
 

@@ -495,6 +495,36 @@ public static partial class LedRuleAuthoringStateEditor
         ValidateAssignments(bank.Assignments, path, editRevision, errors);
     }
 
+    /// <summary>
+    /// Checks one mode's settings: the pulse start and every phase assignment, unique phase ids,
+    /// variants known to the effect, and positive durations.
+    /// </summary>
+    private static void ValidateMode(LedEffectModeSettings settings, string path, bool custom, long editRevision, List<string> errors, string? effectKey)
+    {
+        if (settings is null || settings.Phases is null)
+        {
+            errors.Add($"{path}: mode settings are missing.");
+            return;
+        }
+        if (settings.PulseFrom is { } pulseFrom && (!IsValidAssignment(pulseFrom) || pulseFrom.Revision < 0 || pulseFrom.Revision > editRevision))
+            errors.Add($"{path}: pulse start assignment is invalid.");
+        if (settings.SharedDurationMs is <= 0)
+            errors.Add($"{path}: shared duration must be positive.");
+
+        var phaseIds = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var phase in settings.Phases)
+        {
+            if (phase is null || string.IsNullOrWhiteSpace(phase.Id) || !phaseIds.Add(phase.Id)
+                || (effectKey is not null && !IsKnownVariant(effectKey, phase.GeneratedVariant))
+                || phase.DurationOverrideMs is <= 0)
+            {
+                errors.Add($"{path}: phase is invalid.");
+                continue;
+            }
+            ValidateAssignments(phase.Assignments, $"{path}.{phase.Id}", editRevision, errors);
+        }
+    }
+
     private static bool IsKnownVariant(string effectKey, string variant)
     {
         // Variant names are only checked for the "Pulse" and "AlternatingPair" effect keys, and

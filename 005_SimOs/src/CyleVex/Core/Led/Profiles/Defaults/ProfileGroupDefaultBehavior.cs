@@ -27,4 +27,6 @@ public enum AlertLedEdge
     First,
     Second,
     Last,
+    /// <summary>The whole of the groups on both sides.</summary>
+    Mirror,
 }

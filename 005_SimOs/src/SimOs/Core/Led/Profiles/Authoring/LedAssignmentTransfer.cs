@@ -417,7 +417,7 @@ public static class LedAssignmentTransfer
     {
         // Non-effect kinds always transfer. Effect kinds transfer when both states share the
         // active effect or the assignment has no role.
-        return assignment.Kind != LedColorAssignmentKind.Effect
+        return assignment.Kind != LedColorAssignmentKind.EffectColor
             || string.Equals(source.ActiveEffectKey, destination.ActiveEffectKey, StringComparison.Ordinal)
             || assignment.EffectRole is null;
     }

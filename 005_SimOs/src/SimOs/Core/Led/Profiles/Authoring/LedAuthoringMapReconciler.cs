@@ -33,10 +33,10 @@ public static class LedAuthoringMapReconciler
         // Review status wins over the unchanged check; a state already on the target map with
         // parked entries still asks for review.
         var status = reconciled.NeedsAssignmentReview
-            ? LedMapReconciliationStatus.NeedsAssignmentReview
+            ? LedMapReconciliationStatus.NeedsReview
             : string.Equals(state.MapId, targetMapId, StringComparison.Ordinal)
-                ? LedMapReconciliationStatus.Unchanged
-                : LedMapReconciliationStatus.Succeeded;
+                ? LedMapReconciliationStatus.Current
+                : LedMapReconciliationStatus.Reconciled;
         return new LedMapReconciliationResult
         {
             State = reconciled,

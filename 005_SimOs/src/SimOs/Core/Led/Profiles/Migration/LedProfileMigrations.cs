@@ -1,5 +1,4 @@
 using System;
-using SimOs.Core.Led.Evaluation;
 using SimOs.Core.Led.Profiles.Defaults;
 
 namespace SimOs.Core.Led.Profiles.Migration;

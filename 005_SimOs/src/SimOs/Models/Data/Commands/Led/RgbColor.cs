@@ -13,16 +13,16 @@ public readonly struct RgbColor
     /// </summary>
     public RgbColor(byte r = 0, byte g = 0, byte b = 0)
     {
-        Red = r;
-        Green = g;
-        Blue = b;
+        R = r;
+        G = g;
+        B = b;
     }
 
-    public byte Red { get; init; }
+    public byte R { get; init; }
 
-    public byte Green { get; init; }
+    public byte G { get; init; }
 
-    public byte Blue { get; init; }
+    public byte B { get; init; }
 
-    public override string ToString() => $"RgbColor<({Red},{Green},{Blue})>";
+    public override string ToString() => $"RgbColor<({R},{G},{B})>";
 }
