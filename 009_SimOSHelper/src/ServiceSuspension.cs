@@ -24,3 +24,6 @@ internal sealed class ServiceSuspensionEntry
     [JsonPropertyName("priorState")]
     public string PriorState { get; set; } = string.Empty;
 }
+
+[JsonSerializable(typeof(ServiceSuspensionJournal))]
+internal partial class ServiceSuspensionJsonContext : JsonSerializerContext;
