@@ -25,4 +25,6 @@ public enum CompetitorPitState
     ExitingPits,
     InGarage,
     ExitingGarage,
+    Retired,
+    EnteringPits = ApproachingPits,
 };

@@ -6,19 +6,6 @@ using MessagePack;
 namespace SimOs.Models;
 
 /// <summary>
-/// Small enum for fuel-to-add display availability.
-/// </summary>
-public enum FuelToAddAvailability
-{
-    /// <summary>
-    /// This is the default value, so fuel-to-add starts as unavailable until it is set.
-    /// </summary>
-    Unavailable,
-    Measured,
-    Estimated,
-}
-
-/// <summary>
 /// Canonical telemetry data container using CommunityToolkit.Mvvm.
 /// </summary>
 public sealed partial class TelemetryData : ObservableObject

@@ -23,34 +23,6 @@ namespace SimOs.Models
             IsNull = false
         };
 
-        // Simple properties:
-        public float Speed { get; set; }
-        public string SpeedUnitOfMeasurement { get; set; }
-        public int Gear { get; set; }
-        public float Rpm { get; set; }
-        public float ThrottlePercentage { get; set; }
-        public float BrakePercentage { get; set; }
-        public float ClutchPercentage { get; set; }
-        /// <summary>
-        /// Degrees, unlike the percentage-based pedal properties.
-        /// </summary>
-        public float SteeringAngle { get; set; } // In degrees
-        /// <summary>
-        /// True only on the instance returned by NullData; ToString then returns the NULL marker.
-        /// </summary>
-        public bool IsNull { get; set; }
-        public string SimId { get; set; }
-        /// <summary>Display name of the car.</summary>
-        public string CarName { get; set; }
-
-        /// <summary>
-        /// Compact car name.
-        /// </summary>
-        public string CarNameShort { get; set; }
-
-        /// <summary>Identifier of the car.</summary>
-        public string CarPath { get; set; }
-
         /// <summary>
         /// Derived from TireCompound text: "Wet" for wet/rain/inter compounds, "Dry" for everything else.
         /// Set in the OnTireCompoundChanged handler below.

@@ -164,7 +164,7 @@ public readonly record struct CompetitorEntry {
 
     /// <summary>Convenience: true if the car is anywhere in the pit lane, including entering or exiting.</summary>
     public bool InPitLane => PitState is CompetitorPitState.InPitLane
-        or CompetitorPitState.PitBox
+        or CompetitorPitState.InPitBox
         or CompetitorPitState.ExitingPits
         or CompetitorPitState.EnteringPits;
 

@@ -9,8 +9,20 @@ public sealed partial class TelemetryData : ObservableObject
 {
     // Bundle property for clean GaugeContext initialization
     public ConsumableSet Consumables => new(
-        FuelConsumable: FuelConsumable,
-        EnergyConsumable: EnergyConsumable,
-        TireConsumable: TireConsumable,
-        VirtualEnergyConsumable: VirtualEnergyConsumable);
+        fuel: FuelConsumable,
+        energy: EnergyConsumable,
+        tire: TireConsumable,
+        virtualEnergy: VirtualEnergyConsumable);
+
+    [ObservableProperty]
+    public partial ConsumableState? FuelConsumable { get; set; }
+
+    [ObservableProperty]
+    public partial ConsumableState? EnergyConsumable { get; set; }
+
+    [ObservableProperty]
+    public partial ConsumableState? TireConsumable { get; set; }
+
+    [ObservableProperty]
+    public partial ConsumableState? VirtualEnergyConsumable { get; set; }
 }

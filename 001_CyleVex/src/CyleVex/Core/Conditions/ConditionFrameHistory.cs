@@ -23,7 +23,7 @@ internal sealed class ConditionFrameHistory
     {
         switch (expression)
         {
-            case SimpleCondition simple when simple.Operator is ComparisonOp.Changed or ComparisonOp.ChangedBy:
+            case SimpleCondition simple when simple.Operator is ComparisonOp.Changed or ComparisonOp.ChangedByMoreThan:
                 _trackedProperties.Add(simple.Property);
                 break;
             case CompoundCondition compound:
@@ -94,7 +94,7 @@ internal sealed class ConditionFrameHistory
     {
         switch (expression)
         {
-            case SimpleCondition simple when simple.Operator is ComparisonOp.Changed or ComparisonOp.ChangedBy:
+            case SimpleCondition simple when simple.Operator is ComparisonOp.Changed or ComparisonOp.ChangedByMoreThan:
                 SeedFirstSample(simple.Property, bag, registry);
                 break;
             case CompoundCondition compound:

@@ -422,12 +422,12 @@ public static class ConditionEvaluator
             current.Kind == ValueKind.String &&
             current.StringValue == null;
 
-        if (condition.Operator == ComparisonOp.IsMissing)
+        if (condition.Operator == ComparisonOp.IsNull)
         {
             return missing;
         }
 
-        if (condition.Operator == ComparisonOp.IsPresent)
+        if (condition.Operator == ComparisonOp.IsNotNull)
         {
             return !missing;
         }
@@ -490,13 +490,13 @@ public static class ConditionEvaluator
 
         switch (condition.Operator)
         {
-            case ComparisonOp.Equal:
+            case ComparisonOp.Equals:
                 return string.Equals(
                     value,
                     condition.StringThreshold,
                     StringComparison.OrdinalIgnoreCase);
 
-            case ComparisonOp.NotEqual:
+            case ComparisonOp.NotEquals:
                 return !string.Equals(
                     value,
                     condition.StringThreshold,
@@ -554,7 +554,7 @@ public static class ConditionEvaluator
                 Epsilon;
         }
 
-        if (condition.Operator == ComparisonOp.ChangedBy)
+        if (condition.Operator == ComparisonOp.ChangedByMoreThan)
         {
             // ChangedBy needs both a previous value and a threshold, and the difference must
             // exceed the threshold strictly: moving from 10 to 12 with a threshold of 2 is false.
@@ -579,20 +579,20 @@ public static class ConditionEvaluator
             case ComparisonOp.GreaterThan:
                 return value > threshold;
 
-            case ComparisonOp.Equal:
+            case ComparisonOp.Equals:
                 // Equal and NotEqual use the same tolerance with opposite bounds, so for any
                 // number exactly one of them holds.
                 return Math.Abs(value - threshold) <
                     Epsilon;
 
-            case ComparisonOp.NotEqual:
+            case ComparisonOp.NotEquals:
                 return Math.Abs(value - threshold) >=
                     Epsilon;
 
-            case ComparisonOp.LessThanOrEqual:
+            case ComparisonOp.LessOrEqual:
                 return value <= threshold;
 
-            case ComparisonOp.GreaterThanOrEqual:
+            case ComparisonOp.GreaterOrEqual:
                 return value >= threshold;
 
             case ComparisonOp.Between:
@@ -602,12 +602,12 @@ public static class ConditionEvaluator
                     value >= threshold &&
                     value <= condition.NumericThresholdEnd.Value;
 
-            case ComparisonOp.OutsideRange:
+            case ComparisonOp.Outside:
                 return condition.NumericThresholdEnd.HasValue &&
                     (value < threshold ||
                      value > condition.NumericThresholdEnd.Value);
 
-            case ComparisonOp.ApproximatelyEqual:
+            case ComparisonOp.Approx:
                 return Math.Abs(value - threshold) <=
                     ApproximateEqualTolerance;
 

@@ -31,10 +31,10 @@ public sealed class InMemoryDashboardImageSource : IDashboardImageSource
         }
     }
 
-    public byte[]? ReadComponentImage(string? imageKey) => Get(DashboardImageKind.Component, imageKey);
+    public byte[]? ReadComponentImage(string? imageKey) => Get(DashboardImageKind.ComponentImage, imageKey);
 
     public byte[]? ReadBackgroundImage(string? backgroundImagePath) =>
-        Get(DashboardImageKind.Background, backgroundImagePath);
+        Get(DashboardImageKind.BackgroundImage, backgroundImagePath);
 
     private byte[]? Get(DashboardImageKind kind, string? key)
     {

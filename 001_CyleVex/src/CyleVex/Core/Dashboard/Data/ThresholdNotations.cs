@@ -38,8 +38,8 @@ public static class ThresholdNotations
     private static double Factor(PropertyMetadata property, ThresholdNotation? shownNotation) =>
         (property?.StoredNotation, shownNotation) switch
         {
-            (ThresholdNotation.ZeroToOne, ThresholdNotation.ZeroToOneHundred) => 100,
-            (ThresholdNotation.ZeroToOneHundred, ThresholdNotation.ZeroToOne) => 0.01,
+            (ThresholdNotation.Fraction, ThresholdNotation.Percent) => 100,
+            (ThresholdNotation.Percent, ThresholdNotation.Fraction) => 0.01,
             _ => 1,
         };
 

@@ -36,9 +36,8 @@ public sealed class HitRegionRecorder : IComponentHitRegionFrame, IComponentHitR
         // serialized list inside the slot's hit-region area.
         if (_pending.Count < RenderProtocol.MaxHitRegions)
         {
-            ComponentHitRegion stamped = region;
             // The current layer overwrites whatever layer the caller passed.
-            stamped.Layer = _layer;
+            ComponentHitRegion stamped = region with { Layer = _layer };
             _pending.Add(stamped);
         }
     }

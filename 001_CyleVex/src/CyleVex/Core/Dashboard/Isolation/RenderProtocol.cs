@@ -22,7 +22,7 @@ public static class RenderProtocol
     public const string WorkerFolderName = "renderworker";
 
     /// <summary>The worker executable the supervisor launches from <see cref="WorkerFolderName"/>.</summary>
-    public const string WorkerFileName = "CyleVex.RenderWorker.exe";
+    public const string WorkerFileName = "SimOS.RenderWorker.exe";
 
     /// <summary>
     /// Largest message accepted on the dashboard's own pipe; a message larger than this is an error even

@@ -21,7 +21,7 @@ public sealed class SceneSnapshot
     public Dictionary<string, int> CycleStates { get; set; } = [];
 
     [Key(1)]
-    public MeasurementPreferences? MeasurementPreferences { get; set; }
+    public MeasurementPreferences MeasurementPreferences { get; set; }
 
     /// <summary>
     /// Versions only ever move up; the slot rebuilds its popup, overlay or flag lists when one

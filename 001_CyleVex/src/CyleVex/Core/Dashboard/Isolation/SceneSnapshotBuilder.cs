@@ -64,7 +64,7 @@ public sealed class SceneSnapshotBuilder : IDisposable
         SceneSnapshot snapshot = new()
         {
             CycleStates = new Dictionary<string, int>(cycleStates, StringComparer.Ordinal),
-            MeasurementPreferences = preferences,
+            MeasurementPreferences = preferences ?? default,
             PopupVersion = Volatile.Read(ref _popupVersion),
             OverlayVersion = Volatile.Read(ref _overlayVersion),
             FlagVersion = Volatile.Read(ref _flagVersion),

@@ -136,7 +136,7 @@ namespace SimOs.Core.Dashboard.Popups
             {
                 Id = "pit-limiter",
                 Type = PopupType.PitLimiter,
-                Priority = PopupPriority.Alert,
+                Priority = PopupPriority.High,
                 Title = "PIT LIMIT ON",
                 AccentColor = ArgbColor.FromRgb(0xFF, 0x32, 0x46), // Bright red
                 BackgroundColor = ArgbColor.FromRgb(0xFF, 0x32, 0x46), // Solid red
@@ -156,7 +156,7 @@ namespace SimOs.Core.Dashboard.Popups
             {
                 Id = "low-fuel",
                 Type = PopupType.LowFuel,
-                Priority = PopupPriority.Alert,
+                Priority = PopupPriority.High,
                 Title = "LOW FUEL",
                 Subtitle = $"{lapsRemaining:F1} laps remaining",
                 AccentColor = ArgbColors.Orange,
@@ -249,7 +249,7 @@ namespace SimOs.Core.Dashboard.Popups
             {
                 Id = "tow",
                 Type = PopupType.Tow,
-                Priority = PopupPriority.Alert,
+                Priority = PopupPriority.High,
                 Title = "TOW IN PROGRESS",
                 AccentColor = ArgbColors.Yellow,
                 BackgroundColor = ArgbColor.FromArgb(0xE6, 0x32, 0x2D, 0x0A),
@@ -267,7 +267,7 @@ namespace SimOs.Core.Dashboard.Popups
             {
                 Id = "required-repair",
                 Type = PopupType.RequiredRepair,
-                Priority = PopupPriority.Alert,
+                Priority = PopupPriority.High,
                 Title = "REQUIRED REPAIR",
                 Subtitle = FormatRepairTime(timeRemaining),
                 AccentColor = ArgbColors.Red,

@@ -50,7 +50,7 @@ public sealed class SnapshotFlagIndicatorManager : IFlagIndicatorManager
     }
 
     /// <inheritdoc />
-    public (FlagType flag, DateTimeOffset? activatedAt) GetSnapshot() => (ActiveFlag, FlagActivatedAt);
+    public (FlagType Flag, DateTimeOffset? ActivatedAt) GetSnapshot() => (ActiveFlag, FlagActivatedAt);
 
     /// <inheritdoc />
     public void ShowFlag(FlagType flag)

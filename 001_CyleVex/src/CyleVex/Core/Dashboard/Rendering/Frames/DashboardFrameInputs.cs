@@ -21,7 +21,7 @@ namespace SimOs.Core.Dashboard.Rendering.Frames;
 public sealed class DashboardFrameInputs
 {
     public DashboardLayout? Layout { get; set; }
-    public MeasurementPreferences? MeasurementPreferences { get; set; }
+    public MeasurementPreferences MeasurementPreferences { get; set; }
     public int ActiveScreenIndex { get; set; }
     public DesignRenderOptions? DesignOptions { get; set; }
     public IComponentHitRegionFrame? HitRegions { get; set; }

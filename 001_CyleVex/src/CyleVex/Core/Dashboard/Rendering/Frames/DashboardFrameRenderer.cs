@@ -159,6 +159,24 @@ public static partial class FramePixelConverter
             }
         }
     }
+
+    /// <summary>Drops the alpha byte of each pixel, keeping B, G, R order.</summary>
+    private static unsafe void ConvertBgra32ToBgr24(nint srcPtr, int srcStride, int width, int height, Span<byte> destination)
+    {
+        var src = (byte*)srcPtr;
+        var dstStride = width * 3;
+        for (var y = 0; y < height; y++)
+        {
+            var row = src + (y * srcStride);
+            var dst = destination.Slice(y * dstStride, dstStride);
+            for (var x = 0; x < width; x++)
+            {
+                dst[x * 3] = row[x * 4];
+                dst[x * 3 + 1] = row[x * 4 + 1];
+                dst[x * 3 + 2] = row[x * 4 + 2];
+            }
+        }
+    }
 }
 
 /// <summary>

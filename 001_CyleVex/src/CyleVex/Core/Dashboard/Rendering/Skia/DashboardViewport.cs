@@ -34,7 +34,7 @@ public readonly record struct DashboardViewport(
         float contentHeight = layout.TargetHeight;
         // Unknown modes, non-positive sizes, or a layout that already matches the display all fall
         // back to identity, leaving pixels one to one.
-        if (layout.ResizeMode is not (DashboardResizeMode.Fit or DashboardResizeMode.Fill or DashboardResizeMode.Stretch)
+        if (layout.ResizeMode is not (DashboardResizeMode.Fit or DashboardResizeMode.Clip or DashboardResizeMode.Stretch)
             || contentWidth <= 0f
             || contentHeight <= 0f
             || display.Width <= 0f
@@ -60,7 +60,7 @@ public readonly record struct DashboardViewport(
                     MathF.Floor((display.Width - contentWidth * scale) / 2f),
                     MathF.Floor((display.Height - contentHeight * scale) / 2f));
             }
-            case DashboardResizeMode.Fill:
+            case DashboardResizeMode.Clip:
                 // Unscaled placement centered on the display, overflow clips.
                 return new DashboardViewport(
                     contentSize,

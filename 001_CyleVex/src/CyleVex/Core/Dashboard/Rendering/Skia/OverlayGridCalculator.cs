@@ -113,7 +113,7 @@ public static class OverlayGridCalculator
             var def = i < definitions.Count
                 ? definitions[i]
                 : GridTrackDefinition.OneStar;
-            if (def.Mode == GridSizeMode.Pixel)
+            if (def.Mode == GridSizeMode.Fixed)
             {
                 float px = (float)def.Value;
                 sizes[i] = px;

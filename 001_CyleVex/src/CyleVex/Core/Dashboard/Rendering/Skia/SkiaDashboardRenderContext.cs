@@ -93,7 +93,7 @@ public sealed class SkiaDashboardRenderContext
     /// Gets or sets the display-unit preferences applied from a decoded profile, or
     /// <see langword="null"/> when the theme's source profile declares none (no conversion).
     /// </summary>
-    public MeasurementPreferences? MeasurementPreferences { get; set; }
+    public MeasurementPreferences MeasurementPreferences { get; set; }
 
     /// <summary>
     /// Gets or sets the optional Resolution Studio rendering instructions.

@@ -16,8 +16,6 @@ namespace SimOs.Core.Dashboard.Rendering.Skia
         /// </summary>
         private static readonly HashSet<FlagType> AnnouncedFlags = new()
         {
-            FlagType.EMERGENCY_STOP,
-            FlagType.TESTING_ON
         };
 
         private readonly IFlagIndicatorManager _flagManager;
@@ -52,7 +50,7 @@ namespace SimOs.Core.Dashboard.Rendering.Skia
             // Flag and activation time are read as one snapshot, so they cannot come from two
             // different activations.
             var (activeFlag, activatedAt) = _flagManager.GetSnapshot();
-            if (activeFlag == FlagType.NONE)
+            if (activeFlag == FlagType.None)
             {
                 return;
             }
@@ -133,11 +131,11 @@ namespace SimOs.Core.Dashboard.Rendering.Skia
             canvas.Scale(scale);
             canvas.Translate(-pathBounds.Left, -pathBounds.Top);
 
-            if (config.Pattern == FlagPattern.CHECKERED)
+            if (config.Pattern == FlagPattern.Checkered)
             {
                 DrawCheckeredCorner(canvas, basePath, pathBounds.Width, alphaByte);
             }
-            else if (config.Pattern == FlagPattern.ALTERNATING_VERTICAL)
+            else if (config.Pattern == FlagPattern.Alternating)
             {
                 DrawAlternatingCorner(canvas, basePath, pathBounds.Width,
                     ToSkiaColor(config.PrimaryColor), ToSkiaColor(config.SecondaryColor), alphaByte);
@@ -147,7 +145,7 @@ namespace SimOs.Core.Dashboard.Rendering.Skia
                 var fillPaint = SkiaRenderCache.GetFillPaint(fillColor);
                 canvas.DrawPath(basePath, fillPaint);
 
-                if (config.Pattern == FlagPattern.X)
+                if (config.Pattern == FlagPattern.Cross)
                 {
                     var xPaint = SkiaRenderCache.GetStrokePaint(ToSkiaColor(config.SecondaryColor).WithAlpha(alphaByte), 3.0f);
                     // These line coordinates are scaled again by pathScale, so the cross spans

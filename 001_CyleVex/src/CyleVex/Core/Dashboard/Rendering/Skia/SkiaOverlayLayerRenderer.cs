@@ -152,7 +152,7 @@ public sealed class SkiaOverlayLayerRenderer : IDisposable
         var (posX, posY) = definition.ComputePosition(displayBounds.Width, displayBounds.Height);
         // FillWidth stretches the overlay across the whole display width and ignores the authored
         // Width. Height is always taken from the definition.
-        var w = definition.PositionMode == OverlayPositionMode.FillWidth ? displayBounds.Width : definition.Width;
+        var w = definition.PositionMode == OverlayPositionMode.Stretch ? displayBounds.Width : definition.Width;
         var overlayRect = new SKRect((float)posX, (float)posY, (float)(posX + w), (float)(posY + definition.Height));
         DrawOverlayBackground(canvas, overlayRect, overlayStyle);
 
@@ -242,11 +242,11 @@ public sealed class SkiaOverlayLayerRenderer : IDisposable
         _componentWalker.RenderComponents(
             canvas: canvas,
             components: template.Components,
-            gridCellBounds: cellBounds,
-            style: CreateBaseStyle(theme, overlayStyle),
+            cells: cellBounds,
+            baseStyle: CreateBaseStyle(theme, overlayStyle),
             bag: bag,
             currentTime: TimeSpan.Zero,
-            elapsed: TimeSpan.Zero,
+            frameDelta: TimeSpan.Zero,
             designPass: null,
             theme: theme,
             styles: styles);
@@ -335,8 +335,8 @@ public sealed class SkiaOverlayLayerRenderer : IDisposable
         _telemetryProvider = providers;
         // Controller and device providers come from the injected feed. Without a feed, the
         // AbsentDevicePropertyFeed instance set in the constructor is used.
-        _controllerProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.Controller, _propertyRegistry, enableDebugLogging: true);
-        _deviceProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.Device, _propertyRegistry, enableDebugLogging: true);
+        _controllerProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.Controller, _propertyRegistry, applyCurrentContext: true);
+        _deviceProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.Device, _propertyRegistry, applyCurrentContext: true);
         _carProvider = CarPropertyProvider.Create(_propertyRegistry, _carProfiles);
         _overlayProvider = OverlayPropertyProvider.Create(_propertyRegistry);
         _propertyBag = _propertyRegistry.CreateBag();
@@ -384,18 +384,11 @@ public sealed class SkiaOverlayLayerRenderer : IDisposable
     private static ComponentTemplate? GetOverlayTemplate(OverlayType type)
     {
         // Overlay types without a system template map to an empty id. They get a null template and
-        // are drawn with the element-based layout path. Several types share the simple-value
-        // template.
+        // are drawn with the element-based layout path.
         var templateId = type switch
         {
             OverlayType.BitePoint => "system:overlay-bite-point",
             OverlayType.ClutchMode => "system:overlay-clutch-mode",
-            OverlayType.Gear => "system:overlay-simple-value",
-            OverlayType.Shift => "system:overlay-simple-value",
-            OverlayType.Boost => "system:overlay-simple-value",
-            OverlayType.PitLimiter => "system:overlay-simple-value",
-            OverlayType.ErsRecovery => "system:overlay-simple-value",
-            OverlayType.ErsDeploy => "system:overlay-simple-value",
             _ => string.Empty
         };
 

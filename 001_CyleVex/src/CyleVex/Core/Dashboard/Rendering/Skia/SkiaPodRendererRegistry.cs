@@ -21,8 +21,6 @@ public sealed class SkiaPodRendererRegistry
         Register(emptyRenderer);
         Register(new SkiaGearIndicatorPodRenderer());
         Register(new SkiaSpeedDisplayPodRenderer());
-        // Kept in a variable so the value display types below share this one instance instead of
-        // each getting its own renderer.
         var singleValueRenderer = new SkiaSingleValuePodRenderer();
         Register(singleValueRenderer);
         Register(new SkiaRpmBarPodRenderer());
@@ -36,16 +34,6 @@ public sealed class SkiaPodRendererRegistry
         Register(new SkiaSessionTimerPodRenderer());
         Register(new SkiaMultiValueGridPodRenderer());
         Register(new SkiaLapCounterPodRenderer());
-
-        // Map all value display types to SingleValueRenderer
-        RegisterAs(PodType.CarSpeed, singleValueRenderer);
-        RegisterAs(PodType.LapTime, singleValueRenderer);
-        RegisterAs(PodType.BestLap, singleValueRenderer);
-        RegisterAs(PodType.Gap, singleValueRenderer);
-        RegisterAs(PodType.SessionTimeRemaining, singleValueRenderer);
-        RegisterAs(PodType.SessionTimeElapsed, singleValueRenderer);
-        RegisterAs(PodType.Position, singleValueRenderer);
-        RegisterAs(PodType.LapCount, singleValueRenderer);
     }
 
     public void Register(ISkiaPodRenderer renderer)

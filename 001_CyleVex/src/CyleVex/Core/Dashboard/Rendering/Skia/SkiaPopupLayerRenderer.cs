@@ -137,7 +137,7 @@ public sealed class SkiaPopupLayerRenderer : IDisposable
                 var (bannerX, bannerOffsetY) = bannerDefinition.ComputePosition(bounds.Width, bounds.Height);
                 // Fill mode stretches the banner to the full canvas width. Authored non-banner
                 // popups below always use definition.Width, even in Fill mode.
-                var bannerWidth = bannerDefinition.PositionMode == OverlayPositionMode.Fill ? bounds.Width : bannerDefinition.Width;
+                var bannerWidth = bannerDefinition.PositionMode == OverlayPositionMode.Stretch ? bounds.Width : bannerDefinition.Width;
                 var bannerBounds = new SKRect(
                     (float)bannerX,
                     (float)bannerOffsetY,
@@ -294,7 +294,7 @@ public sealed class SkiaPopupLayerRenderer : IDisposable
             }
 
             var (offsetX, offsetY) = definition.ComputePosition(bounds.Width, bounds.Height);
-            var width = definition.PositionMode == OverlayPositionMode.Fill ? bounds.Width : definition.Width;
+            var width = definition.PositionMode == OverlayPositionMode.Stretch ? bounds.Width : definition.Width;
             var popupBounds = new SKRect(
                 (float)offsetX,
                 (float)offsetY,
@@ -452,9 +452,6 @@ public sealed class SkiaPopupLayerRenderer : IDisposable
             propertyBag,
             TimeSpan.Zero,
             TimeSpan.Zero,
-            measurement: default,
-            carTelemetry: null,
-            visualStateDepth: 0,
             theme: theme,
             styles: styles);
     }
@@ -602,9 +599,6 @@ public sealed class SkiaPopupLayerRenderer : IDisposable
             propertyBag,
             TimeSpan.Zero,
             TimeSpan.Zero,
-            measurement: default,
-            carTelemetry: null,
-            visualStateDepth: 0,
             theme: theme,
             styles: styles);
     }
@@ -655,11 +649,11 @@ public sealed class SkiaPopupLayerRenderer : IDisposable
         // created, because each provider binds against this registry.
         _propertyRegistry = PropertyRegistry.Build(definitions);
         _telemetryProvider = telemetryProvider;
-        _controllerProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.Controller, _propertyRegistry, includeDiagnostics: true);
-        _deviceProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.Device, _propertyRegistry, includeDiagnostics: true);
+        _controllerProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.Controller, _propertyRegistry, applyCurrentContext: true);
+        _deviceProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.Device, _propertyRegistry, applyCurrentContext: true);
         _carProvider = CarPropertyProvider.Create(_propertyRegistry, _carProfiles);
         _popupProvider = PopupPropertyProvider.Create(_propertyRegistry);
-        _ultraLinkProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.UltraLink, _propertyRegistry, includeDiagnostics: true);
+        _ultraLinkProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.UltraLink, _propertyRegistry, applyCurrentContext: true);
         _propertyBag = _propertyRegistry.CreateBag();
 
         _componentRenderTree = new ComponentRenderTree();
@@ -749,7 +743,7 @@ public sealed class SkiaPopupLayerRenderer : IDisposable
 
         // Draw centered title
         var fontSize = (float)theme.AlertBannerFontSize;
-        DashRenderKit.DrawCenteredText(canvas, popup.Title, bounds, fontSize, theme, textColor, bold: false);
+        DashRenderKit.DrawCenteredText(canvas, popup.Title, bounds, fontSize, theme, textColor);
     }
 
     private void RenderPopupLegacy(SKCanvas canvas, SKRect bounds, ActivePopup popup, DashboardTheme theme)
@@ -814,7 +808,7 @@ public sealed class SkiaPopupLayerRenderer : IDisposable
         if (string.IsNullOrEmpty(popup.Subtitle))
         {
             var titleSize = (float)theme.PopupTitleFontSize;
-            DashRenderKit.DrawCenteredText(canvas, popup.Title, contentBounds, titleSize, theme, textColor, bold: false);
+            DashRenderKit.DrawCenteredText(canvas, popup.Title, contentBounds, titleSize, theme, textColor);
         }
         else
         {
@@ -837,7 +831,7 @@ public sealed class SkiaPopupLayerRenderer : IDisposable
 
             // Title bounds (centered vertically in the block)
             var titleBounds = new SKRect(contentLeft, blockTop, contentLeft + contentWidth, blockTop + titleLineHeight);
-            DashRenderKit.DrawCenteredText(canvas, popup.Title, titleBounds, titleSize, theme, textColor, bold: false);
+            DashRenderKit.DrawCenteredText(canvas, popup.Title, titleBounds, titleSize, theme, textColor);
 
             // Subtitle in secondary font
             var subColor = textColor.WithAlpha(200);

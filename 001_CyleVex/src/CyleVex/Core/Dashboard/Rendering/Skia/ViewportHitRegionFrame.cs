@@ -30,8 +30,7 @@ internal sealed class ViewportHitRegionFrame : IComponentHitRegionFrame, ICompon
         if (_inner == null) return;
 
         // Mapping works on a copy of the region, so the caller's region is left untouched.
-        var mapped = region;
-        mapped.Bounds = _viewport.Map(region.Bounds);
+        var mapped = region with { Bounds = _viewport.Map(region.Bounds) };
         _inner.Record(in mapped);
     }
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using MessagePack;
-using SimOs.Content.Themes.Definitions;
 using SimOs.Core.Dashboard.Components;
 using SimOs.Core.Dashboard.Data;
 using SimOs.Core.Dashboard.Models;
@@ -164,11 +163,11 @@ public sealed class SkiaPodLayerRenderer
                 foreach (var pod in activePods)
                 {
                     if (pod.Components != null)
-                        _componentAnimationManager.FireEvent(eventName, pod.Components, sourceRevision: 0);
+                        _componentAnimationManager.FireEvent(eventName, pod.Components);
                 }
 
                 if (context.Layout.FreeformComponents != null)
-                    _componentAnimationManager.FireEvent(eventName, context.Layout.FreeformComponents, sourceRevision: 0);
+                    _componentAnimationManager.FireEvent(eventName, context.Layout.FreeformComponents);
             }
 
             {
@@ -391,13 +390,13 @@ public sealed class SkiaPodLayerRenderer
                 context.FrameDelta,
                 pod.PrimaryBinding,
                 pod.Bindings,
-                chartCurrentMarginPx: 0,
+                containerSlot: 0,
                 context.MeasurementPreferences,
                 context.Theme,
                 context.Layout.Styles,
                 ThemeResolvedStyles.Resolve(pod.ComponentStyle, context.Theme),
-                cyclePassIndex: 0,
-                degenerate: true);
+                cycleState: 0,
+                includeCollapsedComponents: true);
             var hadContent = _degenerateComponentContentHashes.TryGetValue(
                 pod.PodId,
                 out var previousHash);
@@ -443,13 +442,13 @@ public sealed class SkiaPodLayerRenderer
             context.FrameDelta,
             pod.PrimaryBinding,
             pod.Bindings,
-            chartCurrentMarginPx: 0,
+            containerSlot: 0,
             context.MeasurementPreferences,
             designPass,
             context.Theme,
             context.Layout.Styles,
             ThemeResolvedStyles.Resolve(pod.ComponentStyle, context.Theme),
-            directChildWrapperStyles: true,
+            advanceVisibilityConditionHistory: true,
             dirtyBounds =>
             {
                 _dirtyRegions.Add(dirtyBounds);
@@ -506,7 +505,7 @@ public sealed class SkiaPodLayerRenderer
         var themeBase = ResolvedComponentStyle.FromTheme(context.Theme);
         // Freeform components sit directly on the screen, so the theme card background is cleared
         // to transparent.
-        themeBase.Background = SKColors.Transparent;
+        themeBase = themeBase with { Background = SKColors.Transparent };
         var themeStyle = themeBase;
         var displayW = context.DisplaySize.Width;
         var displayH = context.DisplaySize.Height;
@@ -539,7 +538,7 @@ public sealed class SkiaPodLayerRenderer
             themeStyle = themeBase.Cascade(resolvedStyle);
             var style = themeStyle.Cascade(inlineStyle);
 
-            ResolvedComponentStyle? conditionalStyle = null;
+            ComponentStyleOverrides? conditionalStyle = null;
             var rules = CompiledComponentRules.For(component);
             if (rules is { Count: > 0 } && _propertyRegistry != null)
             {
@@ -696,7 +695,7 @@ public sealed class SkiaPodLayerRenderer
             var markerValue = ResolveFreeformNumeric(component.MarkerBinding, bag, context.MeasurementPreferences);
             // Freeform nodes are keyed by list index under parent 0, so reordering the list moves
             // retained node state, such as trace history, between components.
-            var freeformNode = renderTree.GetOrCreateNode(parentIndex: 0, childIndex: i);
+            var freeformNode = renderTree.GetOrCreateNode(containerSlot: 0, componentIndex: i);
             var traceHistory = ObserveFreeformTrace(
                 freeformNode, component, numericValue, context.CurrentTime);
 
@@ -704,6 +703,7 @@ public sealed class SkiaPodLayerRenderer
             {
                 Definition = component,
                 ResolvedText = resolvedText,
+                ResolvedUnit = style.ShowUnit && component.DataBinding is not null ? walker.ResolveUnit(component.DataBinding) : null,
                 NumericValue = numericValue,
                 MinValue = minValue,
                 MaxValue = maxValue,
@@ -760,7 +760,7 @@ public sealed class SkiaPodLayerRenderer
     private double ResolveFreeformNumeric(
         string? binding,
         PropertyBag bag,
-        MeasurementPreferences? measurementPreferences)
+        MeasurementPreferences measurementPreferences)
     {
         if (binding is null) return 0;
 
@@ -795,7 +795,7 @@ public sealed class SkiaPodLayerRenderer
     {
         // May run before any frame has rendered, so the manager is created on demand.
         _componentAnimationManager ??= new ComponentAnimationManager();
-        _componentAnimationManager.FireEvent(eventName, [component], sourceRevision: 0);
+        _componentAnimationManager.FireEvent(eventName, [component]);
     }
 
     /// <summary>
@@ -848,10 +848,10 @@ public sealed class SkiaPodLayerRenderer
 
             _propertyRegistry = PropertyRegistry.Build(allMetadata);
             _telemetryProvider = telProvider;
-            _controllerProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.Controller, _propertyRegistry);
-            _deviceProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.Device, _propertyRegistry);
+            _controllerProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.Controller, _propertyRegistry, applyCurrentContext: true);
+            _deviceProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.Device, _propertyRegistry, applyCurrentContext: true);
             _carProvider = CarPropertyProvider.Create(_propertyRegistry, _carProfiles);
-            _ultraLinkProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.UltraLink, _propertyRegistry, ultraLink: true);
+            _ultraLinkProvider = _propertyFeed.CreateProvider(DashboardPropertyFeedKind.UltraLink, _propertyRegistry, applyCurrentContext: true);
             _propertyBag = _propertyRegistry.CreateBag();
         }
 

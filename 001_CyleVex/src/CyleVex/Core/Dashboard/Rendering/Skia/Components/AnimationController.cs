@@ -40,7 +40,7 @@ public sealed class AnimationController
     /// <summary>
     /// The target property name, or null if not a property animation.
     /// </summary>
-    public string? TargetProperty => _type == AnimationType.Property ? _targetProperty : null;
+    public string? TargetProperty => _type == AnimationType.ColorTransition ? _targetProperty : null;
 
     /// <summary>
     /// The interpolated color for property animations, or null if not a color-based property animation.
@@ -131,7 +131,7 @@ public sealed class AnimationController
 
         switch (_type)
         {
-            case AnimationType.Blink:
+            case AnimationType.Flash:
                 // Fade out then in using sine wave
                 AlphaMultiplier = MathF.Abs(MathF.Sin(Progress * MathF.PI));
                 break;
@@ -146,7 +146,7 @@ public sealed class AnimationController
                 ScaleMultiplier = 1.0f + 0.15f * MathF.Sin(Progress * MathF.PI);
                 break;
 
-            case AnimationType.Property:
+            case AnimationType.ColorTransition:
                 CurrentColor = LerpColor(_fromColor, _toColor, Progress);
                 CurrentValue = LerpValue(_fromValue, _toValue, Progress);
                 break;

@@ -209,6 +209,7 @@ public sealed class ComponentPreviewRenderer : IDisposable
             component.ZoneMarkers,
             bag,
             _propertyRegistry,
+            telemetry,
             theme: theme,
             opacity: survivingStyles.Opacity);
 

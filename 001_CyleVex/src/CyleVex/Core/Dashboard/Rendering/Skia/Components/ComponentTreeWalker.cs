@@ -469,7 +469,7 @@ public sealed class ComponentTreeWalker : IDisposable
 
                 if (elementIdForGeometry is not null)
                 {
-                    geometry?.Record(elementIdForGeometry, baseBounds, captured: true);
+                    geometry?.Record(elementIdForGeometry, baseBounds, contentChanged: true);
                 }
             }
 
@@ -696,11 +696,11 @@ public sealed class ComponentTreeWalker : IDisposable
                 ComponentId = component.Id,
                 Bounds = new HitBounds(contentBounds.Left, contentBounds.Top,
                     contentBounds.Width, contentBounds.Height),
-                Action = ButtonAction.CyclePod,
+                Action = ButtonAction.Cycle,
                 PodId = cyclePodId,
             });
         }
-        else if (component.ButtonAction is { } action and not ButtonAction.CyclePod)
+        else if (component.ButtonAction is { } action and not ButtonAction.Cycle)
         {
             sink.Record(new ComponentHitRegion
             {
@@ -1217,7 +1217,7 @@ public sealed class ComponentTreeWalker : IDisposable
         }
         else
         {
-            var slot = _propertyRegistry.ResolveSlot(ScaledBinding.Split(alias).Path);
+            var slot = _propertyRegistry.ResolveSlot(ScaledBinding.Split(alias).Expression);
             if (slot >= 0)
             {
                 hash = HashCode.Combine(hash, bag.GetNumeric(slot));
@@ -2050,17 +2050,17 @@ public sealed class ComponentTreeWalker : IDisposable
     /// </summary>
     internal static ResolvedComponentStyle ResolveFontSize(in ResolvedComponentStyle style, SKRect cellBounds)
     {
-        if (style.FontSizeUnit != ComponentLengthUnit.Percent)
+        if (style.FontSizeUnit != ComponentLengthUnit.Percentage)
         {
             return style;
         }
 
         // Percent font size scales by the smaller cell side. 50 percent in a 200 by 80 cell gives
-        // 40, and the unit becomes Dimension so it is not resolved twice.
+        // 40, and the unit becomes Pixels so it is not resolved twice.
         var uniformCellScale = Math.Min(cellBounds.Width, cellBounds.Height);
         var resolved = style.FontSize / 100f * uniformCellScale;
 
-        return style with { FontSize = resolved, FontSizeUnit = ComponentLengthUnit.Dimension };
+        return style with { FontSize = resolved, FontSizeUnit = ComponentLengthUnit.Pixels };
     }
 
     /// <summary>
@@ -2091,7 +2091,7 @@ public sealed class ComponentTreeWalker : IDisposable
     /// unit is taken as-is.
     /// </summary>
     private static float ResolveLength(double value, ComponentLengthUnit? unit, float axisLength)
-        => unit == ComponentLengthUnit.Percent ? (float)(value / 100.0 * axisLength) : (float)value;
+        => unit == ComponentLengthUnit.Percentage ? (float)(value / 100.0 * axisLength) : (float)value;
 
     /// <summary>
     /// Applies PaddingTop, PaddingBottom, PaddingLeft, PaddingRight to shrink bounds for content rendering.

@@ -1,5 +1,4 @@
 using SimOs.Core.Dashboard.Data;
-using SimOs.Core.Layout;
 using SkiaSharp;
 
 namespace SimOs.Core.Dashboard.Rendering.Skia.Components;

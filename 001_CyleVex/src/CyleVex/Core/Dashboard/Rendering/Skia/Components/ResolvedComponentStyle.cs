@@ -177,8 +177,8 @@ public readonly record struct ResolvedComponentStyle
             FontWeight = 400,
             TabularNums = false,
             IsLabel = false,
-            FontSizeMode = FontSizeMode.Auto,
-            FontSizeUnit = ComponentLengthUnit.Fill,
+            FontSizeMode = FontSizeMode.Fixed,
+            FontSizeUnit = ComponentLengthUnit.Pixels,
             ShowUnit = false,
 
             HAlign = HorizontalContentAlignment.Stretch,

@@ -1,4 +1,3 @@
-using SimOs.Core.Dashboard.Rendering.Skia.Adapters;
 using SkiaSharp;
 
 namespace SimOs.Core.Dashboard.Rendering.Skia.Components;

@@ -1,5 +1,4 @@
 using SimOs.Core.Dashboard.Models;
-using SimOs.Core.Dashboard.Rendering.Skia.Adapters;
 using SkiaSharp;
 
 namespace SimOs.Core.Dashboard.Rendering.Skia.Components;

@@ -1,7 +1,6 @@
 using SimOs.Core.Dashboard.Components;
 using SimOs.Core.Dashboard.Data;
 using SimOs.Core.Dashboard.Models;
-using SimOs.Core.Dashboard.Rendering.Skia.Adapters;
 using SimOs.Core.Led.Gradient;
 using SimOs.Models;
 using SkiaSharp;

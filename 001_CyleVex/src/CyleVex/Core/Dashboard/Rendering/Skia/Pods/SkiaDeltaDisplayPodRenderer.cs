@@ -81,7 +81,7 @@ public sealed class SkiaDeltaDisplayPodRenderer : SkiaRetainedPodRendererBase
             // The label band is one and a half times the label font size tall, e.g. a 12 pt label
             // gets an 18 px band.
             var labelRect = new SKRect(valueRect.Left, valueRect.Top, valueRect.Right, valueRect.Top + valueLabelSize * 1.5f);
-            DashRenderKit.DrawCenteredText(canvas, label, labelRect, valueLabelSize, theme, bold: true);
+            DashRenderKit.DrawCenteredText(canvas, label, labelRect, valueLabelSize, theme);
         }
     }
 

@@ -109,7 +109,7 @@ public sealed class SkiaDualValuePodRenderer : SkiaRetainedPodRendererBase
             var headerFgColor = style?.HeaderForegroundColor?.ToSkColor();
 
             DashRenderKit.DrawCenteredText(canvas, label, headerRect, dualLabelSize, theme,
-                headerFgColor, bold: true);
+                headerFgColor);
 
             // Don't show label in normal position
             showLabel = false;
@@ -121,7 +121,7 @@ public sealed class SkiaDualValuePodRenderer : SkiaRetainedPodRendererBase
         if (showLabel)
         {
             var labelRect = new SKRect(valueRect.Left, valueRect.Top, valueRect.Right, valueRect.Top + dualLabelSize * 1.5f);
-            DashRenderKit.DrawCenteredText(canvas, label, labelRect, dualLabelSize, theme, bold: true);
+            DashRenderKit.DrawCenteredText(canvas, label, labelRect, dualLabelSize, theme);
         }
     }
 

@@ -84,7 +84,7 @@ public sealed class SkiaGapDisplayPodRenderer : SkiaRetainedPodRendererBase
                 centerY,
                 gapValueSize,
                 theme,
-                align: SKTextAlign.Left);
+                alignment: SKTextAlign.Left);
 
             // Gap block — anchored from the right.
             DashRenderKit.DrawText(
@@ -94,8 +94,7 @@ public sealed class SkiaGapDisplayPodRenderer : SkiaRetainedPodRendererBase
                 centerY,
                 gapValueSize,
                 theme,
-                align: SKTextAlign.Right,
-                bold: true);
+                alignment: SKTextAlign.Right);
         }
         else
         {
@@ -121,8 +120,7 @@ public sealed class SkiaGapDisplayPodRenderer : SkiaRetainedPodRendererBase
 
             // Draw name rect at top, gap rect below
             var nameRect = new SKRect(valueRect.Left, startY, valueRect.Right, startY + nameHeight);
-            DashRenderKit.DrawCenteredText(canvas, driverName, nameRect, gapLabelSize, theme,
-                bold: true);
+            DashRenderKit.DrawCenteredText(canvas, driverName, nameRect, gapLabelSize, theme);
 
             var gapRect = new SKRect(valueRect.Left, startY + nameHeight, valueRect.Right, startY + nameHeight + gapHeight);
             DashRenderKit.DrawCenteredText(canvas, gapText, gapRect, gapValueSize, theme, null, false, true);

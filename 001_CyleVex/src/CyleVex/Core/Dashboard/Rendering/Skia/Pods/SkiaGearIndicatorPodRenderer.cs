@@ -28,7 +28,7 @@ public sealed class SkiaGearIndicatorPodRenderer : SkiaRetainedPodRendererBase
         var gearColor = GetGearColor(gear, theme, style);
 
         // When a gear path is drawn, font sizing and the multiplier below are skipped.
-        if (DashRenderKit.TryDrawGearPath(canvas, valueRect, gearText, gearColor, style, defaultFill: 0.8f))
+        if (DashRenderKit.TryDrawGearPath(canvas, valueRect, gearText, gearColor, style, fillRatio: 0.8f))
         {
             // Rendering handled.
             return;

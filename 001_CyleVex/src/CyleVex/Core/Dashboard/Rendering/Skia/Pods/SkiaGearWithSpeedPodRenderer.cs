@@ -41,7 +41,7 @@ public sealed class SkiaGearWithSpeedPodRenderer : SkiaRetainedPodRendererBase
         var gearColor = GetGearColor(gear, theme, style);
         var gearRect = new SKRect(valueRect.Left, valueRect.Top + gearMarginTop, valueRect.Right, valueRect.Top + availableHeight - gearMarginBottom);
 
-        if (!DashRenderKit.TryDrawGearPath(canvas, gearRect, gearText, gearColor, style, defaultFill: 0.95f))
+        if (!DashRenderKit.TryDrawGearPath(canvas, gearRect, gearText, gearColor, style, fillRatio: 0.95f))
         {
             var gearFontSize = MathF.Min(availableHeight * 0.95f, valueRect.Width * 0.9f);
 
@@ -75,7 +75,7 @@ public sealed class SkiaGearWithSpeedPodRenderer : SkiaRetainedPodRendererBase
             speedBaselineY,
             speedFontSize,
             theme,
-            align: SKTextAlign.Left);
+            alignment: SKTextAlign.Left);
 
         DashRenderKit.DrawText(
             canvas,

@@ -82,7 +82,7 @@ public sealed class SkiaLapCounterPodRenderer : SkiaRetainedPodRendererBase
         if (showLabel)
         {
             var labelRect = new SKRect(valueRect.Left, valueRect.Top, valueRect.Right, valueRect.Top + lapLabelSize * 1.5f);
-            DashRenderKit.DrawCenteredText(canvas, label, labelRect, lapLabelSize, theme, bold: true);
+            DashRenderKit.DrawCenteredText(canvas, label, labelRect, lapLabelSize, theme);
         }
     }
 

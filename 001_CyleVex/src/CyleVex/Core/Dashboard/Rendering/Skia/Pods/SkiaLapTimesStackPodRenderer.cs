@@ -80,7 +80,7 @@ public sealed class SkiaLapTimesStackPodRenderer : SkiaRetainedPodRendererBase
                 rowTop + (rowHeight - labelFontSize) / 2,
                 labelFontSize,
                 theme,
-                color: valueColor);
+                colorOverride: valueColor);
 
             // Draw time on right
             var timeStr = FormatLapTime(time, customFormat);
@@ -92,9 +92,9 @@ public sealed class SkiaLapTimesStackPodRenderer : SkiaRetainedPodRendererBase
                 rowTop + (rowHeight - valueFontSize) / 2,
                 valueFontSize,
                 theme,
-                color: null,
-                align: SKTextAlign.Right,
-                useMonospace: true);
+                colorOverride: null,
+                alignment: SKTextAlign.Right,
+                tabularNums: true);
         }
     }
 

@@ -157,8 +157,8 @@ public sealed class SkiaMultiValueGridPodRenderer : SkiaRetainedPodRendererBase
             labelBounds,
             labelFontSize,
             theme: theme,
-            color: null,
-            isSecondary: true);
+            colorOverride: null,
+            isLabel: true);
 
         // Value (center, large)
         DashRenderKit.DrawCenteredText(
@@ -167,7 +167,7 @@ public sealed class SkiaMultiValueGridPodRenderer : SkiaRetainedPodRendererBase
             bounds,
             valueFontSize,
             theme: theme,
-            color: null);
+            colorOverride: null);
     }
 
     private static string GetShortLabel(string binding)

@@ -74,7 +74,7 @@ public sealed class SkiaPositionDisplayPodRenderer : SkiaRetainedPodRendererBase
             contentBounds,
             valueFontSize,
             theme: theme,
-            color: valueColor);
+            colorOverride: valueColor);
 
         if (showLabel)
         {
@@ -90,8 +90,8 @@ public sealed class SkiaPositionDisplayPodRenderer : SkiaRetainedPodRendererBase
                 labelBounds,
                 labelFontSize,
                 theme: theme,
-                color: null,
-                isSecondary: true);
+                colorOverride: null,
+                isLabel: true);
         }
     }
 

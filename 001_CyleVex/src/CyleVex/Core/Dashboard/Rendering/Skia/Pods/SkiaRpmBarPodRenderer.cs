@@ -99,7 +99,7 @@ public sealed class SkiaRpmBarPodRenderer : SkiaRetainedPodRendererBase
             float labelFontSize = (float)theme.LabelFontSize;
             DashRenderKit.DrawText(canvas, "RPM",
                 contentBounds.Right - barPadding, contentBounds.Top + barPadding,
-                labelFontSize, theme, isSecondary: true, align: SKTextAlign.Right);
+                labelFontSize, theme, isLabel: true, alignment: SKTextAlign.Right);
         }
     }
 

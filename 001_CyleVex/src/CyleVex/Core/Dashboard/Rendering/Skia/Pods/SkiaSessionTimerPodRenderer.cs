@@ -49,8 +49,8 @@ public sealed class SkiaSessionTimerPodRenderer : SkiaRetainedPodRendererBase
             contentBounds,
             valueFontSize,
             theme: theme,
-            color: null,
-            useMonospace: true);
+            colorOverride: null,
+            tabularNums: true);
 
         if (showLabel)
         {
@@ -66,8 +66,8 @@ public sealed class SkiaSessionTimerPodRenderer : SkiaRetainedPodRendererBase
                 labelBounds,
                 labelFontSize,
                 theme: theme,
-                color: null,
-                isSecondary: true);
+                colorOverride: null,
+                isLabel: true);
         }
     }
 

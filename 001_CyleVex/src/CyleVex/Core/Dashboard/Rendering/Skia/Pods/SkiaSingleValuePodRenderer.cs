@@ -1,7 +1,6 @@
 using System;
 using SkiaSharp;
 using SimOs.Core.Dashboard.Models;
-using SimOs.Shared.Extensions;
 using SimOs.Models;
 using SimOs.Core.Dashboard.Rendering.Pods;
 using SimOs.Core.Dashboard.Rendering.Skia;
@@ -58,14 +57,14 @@ public sealed class SkiaSingleValuePodRenderer : SkiaRetainedPodRendererBase
             var labelHeaderBounds = new SKRect(bounds.Left, bounds.Top, bounds.Right, contentBounds.Top);
             // We use default foreground if not overridden
             var headerColor = overrides?.HeaderForegroundColor?.ToSkColor();
-            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawCenteredText(canvas, label, labelHeaderBounds, labelFontSize, theme, headerColor, isLabel: true);
+            DashRenderKit.DrawCenteredText(canvas, label, labelHeaderBounds, labelFontSize, theme, headerColor, isLabel: true);
             // The label has already gone into the header, so clearing this stops it being drawn a
             // second time inside the content area.
             showLabel = false;
         }
 
         // Main value text in the middle
-        SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawCenteredText(canvas, displayValue, contentBounds, valueFontSize, theme, valueColor);
+        DashRenderKit.DrawCenteredText(canvas, displayValue, contentBounds, valueFontSize, theme, valueColor);
 
         // Label inside the content area when no header bar is shown
         if (showLabel)
@@ -77,7 +76,7 @@ public sealed class SkiaSingleValuePodRenderer : SkiaRetainedPodRendererBase
                 contentBounds.Top,
                 contentBounds.Right,
                 contentBounds.Top + labelFontSize * 1.5f);
-            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawCenteredText(canvas, label, labelBounds, labelFontSize, theme, null, isLabel: true);
+            DashRenderKit.DrawCenteredText(canvas, label, labelBounds, labelFontSize, theme, null, isLabel: true);
         }
     }
 

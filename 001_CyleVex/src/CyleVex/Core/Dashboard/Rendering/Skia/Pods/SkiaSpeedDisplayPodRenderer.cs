@@ -1,7 +1,6 @@
 using System;
 using SkiaSharp;
 using SimOs.Core.Dashboard.Models;
-using SimOs.Shared.Extensions;
 using SimOs.Models;
 using SimOs.Core.Dashboard.Rendering.Pods;
 using SimOs.Core.Dashboard.Rendering.Skia;
@@ -42,8 +41,8 @@ public sealed class SkiaSpeedDisplayPodRenderer : SkiaRetainedPodRendererBase
 
         var valueColor = overrides?.ForegroundColor?.ToSkColor();
 
-        using var valueFont = SkiaRenderCache.CreateFont(theme.PrimaryFontFamily, valueFontSize, isBold: true);
-        using var unitFont = SkiaRenderCache.CreateFont(theme.SecondaryFontFamily, labelFontSize, isBold: true);
+        using var valueFont = SkiaRenderCache.CreateFont(theme.PrimaryFontFamily, valueFontSize, bold: true);
+        using var unitFont = SkiaRenderCache.CreateFont(theme.SecondaryFontFamily, labelFontSize, bold: true);
 
         var valueMetrics = valueFont.Metrics;
         // Line height runs from ascent to descent; Ascent is negative in Skia, so this difference
@@ -107,7 +106,6 @@ public sealed class SkiaSpeedDisplayPodRenderer : SkiaRetainedPodRendererBase
         SKColor? colorOverride = null,
         bool isLabel = false)
     {
-        // Labels are drawn without horizontal centring and values with it.
-        SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawCenteredText(canvas, text, bounds, fontSize, theme, colorOverride, isLabel, centerX: !isLabel);
+        DashRenderKit.DrawCenteredText(canvas, text, bounds, fontSize, theme, colorOverride, isLabel);
     }
 }

@@ -50,7 +50,7 @@ public sealed class SkiaVerticalBarsPodRenderer : SkiaRetainedPodRendererBase
                 contentBounds.Left + spacing + barWidth,
                 barTop + barHeight);
 
-            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawVerticalBar(
+            DashRenderKit.DrawVerticalBar(
                 canvas,
                 brakeBarBounds,
                 telemetry.BrakePercentage,
@@ -64,7 +64,7 @@ public sealed class SkiaVerticalBarsPodRenderer : SkiaRetainedPodRendererBase
                 contentBounds.Left + spacing + barWidth + spacing + barWidth,
                 barTop + barHeight);
 
-            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawVerticalBar(
+            DashRenderKit.DrawVerticalBar(
                 canvas,
                 throttleBarBounds,
                 telemetry.ThrottlePercentage,
@@ -77,8 +77,8 @@ public sealed class SkiaVerticalBarsPodRenderer : SkiaRetainedPodRendererBase
             float thrLabelX = throttleBarBounds.Left + barWidth / 2;
             float labelY = barTop + barHeight + 2;
 
-            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawText(canvas, "BRK", brkLabelX, labelY, labelHeight, theme, null, true, SKTextAlign.Center);
-            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawText(canvas, "THR", thrLabelX, labelY, labelHeight, theme, null, true, SKTextAlign.Center);
+            DashRenderKit.DrawText(canvas, "BRK", brkLabelX, labelY, labelHeight, theme, null, true, SKTextAlign.Center);
+            DashRenderKit.DrawText(canvas, "THR", thrLabelX, labelY, labelHeight, theme, null, true, SKTextAlign.Center);
         }
         else
         {
@@ -123,10 +123,10 @@ public sealed class SkiaVerticalBarsPodRenderer : SkiaRetainedPodRendererBase
             }
 
             var barBounds = new SKRect(barLeft, barTop, barLeft + barWidth, barTop + barHeight);
-            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawVerticalBar(canvas, barBounds, percentage, barColor, cornerRadius);
+            DashRenderKit.DrawVerticalBar(canvas, barBounds, percentage, barColor, cornerRadius);
 
             float labelX = barLeft + barWidth / 2;
-            SimOs.Core.Dashboard.Rendering.DashRenderKit.DrawText(canvas, label, labelX, barTop + barHeight + 2, labelHeight, theme, null, true, SKTextAlign.Center);
+            DashRenderKit.DrawText(canvas, label, labelX, barTop + barHeight + 2, labelHeight, theme, null, true, SKTextAlign.Center);
         }
     }
 

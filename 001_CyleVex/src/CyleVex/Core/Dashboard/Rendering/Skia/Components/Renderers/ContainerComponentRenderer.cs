@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using SkiaSharp;
+using SimOs.Core.Conditions;
 using SimOs.Core.Dashboard.Components;
 using SimOs.Core.Dashboard.Data;
 using SimOs.Core.Dashboard.Models;
@@ -127,7 +128,7 @@ public sealed class ContainerComponentRenderer : IComponentRenderer
                 ctx.MeasurementPreferences,
                 theme: ctx.Theme,
                 styles: ctx.Styles,
-                authoredSurfaceStyle: ctx.AuthoredSurfaceStyle,
+                inheritedSurfaceStyle: ctx.AuthoredSurfaceStyle,
                 contentChangedBounds: ctx.ContentChangedBounds,
                 cycleState: ctx.CycleState);
         }
@@ -195,7 +196,7 @@ public sealed class ContainerComponentRenderer : IComponentRenderer
                 ctx.MeasurementPreferences,
                 theme: ctx.Theme,
                 styles: ctx.Styles,
-                authoredSurfaceStyle: ctx.AuthoredSurfaceStyle,
+                inheritedSurfaceStyle: ctx.AuthoredSurfaceStyle,
                 cycleState: ctx.CycleState));
         }
         finally

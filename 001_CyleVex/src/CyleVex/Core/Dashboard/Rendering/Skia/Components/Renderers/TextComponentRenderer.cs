@@ -66,7 +66,7 @@ public sealed class TextComponentRenderer : IComponentRenderer
 
         // SVG mode skips the unit and TTF sizing entirely; with no SvgFontId it falls back to
         // normal TTF drawing.
-        if (style.FontRenderMode == FontRenderMode.SvgFont && style.SvgFontId is not null) {
+        if (style.FontRenderMode == FontRenderMode.SvgGlyph && style.SvgFontId is not null) {
             RenderSvgText(canvas, bounds, text, in style);
             return;
         }
