@@ -23,7 +23,6 @@ public enum ComponentType
     StackedText,
     Container,
     Pixel = Icon,
-    Block = Shape,
     TraceHistory = Trace,
     Chart = Trace,
     LinearLevelBar = Bar,

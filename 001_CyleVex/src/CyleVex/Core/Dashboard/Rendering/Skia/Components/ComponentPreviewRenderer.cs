@@ -197,7 +197,7 @@ public sealed class ComponentPreviewRenderer : IDisposable
         ComponentEffectRenderer.DrawEffects(canvas, effectRoot, component, in survivingStyles, innerBounds);
 
         // Text, bar, block and container components get no default background fill here.
-        if (component.Type is not (ComponentType.Text or ComponentType.Bar or ComponentType.Block or ComponentType.Container))
+        if (component.Type is not (ComponentType.Text or ComponentType.Bar or ComponentType.Shape or ComponentType.Container))
         {
             ComponentStylePainter.DrawBackground(canvas, surfaceBounds, in survivingStyles, survivingStyles.Background);
         }

@@ -39,7 +39,7 @@ public sealed class ComponentRendererRegistry
             [ComponentType.Trace] = new TraceComponentRenderer(),
             [ComponentType.Separator] = new SeparatorComponentRenderer(),
             [ComponentType.Pixel] = new IconComponentRenderer(),
-            [ComponentType.Block] = new ShapeComponentRenderer(),
+            [ComponentType.Shape] = new ShapeComponentRenderer(),
             [ComponentType.Gauge] = new GaugeComponentRenderer(),
             [ComponentType.RadialBar] = new RadialBarComponentRenderer(),
             [ComponentType.ProgressRing] = new ProgressRingComponentRenderer(),
