@@ -145,6 +145,42 @@ internal sealed class WorkerSlot : IDisposable {
     }
   }
 
+  /// <summary>Renders the newest request the host published, then publishes the frame and signals the result.</summary>
+  public void Render() {
+    // A request already rendered, or none readable yet, publishes nothing.
+    if (!_view.TryReadRequest(_request, out var length, out var frameNumber) || frameNumber <= _lastFrameNumber) return;
+    _lastFrameNumber = frameNumber;
+    var started = Stopwatch.GetTimestamp();
+    var flags = ResultFlags.None;
+    var dirtyCount = 0;
+    var hitBytes = 0;
+    try {
+      var request = FrameRequestCodec.Read(_request.AsSpan(0, length));
+      _lastRequest = request;
+      var result = _renderer.Render(request, _pixels);
+      if (result.FullFrame) flags |= ResultFlags.FullFrame;
+      if (result.HasActiveAnimations) flags |= ResultFlags.ActiveAnimations;
+      if (result.LayoutPending) flags |= ResultFlags.LayoutPending;
+      // One region past the 16 the slot carries makes PublishResult report a full frame.
+      var dirty = _renderer.DirtyRegions;
+      dirtyCount = Math.Min(dirty.Count, _dirty.Length);
+      for (var i = 0; i < dirtyCount; i++) _dirty[i] = dirty[i];
+      hitBytes = HitRegionCodec.Write(_renderer.HitRegions, _hitRegions);
+    } catch (Exception ex) {
+      LogFailure(ex);
+      flags = ResultFlags.RenderFailed;
+      dirtyCount = 0;
+      hitBytes = 0;
+    }
+
+    // An unchanged frame is published too, with no dirty region: the host counts every result as
+    // the request's completion.
+    _view.PublishResult(frameNumber, flags, _dirty.AsSpan(0, dirtyCount), _hitRegions.AsSpan(0, hitBytes), _pixels,
+      Stopwatch.GetElapsedTime(started).Ticks, GC.GetTotalAllocatedBytes());
+    _resultEvent.Set();
+    _heapSettler.FrameRendered();
+  }
+
   /// <summary>Swaps in the layout the host just loaded, then renders one frame so the next ready reports it.</summary>
   /// <returns>Null on success, otherwise why the layout or its first frame was rejected.</returns>
   public string? ApplyLayout(int layoutVersion, string layoutJson, IReadOnlyCollection<string>? admittedFamilies = null) {

@@ -72,7 +72,7 @@ internal sealed class RenderWorkerRestartPolicy
             return new(RenderWorkerState.Restarting, RestartDelays[ConsecutiveFailures - 1]);
         }
 
-        return new(EverReady ? RenderWorkerState.Unavailable : RenderWorkerState.SafeModeNoPicture, TimeSpan.Zero);
+        return new(EverReady ? RenderWorkerState.Unavailable : RenderWorkerState.GaveUp, TimeSpan.Zero);
     }
 }
 
@@ -389,9 +389,9 @@ public sealed class RenderWorkerSlot : IRenderWorkerSlot
     // Pixels and regions are copied out before the caller releases the slot, so the exposed views remain valid.
     internal void Collect()
     {
-        RenderSlotResultHeader header = default;
+        RenderSlotResultHeader header;
         if (!_hasObjects ||
-            !_view.TryReadResult(Width, Height, PixelFormat, _pixels, _dirty, _hit, ref header) ||
+            !_view.TryReadResult(Width, Height, PixelFormat, _pixels, _dirty, _hit, out header) ||
             header.RenderFailed ||
             !AcceptsResult(header.FrameNumber, Volatile.Read(ref _lastCompleted),
                 Volatile.Read(ref _lastPublished)))

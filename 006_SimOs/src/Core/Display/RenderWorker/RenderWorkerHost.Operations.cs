@@ -442,7 +442,7 @@ public sealed partial class RenderWorkerHost
 
 		foreach (DashboardImageReference reference in DashboardImageReferences.Collect(layout))
 		{
-			byte[]? data = reference.Kind is DashboardImageKind.Background
+			byte[]? data = reference.Kind is DashboardImageKind.BackgroundImage
 				? imageSource.ReadBackgroundImage(reference.Key)
 				: imageSource.ReadComponentImage(reference.Key);
 

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Channels;
 using Microsoft.Win32.SafeHandles;
 using SimOs.Core.Dashboard.Assets;
+using SimOs.Core.Dashboard.Fonts;
 using SimOs.Core.Dashboard.Isolation;
 using SimOs.Core.Dashboard.Models;
 using SimOs.Core.IO;

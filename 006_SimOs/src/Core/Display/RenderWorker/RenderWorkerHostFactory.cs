@@ -1,6 +1,7 @@
 #pragma warning disable CA1031
 namespace SimOs.Core.Display.RenderWorker;
 using Assets = SimOs.Core.Dashboard.Assets;
+using SimOs.Core.Dashboard.Isolation;
 
 /// <summary>
 /// Factory for creating RenderWorkerHostOptions.
@@ -15,7 +16,7 @@ public static class RenderWorkerHostFactory {
         // relative paths. The profile name, profile deletion and clock keep their defaults here,
         // so callers set them with a with-expression.
         return new RenderWorkerHostOptions {
-            WorkerPath = Path.Combine(appBaseDirectory, "renderworker", "SimOS.RenderWorker.exe"),
+            WorkerPath = Path.Combine(appBaseDirectory, RenderProtocol.WorkerFolderName, RenderProtocol.WorkerFileName),
             FontDirectory = Path.Combine(appBaseDirectory, "Assets", "Fonts"),
             AppBaseDirectory = appBaseDirectory,
             DocumentsDashboardsDirectory = Assets.DashboardsFolder.Under(documentsDirectory)

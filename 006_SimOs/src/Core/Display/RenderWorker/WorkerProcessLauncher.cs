@@ -182,7 +182,7 @@ internal sealed class LaunchedWorker : IDisposable
     /// <summary>
     /// Catches ObjectDisposedException so calls made after Dispose stay harmless.
     /// </summary>
-    public void Terminate(uint exitCode)
+    public void Terminate(uint exitCode = 1)
     {
         try
         {

@@ -26,6 +26,15 @@ public sealed class WorkerSnapshotRenderer : IWorkerSnapshotRenderer, IDisposabl
     private readonly TimeProvider _time;
     private readonly SemaphoreSlim _serial = new(1, 1);
 
+    /// <summary>As the container builds it: isolation follows the app's setting, which is on unless turned off.</summary>
+    public WorkerSnapshotRenderer(
+        ILoggerAdapter<WorkerSnapshotRenderer> logger,
+        IRenderWorkerHost? host = null,
+        ApplicationCore? applicationCore = null)
+        : this(logger, host, () => applicationCore?.AppConfiguration?.IsolateDashboardRendering != false, TimeProvider.System)
+    {
+    }
+
     internal WorkerSnapshotRenderer(
         ILoggerAdapter<WorkerSnapshotRenderer> logger,
         IRenderWorkerHost? host,
@@ -73,7 +82,7 @@ public sealed class WorkerSnapshotRenderer : IWorkerSnapshotRenderer, IDisposabl
         => _serial.Dispose();
 
     private static bool HasStopped(RenderWorkerState state)
-        => state is RenderWorkerState.Failed or RenderWorkerState.Stopping;
+        => state is RenderWorkerState.Unavailable or RenderWorkerState.GaveUp;
 
     /// <summary>One slot, one picture. Once opened, the slot is closed on every exit, success or not.</summary>
     private async Task<byte[]?> RenderPixelsAsync(IRenderWorkerHost host, DashboardLayout layout, int width, int height, TelemetryData telemetry, IDashboardImageSource? images, CancellationToken cancellationToken)
