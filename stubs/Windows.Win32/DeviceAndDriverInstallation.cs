@@ -88,11 +88,5 @@ public class SetupDiDestroyDeviceInfoListSafeHandle : SafeHandleZeroOrMinusOneIs
     {
     }
 
-    public SetupDiDestroyDeviceInfoListSafeHandle(nint preexistingHandle, bool ownsHandle = true)
-        : base(ownsHandle)
-    {
-        SetHandle(preexistingHandle);
-    }
-
     protected override bool ReleaseHandle() => PInvoke.SetupDiDestroyDeviceInfoList(handle);
 }

@@ -8,8 +8,6 @@ public readonly struct HANDLE
     public HANDLE(nint value) => Value = value;
 
     public static explicit operator HANDLE(nint value) => new(value);
-
-    public static implicit operator nint(HANDLE value) => value.Value;
 }
 
 public readonly struct HWND
@@ -22,8 +20,6 @@ public readonly struct HWND
 
     public static explicit operator HWND(nint value) => new(value);
 
-    public static implicit operator nint(HWND value) => value.Value;
-
     public static explicit operator HANDLE(HWND value) => new(value.Value);
 }
 
@@ -31,20 +27,12 @@ public readonly struct BOOL
 {
     public readonly int Value;
 
-    public BOOL(int value) => Value = value;
-
-    public BOOL(bool value) => Value = value ? 1 : 0;
-
     public static implicit operator bool(BOOL value) => value.Value != 0;
-
-    public static implicit operator BOOL(bool value) => new(value);
 }
 
 public readonly struct BOOLEAN
 {
     public readonly byte Value;
-
-    public BOOLEAN(byte value) => Value = value;
 
     public static implicit operator bool(BOOLEAN value) => value.Value != 0;
 }
@@ -52,8 +40,6 @@ public readonly struct BOOLEAN
 public readonly struct NTSTATUS
 {
     public readonly int Value;
-
-    public NTSTATUS(int value) => Value = value;
 }
 
 public readonly unsafe struct PWSTR
@@ -63,8 +49,6 @@ public readonly unsafe struct PWSTR
     public PWSTR(char* value) => Value = value;
 
     public static implicit operator PWSTR(char* value) => new(value);
-
-    public static implicit operator char*(PWSTR value) => value.Value;
 }
 
 public readonly unsafe struct PCWSTR
@@ -72,8 +56,6 @@ public readonly unsafe struct PCWSTR
     public readonly char* Value;
 
     public PCWSTR(char* value) => Value = value;
-
-    public static implicit operator PCWSTR(char* value) => new(value);
 }
 
 /// <summary>A list of NUL-terminated strings ended by an empty one.</summary>

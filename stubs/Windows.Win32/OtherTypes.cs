@@ -8,8 +8,6 @@ namespace Windows.Win32.Devices.HumanInterfaceDevice
     public readonly struct PHIDP_PREPARSED_DATA
     {
         public readonly nint Value;
-
-        public PHIDP_PREPARSED_DATA(nint value) => Value = value;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -39,7 +37,6 @@ namespace Windows.Win32.Storage.FileSystem
     [Flags]
     public enum FILE_SHARE_MODE : uint
     {
-        FILE_SHARE_NONE = 0x00000000,
         FILE_SHARE_READ = 0x00000001,
         FILE_SHARE_WRITE = 0x00000002,
     }
@@ -85,23 +82,10 @@ namespace Windows.Win32.Devices.Usb
     // usbioctl.h and usbspec.h lay these out with 1-byte packing.
     public enum USB_HUB_NODE
     {
-        UsbHub = 0,
-        UsbMIParent = 1,
     }
 
     public enum USB_CONNECTION_STATUS
     {
-        NoDeviceConnected = 0,
-        DeviceConnected = 1,
-        DeviceFailedEnumeration = 2,
-        DeviceGeneralFailure = 3,
-        DeviceCausedOvercurrent = 4,
-        DeviceNotEnoughPower = 5,
-        DeviceNotEnoughBandwidth = 6,
-        DeviceHubNestedTooDeeply = 7,
-        DeviceInLegacyHub = 8,
-        DeviceEnumerating = 9,
-        DeviceReset = 10,
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -186,15 +170,12 @@ namespace Windows.Win32.UI.WindowsAndMessaging
     public enum REGISTER_NOTIFICATION_FLAGS : uint
     {
         DEVICE_NOTIFY_WINDOW_HANDLE = 0x00000000,
-        DEVICE_NOTIFY_SERVICE_HANDLE = 0x00000001,
         DEVICE_NOTIFY_ALL_INTERFACE_CLASSES = 0x00000004,
     }
 
     public readonly struct HDEVNOTIFY
     {
         public readonly nint Value;
-
-        public HDEVNOTIFY(nint value) => Value = value;
     }
 
     [StructLayout(LayoutKind.Sequential)]

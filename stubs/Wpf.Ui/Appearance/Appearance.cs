@@ -10,7 +10,6 @@ namespace Wpf.Ui.Appearance
         Unknown,
         Dark,
         Light,
-        HighContrast,
     }
 
     public delegate void ThemeChangedEvent(ApplicationTheme currentApplicationTheme, Color systemAccent);
@@ -21,8 +20,6 @@ namespace Wpf.Ui.Appearance
         private static ApplicationTheme _current = ApplicationTheme.Unknown;
 
         public static event ThemeChangedEvent? Changed;
-
-        public static ApplicationTheme GetAppTheme() => _current;
 
         public static void Apply(ApplicationTheme applicationTheme, WindowBackdropType backgroundEffect = WindowBackdropType.Mica, bool updateAccent = true)
         {

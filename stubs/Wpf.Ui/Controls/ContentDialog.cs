@@ -82,13 +82,6 @@ public class ContentDialogClosingEventArgs : EventArgs
     }
 }
 
-public class ContentDialogClosedEventArgs : EventArgs
-{
-    public ContentDialogClosedEventArgs(ContentDialogResult result) => Result = result;
-
-    public ContentDialogResult Result { get; }
-}
-
 /// <summary>A dialog with a title, content and up to three buttons. <see cref="ShowAsync"/> shows it in
 /// its host and returns the button pressed; a Closing handler may cancel or defer the close.</summary>
 public class ContentDialog : ContentControl
@@ -138,8 +131,6 @@ public class ContentDialog : ContentControl
     }
 
     public event TypedEventHandler<ContentDialog, ContentDialogClosingEventArgs>? Closing;
-
-    public event TypedEventHandler<ContentDialog, ContentDialogClosedEventArgs>? Closed;
 
     public ContentDialogHost? DialogHost { get; set; }
 
@@ -220,8 +211,7 @@ public class ContentDialog : ContentControl
     /// <summary>Closes the dialog with the result given, without asking the Closing handlers.</summary>
     public void Hide(ContentDialogResult result = ContentDialogResult.None)
     {
-        if (_shown?.TrySetResult(result) == true)
-            Closed?.Invoke(this, new ContentDialogClosedEventArgs(result));
+        _shown?.TrySetResult(result);
     }
 
     public override void OnApplyTemplate()

@@ -30,14 +30,6 @@ public class Button : System.Windows.Controls.Button
 
 public class HyperlinkButton : Button
 {
-    public static readonly DependencyProperty NavigateUriProperty = DependencyProperty.Register(
-        nameof(NavigateUri), typeof(string), typeof(HyperlinkButton), new PropertyMetadata(string.Empty));
-
-    public string NavigateUri
-    {
-        get => (string)GetValue(NavigateUriProperty);
-        set => SetValue(NavigateUriProperty, value);
-    }
 }
 
 /// <summary>A button that opens its <see cref="Flyout"/> context menu below itself when clicked.</summary>
@@ -78,27 +70,19 @@ public class Card : ContentControl
 
 public class CardControl : ButtonBase
 {
-    public static readonly DependencyProperty HeaderProperty = DependencyProperty.Register(
-        nameof(Header), typeof(object), typeof(CardControl), new PropertyMetadata(null));
-
-    public static readonly DependencyProperty IconProperty = DependencyProperty.Register(
-        nameof(Icon), typeof(IconElement), typeof(CardControl), new PropertyMetadata(null));
-
-    public object? Header
+    static CardControl()
     {
-        get => GetValue(HeaderProperty);
-        set => SetValue(HeaderProperty, value);
-    }
-
-    public IconElement? Icon
-    {
-        get => (IconElement?)GetValue(IconProperty);
-        set => SetValue(IconProperty, value);
+        DefaultStyleKeyProperty.OverrideMetadata(typeof(CardControl), new FrameworkPropertyMetadata(typeof(CardControl)));
     }
 }
 
 public class CardAction : ButtonBase
 {
+    static CardAction()
+    {
+        DefaultStyleKeyProperty.OverrideMetadata(typeof(CardAction), new FrameworkPropertyMetadata(typeof(CardAction)));
+    }
+
     public static readonly DependencyProperty IsChevronVisibleProperty = DependencyProperty.Register(
         nameof(IsChevronVisible), typeof(bool), typeof(CardAction), new PropertyMetadata(true));
 
@@ -120,14 +104,6 @@ public class CardAction : ButtonBase
 
 public class CardExpander : Expander
 {
-    public static readonly DependencyProperty IconProperty = DependencyProperty.Register(
-        nameof(Icon), typeof(IconElement), typeof(CardExpander), new PropertyMetadata(null));
-
-    public IconElement? Icon
-    {
-        get => (IconElement?)GetValue(IconProperty);
-        set => SetValue(IconProperty, value);
-    }
 }
 
 public class InfoBar : ContentControl
@@ -207,14 +183,6 @@ public class InfoBar : ContentControl
 
 public class InfoBadge : Control
 {
-    public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(
-        nameof(Value), typeof(string), typeof(InfoBadge), new PropertyMetadata(string.Empty));
-
-    public string Value
-    {
-        get => (string)GetValue(ValueProperty);
-        set => SetValue(ValueProperty, value);
-    }
 }
 
 public class ProgressRing : Control
@@ -222,19 +190,10 @@ public class ProgressRing : Control
     public static readonly DependencyProperty IsIndeterminateProperty = DependencyProperty.Register(
         nameof(IsIndeterminate), typeof(bool), typeof(ProgressRing), new PropertyMetadata(false));
 
-    public static readonly DependencyProperty ProgressProperty = DependencyProperty.Register(
-        nameof(Progress), typeof(double), typeof(ProgressRing), new PropertyMetadata(0d));
-
     public bool IsIndeterminate
     {
         get => (bool)GetValue(IsIndeterminateProperty);
         set => SetValue(IsIndeterminateProperty, value);
-    }
-
-    public double Progress
-    {
-        get => (double)GetValue(ProgressProperty);
-        set => SetValue(ProgressProperty, value);
     }
 }
 
@@ -244,19 +203,16 @@ public class ProgressBar : System.Windows.Controls.ProgressBar
 
 public class RatingControl : ContentControl
 {
-    public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(
-        nameof(Value), typeof(double), typeof(RatingControl), new FrameworkPropertyMetadata(0d, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
-
-    public double Value
-    {
-        get => (double)GetValue(ValueProperty);
-        set => SetValue(ValueProperty, value);
-    }
 }
 
 /// <summary>A popup that shows its content next to the element it sits in.</summary>
 public class Flyout : ContentControl
 {
+    static Flyout()
+    {
+        DefaultStyleKeyProperty.OverrideMetadata(typeof(Flyout), new FrameworkPropertyMetadata(typeof(Flyout)));
+    }
+
     public static readonly DependencyProperty IsOpenProperty = DependencyProperty.Register(
         nameof(IsOpen), typeof(bool), typeof(Flyout), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 

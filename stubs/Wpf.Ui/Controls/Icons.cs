@@ -84,19 +84,10 @@ public class FontIcon : IconElement
     public static readonly DependencyProperty FontSizeProperty = TextElement.FontSizeProperty.AddOwner(
         typeof(FontIcon), new FrameworkPropertyMetadata(SystemFonts.MessageFontSize, FrameworkPropertyMetadataOptions.Inherits, (d, e) => ((FontIcon)d).Glyph.FontSize = (double)e.NewValue));
 
-    public static readonly DependencyProperty GlyphProperty = DependencyProperty.Register(
-        nameof(GlyphText), typeof(string), typeof(FontIcon), new PropertyMetadata(string.Empty, (d, e) => ((FontIcon)d).Glyph.Text = (string)e.NewValue));
-
     public double FontSize
     {
         get => (double)GetValue(FontSizeProperty);
         set => SetValue(FontSizeProperty, value);
-    }
-
-    public string GlyphText
-    {
-        get => (string)GetValue(GlyphProperty);
-        set => SetValue(GlyphProperty, value);
     }
 }
 
@@ -134,7 +125,7 @@ public class SymbolIcon : FontIcon
     private static void OnSymbolChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         var icon = (SymbolIcon)d;
-        icon.GlyphText = icon.Symbol == SymbolRegular.Empty ? string.Empty : char.ConvertFromUtf32((int)icon.Symbol);
+        icon.Glyph.Text = icon.Symbol == SymbolRegular.Empty ? string.Empty : char.ConvertFromUtf32((int)icon.Symbol);
         icon.Glyph.FontWeight = icon.Filled ? FontWeights.Bold : FontWeights.Normal;
     }
 }
@@ -155,7 +146,5 @@ public class SymbolIconExtension : MarkupExtension
     [ConstructorArgument("symbol")]
     public SymbolRegular Symbol { get; set; }
 
-    public bool Filled { get; set; }
-
-    public override object ProvideValue(IServiceProvider serviceProvider) => new SymbolIcon(Symbol, 14, Filled);
+    public override object ProvideValue(IServiceProvider serviceProvider) => new SymbolIcon(Symbol);
 }

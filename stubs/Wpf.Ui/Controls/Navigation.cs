@@ -33,11 +33,7 @@ public interface INavigationViewItem
 
     object? TargetDataContext { get; set; }
 
-    INavigationViewItem? NavigationViewItemParent { get; set; }
-
     bool IsActive { get; set; }
-
-    bool IsExpanded { get; set; }
 
     NavigationCacheMode NavigationCacheMode { get; set; }
 }
@@ -52,29 +48,15 @@ public interface INavigationView
 
     Visibility HeaderVisibility { get; set; }
 
-    IList MenuItems { get; }
-
-    IList FooterMenuItems { get; }
-
     bool Navigate(Type pageType, object? dataContext = null);
 
-    bool Navigate(string pageIdOrTargetTag, object? dataContext = null);
+    bool Navigate(string pageId, object? dataContext = null);
 
     bool NavigateWithHierarchy(Type pageType, object? dataContext = null);
 
     bool GoBack();
 
-    void ReplaceContent(Type? pageTypeToEmbed);
-
-    void ReplaceContent(UIElement pageInstanceToEmbed, object? dataContext = null);
-
     void SetPageProviderService(INavigationViewPageProvider navigationViewPageProvider);
-
-    void SetServiceProvider(IServiceProvider serviceProvider);
-
-    event TypedEventHandler<NavigationView, NavigatingCancelEventArgs>? Navigating;
-
-    event TypedEventHandler<NavigationView, NavigatedEventArgs>? Navigated;
 }
 
 public class NavigatingCancelEventArgs : EventArgs
@@ -118,9 +100,6 @@ public class NavigationViewItem : ButtonBase, INavigationViewItem
 
     public static readonly DependencyProperty TargetPageTypeProperty = DependencyProperty.Register(
         nameof(TargetPageType), typeof(Type), typeof(NavigationViewItem), new PropertyMetadata(null));
-
-    public static readonly DependencyProperty TargetPageTagProperty = DependencyProperty.Register(
-        nameof(TargetPageTag), typeof(string), typeof(NavigationViewItem), new PropertyMetadata(string.Empty));
 
     public static readonly DependencyProperty IconProperty = DependencyProperty.Register(
         nameof(Icon), typeof(IconElement), typeof(NavigationViewItem), new PropertyMetadata(null));
@@ -182,12 +161,6 @@ public class NavigationViewItem : ButtonBase, INavigationViewItem
         set => SetValue(TargetPageTypeProperty, value);
     }
 
-    public string TargetPageTag
-    {
-        get => (string)GetValue(TargetPageTagProperty);
-        set => SetValue(TargetPageTagProperty, value);
-    }
-
     public IconElement? Icon
     {
         get => (IconElement?)GetValue(IconProperty);
@@ -213,8 +186,6 @@ public class NavigationViewItem : ButtonBase, INavigationViewItem
     }
 
     public object? TargetDataContext { get; set; }
-
-    public INavigationViewItem? NavigationViewItemParent { get; set; }
 
     public NavigationCacheMode NavigationCacheMode { get; set; }
 
@@ -261,7 +232,7 @@ public class NavigationView : Control, INavigationView
     private readonly Stack<(object Page, object? DataContext)> _journal = new();
     private readonly Dictionary<Type, object> _cachedPages = new();
     private INavigationViewPageProvider? _pageProvider;
-    private IServiceProvider? _serviceProvider;
+    private object? _currentDataContext;
 
     static NavigationView()
     {
@@ -326,18 +297,16 @@ public class NavigationView : Control, INavigationView
     public void SetPageProviderService(INavigationViewPageProvider navigationViewPageProvider) =>
         _pageProvider = navigationViewPageProvider;
 
-    public void SetServiceProvider(IServiceProvider serviceProvider) => _serviceProvider = serviceProvider;
-
     public bool Navigate(Type pageType, object? dataContext = null)
     {
         var item = FindItem(MenuItems, i => i.TargetPageType == pageType) ?? FindItem(FooterMenuItems, i => i.TargetPageType == pageType);
         return NavigateTo(pageType, dataContext, item?.NavigationCacheMode ?? NavigationCacheMode.Disabled, item, true);
     }
 
-    public bool Navigate(string pageIdOrTargetTag, object? dataContext = null)
+    /// <summary>Navigates to the page of the menu item with this id; false when there is none.</summary>
+    public bool Navigate(string pageId, object? dataContext = null)
     {
-        bool Matches(INavigationViewItem i) =>
-            i.Id == pageIdOrTargetTag || (i is NavigationViewItem { TargetPageTag: var tag } && tag == pageIdOrTargetTag);
+        bool Matches(INavigationViewItem i) => i.Id == pageId;
 
         var item = FindItem(MenuItems, Matches) ?? FindItem(FooterMenuItems, Matches);
         if (item?.TargetPageType is null)
@@ -359,17 +328,13 @@ public class NavigationView : Control, INavigationView
         return false;
     }
 
-    public void ReplaceContent(Type? pageTypeToEmbed)
-    {
-        if (pageTypeToEmbed is not null && ResolvePage(pageTypeToEmbed, NavigationCacheMode.Disabled) is { } page)
-            SetValue(CurrentContentPropertyKey, page);
-    }
-
+    /// <summary>Shows the element as the current content, without navigation events or page hooks.</summary>
     public void ReplaceContent(UIElement pageInstanceToEmbed, object? dataContext = null)
     {
         if (dataContext is not null && pageInstanceToEmbed is FrameworkElement element)
             element.DataContext = dataContext;
         SetValue(CurrentContentPropertyKey, pageInstanceToEmbed);
+        _currentDataContext = dataContext;
     }
 
     internal void OnItemClicked(NavigationViewItem item)
@@ -389,9 +354,7 @@ public class NavigationView : Control, INavigationView
         if (cacheMode != NavigationCacheMode.Disabled && _cachedPages.TryGetValue(pageType, out var cached))
             return cached;
 
-        var page = _pageProvider?.GetPage(pageType)
-            ?? _serviceProvider?.GetService(pageType)
-            ?? Activator.CreateInstance(pageType);
+        var page = _pageProvider?.GetPage(pageType) ?? Activator.CreateInstance(pageType);
         if (page is not null && cacheMode != NavigationCacheMode.Disabled)
             _cachedPages[pageType] = page;
         return page;
@@ -413,7 +376,7 @@ public class NavigationView : Control, INavigationView
         if (previous is not null)
         {
             if (addToJournal && !ReferenceEquals(previous, page))
-                _journal.Push((previous, null));
+                _journal.Push((previous, _currentDataContext));
             RunHooks(previous, false, null);
         }
 
@@ -426,6 +389,7 @@ public class NavigationView : Control, INavigationView
         }
 
         SetValue(CurrentContentPropertyKey, page);
+        _currentDataContext = dataContext;
         RunHooks(page, true, dataContext);
         Navigated?.Invoke(this, new NavigatedEventArgs { Page = page });
         return true;

@@ -8,8 +8,6 @@ public enum ControlAppearance
     Primary,
     Secondary,
     Info,
-    Dark,
-    Light,
     Danger,
     Success,
     Caution,
@@ -41,22 +39,11 @@ public enum ContentDialogResult
 public enum WindowBackdropType
 {
     None,
-    Auto,
     Mica,
-    Acrylic,
-    Tabbed,
 }
 
 public enum NavigationCacheMode
 {
     Disabled,
     Enabled,
-    Required,
-}
-
-public enum MessageBoxResult
-{
-    None,
-    Primary,
-    Secondary,
 }

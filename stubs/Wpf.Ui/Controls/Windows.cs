@@ -57,9 +57,6 @@ public class TitleBar : Control
     public static readonly DependencyProperty ShowMaximizeProperty = DependencyProperty.Register(
         nameof(ShowMaximize), typeof(bool), typeof(TitleBar), new PropertyMetadata(true));
 
-    public static readonly DependencyProperty ShowCloseProperty = DependencyProperty.Register(
-        nameof(ShowClose), typeof(bool), typeof(TitleBar), new PropertyMetadata(true));
-
     public static readonly RoutedEvent HelpClickedEvent = EventManager.RegisterRoutedEvent(
         nameof(HelpClicked), RoutingStrategy.Bubble, typeof(TypedEventHandler<TitleBar, RoutedEventArgs>), typeof(TitleBar));
 
@@ -116,12 +113,6 @@ public class TitleBar : Control
     {
         get => (bool)GetValue(ShowMaximizeProperty);
         set => SetValue(ShowMaximizeProperty, value);
-    }
-
-    public bool ShowClose
-    {
-        get => (bool)GetValue(ShowCloseProperty);
-        set => SetValue(ShowCloseProperty, value);
     }
 
     private void ToggleMaximize()

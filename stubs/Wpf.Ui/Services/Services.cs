@@ -32,11 +32,7 @@ public interface INavigationService
 
     bool Navigate(Type pageType, object? dataContext);
 
-    bool Navigate(string pageIdOrTargetTag);
-
-    bool Navigate(string pageIdOrTargetTag, object? dataContext);
-
-    bool NavigateWithHierarchy(Type pageType);
+    bool Navigate(string pageId);
 
     bool NavigateWithHierarchy(Type pageType, object? dataContext);
 
@@ -74,11 +70,7 @@ public class NavigationService : INavigationService
 
     public bool Navigate(Type pageType, object? dataContext) => GetNavigationControl().Navigate(pageType, dataContext);
 
-    public bool Navigate(string pageIdOrTargetTag) => GetNavigationControl().Navigate(pageIdOrTargetTag);
-
-    public bool Navigate(string pageIdOrTargetTag, object? dataContext) => GetNavigationControl().Navigate(pageIdOrTargetTag, dataContext);
-
-    public bool NavigateWithHierarchy(Type pageType) => GetNavigationControl().NavigateWithHierarchy(pageType);
+    public bool Navigate(string pageId) => GetNavigationControl().Navigate(pageId);
 
     public bool NavigateWithHierarchy(Type pageType, object? dataContext) => GetNavigationControl().NavigateWithHierarchy(pageType, dataContext);
 
