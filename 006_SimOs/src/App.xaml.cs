@@ -39,7 +39,6 @@ using SimOs.Helpers;
 using SimOs.Models;
 using SimOs.Models.Enums;
 using SimOs.Models.Interfaces;
-using SimOs.Models.Settings;
 using SimOs.Resources.Strings;
 using SimOs.Services;
 using SimOs.Services.Account;

@@ -1,5 +1,4 @@
 using System.Threading;
-using SimOs.Contracts.Annotations;
 using SimOs.Models.Ffb;
 
 namespace SimOs.Core;

@@ -11,7 +11,6 @@ using SimOs.Core.Logging;
 using SimOs.Core.Native;
 using SimOs.Models;
 using SimOs.Models.EventArgs;
-using SimOs.Shared.Native;
 using SimOs.Shared.Devices;
 using Windows.Win32.UI.WindowsAndMessaging;
 

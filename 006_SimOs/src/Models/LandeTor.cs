@@ -10,8 +10,6 @@ namespace SimOs.Models {
     using SimOs.Core.Localization;
     using SimOs.Core.Logging;
     using SimOs.Models.Enums;
-    using SimOs.Models.Meta;
-    using SimOs.Models.Telemetry;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -479,22 +477,22 @@ namespace SimOs.Models {
             set => SetField(ref _distanceUnit, value);
         }
 
-        private MeasurementUnit _volumeUnit = MeasurementUnit.Gallons;
+        private MeasurementUnit _volumeUnit = MeasurementUnit.UsGallons;
 
         /// <summary>
         /// Gets or sets the preferred volume/capacity unit.
-        /// Default: <see cref="MeasurementUnit.Gallons"/>.
+        /// Default: <see cref="MeasurementUnit.UsGallons"/>.
         /// </summary>
         public MeasurementUnit VolumeUnit {
             get => _volumeUnit;
             set => SetField(ref _volumeUnit, value);
         }
 
-        private MeasurementUnit _speedUnit = MeasurementUnit.Mph;
+        private MeasurementUnit _speedUnit = MeasurementUnit.MilesPerHour;
 
         /// <summary>
         /// Gets or sets the preferred (primary) speed unit.
-        /// Default: <see cref="MeasurementUnit.Mph"/>.
+        /// Default: <see cref="MeasurementUnit.MilesPerHour"/>.
         /// </summary>
         public MeasurementUnit SpeedUnit {
             get => _speedUnit;

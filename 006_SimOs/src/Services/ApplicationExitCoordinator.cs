@@ -20,7 +20,7 @@ namespace SimOs.Services;
 /// registers an <see cref="IExitParticipant"/>; the coordinator alone turns "close" into apply, discard or
 /// cancel and stops the services only when the exit is not abandoned.
 /// </remarks>
-[ServiceRegistration(Lifetime = ServiceLifetime.Singleton)]
+[ServiceRegistration(Lifetime.Singleton)]
 public sealed class ApplicationExitCoordinator
 {
     /// <summary>

@@ -14,7 +14,7 @@ namespace SimOs.Services;
 /// Default <see cref="IConfirmationDialogService"/> backed by Fluent's
 /// <see cref="ContentDialogHost"/>, hosted by the main window.
 /// </summary>
-[ServiceRegistration(Lifetime = ServiceLifetime.Singleton, ServiceType = typeof(IConfirmationDialogService))]
+[ServiceRegistration(Lifetime.Singleton, ServiceType = typeof(IConfirmationDialogService))]
 public sealed class ConfirmationDialogService : IConfirmationDialogService
 {
     private readonly IContentDialogService _contentDialogService;

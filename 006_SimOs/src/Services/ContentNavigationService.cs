@@ -12,7 +12,7 @@ using Wpf.Ui;
 
 namespace SimOs.Services;
 
-[ServiceRegistration(Lifetime = ServiceLifetime.Singleton, ServiceType = typeof(IContentNavigationService))]
+[ServiceRegistration(Lifetime.Singleton, ServiceType = typeof(IContentNavigationService))]
 public sealed class ContentNavigationService(
     IDeviceManagerService deviceManagerService,
     INavigationService navigationService,

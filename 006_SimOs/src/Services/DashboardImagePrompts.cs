@@ -8,7 +8,7 @@ namespace SimOs.Services;
 /// Production <see cref="IDashboardImagePrompts"/>: the system open-file dialog, filtered to the
 /// image formats the dashboard accepts and owned by no window in particular.
 /// </summary>
-[ServiceRegistration(Lifetime = ServiceLifetime.Singleton, ServiceType = typeof(IDashboardImagePrompts))]
+[ServiceRegistration(Lifetime.Singleton, ServiceType = typeof(IDashboardImagePrompts))]
 public sealed class DashboardImagePrompts : IDashboardImagePrompts
 {
     /// <inheritdoc />

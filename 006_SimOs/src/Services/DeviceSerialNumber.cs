@@ -1,4 +1,3 @@
-using SimOs.Services.Protocols;
 using SimOs.Core.Devices.Core;
 using SimOs.Core;
 

@@ -1,4 +1,3 @@
-using SimOs.Core.Helpers;
 using SimOs.Core.Installer;
 
 namespace SimOs.Services;

@@ -1,6 +1,5 @@
 using System.Windows;
 using SimOs.Core.Display.IdleScreens;
-using SimOs.ViewModels.Idle;
 
 namespace SimOs.Services;
 

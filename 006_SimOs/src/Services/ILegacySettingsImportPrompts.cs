@@ -1,4 +1,3 @@
-using SimOs.Content.Led.Legacy;
 
 namespace SimOs.Services;
 

@@ -1,5 +1,3 @@
-using SimOs.Core.Data;
-using SimOs.Core.Devices.Crc;
 
 namespace SimOs.Services;
 

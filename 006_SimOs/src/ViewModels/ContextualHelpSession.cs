@@ -1,5 +1,4 @@
 using SimOs.Core.Content;
-using SimOs.Core.Support;
 
 namespace SimOs.ViewModels;
 

@@ -8,16 +8,12 @@ using CommunityToolkit.Mvvm.Input;
 using SimOs.Core.Dashboard.Models;
 using SimOs.Shared;
 using SimOs.Controls.Designer;
-using SimOs.Controls.Pod;
 using SimOs.Core.Dashboard;
 using SimOs.Core.Dashboard.Editor;
 using SimOs.Core.Dashboard.Rendering.Skia;
-using SimOs.Core.Dashboard.Themes;
 using SimOs.Core.Display;
 using SimOs.Resources.Strings;
 using SimOs.Services;
-using SimOs.Services.Designer;
-using SimOs.Services.Dialogs;
 
 namespace SimOs.ViewModels;
 

@@ -22,33 +22,21 @@ using SimOs.Core.Display;
 using SimOs.Core.Dashboard.Assets;
 using SimOs.Core.Dashboard.Data;
 using SimOs.Core.Dashboard.Editor;
-using SimOs.Core.Dashboard.Inputs;
 using SimOs.Core.Dashboard.Flags;
-using SimOs.Core.Dashboard.Focus;
 using SimOs.Core.Dashboard.Models;
 using SimOs.Core.Dashboard.Popups;
 using SimOs.Core.Dashboard.Overlays;
 using SimOs.Core.Dashboard.Rendering.Skia;
 using SimOs.Services;
-using SimOs.Services.Dashboard;
 using SimOs.Core.Dashboard.Services;
 using SimOs.Core.GameTelemetry;
-using SimOs.Dashboard.Rendering.Skia;
-using SimOs.Dashboard.Rendering.Telemetry;
-using SimOs.Dashboard.Rendering.Widgets;
-using SimOs.ViewModels.Dashboard.Selection;
 using DashboardFocusCapabilities = SimOs.Services.Dashboard.Editing.Focus.DashboardFocusCapabilities;
 using DashboardZoomInfo = SimOs.Services.Dashboard.Editing.Focus.DashboardZoomInfo;
 using IDashboardViewportController = SimOs.Services.Dashboard.Editing.Focus.IDashboardViewportController;
-using SimOs.Dashboard.Rendering.Rules;
 using SimOs.Controls.Designer;
 using SimOs.Controls.Designer.Actions;
-using SimOs.Controls.Designer.Selection;
 using SimOs.Controls.Designer.Services;
-using SimOs.Controls.Inspector;
 using SimOs.Models;
-using SimOs.Services.Telemetry;
-using SimOs.Services.Updates;
 
 
 

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using SimOs.Core.Display;
 using SimOs.Display.Contracts;
 using SimOs.Resources.Strings;
-using SimOs.Dashboard.Settings;
 
 namespace SimOs.ViewModels;
 

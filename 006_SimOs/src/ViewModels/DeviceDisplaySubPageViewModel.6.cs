@@ -14,11 +14,10 @@ using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.State;
 using SimOs.Core.Devices.Persistence;
 using SimOs.Core.Display;
-using SimOs.Core.Display.UsbTreeWalker;
+using static SimOs.Core.Display.UsbTreeWalker;
 using SimOs.Core.GameTelemetry.Presenters;
 using SimOs.Core.Logging;
 using SimOs.Services;
-using SimOs.ViewModels.UI;
 
 namespace SimOs.ViewModels
 {

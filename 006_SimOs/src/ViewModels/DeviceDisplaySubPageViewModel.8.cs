@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using SimOs.Core.Display;
 using SimOs.Core.Display.Profiles;
-using SimOs.ViewModels.Infrastructure;
 using SimOs.Core.Dashboard.Models;
 using SimOs.Core.Logging;
 using SimOs.Core.GameTelemetry.Presenters;

@@ -21,13 +21,13 @@ using SimOs.Shared.Devices;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
 using Button = Wpf.Ui.Controls.Button;
-using MessageBoxResult = Wpf.Ui.Controls.MessageBoxResult;
 using System.Timers;
 using Timer = System.Timers.Timer;
 using System.Threading.Channels;
 using System.ComponentModel.DataAnnotations;
 
 namespace SimOs.ViewModels;
+using MessageBoxResult = Wpf.Ui.Controls.MessageBoxResult;
 
 public partial class DeviceGeneralSubPageViewModel : ViewModelBase
 {

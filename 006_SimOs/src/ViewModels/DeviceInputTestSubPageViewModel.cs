@@ -30,7 +30,7 @@ namespace SimOs.ViewModels;
 /// <summary>
 /// View model for the subpage where the user can select a SimOS device and test its inputs (wheel steering, pedals).
 /// </summary>
-[ServiceRegistration(Singleton: false)]
+[ServiceRegistration(Lifetime.Transient)]
 public partial class DeviceInputTestSubPageViewModel : ViewModelBase
 {
 	private readonly IDeviceManagerService _deviceManagerService;

@@ -13,33 +13,20 @@ using LibUsbDotNet.Info;
 using LibUsbDotNet.Main;
 using Sentry;
 using SimOs.Core;
-using SimOs.Core.ControlPage.Led;
 using SimOs.Core.Devices.Adapters;
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.Persistence;
-using SimOs.Core.Devices.Store;
 using SimOs.Core.GameTelemetry;
 using SimOs.Core.Led;
-using SimOs.Core.Led.Forward;
-using SimOs.Core.Led.Forward.MachineLink;
-using SimOs.Core.Led.Preview;
 using SimOs.Core.Led.Profiles;
-using SimOs.Core.Led.Strip;
 using SimOs.Core.Logging;
 using SimOs.Models.Data.Commands.Led;
-using SimOs.Models.Data.Commands.PageControl;
-using SimOs.Models.Led.Data;
 using SimOs.Resources.Strings;
 using SimOs.Services;
 using SimOs.Services.Sharing;
 using SimOs.ViewModels.Led;
-using SimOs.ViewModels.Led.Sidebar;
-using SimOs.Models.Led.Sidebar;
-using SimOs.Views.Led;
-using SimOs.Views.Led.Dialogs;
 using Wpf.Ui.Controls;
 using Microsoft.Win32;
-using SimOs.Core.Data;
 
 namespace SimOs.ViewModels
 {

@@ -10,31 +10,21 @@ using Microsoft.Win32;
 using SimOs.Core;
 using SimOs.Core.Devices.Adapters;
 using SimOs.Core.Devices.Persistence;
-using SimOs.Core.Devices.UltraLink;
 using SimOs.Core.Led;
-using SimOs.Core.Led.Behavior;
-using SimOs.Core.Led.Capabilities;
-using SimOs.Core.Led.Diagnostics;
 using SimOs.Core.Led.Effects;
 using SimOs.Core.Led.Encoders;
 using SimOs.Core.Led.Engine;
-using SimOs.Core.Led.Mapping;
-using SimOs.Core.Led.Native;
 using SimOs.Core.Led.Palettes;
 using SimOs.Core.Led.Profiles;
-using SimOs.Core.Led.Rendering;
 using SimOs.Core.Led.Rules;
-using SimOs.Core.Led.Storage;
-using SimOs.Core.Modularity;
 using SimOs.Services;
 using SimOs.Services.Led;
-using SimOs.Services.Navigation;
 using SimOs.ViewModels.Led;
 using SimOs.Services.Sharing;
 
 namespace SimOs.ViewModels;
 
-[ServiceRegistration(Lifetime.Transient, registerSelf: false)]
+[ServiceRegistration(Lifetime.Transient)]
 public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImportTarget
 {
     /// <summary>

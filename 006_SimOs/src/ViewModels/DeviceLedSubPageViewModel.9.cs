@@ -20,7 +20,6 @@ using SimOs.Models.Data.Commands.Led;
 using SimOs.Models.Enums;
 using SimOs.Services.Sharing;
 using SimOs.ViewModels.Led;
-using SimOs.Core.Utilities;
 using SimOs.Core.Logging;
 using Wpf.Ui.Controls;
 using ControlAppearance = Wpf.Ui.Controls.ControlAppearance;

@@ -1,17 +1,11 @@
 using SimOs.Core.Devices.Adapters;
-using SimOs.Core.Devices.Base;
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.Protocol;
 using SimOs.Core.Led.Encoders;
-using SimOs.Core.Tuning;
 using SimOs.Models;
-using SimOs.Models.Commands;
 using SimOs.Models.Data;
 using SimOs.Models.Data.Commands.Led;
 using SimOs.Shared.Devices;
-using SimOs.Shared.Led;
-using SimOs.Shared.Led.Sdk;
-using SimOs.Shared.Tuning;
 using SimOs.ViewModels.Led;
 using SimOs.Views.Pages.Device;
 using CommunityToolkit.Mvvm.Input;

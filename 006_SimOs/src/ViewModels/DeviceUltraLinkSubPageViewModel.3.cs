@@ -1,20 +1,13 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using SimOs.Core.Configuration;
 using SimOs.Core.Devices.Adapters;
 using SimOs.Core.Devices.Capabilities;
-using SimOs.Core.Devices.SimPad;
-using SimOs.Core.Session;
 using SimOs.Core.Services;
 using SimOs.Core.Settings;
 using SimOs.Core.Telemetry;
-using SimOs.Core.Windowing;
 using SimOs.Models.Data;
 using SimOs.Core.Devices;
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.State;
-using SimOs.Core.Devices.Status;
-using SimOs.Models.Double;
-using SimOs.Models.Feedback;
 using SimOs.Shared.Devices;
 
 namespace SimOs.ViewModels;

@@ -9,25 +9,19 @@ using Wpf.Ui.Abstractions.Controls;
 using Wpf.Ui.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using SimOs.BrabeTec;
-using SimOs.Core.Commands;
 using SimOs.Core.Devices;
 using SimOs.Core.Devices.Adapters;
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.Persistence;
-using SimOs.Core.Devices.Services;
 using SimOs.Core.Logging;
 using SimOs.Shared.Devices;
 using SimOs.Core.Services;
-using SimOs.Os;
 using SimOs.Resources.Strings;
-using SimOs.ViewModels.Pages;
-using SimOs.ViewModels.Windows;
 using SimOs.Views.Controls;
 using SimOs.Views.Pages.Device;
 using SimOs.Models;
 using SimOs.Models.Data;
 using DeviceSettings = SimOs.Core.Devices.Persistence.DeviceSettings;
-using Logger = SimOs.Core.Logging.Logger;
 using Strings = SimOs.Resources.Strings;
 
 namespace SimOs.ViewModels

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SimOs.Shared.Devices;
-using SimOs.UI.Wpf;
 
 namespace SimOs.ViewModels;
 

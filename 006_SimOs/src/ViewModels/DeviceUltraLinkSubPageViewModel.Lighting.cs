@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using SimOs.Core.Devices.Adapters;
-using SimOs.Core.Devices.Adapters.Policies;
 using SimOs.Core.Led.Encoders;
 using SimOs.Core.Led.Engine;
 using SimOs.Core.Led;

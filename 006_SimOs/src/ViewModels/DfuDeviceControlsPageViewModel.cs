@@ -1,7 +1,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SimOs.Core.Devices.Adapters;
-using SimOs.Models.Devices;
 using SimOs.Models.Interfaces;
 using SimOs.Services;
 using Wpf.Ui;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SimOs.Core.Led.Gradient;
-using Color = System.Windows.Media.Color;
+using GradientStop = SimOs.Core.Led.Gradient.GradientStop;
 
 namespace SimOs.ViewModels;
 

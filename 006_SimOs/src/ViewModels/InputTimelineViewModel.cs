@@ -1,3 +1,6 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+
 namespace SimOs.ViewModels;
 
 public sealed partial class InputTimelineViewModel : ObservableObject

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using SimOs.Controls.Designer;
 using SimOs.Core.Led;
 

@@ -20,7 +20,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using Wpf.Ui.Appearance;
-using Color = System.Windows.Media.Color;
 using ApplicationTheme = Wpf.Ui.Appearance.ApplicationTheme;
 
 // ReSharper disable once HollowTypeName

@@ -9,10 +9,8 @@ using CommunityToolkit.Mvvm.Input;
 
 using Microsoft.Win32;
 
-using SimOs.Shared.Services;
 
 using SimOs.Core.GameTelemetry;
-using SimOs.Core.GameTelemetry.Adapters;
 using SimOs.Core.GameTelemetry.Playback;
 using SimOs.Models;
 using SimOs.Resources.Strings;

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Windows.Media;
 using SimOs.Controls;
 using SimOs.Controls.Designer;
-using SimOs.Controls.UltraLinkModeRowControl;
 using SimOs.Core.Dashboard.Data;
 using SimOs.Resources.Strings;
 

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Microsoft.Xaml.Behaviors;
-using SimOs.Controls.Adapters;
 
 namespace SimOs.Controls.Behaviors;
 

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SimOs.Core.Dashboard.Data;
 using SimOs.Core.Dashboard.Editor;
-using SimOs.Shared.Validation;
 using Wpf.Ui.Controls;
 
 namespace SimOs.Controls.Designer;

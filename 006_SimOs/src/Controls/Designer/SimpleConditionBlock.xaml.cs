@@ -1,8 +1,6 @@
 using SimOs.Core.Conditions;
 using SimOs.Core.Dashboard.Data;
 using SimOs.Core.Dashboard.Editor;
-using SimOs.Core.Dashboard.Tiles;
-using SimOs.Dashboard.Rendering;
 using SimOs.Models;
 using System;
 using System.Linq;

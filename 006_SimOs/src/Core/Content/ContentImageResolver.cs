@@ -1,5 +1,3 @@
-using SimOs.Core.Abstractions;
-using SimOs.Core.Attributes;
 using System;
 using System.IO;
 using System.Windows.Media;

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using SimOs.Core.Logging;
 using SimOs.Display.Contracts;
-using SimOs.IpcProtocol;
 
 namespace SimOs.Core.Display;
 
@@ -24,7 +23,7 @@ namespace SimOs.Core.Display;
 /// Touch events from the firmware are forwarded to the caller.
 /// </para>
 /// </remarks>
-[SimOs.Core.ServiceRegistration(SimOs.Core.Lifetime.Transient)]
+[SimOs.ServiceRegistration(SimOs.Lifetime.Transient)]
 public sealed class DisplayTestService : IAsyncDisposable
 {
     private readonly IDisplayServiceFactory _displayServiceFactory;

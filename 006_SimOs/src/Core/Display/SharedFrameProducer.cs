@@ -1,4 +1,3 @@
-using SimOs.Core.Constants;
 using SimOs.Display.Contracts;
 using System;
 using System.Collections.Generic;

@@ -14,7 +14,7 @@ namespace SimOs.Core.GameTelemetry;
 /// The game creates the mappings lazily, so the read loop keeps retrying
 /// until a reader connects.
 /// </summary>
-[ServiceRegistration(ServiceType = typeof(IGameTelemetryApi), Key = "acevo", Lifetime = Lifetime.Singleton)]
+[ServiceRegistration(Lifetime.Singleton, ServiceType = typeof(IGameTelemetryApi), Key = "acevo")]
 public class AcEvoTelemetryApi : TelemetryApiBase
 {
     /// <summary>

@@ -14,7 +14,7 @@ namespace SimOs.Core.GameTelemetry;
 /// Kelvin rather than Celsius, and the static page can arrive blank on the
 /// first frames and is re-published later in the session.
 /// </summary>
-[ServiceRegistration(ServiceType = typeof(IGameTelemetryApi), Key = "acrally", Lifetime = Lifetime.Singleton)]
+[ServiceRegistration(Lifetime.Singleton, ServiceType = typeof(IGameTelemetryApi), Key = "acrally")]
 public class AcRallyTelemetryApi : AccTelemetryApiBase
 {
     /// <summary>

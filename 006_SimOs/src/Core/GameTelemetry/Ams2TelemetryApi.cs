@@ -17,7 +17,7 @@ namespace SimOs.Core.GameTelemetry;
 /// connects lazily and reports the distinct "map absent" and "unsupported
 /// version" states the settings status line shows.
 /// </summary>
-[ServiceRegistration(ServiceType = typeof(IGameTelemetryApi), Key = "ams2", Lifetime = Lifetime.Singleton)]
+[ServiceRegistration(Lifetime.Singleton, ServiceType = typeof(IGameTelemetryApi), Key = "ams2")]
 public class Ams2TelemetryApi : TelemetryApiBase, ITelemetryApiConnectionReporter
 {
     /// <summary>

@@ -1,7 +1,5 @@
 using System.IO.Compression;
 using System.Net.Http;
-using SimOs.Shared.Logging;
-using SimOs.Tools.Restartables;
 
 namespace SimOs.Core.Installer;
 

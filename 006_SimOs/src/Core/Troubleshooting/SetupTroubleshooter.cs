@@ -7,7 +7,6 @@ using SimOs.Core.Devices.Persistence;
 using SimOs.Core.Display;
 using SimOs.Core.GameTelemetry;
 using SimOs.Core.Installer;
-using SimOs.Core.Troubleshooting.Checks;
 using SimOs.Resources.Strings;
 using SimOs.Services;
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
-using SimOs.Core.Account;
 
 namespace SimOs.Services.Backup;
 

@@ -1,8 +1,6 @@
 using System.Collections.ObjectModel;
 
 using SimOs.Core.Logging;
-using SimOs.Shared.Settings;
-using SimOs.Shared.Backup;
 
 namespace SimOs.Services.Backup;
 

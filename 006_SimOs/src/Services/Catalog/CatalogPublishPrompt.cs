@@ -1,4 +1,3 @@
-using SimOs.Content.LED;
 using SimOs.Core.Led.Thumbnails;
 using SimOs.Core.Logging;
 using SimOs.Resources.Strings;

@@ -1,4 +1,3 @@
-using SimOs.Core.Content.Led;
 using SimOs.Services.Library;
 using SimOs.ViewModels.Library;
 

@@ -1,4 +1,3 @@
-using SimOs.Core.Content.Dashboard.Sharing;
 using SimOs.Core.Dashboard.Models;
 
 namespace SimOs.Services.Sharing;

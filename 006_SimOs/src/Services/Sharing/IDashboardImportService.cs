@@ -1,10 +1,6 @@
 using SimOs.Content;
 using SimOs.Content.Dashboard.Sharing;
-using SimOs.Content.Rattle;
 using SimOs.Core.Content;
-using SimOs.Core.Dashboard.Events;
-using SimOs.Core.Dashboard.Formats;
-using SimOs.Core.Dashboard.Layout;
 using SimOs.Core.Dashboard.Models;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;

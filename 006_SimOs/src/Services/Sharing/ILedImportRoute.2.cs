@@ -1,5 +1,4 @@
 using SimOs.Core.Settings;
-using SimOs.Core.Content.Led;
 using System.IO.Pipes;
 using System.Text.Json;
 

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using SimOs.Shared.ViewModels;
-using SimOs.Shared.ViewModels.Attributes;
 using SimOs.Core.Led;
 using SimOs.Core.Led.Gradient;
 using SimOs.Core.Led.Profiles;

@@ -7,7 +7,6 @@ using SimOs.Core.Led.Gradient;
 using SimOs.Core.Led.Presets;
 using SimOs.Models.Data.Commands.Led;
 using SimOs.Resources.Strings;
-using SimOs.ViewModels.Led.Editor;
 
 namespace SimOs.ViewModels.Led;
 

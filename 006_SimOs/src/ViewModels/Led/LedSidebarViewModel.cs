@@ -13,7 +13,6 @@ using SimOs.Core.Led.Profiles;
 using SimOs.Core.Led.Profiles.Authoring;
 using SimOs.Core.Led.Profiles.Defaults;
 using SimOs.Core.Led.Profiles.Migration;
-using SimOs.Models.Attributes;
 using SimOs.Models.Data.Commands.Led;
 using SimOs.Resources.Strings;
 

@@ -3,10 +3,10 @@ using SimOs.Core.Devices.Persistence;
 using SimOs.Core.Led.Effects;
 using SimOs.Resources.Strings;
 using SimOs.ViewModels.Led.Effects;
-using Color = SimOs.Models.Data.Commands.Led.RgbColor;
 
 namespace SimOs.ViewModels.Led
 {
+    using Color = SimOs.Models.Data.Commands.Led.RgbColor;
     public sealed record UltraLinkAppearanceChoice(UltraLinkAppearanceKind Kind, string Label);
 
     public sealed partial class UltraLinkSegmentEditorViewModel : ObservableObject, IDisposable

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using SimOs.Contracts;
 using SimOs.Controls;
 using SimOs.Controls.Designer;
 using SimOs.Controls.Designer.Actions;

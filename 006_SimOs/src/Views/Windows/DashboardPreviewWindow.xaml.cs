@@ -3,7 +3,6 @@ using SimOs.Services;
 using SimOs.ViewModels;
 using Wpf.Ui.Abstractions.Controls;
 using Wpf.Ui.Controls;
-using Color = System.Windows.Media.Color;
 using Image = System.Windows.Controls.Image;
 
 namespace SimOs.Views.Windows;

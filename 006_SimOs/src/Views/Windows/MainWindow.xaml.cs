@@ -32,7 +32,6 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using Size = System.Windows.Size;
 using Grid = System.Windows.Controls.Grid;
 using Page = Wpf.Ui.Controls.Page;
-using Orientation = System.Windows.Controls.Orientation;
 using ProgressBar = System.Windows.Controls.ProgressBar;
 using SimOs.ViewModels;
 using SimOs.Controls;

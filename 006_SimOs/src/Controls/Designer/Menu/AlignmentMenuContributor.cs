@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
-using SimOs.Controls.Designer.DesignerCommands;
 
 namespace SimOs.Controls.Designer.Menu;
 

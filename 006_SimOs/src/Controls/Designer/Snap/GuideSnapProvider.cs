@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Windows.Controls;
-using SimOs.Controls.Designer.Core;
-using SimOs.Controls.Designer.Core.Models;
 using SimOs.Core.Dashboard.Models;
 
 namespace SimOs.Controls.Designer.Snap;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SimOs.Controls.Designer.Core;
 
 namespace SimOs.Controls.Designer.Snap;
 

@@ -12,7 +12,7 @@ namespace SimOs.Core.Dashboard.Editor;
 /// Holds no per-instance state besides the optional in-memory store, so one shared instance serves
 /// every editor.
 /// </summary>
-[ServiceRegistration(Lifetime = ServiceLifetime.Singleton)]
+[ServiceRegistration(Lifetime.Singleton)]
 public sealed class DashboardClipboardService
 {
     private static readonly JsonSerializerOptions JsonOptions = new()

@@ -8,7 +8,6 @@ using SimOs.Core.Dashboard.Components;
 using SimOs.Resources.Strings;
 using SimOs.Core.Dashboard.Models;
 using SimOs.Core.Led.Gradient;
-using Color = System.Windows.Media.Color;
 
 namespace SimOs.Core.Dashboard.Editor;
 

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using SimOs.Shared.UnifiedTracking;
 using SimOs.Core.Dashboard.Models;
 
 namespace SimOs.Core.Dashboard.Editor;

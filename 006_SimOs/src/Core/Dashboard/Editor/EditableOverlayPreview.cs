@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using ValidationResult = System.ComponentModel.DataAnnotations.ValidationResult;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SimOs.Resources.Strings;
 using SimOs.Models.Enums;

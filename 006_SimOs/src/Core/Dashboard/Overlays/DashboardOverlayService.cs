@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using SimOs.Core.Dashboard.Models;
 using SimOs.Models.Enums;
-using SimOs.Shared.Telemetry;
 
 namespace SimOs.Core.Dashboard.Overlays;
 

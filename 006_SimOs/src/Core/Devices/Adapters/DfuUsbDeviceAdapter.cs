@@ -6,7 +6,6 @@ using DeviceProgramming.Memory;
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.DeviceApis;
 using SimOs.Core.Devices.State;
-using SimOs.Core.Extensions;
 using SimOs.Core.Logging;
 using SimOs.Models;
 using SimOs.Services;

@@ -1,7 +1,6 @@
 namespace SimOs.Core.Devices.Adapters;
 
 using SimOs.Core.Devices.Core;
-using SimOs.Core.Firmware;
 using SimOs.Core.Led;
 using SimOs.Core.Logging;
 using SimOs.Models;

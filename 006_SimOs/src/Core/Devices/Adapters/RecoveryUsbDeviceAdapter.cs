@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using SimOs.Contracts.UsbDevice;
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.LegacySettings;
 using SimOs.Core.Devices.Protocol;
@@ -11,7 +10,6 @@ using SimOs.Core.Led;
 using SimOs.Core.Logging;
 using SimOs.Models.Data.Commands;
 using SimOs.Models.Enums;
-using SimOs.Models.Extensions;
 using SimOs.Models.Interfaces;
 using SimOs.Shared.Devices;
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 
 using SimOs.Core.Devices.Capabilities;
 using SimOs.Core.Devices.Core;
-using SimOs.Core.Firmware;
 using SimOs.Core.Led;
 using SimOs.Core.Logging;
 using SimOs.Models.Data;

@@ -14,26 +14,16 @@ using LibUsbDotNet.DeviceNotify.Info;
 using Microsoft.Extensions.Logging;
 using SimOs.Core;
 using SimOs.Core.Devices.Analog;
-using SimOs.Core.Devices.Analog.Axis;
-using SimOs.Core.Devices.Analog.Processing;
 using SimOs.Core.Devices.Capabilities;
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.LegacySettings;
-using SimOs.Core.Devices.UltralinkCharacterization;
-using SimOs.Core.Devices.Protocol.Transport;
 using SimOs.Core.Devices.Protocol.VNext;
 using SimOs.Core.Telemetry;
 using SimOs.Models;
 using SimOs.Models.Enums;
 using SimOs.ViewModels;
-using SimOs.ViewModels.SettingsViewModels.Base;
-using SimOs.Models.AlertModels;
-using SimOs.Models.ViewModels.AlertViewModels;
-using SimOs.Shared.Logging;
-using SimOs.Telemetry;
 using SimOs.Shared.Devices;
 using SimOs.Values;
-using SimOs.ViewModels.SettingsViewModels;
 
 namespace SimOs.Core.Devices.Adapters;
 

@@ -2,16 +2,12 @@ using System.Runtime.InteropServices;
 
 using Microsoft.Extensions.Logging;
 
-using SimOs.Core.Devices.Actions;
 using SimOs.Core.Devices.Analog;
 using SimOs.Core.Devices.Capabilities;
-using SimOs.Core.Devices.Commands;
 using SimOs.Core.Devices.Core;
-using SimOs.Core.Devices.CustomFirmware;
 using SimOs.Core.Devices.LegacySettings;
 using SimOs.Core.Devices.Protocol;
 using SimOs.Core.Devices.State;
-using SimOs.Core.Devices.Validation;
 using SimOs.Models;
 using SimOs.Models.Data;
 using SimOs.Models.Data.Commands;

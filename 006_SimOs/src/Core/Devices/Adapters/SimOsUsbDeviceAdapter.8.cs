@@ -3,26 +3,15 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Threading;
 using SimOs.Core.Devices.Analog;
-using SimOs.Core.Devices.Authority;
 using SimOs.Core.Devices.Capabilities;
-using SimOs.Core.Devices.Communication;
 using SimOs.Core.Devices.Core;
-using SimOs.Core.Devices.Ixtador;
 using SimOs.Core.Devices.Protocol;
-using SimOs.Core.Devices.Runtime;
 using SimOs.Core.Settings;
-using SimOs.Core.Models.Certification;
-using SimOs.Core.Runtime.OperationalAuthority;
 using SimOs.Core.Services;
 using SimOs.Core.Devices.LegacySettings;
-using SimOs.Core.Devices.Travel;
-using SimOs.Core.Models.Hardware;
-using SimOs.Core.Settings.Persistence;
 using SimOs.Models.Data;
 using SimOs.Models.Enums;
 using SimOs.Shared.Devices;
-using SimOs.Shared.Models.Certification;
-using SimOs.Shared.Models.FacilityLicense;
 
 namespace SimOs.Core.Devices.Adapters;
 

@@ -1,7 +1,4 @@
-using SimOs.Core.Devices.Commands;
-using SimOs.Core.Devices.Models;
 using SimOs.Core.Devices.Persistence;
-using SimOs.Core.Interfaces;
 using SimOs.Core.Led.Profiles;
 using SimOs.Models;
 using SimOs.Models.Enums;

@@ -22,7 +22,6 @@ using SimOs.Models;
 using SimOs.Models.Data.Commands.Led;
 using SimOs.Models.Enums;
 using SimOs.Models.Interfaces;
-using SimOs.Models.Records;
 using SimOs.Resources.Strings;
 using SimOs.ViewModels;
 using System;

@@ -5,7 +5,7 @@ namespace SimOs.Core.Devices.DeviceApis;
 /// <see cref="BeginAttempt"/> starts a new numbered attempt. Errors reported while no attempt
 /// is active are ignored.
 /// </summary>
-[ServiceRegistration(ServiceType = typeof(IDfuConnectAttemptTracker), Lifetime = Lifetime.Singleton)]
+[ServiceRegistration(Lifetime.Singleton, ServiceType = typeof(IDfuConnectAttemptTracker))]
 public sealed class DfuConnectAttemptTracker : IDfuConnectAttemptTracker
 {
     private readonly Lock _gate = new();

@@ -13,7 +13,7 @@ using static System.Text.Json.JsonSerializer;
 using static System.Text.Json.Nodes.JsonNode;
 using static SimOs.Core.Devices.State.UsbTreePathMatcher;
 using static SimOs.Services.SimOsDeviceInteractionService;
-using static SimOs.UserDocuments;
+using static SimOs.Core.UserDocuments;
 
 namespace SimOs.Core.Devices.Persistence;
 

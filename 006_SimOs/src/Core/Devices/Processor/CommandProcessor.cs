@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using SimOs.Core.Devices.Core;
-using SimOs.Models.Constants;
 
 namespace SimOs.Core.Devices.Processor;
 

@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Numerics;
 using MessagePack;
 using MessagePack.Formatters;
-using SimOs.Core.Devices.Models;
 using SimOs.Core.Devices.Protocol.VNext;
 
 namespace SimOs.Core.Devices.Protocol;

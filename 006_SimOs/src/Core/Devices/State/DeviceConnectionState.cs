@@ -12,6 +12,9 @@ public enum DeviceConnectionState
     Transitioning,
     Reconnecting,
     ConnectedRecoveryMode,
+    /// <summary>Not seen yet in this run, unlike Disconnected, which follows a connection.</summary>
+    NotConnected,
+    ConnectedFirmwareDfuMode,
 }
 
 public enum DeviceSectionDataState

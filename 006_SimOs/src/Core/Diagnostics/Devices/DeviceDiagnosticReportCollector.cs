@@ -1,7 +1,6 @@
 using SimOs.Core.Devices.Adapters;
 using SimOs.Services;
 using SimOs.ViewModels;
-using SimOs.Settings.Services;
 
 namespace SimOs.Core.Diagnostics.Devices;
 

@@ -3,16 +3,12 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SimOs.Core.Devices.Adapters;
-using SimOs.Core.Devices.Input;
-using SimOs.Core.Devices.Input.Voting;
 using SimOs.Core.Devices.Persistence;
 using SimOs.Core.Devices.Protocol;
 using SimOs.Core.Devices.Protocol.VNext;
 using SimOs.Core.Devices.State;
 using SimOs.Core.Expo;
-using SimOs.Firmware;
 using SimOs.Models.Enums;
-using SimOs.Shared.Clutch;
 
 namespace SimOs.Core.Diagnostics.Devices;
 

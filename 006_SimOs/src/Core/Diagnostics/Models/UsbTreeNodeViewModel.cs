@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SimOs.Core.Diagnostics.UsbIds;
 using SimOs.Core.Display;
-using SimOs.Core.Display.UsbTreeWalker;
+using static SimOs.Core.Display.UsbTreeWalker;
 
 namespace SimOs.Core.Diagnostics.Models;
 

@@ -1,6 +1,5 @@
 using SimOs.Core.GameTelemetry.Consumables;
 using SimOs.Core.GameTelemetry.Fuel.Knowledge;
-using SimOs.Core.GameTelemetry.Fuel.SessionCalculations;
 using SimOs.Core.Led.Profiles;
 using SimOs.Models;
 

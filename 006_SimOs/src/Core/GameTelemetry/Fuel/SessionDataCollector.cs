@@ -1,4 +1,3 @@
-using SimOs.Core.GameTelemetry.Weather;
 
 namespace SimOs.Core.GameTelemetry.Fuel;
 

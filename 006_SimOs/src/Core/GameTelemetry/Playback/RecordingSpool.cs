@@ -1,5 +1,4 @@
 using MessagePack;
-using SimOs.Core.GameTelemetry.Segmentation;
 using SimOs.Models;
 using System;
 using System.Collections.Generic;

@@ -7,17 +7,13 @@ using SimOs.Core.Devices;
 using SimOs.Core.Devices.Adapters;
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.State;
-using SimOs.Core.Led.Models;
 using SimOs.Core.Logging;
 using SimOs.Models;
 using SimOs.Models.Enums;
 using SimOs.Models.Exceptions;
 using SimOs.Resources.Strings;
 using SimOs.ViewModels;
-using SimOs.Dashboard.Rendering.Led.Images;
-using SimOs.Dashboard.Rendering.Led.Text;
 using SimOs.Services;
-using SimOs.Services.LedDashboard;
 using Wpf.Ui;
 
 #endregion

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using SimOs.Core.Common;
 using SimOs.Models;
-using SimOs.Shared.Logging;
-using SimOs.Tools.Restartables;
 
 namespace SimOs.Core.Installer.Services;
 

@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using SimOs.Core.Installer;
-using SimOs.Core.LoveCarData;
 
 namespace SimOs.Core.Installer.Services;
 

@@ -6,7 +6,6 @@ using SimOs.Core.Led.Profiles;
 using SimOs.Core.Logging;
 using SimOs.Models;
 using SimOs.Services;
-using SimOs.Services.LedDashboard;
 
 namespace SimOs.Core.Installer.Services;
 

@@ -1,7 +1,5 @@
 using System.IO.Compression;
-using SimOs.Shared.Logging;
 using SimOs.Core.Common;
-using SimOs.Core.Devices.Core.Services.Models.Dashboard;
 using SimOs.Models.Enums;
 using SimOs.Models.Resources;
 

@@ -1,16 +1,10 @@
 using SimOs.Core.Common;
-using SimOs.Core.Devices.VoCore.Resources.Endpoints;
 using SimOs.Core.Led.Effects;
-using SimOs.Core.Led.Endpoints;
 using SimOs.Core.Led.Profiles;
 using SimOs.Core.Led.Templates;
 using SimOs.Models;
 using SimOs.Models.Resources;
-using SimOs.Core.Led.Profiles.Normalization;
 using SimOs.Models.Enums;
-using SimOs.Models.Service;
-using SimOs.Shared.Logging;
-using SimOs.Tools.Restartables;
 
 namespace SimOs.Core.Installer.Services;
 

@@ -3,12 +3,10 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Text.Json;
 using Microsoft.Win32;
-using SimOs.Core.Installer.Contracts;
 using SimOs.Core.Logging;
 using SimOs.Core.Network.Rest;
 using SimOs.Models;
 using SimOs.Services;
-using SimOs.UpdateChecker.Models;
 
 namespace SimOs.Core.Installer.Services;
 

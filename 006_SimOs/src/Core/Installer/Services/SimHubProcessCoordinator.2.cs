@@ -1,21 +1,14 @@
 using System.Text.Json;
 using SimOs.BrabeTec;
 using SimOs.Core.Common;
-using SimOs.Core.Devices.Core.Services.Models.Dashboard;
-using SimOs.Core.Devices.VoCore.Resources.Endpoints;
-using SimOs.Devices.Constants;
 using SimOs.Core.Installer;
 using SimOs.Core.Installer.Services;
 using SimOs.Models.Enums;
-using SimOs.Core.Led.Metadata;
 using SimOs.Models;
 using SimOs.Core.Led;
 using SimOs.Models.Resources;
 using SimOs.Core.Led.Profiles;
 using SimOs.Core.Led.Templates;
-using SimOs.Core.Led.Profiles.Normalization;
-using SimOs.Shared.Logging;
-using SimOs.Tools.Restartables;
 
 namespace SimOs.Core.Installer.Services;
 

@@ -5,7 +5,6 @@ using SimOs.Core.Installer.Models;
 using SimOs.Core.Logging;
 using SimOs.Models;
 using SimOs.Models.Enums;
-using SimOs.Models.Installer;
 using SimOs.Services;
 using SimOs.Services.Helper;
 

@@ -1,6 +1,5 @@
 using System;
 using SimOs.Core.Led.Effects;
-using SimOs.Core.Led.Engine.Alerts;
 using SimOs.Core.Led.Profiles;
 
 namespace SimOs.Core.Led.Engine;

@@ -1,7 +1,5 @@
 using SimOs.Core.Common;
 using SimOs.Core.Devices.Core;
-using SimOs.Core.Led.Devices;
-using SimOs.Core.Led.Diagnostics;
 using SimOs.Core.Led.Profiles;
 using SimOs.Models.Data.Commands.Led;
 

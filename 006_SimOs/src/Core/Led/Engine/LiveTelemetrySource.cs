@@ -1,6 +1,5 @@
 using SimOs.Core.Dashboard.Data;
 using SimOs.Core.GameTelemetry;
-using SimOs.Core.Led.Dashboard;
 using SimOs.Core.Led.Engine;
 using SimOs.Core.Led.Effects;
 using SimOs.Models;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using SimOs.Core.Led.Palettes.Persistence;
 
 namespace SimOs.Core.Led.Palettes;
 

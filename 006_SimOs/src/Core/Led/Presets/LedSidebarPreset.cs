@@ -1,5 +1,6 @@
 using System.Text.Json.Serialization;
 using SimOs.Core.Led.Gradient;
+using GradientStop = SimOs.Core.Led.Gradient.GradientStop;
 using SimOs.Models.Data.Commands.Led;
 
 namespace SimOs.Core.Led.Presets;

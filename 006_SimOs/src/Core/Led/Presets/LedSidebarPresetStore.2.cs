@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using SimOs.Core.Common;
-using SimOs.Core.Led.Common;
 using SimOs.Core.Led.Effects;
 using SimOs.Core.Led.Palettes;
 using SimOs.Models.Data;
-using SimOs.Shared.Logging;
 
 namespace SimOs.Core.Led.Presets;
 

@@ -3,7 +3,6 @@ using SimOs.Core.Conditions;
 using SimOs.Core.Led.Effects;
 using SimOs.Core.Led.Profiles.Defaults;
 using SimOs.Core.Led.Profiles.Serialization;
-using SimOs.Core.Wheel;
 using SimOs.Models.Enums;
 
 namespace SimOs.Core.Led.Profiles;

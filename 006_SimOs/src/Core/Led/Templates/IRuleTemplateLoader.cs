@@ -4,10 +4,7 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using SimOs.Core.Led.Profiles.Defaults;
-using SimOs.Core.Led.Templates.Decode;
-using SimOs.Core.Led.Templates.Encode;
 using SimOs.Models.Resources;
-using SimOs.Shared.Logging;
 
 namespace SimOs.Core.Led.Templates;
 

@@ -10,7 +10,6 @@ using SimOs.Models.Enums;
 using SimOs.ViewModels;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
-using UserControl = System.Windows.Controls.UserControl;
 
 namespace SimOs.Views.Pages.Control;
 

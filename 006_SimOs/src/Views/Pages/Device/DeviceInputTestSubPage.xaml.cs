@@ -6,14 +6,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using SimOs.Controls;
-using SimOs.Services.Devices;
 using SimOs.ViewModels;
 using Wpf.Ui.Abstractions.Controls;
 
 namespace SimOs.Views.Pages.Device;
 
 [INotifyPropertyChanged]
-[ServiceRegistration(Lifetime.Transient, AddAsImplementedInterfaces = false)]
+[ServiceRegistration(Lifetime.Transient)]
 public partial class DeviceInputTestSubPage : SimOsPage, INavigableView<DeviceInputTestSubPageViewModel>
 {
     private string? _initializedDeviceId;

@@ -20,7 +20,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using Wpf.Ui.Controls;
-using Color = System.Windows.Media.Color;
 using ComboBox = System.Windows.Controls.ComboBox;
 using ContentDialog = Wpf.Ui.Controls.ContentDialog;
 using ContentDialogResult = Wpf.Ui.Controls.ContentDialogResult;
@@ -30,7 +29,6 @@ using ListBox = System.Windows.Controls.ListBox;
 using MenuItem = System.Windows.Controls.MenuItem;
 using TabControl = System.Windows.Controls.TabControl;
 using TextBlock = System.Windows.Controls.TextBlock;
-using UserControl = System.Windows.Controls.UserControl;
 using Button = Wpf.Ui.Controls.Button;
 using NumberBox = Wpf.Ui.Controls.NumberBox;
 

@@ -1,7 +1,6 @@
 using SimOs.Core.Conditions;
 using SimOs.Core.Dashboard.Data;
 using SimOs.Core.Dashboard.Flags;
-using SimOs.Core.Led.Fusion;
 using SimOs.Models;
 
 namespace SimOs.Core.Led.Effects.Rendering;

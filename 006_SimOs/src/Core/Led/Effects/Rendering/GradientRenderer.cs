@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using SimOs.Core.Led.Gradient;
+using GradientStop = SimOs.Core.Led.Gradient.GradientStop;
 
 namespace SimOs.Core.Led.Effects.Rendering;
 

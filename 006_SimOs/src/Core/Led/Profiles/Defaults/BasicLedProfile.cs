@@ -5,6 +5,7 @@ using SimOs.Core.Led;
 using SimOs.Core.Led.Effects;
 using SimOs.Core.Led.Effects.Rendering;
 using SimOs.Core.Led.Gradient;
+using GradientStop = SimOs.Core.Led.Gradient.GradientStop;
 using SimOs.Core.Led.Palettes;
 using SimOs.Core.Led.Profiles;
 using SimOs.Core.Visualizer.Models;

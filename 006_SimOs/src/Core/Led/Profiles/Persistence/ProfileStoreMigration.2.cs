@@ -6,7 +6,6 @@ using SimOs.Core.Common;
 using SimOs.Core.Importer;
 using SimOs.Core.Led.Templates;
 using SimOs.Models.Enums;
-using SimOs.Shared.Logging;
 
 namespace SimOs.Core.Led.Profiles.Persistence;
 
