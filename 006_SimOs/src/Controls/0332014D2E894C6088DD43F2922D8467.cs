@@ -11,6 +11,7 @@ namespace SimOs.Controls
     using System.Windows.Media;
     using System.Windows.Shapes;
     using SimOs.Core.Visualizer.Models;
+    using SimOs.Core.Visualizer.Shapes;
 
     /// <summary>
     /// Clickable overlay for one DeviceRegion drawn over a device image. The region bounds are

@@ -12,12 +12,12 @@ internal static class Translate
     public static string ToDisplay(this ClutchMode clutchMode) =>
         clutchMode switch
         {
-            ClutchMode.DualClutch => "Dual Clutch",
-            ClutchMode.ThrottleAndBrake => "Throttle & Brake",
-            ClutchMode.Calibration => "Calibration",
-            ClutchMode.LaunchControl => "Launch Control",
+            ClutchMode.Combined => "Dual Clutch",
+            ClutchMode.Separate => "Throttle & Brake",
+            ClutchMode.Auto => "Calibration",
+            ClutchMode.Launch => "Launch Control",
             ClutchMode.Button => "Button Mode",
-            ClutchMode.Disabled => "Disabled",
+            ClutchMode.None => "Disabled",
             _ => clutchMode.ToString(),
         };
 

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;

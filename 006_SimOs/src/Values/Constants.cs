@@ -37,7 +37,7 @@ internal static class Constants
             "FPE V1 / GXL V1 (Rev A)",
             "fpe-gxl-front.png",
             "fpe-gxl-name.png",
-            WheelType.Formula,
+            WheelType.Fpe,
             5,
             false,
             false,
@@ -52,7 +52,7 @@ internal static class Constants
             "FPE V1 / GXL V1 (Rev A)",
             "fpe-gxl-front.png",
             "fpe-gxl-name.png",
-            WheelType.Hyper,
+            WheelType.Gxl,
             5,
             false,
             false,
@@ -82,7 +82,7 @@ internal static class Constants
             "Hyper P1 (Rev A)",
             "hyper-front.png",
             "hyper-name.png",
-            WheelType.HyperPro,
+            WheelType.HyperP1,
             5,
             true,
             true,
@@ -112,7 +112,7 @@ internal static class Constants
             "FPE V2",
             "fpev2-front.png",
             "fpev2-name.png",
-            WheelType.FormulaV2,
+            WheelType.FpeV2,
             5,
             true,
             true,
@@ -142,7 +142,7 @@ internal static class Constants
             "Hyper SL",
             "hypersl-front.png",
             "hypersl-name.png",
-            WheelType.HyperProLegacy,
+            WheelType.HyperSl,
             5,
             true,
             false,
@@ -157,7 +157,7 @@ internal static class Constants
             "Hyper P1 (Rev B)",
             "hyper-front.png",
             "hyper-name.png",
-            WheelType.HyperProRevB,
+            WheelType.HyperP1RevB,
             5,
             true,
             true,
@@ -172,7 +172,7 @@ internal static class Constants
             "FPE V1 (Rev B)",
             "fpe-front.png",
             "fpev1-name.png",
-            WheelType.FormulaV2RevB,
+            WheelType.FpeV1Usbd480,
             5,
             true,
             true,
@@ -187,7 +187,7 @@ internal static class Constants
             "FPE V1 (Rev B)",
             "fpe-front.png",
             "fpev1-name.png",
-            WheelType.FormulaRevB,
+            WheelType.FpeV1VoCore,
             5,
             true,
             true,
@@ -202,7 +202,7 @@ internal static class Constants
             "GXL V1 (Rev B)",
             "gxl-front.png",
             "gxl-v1-name.png",
-            WheelType.GxlRevB,
+            WheelType.GxlV1,
             5,
             false,
             false,
@@ -823,9 +823,9 @@ internal static class Constants
                     "Encoders",
                     new[]
                     {
-                        new LedGroup("Encoder 1", [ 0, 1, 2, 3 ], Profile: LedGroupRole.Focused),
-                        new LedGroup("Encoder 2", [ 4, 5, 6, 7 ], Profile: LedGroupRole.Focused),
-                        new LedGroup("Encoder 3", [ 8, 9, 10, 11 ], Profile: LedGroupRole.Focused)
+                        new LedGroup("Encoder 1", [ 0, 1, 2, 3 ], null, role: LedGroupRole.Encoder),
+                        new LedGroup("Encoder 2", [ 4, 5, 6, 7 ], null, role: LedGroupRole.Encoder),
+                        new LedGroup("Encoder 3", [ 8, 9, 10, 11 ], null, role: LedGroupRole.Encoder)
                     }
                 ),
                 new LedCluster
@@ -833,13 +833,13 @@ internal static class Constants
                     "Buttons Left",
                     new[]
                     {
-                        new LedGroup("Button 1", [ 12, 13 ], Profile: LedGroupRole.Buttons),
-                        new LedGroup("Button 2", [ 14, 15 ], Profile: LedGroupRole.Buttons),
-                        new LedGroup("Button 3", [ 16, 17 ], Profile: LedGroupRole.Buttons),
-                        new LedGroup("Button 4", [ 18, 19 ], Profile: LedGroupRole.Buttons),
-                        new LedGroup("Button 5", [ 20, 21 ], Profile: LedGroupRole.Buttons),
-                        new LedGroup("Button 6", [ 22, 23 ], Profile: LedGroupRole.Buttons),
-                        new LedGroup("Button 7", [ 24, 25 ], Profile: LedGroupRole.Buttons)
+                        new LedGroup("Button 1", [ 12, 13 ], null, role: LedGroupRole.Button),
+                        new LedGroup("Button 2", [ 14, 15 ], null, role: LedGroupRole.Button),
+                        new LedGroup("Button 3", [ 16, 17 ], null, role: LedGroupRole.Button),
+                        new LedGroup("Button 4", [ 18, 19 ], null, role: LedGroupRole.Button),
+                        new LedGroup("Button 5", [ 20, 21 ], null, role: LedGroupRole.Button),
+                        new LedGroup("Button 6", [ 22, 23 ], null, role: LedGroupRole.Button),
+                        new LedGroup("Button 7", [ 24, 25 ], null, role: LedGroupRole.Button)
                     }
                 ),
                 new LedCluster
@@ -847,13 +847,13 @@ internal static class Constants
                     "Buttons Right",
                     new[]
                     {
-                        new LedGroup("Button 8", [ 26, 27 ], Profile: LedGroupRole.Buttons),
-                        new LedGroup("Button 9", [ 28, 29 ], Profile: LedGroupRole.Buttons),
-                        new LedGroup("Button 10", [ 30, 31 ], Profile: LedGroupRole.Buttons),
-                        new LedGroup("Button 11", [ 32, 33 ], Profile: LedGroupRole.Buttons),
-                        new LedGroup("Button 12", [ 34, 35 ], Profile: LedGroupRole.Buttons),
-                        new LedGroup("Button 13", [ 36, 37 ], Profile: LedGroupRole.Buttons),
-                        new LedGroup("Button 14", [ 38, 39 ], Profile: LedGroupRole.Buttons)
+                        new LedGroup("Button 8", [ 26, 27 ], null, role: LedGroupRole.Button),
+                        new LedGroup("Button 9", [ 28, 29 ], null, role: LedGroupRole.Button),
+                        new LedGroup("Button 10", [ 30, 31 ], null, role: LedGroupRole.Button),
+                        new LedGroup("Button 11", [ 32, 33 ], null, role: LedGroupRole.Button),
+                        new LedGroup("Button 12", [ 34, 35 ], null, role: LedGroupRole.Button),
+                        new LedGroup("Button 13", [ 36, 37 ], null, role: LedGroupRole.Button),
+                        new LedGroup("Button 14", [ 38, 39 ], null, role: LedGroupRole.Button)
                     }
                 ),
                 new LedCluster
@@ -861,9 +861,9 @@ internal static class Constants
                     "SLI",
                     new[]
                     {
-                        new LedGroup("Flags Left", [ 40, 41, 42, 43 ], Profile: LedGroupRole.Flags),
-                        new LedGroup("Rev Lights", [ 44, 45, 46, 47, 48, 49, 50, 51, 52, 53, 54, 55, 56, 57, 58, 59, 60, 61, 62, 63, 64, 65, 66, 67, 68, 69 ], Profile: LedGroupRole.RevLights),
-                        new LedGroup("Flags Right", [ 70, 71, 72, 73 ], Profile: LedGroupRole.Flags)
+                        new LedGroup("Flags Left", [ 40, 41, 42, 43 ], null, role: LedGroupRole.Flag),
+                        new LedGroup("Rev Lights", [ 44, 45, 46, 47, 48, 49, 50, 51, 52, 53, 54, 55, 56, 57, 58, 59, 60, 61, 62, 63, 64, 65, 66, 67, 68, 69 ], null, role: LedGroupRole.Rpm),
+                        new LedGroup("Flags Right", [ 70, 71, 72, 73 ], null, role: LedGroupRole.Flag)
                     }
                 )
             }

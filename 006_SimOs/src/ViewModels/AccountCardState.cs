@@ -3,7 +3,7 @@ namespace SimOs.ViewModels;
 /// <summary>
 /// Hidden is the first member, so a default-initialised state hides the account card.
 /// </summary>
-public enum AccountCardState
+public enum AccountPageState
 {
     Hidden,
     SafeMode,

@@ -8,6 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using SimOs.Core.Dashboard.Models;
 using SimOs.Shared;
 using SimOs.Controls.Designer;
+using SimOs.Controls.Designer.Services;
 using SimOs.Core.Dashboard;
 using SimOs.Core.Dashboard.Editor;
 using SimOs.Core.Dashboard.Rendering.Skia;
@@ -337,5 +338,214 @@ public partial class DashboardDesignerViewModel : ObservableObject, IDesignerCom
             // Unknown key → no preview.
             return null;
         }
+    }
+
+    /// <summary>
+    /// The selected freeform component; choosing one clears any selected overlay or popup ghost, so
+    /// only one kind of item drives the inspector at a time.
+    /// </summary>
+    [ObservableProperty]
+    private SimOs.Core.Dashboard.Editor.EditableComponentDefinition? _selectedFreeformComponent;
+
+    partial void OnSelectedFreeformComponentChanged(SimOs.Core.Dashboard.Editor.EditableComponentDefinition? value)
+    {
+        // Sibling selections are cleared inside this block, and their change handlers would each
+        // call SyncStructureSelection; the flag holds those back so the structure tree is synced
+        // once, after every selection change has settled.
+        _suppressStructureSync = true;
+        try
+        {
+            if (value is not null)
+            {
+                SelectedOverlayGhost = null;
+                SelectedPopupGhost = null;
+                // Each newly selected component gets this handler attached; it is never detached
+                // here when the selection moves on.
+                value.PropertyChanged += OnSelectedComponentPropertyChanged;
+                TrackComponent(value);
+                TrackSelectedComponentStyleForContrast(value);
+            }
+
+            OnPropertyChanged(nameof(SelectedComponentForInspector));
+            OnPropertyChanged(nameof(HasSelectedComponent));
+            OnPropertyChanged(nameof(ResolvedBindingPreview));
+            NotifyBindingAdvisoriesChanged();
+            NotifySelectedComponentContrastChanged();
+        }
+        finally
+        {
+            _suppressStructureSync = false;
+        }
+
+        // Called outside the try/finally so that it runs with the suppression flag already
+        // cleared.
+        SyncStructureSelection();
+    }
+
+    /// <summary>
+    /// Runs before the editor is swapped, while CompositionEditor still refers to the old instance,
+    /// so its handlers and inspector tracking can be removed before the new editor is attached.
+    /// </summary>
+    partial void OnCompositionEditorChanging(SimOs.Core.Dashboard.Editor.ICompositionEditor? value)
+    {
+        TrackSelectedComponentStyleForContrast(null);
+        if (CompositionEditor is not null)
+        {
+            CompositionEditor.PropertyChanged -= OnCompositionEditorViewModelSelectedComponentChanged;
+            _inspectorBridge?.Untrack(CompositionEditor.Grid);
+        }
+
+        // The tracked inner component belongs to the old editor, so its handler and tracking are
+        // dropped here; otherwise it would keep raising edits into this view model after the
+        // editor has changed.
+        if (_trackedLevel2Component is not null)
+        {
+            _trackedLevel2Component.PropertyChanged -= OnSelectedComponentPropertyChanged;
+            UntrackComponent(_trackedLevel2Component);
+            _trackedLevel2Component = null;
+        }
+    }
+
+    partial void OnCompositionEditorChanged(SimOs.Core.Dashboard.Editor.ICompositionEditor? value)
+    {
+        if (value is not null)
+        {
+            value.PropertyChanged += OnCompositionEditorViewModelSelectedComponentChanged;
+            // The grid is tracked with input-commit throttling, so rapid edits in the inspector
+            // are grouped by that profile rather than recorded one per keystroke.
+            _inspectorBridge?.Track(value.Grid, new ThrottleProfile { Default = EditThrottles.InputCommit });
+        }
+
+        OnPropertyChanged(nameof(SelectedComponentForInspector));
+        OnPropertyChanged(nameof(HasSelectedComponent));
+        OnPropertyChanged(nameof(ResolvedBindingPreview));
+        NotifyBindingAdvisoriesChanged();
+        TrackSelectedComponentStyleForContrast(value?.SelectedComponent);
+    }
+
+    /// <summary>
+    /// Protected views cannot enable live preview. Setting the property back to false re-enters
+    /// this handler with false, and that pass releases the preview service and clears the frame.
+    /// </summary>
+    partial void OnIsLivePreviewEnabledChanged(bool value)
+    {
+        if (value && IsProtectedView)
+        {
+            IsLivePreviewEnabled = false;
+            return;
+        }
+
+        if (_previewService is null)
+        {
+            return;
+        }
+
+        if (value)
+        {
+            _previewService.RequestEnabled(this);
+        }
+        else
+        {
+            _previewService.ReleaseEnabled(this);
+            LivePreviewFrame = null;
+        }
+    }
+
+    partial void OnDirtyOverlayChanged(DirtyOverlayMode value)
+    {
+        ForceRenderFrame();
+    }
+
+    partial void OnSelectedScreenConfigChanged(SimOs.Core.Display.ScreenConfiguration? value)
+    {
+        OnPropertyChanged(nameof(PreviewResolutionText));
+        ForceRenderFrame();
+    }
+
+    /// <summary>
+    /// The previous overlay is untracked here, while SelectedOverlayGhost still holds it; the
+    /// Changed handler only sees the new value.
+    /// </summary>
+    partial void OnSelectedOverlayGhostChanging(EditableOverlayGhost? value)
+    {
+        if (SelectedOverlayGhost is not null)
+        {
+            _inspectorBridge?.Untrack(SelectedOverlayGhost.Overlay);
+        }
+    }
+
+    /// <summary>
+    /// An overlay selection clears the pod, freeform and popup selections and switches the
+    /// inspector to overlay mode. Setting the property to null clears nothing else.
+    /// </summary>
+    partial void OnSelectedOverlayGhostChanged(EditableOverlayGhost? value)
+    {
+        _suppressStructureSync = true;
+        try
+        {
+            if (value is not null)
+            {
+                SelectedPod = null;
+                SelectedFreeformComponent = null;
+                SelectedPopupGhost = null;
+                InspectorMode = InspectorMode.Overlay;
+                _inspectorBridge?.Track(value.Overlay, null);
+            }
+        }
+        finally
+        {
+            _suppressStructureSync = false;
+        }
+        SyncStructureSelection();
+    }
+
+    /// <summary>
+    /// Same rule as for overlays: the old popup is untracked before it is replaced.
+    /// </summary>
+    partial void OnSelectedPopupGhostChanging(EditablePopupGhost? value)
+    {
+        if (SelectedPopupGhost is not null)
+        {
+            _inspectorBridge?.Untrack(SelectedPopupGhost.Popup);
+        }
+    }
+
+    /// <summary>
+    /// Mirrors the overlay handler, clearing the pod, freeform and overlay selections and switching
+    /// the inspector to popup mode.
+    /// </summary>
+    partial void OnSelectedPopupGhostChanged(EditablePopupGhost? value)
+    {
+        _suppressStructureSync = true;
+        try
+        {
+            if (value is not null)
+            {
+                SelectedPod = null;
+                SelectedFreeformComponent = null;
+                SelectedOverlayGhost = null;
+                InspectorMode = InspectorMode.Popup;
+                _inspectorBridge?.Track(value.Popup, null);
+            }
+        }
+        finally
+        {
+            _suppressStructureSync = false;
+        }
+        SyncStructureSelection();
+    }
+
+    partial void OnPaletteFilterChanged(string value)
+    {
+        ApplyPaletteFilter();
+    }
+
+    partial void OnStructureFilterChanged(string value)
+    {
+        ApplyStructureFilter(value);
+    }
+
+    partial void OnIsStructureViewChanged(bool value)
+    {
     }
 }

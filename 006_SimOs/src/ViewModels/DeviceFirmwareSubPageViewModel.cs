@@ -902,6 +902,9 @@ public partial class DeviceFirmwareSubPageViewModel : ViewModelBase
     /// <summary>Whether re-steering the recovery controller is possible now.</summary>
     public bool CanEnterBootloaderFromRecovery => IsInRecoveryMode && IsConnected && !IsUpdating && !IsSelectingRecoveryProfile;
 
+    /// <summary>Whether a recovery profile is chosen and can be sent to the recovery controller now.</summary>
+    public bool CanSelectRecoveryProfile => CanEnterBootloaderFromRecovery && SelectedRecoveryProfile is not null;
+
 
     /// <summary>
     /// Whether to show the developer-only manual "Enter DFU Mode" card.
@@ -2064,3 +2067,11 @@ public partial class DeviceFirmwareSubPageViewModel : ViewModelBase
             _deviceManagerService.ArmDeviceReturn(DeviceViewModel?.PersistentId, DevicePageSection.Firmware);
     }
 }
+
+public sealed record RecoveryCardText(
+    string CurrentFirmwareVersion,
+    string Firmware,
+    string Build,
+    string ResetReason,
+    string FailedBoots,
+    string Reason);

@@ -27,7 +27,6 @@ using System.Threading.Channels;
 using System.ComponentModel.DataAnnotations;
 
 namespace SimOs.ViewModels;
-using MessageBoxResult = Wpf.Ui.Controls.MessageBoxResult;
 
 public partial class DeviceGeneralSubPageViewModel : ViewModelBase
 {
@@ -52,6 +51,24 @@ public partial class DeviceGeneralSubPageViewModel : ViewModelBase
 
     [ObservableProperty]
     private double _pulseWidth;
+
+    [ObservableProperty]
+    private double _clutch1DzMin;
+
+    [ObservableProperty]
+    private double _clutch1DzMax;
+
+    [ObservableProperty]
+    private double _clutch2DzMin;
+
+    [ObservableProperty]
+    private double _clutch2DzMax;
+
+    [ObservableProperty]
+    private bool _leftButtonIsPressed;
+
+    [ObservableProperty]
+    private bool _rightButtonIsPressed;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsLedSourceAuto), nameof(IsLedSourceSimOs), nameof(IsLedSourceSimHub))]
@@ -141,6 +158,15 @@ public partial class DeviceGeneralSubPageViewModel : ViewModelBase
     /// </summary>
     public bool ShowLaunchGuard => ShowClutchCard
         && DeviceAdapter is SimOsUsbDeviceAdapter { WheelSettingsSnapshot: not null } && LaunchGuardModeSupported;
+
+    /// <summary>
+    /// The guard can only hold a dual or single clutch mode; while it holds or forces button mode
+    /// the wheel reports ButtonMode, so an engaged or forced guard also counts.
+    /// </summary>
+    public bool LaunchGuardModeSupported =>
+        CurrentClutchMode is ClutchMode.DualClutchMode or ClutchMode.SingleClutchMode
+        || DeviceAdapter is SimOsUsbDeviceAdapter { IsLaunchGuardEngaged: true }
+            or SimOsUsbDeviceAdapter { LaunchGuardForcedUntilUtc: not null };
 
     [ObservableProperty]
     private bool _launchGuardForceActive;

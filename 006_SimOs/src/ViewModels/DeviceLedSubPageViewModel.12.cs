@@ -37,6 +37,35 @@ namespace SimOs.ViewModels
     public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImportTarget
     {
         /// <summary>
+        /// Settable so the recovery location can be redirected; by default it resolves under the user's
+        /// documents folder.
+        /// </summary>
+        public static string DefaultRecoveryFilePath { get; set; } = Path.Combine(
+            UserDocuments.Folder, "IXTADOR simOS", "DeviceLedRecovery", "recovery.json");
+
+        /// <summary>
+        /// Guards ShownRecoveryOffers. The set is static and shared by every instance of this transient
+        /// view model, so concurrent pages must lock before reading or adding.
+        /// </summary>
+        private static readonly Lock RecoveryOfferGate = new();
+        /// <summary>
+        /// Keys are compared case-insensitively, so two paths that differ only in letter case count as
+        /// the same recovery offer.
+        /// </summary>
+        private static readonly HashSet<string> ShownRecoveryOffers = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Holds the origin of rules inserted from a shared package, keyed by profile, together with
+        /// the package hash and the inserted rule ids.
+        /// </summary>
+        private sealed record PendingRuleSetOrigin(
+            Guid ProfileId,
+            ShareImportOrigin Origin,
+            string PackageSha256,
+            DateTimeOffset InsertedAt,
+            IReadOnlyList<string> RuleIds);
+
+        /// <summary>
         /// Lights a single LED white for a short moment so the user can find it on the hardware.
         /// Any identification already running is cancelled first. The device holds the manual
         /// override only while this one is still the registered identification.

@@ -30,6 +30,7 @@ using SimOs.Resources.Strings;
 using SimOs.ViewModels.Catalog;
 using SimOs.ViewModels.Led;
 using SimOs.Views.Controls.Led;
+using WinMediaColor = System.Windows.Media.Color;
 
 namespace SimOs.ViewModels;
 
@@ -109,7 +110,6 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
     private double _brightnessHighPercent = 80d;
     private double _brightnessMediumPercent = 30d;
     private double _brightnessLowPercent = 30d;
-    private LedBrightness _currentLedBrightness = LedBrightness.Low;
     private LedVisualizerMode _ledVisualizerMode = new();
     private ObservableCollection<LedProfile> _profiles = new();
     private string _statusText = string.Empty;

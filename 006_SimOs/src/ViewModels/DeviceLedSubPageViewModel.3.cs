@@ -1,15 +1,20 @@
 using System;
+using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
 using SimOs.Core.Devices.Adapters;
+using SimOs.Core.Devices.Persistence;
 using SimOs.Core.Led;
 using SimOs.Core.Led.Engine;
 using SimOs.Core.Led.Profiles;
+using SimOs.Core.Led.Profiles.Serialization;
 using SimOs.Core.Logging;
+using SimOs.Models.Data.Commands.Led;
 using SimOs.Services.Sharing;
 using SimOs.ViewModels.Led;
+using Wpf.Ui.Controls;
 using DeviceLedStrings = SimOs.Resources.Strings.DeviceLedStrings;
 
 namespace SimOs.ViewModels;
@@ -702,6 +707,401 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
         {
             releaseAdapter.TryReleaseManualLedOverrideAndRefresh(
                 releaseOwner, releaseGeneration);
+        }
+    }
+
+    public void DiscardOfferedRecovery()
+    {
+        var offer = RecoveryOffer;
+        if (offer is null) return;
+        try
+        {
+            // A structured entry is removed by its context. A legacy offer has no context and
+            // clears the legacy slot as a whole.
+            if (offer.Entry is { } document)
+            {
+                bool cancelPending;
+                lock (_autoSaveGate)
+                {
+                    // Read the pending autosave under the gate, but cancel it outside the lock so
+                    // the cancel never runs while the gate is held.
+                    cancelPending = _pendingRecovery?.Context == document.Context;
+                }
+                if (cancelPending)
+                    CancelPendingAutoSave();
+                // Only entries from the same session whose revision is no newer than the offered
+                // one are removed. A draft autosaved after the offer was built stays on disk.
+                DeviceLedRecoveryStore.Remove(_recoveryFilePath, document.Context,
+                    current => current.SessionId == document.SessionId
+                        && current.DraftRevision <= document.DraftRevision);
+            }
+            else if (offer.IsLegacy)
+            {
+                DeviceLedRecoveryStore.RemoveLegacy(_recoveryFilePath);
+            }
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException
+            or System.Text.Json.JsonException)
+        {
+            _logger?.LogWarning("Failed to discard the LED recovery file at {0}: {1}",
+                _recoveryFilePath, ex.Message);
+            StatusMessage = DeviceLedStrings.Recovery_DiscardFailedMessage;
+            RecoveryOffer = offer with { Message = DeviceLedStrings.Recovery_DiscardFailedMessage };
+            return;
+        }
+        // Clear the status only if it is our own earlier failure message, so unrelated status text
+        // is not wiped.
+        if (StatusMessage == DeviceLedStrings.Recovery_DiscardFailedMessage)
+            StatusMessage = null;
+        RecoveryOffer = null;
+        // Rebuild the offer from disk, because other contexts or newer drafts may still be
+        // waiting.
+        RefreshRecoveryOffer();
+    }
+
+    /// <summary>
+    /// Returns false when recovery data might remain on disk. Callers then keep the unsaved-changes
+    /// path open.
+    /// </summary>
+    public bool DiscardRecovery()
+    {
+        DeviceLedRecoveryContext? context;
+        if (_draftRecoveryContext is { } active)
+        {
+            // An active draft context must still match the current device and profile. Removing
+            // entries for a different pairing would discard the wrong draft.
+            if (DeviceViewModel?.PersistentId != active.DeviceId
+                || SelectedProfile?.Id != active.ProfileId)
+            {
+                StatusMessage = DeviceLedStrings.Recovery_DiscardFailedMessage;
+                return false;
+            }
+            context = active;
+        }
+        else if (!TryGetRecoveryContext(out context))
+        {
+            // With no resolvable context, any entry or legacy profile on disk cannot be tied to
+            // this draft. Discarding is refused rather than leaving it ambiguous.
+            if (HasUnsavedChanges)
+            {
+                try
+                {
+                    // Only the existence of entries matters here, and nothing is removed.
+                    var existing = DeviceLedRecoveryStore.Read(_recoveryFilePath);
+                    if (existing.Entries.Count > 0 || existing.LegacyProfile is not null)
+                    {
+                        StatusMessage = DeviceLedStrings.Recovery_DiscardFailedMessage;
+                        return false;
+                    }
+                }
+                catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException
+                    or System.Text.Json.JsonException)
+                {
+                    _logger?.LogWarning("Failed to read the LED recovery file at {0}: {1}",
+                        _recoveryFilePath, ex.Message);
+                    StatusMessage = DeviceLedStrings.Recovery_DiscardFailedMessage;
+                    return false;
+                }
+            }
+            if (StatusMessage == DeviceLedStrings.Recovery_DiscardFailedMessage)
+                StatusMessage = null;
+            // Nothing on disk could belong to this draft, so discarding succeeds without touching
+            // the store.
+            return true;
+        }
+        try
+        {
+            bool cancelPending;
+            lock (_autoSaveGate)
+            {
+                cancelPending = _pendingRecovery?.Context == context;
+            }
+            if (cancelPending)
+                CancelPendingAutoSave();
+            // Only this session's entries for the context are removed. Drafts written by other
+            // sessions for the same context stay.
+            DeviceLedRecoveryStore.Remove(_recoveryFilePath, context,
+                entry => entry.SessionId == _recoverySessionId);
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException
+            or System.Text.Json.JsonException)
+        {
+            _logger?.LogWarning("Failed to discard the LED recovery file at {0}: {1}",
+                _recoveryFilePath, ex.Message);
+            StatusMessage = DeviceLedStrings.Recovery_DiscardFailedMessage;
+            return false;
+        }
+        if (StatusMessage == DeviceLedStrings.Recovery_DiscardFailedMessage)
+            StatusMessage = null;
+        // Cleared only after the store removal succeeds, so a failed discard can be retried
+        // against the same context.
+        _draftRecoveryContext = null;
+        return true;
+    }
+
+    /// <summary>
+    /// False when there is no device id, an empty device id, a blank map key or no selected
+    /// profile. The context is then null.
+    /// </summary>
+    private bool TryGetRecoveryContext([NotNullWhen(true)] out DeviceLedRecoveryContext? context)
+    {
+        context = null;
+        if (DeviceViewModel?.PersistentId is not { } deviceId || deviceId == Guid.Empty
+            || string.IsNullOrWhiteSpace(LedMapKey) || SelectedProfile is not { } selected)
+            return false;
+        context = new DeviceLedRecoveryContext(deviceId, LedMapKey, selected.Id);
+        return true;
+    }
+
+    /// <summary>
+    /// Compares the two profiles by their serialized JSON with the shared profile serializer
+    /// options and an ordinal match. Any difference in the serialized output, including order,
+    /// counts as different content.
+    /// </summary>
+    private static bool HasEquivalentContent(LedProfile left, LedProfile right)
+    {
+        var options = LedProfileSerializerOptions.Default;
+        var l = System.Text.Json.JsonSerializer.Serialize(left, options);
+        var r = System.Text.Json.JsonSerializer.Serialize(right, options);
+        return string.Equals(l, r, StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// Ordering: drop the override and the UltraLink ownership first, resume a paused preview, then
+    /// rebuild the inspection context before publishing the new override.
+    /// </summary>
+    partial void OnDeviceAdapterChanged(SimOsUsbDeviceAdapter value)
+    {
+        ReleaseLiveProfileOverride();
+        RulesWorkspace.ClearUltraLinkLightingOwner();
+        Sidebar.SetUltraLinkDrivenGroups([]);
+        if (IsPreviewPaused) ResumeView();
+        RefreshInspectionContext();
+        PublishLiveProfileOverride();
+    }
+
+    partial void OnLedMapChanged(LedMap? value)
+    {
+        // A paused capture survives a map change only if the new map has the same projection as
+        // the map captured at pause. Otherwise the view resumes and the snapshot is dropped.
+        var samePausedMap = IsPreviewPaused && HasSameMapProjection(_pausedCaptureMap, value);
+        if (IsPreviewPaused && !samePausedMap)
+        {
+            ResumeView();
+        }
+        if (!samePausedMap)
+        {
+            DisplayedPreviewSnapshot = null;
+        }
+        // The override is released before the map context changes and republished at the end, once
+        // every dependent view reflects the new map.
+        ReleaseLiveProfileOverride();
+        RulesWorkspace.SetMapContext(value?.Id);
+        RefreshUltraLinkDrivenGroups();
+        LedDotPositions = BuildLedDotPositions(value);
+        LedVisualizerMode?.LoadLedPositions(value);
+        if (value is { } map)
+        {
+            if (Painting is null)
+            {
+                Painting = new LedRulePaintingViewModel(RulesWorkspace, map);
+                PhaseLayerInspection = new LedPhaseLayerInspectionViewModel(RulesWorkspace, Painting);
+                PhaseLayerInspection.PropertyChanged += OnPhaseLayerInspectionPropertyChanged;
+                // Edit-session handlers are attached only outside navigation suspension.
+                // ResumeView attaches them when the suspension ends.
+                if (!_isNavigationSuspended)
+                {
+                    Painting.EditSessionStarted += OnEditSessionStarted;
+                    Painting.EditSessionEnded += OnEditSessionEnded;
+                    PhaseLayerInspection.EditSessionStarted += OnEditSessionStarted;
+                    PhaseLayerInspection.EditSessionEnded += OnEditSessionEnded;
+                }
+                Painting.PropertyChanged += OnPaintingPropertyChanged;
+                OnPropertyChanged(nameof(Painting));
+                OnPropertyChanged(nameof(PhaseLayerInspection));
+                // The new inspection view starts from whatever snapshot is still displayed, which
+                // is null unless a same-map pause was kept.
+                PhaseLayerInspection.Snapshot = DisplayedPreviewSnapshot;
+            }
+            else
+            {
+                // An existing painting view is retargeted rather than rebuilt, which keeps its
+                // subscriptions.
+                Painting.SetMap(map);
+            }
+        }
+        else if (Painting is not null)
+        {
+            // Detach every handler before disposing, so a disposed inspection view cannot raise
+            // into this view model.
+            if (PhaseLayerInspection is { } phaseInspection)
+            {
+                phaseInspection.EditSessionStarted -= OnEditSessionStarted;
+                phaseInspection.EditSessionEnded -= OnEditSessionEnded;
+                phaseInspection.PropertyChanged -= OnPhaseLayerInspectionPropertyChanged;
+                phaseInspection.Dispose();
+                PhaseLayerInspection = null;
+                OnPropertyChanged(nameof(PhaseLayerInspection));
+            }
+            Painting.EditSessionStarted -= OnEditSessionStarted;
+            Painting.EditSessionEnded -= OnEditSessionEnded;
+            Painting.PropertyChanged -= OnPaintingPropertyChanged;
+            Painting = null;
+            OnPropertyChanged(nameof(Painting));
+        }
+        RefreshPaintingOwnerChoices();
+        SyncPaintingPresentationFocus();
+        OnPropertyChanged(nameof(EligiblePaintingOwners));
+        OnPropertyChanged(nameof(HasPaintingSpatialPositions));
+        OnPropertyChanged(nameof(PaintingSpatialCoverage));
+        OnPropertyChanged(nameof(CanIdentifyPaintingLed));
+        RefreshPaintingPreviewColors();
+        RefreshPaintingAssignmentKinds();
+        RefreshInspectionContext();
+        PublishLiveProfileOverride();
+    }
+
+    /// <summary>
+    /// The three brightness limits share one clamp-and-store path. Each lambda only picks the
+    /// settings field.
+    /// </summary>
+    partial void OnTelemetryLedBrightnessPercentChanged(double value) =>
+        UpdateBrightnessLimit(value, static (settings, clamped) => settings.TelemetryLedBrightnessPercent = clamped);
+
+    partial void OnButtonLedBrightnessPercentChanged(double value) =>
+        UpdateBrightnessLimit(value, static (settings, clamped) => settings.ButtonLedBrightnessPercent = clamped);
+
+    partial void OnMatrixLedBrightnessPercentChanged(double value) =>
+        UpdateBrightnessLimit(value, static (settings, clamped) => settings.MatrixLedBrightnessPercent = clamped);
+
+    partial void OnSelectedProfileChanged(LedProfile? value)
+    {
+        // Resume when the new selection differs from the profile the paused snapshot was taken
+        // with. If the snapshot has no profile id, any non-null selection resumes.
+        if (IsPreviewPaused
+            && (DisplayedPreviewSnapshot?.Context.ProfileId is { } pausedProfileId
+                ? pausedProfileId != value?.Id
+                : value is not null))
+        {
+            ResumeView();
+        }
+        // While a saved record is being written back, the selection change is an echo. Reloading
+        // colors or re-applying the profile is skipped.
+        if (_isUpdatingSavedRecord) return;
+        ReleaseLiveProfileOverride();
+        // A profile with a null name is treated as no usable selection, and nothing is loaded.
+        if (value is { Name: not null } profile)
+        {
+            LoadColorsFromProfile(profile);
+            ShowSnackbar(DeviceLedStrings.Snackbar_LedProfileTitle,
+                string.Format(DeviceLedStrings.Snackbar_ProfileLoaded, profile.Name),
+                ControlAppearance.Info);
+            if (DeviceAdapter is { } adapter)
+            {
+                if (_deviceSettings is { } selectedDeviceSettings)
+                {
+                    selectedDeviceSettings.SelectedLedProfileId = profile.Id;
+                    selectedDeviceSettings.ExpressMode = IsExpressMode;
+                    selectedDeviceSettings.LedProfileSelectionCleared = false;
+                }
+                // Applied without awaiting. The settings fields above are already updated before
+                // the device apply finishes.
+                _ = _ledProfileSelector.ApplyAsync(
+                    adapter,
+                    IsExpressMode ? LedProfileMode.Express : LedProfileMode.Advanced,
+                    profile.Id);
+            }
+            PublishLiveProfileOverride();
+        }
+    }
+
+    partial void OnIsLivePreviewEnabledChanged(bool value)
+    {
+        // The debounce is stopped even during read-only suspension, so no queued preview fires
+        // after disabling.
+        if (!value) _livePreviewDebounce.Stop();
+        if (_isSuspendedForReadOnlyNavigation) return;
+
+        ApplyLivePreviewState(value);
+        PublishLiveProfileOverride();
+        if (value)
+        {
+            PreviewColorsAsync();
+        }
+    }
+
+    partial void OnParkedLedAnimationChanged(ParkedLedAnimationMode value)
+    {
+        if (_deviceSettings is not null && !_isSeedingSidebar)
+        {
+            PersistSettingAsync(settings => settings.ParkedLedAnimation = value);
+        }
+        // Whether telemetry is stale decides how the parked animation update is queued. It is
+        // checked on every change, including while seeding.
+        QueueParkedLedAnimationUpdate(_telemetryDispatcher?.IsStale == true);
+    }
+
+    partial void OnSelectedBasicPaletteChanged(LedPaletteCardViewModel? value) =>
+        UpdateBasicLedSettings(settings => settings.BasicLedPaletteId = value?.Palette.Id);
+
+    partial void OnIsBasicSolidColorModeChanged(bool value) =>
+        UpdateBasicLedSettings(settings => settings.BasicLedUseSolidColor = value);
+
+    partial void OnBasicSolidColorChanged(System.Windows.Media.Color value)
+    {
+        // During a color drag, the device state is updated once per frame and persistence is
+        // deferred through the pending flag. This avoids writing settings on every intermediate
+        // color.
+        if (_basicColorEditDepth > 0 && _deviceSettings is not null && !_isSeedingSidebar)
+        {
+            _basicColorEditPending = true;
+            _basicColorFrameScheduler.Request(() => ApplyBasicLedRuntimeState(true));
+            return;
+        }
+        UpdateBasicLedSettings(settings => settings.BasicLedSolidColor = new RgbColor(value.R, value.G, value.B));
+    }
+
+    partial void OnIsSpotterAlertEnabledChanged(bool value) =>
+        UpdateBasicLedSettings(settings => settings.BasicLedSpotterEnabled = value);
+
+    partial void OnIsPitLimiterAlertEnabledChanged(bool value) =>
+        UpdateBasicLedSettings(settings => settings.BasicLedPitLimiterEnabled = value);
+
+    partial void OnIsAbsAlertEnabledChanged(bool value) =>
+        UpdateBasicLedSettings(settings => settings.BasicLedAbsEnabled = value);
+
+    partial void OnIsTractionControlAlertEnabledChanged(bool value) =>
+        UpdateBasicLedSettings(settings => settings.BasicLedTractionControlEnabled = value);
+
+    partial void OnIsLowFuelAlertEnabledChanged(bool value) =>
+        UpdateBasicLedSettings(settings => settings.BasicLedLowFuelEnabled = value);
+
+    partial void OnIsDrsAlertEnabledChanged(bool value) =>
+        UpdateBasicLedSettings(settings => settings.BasicLedDrsEnabled = value);
+
+    partial void OnIsFlagsAlertEnabledChanged(bool value) =>
+        UpdateBasicLedSettings(settings => settings.BasicLedFlagsEnabled = value);
+
+    partial void OnIsExpressModeChanged(bool value)
+    {
+        // Captured before the mode is persisted, so the refresh below is skipped when an UltraLink
+        // owner already drives the output.
+        var ultraLinkOwnsOutput = _liveOutputAdapter is not null && _liveOutputOwner is not null;
+        if (_deviceSettings is not null && !_isSeedingSidebar)
+        {
+            PersistSettingAsync(settings => settings.ExpressMode = value);
+            ApplyBasicLedRuntimeState();
+        }
+        PublishLiveProfileOverride();
+        // Settings are neither persisted nor refreshed while the sidebar is seeding. Seeding
+        // replays stored values.
+        if (!ultraLinkOwnsOutput && _deviceSettings is not null && !_isSeedingSidebar)
+        {
+            DeviceAdapter?.RefreshLedProfile();
+        }
+        if (!value && RulesWorkspace.HasUserAuthoredRules)
+        {
+            StatusMessage = DeviceLedStrings.Status_WorkspaceEnabledWithRules;
         }
     }
 }

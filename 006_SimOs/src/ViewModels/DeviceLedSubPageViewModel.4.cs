@@ -284,10 +284,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
                 group.Role is LedGroupRole.Segment
                     or LedGroupRole.MatrixSegment) == true;
     
-    /// <summary>
-    /// Starts as Custom, so the three percent limits above apply until another mode is chosen.
-    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(LedBrightnessSummary))]
-    private LedBrightnessMode _currentLedBrightness = LedBrightnessMode.Custom;
+    private LedBrightnessMode _currentLedBrightness = LedBrightnessMode.Low;
 }

@@ -56,6 +56,8 @@ private void PersistLastTabSelections()
 /// Loads the available LED profiles for the current device. This refreshes the visible profile
 /// list from persisted profiles while preserving safe-mode restrictions.
 /// </summary>
+    private int _profileLoadGeneration;
+
     private async Task LoadProfilesAsync()
     {
         // Each call claims a new generation; a newer load bumps the counter and every older loop
@@ -1056,5 +1058,151 @@ private async Task ImportFileAsync(string path)
         }
 
         return -1;
+    }
+
+    /// <summary>
+    /// Returns true only when the caller may leave the current profile; false means stay, including
+    /// when no dialog service exists to ask.
+    /// </summary>
+    private async Task<bool> ConfirmLeaveAsync()
+    {
+        if (!HasUnsavedChanges || SelectedProfile == null)
+            return true;
+        if (_confirmationDialogService == null)
+            return false;
+
+        // Snapshot of page state before awaiting the dialog, compared afterwards to detect that
+        // the page changed underneath it.
+        var profileId = SelectedProfile.Id;
+        var profile = SelectedProfile;
+        object? deviceViewModel = DeviceViewModel;
+        var deviceAdapter = DeviceAdapter;
+        var ledMapKey = LedMapKey;
+        var draftRevision = _draftRevision;
+        var saveGeneration = _saveGeneration;
+
+        SaveChangesChoice choice;
+        if (CanWriteProfiles)
+        {
+            // Three-way choice only when profiles can be written; otherwise the user may only
+            // discard or keep editing.
+            choice = await _confirmationDialogService.ConfirmSaveChangesAsync(
+                Resources.Strings.DeviceLedStrings.Dialog_LeaveProfile_Title,
+                string.Format(Resources.Strings.DeviceLedStrings.Dialog_LeaveProfile_Message, SelectedProfile.Name),
+                Resources.Strings.DeviceLedStrings.Dialog_LeaveProfile_Discard,
+                Resources.Strings.DeviceLedStrings.Dialog_LeaveProfile_Save,
+                Resources.Strings.DeviceLedStrings.Dialog_LeaveProfile_KeepEditing);
+        }
+        else
+        {
+            var discard = await _confirmationDialogService.ConfirmAsync(
+                Resources.Strings.DeviceLedStrings.Dialog_LeaveProfile_Title,
+                string.Format(Resources.Strings.DeviceLedStrings.Dialog_LeaveProfile_SafeModeMessage, SelectedProfile.Name),
+                Resources.Strings.DeviceLedStrings.Dialog_LeaveProfile_Discard,
+                Resources.Strings.DeviceLedStrings.Dialog_LeaveProfile_KeepEditing);
+            choice = discard ? SaveChangesChoice.Discard : SaveChangesChoice.Cancel;
+        }
+
+        // The page may have moved on while the dialog was open.
+        if (!ReferenceEquals(SelectedProfile, profile)
+            || SelectedProfile?.Id != profileId
+            || !ReferenceEquals(DeviceViewModel, deviceViewModel)
+            || !ReferenceEquals(DeviceAdapter, deviceAdapter)
+            || !string.Equals(LedMapKey, ledMapKey, StringComparison.Ordinal)
+            || _saveGeneration != saveGeneration
+            || (choice != SaveChangesChoice.Save && _draftRevision != draftRevision))
+            return false;
+
+        // A save is allowed even if edits continued during the dialog, since it writes the latest
+        // draft; the draft check above applies only to discard.
+        if (choice == SaveChangesChoice.Save)
+            return await SaveCurrentProfileAsync();
+        if (choice != SaveChangesChoice.Discard)
+            return false;
+
+        // Discarding while a save is still running could reload the stored profile and then have
+        // the save land on top of it, so leaving is refused.
+        if (Volatile.Read(ref _activeProfileSaves) != 0)
+        {
+            StatusMessage = Resources.Strings.DeviceLedStrings.Status_ProfileSavePending;
+            return false;
+        }
+
+        // Resolved before the recovery data is dropped; if DiscardRecovery fails, nothing is
+        // reverted.
+        var storedProfile = TryResolveStoredProfile(SelectedProfile);
+        if (!DiscardRecovery())
+            return false;
+        // Bumping the generation makes any other pending confirmation see a changed page and back
+        // out.
+        _saveGeneration++;
+        // With a stored copy the colors are reverted and pushed to the live override; without one
+        // only the dirty flag is cleared.
+        if (storedProfile != null)
+        {
+            LoadColorsFromProfile(storedProfile);
+            PublishLiveProfileOverride();
+        }
+        else
+        {
+            HasUnsavedChanges = false;
+            // Incremented so a dialog opened against the old draft treats it as changed.
+            _draftRevision++;
+        }
+        return true;
+    }
+
+    [RelayCommand(CanExecute = nameof(CanCreateProfile))]
+    private async Task CreateProfileAsync()
+    {
+        if (string.IsNullOrWhiteSpace(NewProfileName) || LedMapKey == null)
+            return;
+        if (LedMap == null)
+            return;
+        if (!await ConfirmLeaveAsync())
+            return;
+
+        // The default builder output is used as a template; Id, Name and Author are always
+        // overwritten, so each creation gets a fresh time-ordered id.
+        var newProfile = _defaultProfileBuilder?.Build(LedMapKey, LedMap.Value)
+            ?? new LedProfile { Name = NewProfileName, WheelKey = LedMapKey };
+        newProfile = newProfile with
+        {
+            Id = Guid.CreateVersion7(),
+            Name = NewProfileName,
+            Author = "User"
+        };
+
+        ProfileSaveResult? saveResult;
+        try
+        {
+            saveResult = await _profileManager!.SaveProfileWithResultAsync(newProfile);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning("Failed to create LED profile '{0}': {1}", newProfile.Name, ex.Message);
+            StatusMessage = Resources.Strings.DeviceLedStrings.Status_ProfileSaveFailed;
+            return;
+        }
+
+        // A null result, a refusal, or a save under a different id all count as failure, and the
+        // profile is not added to the list.
+        if (saveResult is null || !saveResult.Saved || saveResult.ProfileId != newProfile.Id)
+        {
+            StatusMessage = SaveRefusedMessage(saveResult);
+            return;
+        }
+
+        AvailableProfiles.Add(newProfile);
+        SelectedProfile = newProfile;
+        HasUnsavedChanges = false;
+        CancelPendingAutoSave();
+        DiscardRecovery();
+        ShowSnackbar(
+            Resources.Strings.DeviceLedStrings.Snackbar_LedProfileTitle,
+            string.Format(Resources.Strings.DeviceLedStrings.Snackbar_ProfileCreated, NewProfileName),
+            ControlAppearance.Success);
+        // Cleared last because the snackbar text above still reads the name.
+        NewProfileName = string.Empty;
     }
 }

@@ -176,8 +176,6 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
     [ObservableProperty]
     private IReadOnlyList<LedDotDisplayInfo> _deviceDots = [];
     [ObservableProperty]
-    private DeviceRegionMap _regionMap;
-    [ObservableProperty]
     private bool _hasRegionMap;
     [ObservableProperty]
     private bool _isInitialized;

@@ -153,7 +153,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel : ViewModelBase, IDi
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PowerEstimateStatusText))]
     public partial PowerEstimateAvailability PowerEstimateAvailability { get; set; } =
-        PowerEstimateAvailability.Unavailable;
+        PowerEstimateAvailability.Unknown;
 
     /// <summary>
     /// Gets or sets whether this adapter cannot request power telemetry.
@@ -164,14 +164,14 @@ public sealed partial class DeviceUltraLinkSubPageViewModel : ViewModelBase, IDi
 
     /// <summary>
     /// The monitoring-unavailable flag takes precedence over the estimator state. Any availability
-    /// other than Estimated or DependentHardware shows the waiting text.
+    /// other than NotCalibrated or CalibratedForOtherHardware shows the waiting text.
     /// </summary>
     public string PowerEstimateStatusText =>
         IsPowerMonitoringUnavailable ? DeviceUltraLinkStrings.PowerEstimate_MonitoringUnavailable :
         PowerEstimateAvailability switch
         {
-            PowerEstimateAvailability.Estimated => DeviceUltraLinkStrings.PowerEstimate_NotCalibrated,
-            PowerEstimateAvailability.DependentHardware =>
+            PowerEstimateAvailability.NotCalibrated => DeviceUltraLinkStrings.PowerEstimate_NotCalibrated,
+            PowerEstimateAvailability.CalibratedForOtherHardware =>
                 DeviceUltraLinkStrings.PowerEstimate_OtherHardware,
             _ => DeviceUltraLinkStrings.PowerEstimate_Waiting
         };

@@ -245,7 +245,7 @@ namespace SimOs.ViewModels
             {
                 return;
             }
-            await RequestLinkCaptureAsync(UltraLinkCaptureOperation.Save, snapshot.Owner);
+            await RequestLinkCaptureAsync(UltraLinkCaptureOperation.Apply, snapshot.Owner);
         }
 
         [RelayCommand]
@@ -318,7 +318,7 @@ namespace SimOs.ViewModels
             var state = snapshot?.State ?? UltraLinkCaptureState.Idle;
             // A refresh is triggered only on the change into Saved, not on every snapshot that
             // repeats that state.
-            var applied = state == UltraLinkCaptureState.Saved && _lastLinkState != state;
+            var applied = state == UltraLinkCaptureState.Complete && _lastLinkState != state;
             _lastLinkState = state;
             if (applied)
             {
@@ -370,7 +370,7 @@ namespace SimOs.ViewModels
                     Wheel.EncoderDisplayNumberOf(
                         DeviceAdapter?.Wheel,
                         snapshot.Owner)),
-                UltraLinkCaptureState.ExpectingSecond => Strings.DeviceUltraLinkStrings.Link_Prompt_WaitingForSecondButton,
+                UltraLinkCaptureState.WaitingForSecondButton => Strings.DeviceUltraLinkStrings.Link_Prompt_WaitingForSecondButton,
                 UltraLinkCaptureState.Captured => string.Format(
                     CultureInfo.CurrentCulture,
                     Strings.DeviceUltraLinkStrings.Link_Prompt_CapturedFormat,
@@ -380,7 +380,7 @@ namespace SimOs.ViewModels
                         snapshot.LinkB,
                         DeviceAdapter?.Wheel)),
                 UltraLinkCaptureState.Saving => Strings.DeviceUltraLinkStrings.Link_Prompt_Saving,
-                UltraLinkCaptureState.Saved => !_linkSessionRan
+                UltraLinkCaptureState.Complete => !_linkSessionRan
                     ? Strings.DeviceUltraLinkStrings.Link_Prompt_Idle
                     : _linkStartedWithMasterOff
                         ? Strings.DeviceUltraLinkStrings.Link_Prompt_CompleteNeedsRestart
@@ -391,7 +391,7 @@ namespace SimOs.ViewModels
                 UltraLinkCaptureState.TimedOut => _linkSessionRan
                     ? Strings.DeviceUltraLinkStrings.Link_Prompt_TimedOut
                     : Strings.DeviceUltraLinkStrings.Link_Prompt_Idle,
-                UltraLinkCaptureState.Rejected or UltraLinkCaptureState.WriteFailed => DescribeLinkFailure(snapshot.Status),
+                UltraLinkCaptureState.Blocked or UltraLinkCaptureState.Failed => DescribeLinkFailure(snapshot.Status),
                 _ => Strings.DeviceUltraLinkStrings.Link_Prompt_Idle
             };
         }

@@ -223,12 +223,12 @@ public sealed partial class DeviceUltraLinkSubPageViewModel
             foreach (var mode in viewModel.ModeNames)
             {
                 mode.Availability = !physical
-                    ? UltraLinkModeRowControl.UltraLinkModeRowAvailability.PositionUnavailable
+                    ? UltraLinkModeRowControl.UltraLinkModeRowAvailability.NotOnThisWheel
                     : !enabled
-                        ? UltraLinkModeRowControl.UltraLinkModeRowAvailability.EncoderDisabled
+                        ? UltraLinkModeRowControl.UltraLinkModeRowAvailability.SwitchedOff
                         : mode.HasButtonSlot
-                            ? UltraLinkModeRowControl.UltraLinkModeRowAvailability.Ready
-                            : UltraLinkModeRowControl.UltraLinkModeRowAvailability.AllocationUnavailable;
+                            ? UltraLinkModeRowControl.UltraLinkModeRowAvailability.Active
+                            : UltraLinkModeRowControl.UltraLinkModeRowAvailability.Starved;
             }
         }
     }

@@ -83,7 +83,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel : ViewModelBase, IDi
     private bool _linkStartedWithMasterOff;
     private bool _linkEncoderPicked;
     private bool _selectingDefaultLinkEncoder;
-    private UltraLinkCaptureState _lastLinkState = UltraLinkCaptureState.None;
+    private UltraLinkCaptureState _lastLinkState = UltraLinkCaptureState.Idle;
     private int _encoderColumns;
     private long _navigationGeneration;
     private long _refreshRunId;

@@ -37,7 +37,8 @@ public sealed partial class InputTestEventRowViewModel : ObservableObject
     public partial bool HasDelta { get; private set; }
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasSignal))]
-    public partial Protocol.AnalogCaptureSources? SignalSource { get; private set; }
+    public partial Core.Devices.Protocol.AnalogCaptureSources? SignalSource { get; private set; }
+    public bool HasSignal => SignalSource is not null;
     [ObservableProperty]
     public partial string SignalActionName { get; private set; } = string.Empty;
     public void Show(InputTestEventViewModel? entry)

@@ -47,7 +47,7 @@ public sealed partial class InputTestEventViewModel : ObservableObject
     /// </summary>
     public bool HasDelta => DeltaText.Length > 0;
     public long StartTimestamp { get; }
-    public Protocol.AnalogCaptureSources? SignalSource { get; init; }
+    public Core.Devices.Protocol.AnalogCaptureSources? SignalSource { get; init; }
     [ObservableProperty]
     public partial string Description { get; set; }
 }

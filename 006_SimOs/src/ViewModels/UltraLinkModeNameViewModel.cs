@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using System.Globalization;
 using System.Windows.Media;
 using SimOs.Controls;
+using static SimOs.Controls.UltraLinkModeRowControl;
 using SimOs.Controls.Designer;
 using SimOs.Core.Dashboard.Data;
 using SimOs.Resources.Strings;
@@ -129,7 +130,7 @@ namespace SimOs.ViewModels
         /// </summary>
         public void UpdateButtonState(int buttonNumber, bool isPressed)
         {
-            if (Availability != UltraLinkModeRowAvailability.Available)
+            if (Availability != UltraLinkModeRowAvailability.Active)
                 return;
 
             if (buttonNumber == ButtonNumber)
@@ -149,7 +150,7 @@ namespace SimOs.ViewModels
         /// </summary>
         partial void OnAvailabilityChanged(UltraLinkModeRowAvailability value)
         {
-            if (value == UltraLinkModeRowAvailability.Available)
+            if (value == UltraLinkModeRowAvailability.Active)
                 return;
 
             _turnRightButtonPressed = false;

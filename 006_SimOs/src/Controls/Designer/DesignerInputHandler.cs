@@ -6,6 +6,7 @@ using SimOs.Controls.Designer.Commands;
 using SimOs.Controls.Designer.Modes;
 using SimOs.Controls.Designer.Services;
 using SimOs.Controls.Designer.Snap;
+using SelectionMode = SimOs.Controls.Designer.Modes.SelectionMode;
 
 namespace SimOs.Controls.Designer;
 

@@ -100,7 +100,7 @@ public sealed class ExtendedButtonBudgetCoordinator
         // encoder status. Only the first source can report a stable view.
         if (adapter.UltraLinkNumbering is { } firmware)
         {
-            var stable = firmware.AllocationPolicy == UltraLinkAllocationPolicy.StableBases;
+            var stable = firmware.AllocationPolicy == (byte)UltraLinkAllocationPolicy.Stable;
             return new ExtendedButtonBudgetUltraLink(
                 stable,
                 firmware.Slots.Select((slot, index) => WithLink(

@@ -162,7 +162,7 @@ public sealed partial class DashboardPreviewService : ObservableObject, IDisposa
                 popupManager,
                 overlayManager,
                 carProfiles: _carProfiles,
-                deviceFeed: _deviceFeed)
+                propertyFeed: _deviceFeed)
             : null;
         _uiDispatcher    = System.Windows.Application.Current?.Dispatcher
                            ?? Dispatcher.CurrentDispatcher;
@@ -182,7 +182,7 @@ public sealed partial class DashboardPreviewService : ObservableObject, IDisposa
                     popupManager,
                     overlayManager,
                     carProfiles: _carProfiles,
-                    deviceFeed: _deviceFeed)
+                    propertyFeed: _deviceFeed)
                 : null;
             _scene = new SceneSnapshotBuilder(popupManager, overlayManager, flagManager);
             _deviceSnapshot = new DeviceSnapshotBuilder(_deviceFeed);
@@ -729,7 +729,7 @@ public sealed partial class DashboardPreviewService : ObservableObject, IDisposa
         IRenderWorkerSlot openSlot;
         try
         {
-            openSlot = _workerHost.OpenSlot(width, height, SharedFramePixelFormat.BGRA32);
+            openSlot = _workerHost.OpenSlot(width, height, SharedFramePixelFormat.Bgra32);
         }
         catch (Exception ex)
         {
@@ -1141,7 +1141,7 @@ public sealed partial class DashboardPreviewService : ObservableObject, IDisposa
         int width = _workerFrameWidth;
         int height = _workerFrameHeight;
         SharedFrameConfiguration? configuration = producer.Configuration;
-        SharedFramePixelFormat format = configuration?.PixelFormat ?? SharedFramePixelFormat.BGRA32;
+        SharedFramePixelFormat format = configuration?.PixelFormat ?? SharedFramePixelFormat.Bgra32;
         // A worker frame at a different shape from the display's segment is not written. Returning
         // false clears _workerWroteDisplay, so the next in-app render does not treat the display
         // as holding worker pixels.

@@ -115,7 +115,7 @@ public sealed class DisplayServiceFactory : IDisplayServiceFactory
 		var idleScreenLibrary = _serviceProvider.GetService(typeof(IdleScreenLibrary)) as IdleScreenLibrary;
 		// This in-process renderer is the primary service and is also passed to the worker wrapper
 		// below.
-		var renderService = new SkiaDashboardRenderService(new LoggerAdapter<SkiaDashboardRenderService>(_loggerFactory), new SkiaDashboardLayerCompositor(skiaPodRegistry, flagManager, popupManager, _overlayManager, carProfiles: _carProfiles, dataSource: propertyFeed), _dashboardManager, idleScreenLibrary, propertyFeed, dashboardTrust: _serviceProvider.GetService(typeof(IDashboardTrust)) as IDashboardTrust);
+		var renderService = new SkiaDashboardRenderService(new LoggerAdapter<SkiaDashboardRenderService>(_loggerFactory), new SkiaDashboardLayerCompositor(skiaPodRegistry, flagManager, popupManager, _overlayManager, carProfiles: _carProfiles, propertyFeed: propertyFeed), _dashboardManager, idleScreenLibrary, propertyFeed, dashboardTrust: _serviceProvider.GetService(typeof(IDashboardTrust)) as IDashboardTrust);
 		IDashboardRenderService effectiveRenderService = renderService;
 		if (IsRenderIsolationEnabled())
 		{
@@ -128,7 +128,7 @@ public sealed class DisplayServiceFactory : IDisplayServiceFactory
 				// The fallback shares the flag, popup and property-feed instances with the
 				// primary, so both render the same state, but it is pinned to the built-in
 				// fallback layout and gets no dashboard trust.
-				var fallbackService = new SkiaDashboardRenderService(new LoggerAdapter<SkiaDashboardRenderService>(_loggerFactory), new SkiaDashboardLayerCompositor(skiaPodRegistry, flagManager, popupManager, _overlayManager, carProfiles: _carProfiles, dataSource: propertyFeed), _dashboardManager, idleScreenLibrary, propertyFeed) { FixedLayout = BuiltInDashboardLayouts.Fallback };
+				var fallbackService = new SkiaDashboardRenderService(new LoggerAdapter<SkiaDashboardRenderService>(_loggerFactory), new SkiaDashboardLayerCompositor(skiaPodRegistry, flagManager, popupManager, _overlayManager, carProfiles: _carProfiles, propertyFeed: propertyFeed), _dashboardManager, idleScreenLibrary, propertyFeed) { FixedLayout = BuiltInDashboardLayouts.Fallback };
 				// The UI dispatcher is null when no WPF Application exists.
 				effectiveRenderService = new WorkerDashboardRenderService(new LoggerAdapter<WorkerDashboardRenderService>(_loggerFactory), renderService, fallbackService, workerHost, _dashboardManager, new SceneSnapshotBuilder(popupManager, _overlayManager, flagManager), new DeviceSnapshotBuilder(propertyFeed), _carProfiles, TimeProvider.System,
 					uiDispatcher: System.Windows.Application.Current?.Dispatcher);

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UsbTreeWalker;
+using static SimOs.Core.Display.UsbTreeWalker;
 using SimOs.Display.Contracts;
 
 namespace SimOs.Core.Display;

@@ -125,6 +125,23 @@ public partial class SimHubDeviceApi : ISimHubDeviceApi
             ?? await TrySendAsync(httpClient, HttpMethod.Post, route, cancellationToken).ConfigureAwait(false);
     }
 
+    /// <returns>The body of a successful response; <c>null</c> on an error status, a timeout or no connection.</returns>
+    private static async Task<string?> TrySendAsync(HttpClient httpClient, HttpMethod method, string route, CancellationToken cancellationToken)
+    {
+        try
+        {
+            using var request = new HttpRequestMessage(method, route);
+            using HttpResponseMessage response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            return response.IsSuccessStatusCode
+                ? await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false)
+                : null;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
+        {
+            return null;
+        }
+    }
+
     /// <summary>
     /// Walks the response recursively, collecting every object that looks like a device entry.
     /// SimHub may wrap the device list in one or more objects, and the nesting depth of the

@@ -132,7 +132,7 @@ namespace SimOs.Core.Display
 
                 // A failed disable is left out of the record, so the return path never tries to
                 // re-enable an instance it never switched off.
-                if (await _deviceApi.SetDeviceEnabledAsync(device.InstanceId, enable: false, cancellationToken).ConfigureAwait(false))
+                if (await _deviceApi.SetDeviceEnabledAsync(device.InstanceId, enabled: false, cancellationToken).ConfigureAwait(false))
                 {
                     disabled.Add(device.InstanceId);
                 }
@@ -181,7 +181,7 @@ namespace SimOs.Core.Display
             var stillDisabled = new List<string>();
             foreach (var instanceId in instanceIds)
             {
-                if (!await _deviceApi.SetDeviceEnabledAsync(instanceId, enable: true, cancellationToken).ConfigureAwait(false))
+                if (!await _deviceApi.SetDeviceEnabledAsync(instanceId, enabled: true, cancellationToken).ConfigureAwait(false))
                 {
                     stillDisabled.Add(instanceId);
                 }

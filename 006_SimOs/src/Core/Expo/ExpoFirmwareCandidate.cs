@@ -25,7 +25,7 @@ public sealed record ExpoFirmwareCandidate(
 public enum ExpoFirmwareState
 {
     /// <summary>At or beyond the required version — left alone.</summary>
-    Current,
+    UpToDate,
 
     /// <summary>
     /// Behind the required version — the one an operator is shown and can

@@ -60,13 +60,6 @@ public enum ExpoConfigReadStatus
     Unreadable,
 }
 
-public enum ExpoFirmwareState
-{
-    UpToDate,
-    Outdated,
-    Unknown,
-}
-
 public enum ExpoWheelEventKind
 {
     Connected,

@@ -10,6 +10,7 @@ namespace SimOs.Core.Installer;
 [Flags]
 public enum InstallerComponentFlags
 {
+    None = 0,
     VoCoreDrivers = 1 << 0,
     Usbd480Drivers = 1 << 1,
     SimHub = 1 << 2,

@@ -365,7 +365,7 @@ public partial class UpdateCheckService(InstallationStepRegistry registry, ILogg
         // Cancellation outranks failure, so a cancelled check never reports Failed.
         bool cancelled = token.IsCancellationRequested;
         UpdateCheckStatus status = cancelled ? UpdateCheckStatus.Cancelled :
-            failed ? UpdateCheckStatus.Failed : UpdateCheckStatus.Complete;
+            failed ? UpdateCheckStatus.PartialFailure : UpdateCheckStatus.Complete;
         UpdateCheckSnapshot snapshot = new(
             reason, status, _timeProvider.GetUtcNow(), targets.ToArray(), available, steps.ToArray());
 

@@ -13,10 +13,3 @@ public interface IDeviceLedControl
     Task SetBrightnessPercentAsync(IUsbDeviceAdapter adapter, double percent, CancellationToken cancellationToken = default);
     Task IdentifyAsync(IUsbDeviceAdapter adapter, CancellationToken cancellationToken = default);
 }
-
-public enum LedBrightnessChannel : byte
-{
-    Telemetry,
-    Button,
-    Matrix
-}

@@ -81,8 +81,8 @@ internal static class LedFramePlanner
         // One window at the start of the strip is enough to make the device accept a write; its
         // colours match what the device already holds.
         windows[0] = new LedFrameWindow(
-            StartIndex: 0,
-            Length: Math.Min(WindowLength, ledCount));
+            Start: 0,
+            Count: Math.Min(WindowLength, ledCount));
         return 1;
     }
 
@@ -94,8 +94,8 @@ internal static class LedFramePlanner
         for (int start = 0; start < ledCount; start += WindowLength)
         {
             windows[count++] = new LedFrameWindow(
-                StartIndex: start,
-                Length: Math.Min(WindowLength, ledCount - start));
+                Start: start,
+                Count: Math.Min(WindowLength, ledCount - start));
         }
 
         return count;
@@ -125,7 +125,7 @@ internal static class LedFramePlanner
             // Near the end of the strip the window shrinks to what remains, e.g. a change at 43 of
             // 45 LEDs gives a 2-LED window.
             int length = Math.Min(WindowLength, target.Length - index);
-            windows[count++] = new LedFrameWindow(StartIndex: index, Length: length);
+            windows[count++] = new LedFrameWindow(Start: index, Count: length);
             index += length;
         }
 

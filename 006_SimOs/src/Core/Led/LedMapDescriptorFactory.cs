@@ -38,7 +38,7 @@ public static class LedMapDescriptorFactory
                 // The count is the number of indices listed, duplicates included, not the span
                 // they cover.
                 groups[absoluteKey] = new LedGroupDescriptor(
-                    AbsoluteKey: absoluteKey,
+                    QualifiedName: absoluteKey,
                     LedCount: group.Indices.Length,
                     Role: group.Role);
             }
@@ -47,7 +47,7 @@ public static class LedMapDescriptorFactory
         return new LedMapDescriptor(
             Id: id,
             Version: map.Version,
-            EquippedEffectMapKey: key,
+            Key: key,
             Groups: groups);
     }
 }

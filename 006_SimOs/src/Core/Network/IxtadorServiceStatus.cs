@@ -157,7 +157,7 @@ namespace SimOs.Core.Network
                         && backupElement.ValueKind == JsonValueKind.String
                         && backupElement.GetString() == "unavailable"
                             ? IxtadorBackupAvailability.Unavailable
-                            : IxtadorBackupAvailability.Present;
+                            : IxtadorBackupAvailability.Available;
 
                     // A body from a build that predates the catalog axis carries no catalog key;
                     // read it as unavailable.

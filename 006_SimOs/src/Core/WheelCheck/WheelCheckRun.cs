@@ -275,15 +275,15 @@ public sealed class WheelCheckRun
 
     WheelCheckRecord BuildRecord(DateTimeOffset started, DateTimeOffset finished, bool cancelled)
     {
-        // Cancelled or any pending step makes NotFinished; otherwise a single Fail makes Failed,
-        // and Skipped steps still allow Passed.
+        // Cancelled or any pending step makes Incomplete; otherwise a single Fail verdict makes Fail,
+        // and Skipped steps still allow Pass.
         var result = cancelled
-            ? WheelCheckRunResult.NotFinished
+            ? WheelCheckRunResult.Incomplete
             : Steps.Any(static step => !step.IsResolved)
-                ? WheelCheckRunResult.NotFinished
+                ? WheelCheckRunResult.Incomplete
                 : Steps.Any(static step => step.Verdict == WheelCheckVerdict.Fail)
-                    ? WheelCheckRunResult.Failed
-                    : WheelCheckRunResult.Passed;
+                    ? WheelCheckRunResult.Fail
+                    : WheelCheckRunResult.Pass;
 
         return Template with
         {

@@ -31,7 +31,7 @@ namespace SimOs.Models.Data
                 [new(14, 13), new(20, 19), new(17, 16)],
                 [])
             {
-                ClutchAdc = new(Round1: 1, Round2: 0)
+                ClutchAdc = new(Left: 1, Right: 0)
             }},
 
             {3, new(3,
@@ -42,7 +42,7 @@ namespace SimOs.Models.Data
                 [new(34, 33), new(31, 30), new(28, 27)],
                 [])
             {
-                ClutchAdc = new(Round1: 1, Round2: 0)
+                ClutchAdc = new(Left: 1, Right: 0)
             }},
 
             {4, new(2,
@@ -53,7 +53,7 @@ namespace SimOs.Models.Data
                 [new(19, 18), new(16, 15)],
                 [])
             {
-                ClutchAdc = new(Round1: 5, Round2: 6)
+                ClutchAdc = new(Left: 5, Right: 6)
             }},
 
             {5, new(2,
@@ -64,7 +64,7 @@ namespace SimOs.Models.Data
                 [new(20, 19), new(23, 22)],
                 [])
             {
-                ClutchAdc = new(Round1: 0, Round2: 1)
+                ClutchAdc = new(Left: 0, Right: 1)
             }},
 
             {6, new(2,
@@ -75,7 +75,7 @@ namespace SimOs.Models.Data
                 [new(20, 19), new(23, 22)],
                 [])
             {
-                ClutchAdc = new(Round1: 0, Round2: 1)
+                ClutchAdc = new(Left: 0, Right: 1)
             }},
 
             {8, new(3,
@@ -86,7 +86,7 @@ namespace SimOs.Models.Data
                 [new(34, 33), new(31, 30), new(28, 27)],
                 [])
             {
-                ClutchAdc = new(Round1: 0, Round2: 1)
+                ClutchAdc = new(Left: 0, Right: 1)
             }},
 
             {9, new(3,
@@ -97,7 +97,7 @@ namespace SimOs.Models.Data
                 [new(34, 33), new(31, 30), new(28, 27)],
                 [])
             {
-                ClutchAdc = new(Round1: 0, Round2: 1)
+                ClutchAdc = new(Left: 0, Right: 1)
             }},
 
             {11, new(1,
@@ -108,7 +108,7 @@ namespace SimOs.Models.Data
                 [new(16, 15)],
                 [])
             {
-                ClutchAdc = new(Round1: 2, Round2: 0)
+                ClutchAdc = new(Left: 2, Right: 0)
             }},
 
             {12, new(1,
@@ -119,7 +119,7 @@ namespace SimOs.Models.Data
                 [new(16, 15)],
                 [])
             {
-                ClutchAdc = new(Round1: 2, Round2: 0)
+                ClutchAdc = new(Left: 2, Right: 0)
             }},
 
             {13, new(1,
@@ -130,7 +130,7 @@ namespace SimOs.Models.Data
                 [new(16, 15)],
                 [])
             {
-                ClutchAdc = new(Round1: 2, Round2: 0)
+                ClutchAdc = new(Left: 2, Right: 0)
             }},
 
             {14, new(2,
@@ -141,7 +141,7 @@ namespace SimOs.Models.Data
                 [new(18, 17), new(21, 20)],
                 [])
             {
-                ClutchAdc = new(Round1: 2, Round2: 0)
+                ClutchAdc = new(Left: 2, Right: 0)
             }},
 
             {15, new(3,
@@ -152,7 +152,7 @@ namespace SimOs.Models.Data
                 [new(14, 13), new(20, 19), new(17, 16)],
                 [])
             {
-                ClutchAdc = new(Round1: 0, Round2: 1)
+                ClutchAdc = new(Left: 0, Right: 1)
             }},
 
             {16, new(3,
@@ -170,7 +170,7 @@ namespace SimOs.Models.Data
                     new(51, 55, AnalogButtonRole.TopPaddleRight, 0, 45, 32)
                 ])
             {
-                ClutchAdc = new(Round1: 5, Round2: 1),
+                ClutchAdc = new(Left: 5, Right: 1),
                 RearButtons = [7, 14]
             }},
         };

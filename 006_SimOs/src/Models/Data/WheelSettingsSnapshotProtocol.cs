@@ -160,23 +160,23 @@ public static class WheelSettingsSnapshotProtocol
     {
         return profileId switch
         {
-            0 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelR3v1),
-            1 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelR5v1),
-            2 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelR9v1),
-            3 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelR9v2),
-            4 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelR12v1),
-            5 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelR12v2),
-            6 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelR15v1),
+            0 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.Fpe),
+            1 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.Gxl),
+            2 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.GtMax32),
+            3 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.HyperP1),
+            4 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.X29),
+            5 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.FpeV2),
+            6 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.GxlV2),
             7 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.GenericWheel, null),
-            8 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelEr15v1),
-            9 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelEr16v1),
+            8 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.HyperSl),
+            9 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.HyperP1RevB),
             10 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.Display, null),
-            11 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelCr16v1),
-            12 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelCr18v1),
-            13 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelCr20v1),
-            14 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelCr21v1),
-            15 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelCr23v1),
-            16 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.WheelJBtn1),
+            11 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.FpeV1Usbd480),
+            12 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.FpeV1VoCore),
+            13 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.GxlV1),
+            14 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.Interlock),
+            15 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.GtMax32RevB),
+            16 => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.KnownWheel, WheelType.Artemis),
             _ => new WheelSettingsSnapshotProfile(WheelSettingsSnapshotProfileKind.Unrecognized, null)
         };
     }

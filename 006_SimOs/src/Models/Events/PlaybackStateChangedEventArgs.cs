@@ -5,7 +5,7 @@ namespace SimOs.Models.Events;
 /// <summary>
 /// Event args for playback state changes.
 /// </summary>
-public class PlaybackStateChangedEventArgs : EventArgs
+public class PlaybackStateChangedEventArgs : System.EventArgs
 {
     /// <summary>
     /// The current state of the playback session.

@@ -4,7 +4,7 @@ namespace SimOs.Models.Events;
 /// Notification payload for a received telemetry frame.
 /// </summary>
 /// <param name="frame">The telemetry data for the received frame.</param>
-public class TelemetryFrameEventArgs(TelemetryData frame) : EventArgs
+public class TelemetryFrameEventArgs(TelemetryData frame) : System.EventArgs
 {
     /// <summary>
     /// The telemetry data for the received frame.

@@ -5,7 +5,7 @@ namespace SimOs.Models.Events;
 /// <summary>
 /// Carries the USB device adapter the event concerns.
 /// </summary>
-public class UsbDeviceAdapterEventArgs : EventArgs
+public class UsbDeviceAdapterEventArgs : System.EventArgs
 {
     public UsbDeviceAdapterEventArgs(IUsbDeviceAdapter usbDeviceAdapter)
     {

@@ -3,7 +3,7 @@ namespace SimOs.Models.Events;
 /// <summary>
 /// Event args for when a USB device is disconnected.
 /// </summary>
-public class UsbDeviceDisconnectedEventArgs : EventArgs
+public class UsbDeviceDisconnectedEventArgs : System.EventArgs
 {
     /// <summary>
     /// The USB instance ID of the device.

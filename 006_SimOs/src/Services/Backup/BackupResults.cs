@@ -56,8 +56,8 @@ public static class BackupMessages
         // locally.
         return result.ExportRefusal switch
         {
-            DashboardExportRefusal.ExceedsBudget => Strings.SharingStrings.Dashboard_Export_TooLarge,
-            DashboardExportRefusal.ExceedsEnvelope => Strings.SharingStrings.Dashboard_Export_TooComplex,
+            DashboardExportRefusal.TooLarge => Strings.SharingStrings.Dashboard_Export_TooLarge,
+            DashboardExportRefusal.TooComplex => Strings.SharingStrings.Dashboard_Export_TooComplex,
             _ => Strings.SharingStrings.Backup_Error_PackageFailed,
         };
     }

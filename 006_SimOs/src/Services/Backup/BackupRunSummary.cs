@@ -3,10 +3,10 @@ namespace SimOs.Services.Backup;
 public sealed record BackupRunSummary(BackupRunStatus Status, IReadOnlyList<BackupItemResult> Items)
 {
     /// <summary>
-    /// AlreadyPresent counts as backed up because the server already holds that copy.
+    /// A document backed up as a copy counts as backed up too.
     /// </summary>
     public int BackedUp => Items.Count(item =>
-        item.Status is BackupItemStatus.Uploaded or BackupItemStatus.AlreadyPresent);
+        item.Status is BackupItemStatus.BackedUp or BackupItemStatus.BackedUpAsCopy);
 
     public int Unchanged => Items.Count(item => item.Status == BackupItemStatus.Unchanged);
 

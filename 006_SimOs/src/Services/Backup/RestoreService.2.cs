@@ -1,5 +1,4 @@
 using System.IO;
-using SimOs.Core.Settings;
 
 namespace SimOs.Services.Backup;
 

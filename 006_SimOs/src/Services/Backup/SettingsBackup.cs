@@ -111,13 +111,13 @@ public sealed record SettingsBackup
     public MeasurementUnit TemperatureUnit { get; init; } = MeasurementUnit.Celsius;
 
     /// <summary>Restores the distance unit to report.</summary>
-    public MeasurementUnit DistanceUnit { get; init; } = MeasurementUnit.Kilometer;
+    public MeasurementUnit DistanceUnit { get; init; } = MeasurementUnit.Kilometres;
 
     /// <summary>Restores the volume unit to report.</summary>
-    public MeasurementUnit VolumeUnit { get; init; } = MeasurementUnit.Litre;
+    public MeasurementUnit VolumeUnit { get; init; } = MeasurementUnit.Litres;
 
     /// <summary>Restores the speed unit to report.</summary>
-    public MeasurementUnit SpeedUnit { get; init; } = MeasurementUnit.KilometerPerHour;
+    public MeasurementUnit SpeedUnit { get; init; } = MeasurementUnit.KilometresPerHour;
 
     /// <summary>
     /// Every field of a backup carries a default, so a header that lacks a field still restores

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Media.Imaging;
 using Wpf.Ui.Controls;
-using SimOs.Attributes;
 using SimOs.Content.Dashboard.Sharing;
 using SimOs.Content.Sharing;
 using SimOs.Core.Dashboard.Assets;

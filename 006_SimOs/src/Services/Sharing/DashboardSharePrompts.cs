@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using SimOs.Attributes;
 using SimOs.Resources.Strings;
 
 namespace SimOs.Services.Sharing;

@@ -1,6 +1,5 @@
 using SimOs.Core.Content;
 using SimOs.Core.Dashboard.Models;
-using SimOs.Core.Settings;
 
 namespace SimOs.Services.Sharing;
 

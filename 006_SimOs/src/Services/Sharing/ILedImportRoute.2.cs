@@ -1,4 +1,3 @@
-using SimOs.Core.Settings;
 using System.IO.Pipes;
 using System.Text.Json;
 

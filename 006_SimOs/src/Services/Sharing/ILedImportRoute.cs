@@ -35,7 +35,7 @@ public interface ILedImportRoute
 /// The offer is consumed by the first page constructor that matches its device, so a rebuild
 /// never applies the same file twice.
 /// </summary>
-[SimOs.Services.Di.ServiceRegistration(SimOs.Services.Di.Lifetime.Singleton, false, null, null, ServiceType = typeof(ILedImportRoute))]
+[ServiceRegistration(Lifetime.Singleton, false, null, null, ServiceType = typeof(ILedImportRoute))]
 public sealed class LedImportRoute : ILedImportRoute
 {
     private readonly Lock                  _gate  = new();

@@ -61,7 +61,7 @@ public sealed partial class LedAssignmentTransferViewModel : ObservableObject
     public ObservableCollection<LedTransferScopeChoice> ScopeChoices { get; } =
     [
         new(LedAssignmentTransferScope.AllPhases, LedWorkspaceStrings.Copy_AllPhases_Label),
-        new(LedAssignmentTransferScope.ActivePhase, LedWorkspaceStrings.Copy_ThisPhase_Label),
+        new(LedAssignmentTransferScope.ThisPhase, LedWorkspaceStrings.Copy_ThisPhase_Label),
     ];
     public ObservableCollection<LedTransferPhaseChoice> PhaseChoices { get; } = [];
     public ObservableCollection<LedTransferGroupChoice> SourceGroups { get; } = [];
@@ -190,7 +190,7 @@ public sealed partial class LedAssignmentTransferViewModel : ObservableObject
         !string.IsNullOrWhiteSpace(DestinationRuleId) &&
         !string.IsNullOrWhiteSpace(SourceGroupId) &&
         !string.IsNullOrWhiteSpace(DestinationGroupId) &&
-        (Scope != LedAssignmentTransferScope.ActivePhase || !string.IsNullOrWhiteSpace(PhaseId));
+        (Scope != LedAssignmentTransferScope.ThisPhase || !string.IsNullOrWhiteSpace(PhaseId));
 
     /// <summary>
     /// Paste needs at least one matched entry; a preview that only reports unused, incompatible or

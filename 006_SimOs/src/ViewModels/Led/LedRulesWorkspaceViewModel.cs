@@ -308,7 +308,7 @@ public partial class LedRulesWorkspaceViewModel : ObservableObject, IDisposable
         LedMap destinationMap,
         IReadOnlyList<string> sourceGroupIds,
         IReadOnlyList<string> destinationGroupIds,
-        LedAssignmentTransferScope scope = LedAssignmentTransferScope.Entire,
+        LedAssignmentTransferScope scope = LedAssignmentTransferScope.AllPhases,
         string? phaseId = null)
     {
         if (!LedRulePaintingAvailability.IsAvailable) return null;

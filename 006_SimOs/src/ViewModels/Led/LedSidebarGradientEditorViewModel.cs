@@ -78,13 +78,13 @@ public sealed partial class LedSidebarGradientEditorViewModel : ObservableObject
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
     public partial double AngleDegrees { get; set; }
 
-    public bool IsRightSelected => this.Direction == GradientDirection.Right;
+    public bool IsRightSelected => this.Direction == GradientDirection.LeftToRight;
 
-    public bool IsDownSelected => this.Direction == GradientDirection.Down;
+    public bool IsDownSelected => this.Direction == GradientDirection.TopToBottom;
 
-    public bool IsLeftSelected => this.Direction == GradientDirection.Left;
+    public bool IsLeftSelected => this.Direction == GradientDirection.RightToLeft;
 
-    public bool IsUpSelected => this.Direction == GradientDirection.Up;
+    public bool IsUpSelected => this.Direction == GradientDirection.BottomToTop;
 
     public static GradientEffect ReduceToSidebarStops(GradientEffect gradient)
     {
@@ -121,7 +121,7 @@ public sealed partial class LedSidebarGradientEditorViewModel : ObservableObject
             Direction = this.Direction,
             CustomAngleDegrees = this._customAngleDegrees,
             AnimationMode = this._animationMode,
-            Distribution = GradientDistribution.Auto,
+            Distribution = GradientDistribution.PerGroup,
         };
     }
 
@@ -283,14 +283,14 @@ public sealed partial class LedSidebarGradientEditorViewModel : ObservableObject
     {
         return direction switch
         {
-            GradientDirection.Right => 0d,
-            GradientDirection.Down => 90d,
-            GradientDirection.Left => 180d,
-            GradientDirection.Up => 270d,
-            GradientDirection.DownRight => 45d,
-            GradientDirection.DownLeft => 135d,
-            GradientDirection.UpLeft => 225d,
-            GradientDirection.UpRight => 315d,
+            GradientDirection.LeftToRight => 0d,
+            GradientDirection.TopToBottom => 90d,
+            GradientDirection.RightToLeft => 180d,
+            GradientDirection.BottomToTop => 270d,
+            GradientDirection.DiagonalTlBr => 45d,
+            GradientDirection.DiagonalTrBl => 135d,
+            GradientDirection.DiagonalBrTl => 225d,
+            GradientDirection.DiagonalBlTr => 315d,
             GradientDirection.Custom => customAngleDegrees,
             _ => 0d,
         };
@@ -303,12 +303,12 @@ public sealed partial class LedSidebarGradientEditorViewModel : ObservableObject
     {
         switch (angleDegrees)
         {
-            case 0d or 360d: direction = GradientDirection.Right; return true;
-            case 90d: direction = GradientDirection.Down; return true;
-            case 180d: direction = GradientDirection.Left; return true;
-            case 270d: direction = GradientDirection.Up; return true;
+            case 0d or 360d: direction = GradientDirection.LeftToRight; return true;
+            case 90d: direction = GradientDirection.TopToBottom; return true;
+            case 180d: direction = GradientDirection.RightToLeft; return true;
+            case 270d: direction = GradientDirection.BottomToTop; return true;
             default:
-                direction = GradientDirection.Right;
+                direction = GradientDirection.LeftToRight;
                 return false;
         }
     }

@@ -178,10 +178,10 @@ public sealed partial class LedSidebarPresetsViewModel : ObservableObject
             Id = colorway.Id,
             Name = colorway.Name,
             Kind = LedSidebarPresetKind.Gradient,
-            Stops = [.. colorway.Colors.Select((color, index) => new GradientStop(
+            Stops = [.. colorway.Colors.Select((color, index) => new SimOs.Core.Led.Gradient.GradientStop(
                 (double)index / last,
                 new ArgbColor(255, color.R, color.G, color.B)))],
-            Direction = GradientDirection.Cursor2D,
+            Direction = GradientDirection.LeftToRight,
         };
     }
 
@@ -241,7 +241,7 @@ public sealed partial class LedSidebarPresetsViewModel : ObservableObject
         // view models are not reused and any per-item state is lost on reload.
         Items.Clear();
         foreach (var colorway in _builtIns)
-            Items.Add(new LedSidebarPresetItemViewModel(this, colorway, readOnly: true));
+            Items.Add(new LedSidebarPresetItemViewModel(this, colorway, isBuiltIn: true));
         foreach (var preset in _store.GetAll())
             Items.Add(new LedSidebarPresetItemViewModel(this, preset));
     }

@@ -195,13 +195,13 @@ public sealed partial class LedSidebarPresetItemViewModel : ObservableObject
                 return (new System.Windows.Point(0, 0), new System.Windows.Point(0, 1));
             case GradientDirection.BottomToTop:
                 return (new System.Windows.Point(0, 1), new System.Windows.Point(0, 0));
-            case GradientDirection.DiagonalTopLeftToBottomRight:
+            case GradientDirection.DiagonalTlBr:
                 return (new System.Windows.Point(0, 0), new System.Windows.Point(1, 1));
-            case GradientDirection.DiagonalTopRightToBottomLeft:
+            case GradientDirection.DiagonalTrBl:
                 return (new System.Windows.Point(1, 0), new System.Windows.Point(0, 1));
-            case GradientDirection.DiagonalBottomLeftToTopRight:
+            case GradientDirection.DiagonalBlTr:
                 return (new System.Windows.Point(0, 1), new System.Windows.Point(1, 0));
-            case GradientDirection.DiagonalBottomRightToTopLeft:
+            case GradientDirection.DiagonalBrTl:
                 return (new System.Windows.Point(1, 1), new System.Windows.Point(0, 0));
             case GradientDirection.Custom:
                 return CustomAxis(customAngleDegrees);

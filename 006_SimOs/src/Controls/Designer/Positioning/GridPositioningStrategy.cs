@@ -51,7 +51,7 @@ namespace SimOs.Controls.Designer.Positioning
                 _grid, canvasWidth, canvasHeight);
         }
 
-        public (int col, int row) NormalizedToCell(
+        public (int column, int row) NormalizedToCell(
             Point normalizedPosition,
             double canvasWidth,
             double canvasHeight)

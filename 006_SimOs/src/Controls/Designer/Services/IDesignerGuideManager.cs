@@ -35,5 +35,5 @@ public interface IDesignerGuideManager
     void MoveGuide(string id, double newPosition);
 
     /// <summary>Returns the guide positions used as snap targets.</summary>
-    (IReadOnlyList<double>, IReadOnlyList<double>) GetSnapTargets();
+    (IReadOnlyList<double> HorizontalPositions, IReadOnlyList<double> VerticalPositions) GetSnapTargets();
 }

@@ -141,7 +141,7 @@ public partial class EditableComponentGrid : TrackableObject
         else if (domain.ColumnWidths is { Count: > 0 })
         {
             editable.ColumnDefinitions = new(domain.ColumnWidths.Select((w, i) =>
-                new EditableGridTrackDefinition { Index = i, Mode = GridSizeMode.FixedPixels, Value = w }));
+                new EditableGridTrackDefinition { Index = i, Mode = GridSizeMode.Fixed, Value = w }));
         }
 
         if (domain.RowDefinitions is { Count: > 0 })
@@ -150,7 +150,7 @@ public partial class EditableComponentGrid : TrackableObject
         else if (domain.RowHeights is { Count: > 0 })
         {
             editable.RowDefinitions = new(domain.RowHeights.Select((w, i) =>
-                new EditableGridTrackDefinition { Index = i, Mode = GridSizeMode.FixedPixels, Value = w }));
+                new EditableGridTrackDefinition { Index = i, Mode = GridSizeMode.Fixed, Value = w }));
         }
 
         return editable;

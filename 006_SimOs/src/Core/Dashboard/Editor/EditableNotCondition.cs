@@ -35,10 +35,10 @@ public partial class EditableNotCondition : EditableConditionExpression
         {
             Inner = Inner?.ToDomain()
                 ?? throw new InvalidOperationException("NotCondition.Inner cannot be null"),
+            // ExtensionData is copied over so that fields the editor does not model survive the round
+            // trip.
+            ExtensionData = ExtensionData,
         };
-        // ExtensionData is copied over so that fields the editor does not model survive the round
-        // trip.
-        domain.ExtensionData = ExtensionData;
         return domain;
     }
 

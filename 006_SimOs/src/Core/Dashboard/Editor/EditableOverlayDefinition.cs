@@ -18,7 +18,7 @@ namespace SimOs.Core.Dashboard.Editor
         /// <summary>
         /// Ghost visibility is an editor-only view setting, kept out of undo history.
         /// </summary>
-        [ExcludeFromHistory][ObservableProperty] bool isGhostVisible = true;
+        [property: ExcludeFromHistory][ObservableProperty] bool isGhostVisible = true;
         [ObservableProperty] OverlayType overlayType;
         [ObservableProperty] int priority;
         [ObservableProperty] string? customKey;

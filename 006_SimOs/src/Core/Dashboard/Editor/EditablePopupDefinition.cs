@@ -32,7 +32,7 @@ public partial class EditablePopupDefinition : TrackableObject
     [ObservableProperty] private bool _isEnabled = true;
 
     /// <summary>Designer ghost visibility state. Default: visible.</summary>
-    [ExcludeFromHistory]
+    [property: ExcludeFromHistory]
     [ObservableProperty] private bool isGhostVisible = true;
 
     /// <summary>The kind of popup.</summary>

@@ -51,7 +51,7 @@ public sealed partial class EditablePopupPreview : TrackableObject
     public ActivePopup ToActivePopup() => new()
     {
         Id = "designer-preview",
-        Type = PopupType.Freeform,
+        Type = PopupType.Custom,
         Priority = Priority,
         Title = Title,
         Subtitle = string.IsNullOrWhiteSpace(Subtitle) ? null : Subtitle,

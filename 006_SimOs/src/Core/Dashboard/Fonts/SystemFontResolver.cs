@@ -49,7 +49,7 @@ internal sealed class SystemFontResolver : ISystemFontFiles, IDisposable
     private readonly long _maxCachedBytes;
     private readonly object _gate = new();
     private readonly Dictionary<string, ResolvedSystemFace[]> _families = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (byte[] Path, byte[] Hash)> _files = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (byte[] Bytes, byte[] Hash)> _files = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<long, List<string>>? _filesByLength;
     private long _cachedBytes;
     private bool _disposed;
@@ -124,6 +124,66 @@ internal sealed class SystemFontResolver : ISystemFontFiles, IDisposable
             _families[family] = resolved;
             return resolved;
         }
+    }
+
+    /// <summary>Reads a resolved face's file; <see langword="null"/> when it no longer has the resolved length and hash.</summary>
+    public byte[]? Read(ResolvedSystemFace face)
+    {
+        lock (_gate)
+        {
+            if (_disposed)
+            {
+                return null;
+            }
+
+            if (_files.TryGetValue(face.Path, out var cached) && cached.Hash.AsSpan().SequenceEqual(face.Hash))
+            {
+                return cached.Bytes;
+            }
+        }
+
+        byte[] bytes;
+        try
+        {
+            if (face.Length <= 0 || face.Length > _maxFontBytes || new FileInfo(face.Path).Length != face.Length)
+            {
+                return null;
+            }
+
+            bytes = File.ReadAllBytes(face.Path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+
+        if (bytes.Length != face.Length || !SHA256.HashData(bytes).AsSpan().SequenceEqual(face.Hash))
+        {
+            return null;
+        }
+
+        lock (_gate)
+        {
+            if (!_disposed && bytes.Length <= _maxCachedBytes)
+            {
+                if (_files.Remove(face.Path, out var old))
+                {
+                    _cachedBytes -= old.Bytes.Length;
+                }
+
+                // Like the family cache, the file cache is dropped whole when the next file would pass the ceiling.
+                if (_cachedBytes + bytes.Length > _maxCachedBytes)
+                {
+                    _files.Clear();
+                    _cachedBytes = 0;
+                }
+
+                _files[face.Path] = (bytes, face.Hash);
+                _cachedBytes += bytes.Length;
+            }
+        }
+
+        return bytes;
     }
 
     public void Dispose()

@@ -15,8 +15,8 @@ public sealed class DashboardHitTestMap : IDashboardHitTestMap, IComponentHitReg
     public void BeginFrame()
     {
         _pending.Clear();
-        // Each frame starts on the browse layer. Regions stay on it until SetLayer is called.
-        _currentLayer = ComponentHitLayer.Browse;
+        // Each frame starts on the pod layer. Regions stay on it until SetLayer is called.
+        _currentLayer = ComponentHitLayer.Pod;
     }
 
     public void SetLayer(ComponentHitLayer layer)

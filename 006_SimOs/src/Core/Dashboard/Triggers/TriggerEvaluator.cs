@@ -135,12 +135,12 @@ public class TriggerEvaluator
         // already active, that reads as its rule turning false.
         bool shouldBeActive = trigger.TriggerType switch
         {
-            TriggerType.Condition =>
+            TriggerType.TelemetryCondition =>
                 trigger.Condition != null &&
                 ConditionEvaluator.Evaluate(trigger.Condition, numericLookup, stringLookup,
                     previousNumericValues, previousStringValues),
 
-            TriggerType.BuiltInEvent =>
+            TriggerType.NamedEvent =>
                 trigger.EventName != null &&
                 firedEvents != null &&
                 firedEvents.Contains(trigger.EventName),
@@ -161,12 +161,12 @@ public class TriggerEvaluator
         }
         else if (!shouldBeActive && wasActive)
         {
-            // The id leaves the active set even when the dismiss behavior is not OnTrigger, so the
+            // The id leaves the active set even when the dismiss behavior is not ConditionCleared, so the
             // item can fire its show event again the next time its rule turns true. Only the
             // dismiss announcement depends on the behavior.
             activeSet.Remove(id);
 
-            if (dismissConfig.Behavior == DismissBehavior.OnTrigger)
+            if (dismissConfig.Behavior == DismissBehavior.ConditionCleared)
             {
                 onDismissed?.Invoke(id);
             }

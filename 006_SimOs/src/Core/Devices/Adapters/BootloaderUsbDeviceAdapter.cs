@@ -8,6 +8,7 @@ using SimOs.Core.Led;
 using SimOs.Core.Logging;
 using SimOs.Models;
 using SimOs.Models.Data.Hex;
+using SimOs.Models.Enums;
 using SimOs.Models.Exceptions;
 using SimOs.Models.Interfaces;
 using SimOs.Resources.Strings;
@@ -273,7 +274,7 @@ public class BootloaderUsbDeviceAdapter : UsbDeviceAdapterBase
                 );
                 // Writes without verification; programmer progress arrives through
                 // OnProgrammerProgressChanged during this call.
-                _programmer.Program(_hexFile, verify: false);
+                _programmer.Program(_hexFile, programConfigs: false);
 
                 // Reset
                 _progressReporter?.Report(
@@ -303,6 +304,14 @@ public class BootloaderUsbDeviceAdapter : UsbDeviceAdapterBase
             ShowProgress = false;
         }
     }
+
+    public override Task SetMasterClutchAsync(Clutch clutch) => Task.CompletedTask;
+
+    public override Task SetClutchModeAsync(ClutchMode clutchMode) => Task.CompletedTask;
+
+    public override Task SetBitePointAsync(double? bitePoint) => Task.CompletedTask;
+
+    public override Task SetDeadzonesAsync(Clutch clutch, int min, int max) => Task.CompletedTask;
 
     /// <inheritdoc />
     public override void SetProgress(IProgress<ProgressReport> progress)

@@ -8,6 +8,7 @@ using SimOs.Core.Devices.DeviceApis;
 using SimOs.Core.Devices.State;
 using SimOs.Core.Logging;
 using SimOs.Models;
+using SimOs.Models.Enums;
 using SimOs.Services;
 using System;
 using System.ComponentModel;
@@ -434,6 +435,14 @@ namespace SimOs.Core.Devices.Adapters
 
             return null;
         }
+
+        public override Task SetMasterClutchAsync(Clutch clutch) => Task.CompletedTask;
+
+        public override Task SetClutchModeAsync(ClutchMode clutchMode) => Task.CompletedTask;
+
+        public override Task SetBitePointAsync(double? bitePoint) => Task.CompletedTask;
+
+        public override Task SetDeadzonesAsync(Clutch clutch, int min, int max) => Task.CompletedTask;
 
         public override void SetProgress(IProgress<ProgressReport> progress)
         {

@@ -86,7 +86,7 @@ public sealed record RecoveryWheelReport(
     /// back as erased (all 'F').
     /// </summary>
     public bool IsBlankChip =>
-        BootReason == WheelBootReason.FreshAfterWipe &&
+        BootReason == WheelBootReason.InvalidProfileRecord &&
         Eeprom.Count > 0 &&
         Eeprom.All(static region => region.Hex is { Length: > 0 } hex && hex.All(static c => c == 'F'));
 }

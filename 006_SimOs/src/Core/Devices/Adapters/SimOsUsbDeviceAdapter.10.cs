@@ -40,7 +40,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
     /// Processes a response received from the device.
     /// </summary>
     /// <param name="data">The raw response data.</param>
-    public async Task ProcessResponse(byte[] data, UltraLinkSession? expectedSession = null, long? expectedStateRevision = null, CancellationToken cancellationToken = default)
+    internal async Task ProcessResponse(byte[] data, UltraLinkSession? expectedSession = null, long? expectedStateRevision = null, CancellationToken cancellationToken = default)
     {
         // Complete any pending SendSettingJsonAsync BEFORE try, so SendSettingJsonException (the
         // firmware's rejection of the optimistic wheel-value write) is delivered to the caller -

@@ -296,7 +296,7 @@ public partial class SimOsUsbDeviceAdapter
             && result is not null
             && result.Status == VNextStatus.Ok
             && UltraLinkNumberingProtocol.TryParse(
-                result.Payload,
+                result.Payload.Span,
                 out var numbering)
                 ? numbering
                 : null;
@@ -342,8 +342,8 @@ public partial class SimOsUsbDeviceAdapter
         return IsCurrentUltraLinkSession(session)
             && result is not null
             && result.Status == VNextStatus.Ok
-            && SmartControlsProtocol.TryParse(
-                result.Payload,
+            && SmartControlsProtocol.TryParseReport(
+                result.Payload.Span,
                 out var snapshot)
                 ? snapshot
                 : null;
@@ -815,4 +815,22 @@ public partial class SimOsUsbDeviceAdapter
         Logger.LogInformation("UltraLink config written to the wheel.");
         return UltraLinkWriteOutcome.Accepted;
     }
+
+    private static UltralinkLedState BuildUltralinkLedState(WheelSettingsSnapshot snapshot) =>
+        new(snapshot.UltraLinkMasterEnabled,
+            snapshot.UltraLinkSlotCount,
+            snapshot.UltraLinkSlots
+                .Select(slot => new UltralinkLedSlot(slot.PhysicalIndex, slot.IsEnabled, slot.IsPhysicallyPresent, slot.AppliedModes))
+                .ToList());
+
+    private static UltralinkStatus BuildUltralinkStatus(
+        WheelSettingsSnapshot snapshot,
+        UltralinkLedState ledState,
+        UltralinkConfigModeStatus configMode) =>
+        new(snapshot.UltraLinkSlotCount,
+            snapshot.UltraLinkSlots
+                .Select(slot => new UltralinkEncoderStatus(slot.IsEnabled, slot.CurrentMode, slot.AppliedModes))
+                .ToList(),
+            ledState,
+            configMode);
 }

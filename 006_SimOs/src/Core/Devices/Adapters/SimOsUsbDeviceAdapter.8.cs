@@ -15,21 +15,6 @@ using SimOs.Shared.Devices;
 
 namespace SimOs.Core.Devices.Adapters;
 
-[DeviceAdapterFor(
-    "IXTADOR GT-MAX32 - simOS",
-    "IXTADOR Hyper P1",
-    "IXTADOR X-29",
-    "IXTADOR Hyper SL",
-    "IXTADOR Formula Pro Elite V2",
-    "IXTADOR GXL Pro V2",
-    "IXTADOR Hyper P1 Rev B",
-    "IXTADOR Formula Pro Elite v1 simOS",
-    "IXTADOR Formula Pro Elite v1 simOS",
-    "IXTADOR Interlock 01",
-    "IXTADOR GXL V1 simOS",
-    "IXTADOR Artemis",
-    "IXTADOR X-29 Plus+",
-    "IXTADOR simOS device")]
 public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkStateSource, IInputModeStateSource, IRuntimeClutchSettingsAdapter, ILaunchGuardDevice, IOnWheelConfigurationWatch, IWheelTypeSwitchTarget, IEepromReadTransport, IEncoderPulseSource, IAnalogTransport
 {
     internal readonly partial record struct UltraLinkSession;
@@ -104,5 +89,46 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
     {
         public TaskCompletionSource<IxtadorCcReply> Completion { get; } =
             new(TaskCreationOptions.RunContinuationsAsynchronously);
+    }
+
+    private int _onWheelConfigurationWatchCount;
+    private CancellationTokenSource? _onWheelConfigurationPoll;
+
+    /// <summary>
+    /// While at least one lease is open, the UltraLink status is re-read every
+    /// OnWheelConfigurationPollInterval and its config mode decides IsOnWheelConfigurationActive.
+    /// </summary>
+    public IDisposable WatchOnWheelConfiguration()
+    {
+        if (Interlocked.Increment(ref _onWheelConfigurationWatchCount) == 1 && ReportsOnWheelConfiguration)
+        {
+            var poll = new CancellationTokenSource();
+            Interlocked.Exchange(ref _onWheelConfigurationPoll, poll)?.Cancel();
+            _ = PollOnWheelConfigurationAsync(poll.Token);
+        }
+        return new OnWheelConfigurationWatchLease(this);
+    }
+
+    private void ReleaseOnWheelConfigurationWatch()
+    {
+        if (Interlocked.Decrement(ref _onWheelConfigurationWatchCount) == 0)
+            Interlocked.Exchange(ref _onWheelConfigurationPoll, null)?.Cancel();
+    }
+
+    private async Task PollOnWheelConfigurationAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            while (!cancellationToken.IsCancellationRequested)
+            {
+                await GetUltralinkStatusAsync().ConfigureAwait(false);
+                if (UltralinkStatus?.ConfigMode is { } configMode)
+                    IsOnWheelConfigurationActive = configMode.IsActive;
+                await Task.Delay(OnWheelConfigurationPollInterval, _timeProvider, cancellationToken).ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
     }
 }

@@ -180,6 +180,14 @@ namespace SimOs.Core.Devices.Adapters
 
 		public abstract Task RefreshFirmwareVersionAsync(CancellationToken cancellationToken = default);
 
+		public virtual Task SetFirmwareFile(string filePath) => Task.CompletedTask;
+
+		public virtual Task FlashDevice(bool isAutomatic) => Task.CompletedTask;
+
+		public virtual void SetProgress(IProgress<ProgressReport> progress)
+		{
+		}
+
 		/// <summary>
 		/// Sends manual LED colors while the caller still owns the manual LED override.
 		/// </summary>

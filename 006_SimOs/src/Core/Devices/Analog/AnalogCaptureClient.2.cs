@@ -9,7 +9,7 @@ using SimOs.Core.Devices.Protocol;
 public sealed record AnalogCaptureInput(string Name, AnalogCaptureSources Source, int TriggerButton)
 {
     /// <summary>Whether the input is a clutch.</summary>
-    public bool IsClutch => Source.IsClutch();
+    public bool IsClutch => AnalogCaptureProtocol.IsClutch(Source);
 }
 
 /// <summary>The wheel refused or could not answer an analog-diagnostics request.</summary>

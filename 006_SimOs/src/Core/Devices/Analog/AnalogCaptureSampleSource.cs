@@ -35,13 +35,13 @@ public sealed class AnalogCaptureSampleSource : IAnalogSampleSource
         if (!input.IsClutch && input.TriggerButton > 0)
         {
             return new AnalogCaptureRequest(input.Source, 1, capacity,
-                AnalogCaptureTrigger.Button, (byte)input.TriggerButton,
+                AnalogCaptureTrigger.Press, (byte)input.TriggerButton,
                 (ushort)(capacity / 3));
         }
 
         // Without a trigger button the capture starts at once.
         return new AnalogCaptureRequest(input.Source, ClutchEvery, capacity,
-            AnalogCaptureTrigger.Immediate, 0, 0);
+            AnalogCaptureTrigger.None, 0, 0);
     }
 
     public async Task StartAsync(AnalogCaptureInput input, CancellationToken cancellationToken)
@@ -68,7 +68,7 @@ public sealed class AnalogCaptureSampleSource : IAnalogSampleSource
             SetState(AnalogSampleSourceState.Reading);
             var samples = await _client.ReadSamplesAsync(status, run.Token).ConfigureAwait(false);
             // Only a triggered capture has a trigger position.
-            var logicalStart = request.Trigger != AnalogCaptureTrigger.Immediate
+            var logicalStart = request.Trigger != AnalogCaptureTrigger.None
                 ? (int?)status.TriggerIndex
                 : null;
             SamplesReceived?.Invoke(this, new AnalogSampleBatch(

@@ -52,6 +52,36 @@ public sealed class AnalogStreamSampleSource : IAnalogSampleSource
 
     public AnalogSampleSourceState State => (AnalogSampleSourceState)Volatile.Read(ref _state);
 
+    public async Task StartAsync(AnalogCaptureInput input, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(input);
+        // Clutches stream decimated like a clutch capture; analog buttons send every sample.
+        var every = input.IsClutch ? AnalogCaptureSampleSource.ClutchEvery : (byte)1;
+        lock (_gate)
+        {
+            _sources = input.Source;
+            _every = every;
+            _hasLast = false;
+        }
+
+        SetState(AnalogSampleSourceState.Starting);
+        _transport.AnalogStreamReportReceived += OnReport;
+        try
+        {
+            await EnableAsync(input.Source, every, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            SetState(AnalogSampleSourceState.Failed);
+            throw;
+        }
+
+        var keepalive = new CancellationTokenSource();
+        _keepalive = keepalive;
+        _keepaliveTask = KeepAliveAsync(input.Source, every, keepalive.Token);
+        SetState(AnalogSampleSourceState.Streaming);
+    }
+
     public async Task StopAsync()
     {
         // The exchange ensures only one concurrent StopAsync cancels and disposes the keepalive.

@@ -26,8 +26,8 @@ public sealed class DesktopSourceNamer {
 		// A whitespace-only label counts as none. Every kind other than Button or Funky is named
 		// as an UltraLink encoder.
 		return !string.IsNullOrWhiteSpace( userLabel ) ? userLabel.Trim() : source.Kind switch {
-			DesktopSourceKind.Button => GetButtonName( source ),
-			DesktopSourceKind.Funky => GetFunkyName( source ),
+			DesktopSourceKind.NativeButton => GetButtonName( source ),
+			DesktopSourceKind.FunkyTilt => GetFunkyName( source ),
 			_ => GetUltraLinkName( source )
 		};
 	}

@@ -217,6 +217,7 @@ public sealed partial class LegacyUsbDeviceApi : IUsbDeviceApi, INotifyPropertyC
 	/// A read can hold the read queue's thread for up to this long.
 	/// </summary>
 	private const int ReadTimeoutMilliseconds = 100;
+	private const int HidReportBufferSize = SimOs.Models.Data.Commands.Constants.CommandConstants.CommandPacketSize;
 	private const string UnidentifiedTransportName = "unidentified";
 
 	public event PropertyChangedEventHandler? PropertyChanged;

@@ -103,8 +103,8 @@ public sealed class FirmwareGate : IFirmwareGate
         if (!Version.TryParse(adapter.FirmwareVersion, out Version? firmwareVersion))
         {
             var reason = IsStillPending(adapter)
-                ? FirmwareGateReason.ReadPending
-                : FirmwareGateReason.FirmwareUnreadable;
+                ? FirmwareGateReason.PendingFirmware
+                : FirmwareGateReason.UnreadableFirmware;
             return new FirmwareGateStatus(
                 IsWalled: true,
                 Required: MinimumFirmware,
@@ -137,7 +137,7 @@ public sealed class FirmwareGate : IFirmwareGate
             var status = Evaluate(adapter);
             // Stops early on any result other than an unread version, including NotApplicable and
             // DevBypassActive.
-            if (status.Reason is not (FirmwareGateReason.ReadPending or FirmwareGateReason.FirmwareUnreadable))
+            if (status.Reason is not (FirmwareGateReason.PendingFirmware or FirmwareGateReason.UnreadableFirmware))
                 return status;
             await adapter.RefreshFirmwareVersionAsync(cancellationToken).ConfigureAwait(false);
             // Delay goes through the injected TimeProvider so a fake clock can advance it. At most
@@ -244,7 +244,7 @@ public sealed class FirmwareGate : IFirmwareGate
 
     /// <summary>
     /// A firmware read that has not yet produced a version. While inside the pending window the
-    /// gate reports <see cref="FirmwareGateReason.ReadPending"/>; once <see cref="Expired"/> is set
+    /// gate reports <see cref="FirmwareGateReason.PendingFirmware"/>; once <see cref="Expired"/> is set
     /// by <see cref="Timer"/> it reports the version as unreadable.
     /// </summary>
     private sealed class PendingRead(long started)

@@ -12,5 +12,6 @@ public enum FirmwareGateReason
     OutdatedFirmware,
     PendingFirmware,
     UnreadableFirmware,
-    DevBypassActive
+    DevBypassActive,
+    TransportTimeout
 }

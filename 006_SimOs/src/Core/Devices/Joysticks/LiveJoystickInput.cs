@@ -23,8 +23,8 @@ public sealed class AxisInput : INotifyPropertyChanged
     public event PropertyChangedEventHandler PropertyChanged
     {
         // Subscription goes through the owner, which controls how handlers are added and removed.
-        add => _owner.Listen(ref _propertyChanged, value, add: true);
-        remove => _owner.Listen(ref _propertyChanged, value, add: false);
+        add => _owner.Listen(ref _propertyChanged, value, subscribe: true);
+        remove => _owner.Listen(ref _propertyChanged, value, subscribe: false);
     }
 
     /// <summary>
@@ -78,8 +78,8 @@ public sealed class ButtonInput : INotifyPropertyChanged
     /// </summary>
     public event PropertyChangedEventHandler PropertyChanged
     {
-        add => _owner.Listen(ref _propertyChanged, value, add: true);
-        remove => _owner.Listen(ref _propertyChanged, value, add: false);
+        add => _owner.Listen(ref _propertyChanged, value, subscribe: true);
+        remove => _owner.Listen(ref _propertyChanged, value, subscribe: false);
     }
 
     /// <summary>

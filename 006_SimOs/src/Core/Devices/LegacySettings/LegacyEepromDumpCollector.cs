@@ -8,11 +8,6 @@ using SimOs.Core.Devices.State;
 
 namespace SimOs.Core.Devices.LegacySettings;
 
-/// <summary>One file of the bundle's legacy settings output.</summary>
-/// <param name="FileName">The file's entry name in the bundle.</param>
-/// <param name="Bytes">The file's content, UTF-8 for the text files.</param>
-public sealed record LegacyEepromBundleFile(string FileName, byte[] Bytes);
-
 /// <summary>
 /// What <see cref="LegacyEepromDumpCollector"/> found for the bundle: the chunk files and the summary lines.
 /// </summary>

@@ -27,7 +27,7 @@ public class DeviceProgrammerBase(ILoggerAdapter logger) : IDeviceProgrammer, IN
     
     public virtual void Erase() {}
     
-    public virtual HexFile Read()
+    public virtual HexFile? Read()
     {
         // There is no default Read, so calling it on a subclass that does not override it throws.
         throw new NotFiniteNumberException();

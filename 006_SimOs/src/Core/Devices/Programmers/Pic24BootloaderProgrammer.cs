@@ -253,7 +253,7 @@ public class Pic24BootloaderProgrammer : DeviceProgrammerBase
         });
     }
     
-    private void SendCommand<T>(WinApiFile writeFile, T packet)
+    private void SendCommand<T>(WinApiFile writeFile, T packet) where T : struct
     {
         writeFile.WriteStructure(packet);
     }

@@ -154,7 +154,7 @@ public static class AnalogCaptureProtocol
         status = null;
         // Only a successful reply is parsed, and it must be at least 29 bytes long, so every fixed
         // position read below lies inside the report.
-        if (!TryReadStatus(report, command, out WireStatus wire) || wire != WireStatus.Success ||
+        if (!TryReadStatus(report, command, out WireStatus wire) || wire != WireStatus.Ok ||
             report.Length < StatusReplyLength)
             return false;
         // Positions below count from the byte after the status, so body[0] is report byte 3.
@@ -190,7 +190,7 @@ public static class AnalogCaptureProtocol
         data = null;
         // Only the header up to the count byte is checked here; the data length is checked once
         // the count is known.
-        if (!TryReadStatus(report, ReadCommand, out WireStatus wire) || wire != WireStatus.Success ||
+        if (!TryReadStatus(report, ReadCommand, out WireStatus wire) || wire != WireStatus.Ok ||
             report.Length < ReadDataOffset)
             return false;
         offset = BinaryPrimitives.ReadUInt16LittleEndian(report[ReadOffsetOffset..]);

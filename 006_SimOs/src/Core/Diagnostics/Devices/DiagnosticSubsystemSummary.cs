@@ -46,6 +46,6 @@ public sealed partial class DiagnosticSubsystemSummary(
             ? DiagnosticCheckStatus.Warning
             : Checks.Any(check => check.Status == DiagnosticCheckStatus.Healthy)
                 ? DiagnosticCheckStatus.Healthy
-                : DiagnosticCheckStatus.Idle;
+                : DiagnosticCheckStatus.NotRun;
     }
 }

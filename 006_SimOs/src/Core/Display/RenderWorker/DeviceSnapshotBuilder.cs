@@ -17,14 +17,14 @@ public sealed class DeviceSnapshotBuilder
     public DeviceSnapshotBuilder(DeviceDashboardPropertyFeed? feed)
     {
         _feed = feed;
-        IReadOnlyList<PropertyMetadata> telemetry = TelemetryPropertyProvider.Create().Catalog;
+        IReadOnlyList<PropertyMetadata> telemetry = TelemetryPropertyProvider.Create().Registrations;
         IReadOnlyList<PropertyMetadata> joystick = DashboardPropertyCatalog.GetPropertyDefinitions(
-            DashboardPropertyFeedKind.Joystick);
+            DashboardPropertyFeedKind.Controller);
         IReadOnlyList<PropertyMetadata> device = DashboardPropertyCatalog.GetPropertyDefinitions(
             DashboardPropertyFeedKind.Device);
         IReadOnlyList<PropertyMetadata> car = CarPropertyProvider.GetPropertyDefinitions();
         IReadOnlyList<PropertyMetadata> configuration = DashboardPropertyCatalog.GetPropertyDefinitions(
-            DashboardPropertyFeedKind.Configuration);
+            DashboardPropertyFeedKind.UltraLink);
         // The registry is built from every catalog, including telemetry and car, although only the
         // joystick, device and configuration providers fill the bag here.
         var catalog = new List<PropertyMetadata>(
@@ -40,9 +40,9 @@ public sealed class DeviceSnapshotBuilder
         IDashboardPropertyFeed actualFeed = feed ?? AbsentDevicePropertyFeed.Instance;
         _providers =
         [
-            actualFeed.CreateProvider(DashboardPropertyFeedKind.Joystick, _registry),
-            actualFeed.CreateProvider(DashboardPropertyFeedKind.Device, _registry),
-            actualFeed.CreateProvider(DashboardPropertyFeedKind.Configuration, _registry)
+            actualFeed.CreateProvider(DashboardPropertyFeedKind.Controller, _registry, applyCurrentContext: true),
+            actualFeed.CreateProvider(DashboardPropertyFeedKind.Device, _registry, applyCurrentContext: true),
+            actualFeed.CreateProvider(DashboardPropertyFeedKind.UltraLink, _registry, applyCurrentContext: true)
         ];
     }
 

@@ -31,11 +31,6 @@ public enum IRacingLog360HzState
 }
 
 /// <summary>
-/// Result returned by <see cref="IIRacingTelemetryLoggingService.EnableLog360Hz"/>.
-/// </summary>
-public sealed record IRacingLog360HzResult(bool Succeeded, string FilePath, string? Error);
-
-/// <summary>
 /// Manages writing and reading the iRacing app.ini flag that enables 360 Hz high-frequency
 /// telemetry mode.
 ///

@@ -347,7 +347,7 @@ namespace SimOs.Core.GameTelemetry.Fuel
             Initials = null;
             IsConnected = true;
             LapsCompleted = 0;
-            PitState = SimOs.Models.CompetitorPitState.None;
+            PitState = SimOs.Models.CompetitorPitState.Unknown;
             FlagState = SimOs.Models.CompetitorFlagState.None;
             CurrentSector = 0;
             SectorTime1 = 0f;

@@ -6,6 +6,8 @@ namespace SimOs.Core.GameTelemetry.Fuel;
 /// </summary>
 public readonly record struct CompetitorSample
 {
+    public CompetitorSample() { }
+
     public int CarId { get; init; }
     public int Position { get; init; }
     public int CurrentLap { get; init; }

@@ -253,7 +253,7 @@ namespace SimOs.Core.GameTelemetry.Fuel
                 }
 
                 // The in-progress lap goes unscored on any pit lap, and under caution.
-                if (inPitLane || _sessionCaution || sample.FlagState == CompetitorFlagState.Caution)
+                if (inPitLane || _sessionCaution || sample.FlagState == CompetitorFlagState.Yellow)
                 {
                     data.CurrentLapExcluded = true;
                 }
@@ -373,8 +373,8 @@ namespace SimOs.Core.GameTelemetry.Fuel
         }
 
         private static bool IsInPitLane(CompetitorPitState state) =>
-            state is CompetitorPitState.Entering or CompetitorPitState.InPitLane or
-                     CompetitorPitState.InPitStall or CompetitorPitState.Exiting;
+            state is CompetitorPitState.EnteringPits or CompetitorPitState.InPitLane or
+                     CompetitorPitState.InPitBox or CompetitorPitState.ExitingPits;
 
         private static string BuildInitials(string driverName)
         {

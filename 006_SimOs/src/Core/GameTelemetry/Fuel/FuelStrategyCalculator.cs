@@ -448,7 +448,7 @@ public sealed class FuelStrategyCalculator
             // Free refuelling: no fuel decision exists at all.
             data.FuelToFinish = 0f;
             data.FuelToAdd = float.NaN;
-            data.FuelToAddAvailability = FuelToAddAvailability.NoSignal;
+            data.FuelToAddAvailability = FuelToAddAvailability.FuelNotConsumed;
             data.PitStopsNeeded = 0;
             data.FuelDelta = 0f;
             data.LowFuelWarning = false;
@@ -478,7 +478,7 @@ public sealed class FuelStrategyCalculator
         if (fuelPerLapFloat <= 0f)
         {
             data.FuelToAdd = float.NaN;
-            data.FuelToAddAvailability = FuelToAddAvailability.NoConsumptionData;
+            data.FuelToAddAvailability = FuelToAddAvailability.InsufficientData;
             return;
         }
 
@@ -505,7 +505,7 @@ public sealed class FuelStrategyCalculator
         {
             // Short of the distance plus margin: the deficit needs a stop.
             data.FuelToAdd = deficit;
-            data.FuelToAddAvailability = FuelToAddAvailability.PitRequired;
+            data.FuelToAddAvailability = FuelToAddAvailability.Available;
         }
         else
         {
@@ -519,12 +519,12 @@ public sealed class FuelStrategyCalculator
             if (topUpNeeded > 0f && topUpHeadroom > 0f)
             {
                 data.FuelToAdd = MathF.Min(topUpNeeded, topUpHeadroom);
-                data.FuelToAddAvailability = FuelToAddAvailability.PitRequired;
+                data.FuelToAddAvailability = FuelToAddAvailability.Available;
             }
             else
             {
                 data.FuelToAdd = float.NaN;
-                data.FuelToAddAvailability = FuelToAddAvailability.NotNeeded;
+                data.FuelToAddAvailability = FuelToAddAvailability.SufficientlyFueled;
             }
         }
 

@@ -46,11 +46,11 @@ internal sealed class IRacingSectorTimer
         var starts = new float[sectors.Length];
         foreach (var s in sectors)
         {
-            if ((uint)s.SectorNum < (uint)starts.Length)
+            if (s.SectorNum is int number && (uint)number < (uint)starts.Length)
             {
                 // Later entries with the same sector number overwrite earlier ones; missing
                 // numbers stay at 0.
-                starts[s.SectorNum] = (float)s.SectorStartPct;
+                starts[number] = (float)(s.SectorStartPct ?? 0);
             }
         }
 

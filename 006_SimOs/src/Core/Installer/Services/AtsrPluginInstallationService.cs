@@ -126,8 +126,8 @@ public class AtsrPluginInstallationService : InstallationStepServiceBase, IUpdat
         var status = updateNeeded
             ? UpdateTargetStatus.Available
             : installedVersion is not null && latestKnown
-                ? UpdateTargetStatus.Installed
-                : UpdateTargetStatus.StatusUnknown;
+                ? UpdateTargetStatus.UpToDate
+                : UpdateTargetStatus.Unknown;
 
         CheckedTargets =
         [
@@ -136,7 +136,7 @@ public class AtsrPluginInstallationService : InstallationStepServiceBase, IUpdat
                 "IXTADOR Companion",
                 status,
                 CurrentVersion: installedVersion?.ToString(),
-                LatestVersion: latestKnown ? latestVersion : null)
+                AvailableVersion: latestKnown ? latestVersion : null)
         ];
 
         return updateNeeded;
@@ -186,7 +186,7 @@ public class AtsrPluginInstallationService : InstallationStepServiceBase, IUpdat
         var updateInfo = await FetchUpdateInfoAsync().ConfigureAwait(false);
 
         return IsInstalledPluginOutdated(pluginPath, updateInfo)
-            ? AtsrPluginPresence.Outdated
+            ? AtsrPluginPresence.UpdateAvailable
             : AtsrPluginPresence.Installed;
     }
 

@@ -1,7 +1,6 @@
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Led.SimHub;
 using SimOs.Core.Led.Profiles;
-using SimOs.Core.Common;
 using SimOs.Models;
 using SimOs.Models.Enums;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using SimOs.Core.Common;
 using SimOs.Models;
 
 namespace SimOs.Core.Installer.Services;

@@ -1,7 +1,5 @@
 using System.IO.Compression;
-using SimOs.Core.Common;
 using SimOs.Models.Enums;
-using SimOs.Models.Resources;
 
 namespace SimOs.Core.Installer.Services;
 

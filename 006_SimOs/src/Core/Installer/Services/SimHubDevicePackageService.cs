@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using SimOs.Core.DependencyInjection;
 using SimOs.Core.Logging;
 using SimOs.Models.Enums;
 using System.Diagnostics.CodeAnalysis;

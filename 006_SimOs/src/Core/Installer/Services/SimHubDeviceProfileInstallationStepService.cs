@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using SimOs.Core.DependencyInjection;
 using SimOs.Core.Installer.Services;
 using SimOs.Core.Logging;
 using SimOs.Models;

@@ -1,9 +1,7 @@
-using SimOs.Core.Common;
 using SimOs.Core.Led.Effects;
 using SimOs.Core.Led.Profiles;
 using SimOs.Core.Led.Templates;
 using SimOs.Models;
-using SimOs.Models.Resources;
 using SimOs.Models.Enums;
 
 namespace SimOs.Core.Installer.Services;

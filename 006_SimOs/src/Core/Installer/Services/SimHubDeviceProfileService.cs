@@ -3,7 +3,6 @@ using System.Security;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Options;
-using SimOs.Core.Installer.Models;
 using SimOs.Core.IO;
 using SimOs.Core.Logging;
 using SimOs.Models;

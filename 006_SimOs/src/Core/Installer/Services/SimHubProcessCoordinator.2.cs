@@ -1,12 +1,10 @@
 using System.Text.Json;
 using SimOs.BrabeTec;
-using SimOs.Core.Common;
 using SimOs.Core.Installer;
 using SimOs.Core.Installer.Services;
 using SimOs.Models.Enums;
 using SimOs.Models;
 using SimOs.Core.Led;
-using SimOs.Models.Resources;
 using SimOs.Core.Led.Profiles;
 using SimOs.Core.Led.Templates;
 

@@ -66,7 +66,7 @@ public sealed class SimHubProcessCoordinator : ISimHubProcessCoordinator
         var approved = await _promptService.TryPromptAsync(new TaskDialogPrompt(
                 InstallerStrings.TaskDialog_SimHubRunningStatus,
                 InstallerStrings.TaskDialog_SimHubCloseButton,
-                SkipLabel: InstallerStrings.TaskDialog_SimHubSkipButton))
+                DeclineText: InstallerStrings.TaskDialog_SimHubSkipButton))
             .ConfigureAwait(false);
 
         var approved_result = approved ?? await _confirmationDialogService.ConfirmAsync(

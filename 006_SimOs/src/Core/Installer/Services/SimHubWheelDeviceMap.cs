@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SimOs.Core.Installer.Api;
-using SimOs.Core.Installer.Models;
 using SimOs.Core.Logging;
 using SimOs.Models;
 using SimOs.Models.Enums;
@@ -18,28 +16,28 @@ internal static class SimHubWheelDeviceMap
     private static readonly IReadOnlyDictionary<WheelType, SimHubDeviceIdentity> IdentitiesByWheelType =
         new Dictionary<WheelType, SimHubDeviceIdentity>
         {
-            [WheelType.AudiR8] = new(
+            [WheelType.GtMax32] = new(
                 Guid.Parse("F3D8503D-9234-4A44-B842-802C9A8552ED"),
                 "IXTADOR GT-MAX32"),
-            [WheelType.Porsche911Cup] = new(
+            [WheelType.GtMax32RevB] = new(
                 Guid.Parse("F3D8503D-9234-4A44-B842-802C9A8552ED"),
                 "IXTADOR GT-MAX32"),
-            [WheelType.Hyper] = new(
+            [WheelType.HyperP1] = new(
                 Guid.Parse("8562E400-8AC8-4A35-98B2-AD05B17339DD"),
                 "IXTADOR Hyper P1"),
-            [WheelType.FormulaProE] = new(
+            [WheelType.Fpe] = new(
                 Guid.Parse("7DDA28D7-70B8-4AD5-9A62-ED4F7E011EBA"),
                 "IXTADOR Formula Pro Elite"),
-            [WheelType.FormulaProEV2] = new(
+            [WheelType.FpeV2] = new(
                 Guid.Parse("EFC17674-559A-44DB-8D24-C6CFD203384D"),
                 "IXTADOR Formula Pro Elite V2"),
-            [WheelType.FormulaProEUSBD480] = new(
+            [WheelType.FpeV1Usbd480] = new(
                 Guid.Parse("416312A1-7E0C-4286-A9F5-DCDB790926EE"),
                 "IXTADOR Formula Pro Elite (USBD480)"),
-            [WheelType.GXLV2] = new(
+            [WheelType.GxlV2] = new(
                 Guid.Parse("DEC2C70A-4AA1-4E78-A022-2EEFE13C8A9A"),
                 "IXTADOR GXL V2"),
-            [WheelType.HyperSL] = new(
+            [WheelType.HyperSl] = new(
                 Guid.Parse("9BFB0C71-BAC9-4442-95E0-A2B3C9914401"),
                 "IXTADOR Hyper SL"),
             [WheelType.X29] = new(

@@ -1,9 +1,8 @@
-using SimOs.Core.Installer.Api;
-using SimOs.Core.Installer.Models;
 using SimOs.Core.Logging;
 using SimOs.Models;
 using SimOs.Services;
 using SimOs.Services.Helper;
+using SimOs.Shared;
 
 // USBD480 dashboard display driver. The helper runs the downloaded
 // installer with its silent install arguments.

@@ -1,4 +1,3 @@
-using SimOs.Core.Common;
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Led.Profiles;
 using SimOs.Models.Data.Commands.Led;

@@ -655,10 +655,10 @@ public sealed class LedRuleEngine
                     // The map and registry must agree on the hardware index, and the logical index
                     // must fall inside the profile's LED range; otherwise the id is treated as
                     // unresolved.
-                    if (identity.Status != LedIdentityResolutionStatus.Success ||
+                    if (identity.Status != LedIdentityResolutionStatus.Resolved ||
                         identity.LogicalIndex < 0 ||
                         identity.LogicalIndex >= included.Length ||
-                        registryIdentity.Status != LedIdentityResolutionStatus.Success ||
+                        registryIdentity.Status != LedIdentityResolutionStatus.Resolved ||
                         registryIdentity.HardwareIndex != identity.HardwareIndex)
                     {
                         unresolvedIds.Add(id);
@@ -828,7 +828,7 @@ public sealed class LedRuleEngine
             || profile.RuleAuthoringStates is null
             || !profile.RuleAuthoringStates.TryGetValue(ruleId, out var state)
             || state is null
-            || state.Layering?.Mode != LedRuleLayeringMode.Additive)
+            || state.Layering?.Mode != LedRuleLayeringMode.Mix)
         {
             return 1f;
         }

@@ -23,7 +23,7 @@ public sealed class FilePaletteManager : IPaletteManager
         _assetsDir = assetsDir;
         _userDir = userDir;
         _logger = logger;
-        _loader = new VersionedJsonLoader<LedPalette>(schemaVersion: 1);
+        _loader = new VersionedJsonLoader<LedPalette>(targetVersion: 1);
     }
 
     public FilePaletteManager(ILoggerAdapter<FilePaletteManager>? logger = null)

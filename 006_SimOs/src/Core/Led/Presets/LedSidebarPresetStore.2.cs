@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SimOs.Core.Common;
 using SimOs.Core.Led.Effects;
 using SimOs.Core.Led.Palettes;
 using SimOs.Models.Data;

@@ -154,7 +154,7 @@ public class ProfileManager : IProfileManager, IDisposable
             _logger.LogError("The LED profile migration journal could not be used and was moved to {0}; staged profiles were restored to the profile folder and the migration started again: {1}", setAside, report.JournalProblem ?? string.Empty);
         }
 
-        if (report is null || report.Outcome == ProfileStoreMigrationOutcome.Nothing)
+        if (report is null || report.Outcome == ProfileStoreMigrationOutcome.NotNeeded)
             return;
 
         foreach (var copy in report.UnparseableCopies)

@@ -51,7 +51,7 @@ public static class LedMapJsonConverter
 
     /// <summary>
     /// Optional parts are written back as null: positions when the group has none, role when unset,
-    /// and direction when None, so a round trip keeps the stored form sparse.
+    /// and direction when Forward, so a round trip keeps the stored form sparse.
     /// </summary>
     public static LedMapJson FromLedMap(string key, LedMap map, string? displayName = null)
     {
@@ -75,7 +75,7 @@ public static class LedMapJsonConverter
                         ? g.Positions!.Select(p => new LedPositionJson { X = p.X, Y = p.Y }).ToArray()
                         : null,
                     Role = g.Role?.ToString(),
-                    Direction = g.Direction == LedGroupDirection.None ? null : g.Direction.ToString()
+                    Direction = g.Direction == LedGroupDirection.Forward ? null : g.Direction.ToString()
                 }).ToArray()
             }).ToArray()
         };
@@ -100,8 +100,8 @@ public static class LedMapJsonConverter
             role = parsedRole;
         }
 
-        var direction = LedGroupDirection.None;
-        // Unparseable direction text falls back to None, the same value used when the field is
+        var direction = LedGroupDirection.Forward;
+        // Unparseable direction text falls back to Forward, the same value used when the field is
         // absent.
         if (!string.IsNullOrEmpty(g.Direction) &&
             Enum.TryParse<LedGroupDirection>(g.Direction, ignoreCase: true, out var parsedDir))

@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using SimOs.Core.Led.Profiles.Defaults;
-using SimOs.Models.Resources;
 
 namespace SimOs.Core.Led.Templates;
 

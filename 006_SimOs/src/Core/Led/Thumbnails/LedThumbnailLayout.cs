@@ -105,7 +105,7 @@ internal static class LedThumbnailLayout
 
     private static bool IsLedRegion(DeviceRegion region)
         => !string.IsNullOrEmpty(region.LedGroupId) &&
-           region.Type is RegionType.Led or RegionType.LedR or RegionType.LedG or RegionType.LedB;
+           region.Type is RegionType.Led or RegionType.LedButton or RegionType.LedEncoder or RegionType.LedEncoderRing;
 
     /// <summary>
     /// A region id matches either the bare group name or "cluster.group", ignoring case. A bare

@@ -15,7 +15,7 @@ namespace SimOs.Services.Library.Kinds;
 ///     Its clash is the identity and content prompt, single or multiple either way (AD-10), and its
 ///     library page is the list of installed dashboards with the export action on each.
 /// </summary>
-[SimOs.DependencyInjection.ServiceRegistration]
+[ServiceRegistration]
 public sealed class DashboardKind : ILibraryContentKind
 {
     private readonly IDashboardImportService _imports;

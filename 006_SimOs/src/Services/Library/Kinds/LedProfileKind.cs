@@ -22,7 +22,7 @@ namespace SimOs.Services.Library.Kinds;
 ///     the redaction and AD-22's explanation), and the picker's forget menu is not here at all
 ///     (ED-16).
 /// </summary>
-[SimOs.DependencyInjection.ServiceRegistration]
+[ServiceRegistration]
 public sealed class LedProfileKind : ILibraryContentKind
 {
     private const string JsonExtension = ".json";

@@ -14,7 +14,7 @@ namespace SimOs.Services.Library.Kinds;
 ///     choice naming the wheel's profiles (AD-6, REQ-064). It lists nothing and exports nothing:
 ///     a set lives inside the profiles it was inserted into (D56).
 /// </summary>
-[SimOs.DependencyInjection.ServiceRegistration]
+[ServiceRegistration]
 public sealed class LedRuleSetKind : ILibraryContentKind
 {
     private readonly ILedRuleSetImportService _imports;

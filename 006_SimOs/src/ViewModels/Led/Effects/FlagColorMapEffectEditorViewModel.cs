@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using SimOs.Core;
 using SimOs.Core.Led.Effects;
 using SimOs.Models.Data.Commands.Led;
-using SimOs.Services.Led;
 
 namespace SimOs.ViewModels.Led.Effects;
 

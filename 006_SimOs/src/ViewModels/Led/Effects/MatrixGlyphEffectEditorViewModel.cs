@@ -10,7 +10,6 @@ using System.ComponentModel;
 using SimOs.Core.Led.Effects;
 using SimOs.Core.Led.Fonts;
 using SimOs.Core.Led.Gradient;
-using SimOs.DependencyInjection;
 using SimOs.Models.Data.Commands.Led;
 
 namespace SimOs.ViewModels.Led.Effects;

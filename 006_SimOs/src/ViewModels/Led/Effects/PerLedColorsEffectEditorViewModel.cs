@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 using SimOs.Core.Led.Effects;
-using SimOs.DependencyInjection;
 using SimOs.Models.Data.Commands.Led;
 using SimOs.Resources.Strings;
 

@@ -41,16 +41,17 @@ public partial class PulseEffectEditorViewModel : ObservableObject, IEffectEdito
 
     public ILedEffect BuildEffect()
     {
-        var effect = new PulseEffect();
         var baseColor = BaseColor;
+        var peakColor = PeakColor;
         // Alpha is dropped here: RgbColor holds only R, G and B, so a translucent colour
         // round-trips as opaque.
-        effect.BaseColor = new RgbColor(baseColor.R, baseColor.G, baseColor.B);
-        var peakColor = PeakColor;
-        effect.PeakColor = new RgbColor(peakColor.R, peakColor.G, peakColor.B);
-        effect.PeriodMs = PeriodMs;
-        effect.Curve = Curve;
-        return effect;
+        return new PulseEffect
+        {
+            BaseColor = new RgbColor(baseColor.R, baseColor.G, baseColor.B),
+            PeakColor = new RgbColor(peakColor.R, peakColor.G, peakColor.B),
+            PeriodMs = PeriodMs,
+            Curve = Curve,
+        };
     }
 
     public void LoadEffect(ILedEffect effect)

@@ -4,9 +4,10 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Input;
 using System.Windows.Media;
-using SimOs.Resources;
+using Strings = SimOs.Resources.Strings;
 using SimOs.ViewModels;
 using Wpf.Ui.Controls;
+using Button = Wpf.Ui.Controls.Button;
 
 namespace SimOs.Views.Controls.Device;
 

@@ -17,6 +17,7 @@ using SimOs.Views.Windows;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
 using INavigationAware = Wpf.Ui.Controls.INavigationAware;
+using Page = System.Windows.Controls.Page;
 
 namespace SimOs.Views.Pages.Control;
 

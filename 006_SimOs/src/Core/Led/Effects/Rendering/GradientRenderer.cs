@@ -32,14 +32,14 @@ internal static class GradientRenderer
             return BlendInfo.Replace;
         }
 
-        var reverse = effect.Direction == GradientDirection.Righttoleft;
+        var reverse = effect.Direction == GradientDirection.RightToLeft;
 
         switch (effect.Distribution)
         {
             case GradientDistribution.Continuous:
                 RenderContinuous(ctx, buffer, touched, stops, reverse);
                 break;
-            case GradientDistribution.Position:
+            case GradientDistribution.PositionBased:
                 RenderPositionBased(effect, plan, ctx, buffer, touched, stops);
                 break;
             default:
@@ -234,7 +234,7 @@ internal static class GradientRenderer
                 buffer,
                 touched,
                 stops,
-                effect.Direction == GradientDirection.Righttoleft,
+                effect.Direction == GradientDirection.RightToLeft,
                 ranges);
         }
 
@@ -258,7 +258,7 @@ internal static class GradientRenderer
                     buffer,
                     touched,
                     stops,
-                    effect.Direction == GradientDirection.Righttoleft,
+                    effect.Direction == GradientDirection.RightToLeft,
                     [new LedRenderRange(group.Start, group.End, group.Direction)]);
             }
         }
@@ -293,7 +293,7 @@ internal static class GradientRenderer
                 buffer,
                 touched,
                 stops,
-                effect.Direction == GradientDirection.Righttoleft,
+                effect.Direction == GradientDirection.RightToLeft,
                 fallback);
             return;
         }

@@ -8,9 +8,9 @@ namespace SimOs.Core.Led.Effects.Rendering;
 public readonly struct LedRenderRange
 {
     /// <summary>
-    /// Start and End are inclusive; Auto walks forward like any direction except Reverse.
+    /// Start and End are inclusive.
     /// </summary>
-    public LedRenderRange(int start, int end, LedGroupDirection direction = LedGroupDirection.Auto)
+    public LedRenderRange(int start, int end, LedGroupDirection direction = LedGroupDirection.Forward)
     {
         Start = start;
         End = end;
@@ -25,7 +25,7 @@ public readonly struct LedRenderRange
 
     public int Count => End - Start + 1;
 
-    public bool IsReversed => Direction == LedGroupDirection.Reverse;
+    public bool IsReversed => Direction == LedGroupDirection.Reversed;
 
     /// <summary>
     /// For example, Start 4, End 7 reversed: offset 0 maps to 7, offset 3 to 4.

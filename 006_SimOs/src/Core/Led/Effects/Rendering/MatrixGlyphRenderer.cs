@@ -145,7 +145,7 @@ public sealed class MatrixGlyphRenderer
             ?? GradientDefinition.FromTwoColors(
                    new ArgbColor(255, effect.Color.R, effect.Color.G, effect.Color.B),
                    new ArgbColor(255, effect.GradientEndColor.R, effect.GradientEndColor.G, effect.GradientEndColor.B),
-                   GradientDirection.Horizontal);
+                   GradientDirection.LeftToRight);
         // A one-column or one-row matrix maps to 0 so the division never uses zero.
         var xNorm = cols <= 1 ? 0.0 : (double)col / (cols - 1);
         var yNorm = rows <= 1 ? 0.0 : (double)row / (rows - 1);

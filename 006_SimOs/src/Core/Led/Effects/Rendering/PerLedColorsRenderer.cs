@@ -31,7 +31,7 @@ internal static class PerLedColorsRenderer
             var writeCount = Math.Min(Math.Max(0, capacity), effect.Colors.Count);
             // With Right anchor and range 10, skip 2 and 3 colours, positions 5..7 are written,
             // leaving 8..9 untouched.
-            var startPos = effect.Anchor == LedAnchor.Right
+            var startPos = effect.Anchor == LedAnchor.End
                 ? range.Count - skip - writeCount
                 : skip;
 

@@ -36,11 +36,11 @@ internal static class PulseRenderer
         double t = effect.PeriodMs <= 0
             ? 0
             : ctx.TimeDelta.TotalMilliseconds % effect.PeriodMs / effect.PeriodMs;
-        // Triangle peaks at t = 0.5; Sine starts at 0 because of the -π/2 shift, so both curves
+        // Linear peaks at t = 0.5; Sine starts at 0 because of the -π/2 shift, so both curves
         // begin at the base colour. Unknown curves stay at the base colour.
         double curveValue = effect.Curve switch
         {
-            PulseCurve.Triangle => t < 0.5 ? t * 2.0 : (1.0 - t) * 2.0,
+            PulseCurve.Linear => t < 0.5 ? t * 2.0 : (1.0 - t) * 2.0,
             PulseCurve.Sine => (Math.Sin((t * Math.PI * 2.0) - (Math.PI / 2.0)) + 1.0) / 2.0,
             _ => 0.0
         };

@@ -106,12 +106,12 @@ public static class ShiftPointAnalyzer
             var histogram = BuildDwellHistogram(dwellSource, minRpm, maxRpm);
 
             byGear[gear] = new GearAnalysis(
-                Redline: redline,
-                IsLowConfidence: lowConfidence,
-                BeforeShiftSamples: samples,
+                RedlineRpm: redline,
+                NeedsReview: lowConfidence,
+                UpshiftRpms: samples,
                 DwellHistogram: histogram,
-                MinRpmObserved: minRpm,
-                MaxRpmObserved: maxRpm);
+                MinRpm: minRpm,
+                MaxRpm: maxRpm);
         }
 
         return new ShiftAnalysis(totalGears, byGear);

@@ -198,7 +198,7 @@ public sealed class BasicLedProfileComposer
                 Stops = settings.UseSolidColor
                     ? BuildSolidStops(settings.SolidColor)
                     : BuildGradientStops(palette),
-                Direction = GradientDirection.Horizontal,
+                Direction = GradientDirection.LeftToRight,
                 Distribution = GradientDistribution.Anchored,
                 GroupAnchors = BuildRegionAnchors(map, regionMap),
             },

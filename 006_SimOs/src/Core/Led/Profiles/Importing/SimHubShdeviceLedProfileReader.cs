@@ -765,10 +765,10 @@ public static partial class SimHubShdeviceLedProfileReader
                 result = ComparisonOp.LessThan;
                 return true;
             case ">=":
-                result = ComparisonOp.GreaterThanOrEqual;
+                result = ComparisonOp.GreaterOrEqual;
                 return true;
             case "<=":
-                result = ComparisonOp.LessThanOrEqual;
+                result = ComparisonOp.LessOrEqual;
                 return true;
             default:
                 result = ComparisonOp.Never;

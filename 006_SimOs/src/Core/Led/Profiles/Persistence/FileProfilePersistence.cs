@@ -5,7 +5,6 @@ using System.Text.Json;
 using SimOs.Core.IO;
 using SimOs.Core.Led.Profiles.Migration;
 using SimOs.Core.Led.Profiles.Serialization;
-using SimOs.Core.Settings;
 
 namespace SimOs.Core.Led.Profiles.Persistence;
 

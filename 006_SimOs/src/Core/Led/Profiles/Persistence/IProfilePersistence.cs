@@ -22,7 +22,7 @@ public interface IProfilePersistence
     /// <summary>
     /// Runs before profiles are loaded; the report describes what was migrated.
     /// </summary>
-    Task<ProfileStoreMigrationReport> MigrateStoreAsync(CancellationToken cancellationToken);
+    Task<ProfileStoreMigrationReport> MigrateStoreAsync(CancellationToken cancellationToken = default);
     Task<IEnumerable<LedProfile>> LoadAllProfilesAsync();
     Task SaveProfileAsync(LedProfile profile);
     Task<bool> DeleteProfileAsync(Guid id);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Immutable;
 using System.Threading;
 using System.Threading.Tasks;
-using SimOs.Core.Common;
 using SimOs.Core.Importer;
 using SimOs.Core.Led.Templates;
 using SimOs.Models.Enums;

@@ -205,7 +205,7 @@ public sealed class ProfileStoreMigration
 
         return resumed
             ? BuildReport(paths, roundJournal, ProfileStoreMigrationOutcome.Resumed, null)
-            : BuildReport(paths, roundJournal, ProfileStoreMigrationOutcome.Migrated, null);
+            : BuildReport(paths, roundJournal, ProfileStoreMigrationOutcome.Completed, null);
     }
 
     /// <summary>Moves aside a journal that cannot be read, after putting whatever it had staged into local/ or into quarantine.</summary>

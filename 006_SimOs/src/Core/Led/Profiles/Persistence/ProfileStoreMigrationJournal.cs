@@ -81,10 +81,10 @@ internal sealed class ProfileStoreMigrationJournal
         // default.
         if (!Enum.IsDefined(Step) || Entries is null)
             throw new JsonException("The migration journal has no valid step or entry list.");
-        // Relies on the enum's declared order: every step at or past BackupCommitted needs the
+        // Relies on the enum's declared order: every step at or past Committed needs the
         // folder. A plain name containing no path separators keeps the backup inside the store
         // directory.
-        if (Step >= ProfileStoreMigrationStep.BackupCommitted &&
+        if (Step >= ProfileStoreMigrationStep.Committed &&
             (!IsPlainFileName(BackupDirectoryName) ||
              !BackupDirectoryName!.StartsWith(BackupDirectoryPrefix, StringComparison.Ordinal)))
             throw new JsonException("The committed migration journal names no backup folder.");
@@ -100,7 +100,7 @@ internal sealed class ProfileStoreMigrationJournal
 
             // Past the first step, every file is dispositioned and every staged or
             // superseded file has a target.
-            if (Step >= ProfileStoreMigrationStep.NewScheme &&
+            if (Step >= ProfileStoreMigrationStep.IdsAssigned &&
                 (entry.Disposition == ProfileFileDisposition.Pending ||
                  ((entry.Disposition == ProfileFileDisposition.Stage ||
                    entry.Disposition == ProfileFileDisposition.Supersede) &&

@@ -1,0 +1,10 @@
+namespace SimOs.ViewModels;
+
+public enum BrabeTecBoardState
+{
+    Idle,
+    Confirming,
+    Updating,
+    Done,
+    Failed
+}

@@ -1,0 +1,8 @@
+namespace SimOs.ViewModels.Catalog;
+
+public enum CatalogInstallState
+{
+    NotInstalled,
+    Installed,
+    UpdateAvailable
+}

@@ -1,0 +1,8 @@
+namespace SimOs.ViewModels.Catalog;
+
+public enum CatalogKindFilter
+{
+    All,
+    Profiles,
+    RuleSets
+}

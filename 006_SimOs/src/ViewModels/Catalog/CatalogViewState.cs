@@ -1,0 +1,10 @@
+namespace SimOs.ViewModels.Catalog;
+
+public enum CatalogViewState
+{
+    Loading,
+    List,
+    Empty,
+    Unavailable,
+    Closed
+}

@@ -1,0 +1,8 @@
+namespace SimOs.ViewModels;
+
+public enum ContextualHelpSelectorState
+{
+    NoDevice,
+    Disconnected,
+    Connected
+}

@@ -1,0 +1,11 @@
+namespace SimOs.ViewModels;
+
+public enum InspectorMode
+{
+    Properties,
+    Structure,
+    Widget,
+    Pod,
+    Overlay,
+    Popup
+}

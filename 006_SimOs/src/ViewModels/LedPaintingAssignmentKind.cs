@@ -1,0 +1,9 @@
+namespace SimOs.ViewModels;
+
+public enum LedPaintingAssignmentKind
+{
+    Transparent,
+    Black,
+    CustomColor,
+    EffectColor
+}

@@ -1,0 +1,9 @@
+namespace SimOs.ViewModels.Library;
+
+public enum LibraryBadgeTone {
+    Muted,
+    Accent,
+    Positive,
+    Caution,
+    Critical
+}

@@ -1,0 +1,7 @@
+namespace SimOs.ViewModels.Library;
+
+public enum LibraryDeleteResult {
+    Deleted,
+    Kept,
+    UnsavedEdits
+}

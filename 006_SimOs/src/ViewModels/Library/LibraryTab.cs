@@ -1,0 +1,6 @@
+namespace SimOs.ViewModels.Library;
+
+public enum LibraryTab {
+    MyItems,
+    Catalog
+}

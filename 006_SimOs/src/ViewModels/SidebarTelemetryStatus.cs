@@ -1,0 +1,10 @@
+namespace SimOs.ViewModels;
+
+public enum SidebarTelemetryStatus
+{
+    Off,
+    Idle,
+    Waiting,
+    Connected,
+    Error
+}

@@ -1,0 +1,8 @@
+namespace SimOs.ViewModels;
+
+public enum SmartControlRole
+{
+    Own,
+    Adjusts,
+    Selects
+}

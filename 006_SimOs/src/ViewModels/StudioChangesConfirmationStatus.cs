@@ -1,0 +1,11 @@
+namespace SimOs.ViewModels;
+
+public enum StudioChangesConfirmationStatus
+{
+    NoChanges,
+    Continue,
+    Saved,
+    SaveFailed,
+    Discarded,
+    Cancelled
+}

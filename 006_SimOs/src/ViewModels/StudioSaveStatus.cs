@@ -1,0 +1,8 @@
+namespace SimOs.ViewModels;
+
+public enum StudioSaveStatus
+{
+    Saved,
+    NeedsOverwriteConfirmation,
+    Failed
+}

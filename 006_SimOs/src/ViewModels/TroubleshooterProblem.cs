@@ -1,0 +1,8 @@
+namespace SimOs.ViewModels;
+
+public enum TroubleshooterProblem
+{
+    NotWorking,
+    SetUpSimOs,
+    SetUpSimHub
+}

@@ -1,0 +1,9 @@
+namespace SimOs.ViewModels;
+
+public enum TroubleshooterStage
+{
+    Pick,
+    Setup,
+    Checking,
+    Results
+}

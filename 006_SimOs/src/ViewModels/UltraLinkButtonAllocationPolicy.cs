@@ -1,0 +1,7 @@
+namespace SimOs.ViewModels;
+
+public enum UltraLinkButtonAllocationPolicy
+{
+    Compact,
+    Stable
+}

@@ -1,0 +1,9 @@
+namespace SimOs.ViewModels;
+
+public enum WheelCheckPhase
+{
+    Ready,
+    AskSimHub,
+    Running,
+    Done
+}
