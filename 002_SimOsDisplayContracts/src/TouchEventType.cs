@@ -12,4 +12,5 @@ public enum TouchEventType : byte
     Up = 1,
     Move = 2,
     Hover = 3,
+    Cancel = 4,
 }

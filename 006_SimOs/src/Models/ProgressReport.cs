@@ -11,4 +11,16 @@ public sealed record ProgressReport(
     string RightText,
     bool IsIndeterminate = false,
     bool IsVisible = true,
-    bool IsBackgroundTask = false);
+    bool IsBackgroundTask = false,
+    bool RemoveAfterCompletion = false,
+    bool MatchTotal = false)
+{
+    // The installer steps' form; bool? keeps the six-argument positional calls on the main form.
+    public ProgressReport(double current, double total, string leftText, string rightText, bool? isIndeterminate, bool showAsHighlighted)
+        : this(current, total, leftText, rightText, isIndeterminate == true)
+    {
+        ShowAsHighlighted = showAsHighlighted;
+    }
+
+    public bool ShowAsHighlighted { get; init; }
+}

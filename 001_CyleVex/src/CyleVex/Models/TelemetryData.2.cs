@@ -131,4 +131,19 @@ public sealed partial class TelemetryData : ObservableObject
 
     [ObservableProperty]
     public partial float FuelLevel { get; set; }
+
+    [ObservableProperty]
+    public partial float FuelCapacity { get; set; }
+
+    [ObservableProperty]
+    public partial float FuelPerLap { get; set; }
+
+    [ObservableProperty]
+    public partial float FuelLapsRemaining { get; set; }
+
+    [ObservableProperty]
+    public partial float FuelUsedLastLap { get; set; }
+
+    [ObservableProperty]
+    public partial int FuelMult { get; set; }
 }

@@ -33,6 +33,7 @@ namespace SimOs.Models
         public bool TireIsWet { get; set; }
 
         // ObservableObject properties:
+        [ObservableProperty] private string tireCompound;
         [ObservableProperty] private float windDirection;
         [ObservableProperty] private float rainIntensity;
         [ObservableProperty] private float trackGripLevel;
@@ -115,7 +116,7 @@ namespace SimOs.Models
         /// Keeps TireIsWet in step with TireType. A null or blank compound leaves TireType null, so
         /// TireIsWet is false, the same as for any dry compound.
         /// </summary>
-        private void OnTireCompoundChanged(string value)
+        partial void OnTireCompoundChanged(string value)
         {
             TireType = TireTypes.Classify(value);
             TireIsWet = TireType == TireTypes.Wet;

@@ -13,6 +13,15 @@ namespace SimOs.Models
         /// NaN sends no second notice.
         /// </summary>
         [ObservableProperty]
+        public partial float TireSlipAngleFrontLeft { get; set; }
+
+        [ObservableProperty]
+        public partial float TireSlipAngleFrontRight { get; set; }
+
+        [ObservableProperty]
+        public partial float TireSlipAngleRearLeft { get; set; }
+
+        [ObservableProperty]
         public partial float TireSlipAngleRearRight { get; set; }
 
         [ObservableProperty]
@@ -36,6 +45,39 @@ namespace SimOs.Models
 
         [ObservableProperty]
         public partial float RearGrip { get; set; }
+
+        [ObservableProperty]
+        public partial float TireTempFrontLeft { get; set; }
+
+        [ObservableProperty]
+        public partial float TireTempFrontRight { get; set; }
+
+        [ObservableProperty]
+        public partial float TireTempRearLeft { get; set; }
+
+        [ObservableProperty]
+        public partial float TireTempRearRight { get; set; }
+
+        [ObservableProperty]
+        public partial float TireWearFrontLeft { get; set; }
+
+        [ObservableProperty]
+        public partial float TireWearFrontRight { get; set; }
+
+        [ObservableProperty]
+        public partial float TireWearRearLeft { get; set; }
+
+        [ObservableProperty]
+        public partial float TireWearRearRight { get; set; }
+
+        [ObservableProperty]
+        public partial int TireMult { get; set; }
+
+        [ObservableProperty]
+        public partial float TireLapsRemaining { get; set; }
+
+        [ObservableProperty]
+        public partial float TireLifeRemaining { get; set; }
 
         #endregion
 

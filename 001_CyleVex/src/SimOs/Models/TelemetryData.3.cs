@@ -71,6 +71,24 @@ public sealed partial class TelemetryData : ObservableObject
     private float _ersBatteryPercent;
 
     [ObservableProperty]
+    private int _energyDeployState;
+
+    [ObservableProperty]
+    private float _energyLapsRemaining;
+
+    [ObservableProperty]
+    private float _energyPerLapPercent;
+
+    [ObservableProperty]
+    private float _virtualEnergyLevel;
+
+    [ObservableProperty]
+    private float _virtualEnergyLapsRemaining;
+
+    [ObservableProperty]
+    private float _virtualEnergyPerLapPercent;
+
+    [ObservableProperty]
     private int _engineMap;
 
     [ObservableProperty]
@@ -112,6 +130,15 @@ public sealed partial class TelemetryData : ObservableObject
 
     [ObservableProperty]
     private float _manifoldPressure;
+
+    [ObservableProperty]
+    private float _waterTemp;
+
+    [ObservableProperty]
+    private float _oilTemp;
+
+    [ObservableProperty]
+    private float _oilPressure;
 
     [ObservableProperty]
     private float _voltage;

@@ -224,8 +224,8 @@ public sealed class SharedFrameProducer : ISharedFrameProducer, IAsyncDisposable
     }
 
     /// <summary>
-    /// Reads OSD's snapshot of the device display-firmware feature gates.
-    /// Returns <c>null</c> until OSD has published the secondary-display status,
+    /// Reads the display handler's snapshot of the display-firmware feature gates.
+    /// Returns <c>null</c> until the handler has published any feature status,
     /// or if no display producer channel is open.
     /// </summary>
     public VoCoreDisplayFeatures? VoCoreFeatures
@@ -239,28 +239,21 @@ public sealed class SharedFrameProducer : ISharedFrameProducer, IAsyncDisposable
 
             try
             {
-                VoCoreFeatureStatus dualLcdStatus = (VoCoreFeatureStatus)_accessor.ReadByte(SviSharedMemoryHeader.SecondaryDisplaySupportStatusOffset);
-                VoCoreFeatureStatus clockStatus   = (VoCoreFeatureStatus)_accessor.ReadByte(SviSharedMemoryHeader.ClockSupportStatusOffset);
-                // Unknown on the secondary-display status is the only marker for "not published
-                // yet", so the clock status read above is discarded in that case.
-                if (dualLcdStatus == VoCoreFeatureStatus.Unknown)
+                var partial = (VoCoreFeatureStatus)_accessor.ReadByte(SharedFrameLayout.PartialUpdatesStatusOffset);
+                var mjpeg = (VoCoreFeatureStatus)_accessor.ReadByte(SharedFrameLayout.MjpegStatusOffset);
+                var lz4 = (VoCoreFeatureStatus)_accessor.ReadByte(SharedFrameLayout.Lz4StatusOffset);
+                if (partial == VoCoreFeatureStatus.NotReported && mjpeg == VoCoreFeatureStatus.NotReported && lz4 == VoCoreFeatureStatus.NotReported)
                 {
                     return null;
                 }
 
-                // The build bytes are only meaningful when the valid flag is set; otherwise Build
-                // stays null, as opposed to a zeroed version.
-                bool versionValid = _accessor.ReadByte(SviSharedMemoryHeader.VoCoreBuildValidOffset) != 0;
-                Version? build = versionValid
-                    ? new Version(_accessor.ReadByte(SviSharedMemoryHeader.VoCoreBuildOffset), _accessor.ReadByte(SviSharedMemoryHeader.VoCoreBuildOffset + 1))
+                // The version bytes are only meaningful when the reported flag is set.
+                Version? firmware = _accessor.ReadByte(SharedFrameLayout.FirmwareVersionReportedOffset) != 0
+                    ? new Version(_accessor.ReadByte(SharedFrameLayout.FirmwareVersionMajorOffset), _accessor.ReadByte(SharedFrameLayout.FirmwareVersionMinorOffset))
                     : null;
 
-                return new VoCoreDisplayFeatures(
-                    Build: build,
-                    SecondaryDisplaySupportStatus: dualLcdStatus,
-                    ClockSupportStatus: clockStatus,
-                    QuickMenuSupportStatus: (VoCoreFeatureStatus)_accessor.ReadByte(SviSharedMemoryHeader.QuickMenuSupportStatusOffset),
-                    UseConfiguredQuickMenu: _accessor.ReadByte(SviSharedMemoryHeader.UseConfiguredQuickMenuOffset) != 0);
+                return new VoCoreDisplayFeatures(firmware, partial, mjpeg, lz4,
+                    IsTenInchPanel: _accessor.ReadByte(SharedFrameLayout.TenInchPanelOffset) != 0);
             }
             catch
             {

@@ -681,9 +681,8 @@ public static class UsbTreeWalker
 
                 RawCmNode n = node;
                 UsbNodeKind k = n.Kind;
-                // WindowsUsbRoot counts as a hub for IsHub, but only root and ordinary hubs get
-                // port enumeration below.
-                bool isHub = k is UsbNodeKind.UsbRootHub or UsbNodeKind.UsbHub or UsbNodeKind.WindowsUsbRoot;
+                // Root and ordinary hubs count as hubs and get port enumeration below.
+                bool isHub = k is UsbNodeKind.RootHub or UsbNodeKind.Hub;
 
                 // Port enumeration is only attempted on hub nodes.
                 nodes.Add(new UsbTreeNode
@@ -702,7 +701,7 @@ public static class UsbTreeWalker
                     Kind = n.Kind,
                     Manufacturer = n.Manufacturer,
                     Address = n.Address,
-                    HubPorts = k is UsbNodeKind.UsbRootHub or UsbNodeKind.UsbHub
+                    HubPorts = k is UsbNodeKind.RootHub or UsbNodeKind.Hub
                         ? TryReadHubPorts(n.DeviceInstanceId)
                         : null,
                 });

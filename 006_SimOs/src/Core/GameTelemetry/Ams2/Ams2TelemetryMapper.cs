@@ -390,7 +390,7 @@ namespace SimOs.Core.GameTelemetry.Ams2
             {
                 Ams2PitMode.None => CompetitorPitState.OnTrack,
                 Ams2PitMode.DrivingIntoPits => CompetitorPitState.EnteringPits,
-                Ams2PitMode.InPit => CompetitorPitState.InPits,
+                Ams2PitMode.InPit => CompetitorPitState.InPitBox,
                 Ams2PitMode.DrivingOutOfPits => CompetitorPitState.ExitingPits,
                 Ams2PitMode.InGarage => CompetitorPitState.InGarage,
                 Ams2PitMode.DrivingOutOfGarage => CompetitorPitState.ExitingGarage,
@@ -408,8 +408,8 @@ namespace SimOs.Core.GameTelemetry.Ams2
                 Ams2FlagColour.WhiteSlowCar or Ams2FlagColour.WhiteFinalLap => CompetitorFlagState.White,
                 Ams2FlagColour.Yellow or Ams2FlagColour.DoubleYellow => CompetitorFlagState.Yellow,
                 Ams2FlagColour.BlackAndWhite or Ams2FlagColour.Black => CompetitorFlagState.Black,
-                Ams2FlagColour.BlackOrangeCircle => CompetitorFlagState.OrangeCircle,
-                Ams2FlagColour.Chequered => CompetitorFlagState.Chequered,
+                Ams2FlagColour.BlackOrangeCircle => CompetitorFlagState.BlackOrange,
+                Ams2FlagColour.Chequered => CompetitorFlagState.Checkered,
                 _ => CompetitorFlagState.None
             };
         }

@@ -154,26 +154,26 @@ internal sealed class ConsumableTracker
             return null;
         }
 
-        // NotTelemetered hides the tile the same way as not present. Every other constraint shows
-        // it, with Constrained set only for that value.
+        // A consumable the game doesn't report hides the tile the same way as not present. Every
+        // other state shows it, with Constrained set only for that value.
         var resolved = resolver.Resolve();
-        if (resolved.Constraint == ConsumableConstraint.NotTelemetered)
+        if (!resolved.ReportsUsage)
         {
             return null;
         }
 
-        // The levels are fractions, so the capacity is fixed at 1. The ERS, deployment and
-        // sequence fields aren't derived here and stay 0.
+        // The levels are fractions, so the capacity is fixed at 1. The spread, reserve and
+        // target fields aren't derived here and stay 0.
         return new ConsumableState(
             Kind: kind,
             Level: consumable.Level,
-            MaximumCapacity: 1f,
+            Capacity: 1f,
             PerLapUsage: consumable.PerLapUsage,
-            DeploymentRate: 0f,
-            RemainingLaps: consumable.RemainingLaps,
-            ErsPayback: 0f,
-            SequenceBudget: 0f,
-            Unlimited: false,
+            PerLapStdDev: 0f,
+            LapsRemaining: consumable.RemainingLaps,
+            Reserve: 0f,
+            NeededToTarget: 0f,
+            LowWarning: false,
             Constrained: resolved.Constraint == ConsumableConstraint.Constrained);
     }
 }

@@ -623,7 +623,7 @@ public sealed class FuelStrategyCalculator
 
         // While the resolver sees no constraint, virtual energy adds nothing and the field stays
         // null.
-        if (resolution.Constraint == ConsumableConstraint.None)
+        if (resolution.Constraint == ConsumableConstraint.Unlimited)
             return null;
 
         var lapUsage = _virtualEnergy.PerLapUsage;
@@ -640,11 +640,11 @@ public sealed class FuelStrategyCalculator
             _virtualEnergy.Level,
             1f,
             lapUsage,
-            StdDev: 0f,
+            PerLapStdDev: 0f,
             LapsRemaining: _virtualEnergy.RemainingLaps,
-            Margin: margin,
+            Reserve: margin,
             NeededToTarget: needed,
-            Low: needed > 0f && _virtualEnergy.Level < needed,
+            LowWarning: needed > 0f && _virtualEnergy.Level < needed,
             Constrained: resolution.Constraint == ConsumableConstraint.Constrained);
     }
 

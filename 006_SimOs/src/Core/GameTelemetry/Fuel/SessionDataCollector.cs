@@ -370,7 +370,7 @@ public sealed class SessionDataCollector
         _fuelModel.Fit(_samples, _baseline);
 
         // Once the lap-time model is fitted far enough, take the fuel effect from it.
-        if (_lapTimeModel.FitLevel >= ModelFitLevel.Local)
+        if (_lapTimeModel.FitLevel >= ModelFitLevel.FuelOnly)
         {
             TimePerLiterOfFuel = _lapTimeModel.Beta1;
         }

@@ -176,16 +176,16 @@ internal static class PulseRenderer
         out RgbColor color)
     {
         // Defaults to the effect's base colour when there is no assignment or an unrecognised
-        // kind; only Off reports no colour.
+        // kind; only Transparent reports no colour.
         color = effect.BaseColor;
         switch (from?.Kind)
         {
-            case LedColorAssignmentKind.Off:
+            case LedColorAssignmentKind.Transparent:
                 return false;
             case LedColorAssignmentKind.Black:
                 color = new RgbColor(0, 0, 0);
                 break;
-            case LedColorAssignmentKind.Solid when from.Color is RgbColor pinned:
+            case LedColorAssignmentKind.Color when from.Color is RgbColor pinned:
                 color = pinned;
                 break;
         }
