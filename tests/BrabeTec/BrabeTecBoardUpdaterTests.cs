@@ -123,10 +123,11 @@ public class BrabeTecBoardUpdaterTests
     }
 
     [Fact]
-    public void Intel_hex_with_a_bad_checksum_is_refused()
+    public void Intel_hex_with_a_bad_checksum_is_refused_and_the_bundled_image_loads()
     {
         var broken = Hex.Replace(":02001000AABB", ":02001000AABC");
         Assert.Equal("Line 3 fails its checksum.", Assert.Throws<FormatException>(() => FirmwareImage.Parse(broken, "led.hex")).Message);
+        Assert.Equal("LED_Firmware_SimhubDevice.hex", FirmwareImage.LoadBundled().Name);
     }
 
     [Theory]

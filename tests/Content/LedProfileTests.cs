@@ -40,6 +40,10 @@ public class LedProfileTests
         var flags = Assert.IsType<FlagColorMapEffect>(result.Profile.Rules.Single(rule => rule.Id == EssentialDrivingAlertRules.FlagsId).Then);
         Assert.Equal(new RgbColor(1, 2, 3), flags.FlagColors["Red"]);
         Assert.Equal(Yellow, flags.FlagColors["Yellow"]);
+        // A profile that never set its sections gets the two shipped ones; an empty list that was set stays.
+        Assert.Equal([ShippedLedRuleSections.OnTrackEffectsId, ShippedLedRuleSections.DisplayLightingId], result.Profile.Sections!.Select(section => section.Id));
+        Assert.Equal(ShippedLedRuleSections.OnTrackEffectsId, abs.SectionId);
+        Assert.Empty(LedProfileMigrations.Apply(profile with { Sections = [] }).Profile.Sections!);
     }
 
     [Fact]

@@ -4,9 +4,12 @@ using MessagePack;
 using SimOs.Core.Conditions;
 using SimOs.Core.Dashboard.Assets;
 using SimOs.Core.Dashboard.Components;
+using SimOs.Core.Dashboard.Data;
 using SimOs.Core.Dashboard.Flags;
 using SimOs.Core.Dashboard.Isolation;
 using SimOs.Core.Dashboard.Rendering.Skia;
+using SimOs.Core.Dashboard.Rendering.Skia.Components;
+using SimOs.Core.Dashboard.Templates;
 using SimOs.Core.Led.Profiles.Serialization;
 using SimOs.Display.Contracts;
 using SimOs.Models;
@@ -61,6 +64,28 @@ public sealed class DashboardJobsTests : IDisposable
         Assert.False(Render(2000).FullFrame);
         Assert.Equal(0x282828u, Rgb(25, 12));
         Assert.Contains(new DirtyRegion(0, 0, 50, 25), _renderer.DirtyRegions);
+    }
+
+    [Theory]
+    [InlineData(-1, "R")]
+    [InlineData(0, "N")]
+    [InlineData(3, "3")]
+    public void Gear_text_shows_the_gear_letter_or_number(int gear, string expected)
+    {
+        var (provider, metadata) = TelemetryPropertyProvider.Create();
+        var registry = PropertyRegistry.Build(metadata);
+        var bag = registry.CreateBag();
+        var telemetry = new TelemetryData { Gear = gear };
+        bag.BeginFrame();
+        provider.SetTelemetry(telemetry);
+        provider.Update(bag);
+        var walker = new ComponentTreeWalker(ComponentRendererRegistry.CreateDefault(), new ComponentRenderTree(), registry);
+        walker.SetFrameTelemetry(telemetry);
+
+        var bound = new ComponentDefinition { Id = "g", Type = ComponentType.Text, DataBinding = "Telemetry.Gear" };
+        var templateCell = SystemPodTemplates.GearWithSpeed().Components.Single(component => component.Id == "gear");
+        Assert.Equal(expected, walker.ResolveText(bound, bag));
+        Assert.Equal(expected, walker.ResolveText(templateCell, bag));
     }
 
     [Fact]

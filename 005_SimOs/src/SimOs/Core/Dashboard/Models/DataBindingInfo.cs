@@ -86,13 +86,14 @@ public sealed record DataBindingInfo
             CompatiblePodTypes = [PodType.SingleValue, PodType.SpeedDisplay, PodType.MultiValueGrid],
         };
 
-        // FormatString is left at the "0" default.
+        // The dashboard's gear format ("GEAR") shows R, N, 1, 2...
         registry["Gear"] = new DataBindingInfo
         {
             PropertyName = "Gear",
             Label = "Gear",
             ShortLabel = "GEAR",
             Unit = null,                        // dimensionless symbol; displayed value is "3" or "R"
+            FormatString = "GEAR",
             Category = DataBindingCategory.Core,
             CompatiblePodTypes = [PodType.GearIndicator, PodType.SingleValue],
         };

@@ -292,13 +292,13 @@ public static class SystemPodTemplates
                 {
                     // This template binds Telemetry.Gear and Telemetry.Speed directly instead of
                     // using $PrimaryValue. So changing the primary binding on a placed pod leaves
-                    // both cells on their fixed sources. The "0" format rounds to a whole number,
-                    // so a speed of 123.6 shows as 124.
+                    // both cells on their fixed sources. The gear cell uses the gear format (R, N, 1...);
+                    // the speed cell's "0" format rounds to a whole number, so a speed of 123.6 shows as 124.
                     Id = "gear",
                     Type = global::SimOs.Core.Dashboard.Components.ComponentType.Text,
                     Row = 0,
                     DataBinding = "Telemetry.Gear",
-                    FormatString = "0",
+                    FormatString = "GEAR",
                     Style = new ComponentStyleOverrides
                     {
                         FontSizeMode = FontSizeMode.FillCell,

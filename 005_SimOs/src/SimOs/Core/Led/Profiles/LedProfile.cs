@@ -40,7 +40,7 @@ public sealed record LedProfile
     public IReadOnlyList<ConditionalRule<ILedEffect>> Rules { get; init; } = [];
 
     [JsonPropertyName("sections")]
-    public IReadOnlyList<LedRuleSection> Sections { get; init; } = [];
+    public IReadOnlyList<LedRuleSection>? Sections { get; init; }
 
     [JsonPropertyName("ruleAuthoringStates")]
     public IReadOnlyDictionary<string, LedRuleAuthoringState> RuleAuthoringStates { get; init; } =
