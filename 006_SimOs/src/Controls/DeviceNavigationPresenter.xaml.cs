@@ -13,7 +13,7 @@ namespace SimOs.Controls;
 /// Lets device entries navigate to their configuration page or open the wheel-type update dialog
 /// through commands it creates itself.
 /// </summary>
-public class DeviceNavigationPresenter : Control
+public partial class DeviceNavigationPresenter : Control
 {
     public static readonly DependencyProperty ItemsSourceProperty =
         DependencyProperty.Register("ItemsSource", typeof(object), typeof(DeviceNavigationPresenter), new PropertyMetadata(null));
@@ -49,6 +49,7 @@ public class DeviceNavigationPresenter : Control
 
     public DeviceNavigationPresenter()
     {
+        InitializeComponent();
         SetValue(TemplateButtonCommandProperty, new RelayCommand<DeviceViewModel>(o => { OnTemplateButtonClick(o); }));
         SetValue(DeviceTypeButtonCommandProperty, new RelayCommand<DeviceViewModel>(o => { OnDeviceTypeButtonClick(o); }));
     }

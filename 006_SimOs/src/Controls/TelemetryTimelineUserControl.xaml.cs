@@ -5,11 +5,12 @@ using SimOs.Core.GameTelemetry;
 using SimOs.Models;
 using System.Windows;
 using System.Windows.Controls;
+using Wpf.Ui.Abstractions.Controls;
 
 namespace SimOs.Controls;
 
 [INotifyPropertyChanged]
-public partial class TelemetryTimelineUserControl : UserControl, IHasViewModel<TelemetryTimelineViewModel>
+public partial class TelemetryTimelineUserControl : UserControl, INavigableView<TelemetryTimelineViewModel>
 {
     /// <summary>
     /// Holds the instance actually subscribed, so unsubscribing detaches from it even if

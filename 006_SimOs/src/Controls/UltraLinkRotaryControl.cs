@@ -430,7 +430,7 @@ public class UltraLinkRotaryControl : FrameworkElement
             drawingContext.Pop();
 
             var labelBrush = custom is { } effectiveColor
-                ? LedColorContrast.Foreground(effectiveColor)
+                ? SimOs.Views.Controls.Led.LedDotContrast.ForegroundBrushFor(effectiveColor)
                 : selected ? onAccent
                 : Tinted(text, active ? 0.90 : 0.35);
 

@@ -776,7 +776,7 @@ public class VisualDesignerControl : Control
         if (!additive)
         {
             SnapshotSelection();
-            _selectionService.Select(item.Id, additive: false);
+            _selectionService.Select(item.Id, addToSelection: false);
             return;
         }
 
@@ -790,7 +790,7 @@ public class VisualDesignerControl : Control
         else
         {
             SnapshotSelection();
-            _selectionService.Select(item.Id, additive: true);
+            _selectionService.Select(item.Id, addToSelection: true);
         }
     }
 

@@ -425,7 +425,7 @@ public class ApplicationCore : INotifyPropertyChanged
         {
             (int)ReleaseType.Alpha => isShort ? $"alpha {buildNumber}" : $"Alpha {buildNumber}",
             (int)ReleaseType.Beta => isShort ? $"beta {buildNumber}" : $"Beta {buildNumber}",
-            (int)ReleaseType.Rc => isShort ? $"rc {buildNumber}" : $"Release Candidate {buildNumber}",
+            (int)ReleaseType.ReleaseCandidate => isShort ? $"rc {buildNumber}" : $"Release Candidate {buildNumber}",
             (int)ReleaseType.Dev => isShort ? $"dev {buildNumber}" : $"Developer {buildNumber}",
             _ => isShort ? "stable" : "Stable"
         };
@@ -461,7 +461,7 @@ public class ApplicationCore : INotifyPropertyChanged
         {
             (int)ReleaseType.Alpha => "alpha",
             (int)ReleaseType.Beta => "beta",
-            (int)ReleaseType.Rc => "rc",
+            (int)ReleaseType.ReleaseCandidate => "rc",
             (int)ReleaseType.Dev => "dev",
             _ => "stable"
         };
@@ -613,7 +613,7 @@ public class ApplicationCore : INotifyPropertyChanged
         // The counter reset and this exit reason happen only after the new process started, and
         // before this one shuts down.
         _serviceProvider.GetService<ExitReasonRecorder>()
-            ?.Record(ExitReason.Restart, exitCode: null);
+            ?.Record(ExitReason.Restart, null);
         Application.Current.Shutdown();
         return true;
     }
@@ -749,7 +749,7 @@ public class ApplicationCore : INotifyPropertyChanged
         // Recorded before the launch attempt, so the reason is stored even when elevation is
         // declined or fails.
         _serviceProvider.GetService<ExitReasonRecorder>()
-            ?.Record(ExitReason.ElevatedRelaunch, exitCode: null);
+            ?.Record(ExitReason.ElevatedRelaunch, null);
 
         var exePath = ResolveExecutablePath();
         // Shell execution takes a single argument string, so each argument is quoted here rather

@@ -117,7 +117,7 @@ internal sealed class PostFlashWheelVerifier
                     wheelId, serialNumber ?? string.Empty, ReconnectBudget);
                 // The final progress frame is written before throwing so the UI shows the
                 // reconnect warning rather than a frame left mid-progress.
-                progress?.Report(new ProgressReport(1D, 1D, DeviceFirmwareStrings.FlashWarning_ReconnectWheel, string.Empty, success: false, isComplete: true));
+                progress?.Report(new ProgressReport(1D, 1D, DeviceFirmwareStrings.FlashWarning_ReconnectWheel, string.Empty));
                 throw new WheelReconnectNotObservedException(string.Format(
                     DeviceFirmwareStrings.FlashFailure_WheelDidNotReturn_Format,
                     ReconnectBudget.TotalSeconds));
@@ -204,7 +204,7 @@ internal sealed class PostFlashWheelVerifier
     /// </summary>
     private static FirmwareUpdateException Fail(IProgress<ProgressReport>? progress, string progressText, string reason)
     {
-        progress?.Report(new ProgressReport(1D, 1D, progressText, string.Empty, success: false, isComplete: true));
+        progress?.Report(new ProgressReport(1D, 1D, progressText, string.Empty));
         return new FirmwareUpdateException(reason);
     }
 

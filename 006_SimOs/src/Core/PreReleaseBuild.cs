@@ -87,9 +87,9 @@ public static class PreReleaseBuild
         }
 
         var releaseType = ApplicationCore.ReleaseTypeOf(version);
-        // Dev is added for a Dev release or for a public-scope build with dev tools compiled in,
+        // Dev is added for a Dev release or for a full-scope build with dev tools compiled in,
         // at most once.
-        if (releaseType == ReleaseType.Dev || (devToolsCompiled && scope == DevToolsScope.Public))
+        if (releaseType == ReleaseType.Dev || (devToolsCompiled && scope == DevToolsScope.Full))
         {
             markers.Add(PreReleaseKind.Dev);
         }

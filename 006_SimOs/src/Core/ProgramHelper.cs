@@ -1,5 +1,5 @@
 using SimOs.Models;
-using SharedInstalledProgram = SimOs.Shared.InstalledProgram;
+using InstalledProgram = SimOs.Shared.InstalledProgram;
 using SharedProgramHelper = SimOs.Shared.ProgramHelper;
 
 namespace SimOs.Core
@@ -15,7 +15,7 @@ namespace SimOs.Core
 
         /// <summary>
         /// Lazy: the shared enumeration runs again each time the result is iterated, and each item
-        /// is mapped to the app's own InstalledProgram model.
+        /// is copied into a new InstalledProgram record.
         /// </summary>
         public static IEnumerable<InstalledProgram> Enumerate() => from p in SharedProgramHelper.Enumerate() select new InstalledProgram(p.DisplayName, p.DisplayVersion, p.Publisher, p.UninstallString, p.QuietUninstallString, p.InstallLocation, p.Hive, p.View, p.SubkeyPath);
     }

@@ -50,7 +50,7 @@ public class SimOsFirmwareUpdateManager(
     // path can tell a host abort from an operator cancel.
     private CancellationToken _externalCancellationToken;
     private CancellationTokenSource? _cancellationTokenSource = new();
-    private SimOsDeviceInteractionService? _deviceInteractionService;
+    private FlashTarget? _deviceInteractionService;
     private IProgress<ProgressReport>? _progress;
 
     private Version? _referenceVersion;
@@ -609,7 +609,7 @@ public class SimOsFirmwareUpdateManager(
     /// <summary>
     /// Refuses the operation when the adapter is not connected, before update-in-progress is raised.
     /// </summary>
-    private void ThrowIfNotConnected(SimOsUsbDeviceAdapter adapter) {
+    private void ThrowIfNotConnected(IUsbDeviceAdapter adapter) {
         if (adapter.IsConnected)
             return;
 
@@ -997,8 +997,13 @@ public class SimOsFirmwareUpdateManager(
     /// The bound service is replaced, not merged, and the next flash targets this service's device.
     /// </summary>
     public void SetDeviceInteractionService(SimOsDeviceInteractionService deviceInteractionService) {
-        _deviceInteractionService = deviceInteractionService;
+        _deviceInteractionService = new FlashTarget(deviceInteractionService.SerialNumber, deviceInteractionService.DeviceAdapter, deviceInteractionService.RequestEnterFirmwareUpdateModeAsync);
     }
+
+    /// <summary>The bound device: its short serial, its adapter and how it is asked into DFU mode.</summary>
+    private protected sealed record FlashTarget(string SerialNumber, IUsbDeviceAdapter DeviceAdapter, Func<Task> RequestEnterFirmwareUpdateModeAsync);
+
+    private protected void SetFlashTarget(FlashTarget target) => _deviceInteractionService = target;
 
     /// <summary>
     /// Decides whether candidate update <paramref name="candidateVersion"/> (on

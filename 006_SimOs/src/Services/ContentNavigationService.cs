@@ -98,14 +98,14 @@ public sealed class ContentNavigationService(
 
     private bool NavigateToDeviceSection(string deviceId, ContentDeviceSection section)
     {
-        // Only UltraLink falls back with CapabilityUnavailable; other sections fall back with
+        // Only UltraLink falls back with DeviceSectionUnavailable; other sections fall back with
         // ContextUnavailable.
         var requiresCapability = section == ContentDeviceSection.UltraLink;
         if (!ContentNavigationRoute.IsValidDeviceId(deviceId)
             || !Enum.IsDefined(section))
         {
             NavigateToArticleList(requiresCapability
-                ? ContentArticleListFallbackReason.CapabilityUnavailable
+                ? ContentArticleListFallbackReason.DeviceSectionUnavailable
                 : ContentArticleListFallbackReason.ContextUnavailable);
             return true;
         }
@@ -115,7 +115,7 @@ public sealed class ContentNavigationService(
         if (device is null)
         {
             NavigateToArticleList(requiresCapability
-                ? ContentArticleListFallbackReason.CapabilityUnavailable
+                ? ContentArticleListFallbackReason.DeviceSectionUnavailable
                 : ContentArticleListFallbackReason.ContextUnavailable);
             return true;
         }

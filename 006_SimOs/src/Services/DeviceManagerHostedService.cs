@@ -1326,7 +1326,7 @@ namespace SimOs.Services
                     // Bootloader or Normal state, or the adapter was still in early
                     // initialisation. Only expected disconnects keep the state tracker's link and
                     // start the reconnection timeout.
-                    var disconnectWasExpected = disconnectedModel.ConnectionState is DeviceConnectionState.Bootloader or DeviceConnectionState.Normal
+                    var disconnectWasExpected = disconnectedModel.ConnectionState is DeviceConnectionState.ConnectedBootloaderMode or DeviceConnectionState.ConnectedAppMode
                                                 || wasMidInit;
                     // This is broader than disconnectWasExpected. A device that was in DFU or
                     // bootloader mode still gets a return intent for its page, but it is marked
@@ -1575,7 +1575,7 @@ namespace SimOs.Services
 
                 // Check if the device is still waiting to return (it might have reconnected)
                 if (viewModel.PersistentId == persistentId &&
-                    viewModel.ConnectionState is DeviceConnectionState.Bootloader or DeviceConnectionState.Normal)
+                    viewModel.ConnectionState is DeviceConnectionState.ConnectedBootloaderMode or DeviceConnectionState.ConnectedAppMode)
                 {
                     _logger.LogInformation("Reconnection timeout expired for device {PersistentId}. Changing state to Disconnected.", persistentId);
 

@@ -9,40 +9,6 @@ using SimOs.Models.Enums;
 using SimOs.Resources.Strings;
 using SimOs.Services;
 
-namespace SimOs.Services
-{
-    /// <summary>
-    /// One settings row for the import confirmation prompt.
-    /// </summary>
-    public readonly record struct LegacySettingRow(string Label, string Value);
-
-    /// <summary>
-    /// Presents import prompts and result summaries.
-    /// </summary>
-    public interface ILegacySettingsImportPrompts
-    {
-        /// <summary>
-        /// Offers to open firmware update; returns true when the user accepted.
-        /// </summary>
-        Task<bool> OfferFirmwareUpdateAsync();
-
-        /// <summary>
-        /// Asks before restarting the wheel into recovery; returns true when the user agreed.
-        /// </summary>
-        Task<bool> ConfirmRestartAsync();
-
-        /// <summary>
-        /// Shows what was read and returns true when the user wants them on the wheel.
-        /// </summary>
-        Task<bool> ConfirmImportAsync(IReadOnlyList<LegacySettingRow> rows);
-
-        /// <summary>
-        /// Reports that nothing was imported and why.
-        /// </summary>
-        Task ShowNothingToImportAsync(string message);
-    }
-}
-
 namespace SimOs.ViewModels
 {
     /// <summary>

@@ -687,7 +687,7 @@ public partial class TaskDialogService : ObservableObject, ITaskDialogService, I
             }
 
             // Progress bar for current step
-            var stepProgressBar = new ProgressBar
+            var stepProgressBar = new System.Windows.Controls.ProgressBar
             {
                 IsIndeterminate = true,
                 Height = 4,
@@ -731,7 +731,7 @@ public partial class TaskDialogService : ObservableObject, ITaskDialogService, I
             promptPanel.Children.Add(promptDeclineButton);
 
             // Overall progress bar
-            var overallProgressBar = new ProgressBar
+            var overallProgressBar = new System.Windows.Controls.ProgressBar
             {
                 Value = 0,
                 Maximum = operation.Steps.Count,
@@ -865,7 +865,7 @@ public partial class TaskDialogService : ObservableObject, ITaskDialogService, I
                         var failures = string.Join("\n",
                             failedSteps.Select(f =>
                                 string.Format(InstallerStrings.TaskDialog_FailedStepBulletFormat, f.Title,
-                                    f.Error ?? InstallerStrings.TaskDialog_UnknownError)));
+                                    f.Message ?? InstallerStrings.TaskDialog_UnknownError)));
                         state.DialogInfoBarMessage = string.Format(
                             InstallerStrings.TaskDialog_FailedStepsSummaryFormat,
                             failures);
@@ -1252,7 +1252,7 @@ public partial class TaskDialogService : ObservableObject, ITaskDialogService, I
                 InfoBarMessage = string.Join("; ",
                     failedSteps.Select(s =>
                         string.Format(InstallerStrings.TaskDialog_StepErrorFormat, s.Title,
-                            s.Error ?? InstallerStrings.TaskDialog_UnknownError)));
+                            s.Message ?? InstallerStrings.TaskDialog_UnknownError)));
                 return;
             }
 
@@ -1335,11 +1335,11 @@ public partial class TaskDialogService : ObservableObject, ITaskDialogService, I
                     }
                 });
 
-                var stepContext = new TaskStepContext(state, progress);
+                var stepContext = new TaskStepContext(_serviceProvider, state);
 
                 try
                 {
-                    await step.ExecuteAsync(stepContext, ct);
+                    await step.ExecuteAsync(stepContext, progress, ct);
 
                     Application.Current.Dispatcher.Invoke(() =>
                     {

@@ -43,7 +43,7 @@ public sealed partial class AccountBackupViewModel : ViewModelBase
 	private readonly Action<Uri> _openInBrowser;
 	private readonly SynchronizationContext? _context;
 	private readonly ILoggerAdapter? _logger;
-	private IxtadorServiceAvailability _availability = IxtadorServiceAvailability.Unknown;
+	private IxtadorServiceAvailability _availability = IxtadorServiceAvailability.Unavailable;
 	private bool _sessionInitialized;
 	private bool _refreshing;
 	private CancellationTokenSource? _signInCancellation;

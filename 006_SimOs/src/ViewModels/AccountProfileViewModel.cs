@@ -200,7 +200,7 @@ namespace SimOs.ViewModels
                 var pick = await _prompt.PickAsync(cancellationToken);
                 // Anything other than a loaded pick, including the person cancelling the picker,
                 // is shown as an error through Describe.
-                if (pick.Status != ProfilePhotoLoadStatus.Loaded)
+                if (pick.Status != ProfilePhotoLoadStatus.Ok)
                 {
                     SetStatus(Describe(pick.Status), isError: true);
                     return;

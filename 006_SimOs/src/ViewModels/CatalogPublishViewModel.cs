@@ -326,6 +326,36 @@ public sealed partial class CatalogPublishViewModel : ObservableObject
         LicenseNote = Resources.Strings.SharingStrings.Publish_License_MustStayNc;
     }
 
+    /// <summary>The dialog's primary button: sign in, claim the handle, or publish, as the state asks.</summary>
+    public async Task PrimaryAsync(CancellationToken cancellationToken)
+    {
+        if (!CanPrimary)
+        {
+            return;
+        }
+
+        IsBusy = true;
+        try
+        {
+            if (State == CatalogPublishState.SignInRequired)
+            {
+                await SignInAsync(cancellationToken).ConfigureAwait(true);
+                return;
+            }
+
+            if (State == CatalogPublishState.HandleRequired && !await SetHandleAsync(cancellationToken).ConfigureAwait(true))
+            {
+                return;
+            }
+
+            await PublishAsync(cancellationToken).ConfigureAwait(true);
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
     private async Task SignInAsync(CancellationToken cancellationToken)
     {
         // Signing out first forces a new grant that carries the scope the catalog asked for.
@@ -494,7 +524,7 @@ public sealed partial class CatalogPublishViewModel : ObservableObject
         }
 
         // The catalog gets the same guarantee the sender is owed: what was read back is what was sent.
-        var kind = _content.Kind == CatalogKind.LedRules ? SharePackageKind.LedRules : SharePackageKind.LedMap;
+        var kind = _content.Kind == CatalogKind.LedRules ? SharePackageKind.LedRules : SharePackageKind.LedProfile;
         var read = SharePackageReader.Read(bytes, kind);
         // The built bytes are read back with the package reader and must carry the same licence
         // that was asked for. Otherwise nothing is uploaded.

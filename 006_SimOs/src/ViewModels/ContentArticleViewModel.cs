@@ -176,8 +176,8 @@ public partial class ContentArticleViewModel : ViewModelBase, IMarkdownContentHo
         if (ContentNavigationRoute.IsDeviceRoute(target)
             && _contentNavigationService?.Navigate(new ContentArticleListNavigationTarget(
                 ContentNavigationRoute.IsUltraLinkDeviceRoute(target)
-                    ? ContentArticleListFallbackReason.UltraLinkSetup
-                    : ContentArticleListFallbackReason.MissingArticle)) == true)
+                    ? ContentArticleListFallbackReason.DeviceSectionUnavailable
+                    : ContentArticleListFallbackReason.ContextUnavailable)) == true)
         {
             return;
         }

@@ -203,8 +203,6 @@ namespace SimOs.ViewModels {
         [ObservableProperty]
         private EditableScreenLayer? selectedLayer;
 
-        [ObservableProperty]
-        private EditableComponentDefinition? selectedFreeformComponent;
 
 
 

@@ -14,7 +14,6 @@ using SimOs.Core.Dashboard.Editor;
 using SimOs.Core.Dashboard.Flags;
 using SimOs.Core.Dashboard.Overlays;
 using SimOs.Core.Dashboard.Popups;
-using SimOs.DependencyInjection;
 using SimOs.Resources.Strings;
 using SimOs.Services;
 

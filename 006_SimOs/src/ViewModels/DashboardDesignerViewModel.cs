@@ -30,13 +30,11 @@ using SimOs.Core.Dashboard.Rendering.Skia;
 using SimOs.Services;
 using SimOs.Core.Dashboard.Services;
 using SimOs.Core.GameTelemetry;
-using DashboardFocusCapabilities = SimOs.Services.Dashboard.Editing.Focus.DashboardFocusCapabilities;
-using DashboardZoomInfo = SimOs.Services.Dashboard.Editing.Focus.DashboardZoomInfo;
-using IDashboardViewportController = SimOs.Services.Dashboard.Editing.Focus.IDashboardViewportController;
 using SimOs.Controls.Designer;
 using SimOs.Controls.Designer.Actions;
 using SimOs.Controls.Designer.Services;
 using SimOs.Models;
+using PropertyMetadata = SimOs.Core.Dashboard.Data.PropertyMetadata;
 
 
 

@@ -14,7 +14,6 @@ using SimOs.Core.Devices.Core;
 using SimOs.Core.Installer;
 using SimOs.Core.Logging;
 using SimOs.Core.Display;
-using SimOs.Core.DependencyInjection;
 using SimOs.Core.Devices.Persistence;
 using SimOs.Services;
 using SimOs.Core.GameTelemetry;
@@ -24,12 +23,9 @@ using SimOs.Models.Enums;
 using SimOs.Models.Interfaces;
 using SimOs.Core.Troubleshooting;
 using SimOs.Shared.Devices;
-using SimosDeviceInformation = SimOs.Shared.Configuration.Models.DeviceInformation;
 using SimOs.Resources.Strings;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
-using HermeticMessagePackSerializer = SimOs.Shared.LedAnimation.Serialization.HermeticMessagePackSerializer;
-using IAtsrPluginCoordinatorSnapshotSource = SimOs.Services.IAtsrPluginCoordinatorSnapshotSource;
 
 namespace SimOs.ViewModels;
 

@@ -16,8 +16,6 @@ using SimOs.Core.Led.Effects;
 using SimOs.Models;
 using SimOs.Models.Data.Commands.Led;
 using SimOs.Core.Led.Engine;
-using SimOs.Core.Led.Rules;
-using SimOs.Core.Services;
 using SimOs.Models.Data;
 using SimOs.ViewModels.Catalog;
 using SimOs.ViewModels.Led;

@@ -117,12 +117,6 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
     /// </summary>
     [ObservableProperty]
     private ParkedLedAnimationMode parkedLedAnimationMode;
-    /// <summary>
-    /// The generated FirmwareIdleEffect property starts at None, so no idle effect is selected
-    /// until one is loaded or chosen.
-    /// </summary>
-    [ObservableProperty]
-    private FirmwareIdleEffect firmwareIdleEffect = FirmwareIdleEffect.None;
     private int _parkedLedAnimationGeneration;
     private CancellationTokenSource? _autoSaveCts;
     /// <summary>
@@ -197,23 +191,12 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
     private string _savedProfileRevision;
     private long _draftRevision;
     private long _saveGeneration;
-    /// <summary>
-    /// CanUndo and CanRedo are observable so command availability in the view can follow the undo
-    /// history.
-    /// </summary>
-    [ObservableProperty]
-    private bool _canUndo;
-
-    [ObservableProperty]
-    private bool _canRedo;
 
     private bool _isUpdatingSavedRecord;
     [ObservableProperty]
     private string _errorText;
     [ObservableProperty]
     private bool _hasError;
-    [ObservableProperty]
-    private DeviceLedRecoveryOffer _recoveryOffer;
     [ObservableProperty]
     private bool _isPreviewVisible;
 

@@ -13,7 +13,6 @@ using SimOs.Services;
 using SimOs.Core;
 using SimOs.Core.Devices.Adapters;
 using SimOs.Core.Logging;
-using SimOs.Core.Services;
 using SimOs.Models;
 using SimOs.Resources.Strings;
 using System.Windows.Threading;

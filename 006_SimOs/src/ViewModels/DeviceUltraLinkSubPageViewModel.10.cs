@@ -36,6 +36,24 @@ namespace SimOs.ViewModels
 	            nameof(ShowsEditLightingStatus)
 	        };
 
+	        /// <summary>
+	        /// Values captured when a lighting edit starts; the edit applies only while all of them
+	        /// are still the live ones.
+	        /// </summary>
+	        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+	        private struct LightingContext
+	        {
+	            public long navigation;
+	            public SimOsUsbDeviceAdapter adapter;
+	            public UltraLinkLightingEditorViewModel editor;
+	            public Guid identity;
+	            public DeviceViewModel deviceViewModel;
+	            public SimOs.Core.Devices.IUsbDeviceApi device;
+	            public int connectionGeneration;
+	            public bool connected;
+	            public bool deviceConnected;
+	        }
+
 	        private UltraLinkDrivenEncoder ActualLightingEncoder(UltraLinkDrivenEncoder encoder)
 	        {
 	            // Until fresh lighting state has arrived, the dial is shown as mode 0 (off) rather

@@ -1,9 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using SimOs.Core.Devices.Adapters;
 using SimOs.Core.Devices.Capabilities;
-using SimOs.Core.Services;
-using SimOs.Core.Settings;
-using SimOs.Core.Telemetry;
 using SimOs.Models.Data;
 using SimOs.Core.Devices;
 using SimOs.Core.Devices.Core;

@@ -22,7 +22,6 @@ using SimOs.Core.Logging;
 using SimOs.Models.Data;
 using SimOs.Resources.Strings;
 using SimOs.Shared.Devices;
-using UltralinkAxisParser = SimOs.Core.Devices.Capabilities.UltralinkAxisParser;
 using Wpf.Ui;
 using Wpf.Ui.Abstractions.Controls;
 using Wpf.Ui.Controls;

@@ -15,7 +15,6 @@ using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.Persistence;
 using SimOs.Core.Logging;
 using SimOs.Shared.Devices;
-using SimOs.Core.Services;
 using SimOs.Resources.Strings;
 using SimOs.Views.Controls;
 using SimOs.Views.Pages.Device;

@@ -147,10 +147,10 @@ internal sealed class InputControlMap
 
             (int[] linkedSources, string alternateName) = capture?.Kind switch
             {
-                UltraLinkSourceKind.PushButtons => (new[] { DirectButton(capture.LinkA), DirectButton(capture.LinkB) }, Format(DeviceInputTestStrings.Source_ButtonsFormat, DirectButton(capture.LinkA), DirectButton(capture.LinkB))),
-                UltraLinkSourceKind.Encoder     => ((_layout is null || capture.LinkA >= _layout.PushEncoders.Count) ? Array.Empty<int>() : Enumerable.Range(_layout.PushEncoders[capture.LinkA] + 1, 4).ToArray(), Format(DeviceInputTestStrings.Source_EncoderFormat, DisplayNumber(capture.LinkA))),
+                UltraLinkSourceKind.Buttons => (new[] { DirectButton(capture.LinkA), DirectButton(capture.LinkB) }, Format(DeviceInputTestStrings.Source_ButtonsFormat, DirectButton(capture.LinkA), DirectButton(capture.LinkB))),
+                UltraLinkSourceKind.PushEncoder => ((_layout is null || capture.LinkA >= _layout.PushEncoders.Count) ? Array.Empty<int>() : Enumerable.Range(_layout.PushEncoders[capture.LinkA] + 1, 4).ToArray(), Format(DeviceInputTestStrings.Source_EncoderFormat, DisplayNumber(capture.LinkA))),
                 UltraLinkSourceKind.ThumbEncoder => ((_layout is null || capture.LinkA >= _layout.ThumbEncoders.Count) ? Array.Empty<int>() : new[] { _layout.ThumbEncoders[capture.LinkA], _layout.ThumbEncoders[capture.LinkA] + 1 }, Format(DeviceInputTestStrings.Source_ThumbFormat, capture.LinkA + 1)),
-                UltraLinkSourceKind.FunkySwitch => ((_layout is null || capture.LinkA >= _layout.FunkySwitches.Count) ? Array.Empty<int>() : new[] { _layout.FunkySwitches[capture.LinkA].RotateButton, _layout.FunkySwitches[capture.LinkA].RotateButton + 1 }, Format(DeviceInputTestStrings.Source_FunkyFormat, capture.LinkA + 1)),
+                UltraLinkSourceKind.FunkyEncoder => ((_layout is null || capture.LinkA >= _layout.FunkySwitches.Count) ? Array.Empty<int>() : new[] { _layout.FunkySwitches[capture.LinkA].RotateButton, _layout.FunkySwitches[capture.LinkA].RotateButton + 1 }, Format(DeviceInputTestStrings.Source_FunkyFormat, capture.LinkA + 1)),
                 _ => (pushButton is { } first ? new[] { first + 3, first + 4 } : Array.Empty<int>(), DeviceInputTestStrings.Source_PushRotate),
             };
 
@@ -290,7 +290,7 @@ internal sealed class InputControlMap
             ClutchMode.Separate => DeviceInputTestStrings.ClutchMode_Separate,
             ClutchMode.Button   => DeviceInputTestStrings.ClutchMode_Button,
             ClutchMode.Auto     => DeviceInputTestStrings.ClutchMode_Auto,
-            ClutchMode.Off      => DeviceInputTestStrings.ClutchMode_None,
+            ClutchMode.None     => DeviceInputTestStrings.ClutchMode_None,
             _                   => string.Empty,
         };
 

@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SimOs.Controls.Designer;
 using SimOs.Core.Led;

@@ -170,6 +170,9 @@ namespace SimOs.ViewModels
             RedoCommand.NotifyCanExecuteChanged();
         }
 
+        /// <summary>Whether the grid still has a free cell for a new component.</summary>
+        public bool HasComponentCapacity => FindFirstEmptyCell().HasValue;
+
         private void NotifyCapacityChanged()
         {
             OnPropertyChanged(nameof(HasComponentCapacity));

@@ -237,6 +237,9 @@ public partial class PodCompositionEditorViewModel : ObservableObject, IComposit
         RedoCommand.NotifyCanExecuteChanged();
     }
 
+    /// <summary>Whether the grid still has a free cell for a new component.</summary>
+    public bool HasComponentCapacity => FindFirstEmptyCell().HasValue;
+
     private void NotifyCapacityChanged()
     {
         OnPropertyChanged(nameof(HasComponentCapacity));

@@ -206,6 +206,9 @@ public partial class PopupCompositionEditorViewModel : ObservableObject, ICompos
         RedoCommand.NotifyCanExecuteChanged();
     }
 
+    /// <summary>Whether the grid still has a free cell for a new component.</summary>
+    public bool HasComponentCapacity => FindFirstEmptyCell().HasValue;
+
     private void NotifyCapacityChanged()
     {
         OnPropertyChanged(nameof(HasComponentCapacity));

@@ -27,7 +27,7 @@ namespace SimOs.ViewModels
 
             ColorBrush = colorBrush;
             // Text colour is derived from the swatch colour so the label stays readable on it.
-            TextBrush = LedColorContrast.Foreground(color);
+            TextBrush = SimOs.Views.Controls.Led.LedDotContrast.ForegroundBrushFor(color);
         }
 
         public int Number { get; }

@@ -82,13 +82,13 @@ namespace SimOs.ViewModels
         public partial MeasurementUnit SelectedTemperatureUnit { get; set; } = MeasurementUnit.Celsius;
 
         [ObservableProperty]
-        public partial MeasurementUnit SelectedDistanceUnit { get; set; } = MeasurementUnit.Kilometer;
+        public partial MeasurementUnit SelectedDistanceUnit { get; set; } = MeasurementUnit.Kilometres;
 
         [ObservableProperty]
-        public partial MeasurementUnit SelectedVolumeUnit { get; set; } = MeasurementUnit.Litre;
+        public partial MeasurementUnit SelectedVolumeUnit { get; set; } = MeasurementUnit.Litres;
 
         [ObservableProperty]
-        public partial MeasurementUnit SelectedSpeedUnit { get; set; } = MeasurementUnit.Kmh;
+        public partial MeasurementUnit SelectedSpeedUnit { get; set; } = MeasurementUnit.KilometresPerHour;
 
         /// <summary>Detection result for the currently selected API. Null when not applicable or not yet resolved.</summary>
         [ObservableProperty]
@@ -233,20 +233,20 @@ namespace SimOs.ViewModels
 
         public List<MeasurementUnitOption> DistanceUnitOptions { get; } = new()
         {
-            new MeasurementUnitOption(MeasurementUnit.Kilometer, "Kilometres (km)"),
-            new MeasurementUnitOption(MeasurementUnit.Mile, "Miles (mi)")
+            new MeasurementUnitOption(MeasurementUnit.Kilometres, "Kilometres (km)"),
+            new MeasurementUnitOption(MeasurementUnit.Miles, "Miles (mi)")
         };
 
         public List<MeasurementUnitOption> VolumeUnitOptions { get; } = new()
         {
-            new MeasurementUnitOption(MeasurementUnit.Litre, "Litres (L)"),
-            new MeasurementUnitOption(MeasurementUnit.UsGallon, "US Gallons (gal)")
+            new MeasurementUnitOption(MeasurementUnit.Litres, "Litres (L)"),
+            new MeasurementUnitOption(MeasurementUnit.UsGallons, "US Gallons (gal)")
         };
 
         public List<MeasurementUnitOption> SpeedUnitOptions { get; } = new()
         {
-            new MeasurementUnitOption(MeasurementUnit.Kmh, "Kilometres per hour (km/h)"),
-            new MeasurementUnitOption(MeasurementUnit.Mph, "Miles per hour (mph)")
+            new MeasurementUnitOption(MeasurementUnit.KilometresPerHour, "Kilometres per hour (km/h)"),
+            new MeasurementUnitOption(MeasurementUnit.MilesPerHour, "Miles per hour (mph)")
         };
 
         /// <summary>

@@ -117,7 +117,7 @@ public sealed partial class TelemetryGraphViewModel : ViewModelBase, IDisposable
             Name = "Speed",
             GeometryStroke = null,
             GeometryFill = null,
-            ShowDataLabels = false,
+            DataLabelsPaint = null,
             Fill = null,
             Stroke = new SolidColorPaint(_speedPaint),
             Values = _speedPoints,
@@ -129,7 +129,7 @@ public sealed partial class TelemetryGraphViewModel : ViewModelBase, IDisposable
         _rpmSeries = new LineSeries<ObservablePoint>
         {
             Name = "RPM",
-            ShowDataLabels = false,
+            DataLabelsPaint = null,
             GeometryStroke = null,
             GeometryFill = null,
             Fill = null,
@@ -146,7 +146,7 @@ public sealed partial class TelemetryGraphViewModel : ViewModelBase, IDisposable
             GeometryStroke = null, // no dots
             GeometryFill = null,
             Fill = null,
-            ShowDataLabels = false,
+            DataLabelsPaint = null,
             Values = _gearPoints,
             LineSmoothness = 0,
             ScalesYAt = 1 // gear axis

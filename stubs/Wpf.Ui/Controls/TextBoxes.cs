@@ -50,7 +50,20 @@ public sealed class ValidateNumberFormatter : INumberFormatter, INumberParser
         double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out var value) ? value : null;
 }
 
-public delegate void NumberBoxValueChangedEvent(object sender, RoutedEventArgs e);
+public delegate void NumberBoxValueChangedEvent(object sender, NumberBoxValueChangedEventArgs e);
+
+public class NumberBoxValueChangedEventArgs : RoutedEventArgs
+{
+    public NumberBoxValueChangedEventArgs(double? oldValue, double? newValue, object source)
+        : base(NumberBox.ValueChangedEvent, source)
+    {
+        OldValue = oldValue;
+        NewValue = newValue;
+    }
+
+    public double? OldValue { get; }
+    public double? NewValue { get; }
+}
 
 /// <summary>Text box whose text is a number: the text is parsed into <see cref="Value"/> when the
 /// box loses focus or Enter is pressed, clamped to the range, and written back formatted.</summary>
@@ -148,6 +161,6 @@ public class NumberBox : TextBox
     {
         var box = (NumberBox)d;
         box.UpdateText();
-        box.RaiseEvent(new RoutedEventArgs(ValueChangedEvent, box));
+        box.RaiseEvent(new NumberBoxValueChangedEventArgs((double?)e.OldValue, (double?)e.NewValue, box));
     }
 }

@@ -28,6 +28,8 @@ public class ThemesDictionary : ResourceDictionary
             Set("TextFillColorTertiaryBrush", dark ? 0x87FFFFFF : 0x72000000);
             Set("ControlFillColorDefaultBrush", dark ? 0x0FFFFFFF : 0xB3FFFFFF);
             Set("ControlStrokeColorDefaultBrush", dark ? 0x12FFFFFF : 0x0F000000);
+            Set("ControlStrokeColorSecondaryBrush", dark ? 0x18FFFFFF : 0x29000000);
+            Set("DividerStrokeColorDefaultBrush", dark ? 0x15FFFFFF : 0x0F000000);
             Set("ControlElevationBorderBrush", dark ? 0x18FFFFFF : 0x29000000);
             Set("SubtleFillColorSecondaryBrush", dark ? 0x0FFFFFFF : 0x09000000);
             Set("NavigationViewItemBackgroundSelected", dark ? 0x0FFFFFFF : 0x09000000);

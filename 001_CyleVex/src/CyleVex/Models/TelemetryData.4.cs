@@ -8,6 +8,14 @@ public enum TelemetryDrivingState
     Unknown,
     Driving,
     NotDriving,
+    /// <summary>
+    /// The game is paused; force-feedback frames are dropped.
+    /// </summary>
+    Paused,
+    /// <summary>
+    /// Marks a frame that takes the dashboard offline; the dispatcher presents it as an empty frame.
+    /// </summary>
+    DashboardOffline,
 }
 
 public enum FuelToAddAvailability

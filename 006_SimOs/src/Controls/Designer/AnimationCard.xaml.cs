@@ -60,17 +60,15 @@ public partial class AnimationCard : UserControl, INotifyPropertyChanged
     public static readonly IReadOnlyList<AnimationType> AvailableAnimationTypes = new[]
     {
         AnimationType.Flash,
-        AnimationType.Visibility,
-        AnimationType.Resize,
-        AnimationType.Move,
-        AnimationType.Fade,
-        AnimationType.Style,
-        AnimationType.Playback
+        AnimationType.Pulse,
+        AnimationType.ColorTransition,
+        AnimationType.ScaleBounce,
+        AnimationType.FadeInOut
     };
 
     public static readonly IReadOnlyList<EasingType> AvailableEasings = new[]
     {
-        EasingType.Linear, EasingType.In, EasingType.Out, EasingType.InOut
+        EasingType.Linear, EasingType.EaseIn, EasingType.EaseOut, EasingType.EaseInOut
     };
 
     public static readonly IReadOnlyList<string> StyleProperties = new[]

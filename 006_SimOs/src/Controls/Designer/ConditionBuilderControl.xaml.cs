@@ -4,6 +4,7 @@ using SimOs.Core.Dashboard.Editor;
 using SimOs.Models;
 using System.Windows;
 using System.Windows.Controls;
+using PropertyMetadata = System.Windows.PropertyMetadata;
 
 namespace SimOs.Controls.Designer;
 

@@ -240,7 +240,7 @@ namespace SimOs.Controls.Designer
 
             // Magnitude properties convert between the stored canonical value and the user's
             // configured unit through MeasurementPreferences.
-            return RuleThresholdDisplay.ToDisplay(metadata, stored, MeasurementPreferences).Value;
+            return RuleThresholdDisplay.ToDisplay(metadata, stored, MeasurementPreferences).DisplayThreshold;
         }
 
         private double? ToStoredThreshold(double? shown)
@@ -467,11 +467,10 @@ namespace SimOs.Controls.Designer
                 case ComparisonOp.IsFalse:
                 case ComparisonOp.IsNull:
                 case ComparisonOp.IsNotNull:
-                case ComparisonOp.IsPercent:
                     return $"When {propertyName} {operatorName}";
-                case ComparisonOp.StringEquals:
-                case ComparisonOp.StringContains:
-                case ComparisonOp.StringNotContains:
+                case ComparisonOp.Contains:
+                case ComparisonOp.StartsWith:
+                case ComparisonOp.EndsWith:
                     var stringValue = rule.StringThreshold ?? "?";
                     return $"When {propertyName} {operatorName} \"{stringValue}\"";
                 default:

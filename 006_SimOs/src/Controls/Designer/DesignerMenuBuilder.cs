@@ -311,7 +311,7 @@ public static class DesignerMenuBuilder
         private DesignerCommandContext BuildContext()
         {
             // Services is known to be non-null here only because both callers check it first.
-            return new DesignerCommandContext(surface.Services!, surface.SelectedItems);
+            return new DesignerCommandContext(surface.Services!, surface.SelectedItems, null);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using PropertyMetadata = System.Windows.PropertyMetadata;
 using SimOs.Core.Dashboard.Data;
 using SimOs.Core.Dashboard.Editor;
 using Wpf.Ui.Controls;

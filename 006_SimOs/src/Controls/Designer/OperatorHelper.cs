@@ -10,28 +10,28 @@ namespace SimOs.Controls.Designer;
 public static class OperatorHelper
 {
     /// <summary>
-    /// IsTrue, IsFalse and the text operators are absent here. Between and ChangedBy appear only in
+    /// IsTrue, IsFalse and the text operators are absent here. Between and ChangedByMoreThan appear only in
     /// this list, not in the string list.
     /// </summary>
     private static readonly IReadOnlyList<ComparisonOp> NumericOperators =
     [
-        ComparisonOp.Equal,
-        ComparisonOp.NotEqual,
+        ComparisonOp.Equals,
+        ComparisonOp.NotEquals,
         ComparisonOp.LessThan,
         ComparisonOp.GreaterThan,
-        ComparisonOp.LessThanOrEqual,
-        ComparisonOp.GreaterThanOrEqual,
+        ComparisonOp.LessOrEqual,
+        ComparisonOp.GreaterOrEqual,
         ComparisonOp.IsNull,
         ComparisonOp.IsNotNull,
-        ComparisonOp.ChangedBy,
+        ComparisonOp.ChangedByMoreThan,
         ComparisonOp.Between,
         ComparisonOp.Changed,
     ];
 
     private static readonly IReadOnlyList<ComparisonOp> StringOperators =
     [
-        ComparisonOp.Equal,
-        ComparisonOp.NotEqual,
+        ComparisonOp.Equals,
+        ComparisonOp.NotEquals,
         ComparisonOp.Contains,
         ComparisonOp.StartsWith,
         ComparisonOp.EndsWith,
@@ -54,15 +54,15 @@ public static class OperatorHelper
         // An operator without a case falls back to its enum name.
         return op switch
         {
-            ComparisonOp.Equal => "equals",
-            ComparisonOp.NotEqual => "not equals",
+            ComparisonOp.Equals => "equals",
+            ComparisonOp.NotEquals => "not equals",
             ComparisonOp.LessThan => "less than",
             ComparisonOp.GreaterThan => "greater than",
-            ComparisonOp.LessThanOrEqual => "at most",
-            ComparisonOp.GreaterThanOrEqual => "at least",
+            ComparisonOp.LessOrEqual => "at most",
+            ComparisonOp.GreaterOrEqual => "at least",
             ComparisonOp.Contains => "contains",
             ComparisonOp.Changed => "changed",
-            ComparisonOp.ChangedBy => "changed by more than",
+            ComparisonOp.ChangedByMoreThan => "changed by more than",
             ComparisonOp.Between => "between",
             ComparisonOp.IsTrue => "is true",
             ComparisonOp.IsFalse => "is false",
@@ -75,22 +75,22 @@ public static class OperatorHelper
     }
 
     /// <summary>
-    /// Matching is exact and case-sensitive. Unknown, empty or differently cased text becomes Equal
+    /// Matching is exact and case-sensitive. Unknown, empty or differently cased text becomes Equals
     /// and raises no error.
     /// </summary>
     public static ComparisonOp ParseDisplayName(string name)
     {
         return name switch
         {
-            "equals" => ComparisonOp.Equal,
-            "not equals" => ComparisonOp.NotEqual,
+            "equals" => ComparisonOp.Equals,
+            "not equals" => ComparisonOp.NotEquals,
             "less than" => ComparisonOp.LessThan,
             "greater than" => ComparisonOp.GreaterThan,
-            "at most" => ComparisonOp.LessThanOrEqual,
-            "at least" => ComparisonOp.GreaterThanOrEqual,
+            "at most" => ComparisonOp.LessOrEqual,
+            "at least" => ComparisonOp.GreaterOrEqual,
             "contains" => ComparisonOp.Contains,
             "changed" => ComparisonOp.Changed,
-            "changed by more than" => ComparisonOp.ChangedBy,
+            "changed by more than" => ComparisonOp.ChangedByMoreThan,
             "between" => ComparisonOp.Between,
             "is true" => ComparisonOp.IsTrue,
             "is false" => ComparisonOp.IsFalse,
@@ -98,7 +98,7 @@ public static class OperatorHelper
             "ends with" => ComparisonOp.EndsWith,
             "is null" => ComparisonOp.IsNull,
             "is not null" => ComparisonOp.IsNotNull,
-            _ => ComparisonOp.Equal,
+            _ => ComparisonOp.Equals,
         };
     }
 }

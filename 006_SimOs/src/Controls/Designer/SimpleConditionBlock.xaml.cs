@@ -400,6 +400,28 @@ namespace SimOs.Controls.Designer
                 !isNumeric && !isNullCheck ? Visibility.Visible : Visibility.Collapsed);
         }
 
+        private void UpdateNotationToggle(PropertyMetadata? meta, bool isNumeric, ComparisonOp op)
+        {
+            // The percent/fraction toggle shows only for numeric properties stored as a notation,
+            // and only while the operator takes a threshold.
+            var show = isNumeric && meta?.StoredNotation != null && op != ComparisonOp.IsNull;
+            NotationToggle.SetCurrentValue(UIElement.VisibilityProperty, show ? Visibility.Visible : Visibility.Collapsed);
+            if (!show)
+                return;
+            var wasSyncing = _isSyncingFromModel;
+            _isSyncingFromModel = true;
+            try
+            {
+                var usesPercent = ShownNotation(meta) == ThresholdNotation.Percent;
+                PercentNotationOption.SetCurrentValue(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, usesPercent);
+                FractionNotationOption.SetCurrentValue(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, !usesPercent);
+            }
+            finally
+            {
+                _isSyncingFromModel = wasSyncing;
+            }
+        }
+
         private void UpdateUnitLabel(PropertyMetadata? meta)
         {
             var unit = RuleThresholdUnitLabel.For(meta, MeasurementPreferences);

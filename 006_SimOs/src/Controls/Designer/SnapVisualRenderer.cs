@@ -155,7 +155,7 @@ namespace SimOs.Controls.Designer
                 // example, 0.25 on a 400px tall canvas gives 100px.
                 double lineYPx = winnerY.NormalizedPosition * canvasH;
                 bool isLayoutLine = isLayoutOrGrid ||
-                    winnerY.Priority is (SnapPriority.Grid or SnapPriority.Directional or SnapPriority.Optimized) ||
+                    winnerY.Priority is SnapPriority.Grid ||
                     winnerY.Priority == SnapPriority.Center;
                 // The horizontal guide takes its dot origin from the corrected X of the dragged
                 // element. For center and side-edge point kinds, that origin is moved to the
@@ -222,7 +222,7 @@ namespace SimOs.Controls.Designer
 
                 double lineXPx = winnerX.NormalizedPosition * canvasW;
                 bool isLayoutLine = isLayoutOrGrid ||
-                    winnerX.Priority is (SnapPriority.Grid or SnapPriority.Directional or SnapPriority.Optimized) ||
+                    winnerX.Priority is SnapPriority.Grid ||
                     winnerX.Priority == SnapPriority.Center;
                 // This mirrors the Y branch with the axes swapped: the vertical guide takes its
                 // origin from the corrected Y, moved to the vertical middle for center, top and
@@ -384,7 +384,7 @@ namespace SimOs.Controls.Designer
             foreach (var r in readouts)
             {
                 double x1, y1, x2, y2;
-                if (r.Axis == DistanceReadoutAxis.X)
+                if (r.Axis == SnapAxis.X)
                 {
                     // For X readouts the line is horizontal at PerpNormalized; for Y readouts it
                     // is vertical. Start and end are scaled along the readout axis.

@@ -156,7 +156,7 @@ public sealed class ExtendedButtonBudgetCoordinator
         // The bounds check guards the index into the capture list. Only entries that are both
         // linked and of the ultralink kind attach a link.
         if (slot.EncoderIndex >= 0 && slot.EncoderIndex < links.Count is true
-            && links[slot.EncoderIndex] is { IsLinked: true, Kind: UltraLinkSourceKind.Ultralink } link)
+            && links[slot.EncoderIndex] is { IsLinked: true, Kind: UltraLinkSourceKind.Buttons } link)
         {
             return slot with { LinksButtons = true, LinkA = link.LinkA, LinkB = link.LinkB };
         }

@@ -343,22 +343,22 @@ namespace SimOs.Core.Diagnostics
         /// </summary>
         private static string DescribeBootReason(SimOs.Shared.Devices.WheelBootReason reason) => reason switch
         {
-            SimOs.Shared.Devices.WheelBootReason.BootFailures => "three boots in a row failed",
-            SimOs.Shared.Devices.WheelBootReason.ConfigCorrupt => "the saved settings could not be read",
-            SimOs.Shared.Devices.WheelBootReason.PersistentCommUnsupported => "the saved wheel type is not supported by this firmware",
+            SimOs.Shared.Devices.WheelBootReason.FailedBootLimit => "three boots in a row failed",
+            SimOs.Shared.Devices.WheelBootReason.InvalidProfileRecord => "the saved settings could not be read",
+            SimOs.Shared.Devices.WheelBootReason.UnsupportedProfile => "the saved wheel type is not supported by this firmware",
             _ => "the saved profile was selected",
         };
 
         /// <summary>
         /// A device counts as outside app mode only while it is connected and its state string is
         /// neither ConnectedAppMode nor Disconnected. States are compared as enum names, so
-        /// renaming a WheelConnectionState member changes this result unless ConnectionState is
+        /// renaming a DeviceConnectionState member changes this result unless ConnectionState is
         /// produced from the same names.
         /// </summary>
         private static bool IsOutsideAppMode(Models.LiveDeviceRecord device)
             => device.Connected
-                && device.ConnectionState != SimOs.Shared.Devices.WheelConnectionState.ConnectedAppMode.ToString()
-                && device.ConnectionState != SimOs.Shared.Devices.WheelConnectionState.Disconnected.ToString();
+                && device.ConnectionState != SimOs.Core.Devices.State.DeviceConnectionState.ConnectedAppMode.ToString()
+                && device.ConnectionState != SimOs.Core.Devices.State.DeviceConnectionState.Disconnected.ToString();
 
         private static string DescribeLiveDevices(Models.LiveDeviceReport? liveDevices)
         {

@@ -179,7 +179,7 @@ public sealed class LiveDeviceReportCollector : ILiveDeviceReportCollector
     /// <summary>One line a person can act on: the firmware and which screen modes it accepted.
     /// null when the wheel has not been asked — an unverified capability is not a refused one.</summary>
     internal static string? DescribeScreenFirmware(
-        Display.Contracts.VoCoreDisplayFeatures? features
+        SimOs.Display.Contracts.VoCoreDisplayFeatures? features
     ) => features is { } value
         ? FormattableString.Invariant(
                 $"{value.Firmware?.ToString(2) ?? "unknown"} " +

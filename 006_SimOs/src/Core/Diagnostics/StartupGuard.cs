@@ -23,7 +23,7 @@ namespace SimOs.Core.Diagnostics;
 /// Which content the last completed attempt had activated survives the crash in a
 /// file the startup pipeline keeps current as it activates LED profiles and the
 /// dashboard: <see cref="StartupGuardState.LastActivatedContent"/> at decision time names it, and
-/// <see cref="StartupDecision.Quarantine"/> withholds it - one attempt, not pinned.
+/// <see cref="StartupDecision.OfferSafeMode"/> withholds it - one attempt, not pinned.
 /// A stable run <em>window</em> (<see cref="StableRunWindow"/>), started when startup
 /// completes, clears the counter - a startup that came up and kept running was healthy.
 /// </para>
@@ -114,12 +114,12 @@ public sealed class StartupGuard : IDisposable
             // An explicit request wins over everything; otherwise the first unclean start
             // quarantines and the second in a row goes to Safe, for example counter 1 to
             // Quarantine, 2 to Safe.
-            StartupDecision decision = safeRequested ? StartupDecision.SafeRequested
+            StartupDecision decision = safeRequested ? StartupDecision.RequestedSafeMode
                 : !unclean ? StartupDecision.Normal
-                : updated.ConsecutiveUncleanStarts >= 2 ? StartupDecision.Safe
-                : StartupDecision.Quarantine;
+                : updated.ConsecutiveUncleanStarts >= 2 ? StartupDecision.ForcedSafeMode
+                : StartupDecision.OfferSafeMode;
 
-            if (decision is StartupDecision.Safe or StartupDecision.SafeRequested)
+            if (decision is StartupDecision.ForcedSafeMode or StartupDecision.RequestedSafeMode)
             {
                 // The attempt is decided now, and the rest of startup cannot vary it; from
                 // here the record holds whatever content the attempt activates.

@@ -9,7 +9,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using UsbTreeWalker;
+using static SimOs.Core.Display.UsbTreeWalker;
 using SimOs.Core.GameTelemetry;
 using SimOs.Core.Logging;
 using SimOs.Core.Dashboard.Data;

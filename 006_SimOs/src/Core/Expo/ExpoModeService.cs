@@ -412,9 +412,9 @@ namespace SimOs.Core.Expo
         public bool ReloadConfig()
         {
             var result = ExpoConfigReader.Read(_options.Folder);
-            // A status other than Ok or a null config keeps the current config; only Unreadable is
+            // A status other than Loaded or a null config keeps the current config; only Unreadable is
             // logged.
-            if (result.Status != ExpoConfigReadStatus.Ok || result.Config == null)
+            if (result.Status != ExpoConfigReadStatus.Loaded || result.Config == null)
             {
                 if (result.Status == ExpoConfigReadStatus.Unreadable)
                 {

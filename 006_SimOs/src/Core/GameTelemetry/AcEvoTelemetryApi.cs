@@ -53,7 +53,7 @@ public class AcEvoTelemetryApi : TelemetryApiBase
     // while the game is on Pause. Every other emission rebuilds the object
     // from the processor pool (IsPaused defaults to false there).
     private TelemetryData? _lastLiveData;
-    private TelemetryDrivingState _lastLiveDrivingState = TelemetryDrivingState.Default;
+    private TelemetryDrivingState _lastLiveDrivingState = TelemetryDrivingState.Driving;
     /// <summary>
     /// Starts at StatusOff, so a first frame already at Off logs nothing, and any other first
     /// status is logged once.
@@ -207,8 +207,8 @@ public class AcEvoTelemetryApi : TelemetryApiBase
         var data = _processor.Rent();
         AcEvoTelemetryMapper.Map(physics, graphics, staticData, data);
         data.DrivingState = physics.isAIControlled != 0
-            ? TelemetryDrivingState.AutomaticControl
-            : TelemetryDrivingState.Default;
+            ? TelemetryDrivingState.NotDriving
+            : TelemetryDrivingState.Driving;
         _lastLiveDrivingState = data.DrivingState;
 
         // Bounds: speed 0 to 500 and rpm 0 to 30,000; NaN or infinity in either also counts.
@@ -244,7 +244,7 @@ public class AcEvoTelemetryApi : TelemetryApiBase
         _wasActive = false;
         // Without this, the first pause of the next session would resurface a frame from this one.
         _lastLiveData = null;
-        _lastLiveDrivingState = TelemetryDrivingState.Default;
+        _lastLiveDrivingState = TelemetryDrivingState.Driving;
         _implausibleFrameWarned = false;
 
         var nullData = new TelemetryData { IsNull = true, SimId = Id };
@@ -273,7 +273,7 @@ public class AcEvoTelemetryApi : TelemetryApiBase
         // A replay reads as automatic control; otherwise keep the last live
         // driving state.
         data.DrivingState = status == StatusReplay
-            ? TelemetryDrivingState.AutomaticControl
+            ? TelemetryDrivingState.NotDriving
             : _lastLiveDrivingState;
 
         TelemetryQueue.AddOrUpdate(data);

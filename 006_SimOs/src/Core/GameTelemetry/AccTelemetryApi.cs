@@ -167,10 +167,10 @@ public class AccTelemetryApi : AccTelemetryApiBase
             PitState = update.CarLocation switch
             {
                 AccCarLocation.Track => CompetitorPitState.OnTrack,
-                AccCarLocation.Pitlane => CompetitorPitState.InPit,
-                AccCarLocation.PitEntry => CompetitorPitState.EnteringPit,
-                AccCarLocation.PitExit => CompetitorPitState.ExitingPit,
-                _ => CompetitorPitState.None,
+                AccCarLocation.Pitlane => CompetitorPitState.InPitLane,
+                AccCarLocation.PitEntry => CompetitorPitState.EnteringPits,
+                AccCarLocation.PitExit => CompetitorPitState.ExitingPits,
+                _ => CompetitorPitState.Unknown,
             },
             DriverName = DriverName(identity, update.DriverIndex),
             TeamName = string.IsNullOrWhiteSpace(identity.TeamName) ? null : identity.TeamName,

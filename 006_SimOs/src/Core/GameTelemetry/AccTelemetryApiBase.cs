@@ -97,7 +97,7 @@ public abstract class AccTelemetryApiBase : TelemetryApiBase
     _processor.Reset();
     _wasAccActive = false;
     _lastLiveData = null;
-    _lastLiveDrivingState = TelemetryDrivingState.Player;
+    _lastLiveDrivingState = TelemetryDrivingState.Driving;
     _prevStatus = AC_STATUS.AC_OFF;
     _hasLoggedSharedMemoryConnected = false;
 
@@ -640,7 +640,7 @@ public abstract class AccTelemetryApiBase : TelemetryApiBase
 
     _wasAccActive = false;
     _lastLiveData = null;
-    _lastLiveDrivingState = TelemetryDrivingState.Player;
+    _lastLiveDrivingState = TelemetryDrivingState.Driving;
     OnGameClosed();
 
     // The null record is built directly rather than rented from the processor pool.
@@ -668,9 +668,9 @@ public abstract class AccTelemetryApiBase : TelemetryApiBase
     }
     data.IsPaused = true;
     // A replay is always shown as observing; any other non-live, non-off status keeps the driving
-    // state of the last live frame, which is Player after a reset or close.
+    // state of the last live frame, which is Driving after a reset or close.
     data.DrivingState = status == AC_STATUS.AC_REPLAY
-      ? TelemetryDrivingState.Observing
+      ? TelemetryDrivingState.NotDriving
       : _lastLiveDrivingState;
 
     TelemetryQueue.AddOrUpdate(data);
@@ -680,10 +680,10 @@ public abstract class AccTelemetryApiBase : TelemetryApiBase
   {
     if (physics.IsAIControlled == 0)
     {
-      return TelemetryDrivingState.Player;
+      return TelemetryDrivingState.Driving;
     }
 
-    return TelemetryDrivingState.Observing;
+    return TelemetryDrivingState.NotDriving;
   }
 
   // ── FFB processing (called at physics rate from background task) ─────────

@@ -359,16 +359,16 @@ public class LmuTelemetryApi : TelemetryApiBase
         // Garage takes priority over the pit-lane state; outside the pits the pit state byte is
         // ignored.
         if (inGarageStall)
-            return CompetitorPitState.Garage;
+            return CompetitorPitState.InGarage;
         if (!inPits)
-            return CompetitorPitState.None;
+            return CompetitorPitState.OnTrack;
 
         return pitState switch
         {
-            1 or 2 => CompetitorPitState.Requested,
-            3 => CompetitorPitState.Entering,
-            4 => CompetitorPitState.Stopped,
-            _ => CompetitorPitState.Pitting,
+            1 or 2 => CompetitorPitState.EnteringPits,
+            3 => CompetitorPitState.EnteringPits,
+            4 => CompetitorPitState.InPitBox,
+            _ => CompetitorPitState.InPitLane,
         };
     }
 

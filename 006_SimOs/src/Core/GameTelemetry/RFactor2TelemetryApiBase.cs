@@ -263,6 +263,28 @@ public abstract class RFactor2TelemetryApiBase : TelemetryApiBase
         }
     }
 
+    /// <summary>
+    /// Each mapped buffer starts with the version counters mVersionUpdateBegin and
+    /// mVersionUpdateEnd; a copy is consistent when both are equal before and after it.
+    /// </summary>
+    internal static bool TryReadStructConsistent<T>(MemoryMappedViewAccessor accessor, int attempts, out T value) where T : struct
+    {
+        for (int attempt = 0; attempt < attempts; attempt++)
+        {
+            uint begin = accessor.ReadUInt32(0);
+            uint end = accessor.ReadUInt32(4);
+            if (begin != end)
+                continue;
+
+            value = ReadStruct<T>(accessor);
+            if (accessor.ReadUInt32(0) == begin && accessor.ReadUInt32(4) == end)
+                return true;
+        }
+
+        value = default;
+        return false;
+    }
+
     internal static T? ReadConsistentOrLast<T>(MemoryMappedViewAccessor accessor, ref T? last) where T : struct
     {
         // The cached value is replaced only on a successful consistent read. Otherwise the
@@ -861,15 +883,15 @@ public abstract class RFactor2TelemetryApiBase : TelemetryApiBase
     {
         // The garage stall takes priority over pit-lane state.
         if (inGarageStall != 0)
-            return CompetitorPitState.GarageStall;
+            return CompetitorPitState.InGarage;
         if (inPits == 0)
-            return CompetitorPitState.None;
+            return CompetitorPitState.OnTrack;
         return pitState switch
         {
-            1 or 2 => CompetitorPitState.Requested,
-            3 => CompetitorPitState.InBox,
-            4 => CompetitorPitState.Serviceable,
-            _ => CompetitorPitState.EnteringPitLane
+            1 or 2 => CompetitorPitState.EnteringPits,
+            3 => CompetitorPitState.InPitBox,
+            4 => CompetitorPitState.InPitBox,
+            _ => CompetitorPitState.EnteringPits
         };
     }
 
@@ -879,7 +901,7 @@ public abstract class RFactor2TelemetryApiBase : TelemetryApiBase
         {
             0 => CompetitorFlagState.None,
             6 => CompetitorFlagState.Blue,
-            _ => CompetitorFlagState.Unknown
+            _ => CompetitorFlagState.None
         };
     }
 

@@ -281,7 +281,7 @@ namespace SimOs.Core.GameTelemetry
 
             try
             {
-                var cameraCarIdx = dataSample.SessionData.DriverInfo.DriverCarIdx;
+                var cameraCarIdx = dataSample.SessionData.DriverInfo.DriverCarIdx.GetValueOrDefault();
                 telemetry.DrivingState = ResolveDrivingState(dataSample.Telemetry, cameraCarIdx);
 
                 // Seed lastSessionTime on the first sample so the first frame produces a zero delta.
@@ -449,7 +449,7 @@ namespace SimOs.Core.GameTelemetry
         {
             var sd = dataSample.Telemetry;
             var session = dataSample.SessionData;
-            var playerCarIdx = session.DriverInfo.DriverCarIdx;
+            var playerCarIdx = session.DriverInfo.DriverCarIdx.GetValueOrDefault();
             var driverInfo = session.DriverInfo;
 
             // Rev scale preference: shift-light blink RPM, then redline, then 8000.
@@ -671,7 +671,7 @@ namespace SimOs.Core.GameTelemetry
             data.IsNightSession = timeOfDaySec > 0 && (timeOfDaySec < 21600 || timeOfDaySec > 72000);
 
             data.TrackLengthKm = (float)session.WeekendInfo.TrackLengthKm;
-            data.IncidentLimit = session.WeekendInfo.IncidentLimit;
+            data.IncidentLimit = session.WeekendInfo.IncidentLimit.GetValueOrDefault();
             data.SimBuild = session.WeekendInfo.BuildVersion;
             // Skies 0–3 scaled to 0–1, so 3 gives 1.0 and 1 gives about 0.33.
             data.CloudCover = Math.Clamp(TryGetValue(sd, "Skies", 0) / SkiesEnumMaximum, 0f, 1f);
@@ -833,7 +833,7 @@ namespace SimOs.Core.GameTelemetry
 
         private float EstimateFuelPerLap(IRacingTelemetrySample telemetry, IRacingDriverInfo driverInfo, TimeSpan frameInterval, float referenceLapTime)
         {
-            var kgPerLiter = driverInfo.DriverCarFuelKgPerLtr > 0 ? driverInfo.DriverCarFuelKgPerLtr : DefaultFuelKgPerLiter;
+            var kgPerLiter = driverInfo.DriverCarFuelKgPerLtr > 0 ? driverInfo.DriverCarFuelKgPerLtr.GetValueOrDefault() : DefaultFuelKgPerLiter;
             // FuelUsePerHour is a mass rate, so dividing by the density gives litres per hour. For
             // example, 60 kg/h at 0.75 kg/l gives 80 l/h.
             var liveLitersPerHour = TryGetValue(telemetry, "FuelUsePerHour", 0f) / kgPerLiter;
@@ -894,8 +894,8 @@ namespace SimOs.Core.GameTelemetry
             // car. Any negative index makes the frame spectating.
             return !isReplayPlaying && isOnTrack &&
                    cameraCarIndex >= 0 && driverCarIndex >= 0 && cameraCarIndex == driverCarIndex
-                ? TelemetryDrivingState.DrivingSession
-                : TelemetryDrivingState.Spectating;
+                ? TelemetryDrivingState.Driving
+                : TelemetryDrivingState.NotDriving;
         }
 
         /// <summary>
@@ -1213,11 +1213,11 @@ namespace SimOs.Core.GameTelemetry
             // pit-road flag chooses between pit lane and track.
             return trackSurface switch
             {
-                1 => CompetitorPitState.PitStall,
-                2 => CompetitorPitState.PitLane,
+                1 => CompetitorPitState.InPitBox,
+                2 => CompetitorPitState.InPitLane,
                 3 => CompetitorPitState.OnTrack,
-                -1 => CompetitorPitState.NotInWorld,
-                _ => onPitRoad ? CompetitorPitState.PitLane : CompetitorPitState.OnTrack
+                -1 => CompetitorPitState.InGarage,
+                _ => onPitRoad ? CompetitorPitState.InPitLane : CompetitorPitState.OnTrack
             };
         }
 
@@ -1348,7 +1348,7 @@ namespace SimOs.Core.GameTelemetry
         private (string? Name, string? NameShort, string? Path) GetMyCarName(IRacingDataSample data)
         {
             var driverInfo = data.SessionData.DriverInfo;
-            var driver = FindDriver(driverInfo.Drivers, driverInfo.DriverCarIdx);
+            var driver = FindDriver(driverInfo.Drivers, driverInfo.DriverCarIdx.GetValueOrDefault());
             return (driver?.CarScreenName, driver?.CarScreenNameShort, driver?.CarPath);
         }
 
@@ -1376,9 +1376,9 @@ namespace SimOs.Core.GameTelemetry
             foreach (var driver in drivers)
             {
                 // If two entries share a CarIdx, the later one wins.
-                _driversByCarIdx[driver.CarIdx] = driver;
+                _driversByCarIdx[driver.CarIdx.GetValueOrDefault()] = driver;
                 // Pace car and spectators stay in the lookup but are not counted as entrants.
-                if (!driver.CarIsPaceCar && !driver.IsSpectator)
+                if (driver.CarIsPaceCar != true && driver.IsSpectator != true)
                 {
                     _entrantCount++;
                 }

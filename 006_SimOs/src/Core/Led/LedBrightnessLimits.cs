@@ -61,9 +61,8 @@ public sealed class LedBrightnessLimits
   /// <summary>Maps a native-layout role onto its brightness control.</summary>
   public static LedBrightnessChannel Classify(LedGroupRole role) => role switch
   {
-    LedGroupRole.Shift or LedGroupRole.DigitsAndIndicators or LedGroupRole.Buttons or
-    LedGroupRole.LeftFlag or LedGroupRole.RightFlag or LedGroupRole.Pneumatic => LedBrightnessChannel.Telemetry,
-    LedGroupRole.Matrix or LedGroupRole.MatrixBacklight => LedBrightnessChannel.Matrix,
+    LedGroupRole.Shift or LedGroupRole.Rpm or LedGroupRole.Flag => LedBrightnessChannel.Telemetry,
+    LedGroupRole.Matrix or LedGroupRole.GearMatrix => LedBrightnessChannel.Matrix,
     _ => LedBrightnessChannel.Button,
   };
 

@@ -20,7 +20,23 @@ public sealed class LedMapRegistry
     public LedMap? TryGetLedMap(string? key)
         => !string.IsNullOrEmpty(key) && _maps.TryGetValue(key, out var map) ? map : null;
 
-    public bool TryRegisterLedMap(string key, LedMap map) => _maps.TryAdd(key, map);
+    private long _version;
+
+    /// <summary>Grows with every registered map, so cached lookups know when to rebuild.</summary>
+    public long Version => Interlocked.Read(ref _version);
+
+    public bool TryRegisterLedMap(string key, LedMap map)
+    {
+        if (!_maps.TryAdd(key, map)) return false;
+        Interlocked.Increment(ref _version);
+        return true;
+    }
+
+    /// <summary>Resolves an LED id against the map registered for the wheel key.</summary>
+    public LedIdentityResolution ResolveLed(string? wheelKey, string? mapId, string? ledId)
+        => TryGetLedMap(wheelKey) is { } map
+            ? LedMapIdentityResolver.Resolve(map, mapId, ledId)
+            : new LedIdentityResolution(LedIdentityResolutionStatus.MapNotFound);
 
     /// <summary>Registers every "*.ledmap.json" resource of this assembly under its stored key.</summary>
     public void LoadFromEmbeddedResources()

@@ -127,4 +127,19 @@ public static class CrashStrings
             return ResourceManager.GetString("Crash_WindowTitle", Culture) ?? string.Empty;
         }
     }
+    public static string Crash_ButtonClose {
+        get {
+            return ResourceManager.GetString("Crash_ButtonClose", Culture) ?? string.Empty;
+        }
+    }
+    public static string Crash_ButtonCopyDetails {
+        get {
+            return ResourceManager.GetString("Crash_ButtonCopyDetails", Culture) ?? string.Empty;
+        }
+    }
+    public static string Crash_ButtonRestart {
+        get {
+            return ResourceManager.GetString("Crash_ButtonRestart", Culture) ?? string.Empty;
+        }
+    }
 }

@@ -294,5 +294,35 @@ namespace SimOs.Resources.Strings {
                 return ResourceManager.GetString("UsbTree_PortDetailsNotRecorded", Culture) ?? string.Empty;
             }
         }
+        
+        public static string SimHubLogs_Prompt_Include {
+            get {
+                return ResourceManager.GetString("SimHubLogs_Prompt_Include", Culture) ?? string.Empty;
+            }
+        }
+        
+        public static string SimHubLogs_Prompt_Message {
+            get {
+                return ResourceManager.GetString("SimHubLogs_Prompt_Message", Culture) ?? string.Empty;
+            }
+        }
+        
+        public static string SimHubLogs_Prompt_Remember {
+            get {
+                return ResourceManager.GetString("SimHubLogs_Prompt_Remember", Culture) ?? string.Empty;
+            }
+        }
+        
+        public static string SimHubLogs_Prompt_Skip {
+            get {
+                return ResourceManager.GetString("SimHubLogs_Prompt_Skip", Culture) ?? string.Empty;
+            }
+        }
+        
+        public static string SimHubLogs_Prompt_Title {
+            get {
+                return ResourceManager.GetString("SimHubLogs_Prompt_Title", Culture) ?? string.Empty;
+            }
+        }
     }
 }

@@ -465,4 +465,9 @@ public static class ShellStrings
     {
         get { return ResourceManager.GetString("Tray_Show", Culture) ?? string.Empty; }
     }
+
+    public static string SafeMode_Offer_StartSafeMode
+    {
+        get { return ResourceManager.GetString("SafeMode_Offer_StartSafeMode", Culture) ?? string.Empty; }
+    }
 }

@@ -298,14 +298,14 @@ public sealed class BackupRunner : IBackupRunner
     {
         var export = DashboardShare.Export(layout, ReadImage, ExportedBy(), _timeProvider.GetUtcNow());
         return new PackagedItem(export.Package,
-                                export.Package is null ? export.Refusal ?? DashboardExportRefusal.StateInvalid : null);
+                                export.Package is null ? export.Refusal : null);
     }
 
     private byte[] ReadImage(DashboardImageReference reference)
     {
         try
         {
-            return reference.Kind == DashboardImageKind.Background
+            return reference.Kind == DashboardImageKind.BackgroundImage
                 ? _images.ReadBackgroundImage(reference.Key)
                 : _images.ReadComponentImage(reference.Key);
         }
@@ -428,9 +428,7 @@ public sealed class BackupRunner : IBackupRunner
             _logger?.LogWarning("A {0} could not be packaged for the backup ({1})", candidate.Kind, ex.GetType().Name);
 
             return new PackagedItem(null,
-                                    candidate.Kind == BackupDocumentKind.Dashboard
-                                        ? DashboardExportRefusal.StateInvalid
-                                        : null);
+                                    null);
         }
     }
 

@@ -6,4 +6,4 @@ namespace SimOs.Services.Backup;
 public sealed record RestoreListing(
 RestoreRunStatus Status,
 IReadOnlyList<BackupDocument> Documents,
-BackupFailure? Failure);
+BackupFailure? Failure = null);

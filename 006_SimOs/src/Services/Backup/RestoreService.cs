@@ -184,7 +184,7 @@ public sealed class RestoreService : IRestoreService
 
         _logger?.LogInformation(
             "The restore added {0} items, skipped {1} and could not restore {2}",
-            results.Count(result => result.Status is RestoreItemStatus.Added or RestoreItemStatus.Copied),
+            results.Count(result => result.Status is RestoreItemStatus.Restored or RestoreItemStatus.RestoredAsCopy),
             results.Count(result => result.Status == RestoreItemStatus.Skipped),
             results.Count(result => result.Status is RestoreItemStatus.Failed or RestoreItemStatus.Refused));
         // A stop caused by suspension is reported as Suspended. A stop after sign-out or an outage
@@ -317,7 +317,7 @@ public sealed class RestoreService : IRestoreService
 
         if (localId is not null)
         {
-            var status = placement == Placement.Copied ? RestoreItemStatus.Copied : RestoreItemStatus.Added;
+            var status = placement == Placement.Copied ? RestoreItemStatus.RestoredAsCopy : RestoreItemStatus.Restored;
             // Only an import that kept its own id returns a hash. A copy gets a new local id, so
             // it is reported but never linked to the backed-up document.
             return (new RestoreItemResult(document, status) { LocalId = localId, LocalName = localName, Message = message }, placement == Placement.KeptId ? importedHash : null);

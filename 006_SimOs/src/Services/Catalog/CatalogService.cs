@@ -44,6 +44,9 @@ public enum CatalogState
 
     /// <summary>Being deleted; removal from every installable surface is already in force.</summary>
     Deleting,
+
+    /// <summary>Deleted.</summary>
+    Deleted,
 }
 
 /// <summary>One account-wide quota, used by the quota-exceeded warning to say which one is full.</summary>
@@ -183,23 +186,23 @@ public interface ICatalogApiClient
     Task<CatalogResponse<CatalogPage>> BrowseAsync(CatalogQuery query, CancellationToken cancellationToken);
 
     /// <summary>The fields discovery already returned, plus install state.</summary>
-    Task<CatalogResponse<CatalogItemDetail>> GetItemAsync(Guid itemId, CancellationToken cancellationToken);
+    Task<CatalogResponse<CatalogItemDetail>> GetItemAsync(Guid itemId, CancellationToken cancellationToken = default);
 
     /// <summary>Exchanges one sign-in for one package's download address.</summary>
-    Task<CatalogResponse<CatalogGrant>> RequestGrantAsync(Guid itemId, int version, CancellationToken cancellationToken);
+    Task<CatalogResponse<CatalogGrant>> RequestGrantAsync(Guid itemId, int version, CancellationToken cancellationToken = default);
 
     /// <summary>Which currently installable versions of the installed items differ from them.
     /// Items rejected, hidden, or deleted since the install do not appear.</summary>
     Task<CatalogResponse<IReadOnlyList<CatalogUpdate>>> CheckUpdatesAsync(IReadOnlyList<CatalogInstalledItem> installed, CancellationToken cancellationToken);
 
     /// <summary>Sets or clears this account's like.</summary>
-    Task<CatalogResponse> SetLikeAsync(Guid itemId, bool liked, CancellationToken cancellationToken);
+    Task<CatalogResponse> SetLikeAsync(Guid itemId, bool liked, CancellationToken cancellationToken = default);
 
     /// <summary>Sets this account's one-to-five star rating.</summary>
-    Task<CatalogResponse> RateAsync(Guid itemId, int stars, CancellationToken cancellationToken);
+    Task<CatalogResponse> RateAsync(Guid itemId, int stars, CancellationToken cancellationToken = default);
 
     /// <summary>Reports one published item to moderation, optionally with a short note.</summary>
-    Task<CatalogResponse<CatalogReport>> ReportAsync(Guid itemId, CatalogReportReason reason, string? note, CancellationToken cancellationToken);
+    Task<CatalogResponse<CatalogReport>> ReportAsync(Guid itemId, CatalogReportReason reason, string? note = null, CancellationToken cancellationToken = default);
 }
 
 /// <summary>Why a downloaded package could not be inserted where asked.</summary>

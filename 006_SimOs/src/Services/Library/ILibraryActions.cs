@@ -27,4 +27,4 @@ public sealed record LibraryInstallResult(bool Installed, string Message)
 /// A resolved library export: the file name and bytes, with the warnings and the refusal that
 /// came with them.
 /// </summary>
-public sealed record LibraryExportFile(string FileName, byte[] Bytes, IReadOnlyList<string> Warnings, string Refusal);
+public sealed record LibraryExportFile(string FileName, byte[] Bytes, IReadOnlyList<string> Warnings, string? Refusal = null);

@@ -57,7 +57,7 @@ public sealed class LibraryExportSession
             }
             // Items marked own, or whose license allows export anyway, skip the account lookup
             // entirely.
-            if (!item.IsOwn && LibraryLicenses.BlocksExport(item.License, ownTitle: false))
+            if (!item.IsOwn && LibraryLicenses.BlocksExport(item.License, isOwn: false))
             {
                 if (!handleRead)
                 {

@@ -3,6 +3,7 @@ using SimOs.Content.Dashboard.Sharing;
 using SimOs.Core;
 using SimOs.Core.Dashboard.Assets;
 using SimOs.Core.Dashboard.Models;
+using SimOs.Core.IO;
 using SimOs.Core.Logging;
 using SimOs.Resources.Strings;
 using SimOs.Models.Interfaces;
@@ -67,6 +68,61 @@ public sealed partial class DashboardExportService : IDashboardExportService
 
     private static bool IsSeparator(char character) => character == '/' || character == '\\';
 
+    /// <summary>
+    ///     Whether an image reference may be read from the local file system for an export: not a UNC
+    ///     or device path, and not a URI of another scheme.
+    /// </summary>
+    internal static bool IsLocalFilePath(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+            return false;
+        if (path.Length >= 2 && IsSeparator(path[0]) && IsSeparator(path[1]))
+            return false;
+        return !Uri.TryCreate(path, UriKind.Absolute, out Uri? uri) || uri.IsFile;
+    }
+
+    /// <inheritdoc />
+    public async Task<DashboardExportOutcome> ExportAsync(DashboardLayout layout, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(layout);
+        string? path = _pickers.PickDashboardExportPath(ShareFileNames.SuggestedExportFileName(layout.Name, DashboardShare.Extension));
+        if (string.IsNullOrWhiteSpace(path))
+            return new DashboardExportOutcome(null, null);
+
+        string exportedBy = ShareExportedBy.Label(_version());
+        DateTimeOffset exportedAt = _timeProvider.GetUtcNow();
+        DashboardExportResult result = await Task.Run(
+            () => DashboardShare.Export(layout, reference => ReadLocalImage(_images, _logger, reference), exportedBy, exportedAt),
+            cancellationToken);
+        if (result.Package is null || result.Refusal is not null)
+            return Fail(DescribeRefusal(result.Refusal));
+
+        // Anything the package had to change or leave out is shown before the file is written.
+        List<string> changes = DescribeChanges(result);
+        if (changes.Count > 0
+            && !await _confirm.ConfirmAsync(
+                SharingStrings.Dashboard_Export_Title,
+                SharingStrings.Dashboard_Export_ChangesIntro + Environment.NewLine + string.Join(Environment.NewLine, changes),
+                SharingStrings.Dashboard_Export_Primary))
+        {
+            return new DashboardExportOutcome(null, null);
+        }
+
+        try
+        {
+            await SafeFile.WriteAllBytesAtomicAsync(path, result.Package);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or SecurityException)
+        {
+            _logger.LogWarning("The dashboard export could not be written: {0}", error.Message);
+            return Fail(SharingStrings.Dashboard_Snackbar_ExportFailed);
+        }
+
+        string message = string.Format(System.Globalization.CultureInfo.CurrentCulture, SharingStrings.Snackbar_ExportedFormat, Path.GetFileName(path));
+        _snackbar.Show(SharingStrings.Dashboard_Export_Title, message, ControlAppearance.Success, null, SnackbarTimeout);
+        return new DashboardExportOutcome(path, message);
+    }
+
     private DashboardExportOutcome Fail(string message)
     {
         _snackbar.Show(SharingStrings.Dashboard_Export_Title, message,
@@ -104,7 +160,7 @@ public sealed partial class DashboardExportService : IDashboardExportService
             // still produces a sentence.
             var sentence = leftOut.Reason switch
             {
-                DashboardLeftOutReason.Unsupported => SharingStrings.Dashboard_Export_ImageUnsupportedFormat,
+                DashboardLeftOutReason.UnsupportedFormat => SharingStrings.Dashboard_Export_ImageUnsupportedFormat,
                 DashboardLeftOutReason.TooLarge => SharingStrings.Dashboard_Export_ImageTooLargeFormat,
                 DashboardLeftOutReason.Remote => SharingStrings.Dashboard_Export_ImageRemoteFormat,
                 _ => SharingStrings.Dashboard_Export_ImageMissingFormat
@@ -124,7 +180,7 @@ public sealed partial class DashboardExportService : IDashboardExportService
         var key = reference.Key;
         try
         {
-            var payload = reference.Kind == DashboardImageKind.Background
+            var payload = reference.Kind == DashboardImageKind.BackgroundImage
                 ? images.ReadBackgroundImage(key)
                 : images.ReadComponentImage(key);
             return payload;

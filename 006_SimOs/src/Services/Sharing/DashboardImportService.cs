@@ -74,7 +74,7 @@ public sealed class DashboardImportService : IDashboardImportService
             _logger.LogInformation("Safe mode: the dashboard file {0} was not imported", path);
             _snackbar.Show(ShellStrings.SafeMode_Import_RefusedTitle,
                 SharingStrings.Dashboard_SafeMode_Refused, ControlAppearance.Caution, null, SnackbarTimeout);
-            return new DashboardImportOutcome(Layout: null, Overwrote: false, Copied: false,
+            return new DashboardImportOutcome(Imported: null, Overwrote: false, Copied: false,
                 Message: SharingStrings.Dashboard_SafeMode_Refused) { Refused = true };
         }
 
@@ -253,7 +253,7 @@ public sealed class DashboardImportService : IDashboardImportService
 
             case ShareImportChoice.Cancel:
             default:
-                return new DashboardImportOutcome(Layout: null, Overwrote: false, Copied: false, Message: null);
+                return new DashboardImportOutcome(Imported: null, Overwrote: false, Copied: false, Message: null);
         }
 
         DateTimeOffset now = _timeProvider.GetUtcNow();
@@ -391,13 +391,13 @@ public sealed class DashboardImportService : IDashboardImportService
 
         return new ShareImportSummary(
             Title: SharingStrings.Dashboard_Import_Title,
-            Subject: string.Format(CultureInfo.CurrentCulture, SharingStrings.Dialog_Import_NameWithIdFormat,
+            Name: string.Format(CultureInfo.CurrentCulture, SharingStrings.Dialog_Import_NameWithIdFormat,
                 evaluated.Name, fingerprint),
-            ExportedBy: LedProfileImportService.ForDisplay(evaluation.ExportedBy),
+            Author: LedProfileImportService.ForDisplay(evaluation.ExportedBy),
             Detail: string.Format(CultureInfo.CurrentCulture, SharingStrings.Dashboard_Import_DetailFormat,
                 evaluated.TargetWidth, evaluated.TargetHeight, DescribePolicy(evaluated.ResizeMode)),
-            Warnings: warnings,
-            ConflictName: evaluation.Existing?.Name,
+            WarningLines: warnings,
+            ExistingName: evaluation.Existing?.Name,
             SuggestedCopyName: DashboardShare.SuggestName(evaluated.Name, isTaken),
             IsNameTaken: isTaken,
             CanOverwrite: canOverwrite)
@@ -411,15 +411,15 @@ public sealed class DashboardImportService : IDashboardImportService
     /// <summary>Why a package couldn't be imported, in one sentence saying what the user can do.</summary>
     internal static string DescribeRefusal(DashboardImportEvaluation evaluation) => evaluation.Refusal switch
     {
-        DashboardImportRefusal.Unrecognized => SharingStrings.Dashboard_Refusal_NotAPackage,
+        DashboardImportRefusal.NotAPackage => SharingStrings.Dashboard_Refusal_NotAPackage,
         DashboardImportRefusal.TooLarge => SharingStrings.Dashboard_Refusal_TooLarge,
         DashboardImportRefusal.NewerVersion => LedProfileImportService.DescribeNewerVersion(evaluation.ExportedBy),
         DashboardImportRefusal.MissingCapability => DescribeMissingCapability(evaluation),
-        DashboardImportRefusal.WrongContent => evaluation.RefusalDetail == "LedRules"
+        DashboardImportRefusal.WrongKind => evaluation.RefusalDetail == "LedRules"
             ? SharingStrings.Dashboard_Refusal_WrongKind_LedRules
             : SharingStrings.Dashboard_Refusal_WrongKind_LedProfile,
-        DashboardImportRefusal.DependantDashboard => SharingStrings.Dashboard_Refusal_DependsOnAnother,
-        DashboardImportRefusal.UnsafeContentClass => SharingStrings.Dashboard_Refusal_RemoteReference,
+        DashboardImportRefusal.DependsOnAnother => SharingStrings.Dashboard_Refusal_DependsOnAnother,
+        DashboardImportRefusal.RemoteReference => SharingStrings.Dashboard_Refusal_RemoteReference,
         DashboardImportRefusal.UnsupportedImage => SharingStrings.Dashboard_Refusal_UnsupportedImage,
         DashboardImportRefusal.TooComplex => SharingStrings.Dashboard_Refusal_TooComplex,
         _ => SharingStrings.Refusal_Unreadable,
@@ -442,7 +442,7 @@ public sealed class DashboardImportService : IDashboardImportService
     /// </summary>
     private static string DescribePolicy(DashboardResizeMode mode) => mode switch
     {
-        DashboardResizeMode.StretchToFill => SharingStrings.Dashboard_Resize_Stretch,
+        DashboardResizeMode.Stretch => SharingStrings.Dashboard_Resize_Stretch,
         DashboardResizeMode.Clip => SharingStrings.Dashboard_Resize_Clip,
         _ => SharingStrings.Dashboard_Resize_Fit,
     };
@@ -455,7 +455,7 @@ public sealed class DashboardImportService : IDashboardImportService
         if (announce)
             Show(message, ControlAppearance.Danger);
 
-        return new DashboardImportOutcome(Layout: null, Overwrote: false, Copied: false, Message: message)
+        return new DashboardImportOutcome(Imported: null, Overwrote: false, Copied: false, Message: message)
         {
             Refused = true,
         };

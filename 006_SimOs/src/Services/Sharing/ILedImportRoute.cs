@@ -3,15 +3,6 @@ using System.Threading;
 
 namespace SimOs.Services.Sharing;
 
-/// <summary>
-/// Receives externally delivered LED definition shares without giving arbitrary singletons a
-/// direct dependency on the currently open DAC page.
-/// </summary>
-public interface IExternalLedImportTarget
-{
-    bool HasUnsavedChanges(Guid profileId);
-}
-
 public sealed record LedRuleSetOffer(
     string DeviceId,
     byte[] Package,

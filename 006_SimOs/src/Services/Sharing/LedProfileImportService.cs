@@ -264,7 +264,7 @@ public sealed partial class LedProfileImportService : ILedProfileImportService
         {
             LedImportRefusal.NotAPackage => SharingStrings.Refusal_NotAPackage,
             LedImportRefusal.TooLarge => SharingStrings.Refusal_TooLarge,
-            LedImportRefusal.UnsupportedVersion => DescribeNewerVersion(evaluation.ExportedBy),
+            LedImportRefusal.NewerVersion => DescribeNewerVersion(evaluation.ExportedBy),
             LedImportRefusal.MissingCapability => SharingStrings.Refusal_MissingCapability,
             LedImportRefusal.WrongKind => evaluation.RefusalDetail switch
             {

@@ -289,7 +289,7 @@ public sealed class LedRuleSetImportService : ILedRuleSetImportService
         LedImportRefusal.TooLarge => SharingStrings.RuleSetRefusal_TooLarge,
         LedImportRefusal.NewerVersion => LedProfileImportService.DescribeNewerVersion(read.ExportedBy),
         LedImportRefusal.MissingCapability => SharingStrings.RuleSetRefusal_MissingCapability,
-        LedImportRefusal.KindMismatch => read.RefusalDetail == "Dashboard"
+        LedImportRefusal.WrongKind => read.RefusalDetail == "Dashboard"
             ? SharingStrings.Refusal_WrongKind_Dashboard
             : SharingStrings.RuleSetRefusal_WrongKind_LedProfile,
         LedImportRefusal.TooComplex => SharingStrings.RuleSetRefusal_TooComplex,

@@ -524,8 +524,8 @@ public sealed partial class CatalogItemDetailViewModel : ObservableObject
     {
         switch (failure.Error)
         {
-            // Both auth failures become the sign-in prompt; the technical error is not shown.
-            case CatalogError.NotAuthenticated or CatalogError.PermissionDenied:
+            // A signed-out failure becomes the sign-in prompt; the technical error is not shown.
+            case CatalogError.SignedOut:
                 PromptSignIn();
                 break;
             case CatalogError.InstallRequired:

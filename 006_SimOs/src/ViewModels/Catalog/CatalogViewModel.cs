@@ -210,7 +210,7 @@ public sealed partial class CatalogViewModel : ViewModelBase, IDisposable
                 return;
             }
 
-            StatusMessage = outcome.Status is CatalogUpdateStatus.Updated or CatalogUpdateStatus.UpToDate ? CatalogStrings.Installed_Message : outcome.Message;
+            StatusMessage = outcome.Status is CatalogUpdateStatus.Installed or CatalogUpdateStatus.UpToDate ? CatalogStrings.Installed_Message : outcome.Message;
             MarkInstalledThisSession(outcome.Install, card);
             RefreshInstallStates();
             return;
@@ -322,7 +322,7 @@ public sealed partial class CatalogViewModel : ViewModelBase, IDisposable
 
     private async Task SignInAsync()
     {
-        AccountSignInOutcome outcome = await _session.SignInAsync(CancellationToken.None);
+        AccountState outcome = await _session.SignInAsync(CancellationToken.None);
         if (outcome.Status == AccountStatus.SignedIn && Detail is { } detail)
         {
             detail.IsSignedIn = true;
@@ -435,9 +435,9 @@ public sealed partial class CatalogViewModel : ViewModelBase, IDisposable
     /// </summary>
     private CatalogQuery BuildQuery(string? cursor) => new(
         Kind: KindFilter switch { CatalogKindFilter.Profiles => CatalogKind.LedProfile, CatalogKindFilter.RuleSets => CatalogKind.LedRules, _ => null },
-        TargetMapId: FitsMyWheel ? _wheel?.MapId : null,
-        TargetMapVersion: FitsMyWheel ? _wheel?.MapVersion : null,
-        SearchText: string.IsNullOrWhiteSpace(SearchText) ? null : SearchText.Trim(),
+        MapId: FitsMyWheel ? _wheel?.MapId : null,
+        MapVersion: FitsMyWheel ? _wheel?.MapVersion : null,
+        Text: string.IsNullOrWhiteSpace(SearchText) ? null : SearchText.Trim(),
         Sort: Sort,
         Cursor: cursor);
 

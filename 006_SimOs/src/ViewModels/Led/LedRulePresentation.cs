@@ -75,7 +75,7 @@ public static class LedRulePresentation
         (System.Windows.Media.Color Color, double Position)[]? stops = effect switch
         {
             FlagColorMapEffect => EvenlySpaced(FlagColors),
-            RpmBarEffect rpm when rpm.Mode == RpmBarMode.PerLedColors
+            RpmBarEffect rpm when rpm.Mode == RpmBarMode.Manual
                 && rpm.PerLedColors is { Count: > 1 }
                 => Ramp(rpm.PerLedColors, rpm.ColorRampPositions),
             RpmBarEffect rpm when rpm.AutoColorRamp is { Count: > 1 }

@@ -73,9 +73,6 @@ public sealed record LedRuleWhereChoice(string Label, IReadOnlyList<string> Grou
     // Display buckets for the per-group choices; any role not listed sorts last.
     private static int RankOf(LedGroupRole? role) => role switch
     {
-        LedGroupRole.Payload => 0,
-        LedGroupRole.Ring => 1,
-        LedGroupRole.Indicator or LedGroupRole.Enable => 2,
         _ => 3,
     };
 }

@@ -340,9 +340,9 @@ public partial class LedSidebarViewModel : ObservableObject
 
         var ledRule = migrated.Rules?.FirstOrDefault(r =>
             r.Source == RuleSource.Sidebar &&
-            r.Target.Kind == RuleTargetKind.IndividualLeds);
+            r.Target.Kind == RuleTargetKind.Selection);
         if (ledRule != null
-            && (migrated.RuleAuthoringStates?.TryGetValue(ledRule.Id, out var ledState) ?? false)
+            && migrated.RuleAuthoringStates?.TryGetValue(ledRule.Id, out var ledState) == true
             && ledState != null)
         {
             _ledRuleId = ledRule.Id;
@@ -351,12 +351,12 @@ public partial class LedSidebarViewModel : ObservableObject
             // is not loaded into the sidebar.
             foreach (var (ledId, assignment) in LedRuleAuthoringStateEditor.ActiveBank(ledState).Assignments)
             {
-                if (assignment.Kind == LedColorAssignmentKind.SolidColor
+                if (assignment.Kind == LedColorAssignmentKind.Color
                     && assignment.Color is { } rgb)
                 {
                     _ledColors[ledId] = rgb;
                 }
-                else if (assignment.Kind == LedColorAssignmentKind.Off)
+                else if (assignment.Kind == LedColorAssignmentKind.Black)
                 {
                     _ledColors[ledId] = new RgbColor(0, 0, 0);
                 }
@@ -715,8 +715,6 @@ public partial class LedSidebarViewModel : ObservableObject
 
     private static bool IsSidebarSource(RuleSource source) =>
         source is RuleSource.User
-            or RuleSource.Controls
-            or RuleSource.Telemetry
             or RuleSource.Sidebar;
 
     private LedProfile WriteLedRule(LedProfile profile, IReadOnlyList<string> staleStateIds)
@@ -763,10 +761,10 @@ public partial class LedSidebarViewModel : ObservableObject
                 ledId,
                 new LedColorAssignment
                 {
-                    Kind = LedColorAssignmentKind.SolidColor,
+                    Kind = LedColorAssignmentKind.Color,
                     Color = rgb,
                 },
-                dimWhenOff: false);
+                includedByTarget: false);
         }
 
         var states = WithoutStates(profile.RuleAuthoringStates, staleStateIds);
@@ -1045,8 +1043,8 @@ public partial class LedSidebarViewModel : ObservableObject
         ArgumentNullException.ThrowIfNull(gradient);
 
         _sidebarEnabled = true;
-        // Force PerLed so t scales uniformly across the LEDs of every group.
-        _gradient = gradient with { Distribution = GradientDistribution.PerLed };
+        // Force Continuous so t scales uniformly across the LEDs of every group.
+        _gradient = gradient with { Distribution = GradientDistribution.Continuous };
         _gradientGroups.Clear();
         _ledColors.Clear();
 
@@ -1169,8 +1167,8 @@ public partial class LedSidebarViewModel : ObservableObject
         _isLoadingProfile = true;
         try
         {
-            // Force PerLed (LED-wide t), as in ApplyGradientToDevice.
-            SidebarGradientEditor.LoadEffect(gradient with { Distribution = GradientDistribution.PerLed });
+            // Force Continuous (LED-wide t), as in ApplyGradientToDevice.
+            SidebarGradientEditor.LoadEffect(gradient with { Distribution = GradientDistribution.Continuous });
         }
         finally
         {

@@ -129,10 +129,10 @@ namespace SimOs.ViewModels.Library
             // and whether they run. The license is chosen inside the prompt.
             CatalogPublishContent content = new(
                 Kind: CatalogKind.LedProfile,
-                ItemKey: CatalogPublishedItems.ProfileKey(profile.Id),
+                LocalKey: CatalogPublishedItems.ProfileKey(profile.Id),
                 Name: profile.Name,
                 Origin: CatalogOrigin.Read(profile.ExtensionData),
-                ExportPackage: license => LedProfileShare.Export(
+                BuildPackage: license => LedProfileShare.Export(
                     profile, maps.Descriptor, exportedBy, _timeProvider.GetUtcNow(), license),
                 RenderThumbnail: renderer => renderer.RenderPng(profile, maps.Map, maps.RegionMap));
 
@@ -199,7 +199,7 @@ namespace SimOs.ViewModels.Library
 
             // The region map is optional. It is null when the wheel has no type or no region
             // registry was supplied.
-            DeviceRegionMap? regionMap = wheel!.WheelType is WheelType type
+            DeviceRegionMap? regionMap = wheel?.WheelType is WheelType type
                 ? _regionMaps?.GetMapForWheelType(type)
                 : null;
 

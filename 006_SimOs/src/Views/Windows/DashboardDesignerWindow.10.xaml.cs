@@ -28,7 +28,6 @@ public partial class DashboardDesignerWindow : IExitParticipant
     private static readonly Lock _lock = new();
     private static readonly TelemetryData SampleCanvasTelemetry = SampleRaceState.Create();
     private static readonly string UserDashboardsFolder = DashboardsFolder.ForCurrentUser();
-    private async void OnNewLayoutClick(object sender, RoutedEventArgs e) => await TryNewLayoutAsync();
     /// <summary>
     /// Adds the Order submenu to the designer context menu; each entry only invokes the z-order
     /// action passed in, so the actual reordering lives elsewhere.

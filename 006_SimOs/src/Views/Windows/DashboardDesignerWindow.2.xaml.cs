@@ -13,7 +13,6 @@ using SimOs.Core.Dashboard.Editor;
 using SimOs.Core.Dashboard.Models;
 using SimOs.Core.Localization;
 using SimOs.Core.Display;
-using SimOs.Core.Telemetry;
 using SimOs.Models;
 using SimOs.Services;
 using SimOs.ViewModels;

@@ -31,9 +31,7 @@ using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Cursor = System.Windows.Input.Cursor;
 using Image = System.Windows.Controls.Image;
-using MessageBox = SimOs.Views.Windows.ModalMessageBox;
 using TextBox = System.Windows.Controls.TextBox;
-using ThemeMode = SimOs.Core.ThemeMode;
 using Visibility = System.Windows.Visibility;
 using CheckBox = System.Windows.Controls.CheckBox;
 using DragDropEffects = System.Windows.DragDropEffects;
@@ -44,7 +42,6 @@ using Window = System.Windows.Window;
 
 namespace SimOs.Views.Windows;
 
-[SpatialSurface("host.settings.dashboards")]
 public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
 {
     private void ApplyCompletedDrag(IReadOnlyList<IDesignerItem> items)

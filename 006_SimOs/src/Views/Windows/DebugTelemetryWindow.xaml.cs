@@ -1,3 +1,4 @@
+using System.Windows;
 using SimOs.ViewModels;
 using Wpf.Ui.Abstractions.Controls;
 using Wpf.Ui.Controls;

@@ -68,7 +68,7 @@ public sealed class ExternalDragPreviewController
     public void Attach(VisualDesignerControl designer)
     {
         _designer = designer;
-        _previewLayer = designer.RegisterLayer(DropPreviewLayerName, DropPreviewZOrder, raiseOnTop: false, hitTestable: true);
+        _previewLayer = designer.RegisterLayer(DropPreviewLayerName, DropPreviewZOrder, isHitTestVisible: true);
     }
 
     /// <summary>

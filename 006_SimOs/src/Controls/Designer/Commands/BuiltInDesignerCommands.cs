@@ -55,8 +55,8 @@ namespace SimOs.Controls.Designer.Commands
                 new ActionCommand("designer.align.top", "Align Top", "Arrange", null, ctx => Menu.AlignmentMenuContributor.Align(control, ctx.SelectedItems, Menu.AlignmentMenuContributor.AlignmentEdge.Top), ctx => Menu.AlignmentMenuContributor.CanAlign(ctx.SelectedItems)),
                 new ActionCommand("designer.align.bottom", "Align Bottom", "Arrange", null, ctx => Menu.AlignmentMenuContributor.Align(control, ctx.SelectedItems, Menu.AlignmentMenuContributor.AlignmentEdge.Bottom), ctx => Menu.AlignmentMenuContributor.CanAlign(ctx.SelectedItems)),
                 new ActionCommand("designer.align.centerVertical", "Align Center Vertically", "Arrange", null, ctx => Menu.AlignmentMenuContributor.Align(control, ctx.SelectedItems, Menu.AlignmentMenuContributor.AlignmentEdge.CenterV), ctx => Menu.AlignmentMenuContributor.CanAlign(ctx.SelectedItems)),
-                new ActionCommand("designer.distribute.horizontal", "Distribute Horizontally", "Arrange", null, ctx => Menu.DistributionMenuContributor.Distribute(control, ctx.SelectedItems, horizontal: true), ctx => Menu.DistributionMenuContributor.CanDistribute(ctx.SelectedItems, horizontal: true)),
-                new ActionCommand("designer.distribute.vertical", "Distribute Vertically", "Arrange", null, ctx => Menu.DistributionMenuContributor.Distribute(control, ctx.SelectedItems, horizontal: false), ctx => Menu.DistributionMenuContributor.CanDistribute(ctx.SelectedItems, horizontal: false)),
+                new ActionCommand("designer.distribute.horizontal", "Distribute Horizontally", "Arrange", null, ctx => Menu.DistributionMenuContributor.Distribute(control, ctx.SelectedItems, isHorizontal: true), ctx => Menu.DistributionMenuContributor.CanDistribute(ctx.SelectedItems, isHorizontal: true)),
+                new ActionCommand("designer.distribute.vertical", "Distribute Vertically", "Arrange", null, ctx => Menu.DistributionMenuContributor.Distribute(control, ctx.SelectedItems, isHorizontal: false), ctx => Menu.DistributionMenuContributor.CanDistribute(ctx.SelectedItems, isHorizontal: false)),
             };
         }
 

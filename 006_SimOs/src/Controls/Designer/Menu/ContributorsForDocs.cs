@@ -52,7 +52,7 @@ namespace SimOs.Controls.Designer.Menu
                     var target = _designer.GetRegisteredItems()
                         .Select(p => p.Item1)
                         .FirstOrDefault(i => i.Id == capturedId);
-                    if (target is not null) _designer.Select(target, multi: false);
+                    if (target is not null) _designer.Select(target, additive: false);
                 };
                 top.Items.Add(entry);
             }

@@ -692,23 +692,23 @@ namespace SimOs.Controls.Designer.Modes
                 }
 
                 snapContext = new SnapContext(
-                    proposedX: proposedX, proposedY: proposedY,
-                    width: w, height: h,
-                    originX: originX, originY: originY,
-                    itemId: primaryItem.Id,
-                    excludedItemIds: draggedIds,
-                    zoomFactor: _designer.CurrentZoom,
-                    canvasWidth: canvasW, canvasHeight: canvasH,
-                    profile: profile, scene: _snapScene!,
-                    snapMode: _designer.SnapMode,
-                    disableSnap: Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt));
+                    DraggedX: proposedX, DraggedY: proposedY,
+                    DraggedWidth: w, DraggedHeight: h,
+                    OriginX: originX, OriginY: originY,
+                    DraggedItemId: primaryItem.Id,
+                    DraggedIds: draggedIds,
+                    Zoom: _designer.CurrentZoom,
+                    CanvasWidth: canvasW, CanvasHeight: canvasH,
+                    Profile: profile, Scene: _snapScene!,
+                    SnapMode: _designer.SnapMode,
+                    IsAltHeld: Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt));
 
                 _lastSnapResult = _snapEngine.Evaluate(snapContext);
 
-                // In Magnetic mode, adjust delta based on snap results
-                if (_designer.SnapMode == SnapMode.Magnetic)
+                // In Snap mode, adjust delta based on snap results
+                if (_designer.SnapMode == SnapMode.Snap)
                 {
-                    // In Magnetic mode the corrected position replaces the raw cursor delta. The
+                    // In Snap mode the corrected position replaces the raw cursor delta. The
                     // pivot used here (the group's top-left or the single item's stored position)
                     // must be the same one passed as proposed X/Y, or the items jump by the
                     // difference.
@@ -1113,7 +1113,7 @@ namespace SimOs.Controls.Designer.Modes
                 profile,
                 _snapScene!,
                 _designer.SnapMode,
-                disableSnap: false);
+                IsAltHeld: false);
             var result = _snapEngine.Evaluate(context);
             _lastSnapResult = result;
 
@@ -1134,7 +1134,7 @@ namespace SimOs.Controls.Designer.Modes
         {
             if (context is null || _lastSnapResult is null)
             {
-                _snapVisualRenderer?.RenderFreeMode();
+                _snapVisualRenderer?.Clear();
                 return;
             }
 
@@ -1171,7 +1171,7 @@ namespace SimOs.Controls.Designer.Modes
             if (result.WinnerX is not null || result.WinnerY is not null)
                 _snapVisualRenderer?.Update(result, context);
             else
-                _snapVisualRenderer?.RenderFreeMode();
+                _snapVisualRenderer?.Clear();
         }
 
         private void CompleteResize()
@@ -1875,12 +1875,12 @@ namespace SimOs.Controls.Designer.Modes
                 : [SnapPriority.ExactPoint, SnapPriority.Guide, SnapPriority.CanvasBoundary,
                    SnapPriority.Edge, SnapPriority.EqualSpacing, SnapPriority.Center, SnapPriority.Grid];
             var profile = new SnapProfile(
-                Priority: priority,
-                ThresholdPixels: 8.0,
-                EqualSpacingThresholdPixels: isPoint ? 0.0 : 20.0,
-                ShowMarkers: true,
-                ShowDistanceReadouts: !isPoint,
-                ReleaseMode: isPoint ? GuideLineStyle.Solid : GuideLineStyle.Dashed);
+                allowedPriorities: priority,
+                enterRadiusPx: 8.0,
+                exitRadiusPx: 8.0,
+                canBeSnappedTo: true,
+                useEdgeSnap: !isPoint,
+                guideStyle: isPoint ? GuideLineStyle.BetweenItems : GuideLineStyle.FullCanvas);
 
             return SnapToleranceResolver.Resolve(profile, device);
         }

@@ -76,14 +76,14 @@ public sealed class SnapEngine : ISnapEngine {
             CommitNoCandidates(context, double.MaxValue, double.MaxValue);
             SnapDiagnostics? diagDisabled = diag ? BuildDiagnostics(Array.Empty<SnapCandidate>(), 0, null, diagStart, diagTimings!) : null;
             return new SnapResult(
-                winnerX: null,
-                winnerY: null,
-                correctedX: draggedX,
-                correctedY: draggedY,
-                guideX: null,
-                guideY: null,
-                distanceReadouts: null,
-                diagnostics: diagDisabled);
+                WinnerX: null,
+                WinnerY: null,
+                CorrectedX: draggedX,
+                CorrectedY: draggedY,
+                SnappedFromX: null,
+                SnappedFromY: null,
+                DistanceReadouts: null,
+                Diagnostics: diagDisabled);
         }
 
         // Step 1 — gather all candidates from all providers.
@@ -97,14 +97,14 @@ public sealed class SnapEngine : ISnapEngine {
             CommitNoCandidates(context, double.MaxValue, double.MaxValue);
             SnapDiagnostics? diagEmpty = diag ? BuildDiagnostics(allCandidates, 0, null, diagStart, diagTimings!) : null;
             return new SnapResult(
-                winnerX: null,
-                winnerY: null,
-                correctedX: draggedX,
-                correctedY: draggedY,
-                guideX: null,
-                guideY: null,
-                distanceReadouts: GatherDistanceReadouts(context),
-                diagnostics: diagEmpty);
+                WinnerX: null,
+                WinnerY: null,
+                CorrectedX: draggedX,
+                CorrectedY: draggedY,
+                SnappedFromX: null,
+                SnappedFromY: null,
+                DistanceReadouts: GatherDistanceReadouts(context),
+                Diagnostics: diagEmpty);
         }
 
         // Step 2 — sanitise (reject NaN, ±∞, filter by allowed priority).
@@ -200,14 +200,14 @@ public sealed class SnapEngine : ISnapEngine {
         static double Quantize(double v) => Math.Round(v, 6);
 
         return new SnapResult(
-            winnerX: committedX,
-            winnerY: committedY,
-            correctedX: Quantize(correctedX),
-            correctedY: Quantize(correctedY),
-            guideX: guideX is null ? null : Quantize(guideX.Value),
-            guideY: guideY is null ? null : Quantize(guideY.Value),
-            distanceReadouts: distanceReadouts,
-            diagnostics: diagPopulated);
+            WinnerX: committedX,
+            WinnerY: committedY,
+            CorrectedX: Quantize(correctedX),
+            CorrectedY: Quantize(correctedY),
+            SnappedFromX: guideX is null ? null : Quantize(guideX.Value),
+            SnappedFromY: guideY is null ? null : Quantize(guideY.Value),
+            DistanceReadouts: distanceReadouts,
+            Diagnostics: diagPopulated);
     }
 
     /// <summary>
@@ -466,12 +466,12 @@ internal static class SnapEngineFactory {
     /// </summary>
     public static SnapEngine CreateDefault() {
         var engine = new SnapEngine();
-        engine.AddProvider(new SnapProviders.ItemSnapProvider());
-        engine.AddProvider(new SnapProviders.GuideSnapProvider());
-        engine.AddProvider(new SnapProviders.GridSnapProvider());
-        engine.AddProvider(new SnapProviders.CanvasBoundarySnapProvider());
-        engine.AddProvider(new SnapProviders.EqualSpacingSnapProvider());
-        engine.AddReadoutProvider(new SnapProviders.DistanceReadoutProvider());
+        engine.AddProvider(new ItemSnapProvider());
+        engine.AddProvider(new GuideSnapProvider());
+        engine.AddProvider(new GridSnapProvider());
+        engine.AddProvider(new CanvasBoundarySnapProvider());
+        engine.AddProvider(new EqualSpacingSnapProvider());
+        engine.AddReadoutProvider(new DistanceReadoutProvider());
         return engine;
     }
 }

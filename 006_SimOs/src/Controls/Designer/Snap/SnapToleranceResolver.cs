@@ -3,7 +3,7 @@ using System;
 namespace SimOs.Controls.Designer.Snap
 {
     /// <summary>
-    /// Widens or narrows <see cref="Configuration.SnapProfile"/> hit tolerances based on how the
+    /// Widens or narrows <see cref="SnapProfile"/> hit tolerances based on how the
     /// pointer is currently being driven.
     /// </summary>
     public static class SnapToleranceResolver
@@ -38,14 +38,14 @@ namespace SimOs.Controls.Designer.Snap
         /// <paramref name="device"/>, given the configured/base <paramref name="profile"/>.
         /// </summary>
         /// <remarks>
-        /// The pixel distances (<see cref="Configuration.SnapProfile.EnterRadiusPx"/>,
-        /// <see cref="Configuration.SnapProfile.ExitRadiusPx"/>, switch bias and exact-point margin)
+        /// The pixel distances (<see cref="SnapProfile.EnterRadiusPx"/>,
+        /// <see cref="SnapProfile.ExitRadiusPx"/>, switch bias and exact-point margin)
         /// are scaled; priorities, targets, edge-snap and guide style are copied through unchanged.
         ///
         /// Returns <paramref name="profile"/> itself (same instance, no copy) when the factor is
         /// 1.0 — the common path for mouse and pen.
         /// </remarks>
-        public static Configuration.SnapProfile Resolve(Configuration.SnapProfile profile, PointerDeviceKind device)
+        public static SnapProfile Resolve(SnapProfile profile, PointerDeviceKind device)
         {
             // A null profile throws here, before any device lookup, so callers get the error even
             // for mouse input where nothing would be scaled.
@@ -57,7 +57,7 @@ namespace SimOs.Controls.Designer.Snap
             if (factor == MouseToleranceFactor) return profile;
             // Touch example: an enter radius of 8 px becomes 20 px, and a switch bias of 2 px
             // becomes 5 px; priorities, targets and style pass through unchanged.
-            return new Configuration.SnapProfile(
+            return new SnapProfile(
                 profile.AllowedPriorities,
                 profile.EnterRadiusPx * factor,
                 profile.ExitRadiusPx * factor,

@@ -1,4 +1,4 @@
-using SimOs.Resources;
+using Strings = SimOs.Resources.Strings;
 
 namespace SimOs.Core.Content.Markdown;
 

@@ -59,7 +59,7 @@ public static class DesignerPreviewSamples
             PopupType.PitExit => Card("PIT EXIT", "Track"),
             PopupType.DrsAvailable => Card("DRS AVAILABLE", null),
             PopupType.DrsActive => Card("DRS ACTIVE", null),
-            PopupType.SessionStart => Card("SESSION START", "Green flag"),
+            PopupType.SessionStatus => Card("SESSION START", "Green flag"),
             PopupType.UltraLinkMode => ActivePopup.CreateUltraLinkMode("BB", "56.5%", 2600),
             _ => Card(item.DisplayName.ToUpperInvariant(), "Sample"),
         };
@@ -90,7 +90,7 @@ public static class DesignerPreviewSamples
             OverlayType.BitePoint => new BitePointOverlayState
             {
                 DefinitionId = item.DefinitionId,
-                ClutchMode = SimOs.Models.Enums.ClutchMode.Norm,
+                ClutchMode = SimOs.Models.Enums.ClutchMode.Combined,
                 BitePoint = 62.5,
                 CurrentClutchPosition = 45d,
                 AutoDismissMs = null,
@@ -98,7 +98,7 @@ public static class DesignerPreviewSamples
             OverlayType.ClutchMode => new ClutchModeOverlayState
             {
                 DefinitionId = item.DefinitionId,
-                ClutchMode = SimOs.Models.Enums.ClutchMode.Norm,
+                ClutchMode = SimOs.Models.Enums.ClutchMode.Combined,
                 AutoDismissMs = null,
             },
             OverlayType.LedBrightness => Value(item, "LED BRIGHTNESS", "75", "%", 0, 100, 75),
@@ -114,8 +114,8 @@ public static class DesignerPreviewSamples
     private static ActivePopup ForFlag(FlagType flag)
     {
         // Green is the record's default flag, so a trigger with no flag set is previewed with the
-        // Canceled flag's name and colour instead.
-        FlagVisualConfig visual = FlagVisualCatalog.Get(flag == FlagType.Green ? FlagType.Canceled : flag);
+        // Furled flag's name and colour instead.
+        FlagVisualConfig visual = FlagVisualCatalog.Get(flag == FlagType.Green ? FlagType.Furled : flag);
         return ActivePopup.CreateFlag(
             visual.Name.ToUpperInvariant() + " FLAG",
             Led.Gradient.ArgbColor.FromRgb(

@@ -31,7 +31,7 @@ public static class DesignerTriggerCatalog
 
         foreach (var popup in popups)
         {
-            if (popup.PopupType == PopupType.FlagAlert)
+            if (popup.PopupType == PopupType.Flag)
             {
                 // One row per flag state, so N flag alerts produce N × FlagVisualCatalog.All.Count
                 // rows, each carrying its flag type for matching.
@@ -45,7 +45,7 @@ public static class DesignerTriggerCatalog
             else
             {
                 items.Add(new PopupTriggerItem(
-                    popup.Name, popup.Id, popup.PopupType, popup.Priority, popup.IsAlertBanner, FlagType.NoFlag));
+                    popup.Name, popup.Id, popup.PopupType, popup.Priority, popup.IsAlertBanner, FlagType.None));
             }
         }
 

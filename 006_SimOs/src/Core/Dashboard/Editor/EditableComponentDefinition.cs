@@ -277,7 +277,7 @@ public partial class EditableComponentDefinition : TrackableObject, IResizableDe
                 // Only the column is updated from the dropped point. The clamp keeps Column +
                 // ColumnSpan within the grid, and Math.Max(0, …) keeps the upper bound valid when
                 // the span is wider than the grid.
-                Column = Math.Clamp(point.col, 0, Math.Max(0, ParentGrid.Columns - ColumnSpan));
+                Column = Math.Clamp(point.column, 0, Math.Max(0, ParentGrid.Columns - ColumnSpan));
             }
             else
             {
@@ -454,7 +454,7 @@ public partial class EditableComponentDefinition : TrackableObject, IResizableDe
                 // The span is at least 1 even when the drag ends left of the start column, and at
                 // most the columns that remain right of Column. With Columns 10 and Column 8, the
                 // most it can be is 2.
-                var requestedSpan = Math.Max(1, cell.col - Column + 1);
+                var requestedSpan = Math.Max(1, cell.column - Column + 1);
                 var clamped = Math.Clamp(
                     requestedSpan,
                     1,
@@ -550,14 +550,12 @@ public partial class EditableComponentDefinition : TrackableObject, IResizableDe
     {
         ComponentType.Text => "T",
         ComponentType.Button => "B",
-        ComponentType.Gauge or ComponentType.Arc => "G",
-        ComponentType.Indicator or ComponentType.Led => "I",
-        ComponentType.Switch => "S",
-        ComponentType.Touch => "Bt",
+        ComponentType.Gauge or ComponentType.RadialBar => "G",
+        ComponentType.Icon => "I",
         ComponentType.Slider => "Sl",
         ComponentType.Image => "Im",
         ComponentType.ProgressRing => "PR",
-        ComponentType.Sparkline => "ST",
+        ComponentType.Trace => "ST",
         ComponentType.Container => "C",
         _ => "?"
     };

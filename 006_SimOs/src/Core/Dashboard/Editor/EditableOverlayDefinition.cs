@@ -24,7 +24,7 @@ namespace SimOs.Core.Dashboard.Editor
         [ObservableProperty] string? customKey;
         [ObservableProperty] double width = 200;
         [ObservableProperty] double height = 80;
-        [ObservableProperty] OverlayPositionMode positionMode = OverlayPositionMode.Fixed;
+        [ObservableProperty] OverlayPositionMode positionMode = OverlayPositionMode.Manual;
         [ObservableProperty] OverlayAnchor? anchorPoint;
         [ObservableProperty] double offsetX;
         [ObservableProperty] double offsetY;
@@ -38,14 +38,14 @@ namespace SimOs.Core.Dashboard.Editor
         /// </summary>
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(IsEventNameVisible), nameof(IsTelemetryConditionVisible))]
-        TriggerType triggerKind = TriggerType.None;
+        TriggerType triggerKind = TriggerType.Manual;
 
         [ObservableProperty] string triggerEventName = string.Empty;
         [ObservableProperty] string triggerConditionProperty = string.Empty;
         [ObservableProperty] EditableConditionExpression? triggerConditionEditable;
 
-        public bool IsEventNameVisible => TriggerKind == TriggerType.Event;
-        public bool IsTelemetryConditionVisible => TriggerKind == TriggerType.Telemetry;
+        public bool IsEventNameVisible => TriggerKind == TriggerType.NamedEvent;
+        public bool IsTelemetryConditionVisible => TriggerKind == TriggerType.TelemetryCondition;
 
         public TriggerDefinition? ShowTrigger { get; set; }
 
@@ -88,7 +88,7 @@ namespace SimOs.Core.Dashboard.Editor
                 StyleOverrides = domain.StyleOverrides,
                 ShowTrigger = domain.ShowTrigger,
                 DismissBehavior = domain.DismissBehavior,
-                TriggerKind = domain.ShowTrigger?.TriggerType ?? TriggerType.None,
+                TriggerKind = domain.ShowTrigger?.TriggerType ?? TriggerType.Manual,
                 TriggerEventName = domain.ShowTrigger?.EventName ?? string.Empty,
                 TriggerConditionProperty = (domain.ShowTrigger?.Condition as SimpleCondition)?.Property ?? string.Empty,
                 TriggerConditionEditable = domain.ShowTrigger?.Condition is not null
@@ -116,19 +116,19 @@ namespace SimOs.Core.Dashboard.Editor
             // Reconstruct trigger from editable fields
             TriggerDefinition? trigger = TriggerKind switch
             {
-                TriggerType.None => null,
-                TriggerType.Event => new TriggerDefinition
+                TriggerType.Manual => null,
+                TriggerType.NamedEvent => new TriggerDefinition
                 {
-                    TriggerType = TriggerType.Event,
+                    TriggerType = TriggerType.NamedEvent,
                     EventName = string.IsNullOrWhiteSpace(TriggerEventName) ? null : TriggerEventName
                 },
-                TriggerType.Telemetry => new TriggerDefinition
+                TriggerType.TelemetryCondition => new TriggerDefinition
                 {
-                    TriggerType = TriggerType.Telemetry,
+                    TriggerType = TriggerType.TelemetryCondition,
                     Condition = TriggerConditionEditable?.ToDomain()
                         ?? (string.IsNullOrWhiteSpace(TriggerConditionProperty)
                             ? null
-                            : new SimpleCondition { Property = TriggerConditionProperty, Operator = ComparisonOp.NE, NumericThreshold = 0 })
+                            : new SimpleCondition { Property = TriggerConditionProperty, Operator = ComparisonOp.NotEquals, NumericThreshold = 0 })
                 },
                 _ => ShowTrigger
             };

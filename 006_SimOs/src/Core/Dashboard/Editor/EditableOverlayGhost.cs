@@ -78,7 +78,7 @@ public sealed partial class EditableOverlayGhost : TrackableObject, IResizableDe
     /// Only absolutely positioned overlays can be dragged, since the setters write offsets that
     /// other modes would not use directly.
     /// </summary>
-    public bool IsDraggable => !IsLocked && _overlay.PositionMode == OverlayPositionMode.Absolute;
+    public bool IsDraggable => !IsLocked && _overlay.PositionMode == OverlayPositionMode.Manual;
     public bool IsSelectable => true;
     public int ZIndex => 0;
 

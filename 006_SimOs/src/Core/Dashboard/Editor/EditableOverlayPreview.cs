@@ -48,7 +48,7 @@ public sealed partial class EditableOverlayPreview : TrackableObject
     private OverlayType overlayType = OverlayType.LedBrightness;
 
     [ObservableProperty]
-    private ClutchMode clutchMode = ClutchMode.Clutch;
+    private ClutchMode clutchMode = ClutchMode.Combined;
 
     [ObservableProperty]
     private double bitePoint = 62.5;
@@ -144,7 +144,7 @@ public sealed partial class EditableOverlayPreview : TrackableObject
     public static EditableOverlayPreview CreateBitePointPreset() => new()
     {
         Kind = OverlayPreviewKind.BitePoint,
-        ClutchMode = ClutchMode.Clutch,
+        ClutchMode = ClutchMode.Combined,
         BitePoint = 62.5,
         ClutchPosition = 45
     };
@@ -152,6 +152,6 @@ public sealed partial class EditableOverlayPreview : TrackableObject
     public static EditableOverlayPreview CreateClutchModePreset() => new()
     {
         Kind = OverlayPreviewKind.ClutchMode,
-        ClutchMode = ClutchMode.Clutch
+        ClutchMode = ClutchMode.Combined
     };
 }

@@ -357,7 +357,7 @@ public partial class EditablePodPlacement : TrackableObject, IResizableDesignerI
                 return Name;
 
             // HmiPanel: use the primary component's binding or a generic label.
-            if (Configuration.Type == ExtendedPodTypes.HmiPanel)
+            if (Configuration.Type == PodType.Empty)
             {
                 // An HmiPanel with components always returns in this block, so the check below is
                 // reached only by an HmiPanel with no components.
@@ -377,7 +377,7 @@ public partial class EditablePodPlacement : TrackableObject, IResizableDesignerI
                 }
             }
 
-            if (Configuration.Type == ExtendedPodTypes.HmiPanel)
+            if (Configuration.Type == PodType.Empty)
                 return "EMPTY";
 
             return FormatPodTypeName(Configuration.Type);

@@ -48,7 +48,7 @@ public partial class EditablePopupDefinition : TrackableObject
     [ObservableProperty] private double _height = 80;
 
     /// <summary>How the popup is positioned on the display.</summary>
-    [ObservableProperty] private OverlayPositionMode _positionMode = OverlayPositionMode.Custom;
+    [ObservableProperty] private OverlayPositionMode _positionMode = OverlayPositionMode.Manual;
 
     /// <summary>Anchor corner when PositionMode is Anchor.</summary>
     [ObservableProperty] private OverlayAnchor? _anchorPoint;
@@ -85,17 +85,17 @@ public partial class EditablePopupDefinition : TrackableObject
     /// <summary>Raw trigger cloned from the domain model.</summary>
     public TriggerDefinition? ShowTrigger { get; set; }
 
-    /// <summary>Trigger kind selected in the trigger kind combo. Default: None.</summary>
+    /// <summary>Trigger kind selected in the trigger kind combo. Default: Manual.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsEventNameVisible))]
     [NotifyPropertyChangedFor(nameof(IsTelemetryConditionVisible))]
-    private TriggerType _triggerKind = TriggerType.None;
+    private TriggerType _triggerKind = TriggerType.Manual;
 
     /// <summary>
     /// IsEventNameVisible reflects whether the telemetry-event sub-panel should be shown.
-    /// True when TriggerKind == ContentEvent.
+    /// True when TriggerKind == NamedEvent.
     /// </summary>
-    public bool IsEventNameVisible => TriggerKind == TriggerType.ContentEvent;
+    public bool IsEventNameVisible => TriggerKind == TriggerType.NamedEvent;
 
     /// <summary>Raw event name string the user entered in the event-name TextBox.</summary>
     [ObservableProperty]
@@ -123,9 +123,9 @@ public partial class EditablePopupDefinition : TrackableObject
 
     /// <summary>
     /// IsTelemetryConditionVisible reflects whether the telemetry-condition sub-panel
-    /// should be shown. True when TriggerKind == VehicleState.
+    /// should be shown. True when TriggerKind == TelemetryCondition.
     /// </summary>
-    public bool IsTelemetryConditionVisible => TriggerKind == TriggerType.VehicleState;
+    public bool IsTelemetryConditionVisible => TriggerKind == TriggerType.TelemetryCondition;
 
     /// <summary>Telemetry property name for the trigger condition.</summary>
     [ObservableProperty] private string _triggerConditionProperty = string.Empty;
@@ -136,10 +136,10 @@ public partial class EditablePopupDefinition : TrackableObject
     // ── DismissBehavior flattened into editor scalars ─────────────────────────────
     // DismissBehavior is also a domain-only clone property; assembled in ToDomain().
 
-    /// <summary>The selected dismiss behavior. Default: UntilRoleExit.</summary>
+    /// <summary>The selected dismiss behavior. Default: ConditionCleared.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsAutoTimerVisible))]
-    private DismissBehavior _dismissBehaviorValue = DismissBehaviorKind.UntilRoleExit;
+    private DismissBehavior _dismissBehaviorValue = DismissBehaviorKind.ConditionCleared;
 
     /// <summary>
     /// Auto-dismiss duration in milliseconds. Default 3000.
@@ -163,7 +163,7 @@ public partial class EditablePopupDefinition : TrackableObject
     /// The flattened scalar properties (DismissBehaviorValue, AutoDismissMs) drive the UI;
     /// ToDomain assembles the domain config from them.
     /// </summary>
-    public DismissConfig DismissBehavior { get; set; } = new() { Behavior = DismissBehaviorKind.UntilRoleExit };
+    public DismissConfig DismissBehavior { get; set; } = new() { Behavior = DismissBehaviorKind.ConditionCleared };
 
     // ── FromDomain / ToDomain ─────────────────────────────────────────────────────
 
@@ -195,7 +195,7 @@ public partial class EditablePopupDefinition : TrackableObject
 
             // Trigger exploded into editor scalars
             ShowTrigger = domain.ShowTrigger,   // base clone — also surfaced raw
-            TriggerKind = domain.ShowTrigger?.TriggerType ?? TriggerType.None,
+            TriggerKind = domain.ShowTrigger?.TriggerType ?? TriggerType.Manual,
             TriggerEventName = domain.ShowTrigger?.EventName ?? string.Empty,
             TriggerConditionProperty = domain.ShowTrigger?.Condition is SimpleCondition sc ? sc.Property : string.Empty,
             TriggerConditionEditable = domain.ShowTrigger?.Condition is ConditionExpression ce
@@ -238,21 +238,21 @@ public partial class EditablePopupDefinition : TrackableObject
             // Reconstruct ShowTrigger from editor scalars
             ShowTrigger = TriggerKind switch
             {
-                TriggerType.None => null,
-                TriggerType.ContentEvent => new TriggerDefinition
+                TriggerType.Manual => null,
+                TriggerType.NamedEvent => new TriggerDefinition
                 {
-                    TriggerType = TriggerType.ContentEvent,
+                    TriggerType = TriggerType.NamedEvent,
                     EventName = string.IsNullOrWhiteSpace(TriggerEventName) ? null : TriggerEventName,
                 },
-                TriggerType.VehicleState => new TriggerDefinition
+                TriggerType.TelemetryCondition => new TriggerDefinition
                 {
-                    TriggerType = TriggerType.VehicleState,
+                    TriggerType = TriggerType.TelemetryCondition,
                     Condition = TriggerConditionEditable?.ToDomain()
                         ?? (!string.IsNullOrWhiteSpace(TriggerConditionProperty)
                             ? (ConditionExpression)new SimpleCondition
                               {
                                   Property = TriggerConditionProperty,
-                                  Operator = ComparisonOp.GreaterThanOrEqual,
+                                  Operator = ComparisonOp.GreaterOrEqual,
                                   NumericThreshold = 0.0,
                               }
                             : null),

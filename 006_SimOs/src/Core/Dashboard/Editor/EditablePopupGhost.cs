@@ -88,7 +88,7 @@ public sealed partial class EditablePopupGhost : TrackableObject, IResizableDesi
     /// Only absolute-positioned popups can be dragged, since anchored modes derive their position
     /// from the anchor rather than the offsets.
     /// </summary>
-    public bool IsDraggable => _popup.PositionMode == OverlayPositionMode.Absolute && !IsLocked;
+    public bool IsDraggable => _popup.PositionMode == OverlayPositionMode.Manual && !IsLocked;
 
     public bool IsSelectable => true;
 

@@ -357,7 +357,7 @@ public static class StructureTreeBuilder
     }
 
     /// <summary>
-    /// Several types share one icon: both gauges give "G", Container and Panel give "I". Unlisted
+    /// Several types share one icon: Gauge and Bar give "G", Container gives "I". Unlisted
     /// types give "?".
     /// </summary>
     private static string GetComponentTypeIcon(ComponentType type)
@@ -365,38 +365,34 @@ public static class StructureTreeBuilder
         return type switch
         {
             ComponentType.Text => "T",
-            ComponentType.StaticText => "ST",
-            ComponentType.DataBinding => "B",
-            ComponentType.GaugeCircular or ComponentType.GaugeBar => "G",
-            ComponentType.ProgressIndicator => "PR",
-            ComponentType.Container or ComponentType.Panel => "I",
+            ComponentType.StackedText => "ST",
+            ComponentType.Gauge or ComponentType.Bar => "G",
+            ComponentType.ProgressRing => "PR",
+            ComponentType.Container => "I",
             ComponentType.Image => "Im",
             ComponentType.Separator => "/",
-            ComponentType.ButtonEnum => "Bt",
-            ComponentType.SliderEnum => "Sl",
-            ComponentType.InstrumentGroup => "C",
+            ComponentType.Button => "Bt",
+            ComponentType.Slider => "Sl",
             _ => "?"
         };
     }
 
     /// <summary>
-    /// Text and StaticText share a symbol, unlike their type icons; unlisted types fall back to
+    /// Text and StackedText share a symbol, unlike their type icons; unlisted types fall back to
     /// "Question24".
     /// </summary>
     private static string GetComponentSymbolIcon(ComponentType type)
     {
         return type switch
         {
-            ComponentType.Text or ComponentType.StaticText => "TextT24",
-            ComponentType.DataBinding => "DataBarVertical24",
-            ComponentType.GaugeCircular or ComponentType.GaugeBar => "Gauge24",
-            ComponentType.ProgressIndicator => "ArrowSync24",
-            ComponentType.Container or ComponentType.Panel => "Shape24",
+            ComponentType.Text or ComponentType.StackedText => "TextT24",
+            ComponentType.Gauge or ComponentType.Bar => "Gauge24",
+            ComponentType.ProgressRing => "ArrowSync24",
+            ComponentType.Container => "Shape24",
             ComponentType.Image => "Image24",
             ComponentType.Separator => "LineHorizontal120",
-            ComponentType.ButtonEnum => "CursorClick24",
-            ComponentType.SliderEnum => "Options24",
-            ComponentType.InstrumentGroup => "Group24",
+            ComponentType.Button => "CursorClick24",
+            ComponentType.Slider => "Options24",
             _ => "Question24"
         };
     }

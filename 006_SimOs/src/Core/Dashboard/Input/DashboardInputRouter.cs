@@ -189,14 +189,14 @@ public sealed class DashboardInputRouter : IDashboardInputRouter, IDisposable
         var overlay = _overlayManager.IsOverlayVisible;
         // While an overlay is visible, only regions on the overlay layer or above can be hit, so
         // controls underneath it cannot be activated.
-        var minimumLayer = overlay ? ComponentHitLayer.Overlay : ComponentHitLayer.Browse;
+        var minimumLayer = overlay ? ComponentHitLayer.Overlay : ComponentHitLayer.Pod;
         var layout = _dashboardManager.CurrentLayout;
         if (_hitTestMap.TryHitTest(tapPoint, minimumLayer, out ComponentHitRegion region))
         {
             _logger.LogDebug("Tap hit component: {ComponentId}", region.ComponentId);
             // A component whose action cycles a pod behaves like a direct pod tap and skips
             // component activation.
-            if (region.Action == ButtonAction.CyclePod && region.PodId is { } podId)
+            if (region.Action == ButtonAction.Cycle && region.PodId is { } podId)
             {
                 HandlePodTap(podId, layout);
                 PodTapped?.Invoke(podId);
@@ -267,12 +267,12 @@ public sealed class DashboardInputRouter : IDashboardInputRouter, IDisposable
         {
             case ButtonAction.Increment:
             case ButtonAction.Decrement:
-            case ButtonAction.SetValue:
+            case ButtonAction.Set:
             case ButtonAction.Toggle:
                 resolvedValue = ApplyValueAction(region);
                 _overlayManager.ResetTimer();
                 break;
-            case ButtonAction.Dismiss:
+            case ButtonAction.DismissOverlay:
                 _overlayManager.DismissOverlay();
                 break;
             default:
@@ -310,7 +310,7 @@ public sealed class DashboardInputRouter : IDashboardInputRouter, IDisposable
         {
             ButtonAction.Increment => currentValue + step,
             ButtonAction.Decrement => currentValue - step,
-            ButtonAction.SetValue => step,
+            ButtonAction.Set => step,
             ButtonAction.Toggle => currentValue == 0 ? 1 : 0,
             _ => currentValue
         };

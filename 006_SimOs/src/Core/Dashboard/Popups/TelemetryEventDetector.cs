@@ -330,13 +330,13 @@ public sealed class TelemetryEventDetector
         // Checkered flag
         if (telemetry.FlagCheckered && !_prevFlagCheckered)
         {
-            // The checkered flag is an Info popup with a fixed id, so no flag falling edge
+            // The checkered flag is a SessionStatus popup with a fixed id, so no flag falling edge
             // dismisses it, and there is no falling-edge branch for it. It only expires through
             // DurationMs.
             var popup = new ActivePopup
             {
                 Id = "checkered-flag",
-                Type = PopupType.Info,
+                Type = PopupType.SessionStatus,
                 Priority = PopupPriority.High,
                 Title = "CHECKERED FLAG",
                 BackgroundColor = ArgbColor.FromArgb(230, 40, 40, 45),

@@ -329,7 +329,7 @@ public class BootloaderUsbDeviceAdapter : UsbDeviceAdapterBase
             Device is DfuUsbDeviceApi dfuApi && dfuApi.GetDevice() is not null;
 
         // Ensure device is reset and USB handles released
-        await DisconnectAsync(sendResetCommand: true).ConfigureAwait(false);
+        await DisconnectAsync().ConfigureAwait(false);
 
         // Rolls the view back only when no device handle was open and the view is still marked as
         // transitioning, so the bootloader controls stay usable.

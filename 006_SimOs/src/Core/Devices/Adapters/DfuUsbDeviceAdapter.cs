@@ -491,7 +491,7 @@ namespace SimOs.Core.Devices.Adapters
             // Captured before disconnecting, since the disconnect changes the handle state this
             // reads.
             var wasConnected = Device is DfuUsbDeviceApi deviceApi && deviceApi.GetDevice() is not null;
-            await DisconnectAsync(reconnect: true).ConfigureAwait(false);
+            await DisconnectAsync().ConfigureAwait(false);
             // Only a state still left as Transitioning is corrected. Any state the disconnect
             // settled on is kept.
             if (!wasConnected && DeviceViewModel?.ConnectionState == DeviceConnectionState.Transitioning)

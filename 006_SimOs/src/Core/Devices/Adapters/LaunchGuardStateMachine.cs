@@ -40,7 +40,7 @@ internal static class LaunchGuardStateMachine
                                   input.SpeedKmh >= input.ThresholdKmh));
 
             var hasRestoreSource =
-                input.EffectiveClutchSnapshotMode is ClutchMode.DualClutchMode or ClutchMode.SingleClutchMode;
+                input.EffectiveClutchSnapshotMode is ClutchMode.Separate or ClutchMode.Combined;
             // Engage only when the wheel currently reports the same dual or single clutch mode as
             // the snapshot, so restoring later returns the driver's real mode.
             if (!holdRequested ||
@@ -74,7 +74,7 @@ internal static class LaunchGuardStateMachine
 
         // While engaged, a wheel not reporting button mode means the switch has not landed or was
         // changed; once the settle time passes, stand down instead of fighting it.
-        if (input.ReportedClutchMode != ClutchMode.ButtonMode)
+        if (input.ReportedClutchMode != ClutchMode.Button)
         {
             return settleElapsed ? LaunchGuardAction.StandDown : LaunchGuardAction.None;
         }

@@ -510,7 +510,7 @@ internal sealed class LaunchGuardTelemetryPresenter : IGameTelemetryPresenter, I
         // The mode is captured before the command switches the wheel. The null-forgiving access
         // relies on Evaluate choosing an engage only when a mode is reported.
         var rememberedMode = input.ReportedClutchMode!.Value;
-        var result = await _device.SetClutchModeRuntimeAsync(ClutchMode.ButtonMode).ConfigureAwait(false);
+        var result = await _device.SetClutchModeRuntimeAsync(ClutchMode.Button).ConfigureAwait(false);
         if (!result.Success)
         {
             if (RecordCommandFailure())
@@ -537,7 +537,7 @@ internal sealed class LaunchGuardTelemetryPresenter : IGameTelemetryPresenter, I
             _logger.LogInformation(
                 "Launch Guard forced button mode; mapping {PreviousMode} to {ActionMode} with runtime command 0x8B for device {DeviceId}",
                 rememberedMode,
-                ClutchMode.ButtonMode,
+                ClutchMode.Button,
                 _device.Id);
         }
         else
@@ -547,7 +547,7 @@ internal sealed class LaunchGuardTelemetryPresenter : IGameTelemetryPresenter, I
                 input.ThresholdKmh,
                 input.SpeedKmh,
                 rememberedMode,
-                ClutchMode.ButtonMode,
+                ClutchMode.Button,
                 _device.Id);
         }
     }
@@ -578,8 +578,8 @@ internal sealed class LaunchGuardTelemetryPresenter : IGameTelemetryPresenter, I
         if (!refreshed
             || !input.DeviceConnected
             || !input.EffectiveStateAvailable
-            || _device.EffectiveClutchSnapshotMode != ClutchMode.ButtonMode
-            || input.ReportedClutchMode != ClutchMode.ButtonMode)
+            || _device.EffectiveClutchSnapshotMode != ClutchMode.Button
+            || input.ReportedClutchMode != ClutchMode.Button)
         {
             DisengageSilently(input);
             return;
@@ -616,7 +616,7 @@ internal sealed class LaunchGuardTelemetryPresenter : IGameTelemetryPresenter, I
         {
             _logger.LogInformation(
                 "Launch Guard ended the forced button mode; mapping {ActionMode} to {RestoredMode} with runtime command 0x8B for device {DeviceId}",
-                ClutchMode.ButtonMode,
+                ClutchMode.Button,
                 rememberedMode,
                 _device.Id);
         }
@@ -625,7 +625,7 @@ internal sealed class LaunchGuardTelemetryPresenter : IGameTelemetryPresenter, I
             _logger.LogInformation(
                 "Launch Guard released at {SpeedKmh} km/h; mapping {ActionMode} to {RestoredMode} with runtime command 0x8B for device {DeviceId}",
                 input.SpeedKmh,
-                ClutchMode.ButtonMode,
+                ClutchMode.Button,
                 rememberedMode,
                 _device.Id);
         }
@@ -860,7 +860,7 @@ internal sealed class LaunchGuardTelemetryPresenter : IGameTelemetryPresenter, I
     private LaunchGuardInput CreateInput(TelemetryData? telemetryData)
     {
         var gameRunning = telemetryData is { IsNull: false } &&
-                          telemetryData.DrivingState != TelemetryDrivingState.Menu;
+                          telemetryData.DrivingState != TelemetryDrivingState.NotDriving;
         var speedKmh = gameRunning && telemetryData is not null && float.IsFinite(telemetryData.Speed)
             ? Math.Max(0f, telemetryData.Speed)
             : 0f;

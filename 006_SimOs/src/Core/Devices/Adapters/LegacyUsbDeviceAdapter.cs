@@ -183,7 +183,7 @@ public class LegacyUsbDeviceAdapter : UsbDeviceAdapterBase
 
         // Min/max calibration is fetched again only on entering Individual mode, not on every poll
         // while already in it.
-        if (this.CurrentClutchMode == ClutchMode.Individual && this.PreviousClutchMode != this.CurrentClutchMode)
+        if (this.CurrentClutchMode == ClutchMode.Separate && this.PreviousClutchMode != this.CurrentClutchMode)
         {
             await this.GetClutchMinMax();
         }
@@ -390,7 +390,7 @@ public class LegacyUsbDeviceAdapter : UsbDeviceAdapterBase
         // mode saved at the last GetClutchMode.
         this.CurrentClutchMode = (ClutchMode)Math.Clamp((int)result.Data[1], 0, 2);
         this.Logger.LogDebug("Rec Clutch Mode from wheel - Clutch Mode - {0}", this.CurrentClutchMode.Value.ToDisplay());
-        if (this.CurrentClutchMode == ClutchMode.Individual && this.PreviousClutchMode != this.CurrentClutchMode)
+        if (this.CurrentClutchMode == ClutchMode.Separate && this.PreviousClutchMode != this.CurrentClutchMode)
         {
             await this.GetClutchMinMax();
         }

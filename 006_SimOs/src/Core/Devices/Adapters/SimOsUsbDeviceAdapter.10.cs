@@ -18,7 +18,6 @@ using SimOs.Core.Devices.Capabilities;
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.LegacySettings;
 using SimOs.Core.Devices.Protocol.VNext;
-using SimOs.Core.Telemetry;
 using SimOs.Models;
 using SimOs.Models.Enums;
 using SimOs.ViewModels;

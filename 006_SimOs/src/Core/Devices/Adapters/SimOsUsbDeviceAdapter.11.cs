@@ -13,23 +13,6 @@ using SimOs.Shared.Devices;
 
 namespace SimOs.Core.Devices.Adapters;
 
-[DeviceAdapterFor(new[]
-{
-    "IXTADOR GT-MAX32 - simOS",
-    "IXTADOR Hyper P1",
-    "IXTADOR X-29",
-    "IXTADOR Hyper SL",
-    "IXTADOR Formula Pro Elite V2",
-    "IXTADOR GXL Pro V2",
-    "IXTADOR Hyper P1 Rev B",
-    "IXTADOR Formula Pro Elite v1 simOS",
-    "IXTADOR Formula Pro Elite v1 simOS",
-    "IXTADOR Interlock 01",
-    "IXTADOR GXL V1 simOS",
-    "IXTADOR Artemis",
-    "IXTADOR X-29 Plus+",
-    "IXTADOR simOS device",
-})]
 public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkStateSource, IInputModeStateSource, IRuntimeClutchSettingsAdapter, ILaunchGuardDevice, IOnWheelConfigurationWatch, IWheelTypeSwitchTarget, IEepromReadTransport, IEncoderPulseSource, IAnalogTransport
 {
     private async Task<bool> SendUltraLinkCaptureAsync(UltraLinkCaptureOperation operation, byte owner)
@@ -118,7 +101,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
             reply?.Status.ToString() ?? "no answer");
         // A null reply means the wheel gave no answer, reported as NotAcknowledged; any non-Ok
         // status is an explicit Rejected.
-        return reply == null ? UltraLinkWriteOutcome.NotAcknowledged : UltraLinkWriteOutcome.Rejected;
+        return reply == null ? UltraLinkWriteOutcome.NotAcknowledged : UltraLinkWriteOutcome.Refused;
     }
 
     private async Task<bool> ApplyVNextWheelTypeAsync(WheelType wheelType)

@@ -10,7 +10,6 @@ using SimOs.Core.Devices.Protocol.VNext;
 using SimOs.Core.Devices.State;
 using SimOs.Core.Devices.LegacySettings;
 using SimOs.Core.Logging;
-using SimOs.Core.Services;
 using SimOs.Models;
 using SimOs.Models.Data;
 using SimOs.Models.Data.Commands;
@@ -33,7 +32,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Media.TextFormatting;
 using Wpf.Ui.Controls;
-using static SimOs.Core.Devices.PowerEstimateSupport;
 
 namespace SimOs.Core.Devices.Adapters
 {
@@ -47,6 +45,31 @@ namespace SimOs.Core.Devices.Adapters
     /// </summary>
     public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkStateSource, IInputModeStateSource, IRuntimeClutchSettingsAdapter, ILaunchGuardDevice, IOnWheelConfigurationWatch, IWheelTypeSwitchTarget, IEepromReadTransport, IEncoderPulseSource, IAnalogTransport
     {
+        private byte jnw;
+        private byte jnx;
+        private LedSourceMode jny;
+        private LedActiveSource jnz;
+        private bool joa;
+        private UltralinkConfig? joc;
+        private long jod;
+        private UltraLinkCaptureSnapshot? joe;
+        private PowerEstimateSnapshot? jof;
+        private DateTime? jog;
+        private PowerCalibration? joh;
+        private IReadOnlyList<ButtonModeSetting>? joi;
+        private bool joj;
+        private bool jok;
+        private bool jol;
+        private DateTimeOffset? jom;
+        private PowerLimit? jon;
+        private DateTime? joo;
+        private IProgress<ProgressReport>? jop;
+        private SimOsDeviceInteractionService? joq;
+        private IAppDialogService? jor;
+        private SimOsFirmwareUpdateManager? jos;
+        private string? jot;
+        private bool jou;
+
         public byte LedAnimationGreen
         {
             get => jnw;

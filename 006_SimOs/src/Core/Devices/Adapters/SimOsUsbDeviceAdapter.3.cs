@@ -89,7 +89,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
             // Pending counts as accepted, as does any reply that is not a status reply. Only an
             // explicit non-OK status becomes a failure.
             return reply.Kind == IxtadorCcReplyKind.Status &&
-                   reply.Status is not (WireStatus.Okay or WireStatus.Pending)
+                   reply.Status is not (WireStatus.Ok or WireStatus.Pending)
                 ? UsbCommandResult.Fail($"The wheel refused the settings write ({reply.Status}).")
                 : writeResult;
         }
@@ -181,7 +181,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
     {
         // Only unsolicited snapshot notifications are handled here. Replies to requests arrive as
         // receipts instead.
-        if (message.Header.TargetCommand != (byte)VNextCommands.Snapshot || (message.Header.Flags & VNextHeaderFlags.Notification) == 0)
+        if (message.Header.TargetCommand != SimOs.Models.Enums.Commands.GetWheelSettingsSnapshot || (message.Header.Flags & VNextFlags.SettingsSnapshot) == 0)
             return;
         if (WheelSettingsSnapshotV3Protocol.TryParse(message.Payload, out var parsed)) {
             ApplyDesktopSettings(parsed, _incomingVNextSession.Value);
@@ -578,7 +578,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
     {
         // True only on an explicit OK receipt. A missing receipt counts as failure.
         var receipt = await _vnextClient.ExecuteAsync(
-            (byte)VNextCommands.SetHealthReportInterval,
+            SimOs.Models.Enums.Commands.SetHealthReportInterval,
             HealthReportProtocol.BuildIntervalPayload(intervalMilliseconds)
         ).ConfigureAwait(false);
         return receipt is { Status: VNextStatus.Ok };
@@ -642,7 +642,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
         if (Device is not { IsConnected: true } || !UsesVNextProtocol)
             return false;
         var receipt = await _vnextClient.ExecuteAsync(
-            (byte)VNextCommands.SetRawInputCaptureInterval,
+            SimOs.Models.Enums.Commands.SetInputCaptureInterval,
             RawInputFrameProtocol.BuildIntervalPayload(intervalMilliseconds)
         ).ConfigureAwait(false);
         return receipt is { Status: VNextStatus.Ok };

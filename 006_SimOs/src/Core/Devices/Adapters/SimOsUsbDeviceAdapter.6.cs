@@ -535,9 +535,9 @@ public partial class SimOsUsbDeviceAdapter
   private void ApplyEffectiveClutchState(WheelSettingsSnapshot snapshot)
   {
     var mode = snapshot.ClutchMode;
-    // Historical compatibility values are aliases for mode 3.
-    CurrentClutchMode = mode is ClutchMode.CascadeShifter or (ClutchMode)255
-      ? ClutchMode.CascadeDirectDrive
+    // The historical compatibility value 255 is an alias for mode 3.
+    CurrentClutchMode = mode is (ClutchMode)255
+      ? ClutchMode.Launch
       : snapshot.ClutchMode;
     BitePoint = Math.Clamp(snapshot.BitePoint, 0.1, 99.9);
     // Only schema 3 carries the deadzones. In that schema clutch 0 maps to Clutch2 and clutch 1

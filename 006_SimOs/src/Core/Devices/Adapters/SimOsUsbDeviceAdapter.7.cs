@@ -411,7 +411,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
             var reply = IxtadorCcTransport.ClassifyReply(report, current.SetCommand, current.PairedGetCommand);
             // Reports unrelated to the pending set or get leave the pending write in place. This
             // lets unrelated traffic pass without completing it.
-            if (reply.Kind == IxtadorCcReplyKind.Ignored)
+            if (reply.Kind == IxtadorCcReplyKind.Unrelated)
                 return;
 
             _pendingClutchSettingWrite = null;
@@ -442,7 +442,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
                 return;
 
             var reply = IxtadorCcTransport.ClassifyReply(report, current.SetCommand, current.PairedGetCommand);
-            if (reply.Kind == IxtadorCcReplyKind.Ignored)
+            if (reply.Kind == IxtadorCcReplyKind.Unrelated)
                 return;
 
             _pendingSettingWrite = null;

@@ -6,8 +6,6 @@ using SimOs.Core.Devices.Analog;
 using SimOs.Core.Devices.Capabilities;
 using SimOs.Core.Devices.Core;
 using SimOs.Core.Devices.Protocol;
-using SimOs.Core.Settings;
-using SimOs.Core.Services;
 using SimOs.Core.Devices.LegacySettings;
 using SimOs.Models.Data;
 using SimOs.Models.Enums;

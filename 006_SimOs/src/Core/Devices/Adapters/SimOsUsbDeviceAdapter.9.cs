@@ -10,7 +10,6 @@ using SimOs.Core.Devices.Analog;
 using SimOs.Core.Devices.Protocol;
 using SimOs.Core.Led;
 using SimOs.Core.Led.Profiles;
-using SimOs.Core.Telemetry;
 using SimOs.Models;
 using SimOs.Models.Enums;
 using SimOs.Core.Devices.LegacySettings;
@@ -88,7 +87,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
         try
         {
             var result = await _vnextClient.ExecuteAsync(165, ReadOnlyMemory<byte>.Empty, cancellationToken).ConfigureAwait(false);
-            if (result is null || result.Status != VNextStatus.Ok || !DesktopInputProtocol.TryParseInventory(result.Payload.Span, out var inventory))
+            if (result is null || result.Status != VNextStatus.Ok || !DesktopInputProtocol.TryParseInventory(result.Payload.AsSpan(), out var inventory))
             {
                 Logger.LogDebug("Desktop input read was refused ({0})", result?.Status);
                 return null;
@@ -115,7 +114,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
         try
         {
             var result = await _vnextClient.ExecuteAsync(174, ReadOnlyMemory<byte>.Empty, cancellationToken).ConfigureAwait(false);
-            if (result is null || result.Status != VNextStatus.Ok || !SmartControlsProtocol.TryParseReport(result.Payload.Span, out var snapshot))
+            if (result is null || result.Status != VNextStatus.Ok || !SmartControlsProtocol.TryParseReport(result.Payload.AsSpan(), out var snapshot))
             {
                 Logger.LogDebug("Smart controls read was refused ({0})", result?.Status);
                 return null;
@@ -144,7 +143,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
         try
         {
             var result = await _vnextClient.ExecuteAsync(156, ReadOnlyMemory<byte>.Empty, cancellationToken).ConfigureAwait(false);
-            if (result is null || result.Status != VNextStatus.Ok || !UltraLinkNumberingProtocol.TryParse(result.Payload.Span, out var numbering))
+            if (result is null || result.Status != VNextStatus.Ok || !UltraLinkNumberingProtocol.TryParse(result.Payload.AsSpan(), out var numbering))
             {
                 Logger.LogDebug("UltraLink numbering read was refused ({0})", result?.Status);
                 return null;

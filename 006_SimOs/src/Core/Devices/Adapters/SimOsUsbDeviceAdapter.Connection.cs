@@ -533,7 +533,7 @@ public partial class SimOsUsbDeviceAdapter
                     devicePersistence,
                     modeNameStore,
                     idForMove,
-                    DeviceSerialNumber.Resolve(this),
+                    SimOs.Services.DeviceSerialNumber.Resolve(this),
                     catalogWheel)
                 .ConfigureAwait(false);
             if (!IsCurrentUltraLinkSession(session))

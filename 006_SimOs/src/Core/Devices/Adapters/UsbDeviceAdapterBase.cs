@@ -1039,7 +1039,7 @@ namespace SimOs.Core.Devices.Adapters
 		/// </summary>
 		public bool IsSingleClutchMode => CurrentClutchMode != ClutchMode.Combined;
 
-		public bool IsInDualClutchMode => CurrentClutchMode is ClutchMode.Dual or ClutchMode.BitePoint;
+		public bool IsInDualClutchMode => CurrentClutchMode is ClutchMode.Separate or ClutchMode.Launch;
 
 		public bool IsInCalibrationMode => CurrentClutchMode == ClutchMode.Calibration;
 
@@ -1108,7 +1108,7 @@ namespace SimOs.Core.Devices.Adapters
 		/// </summary>
 		protected void RegisterDeclaredDisplayCapability()
 		{
-			if (!AcceptsDeclaredDisplay || DeclaredDisplayType == DisplayType.DisplayNone)
+			if (!AcceptsDeclaredDisplay || DeclaredDisplayType == DisplayType.None)
 				return;
 
 			RegisterCapability(new DisplayCapability { DisplayType = DeclaredDisplayType });

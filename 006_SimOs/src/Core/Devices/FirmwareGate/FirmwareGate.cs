@@ -78,7 +78,7 @@ public sealed class FirmwareGate : IFirmwareGate
         var releaseType = CurrentReleaseType;
         // An unknown release type turns the gate off completely, and the dev bypass is never
         // consulted.
-        if (releaseType == ReleaseType.Unknown)
+        if (!Enum.IsDefined(releaseType))
             return FirmwareGateStatus.NotApplicable;
         if (!adapter.IsFirmwareGateInScope)
             return FirmwareGateStatus.NotApplicable;

@@ -382,7 +382,7 @@ public partial class UsbTreeNodeViewModel : ObservableObject
                 {
                     DeviceInstanceId = $"{hub.DeviceInstanceId}#PORT{port.PortNumber}",
                     ParentDeviceInstanceId = hub.DeviceInstanceId,
-                    Description = UsbHubPortLayout.DescribeRow(port, includeEmptyAnnotation: false),
+                    Description = UsbHubPortLayout.DescribeRow(port, hasDevice: false),
                     VendorId = port.VendorId,
                     ProductId = port.ProductId,
                     Address = port.PortNumber,

@@ -75,6 +75,65 @@ public sealed class PreviewLap
         _values = new Dictionary<string, double>(values, StringComparer.Ordinal);
     }
 
+    /// <summary>Reads a lap written by <see cref="Write"/>; channels are matched by name.</summary>
+    public static PreviewLap Read(Stream stream)
+    {
+        ArgumentNullException.ThrowIfNull(stream);
+
+        var header = new byte[Magic.Length + sizeof(short)];
+        stream.ReadExactly(header);
+        if (!header.AsSpan(0, Magic.Length).SequenceEqual(Magic))
+        {
+            throw new InvalidDataException("The stream is not a preview lap.");
+        }
+        short version = BitConverter.ToInt16(header, Magic.Length);
+        if (version != FormatVersion)
+        {
+            throw new InvalidDataException($"The preview lap has format version {version}; {FormatVersion} is supported.");
+        }
+
+        using var deflate = new DeflateStream(stream, CompressionMode.Decompress, leaveOpen: true);
+        using var reader = new BinaryReader(deflate, Encoding.UTF8, leaveOpen: true);
+        double sampleRate = reader.ReadDouble();
+        int sampleCount = reader.ReadInt32();
+
+        var text = new Dictionary<string, string>(StringComparer.Ordinal);
+        for (int i = reader.ReadInt32(); i > 0; i--)
+        {
+            string key = reader.ReadString();
+            text[key] = reader.ReadString();
+        }
+        var values = new Dictionary<string, double>(StringComparer.Ordinal);
+        for (int i = reader.ReadInt32(); i > 0; i--)
+        {
+            string key = reader.ReadString();
+            values[key] = reader.ReadDouble();
+        }
+
+        var channels = new float[Enum.GetValues<PreviewLapChannel>().Length][];
+        for (int i = reader.ReadInt32(); i > 0; i--)
+        {
+            string name = reader.ReadString();
+            float minimum = reader.ReadSingle();
+            float maximum = reader.ReadSingle();
+            double range = maximum - minimum;
+            var samples = new float[sampleCount];
+            for (int n = 0; n < sampleCount; n++)
+            {
+                samples[n] = (float)(minimum + reader.ReadUInt16() / (double)ushort.MaxValue * range);
+            }
+            if (Enum.TryParse(name, out PreviewLapChannel channel))
+            {
+                channels[(int)channel] = samples;
+            }
+        }
+        if (Array.IndexOf(channels, null) >= 0)
+        {
+            throw new InvalidDataException("The preview lap is missing a channel.");
+        }
+        return new PreviewLap(sampleRate, channels, text, values);
+    }
+
     public void Write(Stream stream)
     {
         ArgumentNullException.ThrowIfNull(stream);

@@ -275,8 +275,8 @@ public sealed class RecordedRacePreview
         var data = new TelemetryData
         {
             IsNull = false,
-            DrivingState = TelemetryDrivingState.DrivingTrack,
-            SimId = GameId.IRacing,
+            DrivingState = TelemetryDrivingState.Driving,
+            SimId = "IRacing",
             SimBuild = _lap.TextValue("SimBuild"),
             CarName = _lap.TextValue("CarName"),
             CarNameShort = _lap.TextValue("CarNameShort"),
@@ -380,27 +380,27 @@ public sealed class RecordedRacePreview
             PitSpeedLimit = (float)_lap.Value("PitSpeedLimit"),
             LowFuelWarning = lowFuel,
             FuelConsumable = new ConsumableState(
-                ConsumableKind.FuelLevel,
-                Units: (float)fuel,
+                ConsumableKind.Fuel,
+                Level: (float)fuel,
                 Capacity: (float)_lap.Value("FuelCapacity"),
-                PerLap: (float)fuelPerLap,
-                PerMinute: 0.046666667f,
+                PerLapUsage: (float)fuelPerLap,
+                PerLapStdDev: 0,
                 LapsRemaining: (float)fuelLapsRemaining,
-                ReserveLaps: (float)FuelReserve,
-                ToChangeout: (float)Math.Max(0, -fuelDelta),
-                Low: lowFuel,
-                Fixed: true),
+                Reserve: (float)FuelReserve,
+                NeededToTarget: (float)Math.Max(0, -fuelDelta),
+                LowWarning: lowFuel,
+                Constrained: true),
             TireConsumable = new ConsumableState(
-                ConsumableKind.TireTread,
-                Units: (float)(wornest * 100),
+                ConsumableKind.Tire,
+                Level: (float)(wornest * 100),
                 Capacity: 100,
-                PerLap: (float)(fastestWear * 100),
-                PerMinute: (float)(fastestWear * 10),
+                PerLapUsage: (float)(fastestWear * 100),
+                PerLapStdDev: 0,
                 LapsRemaining: (float)tireLapsRemaining,
-                ReserveLaps: (float)(TireCliff * 100),
-                ToChangeout: (float)(lapsRemaining * fastestWear * 100),
-                Low: false,
-                Fixed: false),
+                Reserve: (float)(TireCliff * 100),
+                NeededToTarget: (float)(lapsRemaining * fastestWear * 100),
+                LowWarning: false,
+                Constrained: false),
             TireLifeRemaining = (float)wornest,
             TireLapsRemaining = (float)tireLapsRemaining,
             WaterTemp = (float)coolant,
@@ -815,9 +815,11 @@ public sealed class RecordedRacePreview
             var index = order[ranking];
             var ownClassLeaderPhase = roster[index]?.IsPrototype ?? false ? prototypeLeaderPhase : classLeaderPhase;
             var entry = competitors[ranking];
-            entry.GapToLeader = (float)(leaderPhase - before[index].Phase);
-            entry.GapToClassLeader = (float)(ownClassLeaderPhase - before[index].Phase);
-            competitors[ranking] = entry;
+            competitors[ranking] = entry with
+            {
+                GapToLeader = (float)(leaderPhase - before[index].Phase),
+                GapToClassLeader = (float)(ownClassLeaderPhase - before[index].Phase),
+            };
         }
 
         // The car ahead of the player in ranking P sits at index P-2. For the leader, or the last

@@ -6,7 +6,6 @@ using SimOs.Core.Dashboard.Isolation;
 using SimOs.Core.Dashboard.Models;
 using SimOs.Core.Diagnostics;
 using SimOs.Core.Logging;
-using SimOs.Core.Services;
 using SimOs.Display.Contracts;
 using SimOs.Models;
 

@@ -55,7 +55,7 @@ public sealed class WheelTouchRouter
 
     /// <summary>True when the device's state says wheel touches should currently move the cursor.</summary>
     public bool IsTouchpadActive(CarMotion motion) =>
-        IsTouchEnabled && Mode != TouchpadMode.Off && motion is CarMotion.Paused or CarMotion.Stopped;
+        IsTouchEnabled && Mode != TouchpadMode.Off && motion is CarMotion.Stale or CarMotion.Stopped;
 
     /// <summary>
     /// Returns None whenever touch is disabled, so no contact reaches either side while the area is

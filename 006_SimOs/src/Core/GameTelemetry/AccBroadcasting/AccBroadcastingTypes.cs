@@ -46,7 +46,7 @@ internal sealed record AccEntryListCar(
     string TeamName,
     int RaceNumber,
     byte CupCategory,
-    byte CurrentDriverCategory,
+    byte CurrentDriverIndex,
     ushort ClassGuid,
     IReadOnlyList<AccDriverInfo> Drivers) : AccInboundMessage;
 

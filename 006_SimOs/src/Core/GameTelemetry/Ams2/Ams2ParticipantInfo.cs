@@ -9,8 +9,12 @@ namespace SimOs.Core.GameTelemetry.Ams2;
 [StructLayout(LayoutKind.Explicit, Size = 100)]
 internal struct Ams2ParticipantInfo
 {
+    [FieldOffset(0)] public byte IsActive;
+    [FieldOffset(1)] public ByteArray64 Name;
+    [FieldOffset(68)] public FloatArray3 WorldPosition;
     [FieldOffset(80)] public float CurrentLapDistance;
     [FieldOffset(84)] public uint RacePosition;
+    [FieldOffset(88)] public uint LapsCompleted;
     [FieldOffset(92)] public uint CurrentLap;
     [FieldOffset(96)] public int CurrentSector;
 }

@@ -52,8 +52,7 @@ public class SimHubInstallationService : InstallationStepServiceBase, IUpdateTar
                 Flag,
                 "SimHub",
                 isInstalled ? UpdateTargetStatus.UpToDate : UpdateTargetStatus.Unknown,
-                isInstalled ? GetSimHubInstalledVersion() : null,
-                HasBridge: true)
+                isInstalled ? GetSimHubInstalledVersion() : null)
         };
 
         return Task.FromResult(!isInstalled);

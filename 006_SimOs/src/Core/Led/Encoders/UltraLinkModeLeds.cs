@@ -123,7 +123,7 @@ public static class UltraLinkModeLeds
             {
                 Id = RuleIdPrefix + (encoder.EncoderIndex + 1).ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Name = RuleName,
-                Source = RuleSource.ComposedDefault,
+                Source = RuleSource.UltraLink,
                 When = new SimpleCondition { Property = "", Operator = ComparisonOp.Always },
                 Then = new PerLedColorsEffect { Colors = colors },
                 Target = RuleTarget.Group(encoder.GroupId),
@@ -203,7 +203,7 @@ public static class UltraLinkModeLeds
 
             foreach (var group in cluster.Groups)
             {
-                if (group.Role == LedGroupRole.ModeSelection && group.Name is not null)
+                if (group.Role == LedGroupRole.Encoder && group.Name is not null)
                     groups.Add((cluster.Name + "." + group.Name, group));
             }
         }

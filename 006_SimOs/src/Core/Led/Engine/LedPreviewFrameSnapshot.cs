@@ -39,9 +39,9 @@ public sealed record LedPreviewFrameSnapshot(
 
     /// <summary>
     /// A frame counts as current only when the whole context matches, including Revision, and its
-    /// input was applied or initialized.
+    /// input was available.
     /// </summary>
     public bool IsCurrentFor(LedPreviewContext context) =>
         Context == context &&
-        InputState is LedPreviewInputState.Applied or LedPreviewInputState.Initialized;
+        InputState is LedPreviewInputState.Available;
 }

@@ -175,7 +175,7 @@ public sealed class LedRuleEngine
             cached = RuleOrder.Build(rules);
             _ruleOrder = cached;
         }
-        // Express mode uses the same sorted order with SimOs-sourced rules left out.
+        // Express mode uses the same sorted order with driving-alert rules left out.
         return expressModeOnly ? cached.Express : cached.All;
     }
 
@@ -720,7 +720,7 @@ public sealed class LedRuleEngine
             // With no phases, or a Pulse with fewer than two, a LED contributes unless its
             // effective assignment excludes it; a null id always contributes.
             return ledId is null
-                || LedRuleAuthoringStateEditor.EffectiveAssignment(state, ledId).Kind != LedColorAssignmentKind.Excluded;
+                || LedRuleAuthoringStateEditor.EffectiveAssignment(state, ledId).Kind != LedColorAssignmentKind.Transparent;
         }
 
         var bank = LedRuleAuthoringStateEditor.ActiveBank(state);
@@ -730,9 +730,9 @@ public sealed class LedRuleEngine
         foreach (var phase in mode.Phases)
         {
             var kind = ledId is null
-                ? LedColorAssignmentKind.Base
+                ? LedColorAssignmentKind.EffectColor
                 : LedRuleAuthoringStateEditor.EffectiveAssignment(state, ledId, phase.Id).Kind;
-            if (kind == LedColorAssignmentKind.Excluded)
+            if (kind == LedColorAssignmentKind.Transparent)
             {
                 continue;
             }
@@ -741,13 +741,13 @@ public sealed class LedRuleEngine
             // contributes where it assigns this LED a colour at least as recent as the bank's own.
             if (isPulse &&
                 (phase.GeneratedVariant == "Transparent" ||
-                 (phase.GeneratedVariant == "Base" && mode.PulseFrom?.Kind == LedColorAssignmentKind.Excluded)))
+                 (phase.GeneratedVariant == "Base" && mode.PulseFrom?.Kind == LedColorAssignmentKind.Transparent)))
             {
-                // The phase counts only if it gives this LED a Custom or Default colour whose
+                // The phase counts only if it gives this LED its own or the effect's colour whose
                 // revision is not older than the bank's baseline.
                 if (ledId is null ||
                     !phase.Assignments.TryGetValue(ledId, out var genAssignment) ||
-                    (genAssignment.Kind != LedColorAssignmentKind.Custom && genAssignment.Kind != LedColorAssignmentKind.Default) ||
+                    (genAssignment.Kind != LedColorAssignmentKind.Color && genAssignment.Kind != LedColorAssignmentKind.EffectColor) ||
                     (baseline is not null && genAssignment.Revision < baseline.Revision))
                     continue;
                 return true;
@@ -927,7 +927,7 @@ public sealed class LedRuleEngine
             return new RuleOrder(
                 source,
                 all,
-                all.Where(r => r.Source != RuleSource.SimOs).ToArray());
+                all.Where(r => r.Source != RuleSource.DrivingAlert).ToArray());
         }
 
         public bool Matches(IReadOnlyList<ConditionalRule<ILedEffect>> rules)
@@ -955,14 +955,9 @@ public sealed class LedRuleEngine
     // the user's explicit priority order, then target specificity, so narrower targets paint last.
     private static int SourceLayerOrder(RuleSource source) => source switch
     {
-        RuleSource.Default => 0,
-        RuleSource.LabSim => 1,
+        RuleSource.SystemDefault => 0,
         RuleSource.User => 2,
-        RuleSource.Local => 3,
-        RuleSource.Inherited => 3,
-        RuleSource.SimOs => 4,
-        RuleSource.OpenAcc => 5,
-        RuleSource.Cloud => 6,
+        RuleSource.DrivingAlert => 4,
         _ => 4,
     };
 
@@ -971,9 +966,9 @@ public sealed class LedRuleEngine
     /// </summary>
     private static int TargetSpecificityOrder(RuleTargetKind kind) => kind switch
     {
-        RuleTargetKind.FullWheel => 0,
-        RuleTargetKind.Position or RuleTargetKind.LedIndices => 1,
-        RuleTargetKind.Zone or RuleTargetKind.Group => 2,
+        RuleTargetKind.WholeDevice => 0,
+        RuleTargetKind.Selection => 1,
+        RuleTargetKind.Cluster or RuleTargetKind.Group => 2,
         _ => 0,
     };
 

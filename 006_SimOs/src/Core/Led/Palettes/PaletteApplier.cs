@@ -31,7 +31,7 @@ public sealed class PaletteApplier
 
         // Protected groups are skipped only for SLI targets; other targets overwrite every
         // resolved group.
-        bool isSli = target.Kind is RuleTargetKind.AllSli or RuleTargetKind.SingleSli;
+        bool isSli = target.Kind is RuleTargetKind.Cluster && target.Ids.Any(SliProtectedGroups.IsSliCluster);
 
         foreach (var (clusterName, groupName, startIndex, endIndex, _) in TargetResolver.ResolveGroups(map, target))
         {

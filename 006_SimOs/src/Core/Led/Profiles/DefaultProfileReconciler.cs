@@ -114,10 +114,10 @@ public static class DefaultProfileReconciler
     }
 
     private static IEnumerable<ConditionalRule<ILedEffect>> NonAlertRules(LedProfile profile) =>
-        profile.Rules.Where(r => r.Source != RuleSource.SimOs).OrderBy(r => r.Id, StringComparer.Ordinal);
+        profile.Rules.Where(r => r.Source != RuleSource.DrivingAlert).OrderBy(r => r.Id, StringComparer.Ordinal);
 
     private static IEnumerable<ConditionalRule<ILedEffect>> AlertRules(LedProfile profile) =>
-        profile.Rules.Where(r => r.Source == RuleSource.SimOs).OrderBy(r => r.Id, StringComparer.Ordinal);
+        profile.Rules.Where(r => r.Source == RuleSource.DrivingAlert).OrderBy(r => r.Id, StringComparer.Ordinal);
 
     /// <summary>
     /// Order-insensitive fully-canonical form: rules plus base state (base state included so

@@ -227,7 +227,7 @@ public static class SimHubLedProfileGenerator
 
         // The Extra profile maps warning LEDs by position, so there must be exactly one LED per
         // warning icon, and all of them must be status-warning LEDs from the same group.
-        if (leds.Count != WarningIconOrder.Count || wired.Any(slot => slot.Role != LedGroupRole.StatusWarning || slot.GroupId != wired[0].GroupId))
+        if (leds.Count != WarningIconOrder.Count || wired.Any(slot => slot.Role != LedGroupRole.Warning || slot.GroupId != wired[0].GroupId))
         {
             throw new InvalidDataException(descriptor.DeviceName + " Extra LEDs are not a three-LED warning group.");
         }
@@ -398,7 +398,7 @@ public static class SimHubLedProfileGenerator
 
     private static LedPalette[] LoadPalettes(string directory)
     {
-        VersionedJsonLoader<LedPalette> loader = new(currentSchemaVersion: 1);
+        VersionedJsonLoader<LedPalette> loader = new(targetVersion: 1);
         List<LedPalette> result = [];
 
         foreach (string path in Directory.EnumerateFiles(directory, "*.palette.json"))
@@ -410,7 +410,7 @@ public static class SimHubLedProfileGenerator
 
             // Only standard palettes that have at least one colour become colorways. Any other
             // palette file is read but skipped.
-            if (palette.Kind == PaletteKind.Standard && palette.Colors.Length > 0)
+            if (palette.Kind == PaletteKind.BuiltIn && palette.Colors.Length > 0)
             {
                 result.Add(palette);
             }
@@ -427,7 +427,7 @@ public static class SimHubLedProfileGenerator
         return Constants.WheelVersions
             .Where(wheel => wheel.SupportsLed && wheel.LedMapKey is { } key && !described.Contains(key))
             .Where(wheel => maps.TryGetLedMap(wheel.LedMapKey) is { } map &&
-                map.GetAllGroups().Any(group => group.Role is LedGroupRole.ModeButton or LedGroupRole.ActionButton))
+                map.GetAllGroups().Any(group => group.Role is LedGroupRole.Button))
             .GroupBy(wheel => wheel.LedMapKey, StringComparer.OrdinalIgnoreCase)
             .Select(group => (group.First().Name, group.Key))
             .OrderBy(wheel => wheel.Name, StringComparer.OrdinalIgnoreCase)

@@ -238,6 +238,26 @@ private static void WriteTestLedsGameData(Utf8JsonWriter writer)
     }
 
     // Writes the number literal exactly as given, e.g. "100.0".
+    /// <summary>
+    /// Writes one single-LED container with the properties Parse reads back.
+    /// </summary>
+    private static void WriteContainer(Utf8JsonWriter writer, SimHubLedContainer container)
+    {
+        writer.WriteStartObject();
+        writer.WriteString("ContainerType", container.ContainerType);
+        writer.WriteString("Description", container.Description);
+        writer.WriteNumber("StartPosition", container.Position);
+        writer.WriteNumber("LedCount", 1);
+        writer.WriteString("Color", FormatColor(container.Color));
+        if (container.HasIdleColor)
+        {
+            writer.WriteString("IdleColor", container.IdleColor is { } idle ? FormatColor(idle) : Transparent);
+        }
+        writer.WriteBoolean("BlinkEnabled", container.BlinkDelayMs.HasValue);
+        writer.WriteNumber("BlinkDelay", container.BlinkDelayMs ?? 0);
+        writer.WriteEndObject();
+    }
+
     private static void WriteRaw(Utf8JsonWriter writer, string name, string number)
     {
         // WriteRawValue writes the text unchanged. It still checks by default that the text is

@@ -46,9 +46,7 @@ public partial class LedVisualizerMode : ObservableObject, IVisualizerMode
 
     private static bool IsLedRegion(RegionType type) => type is
         RegionType.Led or
-        RegionType.BackplateLed or
-        RegionType.ButtonLed or
-        RegionType.WheelLed;
+        RegionType.LedButton;
 
     /// <summary>
     /// Called when selection changes. Updates selected regions and LED groups.

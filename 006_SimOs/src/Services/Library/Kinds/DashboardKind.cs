@@ -157,7 +157,7 @@ public sealed class DashboardKind : ILibraryContentKind
             layout.Name,
             LibraryContentKinds.DashboardsGroup,
             status,
-            Detail: null,
+            Reason: null,
             DashboardImportService.DescribeWarnings(evaluation),
             layout.Id,
             contentKey,
@@ -209,7 +209,7 @@ public sealed class DashboardKind : ILibraryContentKind
                 LibraryContentKinds.DescribeSource(source),
                 HasUpdate: false,
                 License: null,
-                Exportable: source != "catalog",
+                IsOwn: source != "catalog",
                 ContentKey: ContentHashes.CanonicalDashboardHash(layout),
                 Model: layout) { Author = layout.Author };
         }

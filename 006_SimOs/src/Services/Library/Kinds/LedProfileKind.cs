@@ -129,7 +129,7 @@ public sealed class LedProfileKind : ILibraryContentKind
             candidate.Name,
             group,
             status,
-            Detail: null,
+            Reason: null,
             LedProfileImportService.DescribeWarnings(evaluation),
             candidate.Id.ToString("D", CultureInfo.InvariantCulture),
             contentKey,

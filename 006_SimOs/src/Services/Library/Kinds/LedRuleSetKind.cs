@@ -88,7 +88,7 @@ public sealed class LedRuleSetKind : ILibraryContentKind
             rule.Name,
             LibraryContentKinds.WheelGroup(rule.WheelKey),
             LibraryStatus.NeedsChoice,
-            Detail: null,
+            Reason: null,
             [],
             null,
             contentKey,

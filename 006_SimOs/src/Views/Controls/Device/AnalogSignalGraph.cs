@@ -9,6 +9,7 @@ using System.Windows.Media;
 using SimOs.Core.Devices.Analog;
 using SimOs.Core.Devices.Protocol;
 using SimOs.Resources.Strings;
+using Strings = SimOs.Resources.Strings;
 
 namespace SimOs.Views.Controls.Device
 {

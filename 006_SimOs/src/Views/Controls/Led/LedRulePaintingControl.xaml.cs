@@ -13,6 +13,7 @@ using SimOs.Controls;
 using SimOs.Models.Data.Commands.Led;
 using SimOs.Resources.Strings;
 using SimOs.ViewModels.Led;
+using SimOs.ViewModels;
 
 namespace SimOs.Views.Controls.Led;
 
@@ -692,5 +693,106 @@ public sealed class LedPaintingLedPresentation : ObservableObject
         };
         brush.Freeze();
         return brush;
+    }
+}
+
+/// <summary>
+/// One entry per cluster; its group presentations are kept across rebuilds by identity.
+/// </summary>
+public sealed class LedPaintingClusterPresentation : ObservableObject
+{
+    private readonly LedRulePaintingViewModel _owner;
+
+    internal LedPaintingClusterPresentation(LedRulePaintingViewModel owner, LedPaintingCluster model)
+    {
+        _owner = owner;
+        Model = model;
+        Reconcile(model);
+    }
+
+    public LedPaintingCluster Model { get; private set; }
+
+    public string Identity => Model.Identity;
+
+    public string Name => Model.Name;
+
+    public ObservableCollection<LedPaintingGroupPresentation> Groups { get; } = [];
+
+    internal void Reconcile(LedPaintingCluster model)
+    {
+        Model = model;
+        OnPropertyChanged(nameof(Name));
+        var existing = Groups.ToDictionary(group => group.Identity, StringComparer.Ordinal);
+        Groups.Clear();
+        foreach (var group in model.Groups)
+        {
+            if (existing.TryGetValue(group.Identity, out var presentation))
+            {
+                presentation.Reconcile(group);
+            }
+            else
+            {
+                presentation = new LedPaintingGroupPresentation(_owner, group);
+            }
+
+            Groups.Add(presentation);
+        }
+    }
+}
+
+/// <summary>
+/// One entry per group; its LED presentations keep their preview state while models are swapped.
+/// </summary>
+public sealed class LedPaintingGroupPresentation : ObservableObject
+{
+    private readonly LedRulePaintingViewModel _owner;
+
+    internal LedPaintingGroupPresentation(LedRulePaintingViewModel owner, LedPaintingGroup model)
+    {
+        _owner = owner;
+        Model = model;
+        Reconcile(model);
+    }
+
+    public LedPaintingGroup Model { get; private set; }
+
+    public string Identity => Model.Identity;
+
+    public string Name => Model.Name;
+
+    public ObservableCollection<LedPaintingLedPresentation> Leds { get; } = [];
+
+    public bool CanPaintGroup => _owner.CanPaintGroup(Identity);
+
+    internal void Reconcile(LedPaintingGroup model)
+    {
+        Model = model;
+        OnPropertyChanged(nameof(Name));
+        var existing = Leds.ToDictionary(led => led.Identity, StringComparer.Ordinal);
+        Leds.Clear();
+        foreach (var led in model.Leds)
+        {
+            if (existing.TryGetValue(led.Identity, out var presentation))
+            {
+                presentation.UpdateModel(led);
+            }
+            else
+            {
+                presentation = new LedPaintingLedPresentation(_owner, led);
+            }
+
+            Leds.Add(presentation);
+        }
+
+        OnPropertyChanged(nameof(CanPaintGroup));
+    }
+
+    internal void RefreshFromModel()
+    {
+        OnPropertyChanged(nameof(CanPaintGroup));
+        foreach (var led in Leds)
+        {
+            led.RefreshFromModel();
+        }
     }
 }

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using EventManager = SimOs.Services.EventViewer.EventManager;
 
 namespace SimOs.Views.Controls.Restore;
 

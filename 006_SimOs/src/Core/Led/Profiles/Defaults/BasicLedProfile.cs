@@ -68,7 +68,7 @@ public sealed class BasicLedProfileComposer
                 {
                     Then = rpmBar with
                     {
-                        Mode = RpmBarMode.Gauge,
+                        Mode = RpmBarMode.Auto,
                         AutoColorRamp = BuildRpmColorRamp(palette, map, rule.Target),
                     },
                 });
@@ -98,7 +98,7 @@ public sealed class BasicLedProfileComposer
                 continue;
             // Event rules whose alert is enabled are switched on. Those that aren't enabled are
             // dropped from the profile rather than kept in a disabled state.
-            if (rule.Source == RuleSource.Event)
+            if (rule.Source == RuleSource.DrivingAlert)
             {
                 if (enabledAlertIds.Contains(rule.Id))
                     rules.Add(rule with { IsEnabled = true });
@@ -187,7 +187,7 @@ public sealed class BasicLedProfileComposer
         {
             Id = ColourwayRuleId,
             Name = "Colourway",
-            Source = RuleSource.Palette,
+            Source = RuleSource.SystemDefault,
             When = new SimpleCondition
             {
                 Property = string.Empty,
@@ -199,7 +199,7 @@ public sealed class BasicLedProfileComposer
                     ? BuildSolidStops(settings.SolidColor)
                     : BuildGradientStops(palette),
                 Direction = GradientDirection.LeftToRight,
-                Distribution = GradientDistribution.Anchored,
+                Distribution = GradientDistribution.PositionBased,
                 GroupAnchors = BuildRegionAnchors(map, regionMap),
             },
             Target = BuildColourwayTarget(map),

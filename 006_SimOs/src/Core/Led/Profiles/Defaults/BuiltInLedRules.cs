@@ -13,18 +13,14 @@ namespace SimOs.Core.Led.Profiles.Defaults
     public static class BuiltInLedRules
     {
         /// <summary>
-        /// Only Uncategorized rules are always deletable; the listed shipped sources never are, and
+        /// Only user rules are always deletable; shipped system defaults never are, and
         /// any other source is deletable unless its effect is a matrix glyph.
         /// </summary>
         public static bool CanDelete(RuleSource source, ILedEffect effect)
             => source switch
             {
-                RuleSource.Uncategorized => true,
-                RuleSource.SystemDefaults => false,
-                RuleSource.SliSystemDefaults => false,
-                RuleSource.LiveChartFlags => false,
-                RuleSource.Essential => false,
-                RuleSource.RpmThreshold => false,
+                RuleSource.User => true,
+                RuleSource.SystemDefault => false,
                 _ => effect is not MatrixGlyphEffect
             };
 

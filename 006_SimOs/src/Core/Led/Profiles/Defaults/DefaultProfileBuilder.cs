@@ -124,7 +124,7 @@ public sealed class DefaultProfileBuilder : IDefaultProfileBuilder
         // If nothing matches, FirstOrDefault returns the default struct value, whose Name is null,
         // so the null-name check below also covers the no-match case.
         var rpmGroup = cluster.Groups.FirstOrDefault(g =>
-            g.Role == LedGroupRole.RpmBar
+            g.Role == LedGroupRole.Rpm
             || (g.Name is not null && g.Name.Contains("Rev Light", StringComparison.OrdinalIgnoreCase)));
 
         if (rpmGroup.Name is not null)
@@ -134,11 +134,11 @@ public sealed class DefaultProfileBuilder : IDefaultProfileBuilder
             {
                 Id = "default-rpm-bar",
                 Name = "RPM bar",
-                Source = RuleSource.Unclassified,
+                Source = RuleSource.SystemDefault,
                 When = AlwaysTrue,
                 Then = new RpmBarEffect
                 {
-                    Mode = RpmBarMode.Progress,
+                    Mode = RpmBarMode.Auto,
                 },
                 Target = RuleTarget.Group($"{clusterName}.{rpmGroup.Name}"),
                 Priority = 10,
@@ -149,7 +149,7 @@ public sealed class DefaultProfileBuilder : IDefaultProfileBuilder
         // key could not be formed.
         var flagGroups = cluster.Groups
             .Where(g => g.Name is not null
-                && (g.Role == LedGroupRole.FlagSegment
+                && (g.Role == LedGroupRole.Flag
                     || g.Name.Contains("Flag", StringComparison.OrdinalIgnoreCase)))
             .Select(g => $"{clusterName}.{g.Name}")
             .ToArray();
@@ -160,7 +160,7 @@ public sealed class DefaultProfileBuilder : IDefaultProfileBuilder
             {
                 Id = "default-flags",
                 Name = "Flag warnings",
-                Source = RuleSource.Unclassified,
+                Source = RuleSource.SystemDefault,
                 When = AlwaysTrue,
                 Then = new FlagColorMapEffect
                 {
@@ -185,7 +185,7 @@ public sealed class DefaultProfileBuilder : IDefaultProfileBuilder
         var matrixGroups = cluster.Groups
             .Where(g => g.Name is not null
                 && (g.Role == LedGroupRole.GearMatrix
-                    || g.Role == LedGroupRole.GenericMatrix
+                    || g.Role == LedGroupRole.Matrix
                     || g.Name.Equals("LED Matrix", StringComparison.OrdinalIgnoreCase)
                     || g.Name.Equals("Matrix", StringComparison.OrdinalIgnoreCase)
                     || g.Name.Contains("Gear Matrix", StringComparison.OrdinalIgnoreCase)))
@@ -203,13 +203,13 @@ public sealed class DefaultProfileBuilder : IDefaultProfileBuilder
         {
             Id = "default-gear-matrix",
             Name = "Gear display",
-            Source = RuleSource.Unclassified,
+            Source = RuleSource.SystemDefault,
             When = AlwaysTrue,
             Then = new MatrixGlyphEffect
             {
                 Font = BuiltInMatrixFonts.Classic(),
                 SourceProperty = "Telemetry.Gear",
-                ColorMode = MatrixColorMode.Static,
+                ColorMode = MatrixColorMode.Solid,
                 Color = new RgbColor(255, 255, 255),
             },
             Target = RuleTarget.Groups(matrixGroups),
@@ -260,7 +260,7 @@ public sealed class DefaultProfileBuilder : IDefaultProfileBuilder
         {
             Id = "default-buttons-idle",
             Name = "Idle white",
-            Source = RuleSource.Unclassified,
+            Source = RuleSource.SystemDefault,
             When = AlwaysTrue,
             Then = new SolidColorEffect
             {

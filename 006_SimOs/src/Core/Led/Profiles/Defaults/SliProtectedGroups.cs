@@ -17,9 +17,8 @@ internal static class SliProtectedGroups
     /// shielded. Single-group targets are never shielded.
     /// </summary>
     public static bool IsShieldedFrom(RuleSource source, RuleTarget target) =>
-        target.Kind is RuleTargetKind.Cluster or RuleTargetKind.Groups
-        && source is RuleSource.Uncategorized or RuleSource.SystemDefaults
-            or RuleSource.SliSystemDefaults or RuleSource.LiveChartFlags or RuleSource.Essential;
+        (target.Kind is RuleTargetKind.Cluster || target.Kind is RuleTargetKind.Group && target.Ids.Count > 1)
+        && source is RuleSource.SystemDefault;
 
     public static void ExcludeProtectedLeds(LedMap map, bool[] coverage)
     {
@@ -56,14 +55,10 @@ internal static class SliProtectedGroups
     public static bool IsTelemetryDrivenRole(LedGroupRole? role)
         => role switch
         {
-            LedGroupRole.RpmBar => true,
+            LedGroupRole.Rpm => true,
             LedGroupRole.GearMatrix => true,
-            LedGroupRole.GenericMatrix => true,
-            LedGroupRole.FlagSegment => true,
-            LedGroupRole.LabelLights => true,
-            LedGroupRole.LabelText => true,
-            LedGroupRole.MappingText => true,
-            LedGroupRole.SingleLeds => true,
+            LedGroupRole.Matrix => true,
+            LedGroupRole.Flag => true,
             _ => false,
         };
 }

@@ -338,7 +338,7 @@ public static partial class SimHubShdeviceLedProfileReader
         if (string.Equals(containerType, "RPMSegments", StringComparison.OrdinalIgnoreCase)
             && TryReadRpmSegments(container, out var rpmEffect))
         {
-            rules.Add(scope.CreateRule(container, containerType, gates, enabled, rpmEffect!, RuleTarget.ByRole(LedGroupRole.LedStrip)));
+            rules.Add(scope.CreateRule(container, containerType, gates, enabled, rpmEffect!, RuleTarget.ByRole(LedGroupRole.Rpm)));
             scope.Map(containerType, nameof(RpmBarEffect));
             return;
         }
@@ -354,7 +354,7 @@ public static partial class SimHubShdeviceLedProfileReader
                 [.. gates, PitLimiterActive()],
                 enabled,
                 new SolidColorEffect { Color = color },
-                RuleTarget.ByRole(LedGroupRole.StatusLeds)));
+                RuleTarget.ByRole(LedGroupRole.PitLimiter)));
             scope.Map(containerType, nameof(SolidColorEffect));
             return;
         }
@@ -933,7 +933,7 @@ public static partial class SimHubShdeviceLedProfileReader
 
         effect = new RpmBarEffect
         {
-            Mode = RpmBarMode.SteppedDiscrete,
+            Mode = RpmBarMode.Manual,
             GearThresholds = Enumerable.Range(0, 10).Select(_ => (IReadOnlyList<int>)row).ToArray(),
             PerLedColors = colors,
             RedlineColor = colors[^1],
@@ -1085,7 +1085,7 @@ public static partial class SimHubShdeviceLedProfileReader
                 When = CombineGates(gates),
                 Then = effect,
                 Target = target,
-                Source = RuleSource.Imported,
+                Source = RuleSource.User,
                 IsEnabled = enabled,
             };
         }
