@@ -307,10 +307,6 @@ public partial class App : Application, IDisposable
             config.AddDarkTheme();
         });
 
-        DashboardAssetBootstrap.Apply(
-            AppContext.BaseDirectory,
-            DashboardsFolder.ForCurrentUser());
-
         var splashScreen = new SplashScreenWindow(new SplashScreenViewModel());
         splashScreen.Show();
 
@@ -326,6 +322,12 @@ public partial class App : Application, IDisposable
     private async Task BuildHostAndStartAsync(SplashScreenWindow splashScreen)
     {
         if (!await TryBuildHostAsync(splashScreen)) return;
+
+        // Wired once the host exists, because the image source logs through the host's logger.
+        DashboardAssetBootstrap.Apply(
+            AppContext.BaseDirectory,
+            DashboardsFolder.ForCurrentUser(),
+            Host.Services.GetRequiredService<ILoggerAdapter<App>>());
 
         await HandleStartupAsync(splashScreen);
     }
@@ -415,7 +417,7 @@ public partial class App : Application, IDisposable
         if (!ExitCompletion.Complete(
             () => StopHostOnceAsync(uiInitiated: false),
             ExitWaitLimit,
-            releaseInstanceLock: () => { _instanceLock.Release(); _instanceLock.Dispose(); }))
+            release: () => { _instanceLock.Release(); _instanceLock.Dispose(); }))
         {
             try
             {

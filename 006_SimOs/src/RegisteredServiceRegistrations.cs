@@ -27,9 +27,9 @@ public static class RegisteredServiceRegistrations
         services.AddSingleton(typeof(SimOs.Core.Dashboard.Editor.DashboardClipboardService), typeof(SimOs.Core.Dashboard.Editor.DashboardClipboardService));
         services.AddSingleton(typeof(SimOs.Core.Dashboard.Overlays.IDashboardOverlayService), typeof(SimOs.Core.Dashboard.Overlays.DashboardOverlayService));
         services.AddSingleton(typeof(SimOs.Core.Dashboard.Persistence.IDashboardLayoutPersistence), typeof(SimOs.Core.Dashboard.Persistence.DashboardLayoutPersistence));
-        services.AddSingleton(typeof(SimOs.Core.Dashboard.Popups.IDashboardPopupService), typeof(SimOs.Core.Dashboard.Popups.DashboardPopupService));
         services.AddSingleton(typeof(SimOs.Core.Dashboard.Serialization.IDashboardJsonService), typeof(SimOs.Core.Dashboard.Serialization.DashboardJsonService));
         services.AddSingleton(typeof(SimOs.Core.Dashboard.Services.IDashboardManager), typeof(SimOs.Core.Dashboard.Services.DashboardManager));
+        services.AddSingleton(typeof(SimOs.Core.DevTools.IDevToolLauncher), typeof(SimOs.Core.DevTools.DevToolLauncher));
         services.AddSingleton(typeof(SimOs.Core.Devices.Core.ISharedIoHealthPollers), typeof(SimOs.Core.Devices.Adapters.SharedIoHealthPollers));
         services.AddSingleton(typeof(SimOs.Core.Devices.Analog.IAnalogSampleStore), typeof(SimOs.Core.Devices.Analog.AnalogSampleStore));
         services.AddSingleton(typeof(SimOs.Core.Devices.DeviceApis.IDfuConnectAttemptTracker), typeof(SimOs.Core.Devices.DeviceApis.DfuConnectAttemptTracker));
@@ -106,14 +106,6 @@ public static class RegisteredServiceRegistrations
         // exactly as written here.
         services.AddKeyedSingleton(typeof(SimOs.Core.GameTelemetry.IGameTelemetryApi), "IRacing", typeof(SimOs.Core.GameTelemetry.RacingTelemetryApi));
         services.AddKeyedSingleton(typeof(SimOs.Core.GameTelemetry.IGameTelemetryApi), "rFactor2", typeof(SimOs.Core.GameTelemetry.RFactor2TelemetryApi));
-        // Importers are transient, so a new one is built per resolution. A singleton that receives
-        // them through its constructor, such as the resolver below, keeps the one instance it was
-        // given for its whole lifetime.
-        services.AddTransient(typeof(SimOs.Core.Importer.CsvReportImporter), typeof(SimOs.Core.Importer.CsvReportImporter));
-        services.AddTransient(typeof(SimOs.Core.Importer.JsonReportImporter), typeof(SimOs.Core.Importer.JsonReportImporter));
-        // This singleton lives for the whole run. Any transient it takes in its constructor is
-        // captured for that same lifetime.
-        services.AddSingleton(typeof(SimOs.Core.Importer.ReportImporterResolver), typeof(SimOs.Core.Importer.ReportImporterResolver));
         // Installation step services are transient, so every installer run starts with fresh
         // instances. The shared collaborators around them, such as the SimHub process coordinator
         // and package services, are singletons.

@@ -4,6 +4,11 @@ namespace Vortice.DirectInput;
 public enum JoystickOffset
 {
     X = 0,
+    Y = 4,
+    Z = 8,
+    RotationX = 12,
+    RotationY = 16,
+    RotationZ = 20,
     PointOfViewControllers0 = 32,
     PointOfViewControllers1 = 36,
     PointOfViewControllers2 = 40,

@@ -14,5 +14,8 @@ public sealed class FirmwareVersionInfo
     /// <summary>The SHA-256 of the file, when the service publishes one.</summary>
     public string? Checksum { get; set; }
 
+    /// <summary>The release channel the build was published on, when the service names one.</summary>
+    public string ReleaseType { get; set; } = string.Empty;
+
     public override string ToString() => Version;
 }

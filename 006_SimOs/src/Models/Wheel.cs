@@ -5,7 +5,7 @@ namespace SimOs.Models;
 /// <summary>
 /// One catalogue entry of Values/Constants.WheelVersions: a wheel model, its art and its controls.
 /// EncoderDisplayOrder holds, per physical encoder slot, the zero-based label position it shows
-/// under; null means slots and labels agree.
+/// under; null means slots and labels agree. SupportsTouch: whether its dashboard takes touch.
 /// </summary>
 public readonly record struct Wheel(
     int Id,
@@ -25,7 +25,8 @@ public readonly record struct Wheel(
     IReadOnlyList<int> EncoderDetents,
     bool SupportsSegmentedEncoderDial = false,
     IReadOnlyList<int>? EncoderDisplayOrder = null,
-    bool SupportsUltralinkCommands = true)
+    bool SupportsUltralinkCommands = true,
+    bool SupportsTouch = true)
 {
     public Wheel WithName(string name) => this with { Name = name };
 

@@ -5,6 +5,7 @@ using SimOs.Core.Led;
 using SimOs.Core.Logging;
 using SimOs.Resources.Strings;
 using SimOs.ViewModels;
+using SimOs.ViewModels.Led;
 using SimOs.Views.Pages;
 using SimOs.Views.Pages.Device;
 using System.Windows;

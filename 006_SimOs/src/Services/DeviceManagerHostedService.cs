@@ -350,7 +350,7 @@ namespace SimOs.Services
                 // Unknown means no declared type was saved, so the adapter's own display type is
                 // left as it is.
                 if (settings != null
-                    && settings.DeclaredDisplayType != WheelDisplayType.Unknown
+                    && settings.DeclaredDisplayType != SimOs.Core.Devices.Capabilities.DisplayType.None
                     && adapter is IDeclaredDisplayDevice declaredDisplayFactory)
                 {
                     await declaredDisplayFactory.SetDeclaredDisplayTypeAsync(settings.DeclaredDisplayType).ConfigureAwait(false);
@@ -817,40 +817,14 @@ namespace SimOs.Services
                 // Create array of black colors (RGB 0,0,0) for all LEDs
                 var colors = new RgbColor[ledCount];
 
-                // Send SetLedCommands to turn off all LEDs
-                await SendLedOffCommandsAsync(adapter.Device, colors);
+                // Send the all-black frame through the LED frame path
+                await LedMessageSender.SendLedDataAsync(adapter, colors, LedWriteRole.Teardown);
 
                 _logger.LogInformation("LED off commands sent for device {Id}", adapter.Id);
             }
             catch (Exception ex)
             {
                 _logger.LogError("Failed to turn off LEDs for device {Id}: {Error}", adapter.Id, ex.Message);
-            }
-        }
-
-        private async Task SendLedOffCommandsAsync(IUsbDeviceApi device, RgbColor[] colors)
-        {
-            // LEDs are sent in chunks of up to 20. Example: 45 LEDs give the chunks (0, 20), (20,
-            // 20) and (40, 5), and only the last one is flagged as final. With zero LEDs, nothing
-            // is sent.
-            var totalLeds = colors.Length;
-            var index = 0;
-
-            // Send SetLedCommand with black colors to turn off LEDs
-            while (index < totalLeds)
-            {
-                var remaining = totalLeds - index;
-                var currentRange = Math.Min(20, remaining);
-                var lastMod = index + currentRange >= totalLeds;
-
-                byte[] command = StructHelper.GetBytes(new SetLedCommand(
-                    (byte)index,
-                    (byte)currentRange,
-                    colors.AsSpan(index, currentRange),
-                    lastMod));
-
-                await device.WriteAsync(command, true);
-                index += currentRange;
             }
         }
 
@@ -935,21 +909,21 @@ namespace SimOs.Services
                 WheelType.GtMax32 => null,
 
                 // LegacyDeviceControls devices
-                WheelType.Fpe => nameof(DevicePageLinks.LegacyDeviceControls),
-                WheelType.Gxl => nameof(DevicePageLinks.LegacyDeviceControls),
+                WheelType.Fpe => "LegacyDeviceControls",
+                WheelType.Gxl => "LegacyDeviceControls",
 
                 // SimOsDeviceControls devices
-                WheelType.FpeV2 => nameof(DevicePageLinks.SimOsDeviceControls),
-                WheelType.FpeV1Usbd480 => nameof(DevicePageLinks.SimOsDeviceControls),
-                WheelType.FpeV1VoCore => nameof(DevicePageLinks.SimOsDeviceControls),
-                WheelType.GxlV1 => nameof(DevicePageLinks.SimOsDeviceControls),
-                WheelType.GxlV2 => nameof(DevicePageLinks.SimOsDeviceControls),
-                WheelType.HyperP1 => nameof(DevicePageLinks.SimOsDeviceControls),
-                WheelType.HyperP1RevB => nameof(DevicePageLinks.SimOsDeviceControls),
-                WheelType.HyperSl => nameof(DevicePageLinks.SimOsDeviceControls),
-                WheelType.X29 => nameof(DevicePageLinks.SimOsDeviceControls),
-                WheelType.X29Plus => nameof(DevicePageLinks.SimOsDeviceControls),
-                WheelType.Interlock => nameof(DevicePageLinks.SimOsDeviceControls),
+                WheelType.FpeV2 => "SimOsDeviceControls",
+                WheelType.FpeV1Usbd480 => "SimOsDeviceControls",
+                WheelType.FpeV1VoCore => "SimOsDeviceControls",
+                WheelType.GxlV1 => "SimOsDeviceControls",
+                WheelType.GxlV2 => "SimOsDeviceControls",
+                WheelType.HyperP1 => "SimOsDeviceControls",
+                WheelType.HyperP1RevB => "SimOsDeviceControls",
+                WheelType.HyperSl => "SimOsDeviceControls",
+                WheelType.X29 => "SimOsDeviceControls",
+                WheelType.X29Plus => "SimOsDeviceControls",
+                WheelType.Interlock => "SimOsDeviceControls",
 
                 // Unknown device type
                 _ => null
@@ -1339,7 +1313,7 @@ namespace SimOs.Services
                     if (disconnectedModel.PersistentId is { } persistentId && persistentId != Guid.Empty)
                     {
                         // The state tracker is only told about devices with a real persistent id.
-                        _stateTracker.OnDeviceDisconnected(serialNumber, usbTreePath, persistentId, wasExpected: disconnectWasExpected);
+                        _stateTracker.OnDeviceDisconnected(serialNumber, usbTreePath, persistentId, wasTransitioning: disconnectWasExpected);
                     }
 
                     // An unexpected disconnect goes straight to Disconnected. An expected one

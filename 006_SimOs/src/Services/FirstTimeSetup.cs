@@ -142,8 +142,8 @@ public sealed class FirstTimeSetup : IFirstTimeSetup
                 InstallerComponentFlags.FirmwareUpdate, CancellationToken.None);
             _logger.LogInformation(
                 "First-time setup firmware check: update needed {0}",
-                outcome.UpdateNeeded);
-            return outcome.UpdateNeeded
+                outcome.ok);
+            return outcome.ok
                 ? InstallerComponentFlags.FirmwareUpdate
                 : InstallerComponentFlags.None;
         }

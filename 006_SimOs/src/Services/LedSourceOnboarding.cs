@@ -156,8 +156,8 @@ namespace SimOs.Services
             {
                 var configuration = _environment.Configuration;
                 var mode = configuration.LedSourceOnboardingMode;
-                // Default means no onboarding choice was made, so there is nothing to apply.
-                if (mode == LedSourceMode.Default)
+                // Auto means no onboarding choice was made, so there is nothing to apply.
+                if (mode == LedSourceMode.Auto)
                 {
                     return;
                 }

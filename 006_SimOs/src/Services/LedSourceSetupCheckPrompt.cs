@@ -44,9 +44,9 @@ namespace SimOs.Services
         /// </summary>
         public async Task CheckAfterSwitchAsync(Guid adapterId, LedSourceMode mode)
         {
-            // Default mode has no target owner to check, and a disabled check skips the
+            // Auto mode has no target owner to check, and a disabled check skips the
             // troubleshooter entirely.
-            if (mode == LedSourceMode.Default || !IsEnabled)
+            if (mode == LedSourceMode.Auto || !IsEnabled)
             {
                 return;
             }
@@ -54,7 +54,7 @@ namespace SimOs.Services
             try
             {
                 var target = mode == LedSourceMode.ForceSimHub ? LedOwner.SimHub : LedOwner.SimOs;
-                var findings = await _troubleshooter.RunAsync(adapterId, target);
+                var findings = await _troubleshooter.RunAsync(adapterId, target, null, CancellationToken.None);
                 var problems = findings.Count(finding => finding.IsProblem);
                 if (problems == 0)
                 {

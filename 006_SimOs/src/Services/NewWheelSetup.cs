@@ -160,7 +160,7 @@ public sealed class NewWheelSetup : INewWheelSetup
     }
 
     /// <summary>
-    /// The user's answer to the first-time setup's LED source question. For SimHub or Atsr the wheels the
+    /// The user's answer to the first-time setup's LED source question. For SimHub the wheels the
     /// first-time setup already switched count as set up; for any other answer the eligible wheels are
     /// deferred until they are connected again.
     /// </summary>
@@ -168,7 +168,7 @@ public sealed class NewWheelSetup : INewWheelSetup
     {
         switch (answer)
         {
-            case LedSourceOnboardingAnswer.SimHub or LedSourceOnboardingAnswer.Atsr:
+            case LedSourceOnboardingAnswer.SimHub:
                 foreach (Guid wheelId in _environment.Configuration.LedSourceOnboardingAppliedWheels)
                 {
                     MarkDone(wheelId);

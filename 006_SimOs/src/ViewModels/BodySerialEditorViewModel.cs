@@ -174,4 +174,10 @@ public sealed partial class BodySerialEditorViewModel : ObservableObject
             RaiseAvailability();
         }
     }
+
+    private void RaiseAvailability()
+    {
+        OnPropertyChanged(nameof(IsAvailable));
+        SaveCommand.NotifyCanExecuteChanged();
+    }
 }

@@ -32,7 +32,7 @@ public sealed partial class ContextualHelpViewModel : ObservableObject, IDisposa
         nameof(DeviceViewModel.UserAssignedName),
         nameof(DeviceViewModel.WheelType),
         nameof(DeviceViewModel.CapabilityRevision),
-        nameof(SimOs.Core.Devices.Core.IUsbDeviceAdapter.AdapterId),
+        nameof(SimOs.Core.Devices.Core.IUsbDeviceAdapter.Id),
         nameof(SimOs.Core.Devices.Core.IUsbDeviceAdapter.IsConnected),
         nameof(SimOs.Core.Devices.Core.IUsbDeviceAdapter.FirmwareVersion),
         "Wheel",

@@ -11,6 +11,7 @@ using SimOs.Controls.Designer;
 using SimOs.Controls.Designer.Services;
 using SimOs.Core.Dashboard;
 using SimOs.Core.Dashboard.Editor;
+using SimOs.Core.Dashboard.Assets;
 using SimOs.Core.Dashboard.Rendering.Skia;
 using SimOs.Core.Display;
 using SimOs.Resources.Strings;
@@ -51,7 +52,7 @@ public partial class DashboardDesignerViewModel : ObservableObject, IDesignerCom
     public string ProtectedViewMessage => ProtectedEnableFailed
         ? DevToolsStrings.Designer_Protected_EnableFailed
         : DevToolsStrings.Designer_Protected_Message;
-    internal string ThumbnailFolder { get; init; } = AppDataPaths.DashboardThumbnailsFolder;
+    internal string ThumbnailFolder { get; init; } = DashboardsFolder.ForCurrentUser();
 
     [ObservableProperty]
     public partial bool IsLeftPanelVisible { get; set; } = true;
@@ -72,7 +73,7 @@ public partial class DashboardDesignerViewModel : ObservableObject, IDesignerCom
     public partial WriteableBitmap? LivePreviewFrame { get; set; }
 
     [ObservableProperty]
-    public partial DimensionDisplayMode DimensionMode { get; set; } = DimensionDisplayMode.Pixels;
+    public partial DimensionDisplayMode DimensionMode { get; set; } = DimensionDisplayMode.Minimal;
 
     [ObservableProperty]
     public partial int Level2PreviewWidth { get; set; } = PodSizes.Level2DefaultWidth;

@@ -622,10 +622,10 @@ namespace SimOs.ViewModels
             var uniqueName = MakeUniqueName(
                 template?.DisplayName ?? $"Overlay {CurrentLayout.Overlays.Count + 1}",
                 CurrentLayout.Overlays.Select(existing => existing.Name));
-            // A template's own definition is preferred. A non-Menu template with no definition
-            // gets a built-in definition for its type. Menu, or no template at all, falls through
-            // to a plain 200x100 Menu overlay at the top left.
-            var definition = template?.Definition ?? (template is { OverlayType: not OverlayType.Menu }
+            // A template's own definition is preferred. A non-Custom template with no definition
+            // gets a built-in definition for its type. Custom, or no template at all, falls through
+            // to a plain 200x100 Custom overlay at the top left.
+            var definition = template?.Definition ?? (template is { OverlayType: not OverlayType.Custom }
                 ? BuiltInOverlayDefinitions.CreateDefinition(
                     id,
                     uniqueName,
@@ -636,10 +636,10 @@ namespace SimOs.ViewModels
                 {
                     Id = id,
                     Name = uniqueName,
-                    OverlayType = OverlayType.Menu,
+                    OverlayType = OverlayType.Custom,
                     Width = 200,
                     Height = 100,
-                    PositionMode = OverlayPositionMode.TopLeft,
+                    PositionMode = OverlayPositionMode.Manual,
                 }
                 : EditableOverlayDefinition.FromDomain(definition with
                 {

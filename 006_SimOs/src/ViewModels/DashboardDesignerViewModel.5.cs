@@ -74,19 +74,19 @@ namespace SimOs.ViewModels
                 CurrentLayout.Popups.Select(existing => existing.Name));
 
             // Templates are authoritative when present. Without a template, or
-            // for a manual template, the bare-shell definition below is used.
+            // for a custom template, the bare-shell definition below is used.
             PopupDefinition? definition = template?.Definition;
-            // A template that has no definition and is not Manual falls back to the built-in
-            // builder. A null template or a Manual one gets the 200x80 fixed-position shell below.
-            if (definition == null && template != null && template.PopupType != PopupType.Manual)
+            // A template that has no definition and is not Custom falls back to the built-in
+            // builder. A null template or a Custom one gets the 200x80 fixed-position shell below.
+            if (definition == null && template != null && template.PopupType != PopupType.Custom)
             {
                 // No definition on the template — build from the type's
                 // built-in C# builder.
                 definition = BuiltInPopupDefinitions.CreateDefinition(
                     id: newId,
                     name: uniqueName,
-                    popupType: template.PopupType,
-                    track: false);
+                    type: template.PopupType,
+                    isAlertBanner: false);
             }
 
             EditablePopupDefinition fresh = definition != null
@@ -95,10 +95,10 @@ namespace SimOs.ViewModels
                 {
                     Id = newId,
                     Name = uniqueName,
-                    PopupType = PopupType.Manual,
+                    PopupType = PopupType.Custom,
                     Width = 200d,
                     Height = 80d,
-                    PositionMode = OverlayPositionMode.FixedPosition,
+                    PositionMode = OverlayPositionMode.Manual,
                 };
             // Recording the action performs the add. RebuildPopupGhosts must follow it, or the new
             // popup would have no ghost.

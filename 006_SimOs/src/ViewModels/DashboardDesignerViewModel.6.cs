@@ -18,6 +18,7 @@ using SimOs.Core;
 using SimOs.Core.Dashboard.Assets;
 using SimOs.Core.Dashboard.Data;
 using SimOs.Core.Dashboard.Editor;
+using SimOs.Core.Display;
 using SimOs.Core.Dashboard.Models;
 using SimOs.Core.Dashboard.Serialization;
 using SimOs.Services.Sharing;
@@ -91,7 +92,7 @@ namespace SimOs.ViewModels
                 GridColumns = gridCols,
                 GridRows = gridRows,
                 Grid = ActiveGrid,
-                Configuration = new EditablePodConfiguration { Type = PodType.HungarianGear }
+                Configuration = new EditablePodConfiguration { Type = PodType.Empty }
             };
 
             // Convert selected freeform components into the pod's inner coordinate space
@@ -513,7 +514,7 @@ namespace SimOs.ViewModels
 
         private void OnCompositionEditorViewModelSelectedComponentChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != nameof(CompositionEditorViewModel.SelectedComponent)) return;
+            if (e.PropertyName != nameof(ICompositionEditor.SelectedComponent)) return;
 
             // Handlers and inspector tracking are detached from the previous component first, so
             // they do not fire for a component that is no longer selected.

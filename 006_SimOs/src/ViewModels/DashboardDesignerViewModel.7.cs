@@ -39,7 +39,11 @@ public partial class DashboardDesignerViewModel : ObservableObject, global::SimO
                     Math.Max(1, layout.TargetWidth),
                     Math.Max(1, layout.TargetHeight),
                     SimOs.Core.Display.Preview.SampleRaceState.Create(),
-                    token: cancellationToken);
+                    new global::SimOs.Core.Dashboard.Assets.FileDashboardImageSource(
+                        AppContext.BaseDirectory,
+                        global::SimOs.Core.Dashboard.Assets.DashboardsFolder.ForCurrentUser(),
+                        assets: _assetStore),
+                    cancellationToken);
             }
         }
         catch (OperationCanceledException)
@@ -152,7 +156,7 @@ public partial class DashboardDesignerViewModel : ObservableObject, global::SimO
             return;
         }
 
-        ActiveOverlay overlay = DesignerPreviewSamples.ForOverlay(item);
+        IOverlayState overlay = DesignerPreviewSamples.ForOverlay(item);
         _overlayManager.ShowOverlay(overlay);
         ForceRenderFrame();
     }
@@ -467,22 +471,22 @@ public partial class DashboardDesignerViewModel : ObservableObject, global::SimO
     /// </summary>
     internal static string GetDefaultBinding(SimOs.Core.Dashboard.Models.PodType type) => type switch
     {
-        SimOs.Core.Dashboard.Models.PodType.Gear or SimOs.Core.Dashboard.Models.PodType.GearAndSpeed => "Gear",
+        SimOs.Core.Dashboard.Models.PodType.GearIndicator or SimOs.Core.Dashboard.Models.PodType.GearWithSpeed => "Gear",
         SimOs.Core.Dashboard.Models.PodType.RpmBar => "Rpm",
-        SimOs.Core.Dashboard.Models.PodType.Speed => "Speed",
-        SimOs.Core.Dashboard.Models.PodType.Delta => "DeltaToBest",
-        SimOs.Core.Dashboard.Models.PodType.Fuel => "FuelLevel",
+        SimOs.Core.Dashboard.Models.PodType.SpeedDisplay => "Speed",
+        SimOs.Core.Dashboard.Models.PodType.DeltaDisplay => "DeltaToBest",
+        SimOs.Core.Dashboard.Models.PodType.FuelGauge => "FuelLevel",
         SimOs.Core.Dashboard.Models.PodType.VerticalBars => "ThrottlePercentage",
-        SimOs.Core.Dashboard.Models.PodType.Position => "Position",
+        SimOs.Core.Dashboard.Models.PodType.PositionDisplay => "Position",
         SimOs.Core.Dashboard.Models.PodType.LapCounter => "CurrentLap",
         SimOs.Core.Dashboard.Models.PodType.SessionTimer => "SessionTimeRemaining",
-        SimOs.Core.Dashboard.Models.PodType.Incidents => "IncidentCount",
-        SimOs.Core.Dashboard.Models.PodType.BrakeBias => "BrakeBias",
-        SimOs.Core.Dashboard.Models.PodType.TCLevel => "TractionControlLevel",
-        SimOs.Core.Dashboard.Models.PodType.ABSLevel => "AbsLevel",
-        SimOs.Core.Dashboard.Models.PodType.EngineMap => "EngineMap",
-        SimOs.Core.Dashboard.Models.PodType.Gap => "GapAhead",
-        SimOs.Core.Dashboard.Models.PodType.LapTimes => "CurrentLapTime",
+        SimOs.Core.Dashboard.Models.PodType.IncidentCounter => "IncidentCount",
+        SimOs.Core.Dashboard.Models.PodType.BrakeBiasDisplay => "BrakeBias",
+        SimOs.Core.Dashboard.Models.PodType.TractionControlDisplay => "TractionControlLevel",
+        SimOs.Core.Dashboard.Models.PodType.AbsDisplay => "AbsLevel",
+        SimOs.Core.Dashboard.Models.PodType.EngineMapDisplay => "EngineMap",
+        SimOs.Core.Dashboard.Models.PodType.GapDisplay => "GapAhead",
+        SimOs.Core.Dashboard.Models.PodType.LapTimesStack => "CurrentLapTime",
         SimOs.Core.Dashboard.Models.PodType.Empty => string.Empty,
         _ => "Speed",
     };
@@ -520,43 +524,43 @@ public partial class DashboardDesignerViewModel : ObservableObject, global::SimO
         {
             new PodPaletteGroup("Core", new[]
             {
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.Gear, "Gear", "Large gear number display", 1, 1),
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.GearAndSpeed, "Gear + Speed", "Gear with speed below", 1, 2),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.GearIndicator, "Gear", "Large gear number display", 1, 1),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.GearWithSpeed, "Gear + Speed", "Gear with speed below", 1, 2),
                 new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.RpmBar, "RPM Bar", "Horizontal RPM bar with color zones", 2, 1),
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.Speed, "Speed", "Large speed display with unit", 1, 1),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.SpeedDisplay, "Speed", "Large speed display with unit", 1, 1),
             }),
             new PodPaletteGroup("Timing", new[]
             {
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.Delta, "Delta", "Delta time with +/- coloring", 1, 1),
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.LapTimes, "Lap Times", "EST / LAST / BEST stack", 2, 2),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.DeltaDisplay, "Delta", "Delta time with +/- coloring", 1, 1),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.LapTimesStack, "Lap Times", "EST / LAST / BEST stack", 2, 2),
                 new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.LapCounter, "Lap Counter", "Current lap / total laps", 1, 1),
                 new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.SessionTimer, "Session Timer", "Time remaining in session", 1, 1),
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.Gap, "Gap", "Gap to car ahead or behind", 1, 1),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.GapDisplay, "Gap", "Gap to car ahead or behind", 1, 1),
             }),
             new PodPaletteGroup("Data", new[]
             {
                 new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.SingleValue, "Single Value", "Large single telemetry value", 1, 1),
                 new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.DualValue, "Dual Value", "Two values side by side", 2, 1),
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.MultiValue, "Multi-Value Grid", "Grid of multiple values", 2, 2),
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.Position, "Position", "Race position display", 1, 1),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.MultiValueGrid, "Multi-Value Grid", "Grid of multiple values", 2, 2),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.PositionDisplay, "Position", "Race position display", 1, 1),
             }),
             new PodPaletteGroup("Gauges", new[]
             {
                 new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.VerticalBars, "Vertical Bars", "Throttle / brake bars", 1, 2),
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.Fuel, "Fuel Gauge", "Fuel level visualization", 1, 2),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.FuelGauge, "Fuel Gauge", "Fuel level visualization", 1, 2),
                 new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.TireTemps, "Tire Temps", "Four-corner tire temperatures", 2, 2),
             }),
             new PodPaletteGroup("Car Settings", new[]
             {
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.BrakeBias, "Brake Bias", "Brake bias percentage", 1, 1),
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.TCLevel, "TC", "Traction control level", 1, 1),
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.ABSLevel, "ABS", "ABS level display", 1, 1),
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.EngineMap, "Engine Map", "Engine mode display", 1, 1),
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.Incidents, "Incidents", "Incident count display", 1, 1),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.BrakeBiasDisplay, "Brake Bias", "Brake bias percentage", 1, 1),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.TractionControlDisplay, "TC", "Traction control level", 1, 1),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.AbsDisplay, "ABS", "ABS level display", 1, 1),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.EngineMapDisplay, "Engine Map", "Engine mode display", 1, 1),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.IncidentCounter, "Incidents", "Incident count display", 1, 1),
             }),
             new PodPaletteGroup("Other", new[]
             {
-                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.Flags, "Flags", "Session flag display", 1, 1),
+                new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.FlagDisplay, "Flags", "Session flag display", 1, 1),
                 new PodPaletteItem(SimOs.Core.Dashboard.Models.PodType.Empty, "Empty", "Empty placeholder pod", 1, 1),
             }),
         };
@@ -664,7 +668,7 @@ public partial class DashboardDesignerViewModel : ObservableObject, global::SimO
 
         try
         {
-            return await _assetStore.ImportAsync(filePath).ConfigureAwait(true);
+            return await _assetStore.ImportAsync(filePath, CancellationToken.None).ConfigureAwait(true);
         }
         catch (Exception ex) when (
             ex is IOException or UnauthorizedAccessException or InvalidDataException)
@@ -759,7 +763,7 @@ public partial class DashboardDesignerViewModel : ObservableObject, global::SimO
     {
         if (value is not null)
         {
-            _inspectorBridge?.Track(value, parent: null);
+            _inspectorBridge?.Track(value);
         }
 
         OnPropertyChanged(nameof(ActiveLayer));

@@ -328,10 +328,10 @@ namespace SimOs.ViewModels
 
         private void OnDeviceViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            // ConnectionState or AdapterId changed on the DeviceItemViewModel, so the adapter
+            // ConnectionState or AdapterId changed on the DeviceViewModel, so the adapter
             // and its per-device services may have changed
-            if (e.PropertyName == nameof(ViewModels.DeviceItemViewModel.ConnectionState) ||
-                e.PropertyName == nameof(ViewModels.DeviceItemViewModel.AdapterId))
+            if (e.PropertyName == nameof(ViewModels.DeviceViewModel.ConnectionState) ||
+                e.PropertyName == nameof(ViewModels.DeviceViewModel.AdapterId))
             {
                 _uiDispatcher.Invoke(RefreshDeviceAdapter);
             }
@@ -607,8 +607,7 @@ namespace SimOs.ViewModels
         }
 
         private bool IsDeviceDisconnected() => DeviceViewModel?.ConnectionState is
-            DeviceConnectionState.NotStarted or DeviceConnectionState.Disconnected or
-            DeviceConnectionState.Failed;
+            DeviceConnectionState.NotConnected or DeviceConnectionState.Disconnected;
 
         /// <summary>
         /// True when the dashboard live on the screen is not the one selected here.

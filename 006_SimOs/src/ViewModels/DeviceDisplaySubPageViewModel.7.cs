@@ -59,7 +59,7 @@ namespace SimOs.ViewModels
             {
                 // The path is non-null only when the importer exists, so the importer is present
                 // here.
-                await _dashboardImport!.ImportFromFileAsync(path);
+                await _dashboardImport!.ImportFromFileAsync(path, CancellationToken.None);
             }
             catch (OperationCanceledException)
             {
@@ -82,7 +82,7 @@ namespace SimOs.ViewModels
             var layout = AvailableLayouts.FirstOrDefault(layout => layout.Id == SelectedLayoutId);
             if (layout is not null)
             {
-                await _dashboardExport.ExportAsync(layout);
+                await _dashboardExport.ExportAsync(layout, CancellationToken.None);
             }
         }
 

@@ -201,7 +201,7 @@ public partial class DeviceDisplaySubPageViewModel : ViewModelBase
     /// Any of the three SimHub owner kinds counts as held; a null Ownership counts as not held.
     /// </summary>
     public bool IsScreenHeldBySimHub =>
-        Ownership?.Screen is ScreenOwner.SimHub or ScreenOwner.SimHubLegacy or ScreenOwner.SimHubPlugin;
+        Ownership?.Screen is ScreenOwner.SimHubByLedSource or ScreenOwner.SimHubOnAuto or ScreenOwner.SimHubOnSimOs;
 
     /// <summary>
     /// True only when the display process gave up specifically because the screen was in use, not

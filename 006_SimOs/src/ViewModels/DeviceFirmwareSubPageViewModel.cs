@@ -1064,8 +1064,8 @@ public partial class DeviceFirmwareSubPageViewModel : ViewModelBase
 
         return await _confirmationDialogService.ConfirmDestructiveAsync(
             DeviceFirmwareStrings.VersionPicker_OlderTitle,
-            string.Format(CultureInfo.CurrentCulture, DeviceFirmwareStrings.VersionPicker_OlderMessageFormat, chosen.DisplayName, reference),
-            string.Format(CultureInfo.CurrentCulture, DeviceFirmwareStrings.VersionPicker_OlderFlashButtonFormat, chosen.DisplayName),
+            string.Format(CultureInfo.CurrentCulture, DeviceFirmwareStrings.VersionPicker_OlderMessageFormat, chosen.Version, reference),
+            string.Format(CultureInfo.CurrentCulture, DeviceFirmwareStrings.VersionPicker_OlderFlashButtonFormat, chosen.Version),
             null);
     }
 

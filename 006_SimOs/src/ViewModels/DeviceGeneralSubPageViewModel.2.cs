@@ -164,7 +164,7 @@ public partial class DeviceGeneralSubPageViewModel : ViewModelBase
     /// the wheel reports ButtonMode, so an engaged or forced guard also counts.
     /// </summary>
     public bool LaunchGuardModeSupported =>
-        CurrentClutchMode is ClutchMode.DualClutchMode or ClutchMode.SingleClutchMode
+        CurrentClutchMode is ClutchMode.Separate or ClutchMode.Combined
         || DeviceAdapter is SimOsUsbDeviceAdapter { IsLaunchGuardEngaged: true }
             or SimOsUsbDeviceAdapter { LaunchGuardForcedUntilUtc: not null };
 

@@ -232,13 +232,9 @@ namespace SimOs.ViewModels
                 // excluded, so this never touches the wheel itself.
                 await _componentUpdateService.RunBlockingAsync(
                     InstallerComponentFlags.AtsrPlugin,
-                    includeFirmware: false,
-                    includeUltralink: false,
-                    includeReload: false,
-                    currentVersions: null,
                     title: SimOs.Resources.Strings.DeviceGeneralStrings.Led_Companion_Title,
-                    completeTitle: SimOs.Resources.Strings.DeviceGeneralStrings.Led_Companion_Title,
-                    completeMessage: SimOs.Resources.Strings.DeviceGeneralStrings.Led_Companion_InstallSuccessMessage);
+                    successTitle: SimOs.Resources.Strings.DeviceGeneralStrings.Led_Companion_Title,
+                    successMessage: SimOs.Resources.Strings.DeviceGeneralStrings.Led_Companion_InstallSuccessMessage);
             }
             catch (Exception ex)
             {
@@ -304,14 +300,14 @@ namespace SimOs.ViewModels
         /// <summary>
         /// Hidden both when no mode is known (null) and when the clutch is Disabled.
         /// </summary>
-        public bool ClutchModePreviewIsVisible => CurrentClutchMode.HasValue && CurrentClutchMode.Value != ClutchMode.Disabled;
+        public bool ClutchModePreviewIsVisible => CurrentClutchMode.HasValue && CurrentClutchMode.Value != ClutchMode.None;
 
         public bool ButtonModeIsEnabled => CurrentClutchMode == ClutchMode.Button;
 
         /// <summary>
         /// Switch mode shares the combined-clutch layout. Only Combined shows the master clutch.
         /// </summary>
-        public bool IsCombinedClutch => CurrentClutchMode == ClutchMode.Combined || CurrentClutchMode == ClutchMode.Switch;
+        public bool IsCombinedClutch => CurrentClutchMode == ClutchMode.Combined || CurrentClutchMode == ClutchMode.Launch;
 
         public bool MasterClutchIsVisible => CurrentClutchMode == ClutchMode.Combined;
     }

@@ -71,12 +71,12 @@ public partial class DeviceGeneralSubPageViewModel : ViewModelBase
             // Modes with no bite point, and an unknown mode, hide the control; calibration mode
             // hides it too.
             if (CurrentClutchMode is not { } mode
-                || mode is ClutchMode.FrontButtons or ClutchMode.EncoderAndBuzzer or ClutchMode.Legacy)
+                || mode is ClutchMode.Button or ClutchMode.None or ClutchMode.Unknown)
             {
                 return false;
             }
 
-            return mode != ClutchMode.Calibration;
+            return mode != ClutchMode.Auto;
         }
     }
 
@@ -497,28 +497,28 @@ public partial class DeviceGeneralSubPageViewModel : ViewModelBase
             return;
         }
 
-        if (e.PropertyName == nameof(IUsbDeviceAdapter.ClutchModeIsRuntimeOverride)
-            || e.PropertyName == nameof(IUsbDeviceAdapter.BitePointIsRuntimeOverride))
+        if (e.PropertyName == nameof(SimOsUsbDeviceAdapter.ClutchModeIsRuntimeOverride)
+            || e.PropertyName == nameof(SimOsUsbDeviceAdapter.BitePointIsRuntimeOverride))
         {
             UpdateRuntimeClutchDirtyState();
             return;
         }
 
-        if (e.PropertyName == nameof(IWheelFirmwareRequirements.FirmwareVersion))
+        if (e.PropertyName == nameof(IUsbDeviceAdapter.FirmwareVersion))
         {
             NotifyCapabilityProperties();
             return;
         }
 
-        if (e.PropertyName == nameof(IUsbDeviceAdapter.ButtonModesRestartPending))
+        if (e.PropertyName == nameof(SimOsUsbDeviceAdapter.ButtonModesRestartPending))
         {
             OnPropertyChanged(nameof(FrontButtonsRestartPending));
             return;
         }
 
-        if (e.PropertyName == nameof(IUsbDeviceAdapter.CurrentClutchMode)
-            || e.PropertyName == nameof(IUsbDeviceAdapter.MasterClutch)
-            || e.PropertyName == nameof(IUsbDeviceAdapter.BitePoint))
+        if (e.PropertyName == nameof(UsbDeviceAdapterBase.CurrentClutchMode)
+            || e.PropertyName == nameof(UsbDeviceAdapterBase.MasterClutch)
+            || e.PropertyName == nameof(UsbDeviceAdapterBase.BitePoint))
         {
             LoadDeviceSettings();
             return;
@@ -555,7 +555,7 @@ public partial class DeviceGeneralSubPageViewModel : ViewModelBase
 
         if (DeviceAdapter is SimOsUsbDeviceAdapter buttons && e.PropertyName == nameof(SimOsUsbDeviceAdapter.ButtonModeSettings))
         {
-            ApplyFrontButtonSettings(buttons.ButtonModeSettings, selectLowest: false);
+            ApplyFrontButtonSettings(buttons.ButtonModeSettings, discardPending: false);
             return;
         }
 

@@ -34,7 +34,7 @@ public partial class DeviceGeneralSubPageViewModel : ViewModelBase
 
         // Each device value that changes the selector is recorded as a pending echo, so the change
         // handler can tell a device-driven update from a user choice and skip writing it back.
-        ClutchMode reportedMode = adapterBase.CurrentClutchMode ?? ClutchMode.ADVANCED;
+        ClutchMode reportedMode = adapterBase.CurrentClutchMode ?? ClutchMode.Unknown;
         if (CurrentClutchMode != reportedMode)
         {
             _pendingClutchModeDeviceEchoes.Add(reportedMode);
@@ -609,9 +609,9 @@ public partial class DeviceGeneralSubPageViewModel : ViewModelBase
             var source = new SmartControlToggleViewModel(
                 SmartControlSourceLabel(encoderIndex, wheel),
                 encoderIndex,
-                DisplayNumber: -1,
+                modeIndex: -1,
                 isEnabled: snapshot.Config.IsAccelerationEnabled(encoderIndex),
-                onChanged: OnSmartControlToggled);
+                changed: OnSmartControlToggled);
             group.Add(source);
             SmartControlAccelerationSources.Add(source);
         }

@@ -244,9 +244,9 @@ namespace SimOs.ViewModels
                 var parentIndex = observed?.IsLinked == true
                     ? observed.Kind switch
                     {
-                        UltraLinkSourceKind.Push => (int?)observed.LinkA,
-                        UltraLinkSourceKind.Thumb => 5 + observed.LinkA,
-                        UltraLinkSourceKind.Funky => 11 + observed.LinkA,
+                        UltraLinkSourceKind.PushEncoder => (int?)observed.LinkA,
+                        UltraLinkSourceKind.ThumbEncoder => 5 + observed.LinkA,
+                        UltraLinkSourceKind.FunkyEncoder => 11 + observed.LinkA,
                         _ => null
                     }
                     : index;

@@ -126,8 +126,8 @@ public partial class DeviceGeneralSubPageViewModel : ViewModelBase
         =
         [
             new ButtonModeChoice(ButtonMode.Normal, DeviceUltraLinkStrings.ButtonModes_Normal),
-            new ButtonModeChoice(ButtonMode.Pulse, DeviceUltraLinkStrings.ButtonModes_Secondary),
-            new ButtonModeChoice(ButtonMode.Layered, DeviceUltraLinkStrings.ButtonModes_LayeredHold),
+            new ButtonModeChoice(ButtonMode.Secondary, DeviceUltraLinkStrings.ButtonModes_Secondary),
+            new ButtonModeChoice(ButtonMode.LayeredHold, DeviceUltraLinkStrings.ButtonModes_LayeredHold),
             new ButtonModeChoice(ButtonMode.Toggle, DeviceUltraLinkStrings.ButtonModes_Toggle),
         ];
 

@@ -617,7 +617,7 @@ public partial class DeviceInputTestSubPageViewModel : ViewModelBase
 
         // Two-clutch mode: left → dedicated slider axis, right → Rz.
         // All other modes stay on Z for both panels.
-        if (joystick?.ClutchMode == ClutchMode.TwoClutchEnabled)
+        if (joystick?.ClutchMode == ClutchMode.Separate)
         {
             return isLeftClutch ? Strings.DeviceInputTestStrings.Axis_CodeSlider : Strings.DeviceInputTestStrings.Axis_CodeRz;
         }
@@ -726,10 +726,9 @@ public partial class DeviceInputTestSubPageViewModel : ViewModelBase
     private void BindDeviceAdapter()
     {
         DeviceConnectionState? connectionState = DeviceViewModel?.ConnectionState;
-        // Only the Available, Degraded and Operational states count as connected. Any other state,
+        // Only the connected application-mode state counts as connected. Any other state,
         // or no adapter at all, leaves the device disconnected.
-        IsConnected = DeviceAdapter is not null && connectionState is
-            DeviceConnectionState.Available or DeviceConnectionState.Degraded or DeviceConnectionState.Operational;
+        IsConnected = DeviceAdapter is not null && connectionState is DeviceConnectionState.ConnectedAppMode;
         UpdateRawInputCaptureArming();
         if (DeviceAdapter is null)
         {
@@ -761,10 +760,10 @@ public partial class DeviceInputTestSubPageViewModel : ViewModelBase
         if (DeviceAdapter is SimOsUsbDeviceAdapter simOsAdapter)
         {
             ClutchMode? clutchMode = simOsAdapter.CurrentClutchMode;
-            // Every2 hides the clutch preview. NoClutchAllControls and Every3 merge the two
+            // Button mode hides the clutch preview. Combined and Launch merge the two
             // clutches into one combined panel.
-            ClutchPreviewIsVisible = clutchMode != ClutchMode.Every2;
-            IsCombinedClutch = clutchMode is ClutchMode.NoClutchAllControls or ClutchMode.Every3;
+            ClutchPreviewIsVisible = clutchMode != ClutchMode.Button;
+            IsCombinedClutch = clutchMode is ClutchMode.Combined or ClutchMode.Launch;
         }
         else
         {
@@ -857,8 +856,8 @@ public partial class DeviceInputTestSubPageViewModel : ViewModelBase
             DeviceAdapter is SimOsUsbDeviceAdapter simOsAdapterForPreview)
         {
             ClutchMode? clutchMode = simOsAdapterForPreview.CurrentClutchMode;
-            ClutchPreviewIsVisible = clutchMode != ClutchMode.Every2;
-            IsCombinedClutch = clutchMode is ClutchMode.NoClutchAllControls or ClutchMode.Every3;
+            ClutchPreviewIsVisible = clutchMode != ClutchMode.Button;
+            IsCombinedClutch = clutchMode is ClutchMode.Combined or ClutchMode.Launch;
         }
 
         if (e.PropertyName == nameof(SimOsUsbDeviceAdapter.BitePoint))

@@ -94,7 +94,7 @@ public partial class DeviceLedSubPageViewModel : IExternalLedImportTarget
             // get distinct names in one batch.
             takenNames.Add(imported.Name);
 
-            ProfileSaveResult result = await _profileManager.SaveProfileWithResultAsync(imported);
+            ProfileSaveResult result = await _profileManager.SaveProfileWithResultAsync(imported, null);
             if (!result.Saved)
             {
                 // Safe mode: the profile manager refused the write (non-throwing contract).
@@ -265,7 +265,7 @@ public partial class DeviceLedSubPageViewModel : IExternalLedImportTarget
             return;
         }
 
-        LedImportEvaluation evaluation = await _ledProfileImportService.EvaluateAsync(new ReadOnlyMemory<byte>(bytes));
+        LedImportEvaluation evaluation = await _ledProfileImportService.EvaluateAsync(new ReadOnlyMemory<byte>(bytes), CancellationToken.None);
         LedProfile? profile = evaluation.Profile;
         if (profile is null)
         {
@@ -394,7 +394,7 @@ public partial class DeviceLedSubPageViewModel : IExternalLedImportTarget
             stored.Name,
             CatalogOrigin.Read(stored.ExtensionData),
             license => LedProfileShare.Export(stored, maps.Descriptor, ExportedByLabel(), _timeProvider.GetUtcNow(), license),
-            renderer => renderer.RenderPng(stored, maps.Map, maps.RegionMap)));
+            renderer => renderer.RenderPng(stored, maps.Map, maps.RegionMap)), CancellationToken.None);
     }
 
     /// <summary>Whether an export of the stored profile is refused by its origin license (so the control can show why).</summary>
@@ -402,7 +402,7 @@ public partial class DeviceLedSubPageViewModel : IExternalLedImportTarget
     {
         // Only a catalog-origin profile whose license blocks export at all goes on to the
         // ownership check; everything else exports without any sign-in lookup.
-        if (!LedOrigins.TryReadProfile(stored, out LedOriginRecord origin) || !origin.IsCatalog || !LibraryLicenses.BlocksExport(origin.License))
+        if (!LedOrigins.TryReadProfile(stored, out LedOriginRecord origin) || !origin.IsCatalog || !LibraryLicenses.BlocksExport(origin.License, isOwn: false))
         {
             return false;
         }
@@ -520,6 +520,6 @@ public partial class DeviceLedSubPageViewModel : IExternalLedImportTarget
             set.Name,
             CatalogOrigin.Read(stored.ExtensionData),
             license => LedRuleSetShare.Export(set, ExportedByLabel(), _timeProvider.GetUtcNow(), license),
-            renderer => renderer.RenderPng(set, maps.Map, maps.RegionMap)));
+            renderer => renderer.RenderPng(set, maps.Map, maps.RegionMap)), CancellationToken.None);
     }
 }

@@ -12,6 +12,7 @@ using CommunityToolkit.Mvvm.Input;
 using Wpf.Ui.Controls;
 using SimOs.Content.Led.Maps;
 using SimOs.Content.Led.Sharing;
+using SimOs.Core.IO;
 using SimOs.Core.Devices.Adapters;
 using SimOs.Core.Logging;
 using SimOs.Core.Led.Engine;
@@ -102,6 +103,36 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
     /// Toolbar entry point: the current editor state is the destination, so only
     /// the package chooser opens here.
     /// </summary>
+    /// <summary>
+    /// Shares rules from the selected profile as a rule set file: the driver picks the rules and
+    /// the path.
+    /// </summary>
+    private async Task ShareRulesFromWorkspaceAsync(string? sectionId)
+    {
+        LedProfile? selected = SelectedProfile;
+        if (_ruleSetSharePrompts == null || _sharePrompts == null || selected == null) return;
+
+        var labels = new RuleSetShareLabels(SharingStrings.Dialog_ShareLedRules_Title, SharingStrings.Dialog_ShareLedRules_Primary);
+        if (await ChooseRulesAsync(selected, sectionId, labels) is not { } chosen) return;
+
+        LedRuleSet set = LedRuleSetShare.Create(chosen.Profile, chosen.Choice.RuleIds, chosen.Choice.Name, MapDescriptorFor(selected.WheelKey));
+        string? path = _sharePrompts.PickLedProfileExportPath(ShareFileNames.SuggestedExportFileName(set.Name, LedRuleSetShare.Extension));
+        if (string.IsNullOrWhiteSpace(path)) return;
+
+        try
+        {
+            await SafeFile.WriteAllBytesAtomicAsync(path, LedRuleSetShare.Export(set, ExportedByLabel(), _timeProvider.GetUtcNow()));
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            _logger?.LogWarning("Failed to export LED rules '{0}' to {1}: {2}", set.Name, path, error.Message);
+            ShowSnackbar(SharingStrings.Snackbar_LedRulesTitle, SharingStrings.Snackbar_ExportFailed, ControlAppearance.Danger);
+            return;
+        }
+
+        ShowSnackbar(SharingStrings.Snackbar_LedRulesTitle, string.Format(SharingStrings.Snackbar_ExportedFormat, set.Name), ControlAppearance.Success);
+    }
+
     private async Task InsertRulesFromPickerAsync()
     {
         if (RefuseProfileWriteInSafeMode() || _ruleSetSharePrompts is null) return;
@@ -272,7 +303,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
         // The snapshot is pushed before the editor state is replaced, so undo returns to the
         // pre-insert state.
         _undoService.PushSnapshot(profile, CaptureEditorContext());
-        RestoreProfileState(inserted, restoredContext: null);
+        RestoreProfileState(inserted, editorContext: null);
         // The insert marks the profile dirty and goes through the same live-override, preview and
         // autosave steps as a manual edit.
         HasUnsavedChanges = true;
@@ -363,7 +394,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
         var duplicatedProfile = JsonSerializer.Deserialize<LedProfile>(json, LedProfileSerializerOptions.Default)!
             with { Id = Guid.CreateVersion7(), Name = newName };
 
-        var saveResult = await _profileManager.SaveProfileWithResultAsync(duplicatedProfile);
+        var saveResult = await _profileManager.SaveProfileWithResultAsync(duplicatedProfile, null);
         // The duplicate joins the list and becomes selected only after the save succeeded.
         if (!saveResult.Saved)
         {
@@ -408,7 +439,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
         // so its rules and effects survive the rename.
         LedProfile renamedProfile = ResolveStoredProfile(SelectedProfile) with { Name = newName };
 
-        var saveResult = await _profileManager.SaveProfileWithResultAsync(renamedProfile);
+        var saveResult = await _profileManager.SaveProfileWithResultAsync(renamedProfile, null);
         // A save that reports a different id than the existing one counts as refused, because the
         // rename must not create a second profile.
         if (saveResult is null || !saveResult.Saved || saveResult.ProfileId != existingId)

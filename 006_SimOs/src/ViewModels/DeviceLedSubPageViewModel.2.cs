@@ -121,7 +121,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
     /// Keys are compared by reference, so two adapter instances that compare equal still keep
     /// separate pending writes.
     /// </summary>
-    private readonly Dictionary<IUsbDeviceAdapter, (int LedMask, bool UseLightingMask)> _manualLedWrites = new(ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<IUsbDeviceAdapter, (int Count, bool PreviousActive)> _manualLedWrites = new(ReferenceEqualityComparer.Instance);
     private readonly List<LedBrightness> _pendingLedBrightnessDeviceEchoes = [];
 
     private readonly Lock _autoSaveGate = new();

@@ -69,7 +69,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
         // The shadow is seeded only when a new claim starts; republishing under an existing claim
         // passes seedShadow false.
         if (!adapter.TryPublishLiveLedProfile(
-                _liveOutputOwner!, generation, livePreview, seedShadow: !canSwitch))
+                _liveOutputOwner!, generation, livePreview, takeOwnership: !canSwitch))
         {
             // A vendor/manual output is authoritative now. Keep the immutable
             // key/profile/map binding so another edit/switch with the same
@@ -1008,7 +1008,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
                 // the device apply finishes.
                 _ = _ledProfileSelector.ApplyAsync(
                     adapter,
-                    IsExpressMode ? LedProfileMode.Express : LedProfileMode.Advanced,
+                    IsExpressMode ? LedProfileMode.Basic : LedProfileMode.Advanced,
                     profile.Id);
             }
             PublishLiveProfileOverride();

@@ -235,9 +235,9 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
             // With no device attached, the section counts as applicable and as having content.
             // With a device attached, it needs both a map key and a loaded map.
             return DeviceSectionStatus.Create(
-                isApplicable: !deviceAttached || ledMapKey is not null,
-                hasContent: ledMapLoaded || !deviceAttached,
-                isLoading: deviceAttached && !isLoading,
+                appliesToDevice: !deviceAttached || ledMapKey is not null,
+                dataArrived: ledMapLoaded || !deviceAttached,
+                loadFinished: deviceAttached && !isLoading,
                 notApplicable: (
                     DeviceLedStrings.LedMap_NotApplicable_Title,
                     DeviceLedStrings.LedMap_NotApplicable_Description),
@@ -277,12 +277,12 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
 
         /// <summary>
         /// This is false while no map is loaded. The matrix limit is offered only when the map
-        /// holds Segment or MatrixSegment groups.
+        /// holds Matrix or GearMatrix groups.
         /// </summary>
         public bool ShowsMatrixBrightnessLimit =>
             LedMap?.GetAllGroups().Any(group =>
-                group.Role is LedGroupRole.Segment
-                    or LedGroupRole.MatrixSegment) == true;
+                group.Role is LedGroupRole.Matrix
+                    or LedGroupRole.GearMatrix) == true;
     
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(LedBrightnessSummary))]

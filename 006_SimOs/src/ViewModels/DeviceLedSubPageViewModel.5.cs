@@ -247,7 +247,7 @@ public partial class DeviceLedSubPageViewModel : IExternalLedImportTarget
             // empty string, and HasUnavailableAlerts and UnavailableAlertMessage both depend on
             // that.
             foreach (var editor in RulesWorkspace.RuleEditors)
-                if (editor.Source == RuleSource.Alert && editor.IsTelemetryUnavailable)
+                if (editor.Source == RuleSource.DrivingAlert && editor.IsTelemetryUnavailable)
                     names.Add(editor.RuleName);
             return string.Join(", ", names);
         }

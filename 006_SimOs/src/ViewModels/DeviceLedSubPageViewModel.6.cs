@@ -83,12 +83,12 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
                     CultureInfo.CurrentCulture,
                     LedWorkspaceStrings.Painting_TargetCluster_Format,
                     owner.TargetClusterOrGroup),
-                RuleTargetKind.Groups => string.Format(
+                RuleTargetKind.Group => string.Format(
                     CultureInfo.CurrentCulture,
                     LedWorkspaceStrings.Painting_TargetGroups_Format,
                     string.Join(", ", owner.TargetIds)),
-                RuleTargetKind.IndividualLeds => LedWorkspaceStrings.Painting_TargetIndividualLeds,
-                RuleTargetKind.Role => string.Format(
+                RuleTargetKind.Selection => LedWorkspaceStrings.Painting_TargetIndividualLeds,
+                RuleTargetKind.ByRole => string.Format(
                     CultureInfo.CurrentCulture,
                     LedWorkspaceStrings.Painting_TargetRole_Format,
                     owner.TargetRole),

@@ -259,7 +259,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
                     // Without a live frame, only custom colours and black are shown; transparent
                     // and effect-driven LEDs get no entry and render with the view's default.
                     LedColorAssignment assignment = LedRuleAuthoringStateEditor.EffectiveAssignment(scope, identity, painting.SelectedPhaseId);
-                    if (assignment.Kind == LedColorAssignmentKind.CustomColor && assignment.Color is { } custom)
+                    if (assignment.Kind == LedColorAssignmentKind.Color && assignment.Color is { } custom)
                     {
                         colors[identity] = Color.FromRgb(custom.R, custom.G, custom.B);
                     }
@@ -317,7 +317,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
                 {
                     kinds[identity] = LedRuleAuthoringStateEditor.EffectiveAssignment(scope, identity, painting.SelectedPhaseId).Kind switch
                     {
-                        LedColorAssignmentKind.CustomColor => LedPaintingAssignmentKind.CustomColor,
+                        LedColorAssignmentKind.Color => LedPaintingAssignmentKind.CustomColor,
                         LedColorAssignmentKind.Transparent => LedPaintingAssignmentKind.Transparent,
                         LedColorAssignmentKind.Black => LedPaintingAssignmentKind.Black,
                         _ => LedPaintingAssignmentKind.EffectColor

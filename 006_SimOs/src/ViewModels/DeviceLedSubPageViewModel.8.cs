@@ -275,7 +275,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
             FirmwareIdleEffect,
             FirmwareIdleColorTheme,
             (byte)Math.Clamp(FirmwareIdleBrightnessStep, 1, 10),
-            enabled: true);
+            FirmwareIdleAnimationSpatialSupported);
     }
 
     private async Task HydrateFirmwareIdleAnimationAsync()
@@ -586,7 +586,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
         {
             // A fresh DeviceSettings supplies the shipped default width, used when the stored
             // width is zero or negative.
-            var shippedDefaultWidth = new SimOs.Core.Devices.Persistence.DeviceSettings().LedSidebarWidth;
+            var shippedDefaultWidth = new SimOs.Core.Devices.Persistence.DeviceSettings { DeviceId = Guid.Empty }.LedSidebarWidth;
             var requestedWidth = _deviceSettings.LedSidebarWidth > 0
                 ? _deviceSettings.LedSidebarWidth
                 : shippedDefaultWidth;
@@ -623,8 +623,6 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
             IsLowFuelAlertEnabled = _deviceSettings.BasicLedLowFuelEnabled;
             IsDrsAlertEnabled = _deviceSettings.BasicLedDrsEnabled;
             IsFlagsAlertEnabled = _deviceSettings.BasicLedFlagsEnabled;
-            // Notify the aggregate once, after all alert toggles are restored.
-            NotifyBasicAlertsAggregateChanged();
             ParkedLedAnimation = _deviceSettings.ParkedLedAnimation;
             TelemetryLedBrightnessPercent = _deviceSettings.TelemetryLedBrightnessPercent;
             ButtonLedBrightnessPercent = _deviceSettings.GetButtonLedBrightnessPercent(
@@ -642,7 +640,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
 
         // Runs after the seeding flag is cleared and is forced, so the restored basic-mode state
         // is applied even if it matches what the page already held.
-        ApplyBasicLedRuntimeState(force: true);
+        ApplyBasicLedRuntimeState(refreshOutput: true);
     }
 
     private void OnTelemetryStaleStateChanged(bool isStale) => QueueParkedLedAnimationUpdate(isStale);

@@ -18,6 +18,7 @@ using SimOs.Core.Led.Profiles.Serialization;
 using SimOs.Core.Led;
 using SimOs.Models.Data.Commands.Led;
 using SimOs.Models.Enums;
+using SimOs.Services;
 using SimOs.Services.Sharing;
 using SimOs.ViewModels.Led;
 using SimOs.Core.Logging;
@@ -56,98 +57,72 @@ private void PersistLastTabSelections()
 /// Loads the available LED profiles for the current device. This refreshes the visible profile
 /// list from persisted profiles while preserving safe-mode restrictions.
 /// </summary>
-    private int _profileLoadGeneration;
-
     private async Task LoadProfilesAsync()
     {
-        // Each call claims a new generation; a newer load bumps the counter and every older loop
-        // stops at its next check, so only the newest load finishes selecting a profile.
-        var loadGeneration = Interlocked.Increment(ref _profileLoadGeneration);
-        foreach (var profile in await _profileManager.LoadAllProfilesAsync())
-        {
-            // Checked per profile because the awaited load can complete after a newer load has
-            // started; a stale pass must not keep adding entries or pick a selection.
-            if (loadGeneration != _profileLoadGeneration)
-            {
-                return;
-            }
+        var ledMapKey = LedMapKey;
+        if (ledMapKey == null)
+            return;
+        // The list is rebuilt from the selector each time, so repeated loads do not duplicate
+        // entries.
+        AvailableProfiles.Clear();
+        foreach (var profile in _ledProfileSelector.ListProfiles(ledMapKey))
+            AvailableProfiles.Add(profile);
 
-            lock (_availableProfilesLock)
+        // If still empty, try to create a default profile
+        if (AvailableProfiles.Count == 0)
+        {
+            var defaultProfile = TryAddDefaultProfile();
+            if (defaultProfile != null)
             {
-                // Duplicate ids are skipped, so a repeated load or an overlapping pass never lists
-                // the same profile twice.
-                if (AvailableProfiles.All(existing => existing.Id != profile.Id))
+                // The created default is selected on the adapter and in settings before it is
+                // saved.
+                if (DeviceAdapter != null)
+                    DeviceAdapter.SelectedLedProfileId = defaultProfile.Id;
+                if (_deviceSettings != null)
                 {
-                    AvailableProfiles.Add(profile);
+                    var createdProfileId = defaultProfile.Id;
+                    await PersistSettingAsync(settings => settings.SelectedLedProfileId = createdProfileId);
                 }
+                await _profileManager!.SaveProfileAsync(defaultProfile);
+                DeviceAdapter?.RefreshLedProfile();
             }
         }
 
-        LedProfile? defaultProfile = null;
-        bool addedDefaultProfile = false;
-        if (loadGeneration == _profileLoadGeneration && IsProfileCompatible(DefaultProfileName))
+        // An explicit cleared selection suppresses both the adapter fallback and the automatic
+        // pick of the first profile.
+        var selectionCleared = _deviceSettings?.LedProfileSelectionCleared == true;
+        var selectedId = _deviceSettings?.SelectedLedProfileId
+            ?? (!selectionCleared ? DeviceAdapter?.SelectedLedProfileId : null);
+        LedProfile? selectedProfile = null;
+        if (selectedId != null)
+            selectedProfile = AvailableProfiles.FirstOrDefault(p => p.Id == selectedId);
+
+        // Copies an adapter-only selection into settings so it survives the next load.
+        if (_deviceSettings != null && _deviceSettings.SelectedLedProfileId == null && !selectionCleared &&
+            DeviceAdapter?.SelectedLedProfileId != null)
         {
-            defaultProfile = TryAddDefaultProfile();
-            addedDefaultProfile = defaultProfile is not null;
-            await Application.Current.Dispatcher.InvokeAsync(() => EnsureActiveProfileId(defaultProfile));
+            var adapterProfileId = DeviceAdapter?.SelectedLedProfileId;
+            await PersistSettingAsync(settings => settings.SelectedLedProfileId = adapterProfileId);
         }
 
-        // Checked again because the dispatcher hop above yields, and another load may have started
-        // during it.
-        if (loadGeneration != _profileLoadGeneration)
+        if (selectedProfile == null && !selectionCleared && AvailableProfiles.Count > 0)
         {
-            // An expression mode switch started a newer load while these profile writes were queued.
-            return;
-        }
-
-        if (addedDefaultProfile)
-        {
-            // The default is written only when it was newly registered in memory; a status left by
-            // an earlier failed save of it is cleared here.
-            await _profileManager.SaveProfileAsync(defaultProfile!);
-            if (StatusMessage == Resources.Strings.DeviceLedStrings.Status_ProfileSaveFailed)
+            // Falls back to the first profile in ProfileOrdering order when the remembered id is
+            // missing or no longer listed.
+            selectedProfile = AvailableProfiles.Order(ProfileOrdering.Comparer).First();
+            if (DeviceAdapter != null)
+                DeviceAdapter.SelectedLedProfileId = selectedProfile.Id;
+            if (_deviceSettings != null)
             {
-                StatusMessage = null;
+                var firstProfileId = selectedProfile.Id;
+                await PersistSettingAsync(settings => settings.SelectedLedProfileId = firstProfileId);
             }
         }
-        else if (SelectedProfile is not null && TryLoadProfile(SelectedProfile, showStatusOnFailure: false))
+        if (selectedProfile != null)
         {
-            return;
+            SelectedProfile = selectedProfile;
+            LoadColorsFromProfile(selectedProfile);
         }
-
-        // Expression editing begins with the managed baseline; the previously selected standard
-        // profile remains only there while it is the current editing target.
-        var selectedProfile = defaultProfile;
-        if (selectedProfile is null)
-        {
-            lock (_availableProfilesLock)
-            {
-                selectedProfile = AvailableProfiles.FirstOrDefault(profile => profile.Name
-                    .Equals(DefaultProfileName, StringComparison.OrdinalIgnoreCase));
-            }
-        }
-
-        // The built-in default is the only managed baseline; it always wins over a remembered
-        // selection in whichever mode loads it.
-        selectedProfile ??= await Application.Current.Dispatcher.InvokeAsync(() => ResolvePersistedProfile());
-
-        await Application.Current.Dispatcher.InvokeAsync(() =>
-        {
-            // Assigning a different profile runs the selection handler's load; when the same
-            // object is already selected, the colors are reloaded directly because no change
-            // notification would fire.
-            if (selectedProfile is not null && SelectedProfile != selectedProfile)
-            {
-                SelectedProfile = selectedProfile;
-            }
-            else if (selectedProfile is not null)
-            {
-                LoadColorsFromProfile(selectedProfile);
-            }
-
-            InitializeSolidColourwayIndex();
-            RecomputeVisualizerPreview();
-        });
     }
     /// <summary>
 /// Returns the built-in default mode profile and registers it in the in-memory profile list
@@ -155,6 +130,8 @@ private void PersistLastTabSelections()
 /// disk until save.
 /// </summary>
 /// <returns>The built-in default mode profile for the connected device's LED layout, or null when no custom LED map is available.</returns>
+    private const string DefaultProfileName = "Default";
+
     private LedProfile? TryAddDefaultProfile()
     {
         var mapKey = LedMapKey;
@@ -244,7 +221,7 @@ public void LoadColorsFromProfile(LedProfile profile)
 /// Undo and redo path: restores content and editor context but keeps undo history, the baseline and
 /// the saved revision.
 /// </summary>
-private void RestoreProfileState(LedProfile profile, ProfileUndoEditorContext editorContext)
+private void RestoreProfileState(LedProfile profile, ProfileUndoEditorContext? editorContext = null)
     {
         LoadSubViewModelsFromProfile(profile);
         RestoreEditorContext(editorContext);
@@ -398,7 +375,7 @@ private void RestoreProfileState(LedProfile profile, ProfileUndoEditorContext ed
         var attempt = Interlocked.Increment(ref _basicPersistenceAttempt);
         // The attempt number travels with the write, so a slower, older write cannot overwrite the
         // device after a newer one.
-        _ = PersistSettingAsync(update, refreshLedOutput: true, requiredBasicPersistenceAttempt: attempt);
+        _ = PersistSettingAsync(update, reportBasicFailure: true, basicAttempt: attempt);
         // Runtime state is applied immediately and does not wait for persistence, so the device
         // reflects the change at once.
         ApplyBasicLedRuntimeState();
@@ -747,7 +724,7 @@ private void UpdateSelectedSavedRecord(LedProfile savedProfile)
         ProfileSaveResult? result;
         try
         {
-            result = await _profileManager.SaveProfileWithResultAsync(copy);
+            result = await _profileManager.SaveProfileWithResultAsync(copy, null);
         }
         catch (Exception ex)
         {
@@ -1064,7 +1041,7 @@ private async Task ImportFileAsync(string path)
     /// Returns true only when the caller may leave the current profile; false means stay, including
     /// when no dialog service exists to ask.
     /// </summary>
-    private async Task<bool> ConfirmLeaveAsync()
+    internal async Task<bool> ConfirmLeaveAsync()
     {
         if (!HasUnsavedChanges || SelectedProfile == null)
             return true;
@@ -1176,7 +1153,7 @@ private async Task ImportFileAsync(string path)
         ProfileSaveResult? saveResult;
         try
         {
-            saveResult = await _profileManager!.SaveProfileWithResultAsync(newProfile);
+            saveResult = await _profileManager!.SaveProfileWithResultAsync(newProfile, null);
         }
         catch (Exception ex)
         {

@@ -77,7 +77,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel : ViewModelBase, IDi
     [
         new ButtonModeChoice(ButtonMode.Normal, DeviceUltraLinkStrings.ButtonModes_Normal),
         new ButtonModeChoice(ButtonMode.Secondary, DeviceUltraLinkStrings.ButtonModes_Secondary),
-        new ButtonModeChoice(ButtonMode.DoubleSecondary, DeviceUltraLinkStrings.ButtonModes_LayeredHold),
+        new ButtonModeChoice(ButtonMode.LayeredHold, DeviceUltraLinkStrings.ButtonModes_LayeredHold),
         new ButtonModeChoice(ButtonMode.Toggle, DeviceUltraLinkStrings.ButtonModes_Toggle)
     ];
 
@@ -268,15 +268,9 @@ public sealed partial class DeviceUltraLinkSubPageViewModel : ViewModelBase, IDi
 
         // Snapshots for other adapters are ignored, so only the adapter shown on this page drives
         // the card previews.
-        if (this.DeviceAdapter is SimOsUsbDeviceAdapter adapter && adapter.Id == snapshot.AdapterId)
+        if (this.DeviceAdapter is SimOsUsbDeviceAdapter adapter && adapter.LightingPreferenceDeviceId == snapshot.DeviceId)
         {
-            IReadOnlyList<Color> lighting = adapter.LightingState.CommittedColors;
-            // The map is rebuilt from the adapter's current button modes and allocation policies,
-            // sized by the committed lighting color count, so the preview follows the latest
-            // button layout.
-            this.RefreshCardDials(adapter, Led.BuildUltraLinkButtonMap(
-                lighting.Count, adapter.ButtonModes.ToArray(),
-                adapter.NativeButtonAllocationPolicies.ToArray()), snapshot.LowerProfile);
+            RefreshLightingContext();
         }
     }
 

@@ -27,6 +27,7 @@ using Wpf.Ui.Abstractions.Controls;
 using Wpf.Ui.Controls;
 using Wpf.Ui.Extensions;
 using Wpf.Ui.TaskBar;
+using Strings = SimOs.Resources.Strings;
 
 namespace SimOs.ViewModels
 {
@@ -226,8 +227,8 @@ namespace SimOs.ViewModels
             bool hasUsableConfiguration = config is null || config.ButtonBudget > 0;
             return DeviceSectionStatus.Create(
                 hasUsableConfiguration,
-                configReceived: config is not null,
-                requestFailed: requestFailed,
+                dataArrived: config is not null,
+                loadFinished: requestFailed,
                 notApplicable: (Strings.DeviceUltraLinkStrings.Config_NotApplicable_Title, Strings.DeviceUltraLinkStrings.Config_NotApplicable_Description),
                 waiting: (Strings.DeviceUltraLinkStrings.Config_Waiting_Title, Strings.DeviceUltraLinkStrings.Config_Waiting_Description),
                 failed: (Strings.DeviceUltraLinkStrings.Config_Failed_Title, Strings.DeviceUltraLinkStrings.Config_Failed_Description));
@@ -570,22 +571,9 @@ namespace SimOs.ViewModels
                 return;
             }
 
-            // Null snapshots are valid absence results, not evidence from an older estimate.
-            LatestPowerEstimate = adapter.PowerEstimate;
-            CurrentPowerStatus = adapter.PowerStatus;
-            // A sample is recorded only when the estimate object changes, so repeated status
-            // updates do not duplicate points. A change to null records no sample but resets the
-            // comparison.
-            if (!Equals(_lastPowerEstimateSnapshot, adapter.PowerEstimate))
-            {
-                if (adapter.PowerEstimate is not null)
-                {
-                    _powerSamples.Add(adapter.PowerEstimate.EstimatedTotalCurrentAmps);
-                }
-                _lastPowerEstimateSnapshot = adapter.PowerEstimate;
-            }
-            PowerSampleCount = _powerSamples.Count;
-            RefreshPowerHistory();
+            ApplyPowerEstimate(adapter.PowerEstimate);
+            ApplyPowerCalibration(adapter.PowerCalibration);
+            ApplyPowerLimit(adapter.PowerLimit);
         }
 
         internal void ApplyAdapterSnapshots(SimOsUsbDeviceAdapter adapter)

@@ -29,8 +29,8 @@ public sealed partial class DeviceUltraLinkSubPageViewModel : ViewModelBase, IDi
 {
     private void OnButtonModePropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(ButtonZoneModeViewModel.Mode) or nameof(ButtonZoneModeViewModel.HoldSteps)
-            or nameof(ButtonZoneModeViewModel.HasPendingChanges))
+        if (e.PropertyName is nameof(ButtonModeSettingViewModel.Mode) or nameof(ButtonModeSettingViewModel.HoldSteps)
+            or nameof(ButtonModeSettingViewModel.HasPendingChanges))
         {
             OnPropertyChanged(nameof(HasPendingButtonModeChanges));
             OnPropertyChanged(nameof(HasUnavailableButtonModeChanges));

@@ -119,7 +119,7 @@ namespace SimOs.ViewModels
                 DeviceAdapter is SimOsUsbDeviceAdapter adapter &&
                 CanUseButtonModes)
             {
-                if (BlockedBySharedBudget("front buttons", refuse: true))
+                if (BlockedBySharedBudget("front buttons", frontButtonsWrite: true))
                     return;
 
                 var generation = _navigationGeneration;
@@ -209,7 +209,7 @@ namespace SimOs.ViewModels
             var encoder = SelectedLinkEncoder;
             // Capture cannot start while turning the selected encoder off still needs a reboot.
             if (encoder is null || LinkEncoderOffRequiresReboot ||
-                !CanWriteUltraLink("link capture", refuseEvenIfUsable: false))
+                !CanWriteUltraLink("link capture", requiresConfig: false))
             {
                 return;
             }
@@ -231,7 +231,7 @@ namespace SimOs.ViewModels
         [RelayCommand]
         private async Task CancelLinkCaptureAsync()
         {
-            if (!CanWriteUltraLink("link capture", refuseEvenIfUsable: false))
+            if (!CanWriteUltraLink("link capture", requiresConfig: false))
                 return;
             await RequestLinkCaptureAsync(UltraLinkCaptureOperation.Cancel);
         }
@@ -240,7 +240,7 @@ namespace SimOs.ViewModels
         private async Task SaveLinkAsync()
         {
             if (LinkCapture is not { HasStagedLink: true } snapshot ||
-                !CanWriteUltraLink("link capture", refuseEvenIfUsable: false))
+                !CanWriteUltraLink("link capture", requiresConfig: false))
             {
                 return;
             }
@@ -251,7 +251,7 @@ namespace SimOs.ViewModels
         private async Task RemoveLinkAsync()
         {
             var encoder = SelectedLinkEncoder;
-            if (encoder is null || !CanWriteUltraLink("link capture", refuseEvenIfUsable: false))
+            if (encoder is null || !CanWriteUltraLink("link capture", requiresConfig: false))
                 return;
             await RequestLinkCaptureAsync(UltraLinkCaptureOperation.Clear, (byte)encoder.Index);
         }
@@ -437,20 +437,20 @@ namespace SimOs.ViewModels
         /// </summary>
         internal static string DescribeLinkSource(UltraLinkSourceKind kind, byte linkA, byte linkB, Wheel? wheel = null) => kind switch
         {
-            UltraLinkSourceKind.SmartButtons => string.Format(
+            UltraLinkSourceKind.Buttons => string.Format(
                 CultureInfo.CurrentCulture,
                 Strings.DeviceUltraLinkStrings.Link_SourceButtonsFormat,
                 DirectButtonNumber(wheel, linkA),
                 DirectButtonNumber(wheel, linkB)),
-            UltraLinkSourceKind.EncoderButton => string.Format(
+            UltraLinkSourceKind.PushEncoder => string.Format(
                 CultureInfo.CurrentCulture,
                 Strings.DeviceUltraLinkStrings.Link_SourcePushEncoderFormat,
                 Wheel.EncoderDisplayNumberOf(wheel, linkA)),
-            UltraLinkSourceKind.EncoderDial => string.Format(
+            UltraLinkSourceKind.ThumbEncoder => string.Format(
                 CultureInfo.CurrentCulture,
                 Strings.DeviceUltraLinkStrings.Link_SourceThumbEncoderFormat,
                 linkA + 1),
-            UltraLinkSourceKind.FunkySwitch => string.Format(
+            UltraLinkSourceKind.FunkyEncoder => string.Format(
                 CultureInfo.CurrentCulture,
                 Strings.DeviceUltraLinkStrings.Link_SourceFunkySwitchFormat,
                 linkA + 1),
@@ -473,8 +473,8 @@ namespace SimOs.ViewModels
         {
             // Config writes are refused even when the device is usable but blocked, and the
             // outcome is recorded as declined so callers can tell it apart from a failed write.
-            if (!CanWriteUltraLink("config", refuseEvenIfUsable: true) ||
-                BlockedBySharedBudget("config", refuse: false))
+            if (!CanWriteUltraLink("config", requiresConfig: true) ||
+                BlockedBySharedBudget("config", frontButtonsWrite: false))
             {
                 LastApplyOutcome = UltraLinkApplyOutcome.Declined;
                 return;
@@ -667,12 +667,13 @@ namespace SimOs.ViewModels
         }
 
         /// <summary>
-        /// SentWithoutConfirmation counts as written here, so the read-back that follows is what
+        /// NotAcknowledged counts as written here, so the read-back that follows is what
         /// shows whether the firmware really applied it.
         /// </summary>
         private static bool IsTaken(UltraLinkWriteOutcome outcome) => outcome is
-            UltraLinkWriteOutcome.Applied or
-            UltraLinkWriteOutcome.SentWithoutConfirmation;
+            UltraLinkWriteOutcome.Accepted or
+            UltraLinkWriteOutcome.AcceptedRestarting or
+            UltraLinkWriteOutcome.NotAcknowledged;
 
         private Task PersistInvertedMaskAsync(DeviceSettings settingsForWrite, byte inverted)
         {

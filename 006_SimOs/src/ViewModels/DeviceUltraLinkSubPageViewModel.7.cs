@@ -125,9 +125,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel : ViewModelBase, IDi
             try
             {
                 await previous;
-                await TelemetryCommandRunner.RunUsbWithTelemetryAsync(
-                    UsbOperationNames.UltraLinkSetWheelMode, ActionBlockedMessage, telemetry => adapter.SetWheelModeAsync(encoder.Index, (byte)(modeNumber - 1), telemetry),
-                    result => result.Status == UltraLinkWheelModeResultStatus.Applied);
+                await adapter.SelectUltralinkModeAsync(encoder.Index, (byte)(modeNumber - 1));
                 // This flag is set only after the command completes without throwing, so a restore
                 // prompt is offered only when this page has actually asked the wheel for a
                 // different mode.

@@ -15,6 +15,7 @@ using SimOs.Models;
 using SimOs.Resources;
 using SimOs.Services;
 using SimOs.Shared.Devices;
+using Strings = SimOs.Resources.Strings;
 
 namespace SimOs.ViewModels;
 
@@ -33,7 +34,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel
             item.EncoderIndex == editor.SelectedEncoderIndex);
         UsesLightingArtworkDial = encoder?.UsesArtworkDial == true;
         LightingDetentCount = encoder?.DetentCount ?? 0;
-        LightingModeCount = driven?.ModeCount ?? 0;
+        LightingModeCount = driven.ModeCount;
         LightingPositionLabels = encoder?.PositionLabels ?? Array.Empty<string>();
         LightingEditorTitle = string.Format(
             CultureInfo.CurrentCulture,
@@ -82,23 +83,19 @@ public sealed partial class DeviceUltraLinkSubPageViewModel
     {
         void Apply()
         {
-            // Device reports never overwrite a draft that is dirty or being written, and a report
-            // matching what the editor already shows is ignored so it does not reset the editor's
-            // state.
-            if (LightingEditor != null &&
-                (LightingEditor.IsDirty || LightingEditor.IsBusy ||
-                 (LightingEditor.IsEnabled == settings.LightsEnabled &&
-                  LightingEditor.Brightness == settings.LightBrightness &&
-                  LightingEditor.SelectedMode.Mode == settings.ActiveLightMode)))
+            // Changes arriving after disposal or while the page is not the active navigation
+            // target are ignored.
+            if (_disposed || !_isNavigationActive)
             {
                 return;
             }
-            // On the second tab with the editor closed, the refresh that would follow applying
-            // these settings is suppressed.
-            _suppressAppliedRefresh =
-                _selectedTabIndex == 1 && !IsLightingEditorOpen;
-            _devicePresentationActive = false;
-            ApplyLightingFromDevice(settings);
+            // Only settings for the device this adapter reads lighting preferences from trigger a
+            // refresh; clearing the cached lower profile makes the refresh rebuild it.
+            if (DeviceAdapter is SimOsUsbDeviceAdapter adapter && settings.DeviceId == adapter.LightingPreferenceDeviceId)
+            {
+                _lightingLowerProfile = null;
+                RefreshLightingContext();
+            }
         }
 
         // Device events may arrive off the UI thread; BeginInvoke queues the apply without
@@ -179,12 +176,12 @@ public sealed partial class DeviceUltraLinkSubPageViewModel
             ReferenceEquals(device, adapter.Device) &&
             connectionGeneration == adapter.ConnectionGeneration &&
             ReferenceEquals(
-                DeviceViewModel?.DeviceAdapter,
+                DeviceAdapter,
                 adapter);
     }
 
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasSharedBudgetNotice))]
-    public partial string SharedBudgetNotice { get; private set; }
+    public partial string SharedBudgetNotice { get; private set; } = string.Empty;
     public bool HasSharedBudgetNotice => SharedBudgetNotice.Length > 0;
 
     public int FrontBudgetButtons => _frontBudgetButtons;
@@ -230,7 +227,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel
         {
             slots[link.Owner] = slots[link.Owner] with
             {
-                LinksButtons = link.Kind == UltraLinkSourceKind.ButtonPair,
+                LinksButtons = link.Kind == UltraLinkSourceKind.Buttons,
                 LinkA = link.LinkA,
                 LinkB = link.LinkB
             };

@@ -88,7 +88,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel : ViewModelBase, IDi
     {
         // A save blocked by the shared budget returns quietly, with every staged edit still
         // pending.
-        if (BlockedBySharedBudget("save", showRefusal: false))
+        if (BlockedBySharedBudget("save", frontButtonsWrite: false))
         {
             return;
         }

@@ -282,7 +282,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel
     private async Task SaveNumberingToWheelAsync()
     {
         if (!CanWriteUltraLink("numbering", requiresConfig: true)
-            || BlockedBySharedBudget("numbering"))
+            || BlockedBySharedBudget("numbering", frontButtonsWrite: false))
         {
             return;
         }

@@ -343,7 +343,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel
                 _lightingPreviewService,
                 _lightingTelemetry is null
                     ? null
-                    : () => new UltraLinkPreviewTelemetrySource(_lightingTelemetry));
+                    : () => new LiveTelemetrySource(_lightingTelemetry, _lightingTimeProvider));
             LightingEditor.PropertyChanged += OnLightingEditorPropertyChanged;
         }
         var editor = LightingEditor;

@@ -12,6 +12,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Vortice.DirectInput;
+using Strings = SimOs.Resources.Strings;
 
 namespace SimOs.ViewModels;
 

@@ -28,7 +28,7 @@ internal static class EncoderPulseButtons
 
         UltralinkButtonMap map = new(
             config,
-            status.Encoders.Select(encoder => encoder.ModeCount).ToArray());
+            status.Encoders.Select(encoder => (int)encoder.ModeCount).ToArray());
         return map.Resolve(button).IsEncoderButton;
     }
 

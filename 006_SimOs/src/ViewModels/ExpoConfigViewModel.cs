@@ -37,10 +37,11 @@ public sealed partial class ExpoConfigViewModel : ObservableObject
         var wholeLibrary = config.Layouts.Count == 0;
         foreach (var id in config.Layouts)
         {
-            var option = library.FirstOrDefault(l => string.Equals(l.Id, id, StringComparison.OrdinalIgnoreCase));
-            Layouts.Add(new ExpoLayoutRotationEntry(id, option?.Name ?? id, true));
+            // The file may name a layout by its id or its name, as the picker accepts both.
+            var option = library.FirstOrDefault(l => string.Equals(l.Id, id, StringComparison.Ordinal) || string.Equals(l.Name, id, StringComparison.Ordinal));
+            Layouts.Add(new ExpoLayoutRotationEntry(option?.Id ?? id, option?.Name ?? id, true));
         }
-        foreach (var option in library.Where(l => !Layouts.Any(e => string.Equals(e.Id, l.Id, StringComparison.OrdinalIgnoreCase))))
+        foreach (var option in library.Where(l => !Layouts.Any(e => string.Equals(e.Id, l.Id, StringComparison.Ordinal))))
             Layouts.Add(new ExpoLayoutRotationEntry(option.Id, option.Name, wholeLibrary));
         _wholeLibraryAtOpen = wholeLibrary;
         _orderAtOpen = Layouts.Select(e => e.Id).ToList();

@@ -512,7 +512,7 @@ public sealed partial class InputTestAdvancedViewModel : ObservableObject, IDisp
             && rotary.IsClockwise != burst.IsClockwise && gap < ReversalWindowMilliseconds)
         {
             burst.AddReversal(now, gap);
-            Timeline.AddDetent(new InputTimelineDetent(now, burst, RollsBack: 1, IsReversal: true));
+            Timeline.AddDetent(new InputTimelineDetent(now, burst, Band: 1, IsReversal: true));
             inProgress.Description = burst.EventText;
             inProgress.Chip = DeviceInputTestStrings.Event_BounceChip;
             inProgress.IsChipWarning = true;

@@ -467,7 +467,7 @@ public partial class LedProfileStudioViewModel : ViewModelBase, IDesignerCommand
     }
 
     [ObservableProperty]
-    public partial SpreadMode SpreadMode { get; set; } = SpreadMode.Logarithmic;
+    public partial SpreadMode SpreadMode { get; set; } = SpreadMode.WeightedToTop;
 
     partial void OnSpreadModeChanged(SpreadMode value)
     {
@@ -1022,7 +1022,7 @@ public partial class LedProfileStudioViewModel : ViewModelBase, IDesignerCommand
         bool restore = await _confirmationDialogService.ConfirmAsync(
             title: Resources.Strings.DevToolsStrings.Authoring_RestoreRecovery_Title,
             message: message,
-            confirmText: Resources.Strings.DevToolsStrings.Authoring_RestoreRecovery_RestoreButton,
+            affirmativeText: Resources.Strings.DevToolsStrings.Authoring_RestoreRecovery_RestoreButton,
             cancelText: Resources.Strings.DevToolsStrings.Authoring_RestoreRecovery_DiscardButton);
 
         if (!restore)
@@ -1105,7 +1105,7 @@ public partial class LedProfileStudioViewModel : ViewModelBase, IDesignerCommand
         bool confirmed = await _confirmationDialogService.ConfirmDestructiveAsync(
             title: Resources.Strings.DevToolsStrings.Authoring_OverwriteConfirm_Title,
             message: message,
-            confirmText: Resources.Strings.DevToolsStrings.Authoring_OverwriteConfirm_OverwriteButton);
+            affirmativeText: Resources.Strings.DevToolsStrings.Authoring_OverwriteConfirm_OverwriteButton);
 
         // If the user cancels, the original NeedsOverwriteConfirmation outcome is returned
         // unchanged.

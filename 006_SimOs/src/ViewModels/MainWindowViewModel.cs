@@ -180,7 +180,7 @@ public partial class MainWindowViewModel : ObservableObject
             InfoBarSeverity.Warning,
             ShellStrings.RecoveryNotice_ExportAction,
             ExportRecoveryDiagnosticsCommand,
-            persistent: true);
+            isClosable: true);
     }
 
     [RelayCommand]
@@ -195,7 +195,7 @@ public partial class MainWindowViewModel : ObservableObject
                 ShellStrings.RecoveryNotice_Exported_Title,
                 string.Format(CultureInfo.CurrentUICulture, ShellStrings.RecoveryNotice_Exported_Message_Format, bundlePath),
                 InfoBarSeverity.Success,
-                persistent: true);
+                isClosable: true);
             // The folder is opened only when it exists, so a bare file name or missing directory
             // skips it while the success notice is still shown.
             var folder = Path.GetDirectoryName(bundlePath);
@@ -210,7 +210,7 @@ public partial class MainWindowViewModel : ObservableObject
                 ShellStrings.RecoveryNotice_ExportFailed_Title,
                 ex.Message,
                 InfoBarSeverity.Error,
-                persistent: true);
+                isClosable: true);
         }
     }
 
@@ -221,7 +221,7 @@ public partial class MainWindowViewModel : ObservableObject
             SettingsStrings.AutoNavigateMigration_Title,
             SettingsStrings.AutoNavigateMigration_Message,
             InfoBarSeverity.Informational,
-            persistent: true);
+            isClosable: true);
         // Action text and command are set after ShowInfoBar so they apply to this notice.
         TaskDialogService.InfoBarActionButtonText = SettingsStrings.AutoNavigateMigration_Action;
         TaskDialogService.InfoBarActionCommand = OpenAutoNavigateToDeviceSettingCommand;

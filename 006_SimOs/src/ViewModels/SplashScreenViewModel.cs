@@ -21,8 +21,8 @@ namespace SimOs.ViewModels
 
         public SplashScreenViewModel()
         {
-            AppVersion = ApplicationCore.CurrentBuildRevision();
-            BuildTypeString = ApplicationCore.CurrentBuildTypeString();
+            AppVersion = ApplicationCore.CurrentBuildRevision(true);
+            BuildTypeString = ApplicationCore.CurrentBuildTypeString(false);
         }
 
 

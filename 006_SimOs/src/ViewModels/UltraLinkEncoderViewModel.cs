@@ -852,4 +852,19 @@ public partial class UltraLinkEncoderViewModel : ObservableValidator
     {
         RefreshSelectedRow();
     }
+
+    /// <summary>
+    /// Marks the mode whose button pair holds the button as firing while it is pressed.
+    /// </summary>
+    internal void ApplyJoystickButtonState(int buttonNumber, bool isPressed)
+    {
+        foreach (var mode in ModeNames)
+        {
+            if (mode.ButtonNumber > 0
+                && (buttonNumber == mode.ButtonNumber || buttonNumber == mode.TurnLeftButtonNumber))
+            {
+                mode.IsFiring = isPressed;
+            }
+        }
+    }
 }

@@ -266,7 +266,7 @@ namespace SimOs.ViewModels
                 return;
             }
 
-            await switcher.SwitchAsync(adapter.Id, LedSourceMode.SimOS);
+            await switcher.SwitchAsync(adapter.Id, LedSourceMode.ForceSimOs);
         }
 
         /// <summary>
@@ -334,8 +334,7 @@ namespace SimOs.ViewModels
 
         public bool IsDisconnected => DeviceViewModel?.ConnectionState is null or
             DeviceConnectionState.Disconnected or
-            DeviceConnectionState.DisconnectedUnexpected or
-            DeviceConnectionState.DisconnectedIntentional;
+            DeviceConnectionState.NotConnected;
 
         public bool IsDfuMode => DeviceViewModel?.ConnectionState == DeviceConnectionState.ConnectedDfuMode;
 

@@ -143,8 +143,8 @@ public sealed partial class WheelCheckQcViewModel : ObservableObject
         if (Check is { IsAskingSimHub: true } alerting
             && key is Key.Enter or Key.F)
         {
-            ((key == Key.Enter ? alerting.CloseSimHubCommand : alerting.KeepSimHubCommand)
-                .Execute(null));
+            (key == Key.Enter ? alerting.CloseSimHubCommand : alerting.KeepSimHubCommand)
+                .Execute(null);
             return true;
         }
 

@@ -64,7 +64,7 @@ public sealed partial class WheelCheckViewModel : ObservableObject, IDisposable
     public partial bool SimHubOwnsLeds { get; private set; }
 
     /// <summary>Offered only to an external audience, and only when there is an LED source to switch to.</summary>
-    public bool ShowSimHubOwns => SimHubOwnsLeds && Audience == WheelCheckAudience.External && _openLedSource is not null;
+    public bool ShowSimHubOwns => SimHubOwnsLeds && Audience == WheelCheckAudience.NewUser && _openLedSource is not null;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsInputStep), nameof(IsTouchStep), nameof(CanAnswer))]

@@ -64,14 +64,14 @@ public class DiagnosticsService(
             ?? System.IO.Path.Combine(configurationDirectory, "Logs", "IXTADOR simOS.log");
 
         return new SystemInfoReport(
-            cpu: HardwareInfo.GetProcessorInfo(),
-            motherboard: HardwareInfo.GetMotherboardInfo(),
-            bios: HardwareInfo.GetBiosVersion(),
-            os: System.Environment.OSVersion.ToString(),
-            dotNetRuntime: System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription,
-            isElevated: isElevated,
-            appVersion: appCore.Version,
-            generatedAt: DateTime.Now)
+            Processor: HardwareInfo.GetProcessorInfo(),
+            Motherboard: HardwareInfo.GetMotherboardInfo(),
+            BiosVersion: HardwareInfo.GetBiosVersion(),
+            OsVersion: System.Environment.OSVersion.ToString(),
+            DotNetVersion: System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription,
+            IsRunningAsAdmin: isElevated,
+            AppVersion: appCore.Version,
+            CollectedAt: DateTime.Now)
         {
             WindowsRelease = GetWindowsRelease(),
             GraphicsDriverSummary = GetGraphicsDriverSummary(),
@@ -245,12 +245,12 @@ public class DiagnosticsService(
                 return Unknown;
             }
 
-            // GetFullUsbTree yields a flat list, so these counts cover every node. Composite
-            // devices count as hubs, composite functions count as devices, and any other kind is
+            // GetFullUsbTree yields a flat list, so these counts cover every node. Root hubs
+            // count as hubs, composite children count as devices, and any other kind is
             // not counted.
             var hostControllers = roots.Count(node => node.Kind == UsbNodeKind.HostController);
-            var hubs = roots.Count(node => node.Kind is UsbNodeKind.Hub or UsbNodeKind.CompositeDevice);
-            var deviceNodes = roots.Count(node => node.Kind is UsbNodeKind.Device or UsbNodeKind.CompositeFunction);
+            var hubs = roots.Count(node => node.Kind is UsbNodeKind.Hub or UsbNodeKind.RootHub);
+            var deviceNodes = roots.Count(node => node.Kind is UsbNodeKind.UsbDevice or UsbNodeKind.CompositeChild);
             return FormattableString.Invariant($"{hostControllers} host controller(s), {hubs} hub(s), {deviceNodes} USB device node(s)");
         }
         catch
@@ -414,8 +414,8 @@ public class DiagnosticsService(
             conflictingInfThirdPartyFiles,
             conflictingServices,
             conflictingDfuDevices,
-            hasConflicts: conflictingServices.Count > 0 || conflictingDfuDevices.Count > 0,
-            lastScanned: DateTime.Now);
+            HasConflicts: conflictingServices.Count > 0 || conflictingDfuDevices.Count > 0,
+            ScannedAt: DateTime.Now);
     }
 
     /// <summary>
@@ -560,7 +560,7 @@ public class DiagnosticsService(
         System.Collections.Generic.IReadOnlyList<SimOs.Core.Diagnostics.Devices.DeviceDiagnosticReport> reports;
         try
         {
-            reports = await deviceReports.CaptureAllAsync(cancellationToken).ConfigureAwait(false);
+            reports = await deviceReports.CollectAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -569,18 +569,12 @@ public class DiagnosticsService(
             return;
         }
 
-        foreach (var report in reports)
+        // One folder per wheel, numbered so two wheels of the same name stay apart.
+        for (int i = 0; i < reports.Count; i++)
         {
-            string prefix = "devices/" + report.DevicePrefix + "/";
-            await WriteJsonEntryAsync(archive, prefix + "report.json", report, cancellationToken);
-            await WriteTextEntryAsync(archive, prefix + "report.txt",
-                SimOs.Core.Diagnostics.Devices.DeviceDiagnosticReport.ToolPageText(report), cancellationToken);
-            await WriteTextEntryAsync(archive, prefix + "tool-page.txt",
-                SimOs.Core.Diagnostics.Devices.DeviceDiagnosticReport.ToolPageText(report), cancellationToken);
-            if (report.ToolPages != null)
-            {
-                await WriteJsonEntryAsync(archive, prefix + "tool-pages.json", report.ToolPages, cancellationToken);
-            }
+            var name = string.Concat(reports[i].DeviceName.Select(c => System.IO.Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+            string prefix = "devices/" + (i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture) + "-" + name + "/";
+            await WriteTextEntryAsync(archive, prefix + "report.txt", reports[i].Text, cancellationToken);
         }
     }
 

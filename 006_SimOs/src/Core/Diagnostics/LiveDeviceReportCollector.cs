@@ -73,7 +73,7 @@ public sealed class LiveDeviceReportCollector : ILiveDeviceReportCollector
     internal static LiveDeviceRecord DescribeBridge(
         RemapperBridgeDevice bridge
     ) => new(
-        ProductName: bridge.ProductName ?? "SimHub Control Remapper Bridge",
+        Name: bridge.ProductName ?? "SimHub Control Remapper Bridge",
         UserAssignedName: null,
         ConnectionState: "Present (not managed)",
         Connected: true,
@@ -81,8 +81,8 @@ public sealed class LiveDeviceReportCollector : ILiveDeviceReportCollector
         DeviceId: null,
         SerialNumber: bridge.SerialNumber,
         PersistentId: null,
-        RememberedSerial: null,
-        RememberedWheel: null,
+        RememberedSerialNumber: null,
+        RememberedWheelType: null,
         UsbTreePath: null,
         FirmwareVersion: null,
         WheelName: null,
@@ -92,10 +92,10 @@ public sealed class LiveDeviceReportCollector : ILiveDeviceReportCollector
             "The app lists this device and does not manage it.",
             []
         ),
-        RecoveryReport: null,
+        Recovery: null,
         IoHealth: null,
-        IsRightFacing: false,
-        Notes: FormattableString.Invariant($"VID {bridge.VendorId:X4} PID {bridge.ProductId:X4}")
+        Managed: false,
+        UsbIds: FormattableString.Invariant($"VID {bridge.VendorId:X4} PID {bridge.ProductId:X4}")
     );
 
     /// <summary>
@@ -148,7 +148,7 @@ public sealed class LiveDeviceReportCollector : ILiveDeviceReportCollector
             : null;
 
         return new LiveDeviceRecord(
-            ProductName: device.Name,
+            Name: device.Name,
             UserAssignedName: device.UserAssignedName,
             ConnectionState: device.ConnectionState.ToString(),
             Connected: device.Connected,
@@ -156,23 +156,23 @@ public sealed class LiveDeviceReportCollector : ILiveDeviceReportCollector
             DeviceId: device.DeviceId,
             SerialNumber: serial,
             PersistentId: device.PersistentId,
-            RememberedSerial: identity?.SerialNumber,
-            RememberedWheel: identity?.WheelType?.ToDisplay(),
+            RememberedSerialNumber: identity?.SerialNumber,
+            RememberedWheelType: identity?.WheelType?.ToDisplay(),
             UsbTreePath: device.UsbTreePath,
             FirmwareVersion: adapter?.FirmwareVersion,
             WheelName: adapter?.Wheel?.Name,
             LastSeen: device.LastSeen,
             Correlation: DescribeCorrelation(device, serial, identity, remembered),
-            RecoveryReport: (adapter as RecoveryUsbDeviceAdapter)?.Report,
+            Recovery: (adapter as RecoveryUsbDeviceAdapter)?.Report,
             IoHealth: (adapter as SimOsUsbDeviceAdapter)?.IoHealth,
-            IsRightFacing: true,
-            Notes: null,
+            Managed: true,
+            UsbIds: null,
             BodySerial: (adapter as SimOsUsbDeviceAdapter)?.BodySerial,
             // The exact firmware and the verdict on what it can draw; null when the device has no
             // display bundle.
             ScreenFirmware: DescribeScreenFirmware(
                 adapter?.DisplayBundle?.FrameProducer.VoCoreFeatures),
-            LastLedDiagnostics: (adapter as SimOsUsbDeviceAdapter)?.LastLedDiagnostics
+            LedDiagnostics: (adapter as SimOsUsbDeviceAdapter)?.LastLedDiagnostics
         );
     }
 
@@ -182,8 +182,7 @@ public sealed class LiveDeviceReportCollector : ILiveDeviceReportCollector
         SimOs.Display.Contracts.VoCoreDisplayFeatures? features
     ) => features is { } value
         ? FormattableString.Invariant(
-                $"{value.Firmware?.ToString(2) ?? "unknown"} " +
-                $"(partial updates {value.PartialUpdates}, MJPEG {value.Mjpeg})")
+                $"{value.Firmware?.ToString(2) ?? "unknown"} (partial updates {value.PartialUpdates}, MJPEG {value.Mjpeg})")
         : null;
 
     /// <summary>

@@ -825,7 +825,7 @@ public sealed partial class DashboardPreviewService : ObservableObject, IDisposa
                     slot.LastRenderedFrame,
                     slot.LiveSinceTimestamp,
                     state == RenderWorkerState.Ready)
-                : WorkerStallVerdict.Unknown;
+                : WorkerStallVerdict.OnTime;
 
             RenderRoute route = DecideWorkerRoute(state, slot, live, verdict);
             // Resetting pod cycle states here, before the request is filled, keeps the worker's

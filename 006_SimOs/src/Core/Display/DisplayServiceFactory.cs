@@ -115,7 +115,7 @@ public sealed class DisplayServiceFactory : IDisplayServiceFactory
 		var idleScreenLibrary = _serviceProvider.GetService(typeof(IdleScreenLibrary)) as IdleScreenLibrary;
 		// This in-process renderer is the primary service and is also passed to the worker wrapper
 		// below.
-		var renderService = new SkiaDashboardRenderService(new LoggerAdapter<SkiaDashboardRenderService>(_loggerFactory), new SkiaDashboardLayerCompositor(skiaPodRegistry, flagManager, popupManager, _overlayManager, carProfiles: _carProfiles, propertyFeed: propertyFeed), _dashboardManager, idleScreenLibrary, propertyFeed, dashboardTrust: _serviceProvider.GetService(typeof(IDashboardTrust)) as IDashboardTrust);
+		var renderService = new SkiaDashboardRenderService(new LoggerAdapter<SkiaDashboardRenderService>(_loggerFactory), new SkiaDashboardLayerCompositor(skiaPodRegistry, flagManager, popupManager, _overlayManager, carProfiles: _carProfiles, propertyFeed: propertyFeed), _dashboardManager, idleScreenLibrary, propertyFeed, trust: _serviceProvider.GetService(typeof(IDashboardTrust)) as IDashboardTrust);
 		IDashboardRenderService effectiveRenderService = renderService;
 		if (IsRenderIsolationEnabled())
 		{

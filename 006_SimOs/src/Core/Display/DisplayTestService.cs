@@ -279,7 +279,7 @@ public sealed class DisplayTestService : IAsyncDisposable
 
         try
         {
-            var config = preset.Value with
+            var config = preset with
             {
                 SharedMemoryName = bundle.SharedMemoryName
             };

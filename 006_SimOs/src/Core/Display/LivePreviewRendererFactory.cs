@@ -81,9 +81,8 @@ public sealed class LivePreviewRendererFactory : ILivePreviewRendererFactory
                 carProfiles: _carProfiles,
                 propertyFeed: feed),
             _dashboardManager,
-            maxPreviewFps: null,
-            propertyFeed: feed,
-            flagIndicators: indicators,
+            deviceFeed: feed,
+            previewFlags: indicators,
             trust: _trust);
         IDashboardRenderService service = presenter;
 
@@ -104,9 +103,8 @@ public sealed class LivePreviewRendererFactory : ILivePreviewRendererFactory
                     carProfiles: _carProfiles,
                     propertyFeed: feed),
                 _dashboardManager,
-                maxPreviewFps: null,
-                propertyFeed: feed,
-                flagIndicators: indicators,
+                deviceFeed: feed,
+                previewFlags: indicators,
                 trust: _trust)
             {
                 FixedLayout = BuiltInDashboardLayouts.Fallback,
@@ -121,7 +119,7 @@ public sealed class LivePreviewRendererFactory : ILivePreviewRendererFactory
                 new SceneSnapshotBuilder(
                     popups: null,
                     overlays: null,
-                    flagIndicators: indicators),
+                    flags: indicators),
                 new DeviceSnapshotBuilder(feed),
                 _carProfiles,
                 TimeProvider.System,

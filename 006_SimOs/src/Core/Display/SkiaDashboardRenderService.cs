@@ -549,10 +549,10 @@ namespace SimOs.Core.Display
                 displaySize,
                 cycleStates,
                 designOptions?.ActiveScreenIndex ?? ActiveScreenIndex,
-                variableValues: null,
-                variableCount: 0,
-                stringValues: null,
-                stringValueCount: 0);
+                telemetrySnapshot: null,
+                telemetrySnapshotLength: 0,
+                telemetryStringSnapshot: null,
+                telemetryStringSnapshotLength: 0);
             _renderContext.MeasurementPreferences = _dashboardManager is DashboardManager d
                 ? d.GetMeasurementPreferences()
                 : default;

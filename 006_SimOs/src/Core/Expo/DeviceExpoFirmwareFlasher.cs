@@ -56,7 +56,7 @@ public sealed class DeviceExpoFirmwareFlasher : IExpoFirmwareFlasher
     public IReadOnlyList<ExpoFirmwareCandidate> Survey()
     {
         // Every candidate is measured against the same gate minimum, whatever its model.
-        var required = FirmwareGate.FirmwareGate.MinimumFirmware;
+        var required = Devices.FirmwareGate.FirmwareGate.MinimumFirmware;
         var result = new List<ExpoFirmwareCandidate>();
 
         // Iterates a snapshot so devices arriving or leaving during the survey do not break the

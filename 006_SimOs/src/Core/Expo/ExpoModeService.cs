@@ -1501,7 +1501,7 @@ namespace SimOs.Core.Expo
 
                 _events.Add(new ExpoWheelEvent(
                     _timeProvider.GetUtcNow(),
-                    ExpoWheelEventKind.PoolPicked,
+                    ExpoWheelEventKind.ClipSwitched,
                     adapter.Wheel?.Name ?? string.Empty,
                     state?.Serial ?? string.Empty,
                     state?.Key ?? string.Empty,

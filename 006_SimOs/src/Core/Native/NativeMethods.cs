@@ -52,6 +52,75 @@ internal static class NativeMethods
         ref STARTUPINFOW lpStartupInfo,
         out PROCESS_INFORMATION lpProcessInformation);
 
+    /// <summary>
+    /// Starts a program as the desktop user: under the shell's (Explorer's) token when this process
+    /// is elevated, so the program does not inherit the elevation; otherwise as usual.
+    /// </summary>
+    public static void RunAsDesktopUser(string fileName, string arguments)
+    {
+        if (!Environment.IsPrivilegedProcess)
+        {
+            System.Diagnostics.Process.Start(fileName, arguments)?.Dispose();
+            return;
+        }
+
+        GetWindowThreadProcessId(GetShellWindow(), out var shellProcessId);
+        nint shellProcess = OpenProcess(ProcessQueryInformation, false, shellProcessId);
+        nint shellToken = 0;
+        nint primaryToken = 0;
+        try
+        {
+            if (shellProcess == 0
+                || !OpenProcessToken(shellProcess, TokenDuplicate, out shellToken)
+                || !DuplicateTokenEx(shellToken, PrimaryTokenAccess, 0, SecurityImpersonation, TokenPrimary, out primaryToken))
+            {
+                throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+            }
+
+            var startup = new STARTUPINFOW { cb = (uint)Marshal.SizeOf<STARTUPINFOW>() };
+            if (!CreateProcessWithTokenW(new HANDLE(primaryToken), 0, fileName, $"\"{fileName}\" {arguments}", 0, 0,
+                    Path.GetDirectoryName(fileName) ?? Environment.CurrentDirectory, ref startup, out var info))
+            {
+                throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+            }
+
+            CloseHandle(info.hProcess.Value);
+            CloseHandle(info.hThread.Value);
+        }
+        finally
+        {
+            if (primaryToken != 0) CloseHandle(primaryToken);
+            if (shellToken != 0) CloseHandle(shellToken);
+            if (shellProcess != 0) CloseHandle(shellProcess);
+        }
+    }
+
+    private const uint ProcessQueryInformation = 0x0400;
+    private const uint TokenDuplicate = 0x0002;
+    // TOKEN_QUERY | TOKEN_ASSIGN_PRIMARY | TOKEN_DUPLICATE | TOKEN_ADJUST_DEFAULT | TOKEN_ADJUST_SESSIONID
+    private const uint PrimaryTokenAccess = 0x018B;
+    private const int SecurityImpersonation = 2;
+    private const int TokenPrimary = 1;
+
+    [DllImport("user32.dll")]
+    private static extern nint GetShellWindow();
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern nint OpenProcess(uint desiredAccess, bool inheritHandle, uint processId);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool CloseHandle(nint handle);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool OpenProcessToken(nint processHandle, uint desiredAccess, out nint tokenHandle);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool DuplicateTokenEx(nint existingToken, uint desiredAccess, nint tokenAttributes,
+        int impersonationLevel, int tokenType, out nint newToken);
+
     public static unsafe HDEVNOTIFY RegisterDeviceNotification(
         HWND hWnd,
         DEV_BROADCAST_DEVICEINTERFACE_W* filter,

@@ -60,9 +60,9 @@ public sealed class DeviceProfileSetupCheck : SetupCheckBase
                     r => r.WheelType == context.Wheel.WheelType),
                 r => r.Outcome));
 
-        // The checks below run in order of precedence. A profile that can be, or already is,
-        // activated is reported first, even when other rows failed.
-        if (System.Linq.Enumerable.Any(outcomes, o => o is SimHubDeviceProfileOutcome.Activated or SimHubDeviceProfileOutcome.AlreadyActive))
+        // The checks below run in order of precedence. A profile that would be applied or
+        // upgraded is reported first, even when other rows failed.
+        if (System.Linq.Enumerable.Any(outcomes, o => o is SimHubDeviceProfileOutcome.Applied or SimHubDeviceProfileOutcome.Upgraded))
             return Fail(Resources.Strings.TroubleshooterStrings.Profile_Missing,
                 new InstallerFix(Resources.Strings.TroubleshooterStrings.Profile_Fix, InstallerComponentFlags.AtsrDeviceProfiles));
 
@@ -79,7 +79,7 @@ public sealed class DeviceProfileSetupCheck : SetupCheckBase
         // mix passes.
         return outcomes.Count == 0 || System.Linq.Enumerable.All(outcomes, o => o
                 is SimHubDeviceProfileOutcome.SkippedNoPayload
-                or SimHubDeviceProfileOutcome.NoBehaviorForDeviceType
+                or SimHubDeviceProfileOutcome.UnmappedWheelType
                 or SimHubDeviceProfileOutcome.SimHubNotInstalled)
             ? Skipped(string.Empty)
             : Pass(Resources.Strings.TroubleshooterStrings.Profile_Ok);

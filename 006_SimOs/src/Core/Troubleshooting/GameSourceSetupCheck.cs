@@ -33,14 +33,14 @@ public sealed class GameSourceSetupCheck : SetupCheckBase
         System.Threading.CancellationToken cancellationToken)
     {
         var selected = _environment.Configuration.SelectedTelemetryApi;
-        // Both an empty value and the name of ExecutableType.None count as nothing selected. The
+        // Both an empty value and "None" count as nothing selected. The
         // comparison with "None" is case-sensitive.
-        if (string.IsNullOrEmpty(selected) || selected == nameof(ExecutableType.None))
+        if (string.IsNullOrEmpty(selected) || selected == "None")
         {
             // Nothing selected cannot be repaired by installing anything — the way to
             // select lives in the SimOS app, so the fix navigates rather than installs.
             return System.Threading.Tasks.Task.FromResult(
-                Fail(Resources.Strings.TroubleshooterStrings.Game_None, new NavigateFix(Resources.Strings.TroubleshooterStrings.Game_Fix, typeof(SimOs.Views.Pages.SettingsPage))));
+                Fail(Resources.Strings.TroubleshooterStrings.Game_None, new NavigateFix(Resources.Strings.TroubleshooterStrings.Game_Fix, typeof(SimOs.Views.Pages.SettingsPage), null!)));
         }
 
         // The detail is null only when the feed is Connected. Any other state still passes, with a

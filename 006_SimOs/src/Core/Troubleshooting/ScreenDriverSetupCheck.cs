@@ -19,10 +19,10 @@ public sealed class ScreenDriverSetupCheck(ISetupEnvironment environment) : Setu
     public override async Task<SetupFinding> RunAsync(SetupCheckContext context, CancellationToken cancellationToken)
     {
         // Only a USBD480 display uses the USBD480 driver; every other display type other than None
-        // falls back to the Topdon driver.
+        // falls back to the VoCore driver.
         var driver = context.Wheel.DisplayType is DisplayType.Usbd480
-            ? InstallerComponentFlags.Usbd480Driver
-            : InstallerComponentFlags.TopdonDriver;
+            ? InstallerComponentFlags.Usbd480Drivers
+            : InstallerComponentFlags.VoCoreDrivers;
 
         // Only the missing flag decides the outcome; the second value returned is ignored.
         var (missing, _) = await environment.CheckComponentAsync(driver, cancellationToken);

@@ -1,3 +1,4 @@
+using SimOs.Core.Devices.Capabilities;
 using SimOs.Core.Display;
 using SimOs.Core.Installer.Services;
 using SimOs.Models.Enums;

@@ -10,8 +10,8 @@ public sealed record SetupFinding(
     SetupCheckId Check,
     CheckStatus Status,
     string Title,
-    string? Detail,
-    SetupFix? Fix)
+    string? Detail = null,
+    SetupFix? Fix = null)
 {
     /// <summary>
     /// Whether the finding is a problem.

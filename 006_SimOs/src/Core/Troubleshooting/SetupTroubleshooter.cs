@@ -111,10 +111,10 @@ public sealed class SetupTroubleshooter : ISetupTroubleshooter
             }
 
             SetupFinding finding;
-            // Only Ok and Acknowledged count as passing; Skipped, CantCheck or any other status of
+            // Only Pass and Warn count as passing; Skipped, CantCheck or any other status of
             // a dependency makes this check skip too, so one failure cascades down the chain.
             if (check.DependsOn.Any(dependency => byId.TryGetValue(dependency, out SetupFinding? earlier)
-                                                  && earlier.Status is not (CheckStatus.Ok or CheckStatus.Acknowledged)))
+                                                  && earlier.Status is not (CheckStatus.Pass or CheckStatus.Warn)))
             {
                 finding = SkippedFinding(check);
             }
@@ -168,10 +168,7 @@ public sealed class SetupTroubleshooter : ISetupTroubleshooter
             // Run the required installers
             await _componentUpdateService.RunBlockingAsync(
                 aggregated,
-                enableFirmwareUpdate: false,
-                enableDriverOnlyMode: false,
-                retryRequested: false,
-                cancellationToken: cancellationToken);
+                ct: cancellationToken);
         }
 
         // Apply device fixes

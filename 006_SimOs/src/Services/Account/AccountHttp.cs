@@ -30,8 +30,10 @@ internal static class AccountHttp
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
     };
 
+    /// <remarks>With <paramref name="anonymous"/>, a call made while signed out goes without a token.</remarks>
     public static async Task<(HttpResponseMessage? Response, AccountSendFailure Failure)> SendAsync(
-        HttpClient http, IAccountSession session, Func<HttpRequestMessage> build, CancellationToken cancellationToken)
+        HttpClient http, IAccountSession session, Func<HttpRequestMessage> build, CancellationToken cancellationToken,
+        bool anonymous = false)
     {
         string? token;
         try
@@ -45,13 +47,14 @@ internal static class AccountHttp
 
         for (int attempt = 0; ; attempt++)
         {
-            if (token is null)
+            if (token is null && !anonymous)
                 return (null, AccountSendFailure.SignedOut);
 
             HttpResponseMessage response;
             using (HttpRequestMessage request = build())
             {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                if (token is not null)
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 try
                 {
                     response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
@@ -67,7 +70,7 @@ internal static class AccountHttp
                 }
             }
 
-            if (response.StatusCode != HttpStatusCode.Unauthorized || attempt > 0)
+            if (response.StatusCode != HttpStatusCode.Unauthorized || attempt > 0 || token is null)
                 return (response, AccountSendFailure.None);
 
             response.Dispose();

@@ -1,4 +1,7 @@
 using System.Text.RegularExpressions;
+using System.Globalization;
+using System.IO;
+using SimOs.Content.Sharing;
 using Microsoft.Extensions.DependencyInjection;
 using SimOs.Content.Led.Maps;
 using SimOs.Content.Led.Sharing;
@@ -366,15 +369,15 @@ public sealed partial class LedProfileImportService : ILedProfileImportService
             short8);
 
         return new ShareImportSummary(
-            DialogTitle: SharingStrings.Dialog_ImportLedProfile_Title,
-            Question: nameWithId,
-            ExportedBy: ForDisplay(evaluation.ExportedBy),
-            TargetLine: string.Format(
+            Title: SharingStrings.Dialog_ImportLedProfile_Title,
+            Name: nameWithId,
+            Author: ForDisplay(evaluation.ExportedBy) ?? string.Empty,
+            Detail: string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 SharingStrings.Dialog_ImportLedProfile_ForWheelFormat,
                 wheel),
-            Warnings: warnings,
-            ExistingName: evaluation.Existing?.Name,
+            WarningLines: warnings,
+            ExistingName: evaluation.Existing?.Name ?? string.Empty,
             SuggestedCopyName: SuggestCopyName(evaluated.Name),
             IsNameTaken: IsNameTaken,
             CanOverwrite: CanOverwrite(evaluation.Existing, evaluated));
@@ -408,6 +411,101 @@ public sealed partial class LedProfileImportService : ILedProfileImportService
         // When every suffix is taken, the plain name is returned even though it is itself taken;
         // callers must not treat the suggestion as free.
         return name;
+    }
+
+    private async Task<LedProfileImportOutcome> ImportAsync(
+        ReadOnlyMemory<byte> file,
+        string path,
+        Func<LedImportEvaluation, ShareImportSummary, Task<ShareImportChoice>> choose,
+        Func<LedProfile, Task<bool>>? beforeSave,
+        ShareImportOrigin origin,
+        Guid? replaceId,
+        bool announce)
+    {
+        var evaluation = await Task.Run(() => LedProfileShare.Evaluate(file, BuildTarget()));
+        if (evaluation.Failure is { } failure)
+            _logger.LogWarning("Importing the LED profile file {0} failed: {1}", path, failure.Message);
+
+        if (evaluation.Profile is not { } evaluated)
+        {
+            _logger.LogInformation("The LED profile file {0} was refused: {1} {2}", path,
+                evaluation.Refusal, ForDisplay(evaluation.RefusalDetail));
+            return Refused(DescribeRefusal(evaluation), announce);
+        }
+
+        // A replacement targets the given stored profile whatever the package's own id is.
+        var existing = replaceId is { } targetId
+            ? _profileManager.ListLocalProfiles().FirstOrDefault(profile => profile.Id == targetId)
+            : evaluation.Existing;
+
+        // Content already stored unchanged is not saved twice.
+        if (replaceId is null && evaluation.Identical is { } identical)
+        {
+            var already = string.Format(CultureInfo.CurrentCulture, SharingStrings.Snackbar_AlreadyHaveFormat, identical.Name);
+            if (announce)
+                Show(already, ControlAppearance.Info);
+            return new LedProfileImportOutcome(identical, false, false, false, already);
+        }
+
+        var choice = await choose(evaluation, BuildSummary(evaluation, evaluated));
+        bool overwrote = false;
+        bool copied = false;
+        LedProfile toSave;
+        switch (choice)
+        {
+            case ShareImportChoice.ImportAsCopy { Name: var name }:
+                toSave = LedProfileShare.AsNewCopy(evaluated, name);
+                copied = true;
+                break;
+
+            case ShareImportChoice.Overwrite or ShareImportChoice.Import when existing is null || CanOverwrite(existing, evaluated):
+                toSave = evaluated;
+                if (existing is not null)
+                {
+                    overwrote = true;
+                    toSave = evaluated with { Id = existing.Id };
+                    // The overwritten profile keeps its old name when the incoming one belongs to
+                    // another stored profile.
+                    if (IsNameTakenByAnother(evaluated.Name, existing.Id))
+                        toSave = toSave with { Name = existing.Name };
+                }
+                break;
+
+            case ShareImportChoice.Overwrite or ShareImportChoice.Import:
+                return Refused(SharingStrings.Refusal_Unreadable, announce);
+
+            default:
+                return new LedProfileImportOutcome(null, false, false, false, string.Empty);
+        }
+
+        toSave = WithOrigin(toSave, origin, evaluation.PackageSha256 ?? ContentHashes.Sha256Hex(file.Span));
+        if (beforeSave is not null && !await beforeSave(toSave))
+            return new LedProfileImportOutcome(null, false, false, false, string.Empty);
+
+        try
+        {
+            await _profileManager.SaveProfileAsync(toSave);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            _logger.LogWarning("Saving the imported LED profile '{0}' failed: {1}", toSave.Name, exception.Message);
+            return Refused(SharingStrings.Refusal_Unreadable, announce);
+        }
+
+        if (overwrote)
+            _inUseRefresher?.Refresh(toSave.Id);
+
+        bool renamed = !copied && evaluation.RenamedFrom is not null;
+        string banner = overwrote ? SharingStrings.Snackbar_OverwrittenFormat
+            : renamed ? SharingStrings.Snackbar_ImportedRenamedFormat
+            : SharingStrings.Snackbar_ImportedFormat;
+        string message = string.Format(CultureInfo.CurrentCulture, banner, toSave.Name);
+        if (announce)
+            Show(message, ControlAppearance.Success);
+
+        var outcome = new LedProfileImportOutcome(toSave, overwrote, copied, renamed, message);
+        ProfileImported?.Invoke(this, outcome);
+        return outcome;
     }
 
     /// <summary>

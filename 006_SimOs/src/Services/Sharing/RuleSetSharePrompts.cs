@@ -65,4 +65,42 @@ public sealed class RuleSetSharePrompts(IContentDialogService? contentDialogServ
             ? chosen.ProfileId
             : null;
     }
+
+    public async Task<RuleSetShareChoice?> ChooseRulesToShareAsync(RuleSetShareRequest request)
+    {
+        var body = new StackPanel();
+        body.Children.Add(SharePrompts.Line(SharingStrings.Dialog_ShareLedRules_NameLabel));
+        var name = new System.Windows.Controls.TextBox { Text = request.SuggestedName };
+        AutomationProperties.SetName(name, SharingStrings.Dialog_ShareLedRules_NameLabel);
+        body.Children.Add(name);
+        body.Children.Add(SharePrompts.Line(SharingStrings.Dialog_ShareLedRules_RulesLabel));
+        var boxes = new List<(System.Windows.Controls.CheckBox Box, string RuleId)>();
+        foreach (var candidate in request.Candidates)
+        {
+            var box = new System.Windows.Controls.CheckBox
+            {
+                Content = string.IsNullOrEmpty(candidate.SectionName) ? candidate.RuleName : $"{candidate.SectionName}: {candidate.RuleName}",
+                IsChecked = request.Preselected.Contains(candidate.RuleId),
+            };
+            boxes.Add((box, candidate.RuleId));
+            body.Children.Add(box);
+        }
+
+        var dialog = new ContentDialog
+        {
+            Title = request.Labels?.Title ?? SharingStrings.Dialog_ShareLedRules_Title,
+            Content = body,
+            PrimaryButtonText = request.Labels?.PrimaryText ?? SharingStrings.Dialog_ShareLedRules_Primary,
+            CloseButtonText = CommonStrings.Cancel,
+            DefaultButton = ContentDialogButton.Primary,
+        };
+        var result = await contentDialogService!.ShowAsync(dialog, CancellationToken.None).ConfigureAwait(true);
+        if (result != ContentDialogResult.Primary)
+            return null;
+
+        var ruleIds = boxes.Where(entry => entry.Box.IsChecked == true).Select(entry => entry.RuleId).ToArray();
+        return ruleIds.Length == 0 || string.IsNullOrWhiteSpace(name.Text)
+            ? null
+            : new RuleSetShareChoice(name.Text.Trim(), ruleIds);
+    }
 }

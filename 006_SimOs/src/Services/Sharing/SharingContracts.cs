@@ -41,4 +41,9 @@ public interface IRuleSetSharePrompts
     /// The profile the user chose to insert into, or null when cancelled.
     /// </summary>
     Task<Guid?> ConfirmInsertAsync(RuleSetInsertSummary summary);
+
+    /// <summary>
+    /// The name and rules the user chose to share, or null when cancelled.
+    /// </summary>
+    Task<RuleSetShareChoice?> ChooseRulesToShareAsync(RuleSetShareRequest request);
 }

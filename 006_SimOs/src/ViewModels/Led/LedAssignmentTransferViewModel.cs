@@ -304,8 +304,8 @@ public sealed partial class LedAssignmentTransferViewModel : ObservableObject
                 DestinationRuleId,
                 _sourceMap.Value,
                 _destinationMap.Value,
-                SourceGroupId,
-                DestinationGroupId,
+                [SourceGroupId],
+                [DestinationGroupId],
                 Scope,
                 PhaseId);
             // A null result from the workspace means nothing could be previewed; the status

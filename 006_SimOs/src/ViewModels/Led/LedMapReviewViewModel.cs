@@ -90,8 +90,8 @@ public sealed partial class LedMapReviewViewModel : ObservableObject
         {
             State = state,
             Status = state.NeedsAssignmentReview
-                ? LedMapReconciliationStatus.PartiallyResolved
-                : LedMapReconciliationStatus.Resolved
+                ? LedMapReconciliationStatus.NeedsReview
+                : LedMapReconciliationStatus.Reconciled
         };
         Load(result, targetMap, ruleId);
     }

@@ -322,16 +322,16 @@ public partial class LedRuleEditorViewModel : ObservableObject
     public bool IsLocked => Source != RuleSource.User;
 
     /// <summary>Gets whether the rule is owned by a sidebar panel.</summary>
-    public bool IsSidebarOwned => Source is RuleSource.Sidebar or RuleSource.SidebarAlerts or RuleSource.SidebarFlags;
+    public bool IsSidebarOwned => Source is RuleSource.Sidebar or RuleSource.SidebarColor or RuleSource.SidebarGradient or RuleSource.SidebarQuick;
 
     /// <summary>Gets whether the rule is a system default.</summary>
     public bool IsSystemDefault => Source == RuleSource.SystemDefault;
 
     /// <summary>Gets whether the rule is shown as a sidebar rule.</summary>
-    public bool IsSidebarRule => IsSidebarOwned || Source == RuleSource.SidebarLinked;
+    public bool IsSidebarRule => IsSidebarOwned;
 
     /// <summary>Gets whether the rule's condition, effect and target may be edited here.</summary>
-    public bool CanEditRule => !IsSidebarRule && Source != RuleSource.ReadOnly;
+    public bool CanEditRule => !IsSidebarRule && Source != RuleSource.UltraLink;
 
     /// <summary>Gets whether the rule's colours may be edited here.</summary>
     public bool CanEditAppearance => CanEditRule || IsManagedFlagOwner;
@@ -341,7 +341,7 @@ public partial class LedRuleEditorViewModel : ObservableObject
 
     /// <summary>Gets whether this is the managed rule that owns the race-flag colours.</summary>
     public bool IsManagedFlagOwner =>
-        Source == RuleSource.Managed
+        Source == RuleSource.DrivingAlert
         && string.Equals(RuleId, "driving-alert-flags", StringComparison.Ordinal)
         && _loadedRule?.Then is FlagColorMapEffect;
 
@@ -349,7 +349,7 @@ public partial class LedRuleEditorViewModel : ObservableObject
     public bool CanEditLeds => CanEditAppearance && IsEffectSupported;
 
     /// <summary>Gets whether the rule targets individual LEDs.</summary>
-    public bool TargetsIndividualLeds => TargetKind == RuleTargetKind.IndividualLeds;
+    public bool TargetsIndividualLeds => TargetKind == RuleTargetKind.Selection;
 
     /// <summary>Gets whether the effect paints each LED its own colour.</summary>
     public bool UsesPerLedColors => SelectedEffectType == EffectType.PerLedColors;
@@ -679,7 +679,7 @@ public partial class LedRuleEditorViewModel : ObservableObject
     /// </summary>
     public static IEnumerable<RuleTargetKind> AvailableTargetKinds
         => Enum.GetValues<RuleTargetKind>()
-            .Where(kind => kind != RuleTargetKind.IndividualLeds
+            .Where(kind => kind != RuleTargetKind.Selection
                            || LedRulePaintingAvailability.IsAvailable);
 
     /// <summary>
@@ -736,7 +736,7 @@ public partial class LedRuleEditorViewModel : ObservableObject
     /// <summary>
     /// Gets whether the target is a role id (<see cref="TargetRole"/>).
     /// </summary>
-    public bool TargetExpectsRole => TargetKind == RuleTargetKind.Role;
+    public bool TargetExpectsRole => TargetKind == RuleTargetKind.ByRole;
 
     /// <summary>
     /// Reconfigures the composite from an existing rule.
@@ -1066,8 +1066,8 @@ public partial class LedRuleEditorViewModel : ObservableObject
         RuleTargetKind.Group => TargetIds.Count > 0
             ? RuleTarget.Groups([.. TargetIds]) with { Lights = BuildPlacementLights() }
             : RuleTarget.Group(TargetClusterOrGroup ?? string.Empty),
-        RuleTargetKind.Role => RuleTarget.ByRole(TargetRole.GetValueOrDefault()),
-        RuleTargetKind.IndividualLeds => RuleTarget.IndividualLeds(),
+        RuleTargetKind.ByRole => RuleTarget.ByRole(TargetRole.GetValueOrDefault()),
+        RuleTargetKind.Selection => RuleTarget.IndividualLeds(),
         _ => RuleTarget.WholeDevice(),
     };
 
@@ -1367,11 +1367,11 @@ public partial class LedRuleEditorViewModel : ObservableObject
 
     /// <summary>
     /// Gets whether the target-detail popup is showing — always under
-    /// <see cref="RuleTargetKind.Cluster"/>, <see cref="RuleTargetKind.IndividualLeds"/> and
-    /// <see cref="RuleTargetKind.Role"/>, otherwise only once the customise link is clicked.
+    /// <see cref="RuleTargetKind.Cluster"/>, <see cref="RuleTargetKind.Selection"/> and
+    /// <see cref="RuleTargetKind.ByRole"/>, otherwise only once the customise link is clicked.
     /// </summary>
     public bool ShowsTargetDetail => IsTargetDetailOpen
-        || TargetKind is RuleTargetKind.Cluster or RuleTargetKind.IndividualLeds or RuleTargetKind.Role;
+        || TargetKind is RuleTargetKind.Cluster or RuleTargetKind.Selection or RuleTargetKind.ByRole;
 
     /// <summary>
     /// Gets whether the protected-groups hint shows: for whole-device and cluster targets
@@ -1608,8 +1608,8 @@ public partial class LedRuleEditorViewModel : ObservableObject
                 RuleTargetKind.Cluster => "cluster " + TargetClusterOrGroup,
                 RuleTargetKind.Group when TargetIds.Count == 1 => "group " + LedAddressFormatter.FormatGroup(TargetIds[0]),
                 RuleTargetKind.Group when TargetIds.Count > 1 => $"{TargetIds.Count} groups",
-                RuleTargetKind.Role => $"role {TargetRole}",
-                RuleTargetKind.IndividualLeds => "individual LEDs",
+                RuleTargetKind.ByRole => $"role {TargetRole}",
+                RuleTargetKind.Selection => "individual LEDs",
                 _ => "N/A",
             };
 
@@ -1619,8 +1619,8 @@ public partial class LedRuleEditorViewModel : ObservableObject
 
     private static string OperatorGlyph(ComparisonOp op) => op switch
     {
-        ComparisonOp.Equal => "=",
-        ComparisonOp.NotEqual => "≠",
+        ComparisonOp.Equals => "=",
+        ComparisonOp.NotEquals => "≠",
         ComparisonOp.GreaterThan => ">",
         ComparisonOp.GreaterOrEqual => "≥",
         ComparisonOp.LessThan => "<",
@@ -1797,8 +1797,8 @@ public partial class LedRuleEditorViewModel : ObservableObject
         ComparisonOp.LessThan => ComparisonOp.GreaterOrEqual,
         ComparisonOp.GreaterThan => ComparisonOp.LessOrEqual,
         ComparisonOp.LessOrEqual => ComparisonOp.GreaterThan,
-        ComparisonOp.Equal => ComparisonOp.NotEqual,
-        ComparisonOp.NotEqual => ComparisonOp.Equal,
+        ComparisonOp.Equals => ComparisonOp.NotEquals,
+        ComparisonOp.NotEquals => ComparisonOp.Equals,
         _ => null,
     };
 
@@ -1874,8 +1874,8 @@ public partial class LedRuleEditorViewModel : ObservableObject
         {
             ComparisonOp.LessThan => LedWorkspaceStrings.RuleCard_ConditionFragment_LessThan,
             ComparisonOp.GreaterThan => LedWorkspaceStrings.RuleCard_ConditionFragment_GreaterThan,
-            ComparisonOp.Equal => LedWorkspaceStrings.RuleCard_ConditionFragment_Equals,
-            ComparisonOp.NotEqual => LedWorkspaceStrings.RuleCard_ConditionFragment_NotEquals,
+            ComparisonOp.Equals => LedWorkspaceStrings.RuleCard_ConditionFragment_Equals,
+            ComparisonOp.NotEquals => LedWorkspaceStrings.RuleCard_ConditionFragment_NotEquals,
             ComparisonOp.LessOrEqual => LedWorkspaceStrings.RuleCard_ConditionFragment_LessOrEqual,
             ComparisonOp.GreaterOrEqual => LedWorkspaceStrings.RuleCard_ConditionFragment_GreaterOrEqual,
             ComparisonOp.ChangedByMoreThan => LedWorkspaceStrings.RuleCard_ConditionFragment_ChangedByMoreThan,
@@ -1988,6 +1988,19 @@ public partial class LedRuleEditorViewModel : ObservableObject
             CleanLabel(meta, simple.Property));
     }
 
+    /// <summary>
+    /// Whether the condition carries the operand its operator compares against, the same operands
+    /// DescribeComparison reads.
+    /// </summary>
+    private static bool HasRequiredValue(EditableSimpleCondition simple) => simple.Operator switch
+    {
+        ComparisonOp.Changed or ComparisonOp.IsNull or ComparisonOp.IsNotNull or ComparisonOp.IsTrue
+            or ComparisonOp.IsFalse or ComparisonOp.Always or ComparisonOp.Never => true,
+        ComparisonOp.Between or ComparisonOp.Outside => simple.NumericThreshold.HasValue && simple.NumericThresholdEnd.HasValue,
+        ComparisonOp.Contains or ComparisonOp.StartsWith or ComparisonOp.EndsWith => !string.IsNullOrEmpty(simple.StringThreshold),
+        _ => simple.NumericThreshold.HasValue || !string.IsNullOrEmpty(simple.StringThreshold),
+    };
+
     private RuleVerb DetermineVerb()
     {
         if (!IsEffectSupported)
@@ -2077,9 +2090,9 @@ public partial class LedRuleEditorViewModel : ObservableObject
         List<LedPlacementLightOption> options =
         [
             new(LedWorkspaceStrings.PlacementLight_Whole, PlacementLight.Whole),
-            new(LedWorkspaceStrings.PlacementLight_FirstLed, PlacementLight.Left),
-            new(LedWorkspaceStrings.PlacementLight_SecondLed, PlacementLight.Middle),
-            new(LedWorkspaceStrings.PlacementLight_LastLed, PlacementLight.Right),
+            new(LedWorkspaceStrings.PlacementLight_FirstLed, PlacementLight.FirstLed),
+            new(LedWorkspaceStrings.PlacementLight_SecondLed, PlacementLight.SecondLed),
+            new(LedWorkspaceStrings.PlacementLight_LastLed, PlacementLight.LastLed),
         ];
         if (_edgeLights.Count > 0)
         {

@@ -219,7 +219,7 @@ public sealed class LedRulePaintingViewModel : ObservableObject
             return ApplyToScope(state, led, includedByTarget, (s, ledId) => LedRuleAuthoringStateEditor.SetCoverage(s, ledId, LedCoverageIntent.Exclude));
         // Any intent other than Color, Black or Transparent, including EffectColor, falls to
         // inheriting the effect colour.
-        LedColorAssignment assignment = Intent switch { LedPaintingIntent.Color => new() { Kind = LedColorAssignmentKind.Color, Color = Color }, LedPaintingIntent.Black => new() { Kind = LedColorAssignmentKind.Black }, LedPaintingIntent.Transparent => new() { Kind = LedColorAssignmentKind.Transparent }, _ => new() { Kind = LedColorAssignmentKind.InheritEffectColor } };
+        LedColorAssignment assignment = Intent switch { LedPaintingIntent.Color => new() { Kind = LedColorAssignmentKind.Color, Color = Color }, LedPaintingIntent.Black => new() { Kind = LedColorAssignmentKind.Black }, LedPaintingIntent.Transparent => new() { Kind = LedColorAssignmentKind.Transparent }, _ => new() { Kind = LedColorAssignmentKind.EffectColor } };
         // A phase assignment is written only when the phase scope is ThisPhase and a phase id is
         // set; otherwise the edit goes to the rule-wide assignment.
         return ApplyToScope(state, led, includedByTarget, (s, ledId) => PhaseScope == LedPaintingPhaseScope.ThisPhase && SelectedPhaseId is { } phaseId
@@ -401,7 +401,7 @@ public sealed class LedRulePaintingViewModel : ObservableObject
         // The logical index counts on from the group's logical start, for example a start of 10
         // and offset 2 give 12.
         var logicalIndex = group.LogicalStart + offset;
-        var resolution = identity is null ? new LedIdentityResolution(LedIdentityResolutionStatus.NotFound, -1, -1, null, null) : LedMapIdentityResolver.Resolve(map, map.Id, identity);
+        var resolution = identity is null ? new LedIdentityResolution(LedIdentityResolutionStatus.LedIdentityNotFound, -1, -1, null, null) : LedMapIdentityResolver.Resolve(map, map.Id, identity);
         var displayName = LedAddressFormatter.FormatLed(cluster.Name, group.Name, offset + 1) + " [" + (identity ?? "identity unavailable") + "]";
         // A leaf is editable only when its identity resolves back to this exact logical and
         // hardware slot, which rules out duplicate or misplaced ids.

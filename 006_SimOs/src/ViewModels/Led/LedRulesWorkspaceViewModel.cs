@@ -587,7 +587,7 @@ public partial class LedRulesWorkspaceViewModel : ObservableObject, IDisposable
         ArgumentNullException.ThrowIfNull(section);
         return AddNewRule(
             LedWorkspaceStrings.RuleCard_NewRule_Placeholder,
-            RuleTargetKind.AllLeds,
+            RuleTargetKind.WholeDevice,
             section.Id);
     }
 
@@ -1044,12 +1044,12 @@ public partial class LedRulesWorkspaceViewModel : ObservableObject, IDisposable
 
     public virtual void AddBlankRule() => AddNewRule(
         "New rule",
-        RuleTargetKind.AllLeds);
+        RuleTargetKind.WholeDevice);
 
     /// <summary>Adds a new rule that targets individual LEDs.</summary>
     public LedRuleEditorViewModel AddIndividualLedRule() => AddNewRule(
         LedWorkspaceStrings.Painting_AddIndividualLedRule_Name,
-        RuleTargetKind.Ungrouped);
+        RuleTargetKind.Selection);
 
     /// <summary>
     /// The last rule the user edited while it targeted individual LEDs. Not
@@ -1507,11 +1507,10 @@ public partial class LedRulesWorkspaceViewModel : ObservableObject, IDisposable
             switch (editor.TargetKind)
             {
                 // Rules not tied to named groups always pass the selection filter.
-                case RuleTargetKind.AllLeds:
-                case RuleTargetKind.Sidebar:
-                case RuleTargetKind.Ungrouped:
+                case RuleTargetKind.WholeDevice:
+                case RuleTargetKind.Selection:
                     break;
-                case RuleTargetKind.Custom:
+                case RuleTargetKind.Group:
                     var anyMatched = false;
                     foreach (var tid in editor.TargetIds)
                     {

@@ -16,20 +16,19 @@ public partial class ContentArticleListPage : SimOs.Controls.SimOsPage, INavigab
 
     public ContentArticleListViewModel ViewModel { get; }
 
-    public Task OnNavigatedToAsync()
-    {
-        ViewModel.IsNoticeOpen = false;
-        return ViewModel.LoadAsync();
-    }
+    public Task OnNavigatedToAsync() => ViewModel.LoadAsync();
 
     public Task OnNavigatedToAsync(object parameter)
     {
         // A fallback target says why the list stands in for what a link asked for.
-        ViewModel.IsNoticeOpen = false;
         if (parameter is ContentArticleListNavigationTarget fallback)
             ViewModel.ShowFallback(fallback.Reason);
         return ViewModel.LoadAsync();
     }
 
-    public Task OnNavigatedFromAsync() => Task.CompletedTask;
+    public Task OnNavigatedFromAsync()
+    {
+        ViewModel.IsNoticeOpen = false;
+        return Task.CompletedTask;
+    }
 }

@@ -55,5 +55,18 @@ public partial class ContentArticlePage : SimOs.Controls.SimOsPage, INavigableVi
         if (string.IsNullOrWhiteSpace(ViewModel.Markdown)) return;
         foreach (var element in _renderer.Render(ViewModel.Markdown, ViewModel.RenderContext))
             ArticleBody.Children.Add(element);
+
+        // A link to a heading opens the article scrolled to that heading once it is laid out.
+        if (ViewModel.RequestedHeading is { Length: > 0 } heading)
+        {
+            var anchor = MarkdownHeadingAnchor.Create(heading);
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
+            {
+                var target = ArticleBody.Children.OfType<System.Windows.Controls.TextBlock>().FirstOrDefault(t =>
+                    string.Equals(System.Windows.Automation.AutomationProperties.GetAutomationId(t), anchor, StringComparison.OrdinalIgnoreCase));
+                if (target is not null)
+                    ArticleScroller.ScrollToVerticalOffset(ArticleScroller.VerticalOffset + target.TranslatePoint(new System.Windows.Point(), ArticleScroller).Y);
+            });
+        }
     }
 }

@@ -263,14 +263,14 @@ public partial class WheelTesterPage : SimOsPage, INavigationAware
 			switch (clutchMode)
 			{
 				case ClutchMode.Combined:
-				case ClutchMode.Free:
+				case ClutchMode.Launch:
 					// A zero-pixel right column hides the right clutch, and the left bar stands
 					// for both paddles.
 					RightColumnGridLength = new GridLength(0, GridUnitType.Pixel);
 					LeftClutchTitle = "Combined Clutches";
 					break;
-				case ClutchMode.DualAnalog:
-				case ClutchMode.PassThrough:
+				case ClutchMode.Button:
+				case ClutchMode.None:
 					// These modes hide the whole clutch preview section.
 					ClutchPreviewIsVisible = false;
 					break;

@@ -312,8 +312,8 @@ public partial class DashboardDesignerWindow : Wpf.Ui.Controls.FluentWindow, IEx
     private static string DirtyOverlayMenuHeader(DirtyOverlayMode mode) =>
         mode switch
         {
-            DirtyOverlayMode.SkiaDirtyOnly => "_Changed Content",
-            DirtyOverlayMode.BackendDirtyOnly => "_Reported Regions",
+            DirtyOverlayMode.User => "_Changed Content",
+            DirtyOverlayMode.Real => "_Reported Regions",
             _ => "_Off"
         };
 

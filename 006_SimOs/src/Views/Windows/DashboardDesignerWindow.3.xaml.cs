@@ -15,6 +15,7 @@ using SimOs.Core.Dashboard.Models;
 using SimOs.Core.Dashboard.Serialization;
 using SimOs.Core.Dashboard.Validation;
 using SimOs.Services;
+using SimOs.ViewModels;
 using SkiaSharp;
 using Wpf.Ui.Input;
 using FluentWindow = Wpf.Ui.Controls.FluentWindow;

@@ -714,9 +714,9 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
             // Slide existing pods away from the target cells
             foreach (var entry in displacement.Entries)
             {
-                // Only entries marked CanSlide are moved. Other statuses leave their pod where it
+                // Only entries marked Displaceable are moved. Other statuses leave their pod where it
                 // is.
-                if (entry.Status == PodDisplacementStatus.CanSlide)
+                if (entry.Status == DisplacementStatus.Displaceable)
                 {
                     entry.Pod.Column += entry.SlideColumns;
                     entry.Pod.Row += entry.SlideRows;

@@ -597,7 +597,7 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
             {
                 new()
                 {
-                    Operator = ComparisonOp.GreaterThanOrEqual,
+                    Operator = ComparisonOp.GreaterOrEqual,
                     NumericThreshold = 0,
                     TargetValue = "#FF0000"
                 }
@@ -635,7 +635,7 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
 
         var newEntry = new EditableConditionalRuleBandEntry
         {
-            Operator = ComparisonOp.GreaterThanOrEqual,
+            Operator = ComparisonOp.GreaterOrEqual,
             NumericThreshold = 0,
             TargetValue = "#FF0000"
         };
@@ -678,7 +678,7 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
         var newTrigger = new EditableEventTrigger
         {
             EventName = "PositionGained",
-            AnimationType = AnimationType.FlashColor,
+            AnimationType = AnimationType.Flash,
             DurationMs = 500,
             Easing = EasingType.EaseOut,
             RepeatCount = 1

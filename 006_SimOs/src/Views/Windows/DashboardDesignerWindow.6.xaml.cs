@@ -556,7 +556,7 @@ public partial class DashboardDesignerWindow : global::Wpf.Ui.Controls.FluentWin
             for (int c = 0; c < defCount; c++)
             {
                 var def = grid.ColumnDefinitions[c];
-                var label = def.Mode == GridSizeMode.Pixels
+                var label = def.Mode == GridSizeMode.Fixed
                     ? $"{def.Value:0}px"
                     : $"{def.Value:0.#}*";
                 var centerX = labelX + colWidths[c] / 2.0;
@@ -580,7 +580,7 @@ public partial class DashboardDesignerWindow : global::Wpf.Ui.Controls.FluentWin
             for (int r = 0; r < defCount; r++)
             {
                 var def = grid.RowDefinitions[r];
-                var label = def.Mode == GridSizeMode.Pixels
+                var label = def.Mode == GridSizeMode.Fixed
                     ? $"{def.Value:0}px"
                     : $"{def.Value:0.#}*";
                 var centerY = labelY + rowHeights[r] / 2.0;

@@ -200,7 +200,7 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
         }
         if (_componentStyleHandlers.Remove(component, out var styleHandler))
         {
-            styleHandler.source.PropertyChanged -= styleHandler.handler;
+            styleHandler.Style.PropertyChanged -= styleHandler.Handler;
         }
     }
 
@@ -230,7 +230,7 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
         type switch
         {
             Core.Dashboard.Components.ComponentType.Text => (140, 36),
-            Core.Dashboard.Components.ComponentType.MultiLines => (140, 80),
+            Core.Dashboard.Components.ComponentType.StackedText => (140, 80),
             Core.Dashboard.Components.ComponentType.Bar => (180, 28),
             Core.Dashboard.Components.ComponentType.Trace => (180, 60),
             Core.Dashboard.Components.ComponentType.Gauge => (80, 80),
@@ -238,9 +238,9 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
             Core.Dashboard.Components.ComponentType.ProgressRing => (60, 60),
             Core.Dashboard.Components.ComponentType.Icon => (PodsZOrder, PodsZOrder),
             Core.Dashboard.Components.ComponentType.Image => (120, 80),
-            Core.Dashboard.Components.ComponentType.Spacer => (180, 6),
+            Core.Dashboard.Components.ComponentType.Separator => (180, 6),
             Core.Dashboard.Components.ComponentType.Button => (100, 36),
-            Core.Dashboard.Components.ComponentType.KnobSlider => (160, 28),
+            Core.Dashboard.Components.ComponentType.Slider => (160, 28),
             Core.Dashboard.Components.ComponentType.Shape => (60, 60),
             Core.Dashboard.Components.ComponentType.Container => (200, 150),
             _ => (100, PodsZOrder),
@@ -279,13 +279,13 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
                 canvas.Clear(SKColors.Transparent);
                 _componentPreviewRenderer.RenderComponent(
                     canvas: canvas,
-                    componentBounds: bounds,
+                    bounds: bounds,
                     component: domainComp,
                     theme: theme,
                     primaryBinding: primaryBinding,
                     telemetry: telemetry,
-                    podComponentStyle: podStyle,
-                    measurement: ViewModel.MeasurementPreferences,
+                    podStyle: podStyle,
+                    measurementPreferences: ViewModel.MeasurementPreferences,
                     styles: ViewModel.CurrentLayout?.Styles);
             });
             // A null result leaves the previous bitmap in place instead of blanking the preview.
@@ -367,39 +367,19 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
     private static System.Windows.Media.Color GetComponentTypeColor(Core.Dashboard.Components.ComponentType type) => type switch
     {
         Core.Dashboard.Components.ComponentType.Text or
-        Core.Dashboard.Components.ComponentType.MultiLines => System.Windows.Media.Color.FromRgb(0x56, 0x9C, 0xD6),
+        Core.Dashboard.Components.ComponentType.StackedText => System.Windows.Media.Color.FromRgb(0x56, 0x9C, 0xD6),
         Core.Dashboard.Components.ComponentType.Bar => System.Windows.Media.Color.FromRgb(0x4E, 0xC9, 0xB0),
         Core.Dashboard.Components.ComponentType.Trace => System.Windows.Media.Color.FromRgb(0xFF, 0x8C, 0x42),
         Core.Dashboard.Components.ComponentType.Gauge or
         Core.Dashboard.Components.ComponentType.RadialBar => System.Windows.Media.Color.FromRgb(0xFF, 0x6B, 0x6B),
         Core.Dashboard.Components.ComponentType.Icon or
         Core.Dashboard.Components.ComponentType.Shape => System.Windows.Media.Color.FromRgb(0xD7, 0xBA, 0x7D),
-        Core.Dashboard.Components.ComponentType.Spacer => System.Windows.Media.Color.FromRgb(0x60, 0x60, 0x60),
+        Core.Dashboard.Components.ComponentType.Separator => System.Windows.Media.Color.FromRgb(0x60, 0x60, 0x60),
         Core.Dashboard.Components.ComponentType.Button => System.Windows.Media.Color.FromRgb(0xCE, 0x91, 0xD8),
-        Core.Dashboard.Components.ComponentType.KnobSlider => System.Windows.Media.Color.FromRgb(0x9C, 0xDC, 0xFE),
+        Core.Dashboard.Components.ComponentType.Slider => System.Windows.Media.Color.FromRgb(0x9C, 0xDC, 0xFE),
         Core.Dashboard.Components.ComponentType.Image => System.Windows.Media.Color.FromRgb(0x6A, 0x99, 0x55),
         Core.Dashboard.Components.ComponentType.ProgressRing => System.Windows.Media.Color.FromRgb(0xFF, 0xD7, 0x00),
         Core.Dashboard.Components.ComponentType.Container => System.Windows.Media.Color.FromRgb(0x80, 0x80, 0x80),
-        _ => System.Windows.Media.Color.FromRgb(0x80, 0x80, 0x80),
-    };
-
-    /// <summary>
-    /// Returns the accent color for a given pod type.
-    /// </summary>
-    private static System.Windows.Media.Color GetPodTypeColor(Core.Dashboard.Models.PodType type) => type switch
-    {
-        Core.Dashboard.Models.PodType.Text or
-        Core.Dashboard.Models.PodType.MultiLines => System.Windows.Media.Color.FromRgb(0x4E, 0xC9, 0xB0),
-        Core.Dashboard.Models.PodType.Bar => System.Windows.Media.Color.FromRgb(0xFF, 0x6B, 0x6B),
-        Core.Dashboard.Models.PodType.Trace => System.Windows.Media.Color.FromRgb(0x56, 0x9C, 0xD6),
-        Core.Dashboard.Models.PodType.ProgressRing => System.Windows.Media.Color.FromRgb(0xFF, 0xD7, 0x00),
-        Core.Dashboard.Models.PodType.Dial or
-        Core.Dashboard.Models.PodType.KnobSlider => System.Windows.Media.Color.FromRgb(0xCE, 0x91, 0xD8),
-        Core.Dashboard.Models.PodType.Gauge or
-        Core.Dashboard.Models.PodType.RadialBar => System.Windows.Media.Color.FromRgb(0x6A, 0x99, 0x55),
-        Core.Dashboard.Models.PodType.Icon => System.Windows.Media.Color.FromRgb(0xD7, 0xBA, 0x7D),
-        Core.Dashboard.Models.PodType.Image => System.Windows.Media.Color.FromRgb(0x9C, 0xDC, 0xFE),
-        Core.Dashboard.Models.PodType.Spacer => System.Windows.Media.Color.FromRgb(0x60, 0x60, 0x60),
         _ => System.Windows.Media.Color.FromRgb(0x80, 0x80, 0x80),
     };
 
@@ -419,8 +399,7 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
         }
 
         // Maps palette context strings to component types; unknown or non-string contexts become
-        // Text. Note that "Separator" maps to Spacer, "Slider" to KnobSlider and "StackedText" to
-        // MultiLines.
+        // Text.
         var componentType = e.Context is string ct ? ct switch
         {
             "Text" => Core.Dashboard.Components.ComponentType.Text,
@@ -431,11 +410,11 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
             "RadialBar" => Core.Dashboard.Components.ComponentType.RadialBar,
             "Icon" => Core.Dashboard.Components.ComponentType.Icon,
             "Image" => Core.Dashboard.Components.ComponentType.Image,
-            "Separator" => Core.Dashboard.Components.ComponentType.Spacer,
+            "Separator" => Core.Dashboard.Components.ComponentType.Separator,
             "Button" => Core.Dashboard.Components.ComponentType.Button,
-            "Slider" => Core.Dashboard.Components.ComponentType.KnobSlider,
+            "Slider" => Core.Dashboard.Components.ComponentType.Slider,
             "ProgressRing" => Core.Dashboard.Components.ComponentType.ProgressRing,
-            "StackedText" => Core.Dashboard.Components.ComponentType.MultiLines,
+            "StackedText" => Core.Dashboard.Components.ComponentType.StackedText,
             "Container" => Core.Dashboard.Components.ComponentType.Container,
             _ => Core.Dashboard.Components.ComponentType.Text
         } : Core.Dashboard.Components.ComponentType.Text;
@@ -590,7 +569,7 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
         }
         if (_freeformStyleHandlers.Remove(component, out var styleHandler))
         {
-            styleHandler.source.PropertyChanged -= styleHandler.handler;
+            styleHandler.Style.PropertyChanged -= styleHandler.Handler;
         }
     }
 }

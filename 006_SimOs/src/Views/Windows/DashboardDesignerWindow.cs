@@ -27,7 +27,6 @@ using ContextMenu = System.Windows.Controls.ContextMenu;
 
 namespace SimOs.Views.Windows
 {
-    [SpatialSurface]
     public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
     {
         /// <summary>
@@ -203,7 +202,7 @@ namespace SimOs.Views.Windows
                     }));
                     menu.Items.Add(new Separator());
                     menu.Items.Add(CreateMenuItem("Add Popup", null, () => ViewModel.AddPopupCommand.Execute(null)));
-                    menu.Items.Add(BuildAddFromTemplateMenu("Add Popup From", isAlert: false));
+                    menu.Items.Add(BuildAddFromTemplateMenu("Add Popup From", asAlertBanner: false));
                 }
                 else if (item.Id == "alerts-section")
                 {
@@ -238,7 +237,7 @@ namespace SimOs.Views.Windows
                             ViewModel.RebuildStructureTree();
                         }
                     }));
-                    menu.Items.Add(BuildAddFromTemplateMenu("Add Alert From", isAlert: true));
+                    menu.Items.Add(BuildAddFromTemplateMenu("Add Alert From", asAlertBanner: true));
                 }
             }
             return menu;

@@ -96,14 +96,14 @@ namespace SimOs.Views.Windows
         private ICompositionEditor? _subscribedCompositionEditor;
         private ComponentPreviewRenderer? _componentPreviewRenderer;
         private DispatcherTimer? _telemetryRefreshTimer;
-        private Dictionary<string, (int, int)>? _dragBeforePositions;
-        private Dictionary<string, (int, int)>? _resizeBeforeSpans;
-        private Dictionary<string, (double, double)>? _overlayDragBeforePositions;
-        private Dictionary<string, (double, double)>? _overlayResizeBeforeSizes;
-        private Dictionary<string, (double, double)>? _popupDragBeforePositions;
-        private Dictionary<string, (double, double)>? _popupResizeBeforeSizes;
-        private Dictionary<string, (double, double)>? _freeformDragBeforePositions;
-        private Dictionary<string, (double, double)>? _freeformResizeBeforeSizes;
+        private Dictionary<string, (int Column, int Row)>? _dragBeforePositions;
+        private Dictionary<string, (int ColumnSpan, int RowSpan)>? _resizeBeforeSpans;
+        private Dictionary<string, (double OffsetX, double OffsetY)>? _overlayDragBeforePositions;
+        private Dictionary<string, (double Width, double Height)>? _overlayResizeBeforeSizes;
+        private Dictionary<string, (double OffsetX, double OffsetY)>? _popupDragBeforePositions;
+        private Dictionary<string, (double Width, double Height)>? _popupResizeBeforeSizes;
+        private Dictionary<string, (double NormalizedX, double NormalizedY)>? _freeformDragBeforePositions;
+        private Dictionary<string, (double NormalizedWidth, double NormalizedHeight)>? _freeformResizeBeforeSizes;
         private ObservableCollection<EditablePodPlacement>? _subscribedPods;
         private ObservableCollection<EditableComponentDefinition>? _subscribedFreeformComponents;
         private bool _syncingTreeSelection;
@@ -521,33 +521,28 @@ namespace SimOs.Views.Windows
             _gridLinesLayer = DesignerSurface!.RegisterLayer(
                 GridLinesLayerName,
                 GridLinesZOrder,
-                interactive: false,
-                visible: true);
+                isHitTestVisible: false);
 
             // Every layer except the grid takes pointer input, so items in them can be selected
             // and dragged.
             _podsLayer = DesignerSurface.RegisterLayer(
                 PodsLayerName,
                 PodsZOrder,
-                interactive: true,
-                visible: true);
+                isHitTestVisible: true);
 
             _freeformLayer = DesignerSurface.RegisterLayer(
                 FreeformLayerName,
                 FreeformZOrder,
-                interactive: true,
-                visible: true);
+                isHitTestVisible: true);
 
             _overlayGhostsLayer = DesignerSurface.RegisterLayer(
                 OverlayGhostsLayerName,
                 OverlayGhostsZOrder,
-                interactive: true,
-                visible: true);
+                isHitTestVisible: true);
             _popupGhostsLayer = DesignerSurface.RegisterLayer(
                 PopupGhostsLayerName,
                 PopupGhostsZOrder,
-                interactive: true,
-                visible: true);
+                isHitTestVisible: true);
 
             DesignerSurface.AllowDrawing = true;
             // Attached before the drop events are wired so that the external drag preview is in

@@ -70,8 +70,8 @@ public partial class DashboardPreviewWindow : FluentWindow
     private void UpdatePlaceholderVisibility()
     {
         PlaceholderPanel.Visibility = ViewModel.PreviewFrame == null
-            ? Visibility.Visible
-            : Visibility.Collapsed;
+            ? System.Windows.Visibility.Visible
+            : System.Windows.Visibility.Collapsed;
     }
 
     protected override void OnClosed(EventArgs e)

@@ -38,7 +38,7 @@ public partial class DeviceLogWindow : FluentWindow
                 if (_instance.IsLoaded)
                 {
                     _instance.Activate();
-                    _instance.WindowState = WindowState.Normal;
+                    _instance.WindowState = System.Windows.WindowState.Normal;
                     return _instance;
                 }
             }

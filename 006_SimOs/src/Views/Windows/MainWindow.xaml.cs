@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using SimOs.Core;
 using SimOs.Core.Devices.Adapters;
+using SimOs.Core.DevTools;
 using SimOs.Core.Devices.State;
 using SimOs.Core.Diagnostics;
 using SimOs.Core.Installer;
@@ -133,6 +134,14 @@ namespace SimOs.Views.Windows
 
             // CatalogNavigation may be null, in which case its features are never started.
             ViewModel.CatalogNavigation?.Features.Start();
+
+#if DEBUG || DEVTOOLS
+            // Builds with the dev tools compiled in get their Ctrl+Shift shortcuts on this window.
+            if (App.GetService<IDevToolLauncher>() is { } devToolLauncher)
+            {
+                new DevToolsShortcutRegistrar(this).RegisterAll(DevToolCatalog.ForScope(DevToolCatalog.CurrentScope), devToolLauncher);
+            }
+#endif
         }
 
         public MainWindowViewModel ViewModel { get; }
@@ -188,7 +197,7 @@ namespace SimOs.Views.Windows
                 return;
             }
 
-            _libraryImportHost.Open(sharePaths);
+            _libraryImportHost.Open(sharePaths, null);
         }
 
         private void OnRootNavigationNavigated(NavigationView sender, NavigatedEventArgs args)
@@ -650,7 +659,7 @@ namespace SimOs.Views.Windows
         {
             var kind = PreReleaseBuild.Kind;
             // Production builds keep the stripe collapsed, as set in the markup.
-            if (kind == PreReleaseKind.Production)
+            if (kind == PreReleaseKind.None)
             {
                 return;
             }

@@ -128,7 +128,7 @@ internal static class ContextualHelpEvaluator
                 .ToList();
 
         return Notice(
-            ContextualHelpState.NeedsFirmware,
+            ContextualHelpState.NotSupported,
             Plain(Resources.Strings.SupportStrings.ContextualHelp_Notice_NotSupported_Title),
             body,
             Resources.Strings.SupportStrings.ContextualHelp_Notice_NotSupported_Action,

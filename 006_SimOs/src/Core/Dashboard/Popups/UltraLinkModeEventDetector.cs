@@ -195,7 +195,7 @@ public sealed class UltraLinkModeEventDetector : IDisposable
         // The pending flag is always consumed, even when the tracker reports no change, so a stale
         // flag cannot fire on a later poll.
         if (Interlocked.Exchange(ref _statusPending, 0) == 1
-            && _tracker.TryTakeChange(status, names, ref state))
+            && _tracker.TryTakeChange(status, names, out state))
         {
             SelectState(state);
             reshow = true;
@@ -216,7 +216,7 @@ public sealed class UltraLinkModeEventDetector : IDisposable
                 _hasLinkedValue = false;
                 _direction = 0;
                 _popupManager.DismissPopup(PopupId);
-                _overlayManager?.DismissOverlay(OverlayType.UltraLink);
+                _overlayManager?.DismissOverlay(OverlayType.UltraLinkMode);
             }
         }
 
@@ -236,8 +236,8 @@ public sealed class UltraLinkModeEventDetector : IDisposable
                     status,
                     _source?.UltraLinkNumbering,
                     SnapshotPressedButtons(),
-                    ref encoderIndex,
-                    ref buttonDirection,
+                    out encoderIndex,
+                    out buttonDirection,
                     _source?.UltraLinkClockwiseIsUpperButton == true))
             {
                 var encoders = status?.Encoders;
@@ -279,10 +279,13 @@ public sealed class UltraLinkModeEventDetector : IDisposable
             _modeValueLinks,
             _state.EncoderIndex,
             _state.ModeIndex);
-        _state.ModeName = UltraLinkModeTracker.ResolveModeName(
-            names,
-            _state.EncoderIndex,
-            _state.ModeIndex);
+        _state = _state with
+        {
+            ModeName = UltraLinkModeTracker.ResolveModeName(
+                names,
+                _state.EncoderIndex,
+                _state.ModeIndex),
+        };
         double? linkedValue = UltraLinkModeValueLink.TryResolve(
             _state.ModeName,
             choice,
@@ -408,7 +411,7 @@ public sealed class UltraLinkModeEventDetector : IDisposable
                 var state = new SimpleValueOverlayState
                 {
                     DefinitionId = definition.Id,
-                    Type = OverlayType.UltraLink,
+                    Type = OverlayType.UltraLinkMode,
                     Title = valueText == null ? string.Empty : _state.ModeName,
                     Value = valueText ?? _state.ModeName,
                     CurrentValue = value,

@@ -207,7 +207,7 @@ public sealed class DashboardTriggerCoordinator : IDisposable
         }
 
         _screenSwitchRules = allRules;
-        // Only properties used with ChangesUp or ChangesDown in show triggers need previous
+        // Only properties used with Changed or ChangedByMoreThan in show triggers need previous
         // values; matching ignores case.
         var trackedProperties = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var overlay in _overlayDefinitions)
@@ -338,7 +338,7 @@ public sealed class DashboardTriggerCoordinator : IDisposable
         {
             // Auto-dismiss without an explicit time falls back to 2000 ms for overlays; other
             // behaviours pass null, so the overlay stays until dismissed.
-            var autoDismissMs = def.DismissBehavior.Behavior == DismissBehavior.Auto
+            var autoDismissMs = def.DismissBehavior.Behavior == DismissBehavior.AutoTimer
                 ? def.DismissBehavior.AutoDismissMs ?? 2000
                 : (int?)null;
             var state = new SimpleValueOverlayState
@@ -387,7 +387,7 @@ public sealed class DashboardTriggerCoordinator : IDisposable
         try
         {
             // Popups default to 3000 ms when auto-dismiss has no time set.
-            var autoDismissMs = def.DismissBehavior.Behavior == DismissBehavior.Auto
+            var autoDismissMs = def.DismissBehavior.Behavior == DismissBehavior.AutoTimer
                 ? def.DismissBehavior.AutoDismissMs ?? 3000
                 : (int?)null;
             var popup = new ActivePopup
@@ -575,7 +575,7 @@ public sealed class DashboardTriggerCoordinator : IDisposable
     {
         switch (expression)
         {
-            case SimpleCondition { Operator: ComparisonOp.ChangesUp or ComparisonOp.ChangesDown } simpleCondition:
+            case SimpleCondition { Operator: ComparisonOp.Changed or ComparisonOp.ChangedByMoreThan } simpleCondition:
                 properties.Add(simpleCondition.Property);
                 break;
             case CompoundCondition compoundCondition:

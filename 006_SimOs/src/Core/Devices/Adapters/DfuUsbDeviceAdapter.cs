@@ -92,7 +92,7 @@ namespace SimOs.Core.Devices.Adapters
             }
 
             DeviceViewModel.DeviceId = Device.DeviceId;
-            DeviceViewModel.Link = nameof(Views.Devices.DfuDeviceControls);
+            DeviceViewModel.Link = "DfuDeviceControls";
             DeviceViewModel.Connected = true;
             DeviceViewModel.Name = "Device in DFU Mode";
             DeviceViewModel.Source = ApplicationCore.GetImageResource("dfu-button.png");

@@ -37,6 +37,24 @@ internal sealed class LaunchGuardTelemetryPresenter : IGameTelemetryPresenter, I
     private bool _forceReleaseRequested;
     private volatile bool _engagedByForce;
 
+    internal LaunchGuardTelemetryPresenter(
+        ILaunchGuardDevice device,
+        ILoggerAdapter logger,
+        TelemetryDispatcher? dispatcher = null,
+        TimeProvider? timeProvider = null,
+        Func<TimeSpan, Task>? delay = null,
+        Func<Task>? beforeQueuedInputProcessing = null,
+        Func<Task>? afterShutdownInputProcessing = null)
+    {
+        _device = device ?? throw new ArgumentNullException(nameof(device));
+        _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+        _dispatcher = dispatcher;
+        _timeProvider = timeProvider ?? TimeProvider.System;
+        _delay = delay ?? (duration => Task.Delay(duration, _timeProvider));
+        _beforeQueuedInputProcessing = beforeQueuedInputProcessing;
+        _afterShutdownInputProcessing = afterShutdownInputProcessing;
+    }
+
     internal Task ForceExpiryTask => _forceExpiryTask ?? Task.CompletedTask;
     private LaunchGuardInput? _pendingInput;
     private Task<bool>? _pendingEffectiveStateRefresh;
@@ -389,7 +407,7 @@ internal sealed class LaunchGuardTelemetryPresenter : IGameTelemetryPresenter, I
     /// Coalesces frames so that only the newest waits. At most one drain loop runs, and the
     /// _draining flag handed over under _pendingGate keeps a second loop from starting.
     /// </summary>
-    private void OnTelemetryFrame(TelemetryData telemetryData, PropertyBag _, PropertyRegistry __)
+    private void OnTelemetryFrame(TelemetryData telemetryData, PropertyBag properties, PropertyRegistry registry)
     {
         var input = CreateInput(telemetryData);
         lock (_pendingGate)

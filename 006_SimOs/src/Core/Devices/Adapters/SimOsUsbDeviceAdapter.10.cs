@@ -319,7 +319,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
                             if (_settingsReceivedFragmentCount >= totalFragments)
                             {
                                 // Deserialize the assembled settings.
-                                var settings = StructHelper.GetStruct<EepromSettings>(_settingsReassemblyBuffer, 0);
+                                var settings = StructHelper.GetStruct<SimOs.Models.Data.EepromSettings>(_settingsReassemblyBuffer, 0);
                                 // The buffer is cleared before validation, so an invalid snapshot
                                 // is dropped and the next message has to start again at fragment
                                 // 0.

@@ -43,7 +43,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
 
             // The reply payload is wrapped as a synthesized report and fed through the normal
             // report path, so capture state updates the same way as on the older protocol.
-            await ProcessDeviceReportAsync(SynthesizeVNextReply(0x9F, reply.Payload), default, default, default).ConfigureAwait(false);
+            await ProcessResponse(SynthesizeVNextReply(0x9F, reply.Payload)).ConfigureAwait(false);
             return true;
         }
 

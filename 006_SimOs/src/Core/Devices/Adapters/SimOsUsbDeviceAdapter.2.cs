@@ -635,7 +635,7 @@ namespace SimOs.Core.Devices.Adapters
             // For command 148 the result is dropped if the device was swapped, the connection
             // generation moved on, or the UltraLink state revision changed while the read was in
             // flight. The check runs before the status check, so a stale Ok reply never reaches
-            // ProcessDeviceReportAsync.
+            // ProcessResponse.
             if (command == 148
                 && (!IsConnected
                     || !ReferenceEquals(Device, requestedDevice)
@@ -655,7 +655,7 @@ namespace SimOs.Core.Devices.Adapters
             // Only command 148 carries the captured state revision into report processing. Other
             // reads pass null, so they are not tied to a revision.
             long? stateRevision = command == 148 ? session.StateRevision : null;
-            await ProcessDeviceReportAsync(reply, CancellationToken.None, session, stateRevision).ConfigureAwait(false);
+            await ProcessResponse(reply, session, stateRevision, CancellationToken.None).ConfigureAwait(false);
             return true;
         }
 

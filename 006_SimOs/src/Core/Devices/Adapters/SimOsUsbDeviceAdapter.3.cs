@@ -71,7 +71,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
         // reply is matched to whichever write was registered last.
         lock (_pendingSettingWriteGate) _pendingSettingWrite = pending;
 
-        var writeResult = await WriteAsync(body, requeueInputReports: true).ConfigureAwait(false);
+        var writeResult = await WriteAsync(body, true).ConfigureAwait(false);
         if (!writeResult.Success) {
             // Clearing only this write's entry keeps a newer write registered meanwhile from being
             // dropped.
@@ -120,7 +120,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
         // The legacy read-back is a bare GET command. Its send result is ignored because the
         // write's own failure is what gets reported.
         byte[] buffer = StructHelper.GetBytes(new BasicCommand(getCommand));
-        await WriteAsync(buffer, requeueInputReports: true).ConfigureAwait(false);
+        await WriteAsync(buffer, true).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -131,7 +131,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
     {
         if (result.HasSnapshot && WheelSettingsSnapshotV3Protocol.TryParse(result.Payload, out var parsed)) {
             ApplyDesktopSettings(parsed, session);
-            await ApplyParsedWheelSettingsSnapshotAsync(parsed.Snapshot, requestedAtModeRevision: requestedAtModeRevision, expectedSession: session).ConfigureAwait(false);
+            await ApplyParsedWheelSettingsSnapshotAsync(parsed.Snapshot, null, requestedAtModeRevision: requestedAtModeRevision, expectedSession: session).ConfigureAwait(false);
         }
         if (result.RebootRequested) {
             Logger.LogInformation("The wheel reboots itself after this settings write.");
@@ -186,7 +186,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
         if (WheelSettingsSnapshotV3Protocol.TryParse(message.Payload, out var parsed)) {
             ApplyDesktopSettings(parsed, _incomingVNextSession.Value);
             // Not awaited, so a slow snapshot apply never blocks the notification callback.
-            _ = ApplyParsedWheelSettingsSnapshotAsync(parsed.Snapshot, expectedSession: _incomingVNextSession.Value);
+            _ = ApplyParsedWheelSettingsSnapshotAsync(parsed.Snapshot, null, expectedSession: _incomingVNextSession.Value);
         } else
             Logger.LogWarning("vNext snapshot notification could not be parsed ({ByteCount} bytes)", message.Payload.Length);
     }
@@ -324,7 +324,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
             }
             var result = await WriteAsync(
                 SimOsCommandPacket.Build(0x99, [index]),
-                requeueInputReports: true
+                true
             ).ConfigureAwait(false);
             if (!result.Success) {
                 Logger.LogDebug(result.Message ?? string.Empty);

@@ -235,7 +235,7 @@ public partial class SimOsUsbDeviceAdapter
         var session = CaptureUltraLinkSession();
         var modeRevision = session.ModeRevision;
         var result = await _vnextClient.ExecuteAsync(
-            158).ConfigureAwait(false);
+            158, ReadOnlyMemory<byte>.Empty).ConfigureAwait(false);
 
         var current = Device;
         if (current is null || !current.IsConnected
@@ -296,7 +296,7 @@ public partial class SimOsUsbDeviceAdapter
             && result is not null
             && result.Status == VNextStatus.Ok
             && UltraLinkNumberingProtocol.TryParse(
-                result.Payload.Span,
+                result.Payload.AsSpan(),
                 out var numbering)
                 ? numbering
                 : null;
@@ -343,7 +343,7 @@ public partial class SimOsUsbDeviceAdapter
             && result is not null
             && result.Status == VNextStatus.Ok
             && SmartControlsProtocol.TryParseReport(
-                result.Payload.Span,
+                result.Payload.AsSpan(),
                 out var snapshot)
                 ? snapshot
                 : null;
@@ -384,7 +384,7 @@ public partial class SimOsUsbDeviceAdapter
             return null;
         }
         var result = await ExecuteVNextSettingAsync(
-            DesktopInputProtocol.GetInputsCommand).ConfigureAwait(false);
+            SimOs.Models.Enums.Commands.GetDesktopInputs).ConfigureAwait(false);
         return IsCurrentUltraLinkSession(session)
             && result is not null
             && result.Status == VNextStatus.Ok

@@ -375,7 +375,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase,
 
         // vNext firmware takes its own exchange and never reaches the profile retry below.
         if (UsesVNextProtocol)
-            return await SetDeviceVersionVNextAsync(wheelType).ConfigureAwait(false);
+            return await ApplyVNextWheelTypeAsync(wheelType).ConfigureAwait(false);
 
         // Without profile selection the wheel type is stored and becomes active after the
         // restart the wheel performs.

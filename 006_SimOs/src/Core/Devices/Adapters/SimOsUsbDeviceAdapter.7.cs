@@ -195,12 +195,12 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
                 async cancellationToken =>
                 {
                     // Each attempt registers a new pending record before sending, so the reply to
-                    // this send can be matched even if it arrives before SendCommandAsync returns.
-                    var pending = new PendingClutchSettingWrite(setCommand, pairedGetCommand, confirmsRequestedValue);
+                    // this send can be matched even if it arrives before the write returns.
+                    var pending = new PendingClutchSettingWrite(setCommand, setCommand, pairedGetCommand, confirmsRequestedValue);
                     lock (_pendingClutchSettingGate)
                         _pendingClutchSettingWrite = pending;
 
-                    var sent = await SendCommandAsync(body).ConfigureAwait(false);
+                    var sent = await WriteAsync(body, true).ConfigureAwait(false);
                     if (!sent.IsSuccess)
                     {
                         // Clearing by reference leaves alone a pending record that a later attempt
@@ -220,7 +220,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
                         }
 
                         failureMessage = sent.Message;
-                        return IxtadorCcSetAttempt.DidNotReachWire;
+                        return IxtadorCcSetAttempt.Silent;
                     }
 
                     // Confirm the paired GET reads back what this write asked for.
@@ -232,21 +232,24 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
                     catch
                     {
                         // This write has reached the hardware: wait for its own reply instead.
-                        return await WaitForPendingClutchSettingReplyAfterDeliveryFailureAsync(pending, cancellationToken).ConfigureAwait(false);
+                        var delivered = await WaitForPendingClutchSettingReplyAfterDeliveryFailureAsync(pending, cancellationToken).ConfigureAwait(false);
+                        if (delivered.Attempt.Status == IxtadorCcSetStatus.Confirmed)
+                            confirmedReport = delivered.Report;
+                        return delivered.Attempt;
                     }
 
                     // The pending reply is awaited even after the paired GET succeeded. A definite
                     // reply to the set, such as a refusal, takes priority over the value read
                     // back. Only a still-pending reply defers to the read-back classification.
                     var pendingReply = await WaitForPendingClutchSettingReplyAfterDeliveryFailureAsync(pending, CancellationToken.None).ConfigureAwait(false);
-                    var classification = pendingReply.Attempt.Kind == IxtadorCcSetResultKind.Pending
+                    var classification = pendingReply.Attempt.Status == IxtadorCcSetStatus.Pending
                         ? DurableSetPolicy.ClassifyObservedRequestedValue(
                             read.IsSuccess,
                             read.Data,
                             IxtadorCcTransport.IsConfirmation,
                             () => confirmsRequestedValue(read.Data!))
-                        : IxtadorCcAttemptClassification.Decided(pendingReply.Attempt.Kind);
-                    if (classification.Kind == IxtadorCcSetResultKind.Confirmed)
+                        : IxtadorCcAttemptClassification.Decided(pendingReply.Attempt.Status);
+                    if (classification.Kind == IxtadorCcSetStatus.Confirmed)
                         confirmedReport = read.Data;
 
                     return classification.ToSetAttempt(pendingReply.Attempt);
@@ -262,7 +265,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
                         read.Data,
                         IxtadorCcTransport.IsConfirmation,
                         () => confirmsRequestedValue(read.Data!));
-                    if (classification.Kind == IxtadorCcSetResultKind.Confirmed)
+                    if (classification.Kind == IxtadorCcSetStatus.Confirmed)
                         confirmedReport = read.Data;
 
                     return classification.ToSetAttempt(IxtadorCcSetAttempt.Pending);
@@ -543,8 +546,8 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUltraLinkSta
             }
             else if (result.Data[0] == 0x03)
             {
-                await ProcessDeviceReportAsync(result.Data,
-                    cancellationToken, ultraLinkSession).ConfigureAwait(false);
+                await ProcessResponse(result.Data,
+                    ultraLinkSession, cancellationToken: cancellationToken).ConfigureAwait(false);
             }
         }
     }

@@ -112,11 +112,11 @@ public partial class SimOsUsbDeviceAdapter
             return;
 
         var profileManager = App.GetService<IProfileManager>();
-        await ApplyWheelTypeCorrectionAsync(
-            devicePersistence,
-            profileManager,
+        await SyncObservedWheelTypeAsync(
             pendingCorrection.PreviousWheelType,
-            pendingCorrection.CorrectedWheelType).ConfigureAwait(false);
+            pendingCorrection.CorrectedWheelType,
+            devicePersistence,
+            profileManager).ConfigureAwait(false);
     }
     private async Task WaitForWheelAsync(TimeSpan timeout)
     {

@@ -1335,7 +1335,7 @@ namespace SimOs.Core.Devices.Adapters
 		{
 			// The joystick is initialized only when both product and vendor ids are known.
 			if (Joystick != null && Device is { ProductId: not null, VendorId: not null })
-				await Joystick.InitializeAsync(IntPtr.Zero, Device.ProductId.Value, Device.VendorId.Value).ConfigureAwait(false);
+				await Joystick.InitializeAsync(IntPtr.Zero, (int)Device.ProductId.Value, (int)Device.VendorId.Value).ConfigureAwait(false);
 
 			RegisterCapabilities();
 
@@ -2440,10 +2440,9 @@ namespace SimOs.Core.Devices.Adapters
 				DisplayBundle = parked?.Bundle ?? displayService.CreateForDevice(Id);
 
 				var triggerCoordinator = new DashboardTriggerCoordinator(
-					ownerOverlayManager: App.GetService<IOverlayManager>(),
-					ownerPopupManager: DisplayBundle.PopupManager,
-					ownerFlagManager: DisplayBundle.FlagManager,
-					ownerUltraLinkPage: null);
+					App.GetService<IOverlayManager>(),
+					DisplayBundle.PopupManager,
+					DisplayBundle.FlagManager);
 				triggerCoordinator.AttachUltraLinkDevice(this);
 				var propertyFeed = DisplayBundle.PropertyFeed;
 				if (propertyFeed is not null)

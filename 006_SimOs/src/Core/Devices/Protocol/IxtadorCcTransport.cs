@@ -73,6 +73,10 @@ public static class IxtadorCcTransport
     public static bool IsRefusedBySettingsStoreBusy(byte setCommand, WireStatus status) =>
         status == WireStatus.Busy && IsDurableSettingWrite(setCommand);
 
+    /// <summary>A reply report (id 3) that names a command, as a paired GET read-back returns.</summary>
+    public static bool IsConfirmation(byte[] report) =>
+        report.Length > ReplyCommandIndex && report[0] == 3;
+
     /// <summary>
     /// A status frame for the awaited set is a status; a frame carrying the paired get command
     /// is the confirmation; anything else never advances the waiting state machine.

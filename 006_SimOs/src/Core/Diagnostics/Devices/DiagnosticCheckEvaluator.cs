@@ -439,7 +439,7 @@ public static class DiagnosticCheckEvaluator
 
         // Telling a paddle that is reporting its real position from one the wheel does not hold a trustworthy description of is only
         // possible once the wheel has reported its own neutral at all, which firmware without the analog fields never does.
-        DiagnosticCertainty certainty = held.All(HasWheelNeutral) ? DiagnosticCertainty.Certain : DiagnosticCertainty.Inferred;
+        DiagnosticCertainty certainty = held.All(HasWheelNeutral) ? DiagnosticCertainty.Certain : DiagnosticCertainty.Likely;
 
         return new DiagnosticCheckResult(DiagnosticCheckStatus.Problem, reading, samples, certainty)
         {
@@ -631,7 +631,7 @@ public static class DiagnosticCheckEvaluator
 
         if (heldOffNeutral.Count > 0)
         {
-            AnalogButtonHealth wheel = heldOffNeutral[0].Wheel!;
+            SimOs.Shared.Devices.AnalogButtonHealth wheel = heldOffNeutral[0].Wheel!;
             // With no latest value the held position falls back to the neutral, which gives an
             // offset of 0 in the reading.
             int held = (int)(heldOffNeutral[0].Hall.LatestValue ?? wheel.Neutral);
@@ -867,7 +867,7 @@ public static class DiagnosticCheckEvaluator
             sustained ? DiagnosticCheckStatus.Warning : DiagnosticCheckStatus.Healthy;
 
         // Without the driver's own frame count, the wheel's sent and reused frames together stand in for it.
-        long writesCompleted = current?.Frames ?? (health?.Leds.Sent is null || health.Leds.Reuse is null ? null : (long?)health.Leds.Sent + health.Leds.Reuse) ?? 0L;
+        long writesCompleted = current?.Frames ?? (health is null ? (long?)null : (long)health.Leds.Sent + health.Leds.Reuse) ?? 0L;
         // Dropped frames fall back from the driver's count to the wheel's, then to 0.
         uint droppedFrames = current?.Drops ?? health?.Leds.Drop ?? 0;
         uint wheelLost = health?.Leds.Error ?? 0;
@@ -1056,7 +1056,7 @@ public static class DiagnosticCheckEvaluator
     {
         SimOs.Models.Enums.ClutchMode.Combined => DeviceDiagnosticsStrings.ClutchMode_Combined,
         SimOs.Models.Enums.ClutchMode.Separate => DeviceDiagnosticsStrings.ClutchMode_Separate,
-        SimOs.Models.Enums.ClutchMode.Automatic => DeviceDiagnosticsStrings.ClutchMode_Auto,
+        SimOs.Models.Enums.ClutchMode.Auto => DeviceDiagnosticsStrings.ClutchMode_Auto,
         SimOs.Models.Enums.ClutchMode.Launch => DeviceDiagnosticsStrings.ClutchMode_Launch,
         SimOs.Models.Enums.ClutchMode.Button => DeviceDiagnosticsStrings.ClutchMode_Button,
         SimOs.Models.Enums.ClutchMode.None => DeviceDiagnosticsStrings.ClutchMode_None,

@@ -37,7 +37,7 @@ public sealed class DeviceSnapshotBuilder
 
         _registry = PropertyRegistry.Build(catalog);
         _bag = _registry.CreateBag();
-        IDashboardPropertyFeed actualFeed = feed ?? AbsentDevicePropertyFeed.Instance;
+        IDashboardPropertyFeed actualFeed = (IDashboardPropertyFeed?)feed ?? AbsentDevicePropertyFeed.Instance;
         _providers =
         [
             actualFeed.CreateProvider(DashboardPropertyFeedKind.Controller, _registry, applyCurrentContext: true),

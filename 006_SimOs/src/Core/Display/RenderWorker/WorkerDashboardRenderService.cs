@@ -325,7 +325,7 @@ public sealed class WorkerDashboardRenderService :
             _previewHeight = height;
             // The preview buffer is BGRA32 at the preview size, because the preview slot is always
             // opened as BGRA32. For example, 400x240 needs 384,000 bytes.
-            _previewPixels = new byte[width * height * FramePixelConverter.Bgra32BytesPerPixel];
+            _previewPixels = new byte[width * height * SharedFramePixelFormat.Bgra32.GetBytesPerPixel()];
             _previewFloor = 0;
             _shownPreviewFrame = 0;
             _lastDeliveredFrame = 0;
@@ -491,7 +491,7 @@ public sealed class WorkerDashboardRenderService :
         var verdict = live
             ? _stall.Check(slot.LastPublishedFrame, slot.LastCompletedFrame, slot.LastRenderedFrame,
                 slot.LiveSinceTimestamp, state == RenderWorkerState.Ready)
-            : WorkerStallVerdict.Healthy;
+            : WorkerStallVerdict.OnTime;
         var route = DecideRoute(state, slot, live, verdict);
 
         if (produced is not null)
@@ -818,7 +818,7 @@ public sealed class WorkerDashboardRenderService :
             // The device's output frame is also the dashboard preview.
             if (PreviewRequested && _config is { } config)
             {
-                var size = config.Width * config.Height * FramePixelConverter.Bgra32BytesPerPixel;
+                var size = config.Width * config.Height * SharedFramePixelFormat.Bgra32.GetBytesPerPixel();
                 if (_previewPixels.Length != size)
                 {
                     _previewPixels = new byte[size];
@@ -938,7 +938,7 @@ public sealed class WorkerDashboardRenderService :
         var verdict = live
             ? _stall.Check(slot.LastPublishedFrame, slot.LastCompletedFrame, slot.LastRenderedFrame,
                 slot.LiveSinceTimestamp, state == RenderWorkerState.Ready)
-            : WorkerStallVerdict.Healthy;
+            : WorkerStallVerdict.OnTime;
         var route = DecideRoute(state, slot, live, verdict);
 
         using (_producerGate.EnterScope())
@@ -1061,7 +1061,7 @@ public sealed class WorkerDashboardRenderService :
             if (_disposed
                 || _lastWriter != FrameWriter.Worker
                 || _config is not { } config
-                || _previewPixels.Length != config.Width * config.Height * FramePixelConverter.Bgra32BytesPerPixel)
+                || _previewPixels.Length != config.Width * config.Height * SharedFramePixelFormat.Bgra32.GetBytesPerPixel())
             {
                 return;
             }
@@ -1198,7 +1198,7 @@ public sealed class WorkerDashboardRenderService :
             height = _config.Height;
             // The conversion to BGRA32 happens under the gate, because a worker frame could
             // otherwise overwrite _lastFrame partway through the read.
-            bgra = new byte[width * height * FramePixelConverter.Bgra32BytesPerPixel];
+            bgra = new byte[width * height * SharedFramePixelFormat.Bgra32.GetBytesPerPixel()];
             FramePixelConverter.ToBgra32(_lastFrame, width, height, _config.PixelFormat, bgra);
         }
 

@@ -139,7 +139,7 @@ public class GameDetectionService : IGameDetectionService
             DisplayName = game.DisplayName,
             InstallPath = null,
             PluginPath = null,
-            PluginStatus = game.RequiresPlugin ? PluginStatus.PluginMissing : PluginStatus.NotApplicable,
+            PluginStatus = game.RequiresPlugin ? PluginStatus.NotInstalled : PluginStatus.NotApplicable,
             Source = DetectionSource.NotFound,
         };
     }

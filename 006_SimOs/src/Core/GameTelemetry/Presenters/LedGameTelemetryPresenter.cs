@@ -185,7 +185,8 @@ internal sealed class LedGameTelemetryPresenter : IGameTelemetryPresenter, IDisp
 
             var state = frame.IsNull ? LedPreviewInputState.Unavailable : LedPreviewInputState.Available;
             _ruleEngine.Apply(profile, map, frame, bag, registry, _output, _layer, _touched, false, null, state, _ => { });
-            return _output;
+            // A copy, so a render on another thread cannot change the colours being queued.
+            return (RgbColor[])_output.Clone();
         }
     }
 

@@ -82,17 +82,17 @@ public class FirmwareUpdateInstallationService : InstallationStepServiceBase, IU
                 simOsAdapter.SimOsFirmwareUpdateManager is { } updateManager)
             {
                 // With no reference version the manager has nothing to compare against, so the
-                // device is recorded as CheckUnavailable and marked complete without a version
+                // device is recorded as Unknown and marked complete without a version
                 // check.
                 if (updateManager.ReferenceVersion is null)
                 {
                     targets.Add(new UpdateTarget(
                         Flag,
                         "Firmware",
-                        UpdateTargetStatus.CheckUnavailable,
-                        AdapterId: device.AdapterId.ToString(),
-                        DeviceDisplayName: device.DisplayName,
-                        IsComplete: true));
+                        UpdateTargetStatus.Unknown,
+                        DeviceId: device.AdapterId.ToString(),
+                        DeviceName: device.DisplayName,
+                        CheckComplete: true));
                     continue;
                 }
 
@@ -102,14 +102,14 @@ public class FirmwareUpdateInstallationService : InstallationStepServiceBase, IU
                 anyAvailable |= versionCheck.Available;
 
                 // Eligibility wins over availability. A device that is eligible with no update and
-                // no release found is reported as CheckUnavailable, not UpToDate.
+                // no release found is reported as Unknown, not UpToDate.
                 UpdateTargetStatus status = !versionCheck.Eligible
                     ? UpdateTargetStatus.Ineligible
                     : versionCheck.Available
                         ? UpdateTargetStatus.Available
                         : versionCheck.HadRelease
                             ? UpdateTargetStatus.UpToDate
-                            : UpdateTargetStatus.CheckUnavailable;
+                            : UpdateTargetStatus.Unknown;
 
                 // Trim drops the trailing space when the release type renders empty, so "1.2.0 "
                 // becomes "1.2.0".
@@ -141,10 +141,10 @@ public class FirmwareUpdateInstallationService : InstallationStepServiceBase, IU
                     targets.Add(new UpdateTarget(
                         Flag,
                         "Firmware",
-                        UpdateTargetStatus.CheckUnavailable,
-                        AdapterId: device.AdapterId.ToString(),
-                        DeviceDisplayName: device.DisplayName,
-                        IsComplete: true));
+                        UpdateTargetStatus.Unknown,
+                        DeviceId: device.AdapterId.ToString(),
+                        DeviceName: device.DisplayName,
+                        CheckComplete: true));
 
                     continue;
                 }
@@ -160,7 +160,7 @@ public class FirmwareUpdateInstallationService : InstallationStepServiceBase, IU
                         ? UpdateTargetStatus.Available
                         : ucVersionCheck.HadRelease
                             ? UpdateTargetStatus.UpToDate
-                            : UpdateTargetStatus.CheckUnavailable;
+                            : UpdateTargetStatus.Unknown;
 
                 string ucCurrentVersion = ucVersionCheck.CurrentVersion is null
                     ? null
@@ -191,7 +191,7 @@ public class FirmwareUpdateInstallationService : InstallationStepServiceBase, IU
                 Flag,
                 "Firmware",
                 UpdateTargetStatus.Ineligible,
-                IsComplete: true));
+                CheckComplete: true));
         }
 
         // The list is replaced only after the whole loop, so a cancelled check leaves the previous

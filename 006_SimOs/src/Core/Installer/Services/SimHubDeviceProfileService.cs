@@ -144,12 +144,12 @@ public class SimHubDeviceProfileService : ISimHubDeviceProfileService
         // unmapped.
         if (!SimHubWheelDeviceMap.TryGetDeviceGuid(wheelType, out Guid deviceGuid) || !SimHubWheelDeviceMap.TryGetDeviceTypeName(wheelType, out string? deviceTypeName))
         {
-            return [new SimHubDeviceProfileResult(wheelType, null, SimHubDeviceProfileOutcome.UnmappedWheelType, "No known SimHub device type for this wheel.", instanceId: null)];
+            return [new SimHubDeviceProfileResult(wheelType, null, SimHubDeviceProfileOutcome.UnmappedWheelType, "No known SimHub device type for this wheel.", InstanceId: null)];
         }
 
         if (string.IsNullOrEmpty(simHubDirectory) || !Directory.Exists(simHubDirectory))
         {
-            return [new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.SimHubNotInstalled, "SimHub is not installed.", instanceId: null)];
+            return [new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.SimHubNotInstalled, "SimHub is not installed.", InstanceId: null)];
         }
 
         string devicesDirectory = Path.Combine(simHubDirectory, PluginsDataDirectoryName, CommonDirectoryName, DevicesDirectoryName);
@@ -157,7 +157,7 @@ public class SimHubDeviceProfileService : ISimHubDeviceProfileService
 
         if (!File.Exists(indexPath))
         {
-            return [new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.StoreNotFound, "SimHub device instance index was not found: " + indexPath, instanceId: null)];
+            return [new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.StoreNotFound, "SimHub device instance index was not found: " + indexPath, InstanceId: null)];
         }
 
         List<string> matchingInstanceIds;
@@ -169,7 +169,7 @@ public class SimHubDeviceProfileService : ISimHubDeviceProfileService
         catch (Exception ex) when (ex is JsonException or FormatException)
         {
             _logger.LogError("Could not read the SimHub device instance index {Path}: {Error}", indexPath, ex.Message);
-            return [new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.Failed, "The SimHub device instance index could not be read.", instanceId: null)];
+            return [new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.Failed, "The SimHub device instance index could not be read.", InstanceId: null)];
         }
 
         AtsrDeviceProfilePayload? payload = _payloadSource.TryGetLatestPayload(deviceGuid);
@@ -183,7 +183,7 @@ public class SimHubDeviceProfileService : ISimHubDeviceProfileService
                 return [BuildNoInstanceResult(wheelType, deviceGuid, deviceTypeName!)];
             }
 
-            return [new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.SkippedNoPayload, "No ATSR profile has been packaged for this device yet.", instanceId: null)];
+            return [new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.SkippedNoPayload, "No ATSR profile has been packaged for this device yet.", InstanceId: null)];
         }
 
         JsonObject payloadTemplate;
@@ -196,7 +196,7 @@ public class SimHubDeviceProfileService : ISimHubDeviceProfileService
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError("Failed to read the packaged ATSR profile for {WheelType}: {Error}", wheelType, ex.Message);
-            return [new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.Failed, ex.Message, instanceId: null)];
+            return [new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.Failed, ex.Message, InstanceId: null)];
         }
 
         SimHubDeviceProfileResult? defaultResult;
@@ -208,7 +208,7 @@ public class SimHubDeviceProfileService : ISimHubDeviceProfileService
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError("Failed to update the SimHub device default for {WheelType}: {Error}", wheelType, ex.Message);
-            defaultResult = new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.Failed, "The SimHub device default could not be updated: " + ex.Message, instanceId: null);
+            defaultResult = new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.Failed, "The SimHub device default could not be updated: " + ex.Message, InstanceId: null);
         }
 
         // With no instances the default file may still be updated; the no-instance notice is added
@@ -255,7 +255,7 @@ public class SimHubDeviceProfileService : ISimHubDeviceProfileService
 
     private static SimHubDeviceProfileResult BuildNoInstanceResult(WheelType wheelType, Guid deviceGuid, string deviceTypeName)
     {
-        return new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.NoSimHubInstance, "No SimHub device instance of type " + deviceTypeName + " exists yet. Create the device in SimHub first.", instanceId: null);
+        return new SimHubDeviceProfileResult(wheelType, deviceGuid, SimHubDeviceProfileOutcome.NoSimHubInstance, "No SimHub device instance of type " + deviceTypeName + " exists yet. Create the device in SimHub first.", InstanceId: null);
     }
 
     /// <summary>

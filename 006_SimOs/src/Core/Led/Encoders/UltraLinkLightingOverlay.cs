@@ -119,17 +119,17 @@ public static class UltraLinkLightingOverlay
                 var coverage = new Dictionary<string, LedCoverageIntent>(StringComparer.Ordinal);
                 for (var position = 0; position < ledIds.Length; position++)
                 {
-                    // Marks as Unlit the LEDs this rule must not cover; e.g. selected 2 with
+                    // Excludes the LEDs this rule must not cover; e.g. selected 2 with
                     // includeSelected true leaves only LED 2 lit.
                     if (position == selected != includeSelected)
-                        coverage.Add(ledIds[position], LedCoverageIntent.Unlit);
+                        coverage.Add(ledIds[position], LedCoverageIntent.Exclude);
                 }
 
                 rules.Add(new ConditionalRule<ILedEffect>
                 {
                     Id = ruleId,
                     Name = RuleName,
-                    Source = RuleSource.Generated,
+                    Source = RuleSource.UltraLink,
                     When = new SimpleCondition { Property = string.Empty, Operator = ComparisonOp.IsNull },
                     Then = effect,
                     Target = RuleTarget.Group(encoder.GroupId),
@@ -159,7 +159,7 @@ public static class UltraLinkLightingOverlay
         if (encoder.LogicalStart < 0 || encoder.LogicalEnd >= map.ProfileLedCount)
             return false;
         return map.Clusters.Any(cluster => cluster.Groups.Any(group =>
-            group.Role == LedGroupRole.UltraLink
+            group.Role == LedGroupRole.Encoder
             && string.Equals(cluster.Name + "." + group.Name, encoder.GroupId, StringComparison.Ordinal)
             && group.LogicalStart == encoder.LogicalStart
             && group.LogicalEnd == encoder.LogicalEnd));

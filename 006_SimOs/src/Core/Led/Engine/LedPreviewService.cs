@@ -166,6 +166,15 @@ public sealed class LedEnginePreviewService : IDisposable
             && (_acceptedSourcePublication is null || _telemetrySource is not LiveTelemetrySource live || ReferenceEquals(live.CurrentPublication, _acceptedSourcePublication));
     }
 
+    /// <summary>
+    /// Like IsCurrentPublication for a frame computed from the input override, which no live
+    /// source publication can supersede.
+    /// </summary>
+    public bool IsCurrentInputOverridePublication(long publicationVersion)
+    {
+        lock (_stateGate) return !_disposed && _inputOverride is not null && publicationVersion == _publicationSequence && _acceptedStateRevision == _stateRevision;
+    }
+
     public bool DiagnosticsRequested
     {
         get { lock (_stateGate) return _diagnosticsRequested; }
@@ -296,7 +305,7 @@ public sealed class LedEnginePreviewService : IDisposable
         PreviewEvaluationInput input;
         if (inputOverride is not null) input = inputOverride;
         else if (source is LiveTelemetrySource liveSource) (input, sourcePublication) = liveSource.Capture();
-        else input = (source as IPreviewEvaluationSource)?.CurrentInput ?? new PreviewEvaluationInput(source.Current);
+        else input = (source as IPreviewEvaluationSource)?.CurrentInput ?? new PreviewEvaluationInput(source.Current, null!, null!, null, LedPreviewInputState.Available);
         // Non-live inputs are snapshotted so that later mutation by the source cannot change a
         // frame that is already published.
         if (context is not null && sourcePublication is null) input = input.Snapshot();
@@ -312,7 +321,7 @@ public sealed class LedEnginePreviewService : IDisposable
         {
             var frameContext = context;
             Array.Clear(_workingOutput);
-            snapshot = new(frameContext, DateTimeOffset.MinValue, input.ReceivedAt, LedPreviewInputState.MissingContext, LedPreviewDeliveryState.Computed, Array.AsReadOnly((RgbColor[])_workingOutput.Clone())) {
+            snapshot = new(frameContext, DateTimeOffset.MinValue, input.ReceivedAt, LedPreviewInputState.MissingContext, LedPreviewDeliveryState.Computed, Array.AsReadOnly((RgbColor[])_workingOutput.Clone()), null!) {
                 EffectTime = input.EffectTime ?? _effectTime, EvaluationInput = input with { EffectTime = input.EffectTime ?? _effectTime }
             };
         }

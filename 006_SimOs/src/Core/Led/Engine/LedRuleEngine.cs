@@ -123,6 +123,201 @@ public sealed class LedRuleEngine
         _effectClockStart = _timeProvider.GetTimestamp();
     }
 
+    /// <summary>
+    /// Evaluates one frame: the base state first, then every displaying rule in layer order, each
+    /// rendered into <paramref name="layer"/> and mixed over <paramref name="output"/>.
+    /// </summary>
+    public void Apply(
+        LedProfile profile,
+        LedMap map,
+        TelemetryData telemetry,
+        PropertyBag? bag,
+        PropertyRegistry? registry,
+        RgbColor[] output,
+        RgbColor[] layer,
+        bool[] touched,
+        bool expressModeOnly,
+        TimeSpan? effectTime,
+        LedPreviewInputState inputState,
+        Action<LedRuleEvaluationResult>? onEvaluated = null)
+    {
+        var now = _timeProvider.GetUtcNow();
+        var time = effectTime ?? GetClockEffectTime();
+        int count = Math.Min(output.Length, map.ProfileLedCount);
+        Array.Clear(output);
+        LedRuleEvaluationResult result;
+        LedRuleFrameDiagnostics? diagnostics = null;
+        lock (_frameStateLock)
+        {
+            _frameNumber++;
+            var disabled = RentDisabledMask(Math.Max(count, map.ProfileLedCount));
+            foreach (var cluster in map.Clusters)
+            {
+                foreach (var group in cluster.Groups ?? [])
+                {
+                    if (!profile.BaseState.TryGetValue($"{cluster.Name}.{group.Name}", out var baseState) || baseState is null)
+                    {
+                        continue;
+                    }
+                    for (int i = Math.Max(0, group.LogicalStart); i <= group.LogicalEnd && i < count; i++)
+                    {
+                        if (!baseState.IsEnabled)
+                        {
+                            disabled[i] = true;
+                            continue;
+                        }
+                        int offset = i - group.LogicalStart;
+                        output[i] = offset < baseState.PerLedColors.Count ? baseState.PerLedColors[offset] : baseState.Color;
+                    }
+                }
+            }
+
+            var matched = _matchedScratch ??= [];
+            matched.Clear();
+            List<string>? unavailable = null;
+            var displaying = _displayingScratch ??= [];
+            displaying.Clear();
+            var authoring = _authoringScratch ??= new Dictionary<string, LedRenderAuthoring>(StringComparer.Ordinal);
+            authoring.Clear();
+            Dictionary<string, (FlagType Flag, DateTimeOffset At)>? presentedFlags = null;
+            foreach (var rule in GetOrderedRules(profile, expressModeOnly))
+            {
+                // Without current telemetry only rules that do not read it can be judged.
+                if (inputState != LedPreviewInputState.Available
+                    && rule.When is not SimpleCondition { Operator: ComparisonOp.Always })
+                {
+                    (unavailable ??= []).Add(rule.Id);
+                    continue;
+                }
+
+                bool active;
+                try
+                {
+                    active = EvaluateCondition(rule.When, telemetry, bag, registry);
+                }
+                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or KeyNotFoundException or FormatException)
+                {
+                    (unavailable ??= []).Add(rule.Id);
+                    continue;
+                }
+
+                string? flag = null;
+                if (active && rule.Then is FlagColorMapEffect flagMap)
+                {
+                    var presence = ResolveFlagPresence(rule, flagMap, telemetry, now);
+                    active = presence.Presented != FlagType.None;
+                    if (active)
+                    {
+                        flag = FlagColorMapRenderer.NameOf(presence.Presented);
+                        (presentedFlags ??= new(StringComparer.Ordinal))[rule.Id] = (presence.Presented, presence.PresentedSince);
+                    }
+                }
+
+                if (!active)
+                {
+                    continue;
+                }
+
+                matched.Add(rule.Id);
+                if (!IsDisplayWindowOpen(rule, now, flag))
+                {
+                    continue;
+                }
+
+                displaying.Add(rule);
+                authoring[rule.Id] = ResolveAuthoring(profile, map, rule, flag)!;
+            }
+
+            SuppressCoDisplayOffTurns(profile, map, displaying, authoring, disabled, now);
+
+            string[]? owners = FrameDiagnosed is null ? null : new string[count];
+            foreach (var rule in displaying)
+            {
+                var ruleAuthoring = authoring[rule.Id];
+                var flagName = PresentedFlagName(presentedFlags, rule.Id);
+                Array.Clear(layer);
+                Array.Clear(touched);
+                BlendInfo blend;
+                try
+                {
+                    blend = _renderer.Render(rule.Then, new EffectRenderContext
+                    {
+                        Map = map,
+                        Target = rule.Target,
+                        Telemetry = telemetry,
+                        Bag = bag,
+                        Registry = registry,
+                        TimeDelta = time,
+                        Authoring = ruleAuthoring,
+                        PresentedFlag = presentedFlags is not null && presentedFlags.TryGetValue(rule.Id, out var presented) ? presented.Flag : null,
+                    }, layer, touched);
+                }
+                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or IndexOutOfRangeException or NullReferenceException)
+                {
+                    // A failing rule is logged once and skipped, so the other rules still render.
+                    if (_failedRenderRuleIds.TryAdd(rule.Id, 0))
+                    {
+                        _logger.LogWarning(ex, "LED rule {RuleId} ({Flag}) failed to render", rule.Id, flagName);
+                    }
+                    continue;
+                }
+
+                float mix = ResolveMix(profile, rule.Id, ruleAuthoring);
+                for (int i = 0; i < count && i < touched.Length; i++)
+                {
+                    if (!touched[i] || disabled[i] || (ruleAuthoring is not null && !ruleAuthoring.Includes(i)))
+                    {
+                        continue;
+                    }
+                    float alpha = blend.Blend
+                        ? blend.Alpha * (blend.IntrinsicAlpha is { } perLed && i < perLed.Length ? perLed[i] : 1f)
+                        : 1f;
+                    alpha *= mix;
+                    output[i] = alpha >= 1f ? layer[i] : BlendColors(output[i], layer[i], alpha);
+                    if (owners is not null)
+                    {
+                        owners[i] = rule.Id;
+                    }
+                }
+            }
+
+            for (int i = 0; i < count; i++)
+            {
+                if (disabled[i])
+                {
+                    output[i] = default;
+                }
+            }
+
+            Interlocked.Exchange(ref _disabledMaskScratch, disabled);
+            PruneDisplayWindows();
+            LastEvaluatedAt = now;
+            result = BuildEvaluationResult(matched, unavailable);
+            if (owners is not null)
+            {
+                diagnostics = new LedRuleFrameDiagnostics(
+                    Array.AsReadOnly(Array.ConvertAll(owners, id => id ?? string.Empty)),
+                    Array.AsReadOnly(Array.ConvertAll(owners, id => id is not null ? PresentedFlagName(presentedFlags, id) ?? string.Empty : string.Empty)))
+                {
+                    Colors = Array.AsReadOnly((RgbColor[])output.Clone()),
+                    MatchedRuleIds = result.MatchedRuleIds,
+                    UnavailableRuleIds = result.UnavailableRuleIds,
+                    ProfileId = profile.Id,
+                    MapId = map.Id ?? string.Empty,
+                    EvaluatedAt = now,
+                    EffectTime = time,
+                };
+            }
+        }
+
+        onEvaluated?.Invoke(result);
+        RulesEvaluated?.Invoke(this, result);
+        if (diagnostics is not null)
+        {
+            FrameDiagnosed?.Invoke(this, diagnostics);
+        }
+    }
+
     private static bool SameIds(IReadOnlyList<string> published, List<string>? current)
     {
         // A null current list counts as empty, so it equals a published empty snapshot.

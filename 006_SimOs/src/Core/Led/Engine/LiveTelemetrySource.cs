@@ -98,7 +98,7 @@ public sealed class LiveTelemetrySource : IPreviewEvaluationSource, IPreviewTele
     {
         var snapshot = frame.Snapshot();
         // With no subscriber the property bag is not snapshotted, and the input is marked
-        // Unavailable instead of Live.
+        // Unavailable instead of Available.
         var publishConditionBag = FrameChanged is not null;
         var conditionBag = publishConditionBag ? bag.Snapshot() : null;
         var timestamp = _timeProvider.GetTimestamp();
@@ -107,7 +107,7 @@ public sealed class LiveTelemetrySource : IPreviewEvaluationSource, IPreviewTele
             conditionBag,
             registry,
             _timeProvider.GetUtcNow(),
-            snapshot.IsNull || !publishConditionBag ? LedPreviewInputState.Unavailable : LedPreviewInputState.Live);
+            snapshot.IsNull || !publishConditionBag ? LedPreviewInputState.Unavailable : LedPreviewInputState.Available);
         // Compare-and-swap loop so concurrent frames each bump the revision exactly once and no
         // publication is lost.
         LiveTelemetryPublication current, updated;
@@ -146,9 +146,9 @@ public sealed class LiveTelemetrySource : IPreviewEvaluationSource, IPreviewTele
             return empty;
         }
 
-        // Only Live input can go stale; it turns Stale once its packet is more than 2 seconds old
+        // Only available input can go stale; it turns Stale once its packet is more than 2 seconds old
         // at read time.
-        if (input.State != LedPreviewInputState.Live
+        if (input.State != LedPreviewInputState.Available
             || _timeProvider.GetElapsedTime(publication.PacketTimestamp) <= TimeSpan.FromSeconds(2))
         {
             var output = input with { EffectTime = effectTime };

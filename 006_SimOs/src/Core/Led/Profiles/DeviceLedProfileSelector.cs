@@ -116,7 +116,7 @@ namespace SimOs.Core.Led.Profiles
 
             if (colorwayId.HasValue)
             {
-                target.BasicLedProfileSettings.PaletteId = colorwayId.Value;
+                target.BasicLedProfileSettings = target.BasicLedProfileSettings with { PaletteId = colorwayId.Value };
             }
 
             target.IsBasicLedProfileEnabled = basic;

@@ -163,7 +163,7 @@ public sealed class LedThumbnailRenderer
         LedPreviewInputState.Available,
         LedPreviewDeliveryState.Computed,
         Array.Empty<RgbColor>(),
-        diagnostics: null);
+        Diagnostics: null!);
     // Disposed at the end of the method, so the isolated preview never outlives one evaluation.
     using var preview = _preview.CreateIsolated(initialSnapshot);
     preview.SetDraft(profile, map, context, SampleInput());

@@ -74,6 +74,25 @@ public struct SetClutchModeRuntimeCommand(ClutchMode mode)
 }
 
 [StructLayout(LayoutKind.Sequential, Pack = 1, Size = CommandConstants.CommandPacketSize)]
+public struct SetClutchModeCommand(ClutchMode mode)
+{
+    public BasicCommand Packet = new(Enums.Commands.SetClutchMode, (byte)mode);
+}
+
+[StructLayout(LayoutKind.Sequential, Pack = 1, Size = CommandConstants.CommandPacketSize)]
+public struct SetMasterClutchCommand(Clutch clutch)
+{
+    public BasicCommand Packet = new(Enums.Commands.SetMasterClutch, (byte)clutch);
+}
+
+/// <summary>A firmware idle-animation request (get, set or preview): payload [effect, colorTheme, brightness].</summary>
+[StructLayout(LayoutKind.Sequential, Pack = 1, Size = CommandConstants.CommandPacketSize)]
+public struct FirmwareIdleAnimationCommand(byte command, FirmwareIdleEffect effect, FirmwareIdleColorTheme colorTheme, byte brightnessStep)
+{
+    public BasicCommand Packet = new(command, (byte)effect, (byte)colorTheme, brightnessStep);
+}
+
+[StructLayout(LayoutKind.Sequential, Pack = 1, Size = CommandConstants.CommandPacketSize)]
 public struct SetClutch0DeadzoneCommand(byte min, byte max)
 {
     public BasicCommand Packet = new(Enums.Commands.SetClutch0Deadzone, min, max);

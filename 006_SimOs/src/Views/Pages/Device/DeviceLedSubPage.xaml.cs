@@ -463,7 +463,7 @@ public partial class DeviceLedSubPage : SimOsPage, Wpf.Ui.Abstractions.Controls.
 
         // A Basic mode context with no owner (the mode itself) is fully opened.
         if (ViewModel.IsExpressMode
-            && context.Section == ContentLedEditorSection.Basic
+            && context.Section == ContentLedEditorSection.Workspace
             && context.RuleId == null
             && context.PresentationId == null)
         {
@@ -527,7 +527,7 @@ public partial class DeviceLedSubPage : SimOsPage, Wpf.Ui.Abstractions.Controls.
             return false;
 
         // A Basic section with no rule and no presentation resolves with a null owner.
-        if (context.Section == ContentLedEditorSection.Basic
+        if (context.Section == ContentLedEditorSection.Workspace
             && string.IsNullOrWhiteSpace(context.RuleId)
             && string.IsNullOrWhiteSpace(context.PresentationId))
         {

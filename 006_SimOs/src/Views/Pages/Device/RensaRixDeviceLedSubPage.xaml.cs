@@ -41,7 +41,7 @@ namespace SimOs.Views.Pages.Device
         /// <summary>"N LEDs" label for the slot-count row.</summary>
         public string LedCountDisplay =>
             string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                Strings.LedEffectEditorStrings.PerLedColors_SlotCount, LedCount);
+                SimOs.Resources.Strings.LedEffectEditorStrings.PerLedColors_SlotCount, LedCount);
 
         public RensaRixDeviceLedSubPage(
             IDeviceManagerService deviceManager,

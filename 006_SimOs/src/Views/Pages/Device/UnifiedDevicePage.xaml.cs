@@ -19,6 +19,7 @@ using SimOs.Core.Content;
 using SimOs.Core.Led;
 using SimOs.Services;
 using SimOs.ViewModels;
+using SimOs.ViewModels.Led;
 using SimOs.Views.Windows;
 using Wpf.Ui;
 using Wpf.Ui.Abstractions.Controls;
@@ -1017,8 +1018,8 @@ public partial class UnifiedDevicePage : SimOsPage, INavigableView<UnifiedDevice
             new ContentArticleListNavigationTarget(
                 reason ??
                 (LedRulePaintingAvailability.IsAvailable
-                    ? ContentArticleListFallbackReason.ActiveWheelUnsupported
-                    : ContentArticleListFallbackReason.LedUnavailable)));
+                    ? ContentArticleListFallbackReason.DeviceSectionUnavailable
+                    : ContentArticleListFallbackReason.EditorUnavailable)));
     }
 
     /// <summary>
