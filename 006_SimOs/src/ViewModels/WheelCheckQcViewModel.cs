@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -41,6 +42,18 @@ public sealed partial class WheelCheckQcViewModel : ObservableObject
     /// <summary>Host of the input page shown for the current device.</summary>
     [ObservableProperty]
     public partial WheelCheckQcInputHost? InputHost { get; private set; }
+
+    /// <summary>
+    /// The container's constructor: each started check gets a fresh input page from it.
+    /// </summary>
+    public WheelCheckQcViewModel(
+        IDeviceManagerService devices,
+        IServiceProvider services,
+        IFolderOpener folderOpener,
+        IWheelCheckRecordWriter records)
+        : this(devices, () => services.GetRequiredService<DeviceInputTestSubPageViewModel>(), folderOpener, records)
+    {
+    }
 
     internal WheelCheckQcViewModel(
         IDeviceManagerService devices,

@@ -17,6 +17,7 @@ public sealed class AccountSession : IAccountSession
     private readonly ILoggerAdapter? _logger;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private StoredAccount? _account;
+    private bool _initialized;
     private string? _accessToken;
     private DateTimeOffset _accessTokenExpiresAt;
 
@@ -42,6 +43,10 @@ public sealed class AccountSession : IAccountSession
         await _gate.WaitAsync(cancellationToken);
         try
         {
+            // Read once: a later call finds the session as sign-in and sign-out left it.
+            if (_initialized)
+                return;
+            _initialized = true;
             _account = _store.Load();
             if (_account is not null)
                 SetState(new AccountState(AccountStatus.SignedIn, _account.AccountId, _account.Email));

@@ -80,6 +80,20 @@ public sealed class LibraryContentKinds
     public IReadOnlyList<ILibraryContentKind> All => _isSharingOn() ? _withDashboards : _withoutDashboards;
 
     /// <summary>The route key for a LED profile targeting <paramref name="wheelKey"/> - <c>"all-wheels"</c> for an empty key or <c>"All"</c>.</summary>
+    /// <summary>A view of <see cref="All"/> that follows the Sharing switch, for holders that outlive a change of it.</summary>
+    public IReadOnlyList<ILibraryContentKind> Live => new LiveKinds(this);
+
+    private sealed class LiveKinds(LibraryContentKinds owner) : IReadOnlyList<ILibraryContentKind>
+    {
+        public ILibraryContentKind this[int index] => owner.All[index];
+
+        public int Count => owner.All.Count;
+
+        public IEnumerator<ILibraryContentKind> GetEnumerator() => owner.All.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
     public static LibraryGroupKey WheelGroup(string? wheelKey) =>
         !string.IsNullOrEmpty(wheelKey) && !wheelKey.Equals(AllWheelsKey, StringComparison.OrdinalIgnoreCase)
             ? new LibraryGroupKey(wheelKey, LedProfileImportService.WheelDisplayName(wheelKey), true)

@@ -75,6 +75,22 @@ public sealed class LibraryImportSession : ILibraryImportSession
     private long _lastFlush;
     private Task _evaluations = Task.CompletedTask;
 
+    /// <summary>The container's constructor: the kinds Sharing allows now, results posted to the dispatcher.</summary>
+    public LibraryImportSession(
+        LibraryContentKinds kinds,
+        SafeModeImportNotice safeModeNotice,
+        ILoggerAdapter<LibraryImportSession> logger)
+        : this(
+            kinds.All,
+            action => Application.Current.Dispatcher.BeginInvoke(action),
+            FlushInterval,
+            TimeProvider.System,
+            safeModeNotice,
+            logger,
+            HeldBytesCap)
+    {
+    }
+
     internal LibraryImportSession(
         IReadOnlyList<ILibraryContentKind> kinds,
         Action<Action> post,

@@ -30,6 +30,36 @@ public sealed class ImportCandidateQueue : IImportCandidateQueue
     private bool _shellReady;
     private bool _draining;
 
+    /// <summary>The container's constructor: the host is resolved when the first batch opens, batches run on
+    /// the dispatcher, and refusals show in the snackbar.</summary>
+    public ImportCandidateQueue(
+        IServiceProvider services,
+        IMainWindowActivator activator,
+        ILoggerAdapter<ImportCandidateQueue> logger,
+        SafeModeImportNotice safeModeNotice,
+        IThreadContextAwareSnackbarService snackbar,
+        OnlineFeatures features)
+        : this(
+            () => services.GetRequiredService<ILibraryImportHost>(),
+            activator,
+            logger,
+            RunOnUiThreadAsync,
+            safeModeNotice,
+            message => snackbar.Show(SharingStrings.Library_Dialog_ImportFiles_Title, message, ControlAppearance.Caution, null!, TimeSpan.FromSeconds(6)),
+            () => features.IsSharingOn)
+    {
+    }
+
+    /// <summary>False when the dispatcher is gone or shutting down, so nothing ran.</summary>
+    private static async Task<bool> RunOnUiThreadAsync(Func<Task> work)
+    {
+        Dispatcher? dispatcher = Application.Current?.Dispatcher;
+        if (dispatcher is null || dispatcher.HasShutdownStarted)
+            return false;
+        await dispatcher.InvokeAsync(work).Task.Unwrap();
+        return true;
+    }
+
     internal ImportCandidateQueue(
         Func<ILibraryImportHost> host,
         IMainWindowActivator activator,

@@ -45,6 +45,21 @@ public sealed partial class CatalogViewModel : ViewModelBase, IDisposable
     private bool _sessionInitialized;
     private bool _fitsMyWheelTurnedOff;
 
+    /// <summary>The container's constructor: a rule set's LED page opens through navigation, links in the system browser.</summary>
+    public CatalogViewModel(ICatalogApiClient client, ICatalogInstallService installs, ICatalogUpdateService updates,
+        IIxtadorServiceStatus status, IAccountSession session, ICatalogWheelSource wheels, ICatalogThumbnailLoader thumbnails,
+        INavigationService navigationService, OnlineFeatures features, ILoggerAdapter<CatalogViewModel> logger)
+        : this(client, installs, updates, status, session, wheels, thumbnails,
+            device => OpenLedPage(navigationService, device), OpenInSystemBrowser, SynchronizationContext.Current, logger, features)
+    {
+    }
+
+    private static void OpenLedPage(INavigationService navigationService, DeviceViewModel device)
+    {
+        if (SimOs.Helpers.NameToPageTypeConverter.Convert(device.Link) is { } pageType)
+            navigationService.Navigate(pageType, new DevicePageNavigationTarget(device, DevicePageSection.Led));
+    }
+
     internal CatalogViewModel(ICatalogApiClient client, ICatalogInstallService installs, ICatalogUpdateService updates,
         IIxtadorServiceStatus status, IAccountSession session, ICatalogWheelSource wheels, ICatalogThumbnailLoader? thumbnails,
         Action<DeviceViewModel> openLedPage, Action<Uri> openInBrowser, SynchronizationContext? context, ILoggerAdapter? logger,

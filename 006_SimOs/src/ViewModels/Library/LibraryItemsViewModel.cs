@@ -76,6 +76,39 @@ public sealed partial class LibraryItemsViewModel : ObservableObject, IDisposabl
     /// </summary>
     internal Task CatalogRefresh { get; private set; } = Task.CompletedTask;
 
+    /// <summary>The container's constructor. The kinds follow the Sharing switch; each import gets a fresh
+    /// session; the signed-in handle comes from the catalog, or the cached one.</summary>
+    public LibraryItemsViewModel(
+        LibraryContentKinds kinds,
+        IServiceProvider services,
+        LibraryExportSession exporter,
+        LibraryPreviewService previews,
+        ISharePrompts prompts,
+        LibraryItemActions actions,
+        ILedProfileImportService ledImports,
+        IDashboardImportService dashboardImports,
+        ICatalogUpdateService updates,
+        ICatalogApiClient catalogClient,
+        AccountHandleCache handleCache,
+        CatalogNavigationViewModel catalogNavigation,
+        ILoggerAdapter<LibraryItemsViewModel> logger)
+        : this(
+            kinds.Live,
+            () => Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<ILibraryImportSession>(services),
+            exporter,
+            previews,
+            prompts,
+            actions,
+            ledImports,
+            dashboardImports,
+            updates,
+            cancellationToken => LibraryLicenses.SignedInHandleAsync(catalogClient, handleCache, cancellationToken),
+            new System.Windows.Threading.DispatcherSynchronizationContext(Application.Current.Dispatcher),
+            logger,
+            catalogNavigation)
+    {
+    }
+
     internal LibraryItemsViewModel(
         IReadOnlyList<ILibraryContentKind> kinds,
         Func<ILibraryImportSession> createSession,

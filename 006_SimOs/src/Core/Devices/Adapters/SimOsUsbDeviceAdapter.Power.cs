@@ -30,15 +30,19 @@ public partial class SimOsUsbDeviceAdapter
         byte owner = UltraLinkCaptureProtocol.NoOwner) =>
         SendUltraLinkCaptureAsync(operation, owner);
 
-    /// <summary>Switches one UltraLink encoder to a mode (1-based).</summary>
+    /// <summary>
+    /// Switches one UltraLink encoder to a mode; <paramref name="mode"/> is zero-based here and goes
+    /// to the wheel as the 1-based mode number.
+    /// </summary>
     public async Task<bool> SelectUltralinkModeAsync(int encoderIndex, int mode)
     {
         if (Device is not { IsConnected: true })
             return false;
+        var modeNumber = mode + 1;
         if (UsesVNextProtocol)
-            return await WriteUltraLinkModeVNextAsync(encoderIndex, mode).ConfigureAwait(false) == UltraLinkWriteOutcome.Accepted;
+            return await WriteUltraLinkModeVNextAsync(encoderIndex, modeNumber).ConfigureAwait(false) == UltraLinkWriteOutcome.Accepted;
         var result = await WriteAsync(
-            SimOsCommandPacket.Build(SimOs.Models.Enums.Commands.SetUltralinkCurrentMode, [(byte)encoderIndex, (byte)mode]),
+            SimOsCommandPacket.Build(SimOs.Models.Enums.Commands.SetUltralinkCurrentMode, [(byte)encoderIndex, (byte)modeNumber]),
             true).ConfigureAwait(false);
         if (!result.Success)
             Logger.LogDebug(result.Message ?? string.Empty);
