@@ -30,6 +30,9 @@ public sealed class DevToolLauncher(IComponentUpdateService componentUpdateServi
                 case DevToolId.DashboardPreview:
                     DashboardPreviewWindow.ShowInstance(() => App.GetService<DashboardPreviewViewModel>()!);
                     break;
+                case DevToolId.DashboardDesigner:
+                    DashboardDesignerWindow.ShowInstance(() => App.GetService<DashboardDesignerViewModel>()!);
+                    break;
                 case DevToolId.ExpoControl:
                     ExpoControlWindow.ShowInstance(() => App.GetService<ExpoControlViewModel>()!);
                     break;

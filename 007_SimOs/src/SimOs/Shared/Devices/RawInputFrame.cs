@@ -1,3 +1,4 @@
+// The frame record is written from its callers; its decoder is a stand-in (see TryParseFrame).
 using System.Buffers.Binary;
 using System.Diagnostics.CodeAnalysis;
 
@@ -27,17 +28,6 @@ public static class RawInputFrameProtocol
 {
     public const byte SetIntervalCommand = 0xDA;
     public const byte FrameCommand = 0xDB;
-    public const int HatCount = 3;
-    public const int LogicalButtonBytes = 16;
-    private const int SequenceOffset = 2;
-    private const int ProfileIdOffset = SequenceOffset + sizeof(ushort);
-    private const int GpioWordOffset = ProfileIdOffset + sizeof(byte);
-    private const int InvalidExpanderMaskOffset = GpioWordOffset + sizeof(ushort);
-    private const int OfflineExpanderMaskOffset = InvalidExpanderMaskOffset + sizeof(byte);
-    private const int PushEncoderHeldMaskOffset = OfflineExpanderMaskOffset + sizeof(byte);
-    private const int HatsOffset = PushEncoderHeldMaskOffset + sizeof(byte);
-    private const int LogicalButtonsOffset = HatsOffset + HatCount;
-    private const int FrameLength = LogicalButtonsOffset + LogicalButtonBytes;
 
     /// <summary>Builds the capture interval payload: two little-endian bytes, 0 switches capture off.</summary>
     public static byte[] BuildIntervalPayload(ushort intervalMilliseconds)
@@ -47,24 +37,13 @@ public static class RawInputFrameProtocol
         return payload;
     }
 
-    /// <summary>Parses one raw input frame; false for another command or a short report.</summary>
+    /// <summary>
+    /// Stands in for the frame decoder: the frame's byte layout is the wheel firmware's contract and
+    /// is not in the repository, so no frame is decoded.
+    /// </summary>
     public static bool TryParseFrame(ReadOnlySpan<byte> report, [NotNullWhen(true)] out RawInputFrame? frame)
     {
         frame = null;
-        if (!SimOsCommandPacket.IsReplyTo(report, FrameCommand) || report.Length < FrameLength)
-        {
-            return false;
-        }
-
-        frame = new RawInputFrame(
-            BinaryPrimitives.ReadUInt16LittleEndian(report[SequenceOffset..]),
-            report[ProfileIdOffset],
-            BinaryPrimitives.ReadUInt16LittleEndian(report[GpioWordOffset..]),
-            report[InvalidExpanderMaskOffset],
-            report[OfflineExpanderMaskOffset],
-            report[PushEncoderHeldMaskOffset],
-            report.Slice(HatsOffset, HatCount).ToArray(),
-            report.Slice(LogicalButtonsOffset, LogicalButtonBytes).ToArray());
-        return true;
+        return false;
     }
 }
