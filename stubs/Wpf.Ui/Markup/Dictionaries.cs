@@ -38,6 +38,9 @@ public class ThemesDictionary : ResourceDictionary
             Set("SystemFillColorCautionBrush", dark ? 0xFFFCE100 : 0xFF9D5D00);
             Set("SystemFillColorCriticalBrush", dark ? 0xFFFF99A4 : 0xFFC42B1C);
             Set("SystemFillColorAttentionBrush", dark ? 0xFF60CDFF : 0xFF005FB8);
+            Set("CardBackgroundFillColorDefaultBrush", dark ? 0x0DFFFFFF : 0xB3FFFFFF);
+            Set("AccentFillColorDefaultBrush", dark ? 0xFF60CDFF : 0xFF005FB8);
+            Set("TextOnAccentFillColorPrimaryBrush", dark ? 0xFF000000 : 0xFFFFFFFF);
         }
     }
 
