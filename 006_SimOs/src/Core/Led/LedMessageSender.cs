@@ -1,10 +1,10 @@
+// Stands in for the wheel's LED-frame write: the LED data command and its packet layout are not
+// in the repository, so no frame is written and every send reports Failed.
 using SimOs.Core.Devices.Core;
 using SimOs.Models.Data.Commands.Led;
 
 namespace SimOs.Core.Led;
 
-// Stands in for the wheel's LED-frame write: the LED data command and its packet layout are not
-// in the repository, so no frame is written and every send reports Failed.
 internal static class LedMessageSender
 {
     public static Task<LedFrameSendOutcome> SendLedDataAsync(
