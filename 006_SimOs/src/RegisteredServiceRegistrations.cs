@@ -59,6 +59,7 @@ public static class RegisteredServiceRegistrations
         services.AddSingleton(typeof(SimOs.Core.Diagnostics.DiagnosticsService), typeof(SimOs.Core.Diagnostics.DiagnosticsService));
         services.AddSingleton(typeof(SimOs.Core.Diagnostics.ExitReasonRecorder), typeof(SimOs.Core.Diagnostics.ExitReasonRecorder));
         services.AddSingleton(typeof(SimOs.Core.Diagnostics.ILiveDeviceReportCollector), typeof(SimOs.Core.Diagnostics.LiveDeviceReportCollector));
+        services.AddTransient(typeof(SimOs.Core.Diagnostics.ISimHubLogExport), typeof(SimOs.Core.Diagnostics.SimHubLogExport));
         services.AddSingleton(typeof(SimOs.Core.Diagnostics.RunLifetimeMonitor), typeof(SimOs.Core.Diagnostics.RunLifetimeMonitor));
         services.AddSingleton(typeof(SimOs.Core.Diagnostics.UsbIds.UsbIdsLookupService), typeof(SimOs.Core.Diagnostics.UsbIds.UsbIdsLookupService));
         services.AddSingleton(typeof(SimOs.Core.Display.DashboardPreviewService), typeof(SimOs.Core.Display.DashboardPreviewService));

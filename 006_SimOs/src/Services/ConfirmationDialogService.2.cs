@@ -21,7 +21,17 @@ public interface IConfirmationDialogService
     /// Shows the three-way save-changelist dialog used when the user navigates away from a page with unsaved edits.
     /// </summary>
     Task<SaveChangesChoice> ConfirmSaveChangesAsync(string title, string message, string discardText, string? saveText = null, string? cancelText = null);
+
+    /// <summary>
+    /// Shows a confirm/decline dialog with a "remember my answer" check box. Returns the answer and whether the box was ticked.
+    /// </summary>
+    Task<RememberedConfirmation> ConfirmRememberAsync(string title, string message, string affirmativeText, string cancelText, string rememberText);
 }
+
+/// <summary>
+/// The answer to a confirmation that offers to remember it: whether the user accepted, and whether the choice is to be kept.
+/// </summary>
+public readonly record struct RememberedConfirmation(bool Confirmed, bool Remember);
 
 /// <summary>
 /// The user's choice when confirming the save-changelist discard prompt.

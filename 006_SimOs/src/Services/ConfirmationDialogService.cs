@@ -105,6 +105,32 @@ public sealed class ConfirmationDialogService : IConfirmationDialogService
             });
     }
 
+    /// <inheritdoc/>
+    public Task<RememberedConfirmation> ConfirmRememberAsync(string title, string message, string affirmativeText, string cancelText, string rememberText)
+    {
+        return RunOnDispatcherAsync(
+            async () =>
+            {
+                var remember = new System.Windows.Controls.CheckBox { Content = rememberText, Margin = new Thickness(0, 12, 0, 0) };
+                var content = new System.Windows.Controls.StackPanel();
+                content.Children.Add(new System.Windows.Controls.TextBlock { Text = message, TextWrapping = TextWrapping.Wrap });
+                content.Children.Add(remember);
+                var dialog = new ContentDialog
+                {
+                    Title = title,
+                    Content = content,
+                    PrimaryButtonText = affirmativeText,
+                    PrimaryButtonAppearance = ControlAppearance.Primary,
+                    CloseButtonText = cancelText,
+                    DefaultButton = ContentDialogButton.Primary,
+                };
+
+                // The close button answers None, as does a refused dialog, whose box was never ticked.
+                var result = await ShowDialogAsync(dialog);
+                return new RememberedConfirmation(result == ContentDialogResult.Primary, remember.IsChecked == true);
+            });
+    }
+
     private Task<bool> ShowAsync(
         string title,
         string message,

@@ -817,6 +817,17 @@ namespace SimOs.ViewModels
             ShowSettingSavedSnackbar();
         }
 
+        partial void OnIsDeveloperModeEnabledChanged(bool value)
+        {
+            if (!_isInitialized)
+            {
+                return;
+            }
+
+            ApplicationCore.AppConfiguration.EnableDeveloperMode = value;
+            ShowSettingSavedSnackbar();
+        }
+
         partial void OnSelectedTemperatureUnitChanged(MeasurementUnit value)
         {
             if (!_isInitialized)

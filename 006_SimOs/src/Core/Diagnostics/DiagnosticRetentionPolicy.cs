@@ -37,6 +37,14 @@ public static class DiagnosticRetentionPolicy
     public const long ArchivedLogBundleBudgetBytes = 20L * 1024 * 1024;
 
     /// <summary>
+    /// The age window for SimHub's log files in a bundle, 7 days by write time, as for rotated logs.
+    /// </summary>
+    public static readonly TimeSpan SimHubLogBundleWindow = TimeSpan.FromDays(7);
+
+    /// <summary>The SimHub log payload a bundle adds before omitting the rest (20 MB).</summary>
+    public const long SimHubLogBundleBudgetBytes = 20L * 1024 * 1024;
+
+    /// <summary>
     /// Crash dumps beyond the disk window or count, to be deleted. Entries with equal write
     /// times fall back to file path for a stable tie order.
     /// </summary>
@@ -101,24 +109,44 @@ public static class DiagnosticRetentionPolicy
     {
         ArgumentNullException.ThrowIfNull(rotations);
 
-        var threshold = utcNow - ArchivedLogBundleWindow;
-        var ordered = OrderNewestFirst(rotations);
+        return SelectNewestWithinBudget(rotations, utcNow - ArchivedLogBundleWindow, ArchivedLogBundleBudgetBytes);
+    }
+
+    /// <summary>
+    /// SimHub's own log files, newest first, within the SimHub window and budget.
+    /// Everything outside goes on the omission list in the same newest-first order.
+    /// </summary>
+    public static DiagnosticSelection SelectSimHubLogsForBundle(
+        IEnumerable<DiagnosticFileEntry> logs,
+        DateTimeOffset utcNow)
+    {
+        ArgumentNullException.ThrowIfNull(logs);
+
+        return SelectNewestWithinBudget(logs, utcNow - SimHubLogBundleWindow, SimHubLogBundleBudgetBytes);
+    }
+
+    private static DiagnosticSelection SelectNewestWithinBudget(
+        IEnumerable<DiagnosticFileEntry> entries,
+        DateTimeOffset threshold,
+        long budgetBytes)
+    {
+        var ordered = OrderNewestFirst(entries);
         var included = new List<DiagnosticFileEntry>();
         var omitted = new List<DiagnosticFileEntry>();
         long consumed = 0;
 
-        foreach (DiagnosticFileEntry rotation in ordered)
+        foreach (DiagnosticFileEntry entry in ordered)
         {
-            // Once a rotation misses the budget, later smaller ones may still fit. With 15 MB
-            // used, an 8 MB file is omitted but a 4 MB one after it is included.
-            if (rotation.WrittenUtc < threshold || consumed + rotation.SizeBytes > ArchivedLogBundleBudgetBytes)
+            // Once a file misses the budget, later smaller ones may still fit. With 15 MB
+            // used of 20 MB, an 8 MB file is omitted but a 4 MB one after it is included.
+            if (entry.WrittenUtc < threshold || consumed + entry.SizeBytes > budgetBytes)
             {
-                omitted.Add(rotation);
+                omitted.Add(entry);
                 continue;
             }
 
-            consumed += rotation.SizeBytes;
-            included.Add(rotation);
+            consumed += entry.SizeBytes;
+            included.Add(entry);
         }
 
         return new DiagnosticSelection(included, omitted);

@@ -454,6 +454,30 @@ namespace SimOs.Resources.Strings {
             }
         }
         
+        public static string Maintenance_SimHubLogs_Always {
+            get {
+                return ResourceManager.GetString("Maintenance_SimHubLogs_Always", Culture) ?? string.Empty;
+            }
+        }
+        
+        public static string Maintenance_SimHubLogs_Ask {
+            get {
+                return ResourceManager.GetString("Maintenance_SimHubLogs_Ask", Culture) ?? string.Empty;
+            }
+        }
+        
+        public static string Maintenance_SimHubLogs_Header {
+            get {
+                return ResourceManager.GetString("Maintenance_SimHubLogs_Header", Culture) ?? string.Empty;
+            }
+        }
+        
+        public static string Maintenance_SimHubLogs_Never {
+            get {
+                return ResourceManager.GetString("Maintenance_SimHubLogs_Never", Culture) ?? string.Empty;
+            }
+        }
+        
         public static string Page_Description {
             get {
                 return ResourceManager.GetString("Page_Description", Culture) ?? string.Empty;

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using SimOs.Core.Localization;
 using SimOs.ViewModels;
 using Wpf.Ui.Abstractions.Controls;
 
@@ -24,5 +25,6 @@ public partial class SettingsPage : SimOs.Controls.SimOsPage, INavigableView<Set
 
     private void PseudoLocalizationToggleSwitch_Changed(object sender, RoutedEventArgs e)
     {
+        LocalizedStrings.Current.IsPseudoLocalized = PseudoLocalizationToggleSwitch.IsChecked == true;
     }
 }

@@ -139,12 +139,15 @@ namespace SimOs.Views.Windows
             // Builds with the dev tools compiled in get their Ctrl+Shift shortcuts on this window.
             if (App.GetService<IDevToolLauncher>() is { } devToolLauncher)
             {
-                new DevToolsShortcutRegistrar(this).RegisterAll(DevToolCatalog.ForScope(DevToolCatalog.CurrentScope), devToolLauncher);
+                (DevToolsShortcuts = new DevToolsShortcutRegistrar(this)).RegisterAll(DevToolCatalog.ForScope(DevToolCatalog.CurrentScope), devToolLauncher);
             }
 #endif
         }
 
         public MainWindowViewModel ViewModel { get; }
+
+        /// <summary>The dev-tool shortcuts registered on this window; null in builds without the dev tools.</summary>
+        internal DevToolsShortcutRegistrar? DevToolsShortcuts { get; private set; }
 
         public bool Navigate(Type pageType)
         {
