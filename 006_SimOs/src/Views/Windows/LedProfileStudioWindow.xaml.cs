@@ -29,7 +29,10 @@ public partial class LedProfileStudioWindow : FluentWindow
         history.HistoryChanged += (_, _) => ViewModel.RefreshUndoRedoTooltips();
         ViewModel.SetHistoryService(history);
         ViewModel.SetConfirmationDialogService(ConfirmationDialogService.ForDialogHost(RootContentDialogHost));
+        // The timeline control shows the studio's timeline; the graph it built for itself is let go.
+        var ownGraph = TimelineControl.ViewModel.Graph;
         TimelineControl.ViewModel.Graph = ViewModel.Timeline;
+        ownGraph.Dispose();
         Loaded += OnLoaded;
     }
 
