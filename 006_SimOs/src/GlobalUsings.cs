@@ -1,4 +1,5 @@
-// The project's global usings (they stood at the top of RegisteredServiceRegistrations.cs).
+// The app's global usings: two WPF namespaces every file reads, and aliases that pick the WPF
+// type where another imported namespace declares the same name.
 global using System.Windows.Controls;
 global using System.Windows.Media;
 

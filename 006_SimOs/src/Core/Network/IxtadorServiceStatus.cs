@@ -78,6 +78,11 @@ namespace SimOs.Core.Network
         /// </summary>
         private bool _hasCachedValue;
 
+        public IxtadorServiceStatus(HttpClient httpClient, IAccountSession session, ILoggerAdapter<IxtadorServiceStatus>? logger = null)
+            : this(httpClient, TimeProvider.System, logger, session.GetAccessTokenAsync)
+        {
+        }
+
         internal IxtadorServiceStatus(HttpClient httpClient, TimeProvider timeProvider, ILoggerAdapter? logger, Func<CancellationToken, Task<string?>>? accessToken = null)
         {
             // The client and clock are required. The logger and token source may be null, and
