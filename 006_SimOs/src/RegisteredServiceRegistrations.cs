@@ -114,12 +114,12 @@ public static class RegisteredServiceRegistrations
         services.AddTransient(typeof(SimOs.Core.Installer.Services.AtsrPluginInstallationService), typeof(SimOs.Core.Installer.Services.AtsrPluginInstallationService));
         services.AddTransient(typeof(SimOs.Core.Installer.Services.FirmwareUpdateInstallationService), typeof(SimOs.Core.Installer.Services.FirmwareUpdateInstallationService));
         services.AddSingleton(typeof(SimOs.Core.Installer.Services.ILovelyCarDataAutoSyncTrigger), typeof(SimOs.Core.Installer.Services.LovelyCarDataAutoSyncTrigger));
-        services.AddTransient(typeof(SimOs.Core.Installer.Services.LovelyCarDataSyncService), typeof(SimOs.Core.Installer.Services.LovelyCarDataSyncService));
+        services.AddHttpClient<SimOs.Core.Installer.Services.LovelyCarDataSyncService>();
         services.AddTransient(typeof(SimOs.Core.Installer.Services.RFactor2PluginInstallationService), typeof(SimOs.Core.Installer.Services.RFactor2PluginInstallationService));
         services.AddSingleton(typeof(SimOs.Core.Installer.Services.ISimHubDevicePackageService), typeof(SimOs.Core.Installer.Services.SimHubDevicePackageService));
         services.AddTransient(typeof(SimOs.Core.Installer.Services.SimHubDeviceProfileInstallationStepService), typeof(SimOs.Core.Installer.Services.SimHubDeviceProfileInstallationStepService));
         services.AddSingleton(typeof(SimOs.Core.Installer.Services.ISimHubDeviceProfileService), typeof(SimOs.Core.Installer.Services.SimHubDeviceProfileService));
-        services.AddTransient(typeof(SimOs.Core.Installer.Services.SimHubInstallationService), typeof(SimOs.Core.Installer.Services.SimHubInstallationService));
+        services.AddHttpClient<SimOs.Core.Installer.Services.SimHubInstallationService>();
         // Singleton, so all transient installation services share one coordinator instance.
         services.AddSingleton(typeof(SimOs.Core.Installer.Services.ISimHubProcessCoordinator), typeof(SimOs.Core.Installer.Services.SimHubProcessCoordinator));
         services.AddTransient(typeof(SimOs.Core.Installer.Services.Usbd480DriverInstallationService), typeof(SimOs.Core.Installer.Services.Usbd480DriverInstallationService));

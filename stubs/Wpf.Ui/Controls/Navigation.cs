@@ -221,6 +221,9 @@ public class NavigationView : Control, INavigationView
     public static readonly DependencyProperty PaneFooterProperty = DependencyProperty.Register(
         nameof(PaneFooter), typeof(object), typeof(NavigationView), new PropertyMetadata(null));
 
+    public static readonly DependencyProperty IsPaneOpenProperty = DependencyProperty.Register(
+        nameof(IsPaneOpen), typeof(bool), typeof(NavigationView), new PropertyMetadata(true));
+
     public static readonly DependencyProperty ContentOverlayProperty = DependencyProperty.Register(
         nameof(ContentOverlay), typeof(object), typeof(NavigationView), new PropertyMetadata(null));
 
@@ -280,6 +283,12 @@ public class NavigationView : Control, INavigationView
     {
         get => GetValue(PaneFooterProperty);
         set => SetValue(PaneFooterProperty, value);
+    }
+
+    public bool IsPaneOpen
+    {
+        get => (bool)GetValue(IsPaneOpenProperty);
+        set => SetValue(IsPaneOpenProperty, value);
     }
 
     public object? ContentOverlay

@@ -61,6 +61,9 @@ namespace SimOs.Views.Windows
         /// absent.</summary>
         private readonly SafeModeImportNotice? _safeModeNotice;
 
+        /// <summary>The device entries currently in the navigation menu.</summary>
+        private readonly List<INavigationViewItem> _deviceMenuItems = [];
+
         private bool _shutdownInitiated;
         private bool _exitCompleted;
         private TaskbarCreatedListener? _taskbarCreatedListener;
@@ -118,6 +121,11 @@ namespace SimOs.Views.Windows
                 ex => _logger.LogWarning("Could not complete device navigation: {Message}", ex.Message));
 
             RootNavigation.Navigated += OnRootNavigationNavigated;
+
+            // The device entries lead the menu, ahead of the items the markup holds, and follow
+            // the view model's list as devices come and go.
+            ShowDeviceNavigationItems();
+            ViewModel.DeviceNavigationViewItems.CollectionChanged += (_, _) => ShowDeviceNavigationItems();
 
             // Lifecycle callbacks of any page in any provider are isolated and
             // surfaced here, rather than aborting navigation mid-walk.
@@ -206,6 +214,21 @@ namespace SimOs.Views.Windows
             // collapses it.
             var hasHeader = args.Page is SimOsPage { ShowNavigationHeader: true };
             sender.HeaderVisibility = hasHeader ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        private void ShowDeviceNavigationItems()
+        {
+            foreach (var item in _deviceMenuItems)
+            {
+                RootNavigation.MenuItems.Remove(item);
+            }
+
+            _deviceMenuItems.Clear();
+            _deviceMenuItems.AddRange(ViewModel.DeviceNavigationViewItems);
+            for (var i = 0; i < _deviceMenuItems.Count; i++)
+            {
+                RootNavigation.MenuItems.Insert(i, _deviceMenuItems[i]);
+            }
         }
 
         private void OnNavigationLifecycleFailed(object? sender, NavigationLifecycleFailedEventArgs e)
