@@ -1,8 +1,9 @@
+// Stands in for the per-layout LED role balance table: no such table is in the repository, so For
+// returns no balance for any layout and every role keeps balance 1 unless the device is calibrated.
 using SimOs.Core.Led.Profiles.Defaults;
 
 namespace SimOs.Core.Led;
 
-// No per-layout balance table is in the repo: every role keeps balance 1 unless calibrated.
 internal static class LedRoleBalance
 {
   private static readonly IReadOnlyDictionary<LedGroupRole, double> None = new Dictionary<LedGroupRole, double>();

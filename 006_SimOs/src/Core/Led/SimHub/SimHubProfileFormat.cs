@@ -237,7 +237,6 @@ private static void WriteTestLedsGameData(Utf8JsonWriter writer)
         return new(r, g, b);
     }
 
-    // Writes the number literal exactly as given, e.g. "100.0".
     /// <summary>
     /// Writes one single-LED container with the properties Parse reads back.
     /// </summary>
@@ -258,6 +257,7 @@ private static void WriteTestLedsGameData(Utf8JsonWriter writer)
         writer.WriteEndObject();
     }
 
+    // Writes the number literal exactly as given, e.g. "100.0".
     private static void WriteRaw(Utf8JsonWriter writer, string name, string number)
     {
         // WriteRawValue writes the text unchanged. It still checks by default that the text is

@@ -13,14 +13,15 @@ namespace SimOs.Core.Led.Profiles.Defaults
     public static class BuiltInLedRules
     {
         /// <summary>
-        /// Only user rules are always deletable; shipped system defaults never are, and
-        /// any other source is deletable unless its effect is a matrix glyph.
+        /// Only user rules are always deletable; shipped system defaults and driving alerts never
+        /// are, and any other source is deletable unless its effect is a matrix glyph.
         /// </summary>
         public static bool CanDelete(RuleSource source, ILedEffect effect)
             => source switch
             {
                 RuleSource.User => true,
                 RuleSource.SystemDefault => false,
+                RuleSource.DrivingAlert => false,
                 _ => effect is not MatrixGlyphEffect
             };
 

@@ -18,7 +18,7 @@ internal static class SliProtectedGroups
     /// </summary>
     public static bool IsShieldedFrom(RuleSource source, RuleTarget target) =>
         (target.Kind is RuleTargetKind.Cluster || target.Kind is RuleTargetKind.Group && target.Ids.Count > 1)
-        && source is RuleSource.SystemDefault;
+        && source is RuleSource.User or RuleSource.SystemDefault or RuleSource.DrivingAlert;
 
     public static void ExcludeProtectedLeds(LedMap map, bool[] coverage)
     {
