@@ -604,18 +604,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
                 _deviceSettings.BasicLedSolidColor.R,
                 _deviceSettings.BasicLedSolidColor.G,
                 _deviceSettings.BasicLedSolidColor.B);
-            // Pick the saved palette card if still present; otherwise fall back
-            // to the conventional BasicUI default, then whatever ships first.
-            var saved = PaletteManager.BuiltInPalettes.FirstOrDefault(card =>
-                card.Palette.Id == _deviceSettings.BasicLedPaletteId);
-            if (saved is null)
-            {
-                saved = PaletteManager.BuiltInPalettes.FirstOrDefault(card =>
-                    card.Palette.Name == "Thermal Shift")
-                    ?? PaletteManager.BuiltInPalettes.FirstOrDefault();
-            }
-
-            SelectedBasicPalette = saved;
+            InitializeSolidColourwayIndex();
             IsSpotterAlertEnabled = _deviceSettings.BasicLedSpotterEnabled;
             IsPitLimiterAlertEnabled = _deviceSettings.BasicLedPitLimiterEnabled;
             IsAbsAlertEnabled = _deviceSettings.BasicLedAbsEnabled;
@@ -641,6 +630,24 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
         // Runs after the seeding flag is cleared and is forced, so the restored basic-mode state
         // is applied even if it matches what the page already held.
         ApplyBasicLedRuntimeState(refreshOutput: true);
+    }
+
+    /// <summary>
+    /// Selects the basic colourway: the saved palette card if still present; otherwise the
+    /// conventional BasicUI default, then whatever ships first.
+    /// </summary>
+    private void InitializeSolidColourwayIndex()
+    {
+        var saved = PaletteManager.BuiltInPalettes.FirstOrDefault(card =>
+            card.Palette.Id == _deviceSettings?.BasicLedPaletteId);
+        if (saved is null)
+        {
+            saved = PaletteManager.BuiltInPalettes.FirstOrDefault(card =>
+                card.Palette.Name == "Thermal Shift")
+                ?? PaletteManager.BuiltInPalettes.FirstOrDefault();
+        }
+
+        SelectedBasicPalette = saved;
     }
 
     private void OnTelemetryStaleStateChanged(bool isStale) => QueueParkedLedAnimationUpdate(isStale);

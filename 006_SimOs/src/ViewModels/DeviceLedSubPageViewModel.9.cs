@@ -59,79 +59,167 @@ private void PersistLastTabSelections()
 /// </summary>
     private async Task LoadProfilesAsync()
     {
-        var ledMapKey = LedMapKey;
-        if (ledMapKey == null)
-            return;
-        // The list is rebuilt from the selector each time, so repeated loads do not duplicate
-        // entries.
-        AvailableProfiles.Clear();
-        foreach (var profile in _ledProfileSelector.ListProfiles(ledMapKey))
-            AvailableProfiles.Add(profile);
-
-        // If still empty, try to create a default profile
-        if (AvailableProfiles.Count == 0)
+        // Each call claims a new generation; a newer load bumps the counter and every older loop
+        // stops at its next check, so only the newest load finishes selecting a profile.
+        var loadGeneration = Interlocked.Increment(ref _profileLoadGeneration);
+        foreach (var profile in _profileManager.ListProfilesForWheel(LedMapKey ?? string.Empty))
         {
-            var defaultProfile = TryAddDefaultProfile();
-            if (defaultProfile != null)
+            // Checked per profile because a newer load may have started meanwhile; a stale pass
+            // must not keep adding entries or pick a selection.
+            if (loadGeneration != _profileLoadGeneration)
             {
-                // The created default is selected on the adapter and in settings before it is
-                // saved.
-                if (DeviceAdapter != null)
-                    DeviceAdapter.SelectedLedProfileId = defaultProfile.Id;
-                if (_deviceSettings != null)
+                return;
+            }
+
+            lock (_availableProfilesLock)
+            {
+                // Duplicate ids are skipped, so a repeated load or an overlapping pass never lists
+                // the same profile twice.
+                if (AvailableProfiles.All(existing => existing.Id != profile.Id))
                 {
-                    var createdProfileId = defaultProfile.Id;
-                    await PersistSettingAsync(settings => settings.SelectedLedProfileId = createdProfileId);
+                    AvailableProfiles.Add(profile);
                 }
-                await _profileManager!.SaveProfileAsync(defaultProfile);
-                DeviceAdapter?.RefreshLedProfile();
             }
         }
 
-        // An explicit cleared selection suppresses both the adapter fallback and the automatic
-        // pick of the first profile.
+        LedProfile? defaultProfile = null;
+        bool addedDefaultProfile = false;
+        if (loadGeneration == _profileLoadGeneration && IsProfileCompatible(DefaultProfileName))
+        {
+            defaultProfile = TryAddDefaultProfile();
+            addedDefaultProfile = defaultProfile is not null;
+            await Application.Current.Dispatcher.InvokeAsync(() => EnsureActiveProfileId(defaultProfile));
+        }
+
+        // Checked again because the dispatcher hop above yields, and another load may have started
+        // during it.
+        if (loadGeneration != _profileLoadGeneration)
+        {
+            // An expression mode switch started a newer load while these profile writes were queued.
+            return;
+        }
+
+        if (addedDefaultProfile)
+        {
+            // The default is written only when it was newly registered in memory; a status left by
+            // an earlier failed save of it is cleared here.
+            await _profileManager.SaveProfileAsync(defaultProfile!);
+            if (StatusMessage == Resources.Strings.DeviceLedStrings.Status_ProfileSaveFailed)
+            {
+                StatusMessage = null;
+            }
+        }
+        else if (SelectedProfile is not null && TryLoadProfile(SelectedProfile, showStatusOnFailure: false))
+        {
+            return;
+        }
+
+        // Expression editing begins with the managed baseline; the previously selected standard
+        // profile remains only there while it is the current editing target.
+        var selectedProfile = defaultProfile;
+        if (selectedProfile is null)
+        {
+            lock (_availableProfilesLock)
+            {
+                selectedProfile = AvailableProfiles.FirstOrDefault(profile => profile.Name
+                    .Equals(DefaultProfileName, StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
+        // The built-in default is the only managed baseline; it always wins over a remembered
+        // selection in whichever mode loads it.
+        selectedProfile ??= await Application.Current.Dispatcher.InvokeAsync(() => ResolvePersistedProfile());
+
+        await Application.Current.Dispatcher.InvokeAsync(() =>
+        {
+            // Assigning a different profile runs the selection handler's load; when the same
+            // object is already selected, the colors are reloaded directly because no change
+            // notification would fire.
+            if (selectedProfile is not null && SelectedProfile != selectedProfile)
+            {
+                SelectedProfile = selectedProfile;
+            }
+            else if (selectedProfile is not null)
+            {
+                LoadColorsFromProfile(selectedProfile);
+            }
+
+            InitializeSolidColourwayIndex();
+            RecomputeVisualizerPreview();
+        });
+    }
+
+    private const string DefaultProfileName = "Default";
+
+    /// <summary>
+    /// Whether the profile the manager holds under <paramref name="profileName"/> suits the
+    /// connected wheel; a name the manager does not hold yet is free for it. False while no wheel
+    /// map key is known.
+    /// </summary>
+    private bool IsProfileCompatible(string profileName) =>
+        LedMapKey is { } mapKey
+        && (_profileManager.GetProfile(profileName) is not { } profile || IsProfileCompatible(profile, mapKey));
+
+    /// <summary>
+    /// Gives the adapter and the device settings the default profile's id where they hold no
+    /// selected profile id yet, so the default is the active profile before it is saved.
+    /// </summary>
+    private void EnsureActiveProfileId(LedProfile? defaultProfile)
+    {
+        if (defaultProfile is null)
+            return;
+        if (DeviceAdapter is { SelectedLedProfileId: null } adapter)
+            adapter.SelectedLedProfileId = defaultProfile.Id;
+        if (_deviceSettings is { SelectedLedProfileId: null })
+        {
+            var defaultProfileId = defaultProfile.Id;
+            _ = PersistSettingAsync(settings => settings.SelectedLedProfileId = defaultProfileId);
+        }
+    }
+
+    /// <summary>
+    /// The remembered selection among the listed profiles: the settings' profile id, else the
+    /// adapter's unless the selection was explicitly cleared. Null when neither is listed.
+    /// </summary>
+    private LedProfile? ResolvePersistedProfile()
+    {
         var selectionCleared = _deviceSettings?.LedProfileSelectionCleared == true;
         var selectedId = _deviceSettings?.SelectedLedProfileId
             ?? (!selectionCleared ? DeviceAdapter?.SelectedLedProfileId : null);
-        LedProfile? selectedProfile = null;
-        if (selectedId != null)
-            selectedProfile = AvailableProfiles.FirstOrDefault(p => p.Id == selectedId);
-
-        // Copies an adapter-only selection into settings so it survives the next load.
-        if (_deviceSettings != null && _deviceSettings.SelectedLedProfileId == null && !selectionCleared &&
-            DeviceAdapter?.SelectedLedProfileId != null)
+        if (selectedId is null)
+            return null;
+        lock (_availableProfilesLock)
         {
-            var adapterProfileId = DeviceAdapter?.SelectedLedProfileId;
-            await PersistSettingAsync(settings => settings.SelectedLedProfileId = adapterProfileId);
-        }
-
-        if (selectedProfile == null && !selectionCleared && AvailableProfiles.Count > 0)
-        {
-            // Falls back to the first profile in ProfileOrdering order when the remembered id is
-            // missing or no longer listed.
-            selectedProfile = AvailableProfiles.Order(ProfileOrdering.Comparer).First();
-            if (DeviceAdapter != null)
-                DeviceAdapter.SelectedLedProfileId = selectedProfile.Id;
-            if (_deviceSettings != null)
-            {
-                var firstProfileId = selectedProfile.Id;
-                await PersistSettingAsync(settings => settings.SelectedLedProfileId = firstProfileId);
-            }
-        }
-        if (selectedProfile != null)
-        {
-            SelectedProfile = selectedProfile;
-            LoadColorsFromProfile(selectedProfile);
+            return AvailableProfiles.FirstOrDefault(profile => profile.Id == selectedId);
         }
     }
+
+    /// <summary>
+    /// Reloads a profile into the editor while the profile manager still holds it and it suits the
+    /// connected wheel. Otherwise the editor is left as it is and false is returned, with a status
+    /// when asked for.
+    /// </summary>
+    private bool TryLoadProfile(LedProfile profile, bool showStatusOnFailure)
+    {
+        if (_profileManager.GetProfileById(profile.Id) is null
+            || LedMapKey is not { } mapKey
+            || !IsProfileCompatible(profile, mapKey))
+        {
+            if (showStatusOnFailure)
+                StatusMessage = Resources.Strings.DeviceLedStrings.Status_ProfileLoadFailed;
+            return false;
+        }
+
+        LoadColorsFromProfile(profile);
+        return true;
+    }
+
     /// <summary>
 /// Returns the built-in default mode profile and registers it in the in-memory profile list
 /// when missing. This keeps first-run and cleared-selection sessions editable without writing
 /// disk until save.
 /// </summary>
 /// <returns>The built-in default mode profile for the connected device's LED layout, or null when no custom LED map is available.</returns>
-    private const string DefaultProfileName = "Default";
-
     private LedProfile? TryAddDefaultProfile()
     {
         var mapKey = LedMapKey;

@@ -96,6 +96,14 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
 
     private bool _isSeedingSidebar;
     private int _basicPersistenceAttempt;
+    /// <summary>
+    /// Bumped by each LoadProfilesAsync call; a load whose number is no longer current stops.
+    /// </summary>
+    private int _profileLoadGeneration;
+    /// <summary>
+    /// Guards AvailableProfiles while a load adds to it and picks from it.
+    /// </summary>
+    private readonly object _availableProfilesLock = new();
     private int _basicColorEditDepth;
     private bool _basicColorEditPending;
     private bool _isLoadingProfile;

@@ -709,6 +709,10 @@ namespace SimOs.Resources.Strings {
             get { return ResourceManager.GetString("Status_ProbingLed", Culture) ?? string.Empty; }
         }
 
+        public static string Status_ProfileLoadFailed {
+            get { return ResourceManager.GetString("Status_ProfileLoadFailed", Culture) ?? string.Empty; }
+        }
+
         public static string Status_ProfileSaveConflict {
             get { return ResourceManager.GetString("Status_ProfileSaveConflict", Culture) ?? string.Empty; }
         }
