@@ -180,6 +180,7 @@ public sealed class LedRuleEngine
             var authoring = _authoringScratch ??= new Dictionary<string, LedRenderAuthoring>(StringComparer.Ordinal);
             authoring.Clear();
             Dictionary<string, (FlagType Flag, DateTimeOffset At)>? presentedFlags = null;
+            List<string>? stale = null;
             foreach (var rule in GetOrderedRules(profile, expressModeOnly))
             {
                 // Without current telemetry only rules that do not read it can be judged.
@@ -187,6 +188,10 @@ public sealed class LedRuleEngine
                     && rule.When is not SimpleCondition { Operator: ComparisonOp.Always })
                 {
                     (unavailable ??= []).Add(rule.Id);
+                    if (inputState == LedPreviewInputState.Stale)
+                    {
+                        (stale ??= []).Add(rule.Id);
+                    }
                     continue;
                 }
 
@@ -228,9 +233,12 @@ public sealed class LedRuleEngine
                 authoring[rule.Id] = ResolveAuthoring(profile, map, rule, flag)!;
             }
 
-            SuppressCoDisplayOffTurns(profile, map, displaying, authoring, disabled, now);
+            List<string>? waiting = null;
+            SuppressCoDisplayOffTurns(profile, map, displaying, authoring, disabled, now, ref waiting);
 
-            string[]? owners = FrameDiagnosed is null ? null : new string[count];
+            // Built only while someone listens for frame diagnostics: one entry per LED a rule
+            // touches, in layer order.
+            List<LedRuleContribution>? contributions = FrameDiagnosed is null ? null : [];
             foreach (var rule in displaying)
             {
                 var ruleAuthoring = authoring[rule.Id];
@@ -259,25 +267,37 @@ public sealed class LedRuleEngine
                     {
                         _logger.LogWarning(ex, "LED rule {RuleId} ({Flag}) failed to render", rule.Id, flagName);
                     }
+                    for (int i = 0; contributions is not null && i < count && i < touched.Length; i++)
+                    {
+                        if (touched[i])
+                        {
+                            contributions.Add(new LedRuleContribution(rule.Id, i, layer[i], output[i], output[i], 0f, LedContributionReason.RenderFailed));
+                        }
+                    }
                     continue;
                 }
 
                 float mix = ResolveMix(profile, rule.Id, ruleAuthoring);
                 for (int i = 0; i < count && i < touched.Length; i++)
                 {
-                    if (!touched[i] || disabled[i] || (ruleAuthoring is not null && !ruleAuthoring.Includes(i)))
+                    if (!touched[i])
                     {
                         continue;
                     }
-                    float alpha = blend.Blend
+                    if (disabled[i] || (ruleAuthoring is not null && !ruleAuthoring.Includes(i)))
+                    {
+                        contributions?.Add(new LedRuleContribution(rule.Id, i, layer[i], output[i], output[i], 0f,
+                            disabled[i] ? LedContributionReason.DisabledGroup : LedContributionReason.Excluded));
+                        continue;
+                    }
+                    float rawOpacity = blend.Blend
                         ? blend.Alpha * (blend.IntrinsicAlpha is { } perLed && i < perLed.Length ? perLed[i] : 1f)
                         : 1f;
-                    alpha *= mix;
+                    float alpha = rawOpacity * mix;
+                    var before = output[i];
                     output[i] = alpha >= 1f ? layer[i] : BlendColors(output[i], layer[i], alpha);
-                    if (owners is not null)
-                    {
-                        owners[i] = rule.Id;
-                    }
+                    contributions?.Add(new LedRuleContribution(rule.Id, i, layer[i], before, output[i], alpha,
+                        alpha > 0f ? LedContributionReason.Applied : LedContributionReason.ZeroMix, rawOpacity));
                 }
             }
 
@@ -293,15 +313,16 @@ public sealed class LedRuleEngine
             PruneDisplayWindows();
             LastEvaluatedAt = now;
             result = BuildEvaluationResult(matched, unavailable);
-            if (owners is not null)
+            if (contributions is not null)
             {
-                diagnostics = new LedRuleFrameDiagnostics(
-                    Array.AsReadOnly(Array.ConvertAll(owners, id => id ?? string.Empty)),
-                    Array.AsReadOnly(Array.ConvertAll(owners, id => id is not null ? PresentedFlagName(presentedFlags, id) ?? string.Empty : string.Empty)))
+                diagnostics = new LedRuleFrameDiagnostics
                 {
                     Colors = Array.AsReadOnly((RgbColor[])output.Clone()),
+                    Contributions = contributions.AsReadOnly(),
                     MatchedRuleIds = result.MatchedRuleIds,
                     UnavailableRuleIds = result.UnavailableRuleIds,
+                    StaleRuleIds = stale is null ? Array.Empty<string>() : stale.AsReadOnly(),
+                    WaitingRuleIds = waiting is null ? Array.Empty<string>() : waiting.AsReadOnly(),
                     ProfileId = profile.Id,
                     MapId = map.Id ?? string.Empty,
                     EvaluatedAt = now,
@@ -604,7 +625,8 @@ public sealed class LedRuleEngine
         List<ConditionalRule<ILedEffect>> displaying,
         IReadOnlyDictionary<string, LedRenderAuthoring> authoring,
         bool[] disabledMask,
-        DateTimeOffset now)
+        DateTimeOffset now,
+        ref List<string>? waiting)
     {
         List<int>? coDisplaying = null;
         for (int i = 0; i < displaying.Count; i++)
@@ -658,6 +680,9 @@ public sealed class LedRuleEngine
             long leader = slice % groupSize;
             if (leader != positionInGroup)
             {
+                // The rule waits for its turn; it is listed so diagnostics can tell it from one
+                // that is not active.
+                (waiting ??= []).Add(displaying[coDisplaying[i]].Id);
                 displaying.RemoveAt(coDisplaying[i]);
             }
         }

@@ -13,9 +13,7 @@ public sealed record LedRuleEvaluationResult(
     }
 }
 
-public sealed record LedRuleFrameDiagnostics(
-    IReadOnlyList<string> OwnerRuleIds,
-    IReadOnlyList<string> OwnerPresentationIds)
+public sealed record LedRuleFrameDiagnostics
 {
     /// <summary>
     /// Each list defaults to empty, never null, so readers can enumerate without checks.
