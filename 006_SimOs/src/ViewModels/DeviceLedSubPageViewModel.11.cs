@@ -247,6 +247,23 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
     }
 
     /// <summary>
+    /// Replaces the editor state with a profile changed outside the editors. The snapshot is
+    /// pushed before the editor state is replaced, so undo returns to <paramref name="before"/>;
+    /// the change marks the profile dirty and goes through the same live-override, preview and
+    /// autosave steps as a manual edit.
+    /// </summary>
+    private void ApplyProfileEdit(LedProfile before, LedProfile after)
+    {
+        _undoService.PushSnapshot(before, CaptureEditorContext());
+        RestoreProfileState(after, editorContext: null);
+        HasUnsavedChanges = true;
+        NotifyUndoRedoChanged();
+        PublishLiveProfileOverride();
+        ScheduleLivePreview();
+        ScheduleAutoSave();
+    }
+
+    /// <summary>
     /// The chosen target profile is no longer listed: log it and tell the user.
     /// </summary>
     private void ReportInsertProfileGone(Guid profileId)
@@ -300,17 +317,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
                 added));
         }
 
-        // The snapshot is pushed before the editor state is replaced, so undo returns to the
-        // pre-insert state.
-        _undoService.PushSnapshot(profile, CaptureEditorContext());
-        RestoreProfileState(inserted, editorContext: null);
-        // The insert marks the profile dirty and goes through the same live-override, preview and
-        // autosave steps as a manual edit.
-        HasUnsavedChanges = true;
-        NotifyUndoRedoChanged();
-        PublishLiveProfileOverride();
-        ScheduleLivePreview();
-        ScheduleAutoSave();
+        ApplyProfileEdit(profile, inserted);
 
         _logger?.LogInformation("Inserted {0} LED rules into '{1}'", result.InsertedRules, current.Name);
         ShowSnackbar(

@@ -583,6 +583,19 @@ private void RestoreProfileState(LedProfile profile, ProfileUndoEditorContext? e
 [RelayCommand]
     private void ApplyTheme(LedPaletteCardViewModel theme) => SelectedBasicPalette = theme;
 
+    /// <summary>
+    /// Applies a palette card from the Palettes tab to the profile being edited, through the
+    /// palette manager's target and options, as one undoable edit.
+    /// </summary>
+    public void ApplyPalette(LedPaletteCardViewModel card)
+    {
+        if (SelectedProfile is not { } current || LedMap is not { } map)
+            return;
+
+        var profile = BuildProfileFromCurrentState(current.Name, current.Id);
+        ApplyProfileEdit(profile, PaletteManager.ApplyPalette(card, profile, map));
+    }
+
     [RelayCommand(CanExecute = nameof(CanSaveProfile))]
     private async Task SaveProfileAsync() => await SaveCurrentProfileAsync();
 

@@ -25,6 +25,42 @@ namespace SimOs.Resources.Strings {
             set;
         }
 
+        public static string Action_ExportProfile {
+            get { return ResourceManager.GetString("Action_ExportProfile", Culture) ?? string.Empty; }
+        }
+
+        public static string Action_IdentifyLed {
+            get { return ResourceManager.GetString("Action_IdentifyLed", Culture) ?? string.Empty; }
+        }
+
+        public static string Action_ImportProfile {
+            get { return ResourceManager.GetString("Action_ImportProfile", Culture) ?? string.Empty; }
+        }
+
+        public static string Action_PauseView {
+            get { return ResourceManager.GetString("Action_PauseView", Culture) ?? string.Empty; }
+        }
+
+        public static string Action_Redo {
+            get { return ResourceManager.GetString("Action_Redo", Culture) ?? string.Empty; }
+        }
+
+        public static string Action_ResumeView {
+            get { return ResourceManager.GetString("Action_ResumeView", Culture) ?? string.Empty; }
+        }
+
+        public static string Action_Revert {
+            get { return ResourceManager.GetString("Action_Revert", Culture) ?? string.Empty; }
+        }
+
+        public static string Action_TurnOffLeds {
+            get { return ResourceManager.GetString("Action_TurnOffLeds", Culture) ?? string.Empty; }
+        }
+
+        public static string Action_Undo {
+            get { return ResourceManager.GetString("Action_Undo", Culture) ?? string.Empty; }
+        }
+
         public static string Advanced_DesignerStatus {
             get { return ResourceManager.GetString("Advanced_DesignerStatus", Culture) ?? string.Empty; }
         }
@@ -71,6 +107,22 @@ namespace SimOs.Resources.Strings {
 
         public static string Basic_AdvancedHint {
             get { return ResourceManager.GetString("Basic_AdvancedHint", Culture) ?? string.Empty; }
+        }
+
+        public static string Basic_Alert_Abs {
+            get { return ResourceManager.GetString("Basic_Alert_Abs", Culture) ?? string.Empty; }
+        }
+
+        public static string Basic_Alert_Flags {
+            get { return ResourceManager.GetString("Basic_Alert_Flags", Culture) ?? string.Empty; }
+        }
+
+        public static string Basic_Alert_PitLimiter {
+            get { return ResourceManager.GetString("Basic_Alert_PitLimiter", Culture) ?? string.Empty; }
+        }
+
+        public static string Basic_Alert_Spotter {
+            get { return ResourceManager.GetString("Basic_Alert_Spotter", Culture) ?? string.Empty; }
         }
 
         public static string Basic_Alerts_Abs {
@@ -177,6 +229,10 @@ namespace SimOs.Resources.Strings {
             get { return ResourceManager.GetString("Basic_NotAvailable", Culture) ?? string.Empty; }
         }
 
+        public static string Basic_OpenAdvanced {
+            get { return ResourceManager.GetString("Basic_OpenAdvanced", Culture) ?? string.Empty; }
+        }
+
         public static string Basic_OpenPalettes {
             get { return ResourceManager.GetString("Basic_OpenPalettes", Culture) ?? string.Empty; }
         }
@@ -223,6 +279,10 @@ namespace SimOs.Resources.Strings {
 
         public static string Basic_SolidColor_Label {
             get { return ResourceManager.GetString("Basic_SolidColor_Label", Culture) ?? string.Empty; }
+        }
+
+        public static string Basic_SolidColorMode {
+            get { return ResourceManager.GetString("Basic_SolidColorMode", Culture) ?? string.Empty; }
         }
 
         public static string Basic_Swatch_Amber {

@@ -421,6 +421,12 @@ public partial class DeviceLedSubPage : SimOsPage, Wpf.Ui.Abstractions.Controls.
             BasicSolidColorEditor.PickQuickColor(color);
     }
 
+    private void OnApplyPaletteClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: LedPaletteCardViewModel card })
+            ViewModel.ApplyPalette(card);
+    }
+
     private void OnBasicColorEditStarted(object sender, EventArgs e) => ViewModel.BeginBasicColorEdit();
 
     private void OnBasicColorEditEnded(object sender, EventArgs e) => ViewModel.EndBasicColorEdit();
@@ -681,6 +687,21 @@ public partial class DeviceLedSubPage : SimOsPage, Wpf.Ui.Abstractions.Controls.
     {
         if (ViewModel.SaveAsCopyCommand.CanExecute(null))
             ViewModel.SaveAsCopyCommand.Execute(null);
+    }
+
+    private void OnExportProfileMenuClick(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel.ExportProfileCommand.CanExecute(null))
+            ViewModel.ExportProfileCommand.Execute(null);
+    }
+
+    private void OnImportProfileMenuClick(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel.RefuseProfileWriteInSafeMode())
+            return;
+
+        if (ViewModel.ImportProfileCommand.CanExecute(null))
+            ViewModel.ImportProfileCommand.Execute(null);
     }
 
     private void OnDeleteProfileMenuClick(object sender, RoutedEventArgs e)
