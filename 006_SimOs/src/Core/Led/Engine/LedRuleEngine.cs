@@ -267,11 +267,12 @@ public sealed class LedRuleEngine
                     {
                         _logger.LogWarning(ex, "LED rule {RuleId} ({Flag}) failed to render", rule.Id, flagName);
                     }
-                    for (int i = 0; contributions is not null && i < count && i < touched.Length; i++)
+                    // The LEDs it had touched before failing are listed as render failures.
+                    for (int i = 0; i < count && i < touched.Length; i++)
                     {
                         if (touched[i])
                         {
-                            contributions.Add(new LedRuleContribution(rule.Id, i, layer[i], output[i], output[i], 0f, LedContributionReason.RenderFailed));
+                            contributions?.Add(new LedRuleContribution(rule.Id, i, layer[i], output[i], output[i], 0f, LedContributionReason.RenderFailed));
                         }
                     }
                     continue;
@@ -297,7 +298,9 @@ public sealed class LedRuleEngine
                     var before = output[i];
                     output[i] = alpha >= 1f ? layer[i] : BlendColors(output[i], layer[i], alpha);
                     contributions?.Add(new LedRuleContribution(rule.Id, i, layer[i], before, output[i], alpha,
-                        alpha > 0f ? LedContributionReason.Applied : LedContributionReason.ZeroMix, rawOpacity));
+                        rawOpacity <= 0f ? LedContributionReason.Transparent
+                            : alpha > 0f ? LedContributionReason.Applied : LedContributionReason.ZeroMix,
+                        rawOpacity));
                 }
             }
 
