@@ -267,6 +267,7 @@ public static class RegisteredServiceRegistrations
         services.AddSingleton(typeof(SimOs.ViewModels.WheelCheckQcViewModel), typeof(SimOs.ViewModels.WheelCheckQcViewModel));
         // Pages are transient, so each navigation creates a new page instance, except where noted
         // below.
+        services.AddTransient(typeof(SimOs.Views.Pages.Device.DeviceDiagnosticsSubPage), typeof(SimOs.Views.Pages.Device.DeviceDiagnosticsSubPage));
         services.AddTransient(typeof(SimOs.Views.Pages.Device.DeviceDisplaySubPage), typeof(SimOs.Views.Pages.Device.DeviceDisplaySubPage));
         services.AddTransient(typeof(SimOs.Views.Pages.Device.DeviceFirmwareSubPage), typeof(SimOs.Views.Pages.Device.DeviceFirmwareSubPage));
         services.AddTransient(typeof(SimOs.Views.Pages.Device.DeviceGeneralSubPage), typeof(SimOs.Views.Pages.Device.DeviceGeneralSubPage));

@@ -9,6 +9,7 @@ public enum JoystickOffset
     RotationX = 12,
     RotationY = 16,
     RotationZ = 20,
+    Sliders0 = 24,
     PointOfViewControllers0 = 32,
     PointOfViewControllers1 = 36,
     PointOfViewControllers2 = 40,

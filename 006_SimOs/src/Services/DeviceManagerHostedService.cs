@@ -817,15 +817,49 @@ namespace SimOs.Services
                 // Create array of black colors (RGB 0,0,0) for all LEDs
                 var colors = new RgbColor[ledCount];
 
-                // Send the all-black frame through the LED frame path
-                await LedMessageSender.SendLedDataAsync(adapter, colors, LedWriteRole.Teardown);
-
-                _logger.LogInformation("LED off commands sent for device {Id}", adapter.Id);
+                // Send SetLedCommands to turn off all LEDs
+                if (await SendLedOffCommandsAsync(adapter.Device, colors))
+                {
+                    _logger.LogInformation("LED off commands sent for device {Id}", adapter.Id);
+                }
             }
             catch (Exception ex)
             {
                 _logger.LogError("Failed to turn off LEDs for device {Id}: {Error}", adapter.Id, ex.Message);
             }
+        }
+
+        /// <summary>
+        /// True when at least one command was written and every write succeeded.
+        /// </summary>
+        private async Task<bool> SendLedOffCommandsAsync(IUsbDeviceApi device, RgbColor[] colors)
+        {
+            // LEDs are sent in chunks of up to 20. Example: 45 LEDs give the chunks (0, 20), (20,
+            // 20) and (40, 5), and only the last one is flagged as final. With zero LEDs, nothing
+            // is sent.
+            var totalLeds = colors.Length;
+            var index = 0;
+
+            // Send SetLedCommand with black colors to turn off LEDs
+            while (index < totalLeds)
+            {
+                var remaining = totalLeds - index;
+                var currentRange = Math.Min(20, remaining);
+                var lastMod = index + currentRange >= totalLeds;
+
+                byte[] command = StructHelper.GetBytes(new SetLedCommand(
+                    (byte)index,
+                    (byte)currentRange,
+                    colors.AsSpan(index, currentRange),
+                    lastMod));
+
+                if (!(await device.WriteAsync(command, true)).Success)
+                {
+                    return false;
+                }
+                index += currentRange;
+            }
+            return totalLeds > 0;
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ public partial class DeviceGeneralSubPageViewModel : ViewModelBase
     /// <summary>
     /// Whether CurrentClutchMode is set to mode 2 ("Calibration Mode").
     /// </summary>
-    public bool IsInCalibrationMode => CurrentClutchMode == ClutchMode.Calibration;
+    public bool IsInCalibrationMode => CurrentClutchMode == ClutchMode.Auto;
 
     /// <summary>View model for the left clutch button.</summary>
     public InputTestTileViewModel LeftClutchButtonTile

@@ -125,7 +125,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel : ViewModelBase, IDi
             try
             {
                 await previous;
-                await adapter.SelectUltralinkModeAsync(encoder.Index, (byte)(modeNumber - 1));
+                await adapter.SelectUltralinkModeAsync(encoder.Index, modeNumber);
                 // This flag is set only after the command completes without throwing, so a restore
                 // prompt is offered only when this page has actually asked the wheel for a
                 // different mode.

@@ -609,7 +609,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel
         if (encoder != null && restoreMode is { } restore &&
             DeviceAdapter is SimOsUsbDeviceAdapter restoreAdapter)
         {
-            await restoreAdapter.SelectUltralinkModeAsync(encoder.Index, restore - 1);
+            await restoreAdapter.SelectUltralinkModeAsync(encoder.Index, restore);
         }
     }
 

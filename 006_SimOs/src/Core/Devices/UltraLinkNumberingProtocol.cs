@@ -1,3 +1,6 @@
+// The header of this setting stands in for the wheel firmware's: the order and width of the
+// allocation-policy and slot-count bytes and of each slot's enabled flag and mode count are not in
+// the repository. The commands (0x9C, 0x9D) and the twelve pair bases per slot are the callers'.
 using System.Diagnostics.CodeAnalysis;
 using SimOs.Shared.Devices;
 
@@ -5,12 +8,13 @@ namespace SimOs.Core.Devices;
 
 /// <summary>
 /// The UltraLink numbering setting (get 0x9C, set 0x9D): allocation policy, slot count, then per
-/// slot the enabled flag, the requested mode count and one pair base per requested mode.
+/// slot the enabled flag, the requested mode count and twelve pair bases.
 /// </summary>
 public static class UltraLinkNumberingProtocol
 {
     public const byte GetCommand = 0x9C;
     public const byte SetCommand = 0x9D;
+    private const int PairBasesPerSlot = 12;
 
     public static byte[] BuildRequestPayload(UltraLinkNumbering numbering)
     {
@@ -20,8 +24,8 @@ public static class UltraLinkNumberingProtocol
         {
             payload.Add(slot.Enabled ? (byte)1 : (byte)0);
             payload.Add(slot.RequestedModes);
-            payload.AddRange(slot.PairBases.Take(slot.RequestedModes));
-            payload.AddRange(Enumerable.Repeat((byte)0, Math.Max(0, slot.RequestedModes - slot.PairBases.Count)));
+            payload.AddRange(slot.PairBases.Take(PairBasesPerSlot));
+            payload.AddRange(Enumerable.Repeat((byte)0, Math.Max(0, PairBasesPerSlot - slot.PairBases.Count)));
         }
         return [.. payload];
     }
@@ -35,12 +39,11 @@ public static class UltraLinkNumberingProtocol
         var position = 2;
         for (var i = 0; i < payload[1]; i++)
         {
-            if (payload.Length < position + 2 || payload.Length < position + 2 + payload[position + 1])
+            if (payload.Length < position + 2 + PairBasesPerSlot)
                 return false;
-            var requested = payload[position + 1];
-            slots.Add(new UltraLinkNumberingSlot(payload[position] != 0, requested,
-                payload.Slice(position + 2, requested).ToArray()));
-            position += 2 + requested;
+            slots.Add(new UltraLinkNumberingSlot(payload[position] != 0, payload[position + 1],
+                payload.Slice(position + 2, PairBasesPerSlot).ToArray()));
+            position += 2 + PairBasesPerSlot;
         }
         numbering = new UltraLinkNumbering(payload[0], slots);
         return true;

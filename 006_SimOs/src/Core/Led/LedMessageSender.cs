@@ -1,10 +1,12 @@
-// Stands in for the wheel's LED-frame write: the LED data command and its packet layout are not
-// in the repository, so no frame is written and every send reports Failed.
 using SimOs.Core.Devices.Core;
 using SimOs.Models.Data.Commands.Led;
 
 namespace SimOs.Core.Led;
 
+/// <summary>
+/// Writes LED frames as one <see cref="SetLedCommand"/> per planned window, the last window
+/// flagged as the frame's last.
+/// </summary>
 internal static class LedMessageSender
 {
     public static Task<LedFrameSendOutcome> SendLedDataAsync(
@@ -13,12 +15,17 @@ internal static class LedMessageSender
         LedWriteRole roleOverride = LedWriteRole.Startup,
         Func<bool>? isCurrent = null)
     {
-        ArgumentNullException.ThrowIfNull(adapter);
         ArgumentNullException.ThrowIfNull(colors);
-        return Task.FromResult(isCurrent is not null && !isCurrent() ? LedFrameSendOutcome.Skipped : LedFrameSendOutcome.Failed);
+        var windows = new LedFrameWindow[LedFramePlanner.MaxWindows(colors.Length)];
+        var windowCount = LedFramePlanner.PlanFull(colors.Length, windows);
+        return SendLedWindowsAsync(adapter, colors, windows, windowCount, roleOverride, isCurrent);
     }
 
-    public static Task<LedFrameSendOutcome> SendLedWindowsAsync(
+    /// <summary>
+    /// Skipped when nothing is written (no window, or <paramref name="isCurrent"/> is false);
+    /// Failed when a write fails; Success when every window was written.
+    /// </summary>
+    public static async Task<LedFrameSendOutcome> SendLedWindowsAsync(
         IUsbDeviceAdapter adapter,
         RgbColor[] colors,
         LedFrameWindow[] windows,
@@ -26,8 +33,24 @@ internal static class LedMessageSender
         LedWriteRole role,
         Func<bool>? isCurrent = null)
     {
+        ArgumentNullException.ThrowIfNull(adapter);
+        ArgumentNullException.ThrowIfNull(colors);
         ArgumentNullException.ThrowIfNull(windows);
-        return SendLedDataAsync(adapter, colors, role, isCurrent);
+        if (isCurrent is not null && !isCurrent())
+            return LedFrameSendOutcome.Skipped;
+        for (var i = 0; i < windowCount; i++)
+        {
+            var window = windows[i];
+            byte[] command = StructHelper.GetBytes(new SetLedCommand(
+                (byte)window.Start,
+                (byte)window.Count,
+                colors.AsSpan(window.Start, window.Count),
+                i == windowCount - 1));
+            var result = await adapter.WriteAsync(command, true).ConfigureAwait(false);
+            if (!result.Success)
+                return LedFrameSendOutcome.Failed;
+        }
+        return windowCount == 0 ? LedFrameSendOutcome.Skipped : LedFrameSendOutcome.Success;
     }
 
     public static void SendLedData(IUsbDeviceAdapter adapter, RgbColor[] colors) =>

@@ -27,9 +27,4 @@ public enum ClutchMode : byte
     /// No clutch.
     /// </summary>
     None = 5,
-
-    /// <summary>
-    /// Clutch calibration (min/max) mode of simOS and unified-controller wheels; the same wire value as Auto.
-    /// </summary>
-    Calibration = 2,
 }

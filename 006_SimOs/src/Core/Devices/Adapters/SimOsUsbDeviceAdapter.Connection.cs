@@ -533,7 +533,7 @@ public partial class SimOsUsbDeviceAdapter
                     devicePersistence,
                     modeNameStore,
                     idForMove,
-                    SimOs.Services.DeviceSerialNumber.Resolve(this),
+                    DeviceSerialNumber.Resolve(this),
                     catalogWheel)
                 .ConfigureAwait(false);
             if (!IsCurrentUltraLinkSession(session))

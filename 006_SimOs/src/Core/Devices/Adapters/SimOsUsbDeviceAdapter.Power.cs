@@ -31,14 +31,13 @@ public partial class SimOsUsbDeviceAdapter
         SendUltraLinkCaptureAsync(operation, owner);
 
     /// <summary>
-    /// Switches one UltraLink encoder to a mode; <paramref name="mode"/> is zero-based here and goes
-    /// to the wheel as the 1-based mode number.
+    /// Switches one UltraLink encoder to a mode; <paramref name="modeNumber"/> is the 1-based mode
+    /// number the wheel reports and takes.
     /// </summary>
-    public async Task<bool> SelectUltralinkModeAsync(int encoderIndex, int mode)
+    public async Task<bool> SelectUltralinkModeAsync(int encoderIndex, int modeNumber)
     {
         if (Device is not { IsConnected: true })
             return false;
-        var modeNumber = mode + 1;
         if (UsesVNextProtocol)
             return await WriteUltraLinkModeVNextAsync(encoderIndex, modeNumber).ConfigureAwait(false) == UltraLinkWriteOutcome.Accepted;
         var result = await WriteAsync(

@@ -328,7 +328,7 @@ namespace SimOs.Core.Devices.Adapters
 
             // Calibration values are fetched only on a switch into MinMax, not on every read while
             // already in that mode.
-            if (CurrentClutchMode == ClutchMode.Calibration && PreviousClutchMode != CurrentClutchMode)
+            if (CurrentClutchMode == ClutchMode.Auto && PreviousClutchMode != CurrentClutchMode)
                 await GetClutchMinMax();
         }
 
@@ -604,7 +604,7 @@ namespace SimOs.Core.Devices.Adapters
                 Logger.LogDebug("Rec Clutch Mode from wheel - Clutch Mode - {0}", CurrentClutchMode.Value.ToDisplay());
                 // PreviousClutchMode is not set in this method, so whether this MinMax refresh
                 // runs depends on how CurrentClutchMode's setter treats it.
-                if (CurrentClutchMode == ClutchMode.Calibration && PreviousClutchMode != CurrentClutchMode)
+                if (CurrentClutchMode == ClutchMode.Auto && PreviousClutchMode != CurrentClutchMode)
                     await GetClutchMinMax();
                 return saveClutchModeResult;
             }

@@ -1041,7 +1041,7 @@ namespace SimOs.Core.Devices.Adapters
 
 		public bool IsInDualClutchMode => CurrentClutchMode is ClutchMode.Separate or ClutchMode.Launch;
 
-		public bool IsInCalibrationMode => CurrentClutchMode == ClutchMode.Calibration;
+		public bool IsInCalibrationMode => CurrentClutchMode == ClutchMode.Auto;
 
 		/// <summary>
 		/// Whether this device's wheel models are listed in the firmware gate registry.

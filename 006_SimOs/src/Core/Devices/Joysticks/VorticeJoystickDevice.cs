@@ -174,16 +174,19 @@ public sealed class VorticeJoystickDevice : ObservableObject, IJoystickDevice, I
     {
         var offset = update.Offset;
         var value = update.Value;
+        var (leftClutchAxis, rightClutchAxis) = ClutchAxes();
+        if (offset == leftClutchAxis)
+        {
+            Clutch1 = value;
+            Clutch1Percent = Percent(value);
+        }
+        if (offset == rightClutchAxis)
+        {
+            Clutch2 = value;
+            Clutch2Percent = Percent(value);
+        }
         switch (offset)
         {
-            case JoystickOffset.X:
-                Clutch1 = value;
-                Clutch1Percent = Percent(value);
-                return;
-            case JoystickOffset.Y:
-                Clutch2 = value;
-                Clutch2Percent = Percent(value);
-                return;
             case JoystickOffset.Z:
                 Z = value;
                 ZPercent = Percent(value);
@@ -214,6 +217,18 @@ public sealed class VorticeJoystickDevice : ObservableObject, IJoystickDevice, I
                 await buttonHandler(offset, value).ConfigureAwait(false);
         }
     }
+
+    /// <summary>
+    /// The axes of the left and right clutch: legacy wheels Rz and Z, unified controller Gen2 X and
+    /// Y; simOS wheels in separate-clutch mode the slider and Rz, in every other mode Z for both.
+    /// </summary>
+    private (JoystickOffset Left, JoystickOffset Right) ClutchAxes() => OsType switch
+    {
+        DeviceOsType.Legacy => (JoystickOffset.RotationZ, JoystickOffset.Z),
+        DeviceOsType.UnifiedControllerGen2 => (JoystickOffset.X, JoystickOffset.Y),
+        _ when ClutchMode == ClutchMode.Separate => (JoystickOffset.Sliders0, JoystickOffset.RotationZ),
+        _ => (JoystickOffset.Z, JoystickOffset.Z),
+    };
 
     private void Publish()
     {

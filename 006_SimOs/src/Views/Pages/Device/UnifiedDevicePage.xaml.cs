@@ -796,6 +796,10 @@ public partial class UnifiedDevicePage : SimOsPage, INavigableView<UnifiedDevice
         {
             subPage = _serviceProvider.GetRequiredService<DeviceInputTestSubPage>();
         }
+        else if (tab == DiagnosticsTab)
+        {
+            subPage = _serviceProvider.GetRequiredService<DeviceDiagnosticsSubPage>();
+        }
         else if (tab == FirmwareTab)
         {
             subPage = _serviceProvider.GetRequiredService<DeviceFirmwareSubPage>();

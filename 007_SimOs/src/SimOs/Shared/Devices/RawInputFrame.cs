@@ -26,9 +26,6 @@ public sealed record RawInputFrame(
 /// <summary>The raw input capture exchange: 0xDA sets the capture interval, 0xDB carries a frame.</summary>
 public static class RawInputFrameProtocol
 {
-    public const byte SetIntervalCommand = 0xDA;
-    public const byte FrameCommand = 0xDB;
-
     /// <summary>Builds the capture interval payload: two little-endian bytes, 0 switches capture off.</summary>
     public static byte[] BuildIntervalPayload(ushort intervalMilliseconds)
     {

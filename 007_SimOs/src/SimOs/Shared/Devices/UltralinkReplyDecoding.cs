@@ -7,9 +7,6 @@ namespace SimOs.Shared.Devices;
 
 public static class UltralinkProtocol
 {
-    public const byte StatusCommand = 0x94;
-    public const byte ConfigCommand = 0x96;
-
     /// <summary>Decodes a configuration reply; false for every reply here.</summary>
     public static bool TryParseConfigResponse(ReadOnlySpan<byte> report, [NotNullWhen(true)] out UltralinkConfig? config)
     {
