@@ -12,6 +12,9 @@ namespace SimOs.Models.Data.Commands.Led;
 public struct SetLedCommand
 {
     public byte WindowsReserved;
+    /// <summary>
+    /// 'L': 007's LedDiagnostics counts refused LED packets as "'L' payloads".
+    /// </summary>
     public byte Command;
     /// <summary>
     /// The order of the first LED, the count and the last-window flag within the header, and the
