@@ -16,8 +16,7 @@ namespace SimOs.Views.Controls.Led;
 /// </summary>
 public partial class LedSidebar : UserControl {
     /// <summary>
-    /// Bindable command for this sidebar; its value is only stored here and never invoked in this
-    /// class.
+    /// The command the Configure button of the UltraLink base-colour hint runs.
     /// </summary>
     public static readonly DependencyProperty UltraLinkLightingCommandProperty =
         DependencyProperty.Register(nameof(UltraLinkLightingCommand), typeof(ICommand), typeof(LedSidebar));
