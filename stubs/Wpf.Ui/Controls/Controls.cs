@@ -203,6 +203,14 @@ public class ProgressBar : System.Windows.Controls.ProgressBar
 
 public class RatingControl : ContentControl
 {
+    public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(
+        nameof(Value), typeof(double), typeof(RatingControl), new PropertyMetadata(0.0));
+
+    public double Value
+    {
+        get => (double)GetValue(ValueProperty);
+        set => SetValue(ValueProperty, value);
+    }
 }
 
 /// <summary>A popup that shows its content next to the element it sits in.</summary>

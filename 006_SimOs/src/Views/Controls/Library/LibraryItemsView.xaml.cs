@@ -15,4 +15,16 @@ public partial class LibraryItemsView : UserControl
     {
         InitializeComponent();
     }
+
+    /// <summary>
+    /// Dropped files and folders join the import list, the same way picked ones do.
+    /// </summary>
+    private void OnDrop(object sender, DragEventArgs e)
+    {
+        IReadOnlyList<string> paths = LibraryDrop.SharePaths(e.Data);
+        if (paths.Count > 0 && DataContext is LibraryItemsViewModel items)
+        {
+            items.BeginImport(paths);
+        }
+    }
 }
