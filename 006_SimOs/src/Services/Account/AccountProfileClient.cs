@@ -8,6 +8,7 @@ namespace SimOs.Services.Account;
 /// <summary>The account's name and picture on the IXTADOR account service.</summary>
 public sealed class AccountProfileClient : IAccountProfileClient
 {
+    // Stand-ins: the profile's routes are not in the repository (README, Stand-ins).
     internal const string ProfilePath = "api/v2/account/profile";
     internal const string PhotoPath = "api/v2/account/photo";
 

@@ -13,10 +13,12 @@ namespace SimOs.Services.Account;
 /// </summary>
 public sealed class OpenIddictAccountTokenClient : IAccountTokenClient
 {
-    /// <summary>The client id this app is registered under on the sign-in service.</summary>
+    /// <summary>The client id this app signs in under: a stand-in, as the registered one is not in the
+    /// repository (README, Stand-ins).</summary>
     public const string ClientId = "simos-desktop";
 
-    /// <summary>The loopback address OpenIddict's embedded server answers the browser's redirect on.</summary>
+    /// <summary>The loopback address OpenIddict's embedded server answers the browser's redirect on: a
+    /// stand-in, as the registered one is not in the repository (README, Stand-ins).</summary>
     public static readonly Uri RedirectUri = new("http://localhost:49152/callback/login", UriKind.Absolute);
 
     private readonly OpenIddictClientService _service;

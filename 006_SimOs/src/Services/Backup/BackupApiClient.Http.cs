@@ -12,6 +12,7 @@ namespace SimOs.Services.Backup;
 /// <summary>The backup calls on the IXTADOR account service, under the signed-in account.</summary>
 public sealed class BackupApiClient : IBackupApiClient
 {
+    // Stand-ins: the backup's routes are not in the repository (README, Stand-ins).
     internal const string DocumentsPath = "api/v2/backup/documents";
     internal const string UsagePath = "api/v2/backup/usage";
 

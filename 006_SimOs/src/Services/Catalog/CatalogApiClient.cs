@@ -11,6 +11,7 @@ namespace SimOs.Services.Catalog;
 /// Browsing and reading an item also work signed out.</summary>
 public sealed class CatalogApiClient : ICatalogApiClient
 {
+    // Stand-ins: the catalog's routes are not in the repository (README, Stand-ins).
     internal const string AccountPath = "api/v2/catalog/account";
     internal const string ItemsPath = "api/v2/catalog/items";
     internal const string UpdatesPath = "api/v2/catalog/updates";
