@@ -3,6 +3,6 @@ namespace SimOs.ViewModels;
 public enum DisplayPreviewView
 {
     Dashboard,
-    DashboardPreview,
+    DashboardPreview = Dashboard,
     IdleScreen
 }
