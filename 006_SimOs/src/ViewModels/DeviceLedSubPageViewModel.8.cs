@@ -240,19 +240,13 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
             return profile;
         }
 
-        var preference = _lightingPreferences?.GetCachedOrDefault(adapter.LightingPreferenceDeviceId)
-            ?? new UltraLinkLightingSnapshot(
-                adapter.LightingPreferenceDeviceId,
-                Enabled: true,
-                0,
-                0,
-                []);
         return UltraLinkLightingOverlay.BuildProfile(
             profile,
             map,
             ResolveUltraLinkDrivenEncoders(),
             adapter.Wheel,
-            preference);
+            adapter.LightingPreferenceDeviceId,
+            _lightingPreferences);
     }
 
     private IReadOnlyList<UltraLinkDrivenEncoder> ResolveUltraLinkDrivenEncoders()

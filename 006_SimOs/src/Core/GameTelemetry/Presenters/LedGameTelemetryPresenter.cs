@@ -26,6 +26,8 @@ internal sealed class LedGameTelemetryPresenter : IGameTelemetryPresenter, IDisp
     private readonly IDefaultProfileBuilder? _defaultProfileBuilder;
     private readonly BasicLedProfileComposer? _basicComposer;
     private readonly LedMapRegistry? _ledMaps;
+    private readonly UltraLinkLightingPreferenceService? _ultraLinkLighting;
+    private readonly StartupGuard? _startupGuard;
     private readonly LedFrameStream _stream;
     private readonly object _sync = new();
 
@@ -59,6 +61,8 @@ internal sealed class LedGameTelemetryPresenter : IGameTelemetryPresenter, IDisp
         _defaultProfileBuilder = defaultProfileBuilder;
         _basicComposer = basicComposer;
         _ledMaps = ledMaps;
+        _ultraLinkLighting = ultraLinkLighting;
+        _startupGuard = startupGuard;
         _stream = new LedFrameStream(adapter, logger);
         _dispatcher.FrameEmitted += OnTelemetryFrame;
     }
@@ -169,10 +173,19 @@ internal sealed class LedGameTelemetryPresenter : IGameTelemetryPresenter, IDisp
 
         lock (_sync)
         {
+            var resolved = _activeProfile is null;
             var profile = _activeProfile ??= ResolveProfile(map);
             if (profile is null)
             {
                 return null;
+            }
+
+            // The UltraLink mode lights follow the encoders' current modes, so the overlay is laid
+            // over the cached profile on every render.
+            profile = WithUltraLinkOverlay(profile, map);
+            if (resolved && _profileManager is not null)
+            {
+                DeviceLedProfileSelector.RecordActivation(_startupGuard, _profileManager, _adapter.Id, profile);
             }
 
             var count = map.ProfileLedCount;
@@ -188,6 +201,26 @@ internal sealed class LedGameTelemetryPresenter : IGameTelemetryPresenter, IDisp
             // A copy, so a render on another thread cannot change the colours being queued.
             return (RgbColor[])_output.Clone();
         }
+    }
+
+    /// <summary>
+    /// Lays the device's saved UltraLink lighting over the profile; without UltraLink-driven
+    /// encoders the profile comes back unchanged.
+    /// </summary>
+    private LedProfile WithUltraLinkOverlay(LedProfile profile, LedMap map)
+    {
+        if (_adapter is not SimOsUsbDeviceAdapter adapter)
+        {
+            return profile;
+        }
+
+        return UltraLinkLightingOverlay.BuildProfile(
+            profile,
+            map,
+            UltraLinkModeLeds.ResolveDrivenEncoders(map, adapter.UltralinkConfig, adapter.UltralinkStatus, adapter.Wheel),
+            adapter.Wheel,
+            adapter.LightingPreferenceDeviceId,
+            _ultraLinkLighting);
     }
 
     private LedMap? ResolveMap() => _ledMaps?.TryGetLedMap(_adapter.Wheel?.LedMapKey);

@@ -36,6 +36,28 @@ public static class UltraLinkLightingOverlay
         return !ReferenceEquals(BuildProfile(baseProfile, map, [encoder], wheel, preference), baseProfile);
     }
 
+    /// <summary>
+    /// Lays the device's saved lighting over the profile; without a preference service the
+    /// lighting counts as enabled with no saved appearances.
+    /// </summary>
+    public static LedProfile BuildProfile(
+        LedProfile baseProfile,
+        LedMap map,
+        IReadOnlyList<UltraLinkDrivenEncoder> drivenEncoders,
+        WheelDevice? wheel,
+        Guid preferenceDeviceId,
+        UltraLinkLightingPreferenceService? preferences)
+    {
+        var preference = preferences?.GetCachedOrDefault(preferenceDeviceId)
+            ?? new UltraLinkLightingSnapshot(
+                preferenceDeviceId,
+                Enabled: true,
+                0,
+                0,
+                []);
+        return BuildProfile(baseProfile, map, drivenEncoders, wheel, preference);
+    }
+
     public static LedProfile BuildProfile(
         LedProfile baseProfile,
         LedMap map,

@@ -85,7 +85,7 @@ namespace SimOs.Core.Led.Profiles
                 var profile = _profileManager.GetProfileById(profileId.Value);
                 if (profile is not null)
                 {
-                    RecordActivation(target.Id, profile);
+                    RecordActivation(_startupGuard, _profileManager, target.Id, profile);
                 }
             }
 
@@ -130,18 +130,18 @@ namespace SimOs.Core.Led.Profiles
         /// Shipped defaults and unnamed profiles clear the device's activation record instead of
         /// recording one.
         /// </summary>
-        private void RecordActivation(Guid deviceId, LedProfile profile)
+        internal static void RecordActivation(StartupGuard? startupGuard, IProfileManager profileManager, Guid deviceId, LedProfile profile)
         {
             var key = StartupGuard.LedProfileKey(deviceId);
             var name = profile.Name;
             if (!string.IsNullOrEmpty(name)
-                && !ShippedLedProfiles.IsShippedDefault(_profileManager, profile))
+                && !ShippedLedProfiles.IsShippedDefault(profileManager, profile))
             {
-                _startupGuard?.RecordActivation(key, string.Format(CultureInfo.CurrentCulture, ShellStrings.SafeMode_Activation_LedProfileFormat, name));
+                startupGuard?.RecordActivation(key, string.Format(CultureInfo.CurrentCulture, ShellStrings.SafeMode_Activation_LedProfileFormat, name));
             }
             else
             {
-                _startupGuard?.ClearActivation(key);
+                startupGuard?.ClearActivation(key);
             }
         }
     }
