@@ -33,7 +33,7 @@ public sealed record RawCmNode
 /// </summary>
 public static class CmTreeEnumerator
 {
-    // Win32 constants the Windows.Win32 stand-in does not name yet.
+    // DIGCF_ALLCLASSES and the SPDRP_* registry properties of setupapi.h that this reader asks for.
     private const SETUP_DI_GET_CLASS_DEVS_FLAGS DigcfAllClasses = (SETUP_DI_GET_CLASS_DEVS_FLAGS)0x00000004;
     private const SETUP_DI_REGISTRY_PROPERTY SpdrpDeviceDesc = (SETUP_DI_REGISTRY_PROPERTY)0x00;
     private const SETUP_DI_REGISTRY_PROPERTY SpdrpService = (SETUP_DI_REGISTRY_PROPERTY)0x04;

@@ -1,5 +1,7 @@
 // Launcher for the display handler program (SimOS.DisplayHandler.exe in <app>/display/), which reads
-// the shared frames and drives the wheel screen. The handler itself is not in this repository.
+// the shared frames and drives the wheel screen. The handler itself is not in this repository, so
+// the command line Launch passes it (its option names and value forms) is a stand-in, written from
+// DisplayHandlerStartupConfig, and need not be the one the handler reads.
 using System.Diagnostics;
 using System.Globalization;
 using SimOs.Core.Logging;
@@ -154,6 +156,7 @@ public sealed class DisplayHandlerProcess : IDisplayHandlerProcess
             CreateNoWindow = true,
             WorkingDirectory = Path.GetDirectoryName(HandlerPath)!,
         };
+        // Stand-in command line: the handler's own options are not in the repository.
         var args = startInfo.ArgumentList;
         args.Add("--display-path"); args.Add(config.DisplayPath);
         args.Add("--display-type"); args.Add(config.DisplayType.ToString());

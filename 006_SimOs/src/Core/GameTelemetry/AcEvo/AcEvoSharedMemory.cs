@@ -1,3 +1,6 @@
+// The graphics and static pages below (AcEvoTyre, AcEvoGraphics, AcEvoStatic) are stand-ins: their
+// layout is not in the repository, so the fields are placed from what the reader uses and need not
+// match the game's pages. The physics page is the earlier titles' layout.
 using System.Runtime.InteropServices;
 
 namespace SimOs.Core.GameTelemetry.AcEvo;
@@ -143,7 +146,8 @@ internal struct AcEvoTyre
 }
 
 /// <summary>
-/// The game's graphics page (acevo_pmf_graphics); status 0 off, 1 replay, 2 live, 3 pause.
+/// Stand-in for the game's graphics page (acevo_pmf_graphics), whose layout is not in the
+/// repository; status 0 off, 1 replay, 2 live, 3 pause.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Pack = 4)]
 internal struct AcEvoGraphics
@@ -216,7 +220,7 @@ internal struct AcEvoGraphics
 }
 
 /// <summary>
-/// The game's static page (acevo_pmf_static).
+/// Stand-in for the game's static page (acevo_pmf_static), whose layout is not in the repository.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Pack = 4)]
 internal struct AcEvoStatic

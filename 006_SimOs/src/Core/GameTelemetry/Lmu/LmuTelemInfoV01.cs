@@ -1,11 +1,14 @@
+// The game-only fields after mElectricBoostMotorState (mLapInvalidated to mExpansion) are a
+// stand-in: their layout is not in the repository, so they are placed within the 111 bytes of the
+// earlier versions' expansion, keeping mWheel at its offset, and need not match the game's.
 using System.Runtime.InteropServices;
 
 namespace SimOs.Core.GameTelemetry.Lmu;
 
 /// <summary>
 /// The game's per-vehicle telemetry block (TelemInfoV01 of its internals plugin interface), 4-byte
-/// packed like the other V01 structs; the fields after mElectricBoostMotorState take the place of
-/// the 111-byte expansion of earlier versions, so mWheel keeps its offset.
+/// packed like the other V01 structs; the fields after mElectricBoostMotorState are a stand-in
+/// placed in the 111 bytes of the earlier versions' expansion, so mWheel keeps its offset.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Pack = 4)]
 internal struct LmuTelemInfoV01
