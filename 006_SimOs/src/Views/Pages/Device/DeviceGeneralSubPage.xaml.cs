@@ -19,7 +19,7 @@ namespace SimOs.Views.Pages.Device;
 
 [INotifyPropertyChanged]
 [ServiceRegistration(Lifetime.Transient)]
-public partial class DeviceGeneralSubPage : SimOsPage, INavigableView<DeviceGeneralSubPageViewModel>
+public partial class DeviceGeneralSubPage : SimOsPage, INavigableView<DeviceGeneralSubPageViewModel>, INavigationParameterAware, Wpf.Ui.Abstractions.Controls.INavigationAware
 {
     public DeviceGeneralSubPage(DeviceGeneralSubPageViewModel viewModel, ApplicationCore applicationCore)
     {

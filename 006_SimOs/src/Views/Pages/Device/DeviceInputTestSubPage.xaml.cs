@@ -13,7 +13,7 @@ namespace SimOs.Views.Pages.Device;
 
 [INotifyPropertyChanged]
 [ServiceRegistration(Lifetime.Transient)]
-public partial class DeviceInputTestSubPage : SimOsPage, INavigableView<DeviceInputTestSubPageViewModel>
+public partial class DeviceInputTestSubPage : SimOsPage, INavigableView<DeviceInputTestSubPageViewModel>, INavigationParameterAware, INavigationAware
 {
     private string? _initializedDeviceId;
 

@@ -13,7 +13,7 @@ namespace SimOs.Views.Pages.Device
 {
     [INotifyPropertyChanged]
     [ServiceRegistration(Lifetime.Transient)]
-    public partial class DeviceUltraLinkSubPage : SimOsPage, INavigableView<DeviceUltraLinkSubPageViewModel>, IExitParticipant
+    public partial class DeviceUltraLinkSubPage : SimOsPage, INavigableView<DeviceUltraLinkSubPageViewModel>, INavigationParameterAware, Wpf.Ui.Abstractions.Controls.INavigationAware, IExitParticipant
     {
         private readonly ApplicationExitCoordinator? _exitCoordinator;
         private long _lightingScrollRevision;
