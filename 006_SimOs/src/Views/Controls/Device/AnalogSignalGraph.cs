@@ -136,7 +136,7 @@ namespace SimOs.Views.Controls.Device
                 var time = anchor - (1 - position) * current * 1_000_000 + ((1 - position) * next * 1_000_000);
                 _frozenEnd = ClampEnd((long)time, next);
             }
-            WindowSeconds = next;
+            SetCurrentValue(WindowSecondsProperty, next);
             e.Handled = true;
         }
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
