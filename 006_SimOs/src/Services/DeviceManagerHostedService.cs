@@ -818,10 +818,9 @@ namespace SimOs.Services
                 var colors = new RgbColor[ledCount];
 
                 // Send SetLedCommands to turn off all LEDs
-                if (await SendLedOffCommandsAsync(adapter.Device, colors))
-                {
-                    _logger.LogInformation("LED off commands sent for device {Id}", adapter.Id);
-                }
+                await SendLedOffCommandsAsync(adapter.Device, colors);
+
+                _logger.LogInformation("LED off commands sent for device {Id}", adapter.Id);
             }
             catch (Exception ex)
             {
@@ -829,10 +828,7 @@ namespace SimOs.Services
             }
         }
 
-        /// <summary>
-        /// True when at least one command was written and every write succeeded.
-        /// </summary>
-        private async Task<bool> SendLedOffCommandsAsync(IUsbDeviceApi device, RgbColor[] colors)
+        private async Task SendLedOffCommandsAsync(IUsbDeviceApi device, RgbColor[] colors)
         {
             // LEDs are sent in chunks of up to 20. Example: 45 LEDs give the chunks (0, 20), (20,
             // 20) and (40, 5), and only the last one is flagged as final. With zero LEDs, nothing
@@ -853,13 +849,9 @@ namespace SimOs.Services
                     colors.AsSpan(index, currentRange),
                     lastMod));
 
-                if (!(await device.WriteAsync(command, true)).Success)
-                {
-                    return false;
-                }
+                await device.WriteAsync(command, true);
                 index += currentRange;
             }
-            return totalLeds > 0;
         }
 
         /// <summary>

@@ -53,6 +53,8 @@ internal static class LedMessageSender
         return windowCount == 0 ? LedFrameSendOutcome.Skipped : LedFrameSendOutcome.Success;
     }
 
+    // The send runs on the thread pool, so a caller on the UI thread does not block on a write
+    // whose continuation needs that thread.
     public static void SendLedData(IUsbDeviceAdapter adapter, RgbColor[] colors) =>
-        SendLedDataAsync(adapter, colors).GetAwaiter().GetResult();
+        Task.Run(() => SendLedDataAsync(adapter, colors)).GetAwaiter().GetResult();
 }
