@@ -818,9 +818,8 @@ namespace SimOs.Services
                 var colors = new RgbColor[ledCount];
 
                 // Send SetLedCommands to turn off all LEDs
-                await SendLedOffCommandsAsync(adapter.Device, colors);
-
-                _logger.LogInformation("LED off commands sent for device {Id}", adapter.Id);
+                if (await SendLedOffCommandsAsync(adapter.Device, colors))
+                    _logger.LogInformation("LED off commands sent for device {Id}", adapter.Id);
             }
             catch (Exception ex)
             {
@@ -828,13 +827,14 @@ namespace SimOs.Services
             }
         }
 
-        private async Task SendLedOffCommandsAsync(IUsbDeviceApi device, RgbColor[] colors)
+        private async Task<bool> SendLedOffCommandsAsync(IUsbDeviceApi device, RgbColor[] colors)
         {
             // LEDs are sent in chunks of up to 20. Example: 45 LEDs give the chunks (0, 20), (20,
             // 20) and (40, 5), and only the last one is flagged as final. With zero LEDs, nothing
-            // is sent.
+            // is sent. True when there was a chunk and every chunk was written.
             var totalLeds = colors.Length;
             var index = 0;
+            var sent = totalLeds > 0;
 
             // Send SetLedCommand with black colors to turn off LEDs
             while (index < totalLeds)
@@ -849,9 +849,10 @@ namespace SimOs.Services
                     colors.AsSpan(index, currentRange),
                     lastMod));
 
-                await device.WriteAsync(command, true);
+                sent &= (await device.WriteAsync(command, true)).Success;
                 index += currentRange;
             }
+            return sent;
         }
 
         /// <summary>
