@@ -32,6 +32,10 @@ internal sealed class LedGameTelemetryPresenter : IGameTelemetryPresenter, IDisp
     private readonly object _sync = new();
 
     private LedProfile? _activeProfile;
+    // The inputs the last UltraLink overlay was built from and the overlaid profile; a frame with
+    // the same inputs reuses it instead of building the rules again.
+    private (object Profile, object? Config, object? Status, Wheel? Wheel, UltraLinkLightingSnapshot? Preference) _overlayInputs;
+    private LedProfile? _overlaid;
     private RgbColor[] _output = [];
     private RgbColor[] _layer = [];
     private bool[] _touched = [];
@@ -181,7 +185,7 @@ internal sealed class LedGameTelemetryPresenter : IGameTelemetryPresenter, IDisp
             }
 
             // The UltraLink mode lights follow the encoders' current modes, so the overlay is laid
-            // over the cached profile on every render.
+            // over the cached profile on every render (rebuilt only when its inputs changed).
             profile = WithUltraLinkOverlay(profile, map);
             if (resolved && _profileManager is not null)
             {
@@ -214,7 +218,15 @@ internal sealed class LedGameTelemetryPresenter : IGameTelemetryPresenter, IDisp
             return profile;
         }
 
-        return UltraLinkLightingOverlay.BuildProfile(
+        var inputs = ((object)profile, (object?)adapter.UltralinkConfig, (object?)adapter.UltralinkStatus, adapter.Wheel,
+            _ultraLinkLighting?.GetCachedOrDefault(adapter.LightingPreferenceDeviceId));
+        if (_overlaid is not null && inputs.Equals(_overlayInputs))
+        {
+            return _overlaid;
+        }
+
+        _overlayInputs = inputs;
+        return _overlaid = UltraLinkLightingOverlay.BuildProfile(
             profile,
             map,
             UltraLinkModeLeds.ResolveDrivenEncoders(map, adapter.UltralinkConfig, adapter.UltralinkStatus, adapter.Wheel),

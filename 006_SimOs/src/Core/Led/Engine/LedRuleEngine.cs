@@ -188,7 +188,7 @@ public sealed class LedRuleEngine
                     && rule.When is not SimpleCondition { Operator: ComparisonOp.Always })
                 {
                     (unavailable ??= []).Add(rule.Id);
-                    if (inputState == LedPreviewInputState.Stale)
+                    if (inputState == LedPreviewInputState.Stale && FrameDiagnosed is not null)
                     {
                         (stale ??= []).Add(rule.Id);
                     }
@@ -683,9 +683,12 @@ public sealed class LedRuleEngine
             long leader = slice % groupSize;
             if (leader != positionInGroup)
             {
-                // The rule waits for its turn; it is listed so diagnostics can tell it from one
-                // that is not active.
-                (waiting ??= []).Add(displaying[coDisplaying[i]].Id);
+                // The rule waits for its turn; while someone listens for frame diagnostics it is
+                // listed so they can tell it from one that is not active.
+                if (FrameDiagnosed is not null)
+                {
+                    (waiting ??= []).Add(displaying[coDisplaying[i]].Id);
+                }
                 displaying.RemoveAt(coDisplaying[i]);
             }
         }
