@@ -228,7 +228,8 @@ public class NavigationView : Control, INavigationView
         nameof(ContentOverlay), typeof(object), typeof(NavigationView), new PropertyMetadata(null));
 
     private static readonly DependencyPropertyKey CurrentContentPropertyKey = DependencyProperty.RegisterReadOnly(
-        nameof(CurrentContent), typeof(object), typeof(NavigationView), new PropertyMetadata(null));
+        nameof(CurrentContent), typeof(object), typeof(NavigationView),
+        new PropertyMetadata(null, (d, e) => ((NavigationView)d).ShowInFrame()));
 
     public static readonly DependencyProperty CurrentContentProperty = CurrentContentPropertyKey.DependencyProperty;
 
@@ -236,6 +237,7 @@ public class NavigationView : Control, INavigationView
     private readonly Dictionary<Type, object> _cachedPages = new();
     private INavigationViewPageProvider? _pageProvider;
     private object? _currentDataContext;
+    private Frame? _contentFrame;
 
     static NavigationView()
     {
@@ -305,6 +307,25 @@ public class NavigationView : Control, INavigationView
 
     public void SetPageProviderService(INavigationViewPageProvider navigationViewPageProvider) =>
         _pageProvider = navigationViewPageProvider;
+
+    /// <summary>A page accepts only a Window or a Frame as parent, so the current content is shown in
+    /// the template's frame; content shown before the template is applied is put in it then.</summary>
+    public override void OnApplyTemplate()
+    {
+        base.OnApplyTemplate();
+        if (GetTemplateChild("PART_NavigationViewContentPresenter") is not Frame frame)
+            return;
+
+        // The frame keeps no history of its own: going back is this view's journal.
+        frame.Navigated += (_, _) =>
+        {
+            while (frame.CanGoBack)
+                frame.RemoveBackEntry();
+        };
+        _contentFrame = frame;
+        if (CurrentContent is not null)
+            ShowInFrame();
+    }
 
     public bool Navigate(Type pageType, object? dataContext = null)
     {
@@ -404,14 +425,23 @@ public class NavigationView : Control, INavigationView
         return true;
     }
 
-    /// <summary>Calls the hooks of the page, of its view model and of its data context, each once.</summary>
+    /// <summary>Puts the current content into the frame; Show and ReplaceContent reach it by setting
+    /// <see cref="CurrentContent"/>.</summary>
+    private void ShowInFrame() => _contentFrame?.Navigate(CurrentContent);
+
+    /// <summary>Calls the hooks of the page; those of its view model and of its data context only when
+    /// the page has none, since a page with hooks drives its view model from them (several forward
+    /// their hook to it). So each hook runs once per navigation.</summary>
     private async void RunHooks(object page, bool navigatingTo, object? dataContext)
     {
         var targets = new List<object> { page };
-        if (page is INavigableView<object> { ViewModel: { } viewModel })
-            targets.Add(viewModel);
-        if (page is FrameworkElement { DataContext: { } context })
-            targets.Add(context);
+        if (page is not (INavigationParameterAware or Abstractions.Controls.INavigationAware or INavigationAware))
+        {
+            if (page is INavigableView<object> { ViewModel: { } viewModel })
+                targets.Add(viewModel);
+            if (page is FrameworkElement { DataContext: { } context })
+                targets.Add(context);
+        }
 
         foreach (var target in targets.Distinct())
         {

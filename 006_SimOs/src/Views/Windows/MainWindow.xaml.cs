@@ -677,6 +677,16 @@ namespace SimOs.Views.Windows
                     // makes an unreachable device visibly greyed.
                     deviceMenuItem.Opacity = 0.5;
                 }
+                // A click brings the window back and opens the device's page through its menu
+                // entry, as automatic navigation does; a device with no entry (no Link) opens none.
+                deviceMenuItem.Click += (_, _) =>
+                {
+                    RestoreFromTray();
+                    if (ViewModel.DeviceNavigationViewItems.FirstOrDefault(item => item.Id == device.MenuItemId) is { } navigationItem)
+                    {
+                        ViewModel.NavigateToDevice(navigationItem);
+                    }
+                };
                 TrayDevicesMenu.Items.Add(deviceMenuItem);
             }
         }

@@ -25,6 +25,9 @@ public partial class LibraryItemsView : UserControl
         if (paths.Count > 0 && DataContext is LibraryItemsViewModel items)
         {
             items.BeginImport(paths);
+            // Handled, so the drop doesn't bubble on to the main window's drop handler, which
+            // would import the same files a second time.
+            e.Handled = true;
         }
     }
 }
