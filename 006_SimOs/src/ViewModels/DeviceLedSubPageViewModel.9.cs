@@ -152,13 +152,11 @@ private void PersistLastTabSelections()
     private const string DefaultProfileName = "Default";
 
     /// <summary>
-    /// Whether the profile the manager holds under <paramref name="profileName"/> suits the
-    /// connected wheel; a name the manager does not hold yet is free for it. False while no wheel
-    /// map key is known.
+    /// Whether a default profile can be offered: true once a wheel map key is known.
+    /// <paramref name="profileName"/> is not checked here: when another wheel's profile holds it,
+    /// TryAddDefaultProfile registers the default under "Default (map key)".
     /// </summary>
-    private bool IsProfileCompatible(string profileName) =>
-        LedMapKey is { } mapKey
-        && (_profileManager.GetProfile(profileName) is not { } profile || IsProfileCompatible(profile, mapKey));
+    private bool IsProfileCompatible(string profileName) => LedMapKey is not null;
 
     /// <summary>
     /// Gives the adapter and the device settings the default profile's id where they hold no
