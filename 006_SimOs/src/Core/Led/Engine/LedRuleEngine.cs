@@ -239,6 +239,8 @@ public sealed class LedRuleEngine
             // Built only while someone listens for frame diagnostics: one entry per LED a rule
             // touches, in layer order.
             List<LedRuleContribution>? contributions = FrameDiagnosed is null ? null : [];
+            // Likewise only while someone listens: the rule that last wrote each LED.
+            string?[]? owners = contributions is null ? null : new string?[count];
             foreach (var rule in displaying)
             {
                 var ruleAuthoring = authoring[rule.Id];
@@ -297,6 +299,10 @@ public sealed class LedRuleEngine
                     float alpha = rawOpacity * mix;
                     var before = output[i];
                     output[i] = alpha >= 1f ? layer[i] : BlendColors(output[i], layer[i], alpha);
+                    if (owners is not null)
+                    {
+                        owners[i] = rule.Id;
+                    }
                     contributions?.Add(new LedRuleContribution(rule.Id, i, layer[i], before, output[i], alpha,
                         rawOpacity <= 0f ? LedContributionReason.Transparent
                             : alpha > 0f ? LedContributionReason.Applied : LedContributionReason.ZeroMix,
@@ -316,9 +322,12 @@ public sealed class LedRuleEngine
             PruneDisplayWindows();
             LastEvaluatedAt = now;
             result = BuildEvaluationResult(matched, unavailable);
-            if (contributions is not null)
+            if (contributions is not null && owners is not null)
             {
-                diagnostics = new LedRuleFrameDiagnostics
+                // Each LED's owning rule and the flag it presents; empty where no rule wrote it.
+                diagnostics = new LedRuleFrameDiagnostics(
+                    Array.AsReadOnly(Array.ConvertAll(owners, id => id ?? string.Empty)),
+                    Array.AsReadOnly(Array.ConvertAll(owners, id => id is not null ? PresentedFlagName(presentedFlags, id) ?? string.Empty : string.Empty)))
                 {
                     Colors = Array.AsReadOnly((RgbColor[])output.Clone()),
                     Contributions = contributions.AsReadOnly(),

@@ -13,7 +13,9 @@ public sealed record LedRuleEvaluationResult(
     }
 }
 
-public sealed record LedRuleFrameDiagnostics
+public sealed record LedRuleFrameDiagnostics(
+    IReadOnlyList<string> OwnerRuleIds,
+    IReadOnlyList<string> OwnerPresentationIds)
 {
     /// <summary>
     /// Each list defaults to empty, never null, so readers can enumerate without checks.
