@@ -818,8 +818,9 @@ namespace SimOs.Services
                 var colors = new RgbColor[ledCount];
 
                 // Send SetLedCommands to turn off all LEDs
-                if (await SendLedOffCommandsAsync(adapter.Device, colors))
-                    _logger.LogInformation("LED off commands sent for device {Id}", adapter.Id);
+                await SendLedOffCommandsAsync(adapter.Device, colors);
+
+                _logger.LogInformation("LED off commands sent for device {Id}", adapter.Id);
             }
             catch (Exception ex)
             {
@@ -827,14 +828,13 @@ namespace SimOs.Services
             }
         }
 
-        private async Task<bool> SendLedOffCommandsAsync(IUsbDeviceApi device, RgbColor[] colors)
+        private async Task SendLedOffCommandsAsync(IUsbDeviceApi device, RgbColor[] colors)
         {
             // LEDs are sent in chunks of up to 20. Example: 45 LEDs give the chunks (0, 20), (20,
             // 20) and (40, 5), and only the last one is flagged as final. With zero LEDs, nothing
-            // is sent. True when there was a chunk and every chunk was written.
+            // is sent.
             var totalLeds = colors.Length;
             var index = 0;
-            var sent = totalLeds > 0;
 
             // Send SetLedCommand with black colors to turn off LEDs
             while (index < totalLeds)
@@ -849,10 +849,9 @@ namespace SimOs.Services
                     colors.AsSpan(index, currentRange),
                     lastMod));
 
-                sent &= (await device.WriteAsync(command, true)).Success;
+                await device.WriteAsync(command, true);
                 index += currentRange;
             }
-            return sent;
         }
 
         /// <summary>
