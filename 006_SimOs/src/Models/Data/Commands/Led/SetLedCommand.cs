@@ -1,3 +1,7 @@
+// The LED header of this command stands in for the wheel firmware's: the order of the first LED,
+// the count and the last-window flag within the header, and the flag's value 1, are not in the
+// repository. The 'L' command byte (007's LedDiagnostics), the 65-byte packet and the windows of
+// up to 20 colours (CommandConstants, the LED-off sender) are the repository's.
 using SimOs.Models.Data.Commands.Constants;
 using System.Runtime.InteropServices;
 
@@ -16,10 +20,6 @@ public struct SetLedCommand
     /// 'L': 007's LedDiagnostics counts refused LED packets as "'L' payloads".
     /// </summary>
     public byte Command;
-    /// <summary>
-    /// The order of the first LED, the count and the last-window flag within the header, and the
-    /// flag's value 1, are not in the repository: they stand in for the wheel firmware's.
-    /// </summary>
     public byte Index;
     public byte Count;
     public byte LastMod;
