@@ -61,7 +61,10 @@ public partial class LedProfileStudioWindow : FluentWindow
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         Loaded -= OnLoaded;
-        await ViewModel.OfferRecoveryRestoreAsync();
+        // A restored recovery names its car; the window title carries it.
+        var carName = await ViewModel.OfferRecoveryRestoreAsync();
+        if (!string.IsNullOrWhiteSpace(carName))
+            Title = $"{DevToolsStrings.Shortcut_LedProfileStudio} - {carName}";
     }
 
     private async void OnOpenRecordingClick(object sender, RoutedEventArgs e)
