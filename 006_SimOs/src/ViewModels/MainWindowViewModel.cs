@@ -282,17 +282,8 @@ public partial class MainWindowViewModel : ObservableObject
         if (targetDeviceNavigationItems.Count == 1)
         {
             var targetItem = targetDeviceNavigationItems[0];
-            NavigateToDevice(targetItem);
+            _navigationService.GetNavigationControl().Navigate(targetItem.Id, targetItem.TargetDataContext);
         }
-    }
-
-    /// <summary>
-    /// Opens the page of a device's menu entry, with the device as its data context; automatic
-    /// navigation and the tray's device entries come here.
-    /// </summary>
-    internal void NavigateToDevice(INavigationViewItem targetItem)
-    {
-        _navigationService.GetNavigationControl().Navigate(targetItem.Id, targetItem.TargetDataContext);
     }
 
     private void DeviceCardsOnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)

@@ -684,7 +684,7 @@ namespace SimOs.Views.Windows
                     RestoreFromTray();
                     if (ViewModel.DeviceNavigationViewItems.FirstOrDefault(item => item.Id == device.MenuItemId) is { } navigationItem)
                     {
-                        ViewModel.NavigateToDevice(navigationItem);
+                        RootNavigation.Navigate(navigationItem.Id, navigationItem.TargetDataContext);
                     }
                 };
                 TrayDevicesMenu.Items.Add(deviceMenuItem);
