@@ -179,6 +179,77 @@ public partial class ConditionBuilderControl : UserControl {
     }
 
     /// <summary>
+    /// The group's add: the top group goes through AddCondition, a nested group gets a blank child
+    /// of its own.
+    /// </summary>
+    private void OnAddToGroupClick(object sender, RoutedEventArgs e) {
+        if (sender is FrameworkElement { DataContext: EditableCompoundCondition group } && group != Condition) {
+            group.Conditions.Add(new EditableSimpleCondition());
+            RaiseConditionChanged();
+        } else {
+            AddCondition();
+        }
+    }
+
+    /// <summary>
+    /// Takes only the sender's child out of its group, not the whole condition.
+    /// </summary>
+    private void OnChildRemoveRequested(object sender, RoutedEventArgs e) {
+        if (sender is FrameworkElement { DataContext: EditableConditionExpression child } && FindGroupOf(Condition, child) is { } group) {
+            ReplaceChild(group, child, null);
+        }
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Toggles negation of the sender's child in its group, as WrapInNot does for the whole
+    /// condition: a NOT with an inner condition is replaced by it, anything else is wrapped.
+    /// </summary>
+    private void OnChildWrapInNotRequested(object sender, RoutedEventArgs e) {
+        if (sender is FrameworkElement { DataContext: EditableConditionExpression child } && FindGroupOf(Condition, child) is { } group) {
+            var replacement = child is EditableNotCondition notChild ? notChild.Inner : new EditableNotCondition { Inner = child };
+            if (replacement != null) {
+                ReplaceChild(group, child, replacement);
+            }
+        }
+        e.Handled = true;
+    }
+
+    private void OnChildUnwrapRequested(object sender, RoutedEventArgs e) {
+        if (sender is NotConditionBlock { Condition: { Inner: { } inner } notCondition } && FindGroupOf(Condition, notCondition) is { } group) {
+            ReplaceChild(group, notCondition, inner);
+        }
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// The group that directly holds child, searched through nested groups and NOT blocks.
+    /// </summary>
+    private static EditableCompoundCondition? FindGroupOf(EditableConditionExpression? node, EditableConditionExpression child) => node switch {
+        EditableCompoundCondition group when group.Conditions.Contains(child) => group,
+        EditableCompoundCondition group => group.Conditions.Select(c => FindGroupOf(c, child)).FirstOrDefault(g => g != null),
+        EditableNotCondition notCondition => FindGroupOf(notCondition.Inner, child),
+        _ => null,
+    };
+
+    /// <summary>
+    /// Replaces child in group, or removes it when replacement is null. The top group's changes
+    /// raise ConditionChanged through OnCompoundChildrenChanged (which may collapse the group), so
+    /// only a nested group's change raises it here.
+    /// </summary>
+    private void ReplaceChild(EditableCompoundCondition group, EditableConditionExpression child, EditableConditionExpression? replacement) {
+        bool nested = group != Condition;
+        if (replacement == null) {
+            group.Conditions.Remove(child);
+        } else {
+            group.Conditions[group.Conditions.IndexOf(child)] = replacement;
+        }
+        if (nested) {
+            RaiseConditionChanged();
+        }
+    }
+
+    /// <summary>
     /// Null becomes one simple condition, a simple condition becomes an AND group of itself plus a
     /// new blank one, and an existing compound gets one more blank child. Other kinds change
     /// nothing, but ConditionChanged is still raised.

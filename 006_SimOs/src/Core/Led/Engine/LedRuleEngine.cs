@@ -299,7 +299,8 @@ public sealed class LedRuleEngine
                     float alpha = rawOpacity * mix;
                     var before = output[i];
                     output[i] = alpha >= 1f ? layer[i] : BlendColors(output[i], layer[i], alpha);
-                    if (owners is not null)
+                    // Alpha 0 (a muted rule, an unpainted LED) leaves the LED unchanged, so it isn't owned.
+                    if (owners is not null && alpha > 0f)
                     {
                         owners[i] = rule.Id;
                     }
