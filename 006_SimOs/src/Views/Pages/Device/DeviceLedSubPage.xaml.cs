@@ -423,8 +423,52 @@ public partial class DeviceLedSubPage : SimOsPage, Wpf.Ui.Abstractions.Controls.
 
     private void OnApplyPaletteClick(object sender, RoutedEventArgs e)
     {
+        // A cluster or group target needs its name first; the manager throws without one.
+        if (ViewModel.PaletteManager is { AreApplyOptionsRelevant: true, SelectedClusterOrGroupName: var name } && string.IsNullOrWhiteSpace(name))
+            return;
         if (sender is FrameworkElement { DataContext: LedPaletteCardViewModel card })
             ViewModel.ApplyPalette(card);
+    }
+
+    /// <summary>
+    /// The card's menu items sit in a context menu, whose card is its placement target's data.
+    /// </summary>
+    private static LedPaletteCardViewModel? PaletteCardOf(object sender) => sender switch
+    {
+        MenuItem { Parent: System.Windows.Controls.ContextMenu { PlacementTarget: FrameworkElement { DataContext: LedPaletteCardViewModel card } } } => card,
+        FrameworkElement { DataContext: LedPaletteCardViewModel card } => card,
+        _ => null,
+    };
+
+    private async void OnNewPaletteClick(object sender, RoutedEventArgs e) => await ViewModel.PaletteManager.CreateBlankAsync();
+
+    private void OnEditPaletteClick(object sender, RoutedEventArgs e) => PaletteCardOf(sender)?.OpenEditor();
+
+    private void OnCancelPaletteEditClick(object sender, RoutedEventArgs e) => PaletteCardOf(sender)?.Cancel();
+
+    private async void OnSavePaletteClick(object sender, RoutedEventArgs e)
+    {
+        if (PaletteCardOf(sender) is { } card)
+            await ViewModel.PaletteManager.SavePaletteAsync(card);
+    }
+
+    private async void OnDeletePaletteClick(object sender, RoutedEventArgs e)
+    {
+        if (PaletteCardOf(sender) is { CanDelete: true } card)
+            await ViewModel.PaletteManager.DeletePaletteAsync(card);
+    }
+
+    private void OnPaletteColorCommitted(object? sender, ColorCommittedEventArgs e)
+    {
+        // The slot is found by its position in the list, so of two slots holding the same colour
+        // only the one whose picker was used changes.
+        if (sender is not DependencyObject picker
+            || ItemsControl.ContainerFromElement(null!, picker) is not { } slot
+            || ItemsControl.ItemsControlFromItemContainer(slot) is not { DataContext: LedPaletteCardViewModel card } slots)
+            return;
+        int index = slots.ItemContainerGenerator.IndexFromContainer(slot);
+        if (index >= 0)
+            card.EditedColors[index] = e.NewColor;
     }
 
     private void OnBasicColorEditStarted(object sender, EventArgs e) => ViewModel.BeginBasicColorEdit();
