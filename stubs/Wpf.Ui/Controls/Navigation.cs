@@ -316,12 +316,6 @@ public class NavigationView : Control, INavigationView
         if (GetTemplateChild("PART_NavigationViewContentPresenter") is not Frame frame)
             return;
 
-        // The frame keeps no history of its own: going back is this view's journal.
-        frame.Navigated += (_, _) =>
-        {
-            while (frame.CanGoBack)
-                frame.RemoveBackEntry();
-        };
         _contentFrame = frame;
         if (CurrentContent is not null)
             ShowInFrame();
