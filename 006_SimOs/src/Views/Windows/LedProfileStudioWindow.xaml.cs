@@ -61,9 +61,10 @@ public partial class LedProfileStudioWindow : FluentWindow
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         Loaded -= OnLoaded;
-        // A restored recovery names its car; the window title carries it.
+        // The car name comes back even when the restore fails; only a restore that applied its
+        // snapshot marks the studio unsaved, and only then does the title carry the car.
         var carName = await ViewModel.OfferRecoveryRestoreAsync();
-        if (!string.IsNullOrWhiteSpace(carName))
+        if (!string.IsNullOrWhiteSpace(carName) && ViewModel.HasUnsavedChanges)
             Title = $"{DevToolsStrings.Shortcut_LedProfileStudio} - {carName}";
     }
 
