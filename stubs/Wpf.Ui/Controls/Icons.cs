@@ -37,6 +37,7 @@ public enum SymbolRegular
     Person24,
     ToggleLeft16,
     Warning24,
+    LockClosed24,
 }
 
 /// <summary>Base of the icons: a glyph drawn in the element's foreground.</summary>

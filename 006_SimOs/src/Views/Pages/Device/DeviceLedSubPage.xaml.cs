@@ -423,9 +423,6 @@ public partial class DeviceLedSubPage : SimOsPage, Wpf.Ui.Abstractions.Controls.
 
     private void OnApplyPaletteClick(object sender, RoutedEventArgs e)
     {
-        // A cluster or group target needs its name first; the manager throws without one.
-        if (ViewModel.PaletteManager is { AreApplyOptionsRelevant: true, SelectedClusterOrGroupName: var name } && string.IsNullOrWhiteSpace(name))
-            return;
         if (sender is FrameworkElement { DataContext: LedPaletteCardViewModel card })
             ViewModel.ApplyPalette(card);
     }
