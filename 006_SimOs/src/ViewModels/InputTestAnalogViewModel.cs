@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SimOs.Core.Devices.Analog;
+using SimOs.Resources.Strings;
 
 namespace SimOs.ViewModels;
 
@@ -51,7 +53,20 @@ public sealed partial class InputTestAnalogViewModel : ObservableObject, IDispos
     public partial AnalogSampleHistory? History { get; private set; }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StatusText))]
     public partial AnalogSampleSourceState State { get; private set; }
+
+    /// <summary>The card's line for <see cref="State"/>: waiting for the trigger, reading, or failed; empty otherwise.</summary>
+    public string StatusText => State switch
+    {
+        AnalogSampleSourceState.WaitingForTrigger => string.Format(
+            CultureInfo.CurrentCulture,
+            SelectedInput?.IsClutch == true ? DeviceInputTestStrings.Analog_WaitingPullFormat : DeviceInputTestStrings.Analog_WaitingPressFormat,
+            SelectedInput?.Name),
+        AnalogSampleSourceState.Reading => DeviceInputTestStrings.Analog_Reading,
+        AnalogSampleSourceState.Failed => _source is AnalogCaptureSampleSource ? DeviceInputTestStrings.Analog_Failed : DeviceInputTestStrings.Analog_StreamFailed,
+        _ => string.Empty,
+    };
 
     public bool SupportsStream => _transport.SupportsAnalogStream;
 

@@ -35,6 +35,8 @@ public partial class WheelTypeUpdateWindow : Wpf.Ui.Controls.FluentWindow
 
         ConfirmButton.IsEnabled = false;
         bool changed = wheelType == _adapter.WheelType || await _adapter.ChangeWheelTypeAsync(wheelType);
-        DialogResult = changed;
+        // Skip or Esc may have closed the dialog while the wheel was being written.
+        if (IsVisible)
+            DialogResult = changed;
     }
 }
