@@ -235,7 +235,8 @@ public partial class ConditionBuilderControl : UserControl {
     /// <summary>
     /// Replaces child in group, or removes it when replacement is null. The top group's changes
     /// raise ConditionChanged through OnCompoundChildrenChanged (which may collapse the group), so
-    /// only a nested group's change raises it here.
+    /// only a nested group's change raises it here. A nested group in a group collapses the same
+    /// way: with no children left it leaves its parent, with one it is replaced by that child.
     /// </summary>
     private void ReplaceChild(EditableCompoundCondition group, EditableConditionExpression child, EditableConditionExpression? replacement) {
         bool nested = group != Condition;
@@ -244,7 +245,9 @@ public partial class ConditionBuilderControl : UserControl {
         } else {
             group.Conditions[group.Conditions.IndexOf(child)] = replacement;
         }
-        if (nested) {
+        if (nested && group.Conditions.Count < 2 && FindGroupOf(Condition, group) is { } parent) {
+            ReplaceChild(parent, group, group.Conditions.FirstOrDefault());
+        } else if (nested) {
             RaiseConditionChanged();
         }
     }

@@ -191,16 +191,11 @@ public partial class NotConditionBlock : UserControl
     }
 
     /// <summary>
-    /// The inner condition is detached before the event is raised, so handlers higher up see this
-    /// NOT with no inner condition.
+    /// Removing the inner condition removes this NOT with it: the request is passed up as this
+    /// block's own, and the inner condition is left in place.
     /// </summary>
     private void OnInnerRemoveRequested(object sender, RoutedEventArgs e)
     {
-        if (this.Condition is not null)
-        {
-            this.Condition.Inner = null;
-        }
-
         this.RaiseEvent(new RoutedEventArgs(NotConditionBlock.RemoveRequestedEvent, this));
         e.Handled = true;
     }
