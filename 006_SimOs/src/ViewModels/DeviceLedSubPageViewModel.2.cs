@@ -356,6 +356,8 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
         // The workspace takes the sidebar's resulting names rather than selectedIds, so it ends up
         // with whatever the sidebar accepted.
         RulesWorkspace.ReplaceSelectedGroupIds(Sidebar.SelectedGroupNames);
+        PaletteManager.CurrentSelection = [.. Sidebar.SelectedGroupNames];
+        PaletteManager.NotifySelectionChanged();
     }
 
     /// <summary>

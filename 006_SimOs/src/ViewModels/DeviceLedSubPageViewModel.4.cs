@@ -160,6 +160,8 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
 
         // The rules workspace follows the sidebar even when no visualizer is attached.
         RulesWorkspace.ReplaceSelectedGroupIds(Sidebar.SelectedGroupNames);
+        PaletteManager.CurrentSelection = [.. Sidebar.SelectedGroupNames];
+        PaletteManager.NotifySelectionChanged();
 
         if (LedVisualizerMode is null) return;
 

@@ -370,6 +370,8 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
                 Sidebar.LoadFromLedMap(LedMap.Value);
                 PerLedGrid.LoadFromLedMap(LedMap.Value);
                 RulesWorkspace.LoadFromLedMap(LedMap.Value);
+                // The palettes tab is offered the same cluster names and group ids as the rule card.
+                PaletteManager.SetTargetOptions([.. LedMap.Value.Clusters.Select(cluster => cluster.Name)], LedMap.Value.GroupIds.ToArray());
             }
         }
 

@@ -591,7 +591,19 @@ private void RestoreProfileState(LedProfile profile, ProfileUndoEditorContext? e
             return;
 
         var profile = BuildProfileFromCurrentState(current.Name, current.Id);
-        ApplyProfileEdit(profile, PaletteManager.ApplyPalette(card, profile, map));
+        LedProfile applied;
+        try
+        {
+            applied = PaletteManager.ApplyPalette(card, profile, map);
+        }
+        catch (InvalidOperationException error)
+        {
+            // Cluster or Group with no name chosen.
+            ShowSnackbar(Resources.Strings.DeviceLedStrings.Snackbar_LedProfileTitle, error.Message, ControlAppearance.Caution);
+            return;
+        }
+
+        ApplyProfileEdit(profile, applied);
     }
 
     [RelayCommand(CanExecute = nameof(CanSaveProfile))]

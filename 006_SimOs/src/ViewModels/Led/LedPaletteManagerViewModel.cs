@@ -81,6 +81,7 @@ namespace SimOs.ViewModels.Led
         /// </summary>
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(AreApplyOptionsRelevant))]
+        [NotifyPropertyChangedFor(nameof(AvailableTargetOptions))]
         private PaletteApplyTarget _selectedTarget = PaletteApplyTarget.WholeDevice;
 
         /// <summary>
@@ -104,6 +105,36 @@ namespace SimOs.ViewModels.Led
         /// through to a Whole-Device apply in that case.
         /// </summary>
         public IReadOnlyList<string> CurrentSelection { get; set; } = Array.Empty<string>();
+
+        /// <summary>
+        /// Raises the change of <see cref="IsSelectionAvailable"/>; the hosting page calls this
+        /// after it pushes <see cref="CurrentSelection"/>.
+        /// </summary>
+        public void NotifySelectionChanged() => OnPropertyChanged(nameof(IsSelectionAvailable));
+
+        private IReadOnlyList<string> _clusterIds = Array.Empty<string>();
+        private IReadOnlyList<string> _groupIds = Array.Empty<string>();
+
+        /// <summary>
+        /// The names <see cref="SelectedClusterOrGroupName"/> is chosen from: the LED map's cluster
+        /// names under Cluster, its "Cluster.Group" ids under Group, as the rule card offers them.
+        /// </summary>
+        public IEnumerable<string> AvailableTargetOptions => SelectedTarget switch
+        {
+            PaletteApplyTarget.Cluster => _clusterIds,
+            PaletteApplyTarget.Group => _groupIds,
+            _ => Array.Empty<string>(),
+        };
+
+        /// <summary>
+        /// Replaces the cluster and group choices; the hosting page calls this when it loads a LED map.
+        /// </summary>
+        public void SetTargetOptions(IReadOnlyList<string> clusterIds, IReadOnlyList<string> groupIds)
+        {
+            _clusterIds = clusterIds;
+            _groupIds = groupIds;
+            OnPropertyChanged(nameof(AvailableTargetOptions));
+        }
 
         public LedPaletteManagerViewModel(IPaletteManager? paletteManager, PaletteApplier? applier)
         {
