@@ -50,9 +50,11 @@ public static class RuleThresholdDisplay
     public static double? ToCanonical(
         PropertyMetadata? property, double? displayThreshold, MeasurementPreferences preferences)
     {
-        // Unlike ToDisplay, this does not check IsDisplayScaled, so a scaled property whose unit
-        // has a dimension is still converted here.
+        // As in ToDisplay, a scaled property is returned unconverted, even if its Unit maps to a
+        // dimension.
         if (displayThreshold is not { } display)
+            return displayThreshold;
+        if (property is not null && property.IsDisplayScaled)
             return displayThreshold;
         if (property?.Dimension is not { } dimension)
             return displayThreshold;
