@@ -58,7 +58,14 @@ public sealed class ComponentEventDetector
         _events.Clear();
 
         if (telemetry.IsNull)
+        {
+            if (_initialized && _prevIsConnected)
+            {
+                _events.Add("Disconnected");
+                _prevIsConnected = false;
+            }
             return _events;
+        }
 
         // The first valid tick only records a baseline, so states already true at start fire no
         // events.
