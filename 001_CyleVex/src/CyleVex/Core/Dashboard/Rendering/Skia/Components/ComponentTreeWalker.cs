@@ -739,7 +739,12 @@ public sealed class ComponentTreeWalker : IDisposable
             child.ButtonAction.HasValue
             || (child.CycleBindings is { Count: >= 2 } && CyclePodId is not null)
             || HasInteractiveDescendant(child, depth + 1));
-        _interactiveSubtrees[component] = result;
+        // A cycle-bound definition is rebuilt per frame by cycle resolution, so only its
+        // stable children are memoized.
+        if (depth > 0 || component.CycleBindings is not { Count: > 0 })
+        {
+            _interactiveSubtrees[component] = result;
+        }
         return result;
     }
 
