@@ -149,6 +149,7 @@ public sealed class ContainerComponentRenderer : IComponentRenderer
         var hash = new HashCode();
         hash.Add(style);
         hash.Add(ctx.Bounds);
+        hash.Add(ctx.ResolvedText);
 
         var nestingDepth = ctx.NestingDepth + 1;
         if (nestingDepth > 16)
