@@ -75,6 +75,7 @@ public sealed class StackedTextComponentRenderer : IComponentRenderer
     {
         var hash = new HashCode();
         hash.Add(ctx.ResolvedText);
+        hash.Add(style.FontFamily);
         hash.Add(style.FontSize);
         hash.Add(style.FontWeight);
         hash.Add(style.IsLabel);
