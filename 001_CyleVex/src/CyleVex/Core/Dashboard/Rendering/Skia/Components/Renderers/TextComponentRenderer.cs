@@ -123,6 +123,7 @@ public sealed class TextComponentRenderer : IComponentRenderer
         hash.Add(ctx.ResolvedUnit);
         hash.Add(style.FontSize);
         hash.Add(style.FontSizeMode);
+        hash.Add(style.FontFamily);
         hash.Add(style.FontWeight);
         hash.Add(style.IsLabel);
         hash.Add(style.ShowUnit);
@@ -238,7 +239,11 @@ public sealed class TextComponentRenderer : IComponentRenderer
         // Value and unit on one baseline: value, small gap, unit.
         float unitGap = valueFontSize * UnitGapFactor;
 
-        float valueWidth = valueFont.MeasureText(text);
+        bool tabular = style.TabularNums && ContainsDigit(text);
+        float digitWidth = tabular ? GetTabularDigitWidth(valueFont) : 0f;
+        float valueWidth = tabular
+            ? MeasureTabularWidth(text, valueFont, digitWidth)
+            : valueFont.MeasureText(text);
         float unitWidth = unitFont.MeasureText(unitText!);
         float totalWidth = valueWidth + unitGap + unitWidth;
 
@@ -273,9 +278,11 @@ public sealed class TextComponentRenderer : IComponentRenderer
                 totalX = bounds.MidX - totalWidth / 2; break;
         }
 
-        // Value width here uses plain MeasureText even when TabularNums is on, while sizing
-        // measured tabular width, so the two can differ.
-        canvas.DrawText(text, totalX, baseY, SKTextAlign.Left, valueFont, valuePaint);
+        // Value width here uses the same tabular or plain measurement as sizing, so the two agree.
+        if (tabular)
+            DrawTabularGlyphs(canvas, text, totalX, baseY, valueFont, valuePaint, digitWidth);
+        else
+            canvas.DrawText(text, totalX, baseY, SKTextAlign.Left, valueFont, valuePaint);
 
         // Unit uses the Label colour.
         var unitPaint = SkiaPaintPool.Rent();
