@@ -163,9 +163,9 @@ public static class OverlayGridCalculator
         else
         {
             double total = 0;
-            for (int i = 0; i < proportions.Count && i < count; i++)
+            for (int i = 0; i < count; i++)
             {
-                total += proportions[i];
+                total += i < proportions.Count ? proportions[i] : 1.0;
             }
             // Non-positive totals fall back to the track count so the division stays defined.
             if (total <= 0)
@@ -176,7 +176,7 @@ public static class OverlayGridCalculator
             for (int i = 0; i < count; i++)
             {
                 // Tracks past the list get weight 1.0, e.g. [2] over 3 tracks of 400 gives
-                // 400*2/2, then 200 and 200, overflowing available space.
+                // 400*2/4, then 100 and 100.
                 double proportion = i < proportions.Count ? proportions[i] : 1.0;
                 sizes[i] = (float)(available * proportion / total);
             }
