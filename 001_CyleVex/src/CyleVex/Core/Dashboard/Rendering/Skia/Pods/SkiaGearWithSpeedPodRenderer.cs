@@ -99,9 +99,9 @@ public sealed class SkiaGearWithSpeedPodRenderer : SkiaRetainedPodRendererBase
         hash.Add(base.ComputeRenderHash(bounds, config, telemetry, context));
         hash.Add(telemetry.Gear);
         hash.Add(IsFieldProvided(telemetry, "Speed"));
-        // Speed is hashed as a whole number, matching the "0" format, so fractional changes do not
-        // redraw.
-        hash.Add((int)telemetry.Speed);
+        // Speed is hashed as its displayed text, after unit conversion and the "0" format, so
+        // fractional changes do not redraw.
+        hash.Add(GetSpeedDisplay(telemetry, context.MeasurementPreferences).Value);
         hash.Add(telemetry.SpeedUnitOfMeasurement);
         hash.Add(context.MeasurementPreferences.Speed);
         return hash.ToHashCode();
