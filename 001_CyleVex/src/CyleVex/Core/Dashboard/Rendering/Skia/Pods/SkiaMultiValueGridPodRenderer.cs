@@ -3,6 +3,7 @@ using SkiaSharp;
 using SimOs.Core.Dashboard.Models;
 using SimOs.Models;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace SimOs.Core.Dashboard.Rendering.Skia.Pods;
 
@@ -59,10 +60,10 @@ public sealed class SkiaMultiValueGridPodRenderer : SkiaRetainedPodRendererBase
         float rowGap = 0;
         if (config.Options != null)
         {
-            // float.TryParse here uses the current culture, so the decimal separator follows the
-            // machine's settings; unparseable values keep the 0 gap.
-            if (config.Options.TryGetValue("columnGap", out var cg) && float.TryParse(cg, out var cgVal)) columnGap = cgVal;
-            if (config.Options.TryGetValue("rowGap", out var rg) && float.TryParse(rg, out var rgVal)) rowGap = rgVal;
+            // float.TryParse here uses the invariant culture, so the decimal separator is always a
+            // dot; unparseable values keep the 0 gap.
+            if (config.Options.TryGetValue("columnGap", out var cg) && float.TryParse(cg, NumberStyles.Float, CultureInfo.InvariantCulture, out var cgVal)) columnGap = cgVal;
+            if (config.Options.TryGetValue("rowGap", out var rg) && float.TryParse(rg, NumberStyles.Float, CultureInfo.InvariantCulture, out var rgVal)) rowGap = rgVal;
         }
 
         var effectiveBounds = new SKRect(
