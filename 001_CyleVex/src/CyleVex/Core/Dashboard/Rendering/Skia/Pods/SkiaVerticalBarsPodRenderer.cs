@@ -26,10 +26,12 @@ public sealed class SkiaVerticalBarsPodRenderer : SkiaRetainedPodRendererBase
         var contentBounds = SkiaPodRendererBase.DrawPodBackground(canvas, bounds, theme, overrides);
         var binding = SkiaPodRendererBase.GetActiveBinding(config, context);
 
-        // The duplex layout applies to the ThrottleBrake binding in any case, or whenever any
-        // secondary bindings are configured, whatever the primary binding is.
+        // The duplex layout applies to the ThrottleBrake binding, or to a throttle or brake binding
+        // with secondary bindings configured; any other primary binding draws a single bar for it.
         bool isDuplex = binding.Equals("ThrottleBrake", StringComparison.OrdinalIgnoreCase)
-                     || (config.SecondaryBindings?.Count > 0);
+                     || (config.SecondaryBindings?.Count > 0
+                         && (binding.Contains("Throttle", StringComparison.OrdinalIgnoreCase)
+                             || binding.Contains("Brake", StringComparison.OrdinalIgnoreCase)));
 
         float spacing = 4f;
         float cornerRadius = (float)(overrides?.CornerRadius ?? theme.PodCornerRadius);
