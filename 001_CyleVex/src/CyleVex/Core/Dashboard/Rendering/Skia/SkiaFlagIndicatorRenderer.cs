@@ -148,10 +148,11 @@ namespace SimOs.Core.Dashboard.Rendering.Skia
                 if (config.Pattern == FlagPattern.Cross)
                 {
                     var xPaint = SkiaRenderCache.GetStrokePaint(ToSkiaColor(config.SecondaryColor).WithAlpha(alphaByte), 3.0f);
-                    // These line coordinates are scaled again by pathScale, so the cross spans
-                    // cornerSize only when pathScale is 1.
-                    canvas.DrawLine(0, 0, cornerSize, cornerSize, xPaint);
-                    canvas.DrawLine(cornerSize, 0, 0, cornerSize, xPaint);
+                    // Line coordinates are in path units, so cornerSize is divided by pathScale
+                    // and offset by the path's top-left for the cross to span cornerSize.
+                    float span = cornerSize / scale;
+                    canvas.DrawLine(pathBounds.Left, pathBounds.Top, pathBounds.Left + span, pathBounds.Top + span, xPaint);
+                    canvas.DrawLine(pathBounds.Left + span, pathBounds.Top, pathBounds.Left, pathBounds.Top + span, xPaint);
                 }
             }
 
