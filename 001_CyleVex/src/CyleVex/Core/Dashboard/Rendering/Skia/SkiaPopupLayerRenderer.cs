@@ -135,8 +135,8 @@ public sealed class SkiaPopupLayerRenderer : IDisposable
             if (bannerDefinition is { Components: { Count: > 0 } bannerComponents })
             {
                 var (bannerX, bannerOffsetY) = bannerDefinition.ComputePosition(bounds.Width, bounds.Height);
-                // Fill mode stretches the banner to the full canvas width. Authored non-banner
-                // popups below always use definition.Width, even in Fill mode.
+                // Fill mode stretches the banner to the full canvas width, as it does for authored
+                // non-banner popups below.
                 var bannerWidth = bannerDefinition.PositionMode == OverlayPositionMode.Stretch ? bounds.Width : bannerDefinition.Width;
                 var bannerBounds = new SKRect(
                     (float)bannerX,
@@ -188,10 +188,11 @@ public sealed class SkiaPopupLayerRenderer : IDisposable
             if (definition is { Components: { Count: > 0 } popupComponents })
             {
                 var (offsetX, offsetY) = definition.ComputePosition(bounds.Width, bounds.Height);
+                var definitionWidth = definition.PositionMode == OverlayPositionMode.Stretch ? bounds.Width : definition.Width;
                 var definitionBounds = new SKRect(
                     (float)offsetX,
                     (float)offsetY,
-                    (float)(offsetX + definition.Width),
+                    (float)(offsetX + definitionWidth),
                     (float)(offsetY + definition.Height));
                 draws.Add(new PopupDraw(draws.Count, popup, definitionBounds, definition));
                 continue;
