@@ -282,9 +282,9 @@ public sealed class LovelyCarDataLedProfile
         }
 
         var clean = value.AsSpan().TrimStart('#');
-        // byte.Parse throws on non-hex digits in the six- and eight-digit forms; only the
-        // named-colour path catches errors.
-        if (clean.Length == 8)
+        // Six- and eight-character values are read as hex only when every character is a hex
+        // digit; anything else goes to the named-colour path, which catches errors.
+        if (clean.Length == 8 && IsHexDigits(clean))
         {
             // Ignore alpha and read RGB only from AARRGGBB.
             var red = byte.Parse(clean.Slice(2, 2), System.Globalization.NumberStyles.HexNumber);
@@ -293,7 +293,7 @@ public sealed class LovelyCarDataLedProfile
             return new RgbColor(red, green, blue);
         }
 
-        if (clean.Length == 6)
+        if (clean.Length == 6 && IsHexDigits(clean))
         {
             var red = byte.Parse(clean.Slice(0, 2), System.Globalization.NumberStyles.HexNumber);
             var green = byte.Parse(clean.Slice(2, 2), System.Globalization.NumberStyles.HexNumber);
@@ -316,6 +316,19 @@ public sealed class LovelyCarDataLedProfile
 
         // Anything unrecognised becomes white, while a blank value gives black.
         return new RgbColor(255, 255, 255);
+    }
+
+    private static bool IsHexDigits(ReadOnlySpan<char> text)
+    {
+        foreach (var c in text)
+        {
+            if (!Uri.IsHexDigit(c))
+            {
+                return false;
+            }
+        }
+
+        return true;
     }
 }
 
@@ -380,7 +393,7 @@ internal sealed class LedRpmConverter : JsonConverter<Dictionary<string, Diction
         var token = JToken.Load(reader);
         if (token.Type == JTokenType.Object)
         {
-            return token.ToObject<Dictionary<string, Dictionary<string, int>>>() ?? new Dictionary<string, Dictionary<string, int>>();
+            token = new JArray(token);
         }
 
         if (token.Type == JTokenType.Array)
