@@ -237,7 +237,10 @@ internal sealed class BrokeredSystemFontSet
             }
             _families.Remove(name);
             _loadedBytes -= released.Bytes;
-            GC.RemoveMemoryPressure(released.Bytes);
+            if (released.Bytes > 0) {
+                GC.RemoveMemoryPressure(released.Bytes);
+            }
+            released.Dispose();
             dropped = true;
         }
         return dropped;
