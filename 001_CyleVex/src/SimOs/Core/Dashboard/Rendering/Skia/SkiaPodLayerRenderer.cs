@@ -984,7 +984,10 @@ public sealed class SkiaPodLayerRenderer
         // Treatments are rebuilt on each design frame so stale ghost or dim marks do not carry
         // over.
         if (design is not null)
+        {
             (_designTreatments ??= new Dictionary<string, DesignPodTreatment>()).Clear();
+            _cachedActivePods = null;
+        }
 
         // Artboard render: a themed authored pod renders alone, wherever
         // it sits in the designer model, filling the screen.
