@@ -60,14 +60,17 @@ namespace SimOs.SourceGenerators
             // Pre-scan for hand-written hooks so the property walk can skip those
             // and emit a diagnostic.
             var handWrittenHooks = new HashSet<string>();
-            foreach (MemberDeclarationSyntax member in classDeclaration.Members)
+            foreach (MemberDeclarationSyntax member in classSymbol.DeclaringSyntaxReferences
+                         .Select(static r => r.GetSyntax())
+                         .OfType<ClassDeclarationSyntax>()
+                         .SelectMany(static c => c.Members))
             {
                 if (member is not MethodDeclarationSyntax method) continue;
 
                 string name = method.Identifier.Text;
                 if (!name.StartsWith("On"))         continue;
                 if (!name.EndsWith("Changing"))     continue;
-                if (method.Body == null)            continue; // partial declaration; source-gen side has body
+                if (method.Body == null && method.ExpressionBody == null) continue; // partial declaration; source-gen side has body
 
                 handWrittenHooks.Add(name);
             }
@@ -121,11 +124,36 @@ namespace SimOs.SourceGenerators
                 ? null
                 : classSymbol.ContainingNamespace.ToDisplayString();
 
+            var typeDeclarations = new List<string>();
+            for (INamedTypeSymbol? type = classSymbol; type != null; type = type.ContainingType)
+            {
+                typeDeclarations.Insert(0, TypeDeclarationHeader(type));
+            }
+
+            string fullName  = classSymbol.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
+            int    partIndex = classSymbol.DeclaringSyntaxReferences.ToList().FindIndex(
+                r => r.SyntaxTree == classDeclaration.SyntaxTree && r.Span == classDeclaration.Span);
+
             return new ClassInfo(
                 classSymbol.Name,
                 namespaceName,
                 properties.ToImmutableArray(),
-                skippedHandWritten.ToImmutableArray());
+                skippedHandWritten.ToImmutableArray())
+            {
+                HintName = new string(fullName.Select(static c => char.IsLetterOrDigit(c) || c == '.' ? c : '_').ToArray())
+                           + "." + partIndex + ".HistoryTracking.g.cs",
+                TypeDeclarations = typeDeclarations.ToImmutableArray(),
+            };
+        }
+
+        private static string TypeDeclarationHeader(INamedTypeSymbol type)
+        {
+            string keyword = type.IsRecord
+                ? (type.IsValueType ? "record struct" : "record")
+                : type.TypeKind == TypeKind.Struct ? "struct"
+                : type.TypeKind == TypeKind.Interface ? "interface"
+                : "class";
+            return "partial " + keyword + " " + type.ToDisplayString(SymbolDisplayFormat.MinimallyQualifiedFormat);
         }
 
         private static bool InheritsFromTrackableObject(INamedTypeSymbol classSymbol)
@@ -167,7 +195,10 @@ namespace SimOs.SourceGenerators
                 sb.Append("namespace ").Append(ns).AppendLine(";").AppendLine();
             }
 
-            sb.Append("partial class ").AppendLine(classInfo.ClassName).AppendLine("{");
+            foreach (string declaration in classInfo.TypeDeclarations)
+            {
+                sb.AppendLine(declaration).AppendLine("{");
+            }
 
             bool first = true;
             foreach (var prop in classInfo.Properties)
@@ -195,9 +226,12 @@ namespace SimOs.SourceGenerators
                 first = false;
             }
 
-            sb.AppendLine("}");
+            for (int i = 0; i < classInfo.TypeDeclarations.Length; i++)
+            {
+                sb.AppendLine("}");
+            }
 
-            context.AddSource($"{classInfo.ClassName}.HistoryTracking.g.cs",
+            context.AddSource(classInfo.HintName,
                 SourceText.From(sb.ToString(), Encoding.UTF8));
         }
 
@@ -233,6 +267,8 @@ namespace SimOs.SourceGenerators
             public string?                                        NamespaceName     { get; }
             public ImmutableArray<PropertyInfo>                   Properties        { get; }
             public ImmutableArray<(string Name, Location Location)>  SkippedHandWritten { get; }
+            public string                                         HintName          { get; set; } = "";
+            public ImmutableArray<string>                         TypeDeclarations  { get; set; }
         }
 
         private enum SkipReason
