@@ -87,7 +87,7 @@ namespace SimOs.SourceGenerators
             {
                 string summary = string.IsNullOrWhiteSpace(entry.Comment)
                     ? "Gets the localized value of " + entry.Name + "."
-                    : Escape(entry.Comment!);
+                    : Escape(entry.Comment!).Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", "\r\n    /// ");
 
                 accessors.AppendLine(
                     "\r\n    /// <summary>" + summary + "</summary>" +
