@@ -436,7 +436,7 @@ internal static class DashboardFeatureScan
         /// prefix keeps popup and overlay ids in separate keys.
         /// </summary>
         private bool IsUnchangedDefault(Dictionary<string, string> defaults, string prefix, string id, string json)
-            => defaults.TryGetValue(id, out var expected)
+            => id != null && defaults.TryGetValue(id, out var expected)
                 && string.Equals(expected, json, StringComparison.Ordinal)
                 && _exemptDefaults.Add(prefix + id);
 
