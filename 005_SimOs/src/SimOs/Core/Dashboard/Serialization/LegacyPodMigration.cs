@@ -305,7 +305,7 @@ public static class LegacyPodMigration
                     ApplyLegacyFormatString(ApplyRules(child, defaultRules, Array.Empty<SimOs.Core.Dashboard.Components.ConditionalRule>(), null), legacyFormatString)).ToList()
             }).ToList(),
             ComponentStyle = MigrateStyleOverrides(config.StyleOverrides),
-            Rules = defaultRules is { Count: > 0 } ? defaultRules : null,
+            Rules = CombineRules(defaultRules, Array.Empty<SimOs.Core.Dashboard.Components.ConditionalRule>(), pod.Rules),
             DesignedColumnSpan = pod.ColumnSpan,
             DesignedRowSpan = pod.RowSpan
         };
