@@ -1376,7 +1376,7 @@ public static class SystemPodTemplates
                     Type = global::SimOs.Core.Dashboard.Components.ComponentType.Text,
                     Row = 1,
                     DataBinding = "Telemetry.BrakeBias",
-                    FormatString = "N%1",
+                    FormatString = "0.0%",
                     Style = new ComponentStyleOverrides
                     {
                         FontSize = 20,
