@@ -90,9 +90,9 @@ public static class ThresholdSuggestionService
             // recorded dwell rather than floor.
             var targetMass = totalDwell * ((index + 1d) / ledCount);
             var binPosition = QuantileBin(dwellHistogram, targetMass);
-            // Bin positions are scaled so the last bin maps to redline; a single-bin histogram
-            // maps everything to floor.
-            var normalized = binCount > 1 ? binPosition / (binCount - 1) : 0d;
+            // Bin positions are scaled so the end of the last bin maps to redline; a single-bin
+            // histogram maps everything to floor.
+            var normalized = binCount > 1 ? binPosition / binCount : 0d;
             values[index] = floor + span * System.Math.Clamp(normalized, 0d, 1d);
         }
         return values;
@@ -120,7 +120,7 @@ public static class ThresholdSuggestionService
         }
         // Reached only when rounding keeps targetMass slightly above the summed weight; the top
         // bin is used.
-        return histogram.Length - 1;
+        return histogram.Length;
     }
 
     private static int[] ToAscendingIntegers(double[] raw)
