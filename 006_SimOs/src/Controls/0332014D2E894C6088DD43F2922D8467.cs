@@ -50,7 +50,7 @@ namespace SimOs.Controls
 
         public static readonly DependencyProperty IsInteractiveProperty =
             DependencyProperty.Register(nameof(IsInteractive), typeof(bool), typeof(RegionOverlay),
-                new PropertyMetadata(true));
+                new PropertyMetadata(true, OnVisualStateChanged));
 
         public static readonly DependencyProperty ImageWidthProperty =
             DependencyProperty.Register(nameof(ImageWidth), typeof(double), typeof(RegionOverlay),
