@@ -22,6 +22,12 @@ public class SmoothScrollViewerBehavior : Behavior<ScrollViewer>
         // kept, wrapped in the adapter.
         PropertyInfo scrollInfoProperty = AssociatedObject.GetType().GetProperty("ScrollInfo", BindingFlags.Instance | BindingFlags.NonPublic);
 
-        scrollInfoProperty.SetValue(AssociatedObject, new ScrollInfoAdapter((IScrollInfo)scrollInfoProperty.GetValue(AssociatedObject)), null);
+        IScrollInfo currentScrollInfo = (IScrollInfo)scrollInfoProperty.GetValue(AssociatedObject);
+        if (currentScrollInfo is ScrollInfoAdapter)
+        {
+            return;
+        }
+
+        scrollInfoProperty.SetValue(AssociatedObject, new ScrollInfoAdapter(currentScrollInfo), null);
     }
 }
