@@ -347,7 +347,7 @@ internal sealed class DesignerInputHandler
 
         // The !_isSpaceKeyPan check ignores key auto-repeat, so holding Space does not switch
         // modes again.
-        if (e.Key == Key.Space && !_isSpaceKeyPan && State == DesignerInteractionState.Idle)
+        if (e.Key == Key.Space && !_isSpaceKeyPan && !isTextInputFocused && State == DesignerInteractionState.Idle)
         {
             _isSpaceKeyPan = true;
             SwitchToPanMode();
