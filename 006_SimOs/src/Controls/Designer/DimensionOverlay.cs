@@ -205,9 +205,13 @@ internal sealed class DimensionOverlay
             _lastBadgePosition = targetPos;
             if (!wasVisible)
             {
-                // The badge is created at opacity 0. Without this animation, a rebuild of an
-                // already visible overlay would leave it invisible.
+                // The badge is created at opacity 0. On first show it fades in; a rebuild of an
+                // already visible overlay is made opaque at once.
                 AnimateBadgeAppear(badge);
+            }
+            else
+            {
+                badge.Opacity = 1.0;
             }
         }
     }
