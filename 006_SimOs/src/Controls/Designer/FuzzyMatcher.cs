@@ -108,11 +108,14 @@ public static class FuzzyMatcher
 
         foreach (var property in properties)
         {
-            // Label and Category are typed as nullable but are passed straight to Match, which
-            // lowers the target, so each needs a value at this point.
+            // Label and Category are typed as nullable, so a missing value counts as no match.
             var nameMatch = Match(query, property.Name);
-            var labelMatch = Match(query, property.Label);
-            var categoryMatch = Match(query, property.Category);
+            var labelMatch = property.Label != null
+                ? Match(query, property.Label)
+                : new MatchResult(IsMatch: false, Score: 0.0, MatchIndices: null);
+            var categoryMatch = property.Category != null
+                ? Match(query, property.Category)
+                : new MatchResult(IsMatch: false, Score: 0.0, MatchIndices: null);
             var descriptionMatch = property.Description != null
                 ? Match(query, property.Description)
                 : new MatchResult(IsMatch: false, Score: 0.0, MatchIndices: null);
