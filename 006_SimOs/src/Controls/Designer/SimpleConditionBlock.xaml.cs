@@ -219,6 +219,8 @@ namespace SimOs.Controls.Designer
                 NumericThresholdBox.SetCurrentValue(NumberBox.ValueProperty, start);
                 NumericThresholdEndBox.SetCurrentValue(NumberBox.ValueProperty,
                     ToShownThreshold(meta, condition.NumericThresholdEnd).Value);
+                StringThresholdBox.SetCurrentValue(System.Windows.Controls.TextBox.TextProperty,
+                    condition.StringThreshold ?? string.Empty);
             }
             finally
             {
