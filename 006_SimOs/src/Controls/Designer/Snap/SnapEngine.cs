@@ -150,6 +150,8 @@ public sealed class SnapEngine : ISnapEngine {
         double exitRadius = context.Profile.ExitRadiusPx;
         double switchBias = context.Profile.SwitchBiasPx;
 
+        RefreshIncumbent(_hysteresisX, clean, enterRadius, exitRadius, switchBias);
+        RefreshIncumbent(_hysteresisY, clean, enterRadius, exitRadius, switchBias);
         SnapCandidate? committedX = CommitAxis(_hysteresisX, winnerX, minAxisDistanceX, enterRadius, exitRadius, switchBias);
         SnapCandidate? committedY = CommitAxis(_hysteresisY, winnerY, minAxisDistanceY, enterRadius, exitRadius, switchBias);
 
@@ -392,6 +394,33 @@ public sealed class SnapEngine : ISnapEngine {
         // nothing is inside the enter radius.
         double screenDistance = bestCandidate?.ScreenDistance ?? minAxisDistance;
         return hysteresis.Update(bestCandidate, screenDistance, enterRadius, exitRadius, switchBias);
+    }
+
+    /// <summary>
+    /// Feeds a snapped axis's incumbent, as measured this frame, back into the hysteresis state,
+    /// so the switch test compares a rival against the incumbent's current distance.
+    /// </summary>
+    private static void RefreshIncumbent(
+        SnapHysteresisState hysteresis,
+        List<SnapCandidate> clean,
+        double enterRadius,
+        double exitRadius,
+        double switchBias) {
+        SnapCandidate? incumbent = hysteresis.CurrentWinner;
+        if (hysteresis.Phase != HysteresisPhase.Snapped || incumbent is null)
+            return;
+        SnapCandidate? fresh = null;
+        foreach (SnapCandidate c in clean) {
+            if (c.TargetId != incumbent.TargetId || c.Axis != incumbent.Axis ||
+                c.FromPointKind != incumbent.FromPointKind || c.ToPointKind != incumbent.ToPointKind)
+                continue;
+            if (fresh is null ||
+                Math.Abs(c.NormalizedPosition - incumbent.NormalizedPosition) <
+                Math.Abs(fresh.NormalizedPosition - incumbent.NormalizedPosition))
+                fresh = c;
+        }
+        if (fresh is not null)
+            hysteresis.Update(fresh, fresh.ScreenDistance, enterRadius, exitRadius, switchBias);
     }
 
     private void CommitNoCandidates(SnapContext context, double minDistX, double minDistY) {
