@@ -715,6 +715,11 @@ namespace SimOs.Controls.Designer
                 for (int i = 0; i < visibleElements.Count; i++)
                 {
                     UIElement element = visibleElements[i];
+                    // Elements reused by a later frame are live again and must stay visible.
+                    if (IsInUse(element))
+                    {
+                        continue;
+                    }
                     ResetElement(element);
                     element.Visibility = Visibility.Collapsed;
                 }
@@ -724,6 +729,17 @@ namespace SimOs.Controls.Designer
             {
                 visibleElements[i].BeginAnimation(UIElement.OpacityProperty, fadeOut);
             }
+        }
+
+        private bool IsInUse(UIElement element)
+        {
+            return element switch
+            {
+                Line line => _linePool.IndexOf(line) is int li && li >= 0 && li < _activeLinesCount,
+                Ellipse dot => _dotPool.IndexOf(dot) is int di && di >= 0 && di < _activeDotsCount,
+                Border pill => _pillPool.IndexOf(pill) is int pi && pi >= 0 && pi < _activePillsCount,
+                _ => false,
+            };
         }
 
         private void HideUnusedElements()
