@@ -941,9 +941,10 @@ public class DeviceVisualizerControl : Control
             return false;
 
         // Ids are matched case-insensitively here, but SyncOverlaySelectionStates and
-        // SelectEncoderRing use ordinal matching; ToDictionary throws if two visible regions share
-        // an id under this comparison.
+        // SelectEncoderRing use ordinal matching; when two visible regions share an id under this
+        // comparison, the first one is kept.
         var visibleRegions = GetVisibleRegions()
+            .DistinctBy(region => region.Id, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(region => region.Id, StringComparer.OrdinalIgnoreCase);
 
         var prunedSelection = SelectedRegions
