@@ -223,9 +223,9 @@ public sealed class DiagnosticSignal : FrameworkElement
                 continue;
             }
 
-            // Every bar keeps at least the minimum height, so a zero sample still shows as a
-            // visible stub.
-            double height = fullHeight ? size.Height : Math.Clamp(maximum > 0 ? sample.Value / maximum * size.Height : 0, MinimumBarHeight, size.Height);
+            // Every bar keeps at least the minimum height, or the full height when that is
+            // smaller, so a zero sample still shows as a visible stub.
+            double height = fullHeight ? size.Height : Math.Clamp(maximum > 0 ? sample.Value / maximum * size.Height : 0, Math.Min(MinimumBarHeight, size.Height), size.Height);
             Rect bar = new(index * (width + BarGap), size.Height - height, width, height);
             drawingContext.DrawRoundedRectangle(brush, null, bar, 1, 1);
         }
