@@ -243,9 +243,9 @@ public class MultiSelectTreeView : TreeView
                     SelectionState.RemoveFromSelection(e.OldItems, GetChildren);
                     break;
 
-                // A Reset carries no old items, so only the root re-checks the selection against
-                // the whole current tree.
-                case NotifyCollectionChangedAction.Reset when isRoot:
+                // A Reset carries no old items, so the selection is re-checked against the whole
+                // current tree.
+                case NotifyCollectionChangedAction.Reset:
                     SelectionState.RetainSelection(MultiSelectState.FlattenItems(SourceItems, GetChildren));
                     break;
             }
