@@ -56,6 +56,8 @@ public static class TabStripLayout
 
         // Handlers are always removed first so setting true twice does not subscribe twice.
         panel.SizeChanged -= OnPanelSizeChanged;
+        panel.Loaded -= OnPanelLoaded;
+        panel.Unloaded -= OnPanelUnloaded;
         DetachChildListeners(panel);
 
         if (e.NewValue is not true)
@@ -64,13 +66,15 @@ public static class TabStripLayout
         }
 
         panel.SizeChanged += OnPanelSizeChanged;
+        panel.Loaded += OnPanelLoaded;
+        panel.Unloaded += OnPanelUnloaded;
         AttachChildListeners(panel);
         UpdateCompactState(panel);
     }
 
     /// <summary>
     /// Only children present now are watched; children added later get no visibility listener until
-    /// the flag is set again.
+    /// the flag is set again or the panel is loaded again.
     /// </summary>
     private static void AttachChildListeners(Panel panel)
     {
@@ -91,6 +95,19 @@ public static class TabStripLayout
     private static void OnPanelSizeChanged(object sender, SizeChangedEventArgs e)
     {
         UpdateCompactState((Panel)sender);
+    }
+
+    private static void OnPanelLoaded(object sender, RoutedEventArgs e)
+    {
+        var panel = (Panel)sender;
+        DetachChildListeners(panel);
+        AttachChildListeners(panel);
+        UpdateCompactState(panel);
+    }
+
+    private static void OnPanelUnloaded(object sender, RoutedEventArgs e)
+    {
+        DetachChildListeners((Panel)sender);
     }
 
     /// <summary>
