@@ -220,6 +220,12 @@ public static class AtlasValidation
             typeof(List<FrameworkElement>),
             typeof(AtlasValidation));
 
+    private static readonly DependencyProperty RecordedScopeProperty =
+        DependencyProperty.RegisterAttached(
+            "RecordedScope",
+            typeof(FrameworkElement),
+            typeof(AtlasValidation));
+
     private static readonly DependencyProperty OwnedToolTipProperty =
         DependencyProperty.RegisterAttached(
             "OwnedToolTip",
@@ -678,9 +684,10 @@ public static class AtlasValidation
             return;
         }
 
+        object proposed = field is Wpf.Ui.Controls.NumberBox && double.TryParse(text.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out var number) ? number : text;
         foreach (var rule in rules)
         {
-            if (!rule.Validate(text, System.Globalization.CultureInfo.CurrentCulture, expression!).IsValid)
+            if (!rule.Validate(proposed, System.Globalization.CultureInfo.CurrentCulture, expression!).IsValid)
             {
                 return;
             }
@@ -798,7 +805,8 @@ public static class AtlasValidation
 
     private static void RecordInScope(FrameworkElement field, bool invalid)
     {
-        var scope = FindScope(field);
+        // A field going valid reports to the scope that counted it, even if it has left the tree.
+        var scope = (invalid ? null : field.GetValue(RecordedScopeProperty) as FrameworkElement) ?? FindScope(field);
         // A field outside any active scope is not counted.
         if (scope?.GetValue(ScopeFieldsProperty) is not List<FrameworkElement> fields)
         {
@@ -813,10 +821,13 @@ public static class AtlasValidation
             {
                 fields.Add(field);
             }
+
+            field.SetValue(RecordedScopeProperty, scope);
         }
         else
         {
             fields.Remove(field);
+            field.ClearValue(RecordedScopeProperty);
         }
 
         Publish(scope!, fields.Count);
