@@ -492,6 +492,12 @@ public class AppUpdateManager(
             _progress?.Report(new ProgressReport(0, 0, Strings.AppUpdate_Aborted, "", false, true));
             IsUpdating = false;
             return;
+        } catch (Exception ex) {
+            _logger.LogError($"App update download failed: {ex.Message}");
+            DeletePartialDownload(downloadFilename);
+            _progress?.Report(new ProgressReport(0, 0, Strings.Update_DownloadFailed, "", false, true));
+            IsUpdating = false;
+            return;
         }
 
         // Verify the published checksum before the installer is handed to the system.
