@@ -746,11 +746,6 @@ public class ApplicationCore : INotifyPropertyChanged
     /// </summary>
     public void RunAsAdministrator()
     {
-        // Recorded before the launch attempt, so the reason is stored even when elevation is
-        // declined or fails.
-        _serviceProvider.GetService<ExitReasonRecorder>()
-            ?.Record(ExitReason.ElevatedRelaunch, null);
-
         var exePath = ResolveExecutablePath();
         // Shell execution takes a single argument string, so each argument is quoted here rather
         // than added to ArgumentList.
@@ -770,15 +765,19 @@ public class ApplicationCore : INotifyPropertyChanged
 
         try
         {
-            // Declining the UAC prompt surfaces as an exception here, and is only logged.
+            // Declining the UAC prompt surfaces as an exception here. It is logged, and this instance keeps running.
             System.Diagnostics.Process.Start(start);
         }
         catch (Exception ex)
         {
             _logger.LogError("Could not start elevated instance.\r\n{0}", ex.StackTrace);
+            return;
         }
 
-        // This instance exits whether or not the elevated one started.
+        // This instance exits only once the elevated one has started, so the reason is recorded
+        // only then.
+        _serviceProvider.GetService<ExitReasonRecorder>()
+            ?.Record(ExitReason.ElevatedRelaunch, null);
         Application.Current.Shutdown(0);
     }
 
