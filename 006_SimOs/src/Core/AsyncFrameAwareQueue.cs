@@ -36,11 +36,13 @@ public sealed class AsyncFrameAwareQueue<T> : IAsyncFrameAwareQueue<T>
 	private TaskCompletionSource<T>? _waitingTcs;
 	/// <summary src="docs/SimOs.Core/Threading/AsyncFrameAwareQueue.xml" path="//member[@name='F:SimOs.Core.AsyncFrameAwareQueue`1._isProcessing']/*" />
 	private bool _isProcessing;
+	private bool _hasCurrentItem;
+	private bool _hasPendingItem;
 
 	/// <summary src="docs/SimOs.Core/Threading/AsyncFrameAwareQueue.xml" path="//member[@name='M:SimOs.Core.AsyncFrameAwareQueue`1.AddOrUpdate(`0)']/*" />
 	public void AddOrUpdate(T newItem)
 	{
-		// One lock guards all five fields, so a producer and a consumer never see a half-updated
+		// One lock guards all seven fields, so a producer and a consumer never see a half-updated
 		// hand-off.
 		lock (_sync)
 		{
@@ -50,6 +52,7 @@ public sealed class AsyncFrameAwareQueue<T> : IAsyncFrameAwareQueue<T>
 			{
 				// Processing in progress: remember as further pending, applied on next dequeue.
 				_pendingItem = newItem;
+				_hasPendingItem = true;
 				return;
 			}
 
@@ -67,6 +70,7 @@ public sealed class AsyncFrameAwareQueue<T> : IAsyncFrameAwareQueue<T>
 			{
 				// Nothing in progress, no one is waiting: queue for next dequeue.
 				_currentItem = newItem;
+				_hasCurrentItem = true;
 			}
 		}
 	}
@@ -82,20 +86,22 @@ public sealed class AsyncFrameAwareQueue<T> : IAsyncFrameAwareQueue<T>
 		lock (_sync)
 		{
 			// Check for already queued items (also catches coalesced pending items).
-			if (_currentItem is not null)
+			if (_hasCurrentItem && _currentItem is not null)
 			{
 				// An item equal to null counts as no item in these checks.
 				var item = _currentItem;
 				_currentItem = default;
+				_hasCurrentItem = false;
 				// Until CompleteProcessing runs, AddOrUpdate only fills _pendingItem and never
 				// releases a waiter.
 				_isProcessing = true;
 				return item;
 			}
-			if (_pendingItem is not null)
+			if (_hasPendingItem && _pendingItem is not null)
 			{
 				var item = _pendingItem;
 				_pendingItem = default;
+				_hasPendingItem = false;
 				_isProcessing = true;
 				return item;
 			}
@@ -127,7 +133,7 @@ public sealed class AsyncFrameAwareQueue<T> : IAsyncFrameAwareQueue<T>
 			_isProcessing = false;
 
 			// If new items arrived during processing, make them available again
-			if (_pendingItem is not null)
+			if (_hasPendingItem && _pendingItem is not null)
 			{
 				if (_waitingTcs is not null)
 				{
@@ -135,13 +141,16 @@ public sealed class AsyncFrameAwareQueue<T> : IAsyncFrameAwareQueue<T>
 					_isProcessing = true;
 					_waitingTcs.TrySetResult(_pendingItem);
 					_pendingItem = default;
+					_hasPendingItem = false;
 					_waitingTcs = null;
 				}
 				else
 				{
 					// Move to current for next DequeueAsync call
 					_currentItem = _pendingItem;
+					_hasCurrentItem = true;
 					_pendingItem = default;
+					_hasPendingItem = false;
 				}
 			}
 		}
@@ -154,12 +163,12 @@ public sealed class AsyncFrameAwareQueue<T> : IAsyncFrameAwareQueue<T>
 		{
 			// _pendingItem is newer than _currentItem, so it is checked first. Nothing is removed,
 			// so this only peeks.
-			if (_pendingItem is not null)
+			if (_hasPendingItem && _pendingItem is not null)
 			{
 				item = _pendingItem;
 				return true;
 			}
-			if (_currentItem is not null)
+			if (_hasCurrentItem && _currentItem is not null)
 			{
 				item = _currentItem;
 				return true;
@@ -188,6 +197,8 @@ public sealed class AsyncFrameAwareQueue<T> : IAsyncFrameAwareQueue<T>
 		{
 			_currentItem = default;
 			_pendingItem = default;
+			_hasCurrentItem = false;
+			_hasPendingItem = false;
 			_isProcessing = false;
 			// A consumer blocked in DequeueAsync sees cancellation rather than waiting forever on
 			// a cleared queue.
