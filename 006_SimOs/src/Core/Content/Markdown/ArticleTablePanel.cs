@@ -263,15 +263,14 @@ public sealed class ArticleTablePanel : Panel
             return;
         }
 
-        // In a right-to-left layout each label is mirrored to the far edge.
+        // In a right-to-left layout the framework mirrors the drawing coordinates, so each label lands at the far edge.
         bool rightToLeft = FlowDirection == FlowDirection.RightToLeft;
         foreach (StackedLabel label in _stackedLabels)
         {
-            // The label is formatted left-to-right, and its mirroring is done here by hand from
-            // its measured width.
+            // The label is formatted left-to-right, and its mirroring is left to the framework.
             FormattedText text = FormatLabel(label.Source);
             double x = rightToLeft
-                ? width - label.Origin.X - text.Width
+                ? label.Origin.X
                 : label.Origin.X;
 
             dc.DrawText(text, new Point(x, label.Origin.Y));
@@ -330,7 +329,7 @@ public sealed class ArticleTablePanel : Panel
 
         // When every column can reach its natural width, the surplus goes to the last column so
         // the table fills the room.
-        if (wanted <= slack)
+        if (wanted <= Math.Max(slack, 0))
         {
             for (int column = 0; column < widths.Length; column++)
             {
