@@ -38,6 +38,9 @@ public sealed class DevicePropertyProvider : IPropertyProvider
 
     public void Update(PropertyBag bag)
     {
+        // Read once so a concurrent SetDevice cannot change them during this update.
+        var _adapter = this._adapter;
+        var _settings = this._settings;
         // With no adapter only Connected is written, as 0; the other device values keep whatever
         // the bag already held.
         if (_adapter == null)
