@@ -25,9 +25,17 @@ public sealed partial class EditableOverlayGhost : TrackableObject, IResizableDe
         _canvasWidth = canvasWidth;
         _canvasHeight = canvasHeight;
 
-        // Forwards every overlay change under the same property name so bindings refresh. The
+        // Forwards every overlay change under the same property name, and raises the normalized
+        // geometry properties that derive from it, so bindings refresh. The
         // handler is kept in a field so Dispose can detach the same delegate.
-        _overlayPropertyChangedHandler = (_, e) => OnPropertyChanged(e.PropertyName);
+        _overlayPropertyChangedHandler = (_, e) =>
+        {
+            OnPropertyChanged(e.PropertyName);
+            OnPropertyChanged(nameof(NormalizedX));
+            OnPropertyChanged(nameof(NormalizedY));
+            OnPropertyChanged(nameof(NormalizedWidth));
+            OnPropertyChanged(nameof(NormalizedHeight));
+        };
         _overlay.PropertyChanged += _overlayPropertyChangedHandler;
     }
 
