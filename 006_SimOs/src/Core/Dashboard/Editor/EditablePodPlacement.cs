@@ -299,7 +299,7 @@ public partial class EditablePodPlacement : TrackableObject, IResizableDesignerI
             {
                 // The span is at least one column. With 8 columns, 0.3 rounds 2.4 to a span of 2.
                 var newSpan = Math.Max(1, (int)Math.Round(value * GridColumns));
-                ColumnSpan = Math.Clamp(newSpan, 1, GridColumns - Column);
+                ColumnSpan = Math.Clamp(newSpan, 1, Math.Max(1, GridColumns - Column));
             }
         }
     }
@@ -336,7 +336,7 @@ public partial class EditablePodPlacement : TrackableObject, IResizableDesignerI
                 // With 5 rows, 0.5 gives 2.5, which rounds to even, so a span of 2; the result is
                 // at least 1.
                 var newSpan = Math.Max(1, (int)Math.Round(value * GridRows));
-                RowSpan = Math.Clamp(newSpan, 1, GridRows - Row);
+                RowSpan = Math.Clamp(newSpan, 1, Math.Max(1, GridRows - Row));
             }
         }
     }
