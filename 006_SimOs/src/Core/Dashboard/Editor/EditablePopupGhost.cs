@@ -31,7 +31,14 @@ public sealed partial class EditablePopupGhost : TrackableObject, IResizableDesi
 
         // Re-raise popup edits as ghost edits so designer bindings on position and
         // size (NormalizedX/Y/Width/Height) refresh when a field changes.
-        _popupPropertyChangedHandler = (_, e) => OnPropertyChanged(e.PropertyName);
+        _popupPropertyChangedHandler = (_, e) =>
+        {
+            OnPropertyChanged(e.PropertyName);
+            OnPropertyChanged(nameof(NormalizedX));
+            OnPropertyChanged(nameof(NormalizedY));
+            OnPropertyChanged(nameof(NormalizedWidth));
+            OnPropertyChanged(nameof(NormalizedHeight));
+        };
         _popup.PropertyChanged += _popupPropertyChangedHandler;
     }
 
