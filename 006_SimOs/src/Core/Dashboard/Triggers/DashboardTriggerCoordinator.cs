@@ -528,6 +528,7 @@ public sealed class DashboardTriggerCoordinator : IDisposable
                 // is retried every frame.
                 if (targetIndex >= 0)
                 {
+                    _activeRuleSwitches.Clear();
                     _activeRuleSwitches.Add(matchingRule.TargetScreenId);
                     _screenManager.ApplyRuleSwitch(targetIndex, _screenCount);
                 }
