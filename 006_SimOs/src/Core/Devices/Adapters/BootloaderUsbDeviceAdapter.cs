@@ -197,8 +197,8 @@ public class BootloaderUsbDeviceAdapter : UsbDeviceAdapterBase
 
         try
         {
-            // A failed parse leaves any previously parsed file in _hexFile, so FlashDevice can
-            // still run with the earlier firmware.
+            // A failed parse leaves any previously parsed file in _hexFile, but IsReadyToFlash
+            // stays false, so FlashDevice refuses it.
             _hexFile = new HexFile(filePath);
             IsReadyToFlash = true;
         }
@@ -214,9 +214,9 @@ public class BootloaderUsbDeviceAdapter : UsbDeviceAdapterBase
     /// <inheritdoc />
     public override async Task FlashDevice(bool isAutomatic)
     {
-        // Checks the parsed file rather than IsReadyToFlash, so this only throws if no file has
-        // ever parsed successfully.
-        if (_hexFile is null)
+        // Checks both the parsed file and IsReadyToFlash, so this throws unless the most recently
+        // selected file parsed successfully.
+        if (_hexFile is null || !IsReadyToFlash)
         {
             throw new BootloaderException("No firmware file loaded");
         }
