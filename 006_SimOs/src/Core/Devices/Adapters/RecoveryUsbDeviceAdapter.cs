@@ -59,13 +59,12 @@ public class RecoveryUsbDeviceAdapter : UsbDeviceAdapterBase, IEepromReadTranspo
     /// <summary>The recovery-mode device does not host dashboard presenters.</summary>
     public override bool CanHostPresenters => false;
 
-    public override Task InitEarlyAsync(IUsbDeviceApi deviceApi, IJoystickDevice? joystickDevice = null)
+    public override async Task InitEarlyAsync(IUsbDeviceApi deviceApi, IJoystickDevice? joystickDevice = null)
     {
-        // The base task is not awaited, so any work it does after its first await continues after
-        // this method returns, and its exceptions are not observed here.
-        base.InitEarlyAsync(deviceApi, joystickDevice);
+        // The base task is awaited, so the device is marked connected only after base early
+        // initialisation completes, and its exceptions reach the caller.
+        await base.InitEarlyAsync(deviceApi, joystickDevice);
         SetConnectedStatus();
-        return Task.CompletedTask;
     }
 
     public override async Task ContinueInitAsync()
