@@ -243,8 +243,8 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
                 case 0xB0: //Global LED brightness
                     (var lerpResult, var lerped) = ClampToNearest(data[2]);
                     CurrentLedBrightness = (LedBrightness)lerpResult;
-                    // A raw value that matches a brightness step exactly is written back to the
-                    // wheel. A value that had to be moved to the nearest step is only logged.
+                    // A value that had to be moved to the nearest step is written back to the
+                    // wheel. A raw value that matches a brightness step exactly is only logged.
                     if (!lerped)
                         await SetLedBrightnessAsync(CurrentLedBrightness).ConfigureAwait(false);
                     else
