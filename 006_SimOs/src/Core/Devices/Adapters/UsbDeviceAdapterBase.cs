@@ -1269,7 +1269,7 @@ namespace SimOs.Core.Devices.Adapters
 			if (shouldTearDown)
 				await TearDownAsync().ConfigureAwait(false);
 
-			return IsConnected;
+			return !IsConnected;
 		}
 
 		/// <summary>
