@@ -79,9 +79,12 @@ public sealed class AnalogCaptureSampleSource : IAnalogSampleSource
         {
             // Job cancel, or our own StopAsync. Either way the board may still be
             // armed; the catch does not swallow the cancel, it just disarms the
-            // board before rethrowing.
-            await _client.CancelAsync(CancellationToken.None).ConfigureAwait(false);
-            SetState(AnalogSampleSourceState.Idle);
+            // board before rethrowing, unless a newer run has already taken the board.
+            if (ReferenceEquals(Volatile.Read(ref _run), run))
+            {
+                await _client.CancelAsync(CancellationToken.None).ConfigureAwait(false);
+                SetState(AnalogSampleSourceState.Idle);
+            }
             throw;
         }
         catch (AnalogTransportException)
