@@ -263,7 +263,7 @@ StackTrace:
             }
 
             // Driver mitigation: only attempt if Device is still null and mitigation is enabled
-            if (Device is null && _applicationCore.AppConfiguration.EnableThirdPartyDriverMitigation)
+            if (Device is null && _applicationCore.AppConfiguration.EnableThirdPartyDriverMitigation && _driverMitigationService is not null)
             {
                 var hardwareId = BuildHardwareId();
                 var conflict = await _driverMitigationService
