@@ -114,6 +114,7 @@ public sealed class HidNetUsbDeviceApi : IUsbDeviceApi, INotifyPropertyChanged, 
         }
 
         Device.Close();
+        IsConnected = false;
         
         return Task.FromResult(true);
     }
