@@ -134,7 +134,18 @@ public sealed class DriverMitigationService : IDriverMitigationService, IDisposa
             // need releasing.
             if (_suspensionDepth == 0)
             {
-                var wasStopped = await StopConflictingServicesAsync(cancellationToken).ConfigureAwait(false);
+                bool wasStopped;
+                try
+                {
+                    wasStopped = await StopConflictingServicesAsync(cancellationToken).ConfigureAwait(false);
+                }
+                catch
+                {
+                    // Services stopped before the throw are restored, since no handle will release them.
+                    await RestoreConflictingServicesAsync().ConfigureAwait(false);
+                    throw;
+                }
+
                 _anyServiceStopped = wasStopped;
             }
 
