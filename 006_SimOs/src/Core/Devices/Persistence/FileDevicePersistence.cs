@@ -145,9 +145,9 @@ public sealed class FileDevicePersistence : IDevicePersistence, IDisposable
             {
                 await LoadIdentitiesCacheInternalAsync(cancellationToken);
             }
-            // This is a read-only view of the live cache list, not a copy. Later saves under the
-            // lock change what a caller sees while it is still enumerating.
-            return _identitiesCache!.AsReadOnly();
+            // This is a read-only copy of the cache list taken under the lock. Later saves under
+            // the lock do not change the list a caller is enumerating.
+            return _identitiesCache!.ToList().AsReadOnly();
         }
         finally
         {
