@@ -98,9 +98,10 @@ public sealed class IxtadorCcReplySlotGuard : IDisposable
         }
 
         Task elapsed = _delay(remaining, cancellationToken);
-        // A cancelled delay completes the WhenAny without throwing, so cancellation during this
-        // wait lets the send proceed.
+        // A cancelled delay completes the WhenAny without throwing, so the token is checked
+        // afterwards and cancellation during this wait stops the send.
         await Task.WhenAny(outstanding.Task, elapsed).ConfigureAwait(false);
+        cancellationToken.ThrowIfCancellationRequested();
     }
 
     private void ExpectReply()
