@@ -154,19 +154,24 @@ public sealed class DeviceStateTracker : IDeviceStateTracker
             return false;
         }
 
-        // The final segment is dropped so that two paths match on a shared parent node, even when
-        // the device's own node changed when it re-enumerated.
+        // The final segment is dropped so that two paths match when their whole chain of ancestors
+        // is the same, even when the device's own node changed when it re-enumerated.
         var ancestors1 = parts1[..^1];
         var ancestors2 = parts2[..^1];
-        foreach (var ancestor in ancestors1)
+        if (ancestors1.Length != ancestors2.Length)
         {
-            if (Array.Exists(ancestors2, a => string.Equals(a, ancestor, StringComparison.OrdinalIgnoreCase)))
+            return false;
+        }
+
+        for (var i = 0; i < ancestors1.Length; i++)
+        {
+            if (!string.Equals(ancestors1[i], ancestors2[i], StringComparison.OrdinalIgnoreCase))
             {
-                return true;
+                return false;
             }
         }
 
-        return false;
+        return true;
     }
 
     private sealed class DisconnectedDeviceEntry
