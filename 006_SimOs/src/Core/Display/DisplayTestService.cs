@@ -92,13 +92,15 @@ public sealed class DisplayTestService : IAsyncDisposable
         // whenever it is still false, so a failed or cancelled start-up never leaves a half-built
         // pipeline behind.
         var keepBundle = false;
+        DisplayServiceBundle? ownBundle = null;
 
         try
         {
             _logger.LogInformation("Starting display test for device: {Path}", displayPath);
 
             // Create per-device bundle (SharedFrameProducer + DisplayHandlerProcess with unique IDs)
-            _testBundle = _displayServiceFactory.CreateForDevice(Guid.NewGuid());
+            ownBundle = _displayServiceFactory.CreateForDevice(Guid.NewGuid());
+            _testBundle = ownBundle;
             var frameProducer = _testBundle.FrameProducer;
             var displayProcess = _testBundle.DisplayProcess;
             var renderService = _testBundle.RenderService;
@@ -219,11 +221,13 @@ public sealed class DisplayTestService : IAsyncDisposable
         }
         finally
         {
-            if (!keepBundle && _testBundle != null)
+            if (!keepBundle && ownBundle != null)
             {
-                var bundle = _testBundle;
-                _testBundle = null;
-                await bundle.DisposeAsync();
+                if (_testBundle == ownBundle)
+                {
+                    _testBundle = null;
+                }
+                await ownBundle.DisposeAsync();
             }
 
             // The CTS is discarded on every exit path, so IsTestRunning is false afterwards even
