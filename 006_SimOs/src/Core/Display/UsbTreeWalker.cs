@@ -821,7 +821,7 @@ public static class UsbTreeWalker
     /// <summary>
     /// Extracts the Device Instance ID from a device path.
     /// </summary>
-    /// <remarks>Returns null for a null or empty input; input without the "\\?\" prefix is returned unchanged.</remarks>
+    /// <remarks>Returns null for a null or empty input; input without the "\\?\" prefix only has '#' replaced with '\'.</remarks>
     private static string? ExtractDeviceInstanceId(string devicePath)
     {
         if (string.IsNullOrEmpty(devicePath))
@@ -831,9 +831,9 @@ public static class UsbTreeWalker
 
         if (!devicePath.StartsWith(@"\\?\", StringComparison.OrdinalIgnoreCase))
         {
-            // Input that is already an instance id, such as a normalized HID#... id or USB\...,
-            // passes through as is; callers depend on this for wheel ids.
-            return devicePath;
+            // Input without the prefix, such as a normalized HID#... id or USB\..., only has its
+            // '#' separators turned into '\'; callers depend on this for wheel ids.
+            return devicePath.Replace('#', '\\');
         }
 
         string trimmed = devicePath[4..]; // Strip "\\?\" prefix
@@ -1050,14 +1050,14 @@ public static class UsbTreeWalker
                 if (requiredSize > 0)
                 {
                     // Hand-allocate the detail buffer.
-                    // cbSize must be 8 (64-bit) or 5 (32-bit) per SetupAPI contract.
+                    // cbSize must be 8 (64-bit) or 6 (32-bit) per SetupAPI contract.
                     IntPtr detailPtr = Marshal.AllocHGlobal((int)requiredSize);
                     try
                     {
-                        // Write cbSize prefix: must be 8 on 64-bit, 5 on 32-bit.
+                        // Write cbSize prefix: must be 8 on 64-bit, 6 on 32-bit.
                         Marshal.WriteInt32(
                             detailPtr,
-                            Marshal.SizeOf<IntPtr>() == 8 ? 8 : 5);
+                            Marshal.SizeOf<IntPtr>() == 8 ? 8 : 6);
 
                         // Step 3b: retrieve the actual device path.
                         SP_DEVICE_INTERFACE_DETAIL_DATA_W* detailDataPtr =
