@@ -172,9 +172,9 @@ internal static class AcEvoTelemetryMapper
         if (p.localAngularVel is { Length: >= 3 })
         {
             // Radians to degrees: 57.295776 is 180/π, so 1 rad/s becomes about 57.3 °/s.
-            data.RollRate = p.localAngularVel[0] * 57.295776f;
+            data.PitchRate = p.localAngularVel[0] * 57.295776f;
             data.YawRate = p.localAngularVel[1] * 57.295776f;
-            data.PitchRate = p.localAngularVel[2] * 57.295776f;
+            data.RollRate = p.localAngularVel[2] * 57.295776f;
         }
 
         data.RollAngle = p.roll * 57.295776f;
