@@ -58,6 +58,7 @@ namespace SimOs.Core.GameTelemetry.Ams2
             }
 
             uint sequenceBefore;
+            uint sequenceAfter;
             try
             {
                 sequenceBefore = _source.ReadSequenceNumber();
@@ -69,6 +70,7 @@ namespace SimOs.Core.GameTelemetry.Ams2
                 }
 
                 _source.CopySnapshot(_buffer);
+                sequenceAfter = _source.ReadSequenceNumber();
             }
             catch (Exception ex) when (ex is ObjectDisposedException or IOException)
             {
@@ -78,9 +80,9 @@ namespace SimOs.Core.GameTelemetry.Ams2
             }
 
             var candidate = MemoryMarshal.AsRef<Ams2SharedMemory>((ReadOnlySpan<byte>)_buffer);
-            // A sequence in the copy that differs from the one read first means the game wrote
-            // during the copy, so the data may mix two frames.
-            if (candidate.SequenceNumber != sequenceBefore)
+            // A sequence in the copy or after it that differs from the one read first means the
+            // game wrote during the copy, so the data may mix two frames.
+            if (candidate.SequenceNumber != sequenceBefore || sequenceAfter != sequenceBefore)
             {
                 return Ams2ReadOutcome.NoSnapshot;
             }
