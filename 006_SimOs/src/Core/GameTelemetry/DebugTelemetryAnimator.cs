@@ -617,9 +617,8 @@ public sealed class DebugTelemetryAnimator : IDisposable
         _api.IsNull = false;
         SetCarIdentity();
 
-        // Bookmarks come from the last SeekLap or lap wrap; pausing via StopAnimation does not
-        // update them, so resume after a pause restarts from the last seek point rather than the
-        // paused frame.
+        // Bookmarks come from the last SeekLap, lap wrap or completed frame, so resume after a
+        // pause via StopAnimation continues from the paused frame.
         var stepIndex = _resumeStepIndex;
         var frameIndex = _resumeFrameIndex;
         while (!token.IsCancellationRequested)
@@ -644,6 +643,8 @@ public sealed class DebugTelemetryAnimator : IDisposable
                     // rely on.
                     Interlocked.Add(ref _lapPositionTicks, frameTicks);
                     frameIndex++;
+                    _resumeStepIndex = stepIndex;
+                    _resumeFrameIndex = frameIndex;
                 }
 
                 frameIndex = 0;
