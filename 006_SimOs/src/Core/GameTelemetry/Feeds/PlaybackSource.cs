@@ -63,6 +63,12 @@ namespace SimOs.Core.GameTelemetry.Feeds
 		{
             cancellationToken.ThrowIfCancellationRequested();
 
+            // A new start makes the source live again after an earlier stop.
+            lock (_stopGate)
+            {
+                _stopped = false;
+            }
+
             // Pause before seeking so the engine does not emit frames from the old position while
             // jumping.
             _engine.Pause();
