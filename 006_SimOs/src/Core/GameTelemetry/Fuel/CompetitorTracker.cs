@@ -13,11 +13,10 @@ namespace SimOs.Core.GameTelemetry.Fuel
     {
         private const int InitialCapacity = 16;
         /// <summary>
-        /// Stopwatch ticks are compared raw against this value, so it equals five seconds only
-        /// where Stopwatch.Frequency is ten million per second; on other frequencies the window
-        /// scales with it.
+        /// Stopwatch ticks are compared raw against this value, so it is derived from
+        /// Stopwatch.Frequency to equal five seconds on any host.
         /// </summary>
-        private const long StaleDataThresholdTicks = 50000000; // 5 seconds in stopwatch ticks
+        private static readonly long StaleDataThresholdTicks = 5 * Stopwatch.Frequency; // 5 seconds in stopwatch ticks
         private const int FirstLap = 1;
         private const float MaxPlausibleLapTime = 600f;
         private const float MaxPlausibleSpeedKph = 500f;
