@@ -191,11 +191,13 @@ internal sealed class LapTimeRegressionModel
     {
         double weightSum = 0d;
         double weightedTime = 0d;
+        double weightedFuel = 0d;
         for (int i = 0; i < samples.Count; i++)
         {
             double weight = samples[i].LapTimeWeight;
             weightSum += weight;
             weightedTime += weight * samples[i].LapTime;
+            weightedFuel += weight * samples[i].FuelAtStart;
         }
 
         // Below a total weight of 0.5 the model is left unfitted and Predict returns 0.
@@ -205,7 +207,7 @@ internal sealed class LapTimeRegressionModel
             return;
         }
 
-        Beta0 = (float)(weightedTime / weightSum);
+        Beta0 = (float)((weightedTime / weightSum) - (FuelEffectDefault * (weightedFuel / weightSum)));
         Beta1 = FuelEffectDefault;
         Beta2 = 0f;
         Beta3 = 0f;
