@@ -391,8 +391,8 @@ public sealed class PitStopTracker
     {
         var flags = PitServiceFlags.None;
 
-        // Fuel was added: fuel level did not drop during the stop.
-        if (fuelAtExit - fuelAtEntry + MinFuelAddedForRefuel >= MinFuelAddedForRefuel)
+        // Fuel was added: fuel level rose by at least the minimum during the stop.
+        if (fuelAtExit - fuelAtEntry >= MinFuelAddedForRefuel)
             flags |= PitServiceFlags.FuelAdded;
 
         // Tire changed: new tire is fresh (>= 95%), old tire was worn (< 85%).
