@@ -201,7 +201,16 @@ public sealed partial class GameTelemetryManager : ObservableRecipient, IGameTel
 
         _logger.LogInformation($"Auto found '{running}' running");
         AutoGameKey = running;
-        await SwitchToApiAsync(running);
+        try
+        {
+            await SwitchToApiAsync(running);
+        }
+        catch
+        {
+            // Cleared so the next poll tries this game again.
+            AutoGameKey = null;
+            throw;
+        }
     }
 
     private async Task SwitchToApiAsync(string apiKey)
@@ -311,6 +320,7 @@ public sealed partial class GameTelemetryManager : ObservableRecipient, IGameTel
 
     private void AttachStatusReporter(IGameTelemetryApi api)
     {
+        DetachStatusReporter();
         if (api is not ITelemetryApiConnectionReporter reporter)
         {
             return;
