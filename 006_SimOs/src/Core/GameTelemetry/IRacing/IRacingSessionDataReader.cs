@@ -48,7 +48,8 @@ public static class IRacingSessionDataReader
             TrackLength = node.String("TrackLength"),
             TrackLengthKm = node.Double("TrackLength"),
             TrackPitSpeedLimit = node.String("TrackPitSpeedLimit"),
-            TrackPitSpeedLimitKph = node.Double("TrackPitSpeedLimit"),
+            TrackPitSpeedLimitKph = node.Double("TrackPitSpeedLimit")
+                * (node.String("TrackPitSpeedLimit")?.Contains("mph", StringComparison.OrdinalIgnoreCase) == true ? 1.609344 : 1.0),
             BuildVersion = node.String("BuildVersion"),
             IncidentLimit = node.Child("WeekendOptions")?.Int32("IncidentLimit") ?? 0,
         };
