@@ -277,7 +277,7 @@ public static class IRacingSessionStringParser
                 array.Items.Add(element);
                 stack.Add(new Frame(element, keyIndent, key, -1));
             }
-            else if (arrayIndent == frame.KeyIndent && frame.ArrayIndent == -1 && frame.LastKey.Length > 0)
+            else if (arrayIndent >= frame.KeyIndent && frame.ArrayIndent == -1 && frame.LastKey.Length > 0)
             {
                 IRacingSessionNode element = NewElement(key, value);
                 IRacingSessionNode array = new();
