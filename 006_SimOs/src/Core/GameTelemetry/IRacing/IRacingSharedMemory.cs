@@ -96,6 +96,7 @@ public readonly record struct IRacingTelemetryHeader(
             return false;
         }
 
+        int latest = FindLatestBuffer(source, BinaryPrimitives.ReadInt32LittleEndian(source[32..]));
         header = new IRacingTelemetryHeader(
             BinaryPrimitives.ReadInt32LittleEndian(source),              // 0  ver
             BinaryPrimitives.ReadInt32LittleEndian(source[4..]),         // 4  status
@@ -107,10 +108,26 @@ public readonly record struct IRacingTelemetryHeader(
             BinaryPrimitives.ReadInt32LittleEndian(source[28..]),        // 28 varHeaderOffset
             BinaryPrimitives.ReadInt32LittleEndian(source[32..]),        // 32 numBuf
             BinaryPrimitives.ReadInt32LittleEndian(source[36..]),        // 36 bufLen
-            BinaryPrimitives.ReadInt32LittleEndian(source[40..]),        // 40 pad1[2]
-            source[44]);                                                 // 44 pad1[2]
+            BinaryPrimitives.ReadInt32LittleEndian(source[GetBufferDescriptorOffset(latest)..]), // varBuf[latest].tickCount
+            latest);                                                     // index of the newest varBuf
 
         return true;
+    }
+
+    // Index of the varBuf entry with the highest tickCount among the first numBuf entries.
+    private static int FindLatestBuffer(ReadOnlySpan<byte> source, int bufferCount)
+    {
+        int latest = 0;
+        for (int i = 1; i < Math.Min(bufferCount, IRacingSharedMemory.MaxBuffers); i++)
+        {
+            if (BinaryPrimitives.ReadInt32LittleEndian(source[GetBufferDescriptorOffset(i)..])
+                > BinaryPrimitives.ReadInt32LittleEndian(source[GetBufferDescriptorOffset(latest)..]))
+            {
+                latest = i;
+            }
+        }
+
+        return latest;
     }
 
     // Byte offset of varBuf[index] inside the mapping.
