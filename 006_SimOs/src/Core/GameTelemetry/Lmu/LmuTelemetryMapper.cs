@@ -217,11 +217,11 @@ namespace SimOs.Core.GameTelemetry.Lmu
                 data.SectorCount = Math.Max(data.SectorCount, 2);
             }
 
-            if (data.LastLapTime > TimeSpan.Zero && v.mCurSector2 > 0)
+            if (data.LastLapTime > TimeSpan.Zero && v.mLastSector2 > 0)
             {
-                // Sector 3 is the rest of the lap after the cumulative sector-2 split, e.g. a 98.5
-                // s lap with 65.0 gives 33.5 s.
-                data.SectorTime3 = data.LastLapTime - TimeSpan.FromSeconds(v.mCurSector2);
+                // Sector 3 is the rest of the last lap after that lap's cumulative sector-2 split,
+                // e.g. a 98.5 s lap with 65.0 gives 33.5 s.
+                data.SectorTime3 = data.LastLapTime - TimeSpan.FromSeconds(v.mLastSector2);
                 data.SectorCount = Math.Max(data.SectorCount, 3);
             }
 
