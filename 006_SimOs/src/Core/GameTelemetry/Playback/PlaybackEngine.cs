@@ -329,11 +329,24 @@ public partial class PlaybackEngine : ObservableObject, IAsyncDisposable
         var ahead = ReadAheadAsync(spool, segment + 1, token);
         var index = IndexAtOrAfter(frames, CurrentPosition);
         var reachedTheEnd = false;
+        var lastPosition = CurrentPosition;
 
         // The sequence check stops this loop once a later Play has begun, even though its token
         // was never cancelled.
         while (!token.IsCancellationRequested && Volatile.Read(ref _playSequence) == sequence)
         {
+            // A seek moves the position away from the last frame played, so playback continues
+            // from the segment holding the new position.
+            var position = CurrentPosition;
+            if (position != lastPosition)
+            {
+                segment = spool.SegmentIndexFor(position);
+                frames = await spool.LoadSegmentAsync(segment, token);
+                ahead = ReadAheadAsync(spool, segment + 1, token);
+                index = IndexAtOrAfter(frames, position);
+                lastPosition = position;
+            }
+
             if (index >= frames.Count)
             {
                 // A segment that ends past the current position on the last segment means playback
@@ -356,6 +369,7 @@ public partial class PlaybackEngine : ObservableObject, IAsyncDisposable
             var frame = frames[index];
             await EnqueueFrameAsync(frame);
             CurrentPosition = frame.ElapsedTime;
+            lastPosition = frame.ElapsedTime;
 
             // Waits here are gap to gap, so the time spent reading and enqueuing adds up across
             // frames, unlike the in-memory loop.
@@ -434,9 +448,19 @@ public partial class PlaybackEngine : ObservableObject, IAsyncDisposable
         var startPosition = _frames is { Count: > 0 } && _currentFrameIndex < _frames.Count
             ? _frames[_currentFrameIndex].ElapsedTime
             : TimeSpan.Zero;
+        var playingIndex = _currentFrameIndex;
         while (_frames != null && _currentFrameIndex < _frames.Count && !token.IsCancellationRequested)
         {
-            var frame = _frames[_currentFrameIndex];
+            // A seek moves the index away from the frame this loop expected, so the clock
+            // restarts from the frame it chose.
+            if (_currentFrameIndex != playingIndex)
+            {
+                playingIndex = _currentFrameIndex;
+                startTimestamp = _timeProvider.GetTimestamp();
+                startPosition = _frames[playingIndex].ElapsedTime;
+            }
+
+            var frame = _frames[playingIndex];
 
             // Fire a frame
             EnqueueFrameAsync(frame);
@@ -469,19 +493,24 @@ public partial class PlaybackEngine : ObservableObject, IAsyncDisposable
                     }
                     catch
                     {
-                        // Any failure of the wait, cancellation included, ends the loop and leaves
-                        // it through the Stopped state below.
+                        // Any failure of the wait, cancellation included, ends the loop.
                         break;
                     }
                 }
             }
 
-            _currentFrameIndex++;
+            // A seek during the wait has already placed the index, so it is only advanced when
+            // it still points at the frame just played.
+            Interlocked.CompareExchange(ref _currentFrameIndex, playingIndex + 1, playingIndex);
+            playingIndex++;
         }
 
-        // Pausing cancels this loop, so this can overwrite Paused with Stopped after the pause,
-        // and a loop from an earlier play can reach here while a newer one runs.
-        SetState(PlaybackState.Stopped);
+        // Pause and Stop cancel this loop and set the state themselves, so only a loop that
+        // was not cancelled marks playback stopped.
+        if (!token.IsCancellationRequested)
+        {
+            SetState(PlaybackState.Stopped);
+        }
     }
 
     /// <summary>
