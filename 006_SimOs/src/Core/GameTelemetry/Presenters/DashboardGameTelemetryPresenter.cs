@@ -174,6 +174,10 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
     /// </summary>
     private bool _renderServiceDisposed;
     /// <summary>
+    /// The shutdown queued by <see cref="DisablePresenter"/>, so a later enable runs after it.
+    /// </summary>
+    private Task? _pendingShutdown;
+    /// <summary>
     /// A display pipeline left running by an earlier presenter, offered to
     /// <see cref="InitializeDisplayCoreAsync"/> exactly once.
     /// </summary>
@@ -490,7 +494,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
         StopKeepaliveTimer();
         StopDisplayRediscoveryTimer();
         CancelPendingInitialization();
-        Task.Run(ShutdownAsync);
+        _pendingShutdown = Task.Run(ShutdownAsync);
     }
 
     public async Task DisablePresenterAsync()
@@ -512,10 +516,16 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
         _shouldProcess = true;
         LogProcessingStarted("EnablePresenter");
         _dispatcher.FrameEmitted += OnTelemetryFrame;
-        // A retired presenter has no screen, so turning it back on must establish one. An
-        // initialization already underway or already finished is left alone.
-        if (!IsDisplayInitialized)
-            Task.Run(RestartInitializationAsync);
+        // A retired presenter has no screen, so turning it back on must establish one. A queued
+        // shutdown is waited out first. An initialization already underway or already finished
+        // is left alone.
+        var shutdown = _pendingShutdown;
+        Task.Run(async () =>
+        {
+            if (shutdown is not null)
+                await shutdown;
+            await RestartInitializationAsync();
+        });
     }
 
     public void SetBrightness(byte brightness)
@@ -577,6 +587,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
             // detached again to restore the off state.
             if (!IsDisplayInitialized && !wasProcessing)
             {
+                _shouldProcess = false;
                 _dispatcher.FrameEmitted -= OnTelemetryFrame;
             }
         }
