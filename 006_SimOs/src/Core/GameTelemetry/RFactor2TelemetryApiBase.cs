@@ -323,14 +323,14 @@ public abstract class RFactor2TelemetryApiBase : TelemetryApiBase
         if (telemetry.mNumVehicles == 0)
             return;
 
-        // The returned index points into the telemetry vehicle array. It is also used below to
-        // index the scoring array.
+        // The returned index points into the telemetry vehicle array. The scoring entry is
+        // matched separately by vehicle id.
         int playerIdx = FindPlayerIndex(telemetry, scoring);
         if (playerIdx < 0)
             return;
 
         var vehTelem = telemetry.mVehicles[playerIdx];
-        var playerScoring = scoring.mVehicles[playerIdx];
+        var playerScoring = scoring.mVehicles[FindScoringIndex(scoring, vehTelem.mID, playerIdx)];
 
         // The record comes from the processor's pool and is handed back through Process and
         // AddOrUpdate, so every field that depends on this frame is set before publishing.
@@ -584,11 +584,11 @@ public abstract class RFactor2TelemetryApiBase : TelemetryApiBase
             data.SectorTime2 = TimeSpan.FromSeconds(playerScoring.mCurSector2 - playerScoring.mCurSector1);
             data.SectorCount = Math.Max(data.SectorCount, 2);
         }
-        // The third sector is the last lap time minus the cumulative sector 2 time. For example,
-        // 100 s minus 65 s gives 35 s.
-        if (data.LastLapTime > TimeSpan.Zero && playerScoring.mCurSector2 > 0)
+        // The third sector is the last lap time minus that lap's cumulative sector 2 time. For
+        // example, 100 s minus 65 s gives 35 s.
+        if (data.LastLapTime > TimeSpan.Zero && playerScoring.mLastSector2 > 0)
         {
-            data.SectorTime3 = data.LastLapTime - TimeSpan.FromSeconds(playerScoring.mCurSector2);
+            data.SectorTime3 = data.LastLapTime - TimeSpan.FromSeconds(playerScoring.mLastSector2);
             data.SectorCount = Math.Max(data.SectorCount, 3);
         }
 
@@ -872,7 +872,7 @@ public abstract class RFactor2TelemetryApiBase : TelemetryApiBase
             CurrentSector = compSector,
             SectorTime1 = veh.mCurSector1 > 0 ? (float?)veh.mCurSector1 : null,
             SectorTime2 = veh.mCurSector2 > veh.mCurSector1 ? (float?)(veh.mCurSector2 - veh.mCurSector1) : null,
-            SectorTime3 = veh.mLastLapTime > 0 && veh.mCurSector2 > 0 ? (float?)(veh.mLastLapTime - veh.mCurSector2) : null,
+            SectorTime3 = veh.mLastLapTime > 0 && veh.mLastSector2 > 0 ? (float?)(veh.mLastLapTime - veh.mLastSector2) : null,
             BestSectorTime1 = veh.mBestSector1 > 0 ? (float?)veh.mBestSector1 : null,
             BestSectorTime2 = veh.mBestSector2 > veh.mBestSector1 ? (float?)(veh.mBestSector2 - veh.mBestSector1) : null,
             BestSectorTime3 = veh.mBestLapTime > 0 && veh.mBestSector2 > 0 ? (float?)(veh.mBestLapTime - veh.mBestSector2) : null
@@ -925,6 +925,16 @@ public abstract class RFactor2TelemetryApiBase : TelemetryApiBase
             }
         }
         return telemetry.mNumVehicles > 0 ? 0 : -1;
+    }
+
+    private static int FindScoringIndex(rF2Scoring scoring, int id, int fallback)
+    {
+        for (int i = 0; i < scoring.mScoringInfo.mNumVehicles && i < scoring.mVehicles.Length; i++)
+        {
+            if (scoring.mVehicles[i].mID == id)
+                return i;
+        }
+        return fallback;
     }
 
     /// <summary>
