@@ -635,11 +635,11 @@ namespace SimOs.Core.GameTelemetry
             data.TractionControlLevel3 = TryGetValue(sd, "dcTractionControlToggle", 0);
             data.AbsLevel = (int)TryGetValue(sd, "dcABS", 0f);
 
-            // DRS: -1 = not possible, 0 = available but not active, 1 = blue box, 2 = active.
+            // DRS: below 1 = not available, 1 and 2 = available but not active, 3 = active.
             var drsStatus = TryGetValue(sd, "DRS_Status", 0);
-            // Values 1 and 2 both count as available; −1 and 0 do not.
+            // Values 1 and above count as available; −1 and 0 do not.
             data.DrsAvailable = drsStatus >= 1;
-            data.DrsActive = drsStatus == 2;
+            data.DrsActive = drsStatus == 3;
             data.IncidentCount = TryGetValue(sd, "PlayerCarMyIncidentCount", 0);
             var engineWarnings = TryGetValue(sd, "EngineWarnings", 0);
             // A stalled engine suppresses the warning, so the pressure and temperature bits that
