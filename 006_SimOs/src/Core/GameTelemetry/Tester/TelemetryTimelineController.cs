@@ -19,6 +19,7 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
     private TimeSpan _lastElapsedTime;
     private long _liveRecordingStartTimestamp;
     private Task? _liveRecordingTask;
+    private CancellationTokenSource? _liveRecordingCts;
 
     /// <summary>
     /// TimeProvider is injectable so live-recording elapsed times can be driven by a fake clock.
@@ -199,6 +200,10 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
             _telemetryQueue.AddOrUpdate(lastFrame);
             TimelinePositionChanged?.Invoke(GetFrameTime(lastFrame));
         }
+
+        // Marks this playback as finished so IsPlaying clears and a later PlayAsync can start.
+        if (_cts is not null && _cts.Token == ct)
+            _cts.Cancel();
     }
 
     public void Pause()
@@ -219,20 +224,22 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
         if (IsLiveRecording)
             return;
 
+        Pause();
         IsLiveRecording = true;
         LiveRecordingChanged?.Invoke(true);
         _liveRecordingStartTimestamp = _timeProvider.GetTimestamp();
         _lastElapsedTime = TimeSpan.Zero;
-        // This replaces any playback source without cancelling it. Playback and recording share
-        // _cts, so Pause() also ends recording.
-        _cts = new CancellationTokenSource();
+        // Playback is stopped above. Recording has its own source, so Pause() leaves recording
+        // running.
+        var cts = new CancellationTokenSource();
+        _liveRecordingCts = cts;
         _liveRecordingTask = Task.Run(async () =>
         {
-            while (!_cts.IsCancellationRequested)
+            while (!cts.IsCancellationRequested)
             {
                 try
                 {
-                    var data = await _telemetryQueue.DequeueAsync(_cts.Token).ConfigureAwait(false);
+                    var data = await _telemetryQueue.DequeueAsync(cts.Token).ConfigureAwait(false);
                     if (data is null || data.IsNull)
                         continue;
 
@@ -267,6 +274,7 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
         Pause();
         StopLiveRecording();
         _cts?.Dispose();
+        _liveRecordingCts?.Dispose();
 
         await Task.CompletedTask;
     }
@@ -279,7 +287,7 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
         IsLiveRecording = false;
         // Cancelling ends the pending DequeueAsync with OperationCanceledException, which breaks
         // the recording loop.
-        _cts?.Cancel();
+        _liveRecordingCts?.Cancel();
         _liveRecordingTask = null;
         LiveRecordingChanged?.Invoke(false);
     }
