@@ -65,13 +65,13 @@ public class SimHubDeviceProfileInstallationStepService(
       return;
     }
 
-    var packages = await packageService.InstallAsync(cancellationToken).ConfigureAwait(false);
+    var packages = await RestartSimHubOnFailureAsync(() => packageService.InstallAsync(cancellationToken)).ConfigureAwait(false);
     foreach (var package in packages)
     {
       Logger.LogInformation("SimHub device package for {WheelType}: {State}", package.WheelType, package.State);
     }
 
-    var results = await profileService.ApplyAsync(progress, cancellationToken).ConfigureAwait(false);
+    var results = await RestartSimHubOnFailureAsync(() => profileService.ApplyAsync(progress, cancellationToken)).ConfigureAwait(false);
     // Package failures are checked only after profiles are applied, so profile changes still
     // happen when a package could not be installed.
     var failedPackages = packages.Where(package => FailedPackageStates.Contains(package.State)).Select(package => package.WheelType).ToList();
@@ -117,5 +117,18 @@ public class SimHubDeviceProfileInstallationStepService(
     await simHubProcessCoordinator.TryRestartAsync().ConfigureAwait(false);
     progress.Report(new ProgressReport(results.Count, results.Count, "SimHub Profile", summary, IsIndeterminate: false, MatchTotal: true));
     Logger.LogInformation("SimHub device profile switch completed. {Summary}", summary);
+  }
+
+  private async Task<T> RestartSimHubOnFailureAsync<T>(Func<Task<T>> action)
+  {
+    try
+    {
+      return await action().ConfigureAwait(false);
+    }
+    catch
+    {
+      await simHubProcessCoordinator.TryRestartAsync().ConfigureAwait(false);
+      throw;
+    }
   }
 }
