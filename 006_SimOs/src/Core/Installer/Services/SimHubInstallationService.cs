@@ -206,7 +206,8 @@ public class SimHubInstallationService : InstallationStepServiceBase, IUpdateTar
         var result = await _helperClient.ExecuteAsync(command, progress, cancellationToken);
         if (!result.Success)
         {
-            Logger.LogWarning($"SimHub installer failed: {result.Message} (code {result.ErrorCode})");
+            Logger.LogError($"SimHub installer failed: {result.Message} (code {result.ErrorCode})");
+            throw new InvalidOperationException($"SimHub installer failed: {result.Message} (code {result.ErrorCode})");
         }
 
         progress.Report(new ProgressReport(1, 1, "SimHub", "Installation complete", IsIndeterminate: false,
