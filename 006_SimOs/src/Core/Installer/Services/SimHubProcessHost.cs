@@ -53,12 +53,15 @@ internal sealed class SimHubProcessHost : ISimHubProcessHost
 
             try
             {
-                if (!process.CloseMainWindow())
+                if (!process.CloseMainWindow() || !process.WaitForExit(5000))
                 {
                     process.Kill();
                 }
 
-                process.WaitForExit(5000);
+                if (!process.WaitForExit(5000))
+                {
+                    closedAll = false;
+                }
             }
             catch (Exception exception)
             {
