@@ -53,7 +53,7 @@ internal static class SidebarCompositeRenderer
     /// <summary>Returns a copy of the context with a different layout target.</summary>
     private static EffectRenderContext WithTarget(EffectRenderContext ctx, RuleTarget target)
     {
-        // Only these fields are carried over. Authoring, UseEffectTime and any other context
+        // Only these fields are carried over. Any other context
         // members take their defaults in sub-renders.
         return new EffectRenderContext
         {
@@ -63,6 +63,8 @@ internal static class SidebarCompositeRenderer
             Bag = ctx.Bag,
             Registry = ctx.Registry,
             TimeDelta = ctx.TimeDelta,
+            Authoring = ctx.Authoring,
+            UseEffectTime = ctx.UseEffectTime,
         };
     }
 }
