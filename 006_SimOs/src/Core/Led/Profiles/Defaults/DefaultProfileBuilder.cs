@@ -197,11 +197,14 @@ public sealed class DefaultProfileBuilder : IDefaultProfileBuilder
             return;
         }
 
-        // One rule covers every matrix group in the cluster. A map with several clusters can
-        // therefore produce duplicate "default-gear-matrix" ids.
+        // One rule covers every matrix group in the cluster. The first cluster keeps the
+        // "default-gear-matrix" id; later clusters add their cluster name so each id stays unique.
+        var ruleId = rules.Any(r => r.Id == "default-gear-matrix")
+            ? $"default-gear-matrix-{clusterName}"
+            : "default-gear-matrix";
         rules.Add(new ConditionalRule<ILedEffect>
         {
-            Id = "default-gear-matrix",
+            Id = ruleId,
             Name = "Gear display",
             Source = RuleSource.SystemDefault,
             When = AlwaysTrue,
