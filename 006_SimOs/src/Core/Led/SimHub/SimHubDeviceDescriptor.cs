@@ -57,8 +57,8 @@ public sealed record SimHubDeviceDescriptor(
     {
         var lists = new List<int>[count];
         for (var i = 0; i < count; i++) lists[i] = new();
-        // Counts every mapping item, whatever its role, so the index is the item's position in
-        // Items.
+        // Advances over every mapping item, whatever its role, by the number of physical LEDs that
+        // item covers.
         var physicalLed = 0;
         foreach (var item in mappings.EnumerateArray())
         {
@@ -76,7 +76,7 @@ public sealed record SimHubDeviceDescriptor(
                     throw new InvalidDataException($"{deviceName} physical LED {physicalLed} names {noun} {sourceIndex + 1} of {count}.");
                 for (var r = 0; r < Math.Max(1, repeatCount); r++) lists[sourceIndex].Add(physicalLed + r);
             }
-            physicalLed++;
+            physicalLed += Math.Max(1, item.TryGetProperty("RepeatCount", out var itemRepeat) ? itemRepeat.GetInt32() : 1);
         }
         // Every logical button or extra LED must drive at least one physical LED.
         for (var i = 0; i < count; i++)
