@@ -49,7 +49,7 @@ public sealed class RestResponse<TData, TError> : IRestResponse<TData, TError>
     public HttpStatusCode StatusCode => HttpResponseMessage.StatusCode;
 
     public bool HasError => !IsSuccessful;
-    public bool HasErrorWithData => !IsSuccessful && Data != null;
+    public bool HasErrorWithData => !IsSuccessful && Error != null;
 
     public bool IsSuccessful => HttpResponseMessage.IsSuccessStatusCode;
     public bool IsSuccessfulWithData => IsSuccessful && Data != null;
