@@ -483,6 +483,10 @@ public class SimOsFirmwareUpdateManager(
         } catch (OperationCanceledException) when (_cancellationToken.IsCancellationRequested) {
             IsUpdating = false;
             throw Canceled();
+        } catch (Exception) {
+            IsUpdating = false;
+            DeletePartialDownload(downloadFilename);
+            throw;
         }
 
         // Any outcome other than success ends the update before the device is asked to enter DFU
