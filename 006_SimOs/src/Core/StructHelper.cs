@@ -18,9 +18,9 @@ public static class StructHelper
 
         try
         {
-            // Passing true frees any old contents of the block first. The block is fresh from
+            // Passing false skips freeing any old contents of the block. The block is fresh from
             // AllocHGlobal, so nothing there is meant to be freed.
-            Marshal.StructureToPtr(structure, ptr, true);
+            Marshal.StructureToPtr(structure, ptr, false);
             Marshal.Copy(ptr, arr, 0, size);
             return arr;
         }
