@@ -357,8 +357,8 @@ public partial class LedVisualizerMode : ObservableObject, IVisualizerMode
         var changes = new List<(string LedGroupId, Color Color)>();
         lock (_ledColorsLock)
         {
-            // Only the group color is written here; per-LED colors stay as they are. Where per-LED
-            // colors cover an offset, GetRegionColor will still show them.
+            // The group color is written here and any stored per-LED colors for that group are
+            // dropped, so GetRegionColor and the samples show the applied color.
             foreach (var region in SelectedRegions.Where(r => IsLedRegion(r.Type)))
             {
                 if (!string.IsNullOrEmpty(region.LedGroupId))
@@ -366,6 +366,7 @@ public partial class LedVisualizerMode : ObservableObject, IVisualizerMode
                     // Several selected regions that share a group write the same key, so the group
                     // takes one color but appears once per region in the change list.
                     _ledColors[region.LedGroupId] = color;
+                    _ledColorsPerLed.Remove(region.LedGroupId);
                     changes.Add((region.LedGroupId, color));
                 }
             }
@@ -414,6 +415,7 @@ public partial class LedVisualizerMode : ObservableObject, IVisualizerMode
                 // overwrites the earlier one in the stored colors, yet both entries stay in the
                 // changes list.
                 _ledColors[groupId] = color;
+                _ledColorsPerLed.Remove(groupId);
                 changes.Add((groupId, color));
             }
         }
