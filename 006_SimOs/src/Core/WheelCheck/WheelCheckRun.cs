@@ -110,8 +110,10 @@ public sealed class WheelCheckRun
 
                 if (step.Kind == WheelCheckStepKind.Screen)
                 {
-                    // Each screen step asks for a fresh session; the one before it was closed
-                    // unless a touch check was still waiting on it.
+                    // Each screen step asks for a fresh session; one still open for a touch check
+                    // is closed first.
+                    await CloseScreenAsync(screen);
+                    screen = null;
                     screen = _openScreen is null ? null : await _openScreen(cancellationToken);
                     if (screen is null)
                     {
