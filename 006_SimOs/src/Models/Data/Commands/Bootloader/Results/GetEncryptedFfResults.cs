@@ -27,6 +27,6 @@ public struct GetEncryptedFfResults
     /// <summary>
     /// Encrypted data
     /// </summary>
-    [MarshalAs(UnmanagedType.ByValArray, SizeConst = CommandConstants.CommandPacketBodySize)]
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = CommandConstants.CommandPacketSize - 3)]
     public byte[] Data;
 }
