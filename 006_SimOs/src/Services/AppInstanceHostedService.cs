@@ -96,6 +96,8 @@ public sealed class AppInstanceHostedService : IAppInstanceHostedService, IHoste
             // Could not create the channel. The rest of the app, and every other
             // hosted service, starts regardless.
             _logger.LogError("Instance activation listener could not open {PipeName}: {Message}", _pipeName, ex.Message);
+            // Not listening, so IsListening must report false.
+            Interlocked.Exchange(ref _started, 0);
             return Task.CompletedTask;
         }
 
