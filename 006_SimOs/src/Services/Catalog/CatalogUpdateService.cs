@@ -185,7 +185,8 @@ public sealed class CatalogUpdateService : ICatalogUpdateService, IHostedService
         CatalogUpdateStatus status = install.Status switch
         {
             CatalogInstallStatus.Installed => unedited ? CatalogUpdateStatus.Installed : CatalogUpdateStatus.NotInstalled,
-            _ => CatalogUpdateStatus.NotFound,
+            CatalogInstallStatus.NotFound => CatalogUpdateStatus.NotFound,
+            _ => CatalogUpdateStatus.Failed,
         };
 
         _logger?.LogInformation("Catalog update of {0} to version {1}: {2}", entry.ItemId, newest, status);
