@@ -1297,8 +1297,8 @@ public partial class TaskDialogService : ObservableObject, ITaskDialogService, I
 
         try
         {
-            // Stops at the first cancellation; a failing step does not end the loop here, whatever
-            // StopOnError says.
+            // Stops at the first cancellation, and at the first failing step when StopOnError is
+            // set.
             for (var i = 0; i < operation.Steps.Count; i++)
             {
                 ct.ThrowIfCancellationRequested();
@@ -1369,6 +1369,11 @@ public partial class TaskDialogService : ObservableObject, ITaskDialogService, I
 
                 // Allow cancellation between steps
                 ct.ThrowIfCancellationRequested();
+
+                if (operation.StopOnError && state.HasErrors)
+                {
+                    break;
+                }
             }
         }
         catch (OperationCanceledException)
