@@ -402,9 +402,9 @@ public partial class DashboardDesignerViewModel
             return;
         }
 
-        // This only forces the flag to true when OverlayLayer is null; if a layer exists, the flag
-        // stays at its current value.
-        editableLayout.OverlaysEnabled = editableLayout.OverlayLayer != null ? editableLayout.OverlaysEnabled : true;
+        // This forces the flag to true when OverlayLayer is null; if a layer exists, the flag
+        // is flipped.
+        editableLayout.OverlaysEnabled = editableLayout.OverlayLayer != null ? !editableLayout.OverlaysEnabled : true;
         ForceRenderFrame();
     }
 
@@ -445,8 +445,8 @@ public partial class DashboardDesignerViewModel
             return;
         }
 
-        // As with overlays, the flag becomes true only when there is no PopupLayer.
-        editableLayout.PopupsEnabled = editableLayout.PopupLayer != null ? editableLayout.PopupsEnabled : true;
+        // As with overlays, the flag becomes true when there is no PopupLayer and is flipped otherwise.
+        editableLayout.PopupsEnabled = editableLayout.PopupLayer != null ? !editableLayout.PopupsEnabled : true;
         ForceRenderFrame();
     }
 
