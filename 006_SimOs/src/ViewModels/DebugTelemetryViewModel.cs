@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -13,6 +14,7 @@ public partial class DebugTelemetryViewModel : ViewModelBase
 {
     private readonly DebugTelemetryAnimator? _animator;
     private readonly DebugTelemetryApi _debugApi;
+    private readonly PropertyChangedEventHandler _apiPropertyChangedHandler;
     /// <summary>
     /// Re-entrancy guard shared by SyncFromApi and SyncToApi. Each generated setter calls
     /// SyncToApi, so without this flag every field copied in SyncFromApi would push the whole,
@@ -296,13 +298,14 @@ public partial class DebugTelemetryViewModel : ViewModelBase
         // Registered after the first SyncFromApi so the initial copy is not repeated. Changes
         // raised while this view model is itself writing to the API are ignored through
         // _isSyncing, so a SyncToApi does not bounce straight back into SyncFromApi.
-        _debugApi.PropertyChanged += (_, e) =>
+        _apiPropertyChangedHandler = (_, e) =>
         {
             if (!_isSyncing)
             {
                 SyncFromApi();
             }
         };
+        _debugApi.PropertyChanged += _apiPropertyChangedHandler;
     }
 
     /// <summary>
@@ -1101,6 +1104,7 @@ public partial class DebugTelemetryViewModel : ViewModelBase
     public override Task OnNavigatedFromAsync()
     {
         StopAnimationAndIdle();
+        _debugApi.PropertyChanged -= _apiPropertyChangedHandler;
         return Task.CompletedTask;
     }
 
