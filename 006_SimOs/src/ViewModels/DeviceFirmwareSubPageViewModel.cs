@@ -1625,7 +1625,8 @@ public partial class DeviceFirmwareSubPageViewModel : ViewModelBase
 
                     var downloader = ctx.ServiceProvider.GetRequiredService<AsyncDownloader>();
                     await using var fs = new FileStream(targetPath, FileMode.Create);
-                    await downloader.DownloadFileAsync(link, fs, progress, ct);
+                    if (!await downloader.DownloadFileAsync(link, fs, progress, ct))
+                        throw new FirmwareUpdateException(DeviceFirmwareStrings.Update_DownloadFailed);
                     firmwareFilePath = targetPath;
                     downloadedVersion = info.GetValueOrDefault("Version");
                 }
@@ -1779,7 +1780,8 @@ public partial class DeviceFirmwareSubPageViewModel : ViewModelBase
 
                     var downloader = ctx.ServiceProvider.GetRequiredService<AsyncDownloader>();
                     await using var fs = new FileStream(targetPath, FileMode.Create);
-                    await downloader.DownloadFileAsync(link, fs, progress, ct);
+                    if (!await downloader.DownloadFileAsync(link, fs, progress, ct))
+                        throw new FirmwareUpdateException(DeviceFirmwareStrings.Update_DownloadFailed);
                     firmwareFilePath = targetPath;
                 }
             });
