@@ -672,7 +672,7 @@ public partial class DeviceInputTestSubPageViewModel : ViewModelBase
             // The disarm has to target the outgoing adapter before DeviceAdapter is cleared.
             // UpdateRawInputCaptureArming only acts on whatever adapter is current, so it would
             // never reach this one.
-            await DisarmPreviousRawInputCaptureAsync(adapter).ConfigureAwait(false);
+            await DisarmPreviousRawInputCaptureAsync(adapter);
             DeviceAdapter = null;
             _deviceSettings = null;
             BindDeviceAdapter();
@@ -684,6 +684,11 @@ public partial class DeviceInputTestSubPageViewModel : ViewModelBase
         if (DeviceAdapter?.Id == replacementAdapter.Id)
         {
             DeviceAdapter.PropertyChanged -= OnDeviceAdapterPropertyChanged;
+            if (!ReferenceEquals(DeviceAdapter, replacementAdapter))
+            {
+                _rawInputCaptureArmed = false;
+            }
+
             DeviceAdapter = replacementAdapter;
             BindDeviceAdapter();
             return;
@@ -698,7 +703,7 @@ public partial class DeviceInputTestSubPageViewModel : ViewModelBase
             previousAdapter.PropertyChanged -= OnDeviceAdapterPropertyChanged;
         }
 
-        await DisarmPreviousRawInputCaptureAsync(previousAdapter).ConfigureAwait(false);
+        await DisarmPreviousRawInputCaptureAsync(previousAdapter);
         DeviceAdapter = replacementAdapter;
         _deviceSettings = null;
         BindDeviceAdapter();
