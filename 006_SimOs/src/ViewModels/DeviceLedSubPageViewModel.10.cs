@@ -62,7 +62,7 @@ public partial class DeviceLedSubPageViewModel : IExternalLedImportTarget
         {
             json = await File.ReadAllTextAsync(path);
         }
-        catch (IOException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
             StatusMessage = Status_SimHubImportUnreadable;
             return;
