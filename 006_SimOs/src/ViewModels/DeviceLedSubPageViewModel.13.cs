@@ -526,6 +526,10 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
             }
             if (Painting is not null && !_isNavigationSuspended)
             {
+                Painting.EditSessionStarted -= OnEditSessionStarted;
+                Painting.EditSessionEnded -= OnEditSessionEnded;
+                PhaseLayerInspection?.EditSessionStarted -= OnEditSessionStarted;
+                PhaseLayerInspection?.EditSessionEnded -= OnEditSessionEnded;
                 Painting.EditSessionStarted += OnEditSessionStarted;
                 Painting.EditSessionEnded += OnEditSessionEnded;
                 PhaseLayerInspection?.EditSessionStarted += OnEditSessionStarted;
@@ -690,9 +694,9 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
         {
             groups = item;
         }
-        // If every built-in group is present, routing is refused with the no-physical-groups
-        // guidance.
-        if (groups.ContainsAll(DetailedModeOptions.BuiltInGroups))
+        // If no group beyond the built-in ones is present, routing is refused with the
+        // no-physical-groups guidance.
+        if (groups.All(group => DetailedModeOptions.BuiltInGroups.Contains(group)))
         {
             Sidebar.UltraLinkGuidance = DeviceLedStrings.Route_UltraLinkNoPhysicalGroups;
             return;
@@ -742,11 +746,12 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
                     originalCandidateId = candidateId;
                 }
             }
-            // Last fallback: the single device whose map key equals the old gate. SingleOrDefault
-            // throws when more than one device matches.
-            originalCandidateId ??= DeviceRegistry.KnownDeviceIds.SingleOrDefault(id =>
+            // Last fallback: the single device whose map key equals the old gate. No id is chosen
+            // when none or more than one device matches.
+            originalCandidateId ??= DeviceRegistry.KnownDeviceIds.Where(id =>
                 DeviceRegistry.TryGetSettings(id, out var settings)
-                && settings.LedMapKey == originalGate);
+                && settings.LedMapKey == originalGate)
+                .Select(id => (Guid?)id).Take(2).ToList() is [var onlyGateId] ? onlyGateId : null;
             // If ownership of the old gate cannot be taken, nothing is routed, and the old lease
             // is neither cancelled nor disposed.
             if (!SidebarGateCoordinator.TryTakeOwnership(
@@ -987,7 +992,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
             selectedColorTheme: SelectedColorTheme, phaseLayers: CaptureDraftPhaseLayers());
         // The copy's id is fixed before the exclusive run starts.
         var copyTargetId = Guid.NewGuid();
-        if (!await ConfigurationSequence.RunExclusiveAsync(
+        if (await ConfigurationSequence.RunExclusiveAsync(
             new TimeSpan(0, 0, 30), TimeSpan.Zero,
             Task.FromCanceled<bool>(new CancellationToken(true)),
             async _ => await _ledProfileSaver.SaveAsCopyAtomicAsync(ColorDraftGeneration,
