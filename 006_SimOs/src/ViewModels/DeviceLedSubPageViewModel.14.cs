@@ -439,7 +439,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
     {
         if (SelectedProfile is null
             || CatalogService is null
-            || _confirmations is not { ConfirmAsync: not null })
+            || _confirmations is not { ConfirmAsync: not null, ConfirmPublishAsync: not null })
         {
             HasPersistenceIssue = true;
             return;
@@ -626,11 +626,15 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
     }
 
     [RelayCommand(CanExecute = nameof(HasSelectedProfile))]
-    private static void CopyProfileId()
+    private void CopyProfileId()
     {
-        // The copied text is the same for every profile, because the selected profile id is not
-        // used.
-        Clipboard.SetText($"{LedProductCatalog.ProductKey}/default");
+        if (SelectedProfile is null)
+        {
+            return;
+        }
+
+        // The copied text includes the selected profile id.
+        Clipboard.SetText($"{LedProductCatalog.ProductKey}/{SelectedProfile.Id}");
     }
 
     [RelayCommand(CanExecute = nameof(HasSelectedProfile))]
