@@ -285,6 +285,16 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
         }
         OnPropertyChanged(nameof(CanIdentifyPaintingLed));
 
+        if (DeviceViewModel is { } attachedDevice)
+        {
+            attachedDevice.PropertyChanged -= OnDeviceViewModelPropertyChanged;
+            attachedDevice.PropertyChanged += OnDeviceViewModelPropertyChanged;
+        }
+        if (DeviceAdapter is { } attachedAdapter)
+        {
+            attachedAdapter.PropertyChanged -= OnDeviceAdapterPropertyChanged;
+            attachedAdapter.PropertyChanged += OnDeviceAdapterPropertyChanged;
+        }
         _previewService.RulesEvaluated += OnRulesEvaluated;
         _previewService.BufferChanged += OnPreviewBufferChanged;
         _previewService.SnapshotChanged += OnPreviewSnapshotChanged;
