@@ -155,6 +155,14 @@ public sealed partial class DeviceUltraLinkSubPageViewModel
         {
             DisposeLighting();
             _lightingAdapterId = adapter.Id;
+            // Disposal detaches the store handlers; the page is still active, so they are attached
+            // again.
+            if (!_lightingStoreSubscribed)
+            {
+                _devicePersistence.DeviceSettingsUpdated += OnLightingDeviceSettingsUpdated;
+                _lightingPreferences.Changed += OnCardDialLightingChanged;
+                _lightingStoreSubscribed = true;
+            }
         }
         _lightingMap = map;
         // Live status is required for the preview to reflect the actual encoder modes; without it
