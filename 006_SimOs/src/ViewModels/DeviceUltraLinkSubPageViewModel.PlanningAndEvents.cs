@@ -413,10 +413,14 @@ public sealed partial class DeviceUltraLinkSubPageViewModel
             {
                 var row = encoder.ModeNames[mode];
                 // Pass one keeps a number only if its row is in use, the pair fits the range, and
-                // no earlier row already holds it; otherwise the row is reset to 0.
-                if (!IsNumberedMode(encoder, mode) || !IsValidButtonPair(row.ButtonNumber, lastButton) || !used.Add(row.ButtonNumber))
+                // no earlier row already holds either button of it; otherwise the row is reset to 0.
+                if (!IsNumberedMode(encoder, mode) || !IsValidButtonPair(row.ButtonNumber, lastButton) || used.Contains(row.ButtonNumber + 1) || !used.Add(row.ButtonNumber))
                 {
                     row.ButtonNumber = 0;
+                }
+                else
+                {
+                    used.Add(row.ButtonNumber + 1);
                 }
             }
         }
@@ -434,7 +438,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel
                     continue;
                 }
 
-                while (nextButton + 1 <= lastButton && used.Contains(nextButton))
+                while (nextButton + 1 <= lastButton && (used.Contains(nextButton) || used.Contains(nextButton + 1)))
                 {
                     nextButton += 2;
                 }
@@ -448,6 +452,7 @@ public sealed partial class DeviceUltraLinkSubPageViewModel
 
                 encoder.ModeNames[mode].ButtonNumber = nextButton;
                 used.Add(nextButton);
+                used.Add(nextButton + 1);
                 nextButton += 2;
             }
         }
