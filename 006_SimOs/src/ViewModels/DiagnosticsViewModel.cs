@@ -184,6 +184,8 @@ public partial class DiagnosticsViewModel(
 
         // Passes a copy of the current roots, which may be a loaded snapshot rather than the live
         // tree.
+        try
+        {
         var snapshot = _diagnosticsService.CaptureUsbTreeSnapshot([.. UsbRoots]);
 
         // FilterIndex is 1-based, so 2 is the plain-text entry. Any other value writes JSON.
@@ -196,6 +198,11 @@ public partial class DiagnosticsViewModel(
                 stream,
                 snapshot,
                 UsbTreeSnapshotJsonContext.Default.UsbTreeSnapshot);
+        }
+        }
+        catch (Exception ex)
+        {
+            ExportProgressMessage = $"Export failed: {ex.Message}";
         }
     }
 
