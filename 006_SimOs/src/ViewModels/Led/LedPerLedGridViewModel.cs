@@ -277,6 +277,7 @@ namespace SimOs.ViewModels.Led
             // colour instead of restoring the old per-LED colours.
             _individualColors.Remove(SelectedGroupId);
             _cachedIndividualColors.Remove(SelectedGroupId);
+            HandleAllToIndividualTransition(SelectedGroupId);
             _groupMode[SelectedGroupId] = PerLedMode.All;
 
             OnModeSyncing = true;
@@ -542,6 +543,11 @@ namespace SimOs.ViewModels.Led
                 row.LedIndex >= colors.Length)
             {
                 return;
+            }
+
+            if (Mode != PerLedMode.Individual)
+            {
+                Array.Fill(colors, _uniformColor.TryGetValue(SelectedGroupId, out var shown) ? shown : Colors.Black);
             }
 
             colors[row.LedIndex] = row.Color;
