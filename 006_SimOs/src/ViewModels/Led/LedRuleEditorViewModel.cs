@@ -1535,6 +1535,11 @@ public partial class LedRuleEditorViewModel : ObservableObject
 
     private void ApplyMainColor(Color color)
     {
+        if (!IsEffectSupported)
+        {
+            return;
+        }
+
         switch (ActiveEditor)
         {
             case SolidColorEffectEditorViewModel solid: solid.Color = color; break;
