@@ -683,10 +683,17 @@ public partial class LedProfileStudioViewModel : ViewModelBase, IDesignerCommand
         SimId = simId;
         // Gear numbers below 1 are left out of the inferred count.
         InferredGearCount = profile.Gears.Count(g => g.GearNumber >= 1);
-        // A profile with a non-positive LED count keeps the current count. Setting LedCount here
-        // runs OnLedCountChanged against the old Profile, since Profile is only reassigned on the
-        // next line.
-        LedCount = profile.LedCount > 0 ? profile.LedCount : LedCount;
+        // A profile with a non-positive LED count keeps the current count. LedCount is set with
+        // the callback suppressed, so OnLedCountChanged does not run against the old Profile.
+        _suppressLedCountCallback = true;
+        try
+        {
+            LedCount = profile.LedCount > 0 ? profile.LedCount : LedCount;
+        }
+        finally
+        {
+            _suppressLedCountCallback = false;
+        }
         Profile = profile;
         Gears = profile.Gears;
         NeedsReviewGears = [];
@@ -823,7 +830,13 @@ public partial class LedProfileStudioViewModel : ViewModelBase, IDesignerCommand
         {
             // Awaiting the cancelled write ensures no write can recreate the recovery file after a
             // discard deletes it.
-            await pending;
+            try
+            {
+                await pending;
+            }
+            catch (OperationCanceledException)
+            {
+            }
         }
 
         // The snapshot is cleared only after the write has finished, so the write never reads a
