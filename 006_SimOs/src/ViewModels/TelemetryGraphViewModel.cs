@@ -489,7 +489,8 @@ public sealed partial class TelemetryGraphViewModel : ViewModelBase, IDisposable
         if (ShouldDispatchToOwner(out var dispatcher))
         {
             var clearAction = new Action(Clear);
-            dispatcher.Invoke(clearAction);
+            // Queued at the same priority as re-posted frames, so frames already queued run first.
+            dispatcher.Invoke(DispatcherPriority.Background, clearAction);
             return;
         }
 
