@@ -295,12 +295,19 @@ public partial class TroubleshooterViewModel : ViewModelBase
     {
         // Setting the stage alone would not refresh the title when a second question replaces one
         // already open.
+        var previous = _question;
         _question = question;
         Stage = TroubleshooterStage.Setup;
 
         // The question can change while the stage stays Setup.
         OnPropertyChanged(nameof(PageTitle));
         OnPropertyChanged(nameof(PageDescription));
+
+        // A replaced question is answered as "later", so its caller does not wait forever.
+        if (!ReferenceEquals(previous, question))
+        {
+            previous?.Answer.TrySetResult(null);
+        }
     }
 
     /// <summary>
