@@ -77,17 +77,14 @@ public sealed class InputTestTile : FrameworkElement
                 FontIcon.FontSizeProperty,
                 InputTestTileParts.IconSize(this, TagIconSize));
 
-            // Pin the tag's columns to the wider of the box and the lines
-            // below it.
-            _tag!.SetCurrentValue(
-                WidthProperty,
+            // Measure the tag's columns at the wider of the box and the lines
+            // below it; once arranged, its width is pinned to the tile's, so its wrapped text
+            // height matches the width it is arranged at.
+            _tag!.Measure(new Size(
                 Math.Max(
                     _box.DesiredSize.Width,
-                    Below(box, ref width, ref height, _reading, _range, _wheelState)));
-
-            // The tag is measured after its width is pinned, so its wrapped text height matches
-            // the width it will be arranged at.
-            _tag.Measure(box);
+                    Below(box, ref width, ref height, _reading, _range, _wheelState)),
+                double.PositiveInfinity));
             height += _tag.DesiredSize.Height;
         }
         else
@@ -163,7 +160,7 @@ public sealed class InputTestTile : FrameworkElement
         ref double height,
         params TextBlock?[] parts)
     {
-        // Width of the widest visible line; zero when none are shown, so the pinned tag width
+        // Width of the widest visible line; zero when none are shown, so the tag's measuring width
         // falls back to the box width.
         var rows = 0.0;
 
@@ -205,6 +202,15 @@ public sealed class InputTestTile : FrameworkElement
         _box.Show(next);
         AutomationProperties.SetName(this, next?.AutomationName ?? string.Empty);
 
+        if (next is not null && _tag is not null)
+        {
+            // A tag carries the text and icon of the view model it was built for, so it is rebuilt.
+            _children.Remove(_tag);
+            _tag = null;
+            _tagIcon = null;
+            InvalidateMeasure();
+        }
+
         Refresh();
     }
 
@@ -240,8 +246,8 @@ public sealed class InputTestTile : FrameworkElement
             return;
         }
 
-        // Parts are created lazily, once, on the first tile that needs them, and never removed;
-        // later tiles only toggle their visibility.
+        // Parts are created lazily, on the first tile that needs them; the lines are never removed
+        // and later tiles only toggle their visibility, while the tag is rebuilt for each tile.
         if (tile.HasTag && _tag is null)
         {
             // The tag's icon and text are read only when the tag is built, so a later TagText or
@@ -422,7 +428,7 @@ public sealed class InputTestTile : FrameworkElement
     private readonly VisualCollection _children;
     private readonly InputTestTileBox _box;
 
-    // Created on the tile's first tag, kept for the length of its life.
+    // Created for each view model that has a tag.
     private Grid? _tag;
     private SymbolIcon? _tagIcon;
 
