@@ -142,6 +142,18 @@ public sealed class InputTestTileBox : FrameworkElement
             _latch.SetCurrentValue(OpacityProperty, latched ? 1.0 : 0.0);
         }
         SetVisible(_flag, tile.IsFlagged);
+        if (_glyph is not null && tile.HasGlyph)
+        {
+            _glyph.SetCurrentValue(SymbolIcon.SymbolProperty, tile.Glyph);
+        }
+        SetVisible(_glyph, tile.HasGlyph);
+        if (_subLabel is not null && tile.HasSubLabel)
+        {
+            _subLabel.SetCurrentValue(TextBlock.TextProperty, tile.SubLabel);
+        }
+        SetVisible(_subLabel, tile.HasSubLabel);
+        SetVisible(_dashed, tile.IsDashed);
+        SetVisible(_link, tile.IsClaimed);
         // Pressed and latched use the shared accent hues. Pressed survives the latch: pressing a
         // latched tile returns to a full-strength accent rather than the softened trace.
         string background = tile.IsDashed ? string.Empty
