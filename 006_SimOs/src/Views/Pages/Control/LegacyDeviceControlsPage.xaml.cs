@@ -130,8 +130,9 @@ public partial class LegacyDeviceControlsPage : INavigableView<LegacyDeviceContr
     {
         if (!_isInitialized || ViewModel.LegacyUsbDeviceAdapter == null) return;
         
-        // This only stores the value on the adapter; the device gets it when Apply is clicked.
+        // This stores the value on the adapter and moves the slider; the device gets it when Apply is clicked.
         ViewModel.LegacyUsbDeviceAdapter.BitePoint = BitePointNumberBox.Value;
+        if (BitePointNumberBox.Value is { } typedBitePoint) BitePointSlider.Value = typedBitePoint;
     }
     
     private void BitePointSlider_OnValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
