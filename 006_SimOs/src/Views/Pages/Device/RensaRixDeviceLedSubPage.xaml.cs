@@ -104,6 +104,9 @@ namespace SimOs.Views.Pages.Device
             // Copy the count into a local so the update callback writes the value shown when Save
             // was clicked.
             var ledCount = LedCount;
+            // No editable device is loaded, so _settingsId may belong to a previous device.
+            if (_adapter is null)
+                return;
             await _devicePersistence.UpdateDeviceSettingsAsync(_settingsId,
                 settings => settings.RawLedCount = ledCount);
         }
