@@ -294,7 +294,14 @@ public partial class WheelTesterPage : SimOsPage, INavigationAware
 	/// </summary>
 	private async void RefreshAdcChannelsButton_OnClick(Object sender, RoutedEventArgs e)
 	{
-		await RefreshAdcChannelsAsync();
+		try
+		{
+			await RefreshAdcChannelsAsync();
+		}
+		catch (Exception ex)
+		{
+			Logger?.LogError($"An error occurred when refreshing the ADC channels: {ex.Message}");
+		}
 	}
 
 	private void ResetAdcChannelsRangesButton_OnClick(Object sender, RoutedEventArgs e)
@@ -362,7 +369,14 @@ public partial class WheelTesterPage : SimOsPage, INavigationAware
 
 	private async void OnAdcChannelsWatchTimerTick(Object? sender, EventArgs e)
 	{
-		await WatchAdcChannelsTickAsync();
+		try
+		{
+			await WatchAdcChannelsTickAsync();
+		}
+		catch (Exception ex)
+		{
+			Logger?.LogError($"An error occurred when polling the ADC channels: {ex.Message}");
+		}
 	}
 
 	private void UpdateAdcChannelsWatchTimerState()
