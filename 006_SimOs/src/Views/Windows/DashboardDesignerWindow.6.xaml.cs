@@ -467,7 +467,8 @@ public partial class DashboardDesignerWindow : global::Wpf.Ui.Controls.FluentWin
         var editor = ViewModel.CompositionEditor;
         // Grid lines and labels go in before the component containers, so the containers sit above
         // them in z-order and get the clicks.
-        DrawComponentGridLines(canvasW, canvasH, editor.Grid);
+        if (editor.Grid is not null)
+            DrawComponentGridLines(canvasW, canvasH, editor.Grid);
         AttachComponentsToGrid(editor, canvasW, canvasH);
 
         foreach (var component in editor.Components)
