@@ -144,8 +144,10 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
                 System.Windows.Controls.Canvas.SetTop(container, geometry.Y);
                 container.Width = Math.Max(1, geometry.Width);
                 container.Height = Math.Max(1, geometry.Height);
-                // The container is resized, but the image keeps the Width and Height set at
-                // creation; Stretch.Fill scales the newly sized bitmap into it.
+                image.Width = Math.Max(1, geometry.Width);
+                image.Height = Math.Max(1, geometry.Height);
+                // The container and image are resized together; Stretch.Fill scales the newly
+                // sized bitmap into the image.
                 RenderComponentToImage(image, component, Math.Max(1, (int)geometry.Width), Math.Max(1, (int)geometry.Height));
                 return;
             }
