@@ -86,6 +86,7 @@ public sealed class ExternalDragPreviewController
 
         _designer = null;
         _previewLayer = null;
+        _ghostRect = null;
     }
 
     /// <summary>
