@@ -362,7 +362,7 @@ namespace SimOs.Views.Windows
         protected override void OnPreviewKeyDown(KeyEventArgs e)
         {
             // Alt must be the only modifier. Ctrl+Alt+Left, for example, does not navigate back.
-            if (e.Key == Key.Left && Keyboard.Modifiers == ModifierKeys.Alt && RootNavigation.CanGoBack)
+            if ((e.Key == Key.System ? e.SystemKey : e.Key) == Key.Left && Keyboard.Modifiers == ModifierKeys.Alt && RootNavigation.CanGoBack)
             {
                 RootNavigation.GoBack();
                 e.Handled = true;
