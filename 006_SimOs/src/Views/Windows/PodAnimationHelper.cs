@@ -77,6 +77,7 @@ public static class PodAnimationHelper
         // Starting from 0 rather than the current opacity restarts the fade, even if an earlier
         // add or remove is still running.
         visual.BeginAnimation(UIElement.OpacityProperty, opacityAnimation);
+        visual.Opacity = 1.0;
     }
 
     /// <summary>
@@ -134,6 +135,11 @@ public static class PodAnimationHelper
 
         visual.BeginAnimation(FrameworkElement.WidthProperty, widthAnimation);
         visual.BeginAnimation(FrameworkElement.HeightProperty, heightAnimation);
+
+        Canvas.SetLeft(visual, newBounds.Left);
+        Canvas.SetTop(visual, newBounds.Top);
+        visual.Width = newBounds.Width;
+        visual.Height = newBounds.Height;
     }
 
     /// <summary>
