@@ -57,7 +57,7 @@ public sealed record PowerEstimateSnapshot(
 	/// pattern has since changed or lapsed.
 	/// </remarks>
 	public bool ConfirmsTestPattern(byte requestedBrightness) =>
-		TestPatternActive && (requestedBrightness == 0 || Brightness == requestedBrightness);
+		requestedBrightness == 0 ? !TestPatternActive : TestPatternActive && Brightness == requestedBrightness;
 }
 
 /// <summary>
