@@ -318,10 +318,6 @@ internal static class InstallerVerifier
     // SYSTEM=FullControl ACLs and no inheritance from the staging root.
     private static string CreateSecureStagingDirectory()
     {
-        // The root is created with default permissions; only the per-call GUID subfolder gets the
-        // restricted ACL.
-        Directory.CreateDirectory(StagingRoot);
-
         var guidDir = Path.Combine(StagingRoot, Guid.CreateVersion7().ToString("N"));
         var dirSecurity = new System.Security.AccessControl.DirectorySecurity();
         // Protecting the ACL with no preserved inheritance drops every rule inherited from the
@@ -339,6 +335,11 @@ internal static class InstallerVerifier
             System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit,
             System.Security.AccessControl.PropagationFlags.None,
             System.Security.AccessControl.AccessControlType.Allow));
+        // The root gets the same restricted ACL and an Administrators owner, replacing whatever
+        // owner and permissions it had if it already existed.
+        dirSecurity.SetOwner(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null));
+        Directory.CreateDirectory(StagingRoot).SetAccessControl(dirSecurity);
+
         // The ACL is applied as the directory is created rather than afterwards, so the folder
         // never exists with inherited permissions.
         dirSecurity.CreateDirectory(guidDir);
