@@ -88,7 +88,7 @@ internal static class UsbDeviceOperations
         Thread.Sleep(200);
 
         // Re-enumerating the parent, not the device, makes the hub rediscover the child. The
-        // device is not explicitly re-enabled on success.
+        // device is explicitly re-enabled afterwards.
         var reenumerateResult = PInvoke.CM_Reenumerate_DevNode(
             parentInstance,
             CM_REENUMERATE_FLAGS.CM_REENUMERATE_NORMAL);
@@ -101,6 +101,12 @@ internal static class UsbDeviceOperations
                 $"CM_Reenumerate_DevNode failed: {reenumerateResult}",
                 (int)reenumerateResult);
         }
+
+        var enableResult = PInvoke.CM_Enable_DevNode(deviceInstance, 0);
+        if (enableResult != CONFIGRET.CR_SUCCESS)
+            return UsbOperationResult.Failed(
+                $"CM_Enable_DevNode failed: {enableResult}",
+                (int)enableResult);
 
         return UsbOperationResult.Succeeded();
     }
