@@ -75,10 +75,11 @@ public sealed class SkiaSpeedDisplayPodRenderer : SkiaRetainedPodRendererBase
     {
         var hash = new HashCode();
         hash.Add(base.ComputeRenderHash(bounds, config, telemetry, context));
-        // Speed is truncated to an int for the hash, so changes below one unit do not force a
-        // redraw. The text is rounded rather than truncated, so it can lag by one digit until the
-        // whole number changes.
-        hash.Add((int)telemetry.Speed);
+        // Speed is hashed as its displayed text, after unit conversion and the "0" format, so
+        // changes that do not alter the text do not force a redraw.
+        hash.Add(PodUnitDisplay.ResolveSpeed(
+            config.Options?.GetValueOrDefault("speedUnitSource"), telemetry.Speed, telemetry.SpeedUnitOfMeasurement,
+            context.MeasurementPreferences).Value.ToString("0", System.Globalization.CultureInfo.InvariantCulture));
         hash.Add(telemetry.SpeedUnitOfMeasurement);
         hash.Add(config.Options?.GetValueOrDefault("speedUnitSource"));
         hash.Add(context.MeasurementPreferences.Speed);
