@@ -138,6 +138,17 @@ public sealed class DashboardJobsTests : IDisposable
     }
 
     [Fact]
+    public void Led_profile_reads_named_colours_and_rpm_gears_given_as_arrays()
+    {
+        var profile = Newtonsoft.Json.JsonConvert.DeserializeObject<LovelyCarDataLedProfile>("""
+            {"ledNumber":1,"ledColor":{"redline":"orange","led1color":"lavender"},"ledRpm":{"1":[7000,5000]}}
+            """)!;
+        Assert.Equal((255, 165, 0), (profile.RedlineColor.R, profile.RedlineColor.G, profile.RedlineColor.B));
+        Assert.Equal((230, 230, 250), (profile.StripColors[0].R, profile.StripColors[0].G, profile.StripColors[0].B));
+        Assert.Equal(5000, profile.LedRpm["1"]["led1rpm"]);
+    }
+
+    [Fact]
     public void Every_control_message_round_trips_through_MessagePack()
     {
         ControlMessage[] messages =
