@@ -149,6 +149,14 @@ public sealed class DashboardJobsTests : IDisposable
     }
 
     [Fact]
+    public void Grid_tracks_past_the_width_list_take_weight_one_within_the_bounds()
+    {
+        var cells = OverlayGridCalculator.ComputeCellBounds(new SkiaSharp.SKRect(0, 0, 400, 100),
+            new SimOs.Core.Dashboard.Models.DashboardGridDefinition { Columns = 3, Rows = 1, CellGap = 0, ColumnWidths = [2] });
+        Assert.Equal([200f, 100f, 100f], [cells[0, 0].Width, cells[0, 1].Width, cells[0, 2].Width]);
+    }
+
+    [Fact]
     public void Every_control_message_round_trips_through_MessagePack()
     {
         ControlMessage[] messages =
