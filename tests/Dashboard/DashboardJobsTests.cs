@@ -157,6 +157,15 @@ public sealed class DashboardJobsTests : IDisposable
     }
 
     [Fact]
+    public void Component_events_report_a_telemetry_drop_and_its_return()
+    {
+        var detector = new ComponentEventDetector();
+        detector.DetectEvents(new TelemetryData());
+        Assert.Equal(["Disconnected"], detector.DetectEvents(new TelemetryData { IsNull = true }));
+        Assert.Contains("Connected", detector.DetectEvents(new TelemetryData()));
+    }
+
+    [Fact]
     public void Every_control_message_round_trips_through_MessagePack()
     {
         ControlMessage[] messages =
