@@ -82,4 +82,13 @@ public class LedProfileTests
         Assert.Equal([ArgbColors.Red, ArgbColors.DodgerBlue], back.Stops.Select(stop => stop.Color));
         Assert.Equal([0, 0.25, 1], GradientProjector.ProjectRegions([(0, 0.5), (0, 0.625), (0, 1)], GradientDirection.TopToBottom));
     }
+
+    [Fact]
+    public void Dwell_spread_over_an_even_histogram_ends_at_redline()
+    {
+        var thresholds = SimOs.Core.Led.Profiles.Authoring.ThresholdSuggestionService.Suggest(
+            8000, 4000, 4, SimOs.Core.Led.Profiles.Authoring.SpreadMode.DwellBased, [1, 1, 1, 1]);
+
+        Assert.Equal([5000, 6000, 7000, 8000], thresholds);
+    }
 }
