@@ -51,4 +51,17 @@ public class DashboardDocumentTests
             issues.Select(issue => (issue.Key, issue.Kind)));
         Assert.All(issues, issue => Assert.Equal("trace1", issue.ComponentId));
     }
+
+    [Fact]
+    public void Migrated_multi_value_grid_keeps_its_own_rules()
+    {
+        var rule = new ConditionalRule { Property = "Telemetry.Rpm", Operator = ComparisonOp.GreaterThan, NumericThreshold = 7000,
+            TargetStyleProperty = "TextColor", TargetValue = "#FF0000" };
+        var pod = new PodPlacement { PodId = "grid", Column = 0, Row = 0, Rules = [rule],
+            Configuration = new PodConfiguration { Type = PodType.MultiValueGrid, DataBinding = "Rpm" } };
+
+        var migrated = LegacyPodMigration.MigratePod(pod);
+
+        Assert.Contains(rule, migrated.Rules!);
+    }
 }
