@@ -35,7 +35,7 @@ public sealed class BootloaderHidDevice(string vidPid)
             var detail = Marshal.AllocHGlobal((int)requiredSize);
             try
             {
-                Marshal.WriteInt32(detail, IntPtr.Size == 8 ? 8 : 5);
+                Marshal.WriteInt32(detail, IntPtr.Size == 8 ? 8 : 6);
                 if (!NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoSet, ref interfaceData,
                         (SP_DEVICE_INTERFACE_DETAIL_DATA_W*)detail, requiredSize, out _, null))
                     continue;
