@@ -345,7 +345,7 @@ public class LmuTelemetryApi : TelemetryApiBase
             },
             SectorTime1 = veh.CurSector1 > 0 ? (float)veh.CurSector1 : null,
             SectorTime2 = veh.CurSector2 > veh.CurSector1 ? (float)(veh.CurSector2 - veh.CurSector1) : null,
-            SectorTime3 = veh.LastLapTime > 0 && veh.CurSector2 > 0 ? (float)(veh.LastLapTime - veh.CurSector2) : null,
+            SectorTime3 = veh.LastLapTime > 0 && veh.LastSector2 > 0 ? (float)(veh.LastLapTime - veh.LastSector2) : null,
             BestSectorTime1 = veh.BestSector1 > 0 ? (float)veh.BestSector1 : null,
             BestSectorTime2 = veh.BestSector2 > veh.BestSector1 ? (float)(veh.BestSector2 - veh.BestSector1) : null,
             BestSectorTime3 = veh.BestLapTime > 0 && veh.BestSector2 > 0 ? (float)(veh.BestLapTime - veh.BestSector2) : null,

@@ -129,6 +129,7 @@ internal readonly record struct LmuCompetitor(
     sbyte Sector,
     double CurSector1,
     double CurSector2,
+    double LastSector2,
     double BestSector1,
     double BestSector2,
     byte PitState,

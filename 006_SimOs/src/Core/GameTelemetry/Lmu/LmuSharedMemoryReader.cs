@@ -183,6 +183,8 @@ namespace SimOs.Core.GameTelemetry.Lmu
             (int)Marshal.OffsetOf<LmuVehicleScoringInfoV01>(nameof(LmuVehicleScoringInfoV01.mCurSector1));
         private static readonly int CompetitorCurSector2Offset =
             (int)Marshal.OffsetOf<LmuVehicleScoringInfoV01>(nameof(LmuVehicleScoringInfoV01.mCurSector2));
+        private static readonly int CompetitorLastSector2Offset =
+            (int)Marshal.OffsetOf<LmuVehicleScoringInfoV01>(nameof(LmuVehicleScoringInfoV01.mLastSector2));
         private static readonly int CompetitorBestSector1Offset =
             (int)Marshal.OffsetOf<LmuVehicleScoringInfoV01>(nameof(LmuVehicleScoringInfoV01.mBestSector1));
         private static readonly int CompetitorBestSector2Offset =
@@ -394,6 +396,7 @@ namespace SimOs.Core.GameTelemetry.Lmu
                     Unsafe.ReadUnaligned<sbyte>((void*)(slotPtr + CompetitorSectorOffset)),
                     Unsafe.ReadUnaligned<double>((void*)(slotPtr + CompetitorCurSector1Offset)),
                     Unsafe.ReadUnaligned<double>((void*)(slotPtr + CompetitorCurSector2Offset)),
+                    Unsafe.ReadUnaligned<double>((void*)(slotPtr + CompetitorLastSector2Offset)),
                     Unsafe.ReadUnaligned<double>((void*)(slotPtr + CompetitorBestSector1Offset)),
                     Unsafe.ReadUnaligned<double>((void*)(slotPtr + CompetitorBestSector2Offset)),
                     Unsafe.ReadUnaligned<byte>((void*)(slotPtr + CompetitorPitStateOffset)),
