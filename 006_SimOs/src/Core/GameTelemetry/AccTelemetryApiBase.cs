@@ -188,11 +188,11 @@ public abstract class AccTelemetryApiBase : TelemetryApiBase
     var localAngularVel = physics.LocalAngularVelocity;
     if (localAngularVel is { Length: >= 3 })
     {
-      // Yaw is index 1, roll index 0 and pitch index 2 of the angular velocity array. Example: 1
+      // Yaw is index 1, pitch index 0 and roll index 2 of the angular velocity array. Example: 1
       // rad/s gives about 57.3 deg/s.
       data.YawRate = physics.LocalAngularVelocity[1] * (180f / MathF.PI);
-      data.RollRate = physics.LocalAngularVelocity[0] * (180f / MathF.PI);
-      data.PitchRate = physics.LocalAngularVelocity[2] * (180f / MathF.PI);
+      data.PitchRate = physics.LocalAngularVelocity[0] * (180f / MathF.PI);
+      data.RollRate = physics.LocalAngularVelocity[2] * (180f / MathF.PI);
     }
 
     data.RollAngle = physics.Roll * (180f / MathF.PI);
