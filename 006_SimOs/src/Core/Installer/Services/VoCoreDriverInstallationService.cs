@@ -83,7 +83,8 @@ public class VoCoreDriverInstallationService : InstallationStepServiceBase
         var result = await _helperClient.ExecuteAsync(installCommand, progress, cancellationToken);
         if (!result.Success)
         {
-            Logger.LogWarning($"VoCORE driver installer failed: {result.Message} (code {result.ErrorCode})");
+            Logger.LogError($"VoCORE driver installer failed: {result.Message} (code {result.ErrorCode})");
+            throw new InvalidOperationException($"VoCORE driver installer failed: {result.Message} (code {result.ErrorCode})");
         }
 
         progress.Report(new ProgressReport(1, 1, "VoCORE Drivers", "Installation complete", false, true));
