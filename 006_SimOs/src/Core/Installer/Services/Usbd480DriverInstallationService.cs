@@ -83,7 +83,8 @@ public class Usbd480DriverInstallationService : InstallationStepServiceBase
         var result = await _helperClient.ExecuteAsync(installCommand, progress, cancellationToken);
         if (!result.Success)
         {
-            Logger.LogWarning($"USBD480 driver installer failed: {result.Message} (code {result.ErrorCode})");
+            Logger.LogError($"USBD480 driver installer failed: {result.Message} (code {result.ErrorCode})");
+            throw new InvalidOperationException($"USBD480 driver installer failed: {result.Message} (code {result.ErrorCode})");
         }
 
         progress.Report(new ProgressReport(1, 1, "USBD480 Drivers", "Installation complete", false, true));
