@@ -84,8 +84,8 @@ public partial class DebugTelemetryWindow : FluentWindow
     protected override void OnClosed(EventArgs e)
     {
         // Animation is stopped first so the simulated telemetry does not keep running after the
-        // window is gone.
-        ViewModel.StopAnimationCommand.Execute(null);
+        // window is gone; this also detaches the view model from the shared debug API.
+        _ = ViewModel.OnNavigatedFromAsync();
 
         lock (_lock)
         {
