@@ -241,11 +241,11 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
                     break;
                 //B0 All Lighting adjustment
                 case 0xB0: //Global LED brightness
-                    (var lerpResult, var lerped) = ClampToNearest(data[2]);
+                    (var lerpResult, var isExact) = ClampToNearest(data[2]);
                     CurrentLedBrightness = (LedBrightness)lerpResult;
                     // A value that had to be moved to the nearest step is written back to the
                     // wheel. A raw value that matches a brightness step exactly is only logged.
-                    if (!lerped)
+                    if (!isExact)
                         await SetLedBrightnessAsync(CurrentLedBrightness).ConfigureAwait(false);
                     else
                         Logger.LogDebug("Rec LED Brightness from wheel - {Brightness}", CurrentLedBrightness.ToDisplay());
