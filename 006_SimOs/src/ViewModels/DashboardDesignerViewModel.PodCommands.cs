@@ -22,7 +22,7 @@ namespace SimOs.ViewModels
 {
     public partial class DashboardDesignerViewModel : ObservableObject, IDesignerCommands, IDisposable
     {
-        // ===== Hook A / UI-A: overlay app-wrapper configuration =====
+        // ===== Overlay app-wrapper configuration =====
 
         public void RebuildOverlayGhosts()
         {
@@ -115,7 +115,7 @@ namespace SimOs.ViewModels
         }
 
         /// <summary>
-        /// Deletes <paramref name="popup"/> via PS-1 history so Ctrl+Z restores it.
+        /// Deletes <paramref name="popup"/> via history so Ctrl+Z restores it.
         /// </summary>
         public void DeletePopup(EditablePopupDefinition popup)
         {
@@ -235,8 +235,8 @@ namespace SimOs.ViewModels
 
         /// <summary>
         /// Internal helper shared by both the pod-source and sim-source overloads.
-        /// Clamps all inputs to valid grid bounds before computing the cell rect
-        /// per CONFLICT-4. Size-only: no undo action and no dirty flag.
+        /// Clamps all inputs to valid grid bounds before computing the cell rect.
+        /// Size-only: no undo action and no dirty flag.
         /// </summary>
         private void ApplyPodPreviewSize(int column, int row, int columnSpan, int rowSpan)
         {
@@ -246,7 +246,7 @@ namespace SimOs.ViewModels
             // Math.Clamp, so it returns before clamping.
             if (grid.Columns <= 0 || grid.Rows <= 0) return;
 
-            // CONFLICT-4: clamp col/row and span to valid bounds.
+            // Clamp col/row and span to valid bounds.
             int col = Math.Clamp(column, 0, grid.Columns - 1);
             int row2 = Math.Clamp(row, 0, grid.Rows - 1);
             // The span is clamped against the cells left after the clamped start, so the rect

@@ -8,9 +8,9 @@ using SimOs.Content.Sharing;
 
 namespace SimOs.Content;
 
-// ── Package JSON contracts (Bucket 3) ────────────────────────────────────────────────────────────
+// ── Package JSON contracts ────────────────────────────────────────────────────────────
 
-// Source-generated JsonSerializerContext for AOT-safe serialization (GEN-03).
+// Source-generated JsonSerializerContext for AOT-safe serialization.
 // Package-layer JSON types (SharePackageLicense) live under SimOs.Content.Sharing.
 
 [JsonSerializable(typeof(JsonDashboardLayout))]
@@ -18,6 +18,6 @@ namespace SimOs.Content;
 [JsonSerializable(typeof(JsonPopupDefinition))]
 [JsonSerializable(typeof(JsonOverlayDefinition))]
 [JsonSerializable(typeof(Dictionary<string, string>))]
-[JsonSerializable(typeof(SharePackageLicense))] // Bucket 3 — package layer
+[JsonSerializable(typeof(SharePackageLicense))] // package layer
 [JsonSourceGenerationOptions(GenerationMode = JsonSourceGenerationMode.Metadata)]
 internal sealed partial class ContentJsonContext : JsonSerializerContext;

@@ -699,7 +699,7 @@ public partial class DashboardDesignerWindow : FluentWindow, IExitParticipant
         var colSpan = Math.Max(1, Math.Min(paletteItem.DefaultColumnSpan, ViewModel.ActiveGrid.Columns - col));
         var rowSpan = Math.Max(1, Math.Min(paletteItem.DefaultRowSpan, ViewModel.ActiveGrid.Rows - row));
 
-        // Phase 93: Compute displacement for pods that would collide
+        // Compute displacement for pods that would collide
         var displacement = ComputeDropDisplacement(canvasPosition, col, row, colSpan, rowSpan, canvasW, canvasH);
         if (!displacement.CanPlace)
             return null;

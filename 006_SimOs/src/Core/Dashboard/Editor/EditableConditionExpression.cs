@@ -6,18 +6,18 @@ using SimOs.Core.Conditions;
 namespace SimOs.Core.Dashboard.Editor;
 
 /// <summary>
-/// A node in the editable new-panel condition tree (ADR-001 Phase 4c) — the typed Core-side
+/// A node in the editable new-panel condition tree — the typed Core-side
 /// replacement for the old panel's object-valued condition tree. CRUD happens against this
 /// tree directly; <see cref="ToDomain"/> strict-rebuilds to a <see cref="ConditionExpression"/>
 /// only at serialization.
 /// </summary>
 public abstract class EditableConditionExpression : TrackableObject
 {
-    /// <summary>Strict-rebuild boundary — only reached on serialization (ADR-001).</summary>
+    /// <summary>Strict-rebuild boundary — only reached on serialization.</summary>
     public abstract ConditionExpression ToDomain();
 
-    /// <summary>Unknown extension keys carried beside the spec (ADR-008) — round-tripped through
-    /// rule load/edit/save (SimOS #322/#324), same as every Core model exposes ExtensionData. Set at
+    /// <summary>Unknown extension keys carried beside the spec — round-tripped through
+    /// rule load/edit/save, same as every Core model exposes ExtensionData. Set at
     /// the <see cref="FromDomain"/> boundary; maps to the domain condition's
     /// <see cref="ConditionExpression.ExtensionData"/>.</summary>
     public IDictionary<string, JsonElement>? ExtensionData { get; set; }

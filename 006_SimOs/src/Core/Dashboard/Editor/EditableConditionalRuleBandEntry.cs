@@ -8,8 +8,8 @@ using SimOs.Resources.Strings;
 namespace SimOs.Core.Dashboard.Editor;
 
 /// <summary>
-/// An editable entry in a conditional rule's bands — mirrors <see cref="ConditionalRuleBandEntry"/>
-/// (ADR-001 Phase 4c Stage B). Typed new-panel tree, validation included.
+/// An editable entry in a conditional rule's bands — mirrors <see cref="ConditionalRuleBandEntry"/>.
+/// Typed new-panel tree, validation included.
 /// </summary>
 public partial class EditableConditionalRuleBandEntry : TrackableObject
 {

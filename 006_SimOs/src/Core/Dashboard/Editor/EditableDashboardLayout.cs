@@ -64,7 +64,7 @@ public partial class EditableDashboardLayout : TrackableObject
     public IReadOnlyDictionary<string, IReadOnlyList<GuideDefinition>> PodGuides { get; set; }
 
     /// <summary>Bundle-embedded custom templates supplied by an installed dashboard bundle.</summary>
-    // ZZZ-240 author-side: preserved verbatim on reopen, like LegacyOverlays.
+    // Preserved verbatim on reopen, like LegacyOverlays.
     public IReadOnlyList<ComponentTemplate> CustomTemplates { get; set; }
 
     public bool IsHidden { get; set; }
@@ -151,7 +151,7 @@ public partial class EditableDashboardLayout : TrackableObject
             Colorways = domain.Colorways,
             LegacyOverlays = domain.Overlays,
             PodGuides = domain.PodGuides,
-            CustomTemplates = domain.CustomTemplates, // ZZZ-240 author-side
+            CustomTemplates = domain.CustomTemplates,
             IsHidden = domain.IsHidden,
             Version = domain.Version,
             // Cycle scalars start from the domain so SyncScreenCycleConfig does not
@@ -210,7 +210,7 @@ public partial class EditableDashboardLayout : TrackableObject
             Description = Description,
             Grid = Grid.ToDomain(),
             // A screen-bearing layout keeps Pods empty — screen content is authoritative. Callers add
-            // pods to ActiveScreen.Layer rather than the layout-level collection (DASH-3 Stage 0).
+            // pods to ActiveScreen.Layer rather than the layout-level collection.
             Pods = Screens.Count > 0 ? [] : Pods.Select(p => p.ToDomain()).ToList(),
             Screens = Screens.Count > 0 ? Screens.Select(s => s.ToDomain()).ToList() : [],
             Popups = Popups.Count > 0 ? Popups.Select(p => p.ToDomain()).ToList() : [],
@@ -221,7 +221,7 @@ public partial class EditableDashboardLayout : TrackableObject
             Colorways = Colorways,
             Overlays = LegacyOverlays,
             PodGuides = PodGuides,
-            CustomTemplates = CustomTemplates, // ZZZ-240 author-side
+            CustomTemplates = CustomTemplates,
             IsHidden = IsHidden,
             Version = Version,
             OverlayDefinitions = Overlays.Select(o => o.ToDomain()).ToList(),
@@ -298,7 +298,7 @@ public partial class EditableDashboardLayout : TrackableObject
 
     /// <summary>
     /// Duplicates a pod at the next free grid position. The returned placement is detached — callers
-    /// add it to the active layer's pod collection rather than the layout-level one (DASH-3 Stage 0).
+    /// add it to the active layer's pod collection rather than the layout-level one.
     /// </summary>
     public EditablePodPlacement? DuplicatePod(EditablePodPlacement source)
     {
@@ -320,7 +320,7 @@ public partial class EditableDashboardLayout : TrackableObject
     /// Duplicates a pod at the next free position within <paramref name="targetPods"/>, which <b>must
     /// belong to the same layer/collection scope as <paramref name="source"/></b>.
     ///
-    /// DASH-3 Stage 0: UI pod duplicate passes the layer that owns <paramref name="source"/> here so the
+    /// UI pod duplicate passes the layer that owns <paramref name="source"/> here so the
     /// copy never lands on the layout-level fallback. Adding to <c>layout.Pods</c> when the source is a
     /// narrow-layer pod compiles fine but the narrow layer never sees it, and because
     /// <see cref="DashboardPodNameRules.HasGloballyUniquePodNames"/> sees no Select-layer collision it

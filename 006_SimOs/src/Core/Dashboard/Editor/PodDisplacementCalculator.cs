@@ -1,7 +1,7 @@
 namespace SimOs.Core.Dashboard.Editor;
 
 /// <summary>
-/// Phase 2.3 MVP — computes where existing pods should slide when a new pod is dropped
+/// Computes where existing pods should slide when a new pod is dropped
 /// on an overlapping position.
 ///
 /// Algorithm (within-row greedy, MVP):

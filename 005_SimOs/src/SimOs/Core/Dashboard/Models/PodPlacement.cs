@@ -100,7 +100,7 @@ public sealed record PodPlacement
     public IReadOnlyList<ComponentDefinition>? Components { get; init; }
 
     /// <summary>
-    /// Epic 90 Item 4: Universal style overrides for all components inside this
+    /// Universal style overrides for all components inside this
     /// pod. Resolution chain: Component.Style → PodPlacement.ComponentStyle → Theme.
     /// </summary>
     public ComponentStyleOverrides? ComponentStyle { get; init; }

@@ -1181,7 +1181,7 @@ public sealed class ComponentTreeWalker : IDisposable
                 InferCapacityBinding(ResolveBindingAlias(component.ValueBinding)), bag);
         }
 
-        // Icon binding — slot value + decoration state determines which icon draws (TD-139520.4.6)
+        // Icon binding — slot value + decoration state determines which icon draws
         if (component.Type == ComponentType.Icon)
         {
             HashBindingSlot(ref hash, component.IconBinding, bag);
@@ -1449,7 +1449,7 @@ public sealed class ComponentTreeWalker : IDisposable
             // A template whose placeholder holds no number (telemetry connected, the
             // field absent from the packet) holds its last-known text: render nothing
             // and let the composite term loudly instead of printing a blend of live
-            // and stale parts (TD-139310.19.30).
+            // and stale parts.
             if (HoldsNoNumber(binding, bag))
             {
                 // One numeric placeholder holding NaN blanks the whole template rather than just
@@ -1941,7 +1941,7 @@ public sealed class ComponentTreeWalker : IDisposable
         return null;
     }
 
-    // ─── Content Area/Width/Height/Alignment (TD-139244.7) ─────────────
+    // ─── Content Area/Width/Height/Alignment ─────────────
 
     /// <summary>
     /// Applies TextHAlignment and TextVAlignment to shrink the element's cell bounds
@@ -2016,7 +2016,7 @@ public sealed class ComponentTreeWalker : IDisposable
         return new SKRect(left, top, left + width, top + height);
     }
 
-    // ─── Margin & Size Unit Resolution (TD-139244.7) ───────────────────
+    // ─── Margin & Size Unit Resolution ───────────────────
 
     /// <summary>
     /// Applies MarginTop, MarginBottom, MarginLeft, MarginRight to reduce bounds.
