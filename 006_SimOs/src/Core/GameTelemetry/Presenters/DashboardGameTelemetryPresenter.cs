@@ -39,7 +39,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
     /// <summary>Maximum restart-exhaustion cycles per discovery episode before the
     /// display is declared unavailable. One silent re-discovery runs on the first
     /// cycle; a second cycle within the reset window means the handler keeps dying
-    /// during startup and further retries cannot succeed (C2, B-009).</summary>
+    /// during startup and further retries cannot succeed.</summary>
     private const int MaxGiveUpCycles = 2;
 
     /// <summary>Outcome of the display discovery retry loop.</summary>
@@ -96,14 +96,14 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
     /// <summary>
     /// The display's self-reported screen configuration and the device path it was reported
     /// on, kept so a restarted pipeline on the same path starts with the detected panel
-    /// rather than the compiled-in wheel table (BZ-12431). Null until the first session on
+    /// rather than the compiled-in wheel table. Null until the first session on
     /// this device has detected its panel.
     /// </summary>
     private ScreenConfiguration? _detectedScreenConfig;
     private string? _detectedScreenPath;
     /// <summary>
     /// Layout id saved on the device, used when the running feed has no layout binding of
-    /// its own (C1-046680).
+    /// its own.
     /// </summary>
     internal string? DeviceLayoutId
     {
@@ -122,7 +122,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
     private string? _deviceLayoutId;
     /// <summary>The layout instance last handed to the trigger coordinator, so the
     /// binding can be refreshed when that instance changes rather than only when the
-    /// feed computing it does (C1-048629).</summary>
+    /// feed computing it does.</summary>
     private DashboardLayout? _appliedFeedLayout;
     /// <summary>
     /// The layout this presenter has recorded as running and its preformatted
@@ -136,7 +136,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
     private bool _disposed;
     private SharedFrameConfiguration? _frameConfig;
     private bool _isDisplayInitialized;
-    /// <summary>Whether a page preview currently holds the LED surface (C2-045624).</summary>
+    /// <summary>Whether a page preview currently holds the LED surface.</summary>
     private volatile bool _isShowingPreview;
     private volatile bool _renderNextFrame;
     private bool _hasDisplayProcessGivenUp;
@@ -262,7 +262,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
         if (_idleScreenLibrary is not null)
             _idleScreenLibrary.Changed += RedrawIdleScreen;
 
-        // Start every device read this presenter performs (C2-051083).
+        // Start every device read this presenter performs.
         DeviceLayoutRead = Task.Run(ReadDeviceLayoutAsync);
         DeviceIdleScreenRead = Task.Run(ReadDeviceIdleScreenAsync);
         DeviceDisplaySettingsRead = Task.Run(ReadDeviceDisplaySettingsAsync);
@@ -362,7 +362,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
         private set => SetProperty(ref _isDisplayInitialized, value);
     }
 
-    /// <summary>True once the display process has exhausted its restart budget (B-009).</summary>
+    /// <summary>True once the display process has exhausted its restart budget.</summary>
     public bool HasDisplayProcessGivenUp
     {
         get => _hasDisplayProcessGivenUp;
@@ -443,7 +443,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
     }
 
     /// <summary>The most recently requested display state, for assertions that the value
-    /// the UI holds reaches the display stack (C1-050807, C1-052434, C1-054012, C2-045605).</summary>
+    /// the UI holds reaches the display stack.</summary>
     internal (byte? Brightness, bool? TouchEnabled, int? TargetFps) RequestedDisplayState =>
         (_lastRequestedBrightness, _lastRequestedTouchEnabled, _lastRequestedTargetFps);
 
@@ -573,7 +573,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
         if (enabled && !IsDisplayInitialized)
         {
             // A retired presenter has no screen to resume. Turning display back on means
-            // bringing one up (C1-053093). An initialization that is already underway is
+            // bringing one up. An initialization that is already underway is
             // left to it.
             var wasProcessing = _shouldProcess;
             _shouldProcess = true;
@@ -593,7 +593,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
         }
         else if (!enabled)
         {
-            // Tear the screen down and stop processing (C1-051278).
+            // Tear the screen down and stop processing.
             await DisablePresenterAsync();
         }
     }
@@ -625,7 +625,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
         }
     }
     /// <summary>
-    /// Applies MJPEG/partial-update feature toggles (IM-42046) and, if the display
+    /// Applies MJPEG/partial-update feature toggles and, if the display
     /// is already up, cycles disable→enable so the handler is respawned with them.
     /// </summary>
     public async Task SetPerformanceTogglesAsync(bool mjpegEnabled, bool partialUpdatesEnabled)
@@ -675,7 +675,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
     /// Turns the latest screen-state decision into an initialization, waiting out any
     /// previous one first. A toggle that flips state repeatedly while an initialization is
     /// still finishing must leave the dashboard matching the last request, not whichever
-    /// initialization happened to run (C1-045624).
+    /// initialization happened to run.
     /// </summary>
     private async Task RestartInitializationAsync()
     {
@@ -1164,7 +1164,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
 
     private async Task ShutdownAsync()
     {
-        // Serialized with initialization (C1-053074, C1-043438): an initialization still in
+        // Serialized with initialization: an initialization still in
         // flight must not create a display process and frame producer after this shutdown.
         await _displayLifecycleLock.WaitAsync();
         try
@@ -1430,8 +1430,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
     }
     /// <summary>
     /// Binds the render service to the running feed's layout, falling back to the device
-    /// layout, and hands a changed layout instance to the trigger coordinator
-    /// (C1-046680, C1-048629, IM-42032).
+    /// layout, and hands a changed layout instance to the trigger coordinator.
     /// </summary>
     private void ApplyFeedLayout()
     {
@@ -1558,7 +1557,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
                 if (!_shouldProcess || !IsDisplayInitialized || !_isIdle || _hasDisplayProcessGivenUp)
                     return;
                 // Preview owns the screen: repeat the displayed frame rather than draw the
-                // idle screen over it (C2-045605).
+                // idle screen over it.
                 if (_isShowingPreview)
                     RenderService.RepeatLastFrame(_frameProducer);
                 else
@@ -1633,7 +1632,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
             {
                 try
                 {
-                    // A preview that took the surface meanwhile is not overwritten (C2-045623).
+                    // A preview that took the surface meanwhile is not overwritten.
                     if (!_shouldProcess || !IsDisplayInitialized || _hasDisplayProcessGivenUp
                         || _isShowingPreview)
                         return;
@@ -1806,8 +1805,7 @@ internal class DashboardGameTelemetryPresenter : ObservableRecipient, IGameTelem
 
     /// <summary>
     /// Marks this presenter as unavailable for rendering, records why, raises
-    /// <see cref="DisplayProcessGaveUp"/> on the first entry and arms the return watcher
-    /// (B-009, C1-050549).
+    /// <see cref="DisplayProcessGaveUp"/> on the first entry and arms the return watcher.
     /// </summary>
     private void EnterDisplayUnavailable(DisplayUnavailableReason reason)
     {

@@ -17,7 +17,7 @@ internal static class AlternatingPairRenderer
         // gives step 1.
         var step = (int)(ctx.TimeDelta.TotalMilliseconds / period) % 2;
 
-        // SRAG-70 phase travel: with authored phases, the active phase is picked from
+        // Phase travel: with authored phases, the active phase is picked from
         // the elapsed time within the authored cycle, and its generated variant ("B"
         // shifts the alternation by one LED) replaces the time step as the offset.
         string? phaseKey = null;

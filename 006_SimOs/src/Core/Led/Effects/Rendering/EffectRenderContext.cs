@@ -14,7 +14,7 @@ namespace SimOs.Core.Led.Effects.Rendering;
 /// True: the effect is non-opaque — segments mix with the next-more-general rule's
 /// straight-alpha color by <paramref name="Alpha"/> (rule-level opacity), or, when
 /// <paramref name="IntrinsicAlpha"/> is set, per LED by its own authored alpha with
-/// <paramref name="Alpha"/> as a global scale (SRAG-90).
+/// <paramref name="Alpha"/> as a global scale.
 /// </param>
 public readonly record struct BlendInfo(bool Blend, float Alpha, float[]? IntrinsicAlpha = null)
 {
@@ -30,7 +30,7 @@ public readonly record struct BlendInfo(bool Blend, float Alpha, float[]? Intrin
     /// Alpha 0 keeps the effect from showing at all while still marking it as blending.
     /// </summary>
     public static BlendInfo BlendAt(float alpha) => new(true, alpha);
-    /// <summary>Per-LED authored alpha (SRAG-90): the rule opacity, an optional
+    /// <summary>Per-LED authored alpha: the rule opacity, an optional
     /// whole-rule fade envelope, and this multiply per LED — over the lower
     /// rules' mix underneath (never a step). <c>intrinsicAlpha</c> ownership:
     /// RuleMixer.</summary>
@@ -59,13 +59,13 @@ public sealed class EffectRenderContext
     /// </summary>
     public bool UseEffectTime { get; init; }
     /// <summary>
-    /// Rendering-semantics seam (SRAG-43/90/92): color resolution, per-LED
+    /// Rendering-semantics seam: color resolution, per-LED
     /// alpha, onset offsets, and solid-channel identity come from authoring
     /// data, never the raw color map. Null (tests / no authoring) = raw.
     /// </summary>
     public LedRenderAuthoring? Authoring { get; init; }
     /// <summary>
-    /// Dashboard-issued presentation override (SRAG-143): when set it wins
+    /// Dashboard-issued presentation override: when set it wins
     /// over telemetry flag evaluation, so FlagColorMap/FlagPopup renderers
     /// present the dashboard's on-screen flag verbatim. Null = telemetry
     /// driven (runtime preview, emulator without a dashboard client).

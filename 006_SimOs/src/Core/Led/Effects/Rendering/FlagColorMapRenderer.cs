@@ -32,10 +32,10 @@ internal static class FlagColorMapRenderer
             : ResolveActiveFlagName(ctx.Telemetry);
 
     /// <summary>
-    /// while_flag fade bloom gating (SRAG-41 ∪ SRAG-92): the reference button
+    /// while_flag fade bloom gating: the reference button
     /// LEDs reach their 50% onset exactly at t=0, so onset-aligned presentations
     /// start the early-cycle-fade gate one PULSE half-period earlier (not 0).
-    /// Zero for static atoms and authored (SRAG-53) pulse rules (their phase
+    /// Zero for static atoms and authored pulse rules (their phase
     /// durations carry the onset).
     /// </summary>
     public static TimeSpan OnsetEffectTime(FlagColorMapEffect effect, string flag, LedRenderAuthoring? authoring)
@@ -74,7 +74,7 @@ internal static class FlagColorMapRenderer
             for (var i = start; i <= end; i++)
             {
                 if (i < 0 || i >= buffer.Length) continue;
-                // Authored flag bindings (SRAG-43): a painted member of an unbound
+                // Authored flag bindings: a painted member of an unbound
                 // flag group yields and falls through (below idle color).
                 var resolved = c;
                 if (ctx.Authoring is null || ctx.Authoring.TryResolveColor(i, c, out resolved))
