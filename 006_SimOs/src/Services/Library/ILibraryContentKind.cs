@@ -8,7 +8,7 @@ using SimOs.Services.Sharing;
 namespace SimOs.Services.Library;
 
 /// <summary>
-/// Reads a file of sharable content, installs it, lists that same content's items back out from disk and lets the owner export one of those items as a file to share. One instance per concrete share type the owner's library knows about; each knows which extensions its own file type ends in. <see cref="Category"/> is the readable name of that same group - what the owner sees in the drop area's own filter (LLM-13).
+/// Reads a file of sharable content, installs it, lists that same content's items back out from disk and lets the owner export one of those items as a file to share. One instance per concrete share type the owner's library knows about; each knows which extensions its own file type ends in. <see cref="Category"/> is the readable name of that same group - what the owner sees in the drop area's own filter.
 /// </summary>
 public interface ILibraryContentKind
 {
@@ -22,7 +22,7 @@ public interface ILibraryContentKind
     /// </summary>
     IReadOnlyList<string> Extensions { get; }
 
-    /// <summary>The <i>folder</i> extensions this kind accepts - the same as <see cref="Extensions"/> unless a kind says otherwise, since a content type's folder shape can differ from its own file one (IMO-19).</summary>
+    /// <summary>The <i>folder</i> extensions this kind accepts - the same as <see cref="Extensions"/> unless a kind says otherwise, since a content type's folder shape can differ from its own file one.</summary>
     IReadOnlyList<string> FolderExtensions => Extensions;
 
     /// <summary>
@@ -36,19 +36,19 @@ public interface ILibraryContentKind
     /// </summary>
     int EvaluationOrder => 0;
 
-    /// <summary>Evaluates a single content file's bytes - each kind owns its own version-match/integrity and schema rules (IMO-11).</summary>
+    /// <summary>Evaluates a single content file's bytes - each kind owns its own version-match/integrity and schema rules.</summary>
     System.Threading.Tasks.Task<LibraryCandidate> EvaluateAsync(string sourcePath, ReadOnlyMemory<byte> bytes, CancellationToken ct);
 
     /// <summary>
-    /// Installs a candidate this same kind produced, honouring whatever clash rule's been chosen - a clash is worked out right here, off the file's own source-of-truth id, <i>at install time</i> (IMO-17 - never from the candidate's own dropping snapshot); a no-clash install is a plain import regardless of rule.
+    /// Installs a candidate this same kind produced, honouring whatever clash rule's been chosen - a clash is worked out right here, off the file's own source-of-truth id, <i>at install time</i> (never from the candidate's own dropping snapshot); a no-clash install is a plain import regardless of rule.
     /// </summary>
     Task<LibraryInstallResult> InstallAsync(LibraryCandidate candidate, LibraryClashRule rule, Guid? target, CancellationToken ct);
 
-    /// <summary>Enumerates every item of this kind currently on disk (own and imported) - this kind only, never another's (IMO-19).</summary>
+    /// <summary>Enumerates every item of this kind currently on disk (own and imported) - this kind only, never another's.</summary>
     IEnumerable<LibraryItem> ListItems();
 
     /// <summary>
-    /// Shapes a share file out of one of the owner's own items, rendered to an in-memory file, no UI. Never marks anything as shared - that is left to the caller once the file has actually been delivered (IMO-16).
+    /// Shapes a share file out of one of the owner's own items, rendered to an in-memory file, no UI. Never marks anything as shared - that is left to the caller once the file has actually been delivered.
     /// </summary>
     /// <exception cref="InvalidOperationException">
     /// Thrown when this kind's own item has no file behind it, can't be shared at all, or its own content trips one of its own refusal clauses.
@@ -58,7 +58,7 @@ public interface ILibraryContentKind
     /// <summary>How many bytes <paramref name="candidate"/> holds - zero when it holds none.</summary>
     long HeldBytes(LibraryCandidate candidate) => candidate.Bytes.Length;
 
-    /// <summary>Gets <paramref name="candidate"/> back without its held bytes (IMO-21).</summary>
+    /// <summary>Gets <paramref name="candidate"/> back without its held bytes.</summary>
     LibraryCandidate DropBytes(LibraryCandidate candidate) => candidate with { Bytes = default };
 
     /// <summary>

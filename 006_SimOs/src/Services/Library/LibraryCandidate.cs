@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace SimOs.Services.Library;
 
 /// <summary>
-/// One piece of content the library has read, and what it found about it. Entirely transient and in memory (IMO-14).
+/// One piece of content the library has read, and what it found about it. Entirely transient and in memory.
 /// </summary>
 /// <param name="SourcePath">Where the content was read from (a drag-and-drop file or an already-installed folder).</param>
 /// <param name="Bytes">The file's own bytes - empty when nothing is held for this item.</param>

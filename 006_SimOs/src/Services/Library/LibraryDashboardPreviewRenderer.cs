@@ -20,7 +20,7 @@ namespace SimOs.Services.Library;
 /// Draws a dashboard for the library at a fixed one-screen width, through the shared worker (<see cref="IWorkerSnapshotRenderer"/>) with sample race data. No window anywhere draws.
 /// </summary>
 /// <remarks>
-/// The aspect is the layout's own (<c>TargetWidth/TargetHeight</c>); only the width is fixed (LCD-15).
+/// The aspect is the layout's own (<c>TargetWidth/TargetHeight</c>); only the width is fixed.
 /// </remarks>
 [ServiceRegistration(Lifetime.Transient)]
 public sealed class LibraryDashboardPreviewRenderer
@@ -107,7 +107,7 @@ public sealed class LibraryDashboardPreviewRenderer
             return Task.FromResult<BitmapSource?>(null);
         }
 
-        // LCD-15: the layout's own aspect at the fixed preview width.
+        // The layout's own aspect at the fixed preview width.
         var height = Math.Max(1, (int)Math.Round(layout.TargetHeight * (double)DashboardWidth / layout.TargetWidth));
         // Fresh sample race data each call, so previews don't depend on live telemetry.
         return _snapshots.RenderAsync(layout, DashboardWidth, height, SampleRaceState.Create(), images, ct);

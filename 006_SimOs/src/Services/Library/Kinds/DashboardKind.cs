@@ -10,9 +10,9 @@ using SimOs.Services.Sharing;
 namespace SimOs.Services.Library.Kinds;
 
 /// <summary>
-///     The dashboard kind. Detection is the envelope's kind and version (AD-17): only a dashboard layout
+///     The dashboard kind. Detection is the envelope's kind and version: only a dashboard layout
 ///     is installable, and a future kind or a later version than this build reads is refused by name.
-///     Its clash is the identity and content prompt, single or multiple either way (AD-10), and its
+///     Its clash is the identity and content prompt, single or multiple either way, and its
 ///     library page is the list of installed dashboards with the export action on each.
 /// </summary>
 [ServiceRegistration]
@@ -104,7 +104,7 @@ public sealed class DashboardKind : ILibraryContentKind
         // kind returns carries a source path.
         ArgumentNullException.ThrowIfNull(sourcePath);
         DashboardImportEvaluation evaluation = await _imports.EvaluateAsync(bytes, ct).ConfigureAwait(false);
-        // The source is a hashing axis (NFR-14), and a file's is its own sha256 (NFR-25): the write-down
+        // The source is a hashing axis, and a file's is its own sha256: the write-down
         // reads this, and the dashboard lands under its key on install.
         string contentKey = evaluation.PackageSha256 ??
             ContentHashes.Sha256Hex(bytes.Span);
@@ -132,7 +132,7 @@ public sealed class DashboardKind : ILibraryContentKind
                 evaluation);
         }
 
-        // The already-imported info is the import result's (AD-10): KnownBySource is two values off a
+        // The already-imported info is the import result's: KnownBySource is two values off a
         // list this kind already holds, the identical value against the clash's existing.
         bool knownBySource = _dashboards.AvailableLayouts.Any(layout =>
             DashboardOrigin.TryRead(layout, out DashboardOrigin? origin)
@@ -230,7 +230,7 @@ public sealed class DashboardKind : ILibraryContentKind
         string exportedBy = ShareExportedBy.Label(_version());
         DateTimeOffset exportedAt = _timeProvider.GetUtcNow();
         // The work runs on the row's own build; the file returned here is what the work produced whether
-        // it refused or not, and the file pane shows a refusal on the file (NFR-16).
+        // it refused or not, and the file pane shows a refusal on the file.
         DashboardExportResult result = await Task.Run(
             () => DashboardShare.Export(
                 layout,
@@ -257,7 +257,7 @@ public sealed class DashboardKind : ILibraryContentKind
         LibraryItem item,
         CancellationToken ct)
     {
-        // The library row's picture (D30): the shared renderer's residual call, the dashboard artwork.
+        // The library row's picture: the shared renderer's residual call, the dashboard artwork.
         if (item.Model is not DashboardLayout layout || _preview is null)
         {
             // With no renderer wired in, every row simply has no picture.

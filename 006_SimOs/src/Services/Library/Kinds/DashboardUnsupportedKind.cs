@@ -4,8 +4,8 @@ namespace SimOs.Services.Library.Kinds;
 
 /// <summary>
 ///     A library kind whose import is not yet built: it names an envelope kind this version does not
-///     import. Its formats still arrive here (AD-16): one whole-file read and the named kind, nothing
-///     written, offered once (AD-9), and the generic import-unsupported refusal (AD-17). It lists
+///     import. Its formats still arrive here: one whole-file read and the named kind, nothing
+///     written, offered once, and the generic import-unsupported refusal. It lists
 ///     nothing and exports nothing.
 /// </summary>
 internal sealed class DashboardUnsupportedKind : ILibraryContentKind

@@ -13,14 +13,13 @@ namespace SimOs.Services.Library.Kinds;
 
 /// <summary>
 ///     The LED profile kind: the .simosled envelope and a bare .json, two extensions and one kind each
-///     way (ED-3's detection is the stream's own content after that). Its import is the existing
-///     LedProfileImportService (REQ-019) reached through the contract; its clash is the identity and
+///     way (detection is the stream's own content after that). Its import is the existing
+///     LedProfileImportService reached through the contract; its clash is the identity and
 ///     content kind, which always opens the prompt, and its library page is the browsing pane's
-///     profile list moved here (REQ-062, AD-4), the row shape unchanged, the export menu unchanged
-///     beyond the open choice the shell shares (AD-5) and the two edges AD-8 names: no headers a
+///     profile list moved here, the row shape unchanged, the export menu unchanged
+///     beyond the open choice the shell shares and the two edges: no headers a
 ///     profile never has, one click is not enough, the choice stays open on a failure (closing drops
-///     the redaction and AD-22's explanation), and the picker's forget menu is not here at all
-///     (ED-16).
+///     the redaction and its explanation), and the picker's forget menu is not here at all.
 /// </summary>
 [ServiceRegistration]
 public sealed class LedProfileKind : ILibraryContentKind
@@ -75,7 +74,7 @@ public sealed class LedProfileKind : ILibraryContentKind
 
     /// <summary>
     ///     Its folder forms: a .simosled folder (a folder copied out of the library together with its
-    ///     artworks) is evaluated as the envelope it reassembles (REQ-075). A bare .json has no folder form.
+    ///     artworks) is evaluated as the envelope it reassembles. A bare .json has no folder form.
     /// </summary>
     public IReadOnlyList<string> FolderExtensions => [".simosled"];
 
@@ -85,12 +84,12 @@ public sealed class LedProfileKind : ILibraryContentKind
         // A null path throws before the import service is asked to evaluate anything.
         ArgumentNullException.ThrowIfNull(sourcePath);
         LedImportEvaluation evaluation = await _imports.EvaluateAsync(bytes, ct).ConfigureAwait(false);
-        // The source is a hashing axis (NFR-14), derived from the same bytes the candidate carries
+        // The source is a hashing axis, derived from the same bytes the candidate carries
         // (the envelope's recorded hash, else their own): the write-down reads it off this candidate
         // when a source is in use, and the profile lands under it on install.
         string contentKey = evaluation.PackageSha256 ??
             ContentHashes.Sha256Hex(bytes.Span);
-        // The group is the profile's wheel (D-4), else the wheel the file names.
+        // The group is the profile's wheel, else the wheel the file names.
         LibraryGroupKey group = LibraryContentKinds.WheelGroup(evaluation.Profile?.WheelKey ?? evaluation.WheelKey);
         // A refusal still takes the wheel group from the file when the file names one, so a
         // refused profile sorts under its wheel.
@@ -220,7 +219,7 @@ public sealed class LedProfileKind : ILibraryContentKind
         }
 
         // The wheel's map is resolved with the work. No device is consulted: the export is the saved
-        // profile as it stands (NFR-21).
+        // profile as it stands.
         string exportedBy = ShareExportedBy.Label(_applicationCore?.Version);
         // The build label and the timestamp are read before the background work, so the package
         // records when the export began.
@@ -242,7 +241,7 @@ public sealed class LedProfileKind : ILibraryContentKind
     /// <inheritdoc />
     public Task<System.Windows.Media.Imaging.BitmapSource?> RenderItemPreviewAsync(LibraryItem item, CancellationToken ct)
     {
-        // The library row's picture (D30): the shared renderer's call for the profile.
+        // The library row's picture: the shared renderer's call for the profile.
         if (item.Model is not LedProfile profile || _preview is null)
         {
             return Task.FromResult<System.Windows.Media.Imaging.BitmapSource?>(null);

@@ -9,10 +9,10 @@ using SimOs.Services.Sharing;
 namespace SimOs.Services.Library.Kinds;
 
 /// <summary>
-///     The LED rule set kind: the .simosrules envelope (NFR-31), installed into one of the wheel's
-///     profiles because a set has no identity of its own (REQ-019, REQ-051). Its clash is always a
-///     choice naming the wheel's profiles (AD-6, REQ-064). It lists nothing and exports nothing:
-///     a set lives inside the profiles it was inserted into (D56).
+///     The LED rule set kind: the .simosrules envelope, installed into one of the wheel's
+///     profiles because a set has no identity of its own. Its clash is always a
+///     choice naming the wheel's profiles. It lists nothing and exports nothing:
+///     a set lives inside the profiles it was inserted into.
 /// </summary>
 [ServiceRegistration]
 public sealed class LedRuleSetKind : ILibraryContentKind
