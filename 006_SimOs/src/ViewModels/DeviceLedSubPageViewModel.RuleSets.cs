@@ -520,7 +520,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
 
         // Capture and preflight one presenter cycle.
         (LedPreviewFrameSnapshot? screenFrame, long publicationVersion) =
-            _previewService.CaptureCurrentSnapshot(); // NO-AWAIT-OK R7-IO-002-P8 OUTPUT-CUT-H
+            _previewService.CaptureCurrentSnapshot(); // NO-AWAIT-OK
         // An input override or a frame built for another context cancels the preview.
         if (screenFrame is null || !screenFrame.IsCurrentFor(previewContext) ||
             _previewService.HasInputOverride)
@@ -537,7 +537,7 @@ public partial class DeviceLedSubPageViewModel : ViewModelBase, IExternalLedImpo
             (_previewService.HasInputOverride &&
              _previewService.IsCurrentInputOverridePublication(publicationVersion));
 
-        // NO-AWAIT-OK R7-IO-002-P8: re-query same-map, same-owner-value current status.
+        // NO-AWAIT-OK: re-query same-map, same-owner-value current status.
         if (!IsStillCurrentPreviewCycle())
             return;
 

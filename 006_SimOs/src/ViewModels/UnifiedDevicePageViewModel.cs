@@ -552,7 +552,7 @@ namespace SimOs.ViewModels
                 OnPropertyChanged(nameof(IsPositionalMatch));
             }
 
-            // Notify Header on DeviceViewModel property changes (UI-BND-017)
+            // Notify Header on DeviceViewModel property changes
             if (e.PropertyName == nameof(DeviceViewModel.Name))
             {
                 OnPropertyChanged(nameof(ModelDisplayText));
@@ -1144,7 +1144,7 @@ namespace SimOs.ViewModels
         }
 
         /// <summary>
-        /// Closes the application (MSR-4-29).
+        /// Closes the application.
         /// </summary>
         [RelayCommand]
         private void CloseApplication()

@@ -18,7 +18,7 @@ using Wpf.Ui.Controls;
 namespace SimOs.Views.Windows;
 
 /// <summary>
-/// The expo control window (expo-build only), a dashboard over the running IXTADORSim (#2157).
+/// The expo control window (expo-build only), a dashboard over the running IXTADORSim.
 /// </summary>
 public partial class ExpoControlWindow : FluentWindow
 {
@@ -34,7 +34,7 @@ public partial class ExpoControlWindow : FluentWindow
 
     private static readonly Lock Sync = new();
 
-    // The probe runs entirely inside the control window (#2157). It stops once the firmware window opens
+    // The probe runs entirely inside the control window. It stops once the firmware window opens
     // or after `FirmwareProbePeriod * FirmwareProbesLeft`.
     private static readonly TimeSpan FirmwareProbePeriod = TimeSpan.FromSeconds(2);
     /// <summary>
@@ -164,7 +164,7 @@ public partial class ExpoControlWindow : FluentWindow
         this.SetCurrentValue(HeightProperty, Math.Max(MinHeight, Math.Min(Height, workArea.Height)));
     }
 
-    /// <summary>A scrub began: tell the wheel (#2184).</summary>
+    /// <summary>A scrub began: tell the wheel.</summary>
     private void OnScrubStarted(object sender, DragStartedEventArgs e)
     {
         // The sender is the Slider. Its DataContext is the row's wheel from the ItemTemplate. Any
@@ -175,7 +175,7 @@ public partial class ExpoControlWindow : FluentWindow
         }
     }
 
-    /// <summary>The drag ended: end the wheel's scrub (#2184).</summary>
+    /// <summary>The drag ended: end the wheel's scrub.</summary>
     private void OnScrubCompleted(object sender, DragCompletedEventArgs e)
     {
         if (sender is FrameworkElement { DataContext: ExpoWheelViewModel wheel })
@@ -202,7 +202,7 @@ public partial class ExpoControlWindow : FluentWindow
         {
             Title = DevToolsStrings.ExpoConfigure_Saved,
             Appearance = ControlAppearance.Secondary,
-            // The explicit success severity icon (#2156).
+            // The explicit success severity icon.
             Icon = ThreadContextAwareSnackbarService.CreateSeverityIcon(ControlAppearance.Success),
             Timeout = SavedToastTimeout
         }.Show();
@@ -235,7 +235,7 @@ public partial class ExpoControlWindow : FluentWindow
             : relative;
     }
 
-    /// <summary>Confirms before the button stops IXTADORSim — it must stay up while the expo runs (#2157).</summary>
+    /// <summary>Confirms before the button stops IXTADORSim — it must stay up while the expo runs.</summary>
     private async Task<bool> ShowExitConfirmationAsync()
     {
         // Only the Primary button confirms. Cancel and dismissal both count as false.
@@ -251,7 +251,7 @@ public partial class ExpoControlWindow : FluentWindow
     /// <summary>The shortcut that opens the firmware window over this one.</summary>
     public const Key FirmwareWindowKey = Key.F9;
 
-    /// <summary>Opens the firmware window over this one (#1532).</summary>
+    /// <summary>Opens the firmware window over this one.</summary>
     private void ShowFirmwareWindow()
     {
         // When no firmware view-model is registered, the shortcut does nothing.
@@ -263,7 +263,7 @@ public partial class ExpoControlWindow : FluentWindow
         ExpoFirmwareWindow.ShowInstance(() => viewModel, owner: this);
     }
 
-    /// <summary>Once the content is rendered, starts probing whether any wheel needs a firmware update (#2157).</summary>
+    /// <summary>Once the content is rendered, starts probing whether any wheel needs a firmware update.</summary>
     protected override void OnContentRendered(EventArgs e)
     {
         base.OnContentRendered(e);

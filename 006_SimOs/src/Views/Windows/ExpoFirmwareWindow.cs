@@ -9,7 +9,7 @@ using Wpf.Ui.Controls;
 namespace SimOs.Views.Windows;
 
 /// <summary>
-/// The firmware window (#2157): the wheel-software check and update in one place.
+/// The firmware window: the wheel-software check and update in one place.
 /// Persistent like the dashboard; showing it again refreshes the wheels.
 /// </summary>
 public partial class ExpoFirmwareWindow : FluentWindow
@@ -59,7 +59,7 @@ public partial class ExpoFirmwareWindow : FluentWindow
 
     /// <summary>
     /// Shows the persistent instance, creating it if necessary. The dashboard passes itself as the owner,
-    /// so the firmware window stays above it while the two do not fuse (#2157).
+    /// so the firmware window stays above it while the two do not fuse.
     /// </summary>
     /// <param name="viewModelFactory">Creates the view-model when a new window is needed.</param>
     /// <param name="owner">An open dashboard, when there is one to stay above.</param>
@@ -103,7 +103,7 @@ public partial class ExpoFirmwareWindow : FluentWindow
         return instance;
     }
 
-    /// <summary>Closing is refused while an update is being written (#1796).</summary>
+    /// <summary>Closing is refused while an update is being written.</summary>
     protected override void OnClosing(CancelEventArgs? e)
     {
         ArgumentNullException.ThrowIfNull(e);

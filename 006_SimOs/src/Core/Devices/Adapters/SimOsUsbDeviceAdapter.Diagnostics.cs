@@ -58,7 +58,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
         // being invisible; vNext reports its own refusals from that client.
         if (!UsesVNextProtocol)
             Logger.LogInformation("The {Field} write failed: {Message}", SettingFieldName(setCommand), result.Message ?? string.Empty);
-        // SIM-REQ-SETTINGS-003: a refused or unacknowledged write refreshes the setting from
+        // A refused or unacknowledged write refreshes the setting from
         // the wheel, so the desktop shows the real value rather than the one it tried to set.
         await RefreshWheelSettingAsync(pairedGetCommand).ConfigureAwait(false);
         return result;
@@ -191,7 +191,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
             Logger.LogWarning("vNext snapshot notification could not be parsed ({ByteCount} bytes)", message.Payload.Length);
     }
 
-    // Publishes the desktop-owned config and EEPROM schema revision (SOFT-REQ-DESKTOP-002),
+    // Publishes the desktop-owned config and EEPROM schema revision,
     // unless the snapshot belongs to a session that is no longer current.
     private void ApplyDesktopSettings(WheelSettingsSnapshotV3 parsed, UltraLinkSession? expectedSession)
     {
@@ -475,7 +475,7 @@ public partial class SimOsUsbDeviceAdapter : UsbDeviceAdapterBase, IUsbDeviceAda
                              previousReport.HasInputDiagnostics != report.HasInputDiagnostics;
         if (!logNextAtInformation && !materialChange)
             return;
-        // Logged at release severity (SIM-REQ-DIAGNOSTICS-006) so it reaches desktop logs
+        // Logged at release severity so it reaches desktop logs
         // without requiring a Debug build.
         Logger.LogInformation(
             "Rec io health from wheel - recoveries={Recoveries}, lastStatus={LastStatus}, secondsSinceRecovery={SecondsSinceRecovery}, hasDiagnostics={HasDiagnostics}",

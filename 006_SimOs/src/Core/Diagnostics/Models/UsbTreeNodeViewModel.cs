@@ -12,7 +12,7 @@ namespace SimOs.Core.Diagnostics.Models;
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>IXTADOR highlight logic (D1).</b> Every node with a known IXTADOR Vendor ID is marked
+/// <b>IXTADOR highlight logic.</b> Every node with a known IXTADOR Vendor ID is marked
 /// as <see cref="IsIxtadorDevice"/>. After the full tree is built in
 /// <see cref="AssembleHierarchy"/>, each IXTADOR node's ancestor chain is walked using
 /// <see cref="ParentDeviceInstanceId"/> and <see cref="IsIxtadorAncestor"/> is set on every
@@ -20,7 +20,7 @@ namespace SimOs.Core.Diagnostics.Models;
 /// <see cref="ShouldHighlight"/> is <c>IsIxtadorDevice || IsIxtadorAncestor</c>.
 /// </para>
 /// <para>
-/// <b>Auto-expand / collapse policy (D2).</b>
+/// <b>Auto-expand / collapse policy.</b>
 /// When at least one node in the tree has <see cref="ShouldHighlight"/> = <c>true</c>:
 /// all highlighted nodes are expanded; all non-highlighted nodes are collapsed.
 /// When no IXTADOR device is present: all nodes are expanded.
@@ -162,7 +162,7 @@ public partial class UsbTreeNodeViewModel : ObservableObject
     // ------------------------------------------------------------------
 
     /// <summary>
-    /// Expand/collapse state. Set by the auto-expand policy (D2).
+    /// Expand/collapse state. Set by the auto-expand policy.
     /// </summary>
     [ObservableProperty] public partial bool IsExpanded { get; set; } = true;
 
@@ -315,7 +315,7 @@ public partial class UsbTreeNodeViewModel : ObservableObject
         foreach (var vm in viewModels)
             vm.PortAddress = ComputePortAddress(vm, lookup);
 
-        // Mark ancestors of IXTADOR nodes (D1)
+        // Mark ancestors of IXTADOR nodes
         foreach (var vm in viewModels)
         {
             // Ancestor marking runs after ApplyHubPorts and ComputePortAddress, so the lookup

@@ -20,13 +20,13 @@ public partial class DeviceDisplaySubPage : SimOs.Controls.SimOsPage, INavigable
 {
     /// <summary>
     /// Width below which the display workspace collapses to a single column: the preview stacks on top
-    /// of the settings (DISPLAY-07).
+    /// of the settings.
     /// </summary>
     private const double StackedLayoutMaxWidth = 820;
 
     /// <summary>
     /// Width from which the layout takes its generous form: the preview keeps its position while the
-    /// settings panel widens (DISPLAY-06).
+    /// settings panel widens.
     /// </summary>
     private const double WideLayoutMinWidth = 1480;
 
@@ -91,10 +91,10 @@ public partial class DeviceDisplaySubPage : SimOs.Controls.SimOsPage, INavigable
 
     /// <summary>
     /// Navigation carries the target device as the parameter; initialising with it loads the persisted
-    /// display configuration into the editing context and builds the previews (DISPLAY-01/DISPLAY-02).
+    /// display configuration into the editing context and builds the previews.
     /// Serials diverging means the previous device's state must not carry onto this one, so the
     /// switcher case discards the previous device's single editing context before initialising for the
-    /// new serial (MULTIDEVICE-03). Re-visiting the same serial keeps it, so an unsaved edit survives.
+    /// new serial. Re-visiting the same serial keeps it, so an unsaved edit survives.
     /// </summary>
     public async Task OnNavigatedToAsync(object parameter)
     {
@@ -302,7 +302,7 @@ public partial class DeviceDisplaySubPage : SimOs.Controls.SimOsPage, INavigable
     }
 
     /// <summary>
-    /// The three-band layout's width breakpoints (DISPLAY-06/DISPLAY-07), driven from the body's actual
+    /// The three-band layout's width breakpoints, driven from the body's actual
     /// width rather than from XAML triggers: the standard band keeps the settings column at its base
     /// width, wide keeps the preview's width while the column grows. Below the stacking threshold the
     /// columns collapse and the settings panel moves under the preview.
