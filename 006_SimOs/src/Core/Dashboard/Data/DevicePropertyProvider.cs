@@ -39,11 +39,11 @@ public sealed class DevicePropertyProvider : IPropertyProvider
     public void Update(PropertyBag bag)
     {
         // Read once so a concurrent SetDevice cannot change them during this update.
-        var _adapter = this._adapter;
-        var _settings = this._settings;
+        var adapter = _adapter;
+        var settings = _settings;
         // With no adapter only Connected is written, as 0; the other device values keep whatever
         // the bag already held.
-        if (_adapter == null)
+        if (adapter == null)
         {
             if (_connectedSlot >= 0)
             {
@@ -54,63 +54,63 @@ public sealed class DevicePropertyProvider : IPropertyProvider
 
         if (_connectedSlot >= 0)
         {
-            bag.SetNumeric(_connectedSlot, _adapter.IsConnected ? 1 : 0);
+            bag.SetNumeric(_connectedSlot, adapter.IsConnected ? 1 : 0);
         }
 
         if (_deviceNameSlot >= 0)
         {
             // A null status or wheel publishes a null string rather than skipping the slot.
-            bag.SetString(_deviceNameSlot, _adapter.ConnectionStatus?.ConnectionString);
+            bag.SetString(_deviceNameSlot, adapter.ConnectionStatus?.ConnectionString);
         }
 
         if (_wheelNameSlot >= 0)
         {
-            bag.SetString(_wheelNameSlot, _adapter.Wheel?.Name);
+            bag.SetString(_wheelNameSlot, adapter.Wheel?.Name);
         }
 
         // Without settings the connection values are still published but every settings value is
         // left untouched.
-        if (_settings == null)
+        if (settings == null)
         {
             return;
         }
 
         // A setting with no value leaves its slot unchanged instead of writing a default.
-        if (_bitePointSlot >= 0 && _settings.BitePoint.HasValue)
+        if (_bitePointSlot >= 0 && settings.BitePoint.HasValue)
         {
-            bag.SetNumeric(_bitePointSlot, _settings.BitePoint.Value);
+            bag.SetNumeric(_bitePointSlot, settings.BitePoint.Value);
         }
-        if (_clutchModeSlot >= 0 && _settings.ClutchMode.HasValue)
+        if (_clutchModeSlot >= 0 && settings.ClutchMode.HasValue)
         {
-            bag.SetString(_clutchModeSlot, _settings.ClutchMode.Value.ToString());
-        }
-
-        if (_displayBrightnessSlot >= 0 && _settings.DisplayBrightness.HasValue)
-        {
-            bag.SetNumeric(_displayBrightnessSlot, _settings.DisplayBrightness.Value);
-        }
-        if (_displayEnabledSlot >= 0 && _settings.DisplayEnabled.HasValue)
-        {
-            bag.SetNumeric(_displayEnabledSlot, _settings.DisplayEnabled.Value ? 1 : 0);
+            bag.SetString(_clutchModeSlot, settings.ClutchMode.Value.ToString());
         }
 
-        if (_touchEnabledSlot >= 0 && _settings.TouchEnabled.HasValue)
+        if (_displayBrightnessSlot >= 0 && settings.DisplayBrightness.HasValue)
         {
-            bag.SetNumeric(_touchEnabledSlot, _settings.TouchEnabled.Value ? 1 : 0);
+            bag.SetNumeric(_displayBrightnessSlot, settings.DisplayBrightness.Value);
+        }
+        if (_displayEnabledSlot >= 0 && settings.DisplayEnabled.HasValue)
+        {
+            bag.SetNumeric(_displayEnabledSlot, settings.DisplayEnabled.Value ? 1 : 0);
         }
 
-        if (_ledBrightnessSlot >= 0 && _settings.LedBrightness.HasValue)
+        if (_touchEnabledSlot >= 0 && settings.TouchEnabled.HasValue)
+        {
+            bag.SetNumeric(_touchEnabledSlot, settings.TouchEnabled.Value ? 1 : 0);
+        }
+
+        if (_ledBrightnessSlot >= 0 && settings.LedBrightness.HasValue)
         {
             // Published through a byte cast, so the number is the low byte of the underlying
             // value.
-            bag.SetNumeric(_ledBrightnessSlot, (byte)_settings.LedBrightness.Value);
+            bag.SetNumeric(_ledBrightnessSlot, (byte)settings.LedBrightness.Value);
         }
 
         if (_dashboardProfileSlot >= 0)
         {
             // Written even when null, unlike the nullable settings above, so a cleared profile
             // clears the property.
-            bag.SetString(_dashboardProfileSlot, _settings.SelectedDashboardProfile);
+            bag.SetString(_dashboardProfileSlot, settings.SelectedDashboardProfile);
         }
     }
 
