@@ -32,7 +32,7 @@ internal static class AcEvoTelemetryMapper
         data.ThrottlePercentage = p.gas;
         data.BrakePercentage = p.brake;
         data.ClutchPercentage = p.clutch;
-        data.SteeringAngle = (float)g.steer_degrees;
+        data.SteeringAngle = g.steer_degrees;
 
         data.FuelLevel = g.fuel_liter_current_quantity;
         data.FuelCapacity = g.max_fuel;
@@ -41,8 +41,8 @@ internal static class AcEvoTelemetryMapper
         // The capacity rounded to whole litres, for example 120.4 gives "f120".
         data.BopSpec = $"f{g.max_fuel:0}";
 
-        data.Position = (int)g.current_pos;
-        data.TotalCars = (int)g.total_drivers;
+        data.Position = g.current_pos;
+        data.TotalCars = g.total_drivers;
         data.TotalLaps = g.total_lap_count;
         data.LapDistancePercent = g.npos;
         // Zero or negative means no time yet, so the last known lap time stays instead of showing
