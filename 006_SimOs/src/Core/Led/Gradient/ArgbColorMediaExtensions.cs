@@ -1,4 +1,4 @@
-using LandeTorColor = System.Windows.Media.Color;
+using MediaColor = System.Windows.Media.Color;
 
 namespace SimOs.Core.Led.Gradient;
 
@@ -7,15 +7,15 @@ namespace SimOs.Core.Led.Gradient;
 /// </summary>
 public static class ArgbColorMediaExtensions
 {
-    public static LandeTorColor ToMediaColor(this ArgbColor color) =>
-        LandeTorColor.FromArgb(color.A, color.R, color.G, color.B);
+    public static MediaColor ToMediaColor(this ArgbColor color) =>
+        MediaColor.FromArgb(color.A, color.R, color.G, color.B);
 
-    public static ArgbColor ToArgbColor(this LandeTorColor color) =>
+    public static ArgbColor ToArgbColor(this MediaColor color) =>
         new(color.A, color.R, color.G, color.B);
 
-    public static LandeTorColor? ToMediaColor(this ArgbColor? color) =>
+    public static MediaColor? ToMediaColor(this ArgbColor? color) =>
         color?.ToMediaColor();
 
-    public static ArgbColor? ToArgbColor(this LandeTorColor? color) =>
+    public static ArgbColor? ToArgbColor(this MediaColor? color) =>
         color?.ToArgbColor();
 }
