@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
-using WpfMath = System.Math;
 
 namespace SimOs.Controls.Converters;
 
@@ -27,7 +26,7 @@ public sealed class UniformFitMarginConverter : IMultiValueConverter
         {
             // The margin is clamped at zero so content wider than the viewport never gets a
             // negative margin. For example, 1000 available and 800 content gives 100 per side.
-            return WpfMath.Max(0.0, (availableWidth - contentWidth) / 2.0);
+            return Math.Max(0.0, (availableWidth - contentWidth) / 2.0);
         }
 
         return 0.0;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using SimOs.ViewModels.Led.Effects;
-using WpfMath = System.Math;
 
 namespace SimOs.Views.Controls.LedEffects;
 
@@ -164,7 +163,7 @@ public partial class GradientStopListEditor : System.Windows.Controls.UserContro
 
         this.Select(row);
         // One percent step.
-        list.MoveStop(row, (WpfMath.Round(row.Position * 100) + direction) / 100);
+        list.MoveStop(row, (Math.Round(row.Position * 100) + direction) / 100);
         e.Handled = true;
     }
 
