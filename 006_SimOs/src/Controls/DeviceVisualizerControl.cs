@@ -384,14 +384,14 @@ public class DeviceVisualizerControl : Control
             return;
         }
 
-        var isLedMode = VisualizerMode as LedVisualizerMode;
-        if (isLedMode != null)
+        var ledMode = VisualizerMode as LedVisualizerMode;
+        if (ledMode != null)
         {
             var selectedRegions = GetVisibleRegions()
-                .Where(isLedMode.IsRegionSelected)
+                .Where(ledMode.IsRegionSelected)
                 .ToList();
             SetSelectedRegions(selectedRegions, raiseEvents: false);
-            isLedMode.SetSelectedRegions(selectedRegions);
+            ledMode.SetSelectedRegions(selectedRegions);
         }
 
         // Update all overlays with current mode state
