@@ -952,10 +952,10 @@ public sealed partial class WpfMarkdownRenderer : IMarkdownRenderer
         // place of the image.
         if (source is null)
         {
-            var castaway = WpfElementFactory.CreateCaption();
-            castaway.Text = alt;
-            castaway.Margin = new Thickness(0, 0, 0, WpfElementFactory.BlockGap);
-            return castaway;
+            var caption = WpfElementFactory.CreateCaption();
+            caption.Text = alt;
+            caption.Margin = new Thickness(0, 0, 0, WpfElementFactory.BlockGap);
+            return caption;
         }
         return WpfElementFactory.CreateImage(source, alt);
     }
