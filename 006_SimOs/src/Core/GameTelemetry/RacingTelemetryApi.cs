@@ -549,12 +549,12 @@ namespace SimOs.Core.GameTelemetry
             var deltaValid = TryGetValue(sd, "LapDeltaToBestLap_OK", false);
             // The delta is zero whenever the sim flags it invalid, not only when the channel is
             // missing.
-            var deltaToBedSec = deltaValid ? TryGetValue(sd, "LapDeltaToBestLap", 0f) : 0f;
+            var deltaToBestSec = deltaValid ? TryGetValue(sd, "LapDeltaToBestLap", 0f) : 0f;
             // Zero or the −1 "unavailable" value both map to TimeSpan.Zero.
             data.CurrentLapTime = currentLapTimeSec > 0 ? TimeSpan.FromSeconds(currentLapTimeSec) : TimeSpan.Zero;
             data.LastLapTime = lastLapTimeSec > 0 ? TimeSpan.FromSeconds(lastLapTimeSec) : TimeSpan.Zero;
             data.BestLapTime = bestLapTimeSec > 0 ? TimeSpan.FromSeconds(bestLapTimeSec) : TimeSpan.Zero;
-            data.DeltaToBest = TimeSpan.FromSeconds(deltaToBedSec);
+            data.DeltaToBest = TimeSpan.FromSeconds(deltaToBestSec);
 
             // Fuel — FuelPerLap falls back to the estimated lap time when no lap has been timed yet.
             data.FuelLevel = TryGetValue(sd, "FuelLevel", 0f);
