@@ -1462,10 +1462,10 @@ public partial class LedProfileStudioViewModel : ViewModelBase, IDesignerCommand
     {
         // For example, a redline of 8000 gives a floor of 4400; an observed minimum of 3500 lowers
         // the floor to 3500.
-        int tff = (int)Math.Round(redline * FloorFraction);
+        int defaultFloor = (int)Math.Round(redline * FloorFraction);
         if (analysis is null)
         {
-            return tff;
+            return defaultFloor;
         }
 
         int observedMin = (int)Math.Round(analysis.MinRpm);
@@ -1473,10 +1473,10 @@ public partial class LedProfileStudioViewModel : ViewModelBase, IDesignerCommand
         // because it cannot bound a usable range.
         if (observedMin <= 0 || observedMin >= redline)
         {
-            return tff;
+            return defaultFloor;
         }
 
-        return Math.Min(observedMin, tff);
+        return Math.Min(observedMin, defaultFloor);
     }
 
     private static string ResolveCarId(TelemetryData? identity)
