@@ -147,10 +147,10 @@ public sealed class FirstTimeSetup : IFirstTimeSetup
                 ? InstallerComponentFlags.FirmwareUpdate
                 : InstallerComponentFlags.None;
         }
-        catch (Exception shortfallEx)
+        catch (Exception ex)
         {
             _logger.LogWarning(
-                "First-time setup firmware check failed: {0}", shortfallEx.Message);
+                "First-time setup firmware check failed: {0}", ex.Message);
             return InstallerComponentFlags.None;
         }
     }
