@@ -200,9 +200,9 @@ public sealed partial class ExpoWheelViewModel : ObservableObject
     /// </summary>
     public void Attach(ExpoWheelState wheel)
     {
-        var twin = wheel ?? throw new ArgumentNullException(nameof(wheel));
-        var model = twin.Model;
-        var ledMapKey = twin.LedMapKey;
+        ArgumentNullException.ThrowIfNull(wheel);
+        var model = wheel.Model;
+        var ledMapKey = wheel.LedMapKey;
         // Both comparisons are taken before the fields are overwritten; afterwards old and new
         // values would always match.
         var modelChanged = !string.Equals(_model, model, StringComparison.Ordinal);
@@ -210,8 +210,8 @@ public sealed partial class ExpoWheelViewModel : ObservableObject
 
         // Keys accumulate and are never removed, so WasListedAs still recognises this row under
         // any name the wheel was seen with earlier.
-        _keys.Add(twin.Key);
-        _wheel = twin;
+        _keys.Add(wheel.Key);
+        _wheel = wheel;
         _model = model;
         _ledMapKey = ledMapKey;
         if (modelChanged)
