@@ -1,67 +1,137 @@
-using Microsoft.Extensions.Logging;
+using System.ComponentModel;
+using System.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using SimOs.Content.Led.Sharing;
-using SimOs.Core;
-using SimOs.Core.Led.Profiles;
-using SimOs.Models.Enums;
+using SimOs.Core.Network;
 using SimOs.Services;
-using SimOs.Services.Library;
-using SimOs.Services.Sharing;
-using System;
+using SimOs.ViewModels.Catalog;
 
-namespace SimOs.ViewModels.Library
+namespace SimOs.ViewModels.Library;
+
+public sealed partial class LibraryViewModel : ViewModelBase
 {
-    /// <summary>
-    /// Pairs a value with its display text for option lists.
-    /// </summary>
-    public sealed record LibraryOption<T>(T Value, string Label);
+    private readonly IIxtadorServiceStatus _status;
+    private bool _isShown;
+    private bool _catalogActivated;
 
-    /// <summary>
-    /// A toggleable category filter with a live count of the items it matches.
-    /// </summary>
-    public sealed partial class LibraryFilterChip : ObservableObject
+    public LibraryViewModel(
+        CatalogViewModel catalog,
+        LibraryItemsViewModel items,
+        IIxtadorServiceStatus status,
+        OnlineFeatures features)
     {
-        /// <summary>
-        /// Supplied by the owner; called with this chip whenever the chip becomes selected.
-        /// </summary>
-        private readonly Action<LibraryFilterChip> _select;
+        _status = status ?? throw new ArgumentNullException(nameof(status));
+        Catalog = catalog ?? throw new ArgumentNullException(nameof(catalog));
+        Items = items ?? throw new ArgumentNullException(nameof(items));
+        Features = features ?? throw new ArgumentNullException(nameof(features));
+        Features.PropertyChanged += OnFeaturesChanged;
+    }
 
-        internal LibraryFilterChip(LibraryStatus? status, string label, Action<LibraryFilterChip> select)
-        {
-            Status = status;
-            Label = label;
-            _select = select;
-        }
+    public OnlineFeatures Features { get; }
+    public bool IsCatalogTabShown => Features.IsCatalogOn;
 
-        /// <summary>
-        /// The status this chip filters to; <c>null</c> means no status filter.
-        /// </summary>
-        public LibraryStatus? Status { get; }
+    public CatalogViewModel Catalog { get; }
+    public LibraryItemsViewModel Items { get; }
 
-        public string Label { get; }
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsCatalogTab), nameof(IsMyItemsTab))]
+    public partial LibraryTab SelectedTab { get; set; }
 
-        /// <summary>
-        /// Set only by the owner as the matching item counts change; bindings update through change
-        /// notification.
-        /// </summary>
-        [ObservableProperty]
-        public partial int Count { get; internal set; }
-
-        [ObservableProperty]
-        public partial bool IsSelected { get; set; }
-
-        /// <summary>
-        /// Only selection notifies the owner. Deselection does not, so clearing the other chips is
-        /// the owner's job.
-        /// </summary>
-        partial void OnIsSelectedChanged(bool value)
+    public bool IsCatalogTab
+    {
+        get => SelectedTab == LibraryTab.Catalog;
+        set
         {
             if (value)
             {
-                _select(this);
+                SelectedTab = LibraryTab.Catalog;
             }
         }
     }
 
+    public bool IsMyItemsTab
+    {
+        get => SelectedTab == LibraryTab.MyItems;
+        set
+        {
+            if (value)
+            {
+                SelectedTab = LibraryTab.MyItems;
+            }
+        }
+    }
+
+    public override async Task OnNavigatedToAsync()
+    {
+        // A catalog tab remembered from an earlier visit falls back to own items when the catalog
+        // is switched off or the service does not report it as available.
+        if (SelectedTab == LibraryTab.Catalog
+            && (!IsCatalogTabShown
+                || await _status.GetCatalogAsync(CancellationToken.None) != IxtadorCatalogAvailability.Available))
+        {
+            SelectedTab = LibraryTab.MyItems;
+        }
+
+        _isShown = true;
+        // Reset on every visit so the catalog activates again each time the screen is shown.
+        _catalogActivated = false;
+        await ShowSelectedTabAsync();
+    }
+
+    public override Task OnNavigatedFromAsync()
+    {
+        _isShown = false;
+        // The device filter is cleared only in items mode, so the next visit starts unfiltered.
+        if (Items.IsItemsMode)
+        {
+            Items.DeviceFilter = null;
+        }
+
+        return Task.CompletedTask;
+    }
+
+    private void OnFeaturesChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(OnlineFeatures.IsCatalogOn))
+        {
+            return;
+        }
+
+        OnPropertyChanged(nameof(IsCatalogTabShown));
+        // Turning the catalog off while it is selected moves the user to own items; the tab change
+        // then shows them.
+        if (!IsCatalogTabShown)
+        {
+            SelectedTab = LibraryTab.MyItems;
+        }
+    }
+
+    private Task ShowSelectedTabAsync()
+    {
+        if (SelectedTab == LibraryTab.MyItems)
+        {
+            Items.ShowItems();
+            return Task.CompletedTask;
+        }
+
+        // Catalog activation runs at most once per visit; switching tabs back and forth does not
+        // reload it.
+        if (_catalogActivated)
+        {
+            return Task.CompletedTask;
+        }
+
+        _catalogActivated = true;
+        return Catalog.ActivateAsync();
+    }
+
+    partial void OnSelectedTabChanged(LibraryTab value)
+    {
+        // Tab changes made before navigation, such as the fallback in OnNavigatedToAsync, only
+        // record the choice; showing waits for _isShown.
+        if (_isShown)
+        {
+            // Fire-and-forget because a property setter cannot await.
+            _ = ShowSelectedTabAsync();
+        }
+    }
 }
