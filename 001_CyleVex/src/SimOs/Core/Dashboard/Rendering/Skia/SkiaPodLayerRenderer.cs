@@ -24,7 +24,7 @@ public sealed class SkiaPodLayerRenderer
     /// <summary>
     /// Retained-tree cache slot for the freeform overlay, keyed outside
     /// the pod namespace: pod ids have no control characters, so they
-    /// cannot collide (REVIEW-FUNCTIONALITY.md §10).
+    /// cannot collide.
     /// </summary>
     private const string FreeformCacheId = "\x01freeform";
 
@@ -48,7 +48,7 @@ public sealed class SkiaPodLayerRenderer
 
     /// <summary>
     /// Receives per-frame HMI input regions recorded while rendering
-    /// component trees (REVIEW-FUNCTIONALITY.md §14). The hosting runtime
+    /// component trees. The hosting runtime
     /// assigns this to the hit-region registry it samples at touch time;
     /// null (the default) keeps rendering allocation-identical to
     /// pre-HMI frames for hosts that do not route touch.
@@ -221,7 +221,7 @@ public sealed class SkiaPodLayerRenderer
         // ResolveBounds returns declared design bounds only outside an
         // aspect-ratio override; the free artboard changes the project's
         // aspect, under which the project bounds would render cropped
-        // (REVIEW-FUNCTIONALITY.md §15 preview↔export parity).
+        // (preview↔export parity).
         var bounds = design.ArtboardPodId == pod.PodId
             ? new SKRect(0, 0, context.DisplaySize.Width, context.DisplaySize.Height)
             : design.ResolveBounds(pod.PodId, context.CalculatePodBounds(pod), context.DisplaySize);
@@ -611,7 +611,7 @@ public sealed class SkiaPodLayerRenderer
             // A themes Card/Section/Row/Column panel blends InlineStyles
             // over the named StyleRef the renderer resolves; probe the
             // combined style or a StyleRef-only surface is wrapped once
-            // per node version (REVIEW-FUNCTIONALITY.md §25).
+            // per node version.
             var surfaceProbeStyle = ComponentTreeWalker.ResolveAuthoredSurfaceStyle(
                 null, resolvedStyle, inlineStyle, conditionalStyle);
             var hasSurfaceStyle = surfaceContainer && ComponentTreeWalker.HasAuthoredSurfaceStyle(surfaceProbeStyle);
@@ -800,7 +800,7 @@ public sealed class SkiaPodLayerRenderer
 
     /// <summary>
     /// Records a freeform HMI Button's bounds into the frame's hit
-    /// registry (REVIEW-FUNCTIONALITY.md §14). Null action — the
+    /// registry. Null action — the
     /// default — records nothing.
     /// </summary>
     private void RecordFreeformHitRegion(ComponentDefinition component, SKRect bounds)
@@ -1004,7 +1004,7 @@ public sealed class SkiaPodLayerRenderer
 
         // Conditionally-visible layers need a per-frame evaluation and a
         // fresh work list; only the unconditional case may take the shared
-        // cache (REVIEW-PERFORMANCE.md §3.12).
+        // cache.
         var hasConditionalLayers = false;
         foreach (var layer in screen.Layers)
         {
