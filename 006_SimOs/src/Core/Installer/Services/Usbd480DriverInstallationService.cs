@@ -16,6 +16,8 @@ public class Usbd480DriverInstallationService : InstallationStepServiceBase
     private readonly string _downloadFilePath;
 
     internal const string SilentInstallArguments = "/S";
+    // The installer the download URL serves; the helper pins the same hash.
+    private const string InstallerSha256 = "D36D9FEC31234EAD865E6BD1CBB2A77AC77E377C63994692D4FC952270E0E2F3";
 
     public Usbd480DriverInstallationService(
         ILoggerAdapter<Usbd480DriverInstallationService> logger,
@@ -76,7 +78,7 @@ public class Usbd480DriverInstallationService : InstallationStepServiceBase
         var installCommand = new RunInstallerCommand
         {
             ExePath = _downloadFilePath,
-            ExpectedSha256 = ComputeSha256(_downloadFilePath),
+            ExpectedSha256 = InstallerSha256,
             Args = SilentInstallArguments,
         };
 

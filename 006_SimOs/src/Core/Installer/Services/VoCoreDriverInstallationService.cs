@@ -16,6 +16,8 @@ public class VoCoreDriverInstallationService : InstallationStepServiceBase
     private readonly string _downloadFilePath;
 
     internal const string SilentInstallArguments = "/SP- /VERYSILENT /RESTARTAPPLICATIONS /NOCANCEL /NORESTART";
+    // The installer the download URL serves; the helper pins the same hash.
+    private const string InstallerSha256 = "EE96920EFE9B54EC3DEDBEC544709722992C9134BF4FA2F18ECBAAEFCC2870D3";
 
     public VoCoreDriverInstallationService(
         ILoggerAdapter<VoCoreDriverInstallationService> logger,
@@ -76,7 +78,7 @@ public class VoCoreDriverInstallationService : InstallationStepServiceBase
         var installCommand = new RunInstallerCommand
         {
             ExePath = _downloadFilePath,
-            ExpectedSha256 = ComputeSha256(_downloadFilePath),
+            ExpectedSha256 = InstallerSha256,
             Args = SilentInstallArguments,
         };
 
