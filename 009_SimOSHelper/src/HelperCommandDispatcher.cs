@@ -79,7 +79,7 @@ internal static class HelperCommandDispatcher
         if (!authenticity.Allowed)
             return Refused(authenticity.Reason);
 
-        var (staged, stageError, stagedPath) = InstallerVerifier.StageVerifiedInstaller(exePath!, expectedSha256!);
+        var (staged, stageError, stagedPath) = InstallerVerifier.StageVerifiedInstaller(exePath!, authenticity.VerifiedSha256!);
         if (!staged)
             return Refused(stageError);
         try
