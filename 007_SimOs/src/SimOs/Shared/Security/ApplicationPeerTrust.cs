@@ -1,6 +1,8 @@
 #nullable enable
 using System;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 
 namespace SimOs.Shared.Security
 {
@@ -21,8 +23,7 @@ namespace SimOs.Shared.Security
     public static class ApplicationPeerTrust
     {
         /// <summary>
-        /// Matched as a case-insensitive substring of the signer subject, not as an exact
-        /// distinguished name.
+        /// Matched exactly against the common name (CN) of the signer subject.
         /// </summary>
         private const string PublisherSubjectFragment = "Talneria Sim Industries";
 
@@ -85,7 +86,8 @@ namespace SimOs.Shared.Security
         private static bool SubjectMatchesPublisher(string? subject)
         {
             // A null subject, meaning no signer was read, fails the match.
-            return subject?.Contains(PublisherSubjectFragment, StringComparison.OrdinalIgnoreCase) == true;
+            return subject != null && new X500DistinguishedName(subject).EnumerateRelativeDistinguishedNames().Any(rdn =>
+                !rdn.HasMultipleElements && rdn.GetSingleElementType().FriendlyName == "CN" && rdn.GetSingleElementValue() == PublisherSubjectFragment);
         }
     }
 }
