@@ -12,13 +12,12 @@ namespace SimOs.ViewModels
         private ObservableCollection<Models.Game> _favoriteGames;
 
         public DeviceDashBoardPageViewModel() {
-            // Each game holds an absolute file path, so the images only resolve where that path
-            // exists.
+            // Each game names its image by a pack URI into the app's Assets.
             FavoriteGames = new ObservableCollection<Models.Game>
             {
-                new Models.Game("Assetto Corsa",@"C:\Users\evrevio\source\repos\SIMOs\SimOS\Assets\ACC.jpg"),
-                new Models.Game("iRacing",@"C:\Users\evrevio\source\repos\SIMOs\SimOS\Assets\Iracing.png"),
-                new Models.Game("Automobilista",@"C:\Users\evrevio\source\repos\SIMOs\SimOS\Assets\Automobilista.jpg")
+                new Models.Game("Assetto Corsa","pack://application:,,,/Assets/ACC.jpg"),
+                new Models.Game("iRacing","pack://application:,,,/Assets/Iracing.png"),
+                new Models.Game("Automobilista","pack://application:,,,/Assets/Automobilista.jpg")
                 
                 };
             // Indexing the first entry assumes the list is non-empty, which holds here because it
