@@ -127,10 +127,10 @@ public partial class DeviceViewModel : ObservableObject
         // Any AppMode arrival ends the exemption, so a later drop needs a fresh
         // ExpectPlannedReconnect to be excused.
         _plannedDfuUntil = null;
-        // The first AppMode connection is never unplanned. Only arrivals straight from
-        // NotConnected are counted, so Disconnected or Reconnecting to AppMode never increments,
-        // even outside a window.
-        if (AppModeConnectionCount > 0 && oldValue == DeviceConnectionState.NotConnected && !inPlanned)
+        // The first AppMode connection is never unplanned. Arrivals from NotConnected,
+        // Disconnected or Reconnecting outside a window are counted; a Transitioning state put
+        // back to AppMode is not a reconnect.
+        if (AppModeConnectionCount > 0 && oldValue is DeviceConnectionState.NotConnected or DeviceConnectionState.Disconnected or DeviceConnectionState.Reconnecting && !inPlanned)
             UnplannedReconnectCount++;
         AppModeConnectionCount++;
     }
