@@ -64,10 +64,10 @@ public partial class AutomaticFirmwareUpdateWindow
 
     private void AbortButtonOnClick(object sender, RoutedEventArgs e)
     {
-        // The dialog is modal, so AbortUpdate is only called after the user dismisses it.
+        // The abort is requested before the modal dialog, so the update stops while it is open.
+        UpdateManager.AbortUpdate();
         MessageBox.Show(this, "The update process was aborted. To use the wheel again, " +
                               "please disconnect and reconnect the wheel.", "Update Aborted",
             MessageBoxButton.OK);
-        UpdateManager.AbortUpdate();
     }
 }
