@@ -417,8 +417,8 @@ namespace SimOs.Views.Windows
         private void DelayCanvasFrameUntilContextMenuCloses(ContextMenu menu)
         {
             // Only when a pending canvas frame was actually cancelled is a Closed handler
-            // attached. The handler unsubscribes itself on the first close, so reopening the same
-            // menu does not stack handlers.
+            // attached; it requests the frame again. The handler unsubscribes itself on the first
+            // close, so reopening the same menu does not stack handlers.
             if (_frameCoordinator?.CancelPendingFrame() != true)
             {
                 return;
@@ -428,6 +428,7 @@ namespace SimOs.Views.Windows
             closedHandler = (_, _) =>
             {
                 menu.Closed -= closedHandler;
+                _frameCoordinator?.Invalidate();
             };
             menu.Closed += closedHandler;
         }
