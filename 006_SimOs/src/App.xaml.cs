@@ -728,59 +728,59 @@ public partial class App : Application, IDisposable
         var lifetimeMonitor = Host.Services.GetRequiredService<RunLifetimeMonitor>();
         lifetimeMonitor.Start();
 
-        // Started before Host.StartAsync, so a second launch can reach this copy while the splash
-        // is up. The same instance is also registered as an IHostedService, so Host.StartAsync
-        // starts it again, and its StartAsync has to accept a second call.
-        await Host.Services.GetRequiredService<IAppInstanceHostedService>().StartAsync(CancellationToken.None);
-        logger.LogInformation("Instance activation listener started");
-
-        await DecideSafeStartAsync(
-            lifetimeMonitor.PreviousRun == null,
-            logger);
-
-        // Queued before the core's Initialize, so what was opened with the
-        // app is the first thing offered.
-        QueueCommandLineImport(logger);
-
-        // Graceful OS-initiated close (session end, Task Manager End Task,
-        // logoff, shutdown) raises ApplicationStopping. Hook it before the
-        // awaited startup chain below so a close during startup still
-        // reaches the window.
-        var appLifetime = Host.Services.GetRequiredService<IHostApplicationLifetime>();
-        appLifetime.ApplicationStopping.Register(() =>
-        {
-            if (_uiInitiatedShutdown) return; // a window ending the host asked for it
-
-            RecordExitReason(ExitReason.HostStopping);
-            // Only the first stop signal closes the window; later ones return here.
-            if (Interlocked.Exchange(ref _closeRequested, 1) != 0) return;
-            // Posted without waiting, so the thread that is stopping the host is never held by the
-            // UI thread.
-            Current?.Dispatcher?.BeginInvoke(() =>
-            {
-                var app = Application.Current;
-                if (app == null) return;
-
-                var mainWindow = app.MainWindow;
-                // Closing the main window lets its own close handling run; without a loaded
-                // window, the application is shut down directly.
-                if (mainWindow != null && mainWindow.IsLoaded &&
-                    !mainWindow.Dispatcher.HasShutdownStarted)
-                {
-                    mainWindow.Close();
-                }
-                else if (!app.Dispatcher.HasShutdownStarted)
-                {
-                    app.Shutdown();
-                }
-            });
-        });
-        logger.LogInformation("Lifetime bridge registered");
-
-        LogExpoStartup(logger);
-
         try
         {
+            // Started before Host.StartAsync, so a second launch can reach this copy while the splash
+            // is up. The same instance is also registered as an IHostedService, so Host.StartAsync
+            // starts it again, and its StartAsync has to accept a second call.
+            await Host.Services.GetRequiredService<IAppInstanceHostedService>().StartAsync(CancellationToken.None);
+            logger.LogInformation("Instance activation listener started");
+
+            await DecideSafeStartAsync(
+                lifetimeMonitor.PreviousRun == null,
+                logger);
+
+            // Queued before the core's Initialize, so what was opened with the
+            // app is the first thing offered.
+            QueueCommandLineImport(logger);
+
+            // Graceful OS-initiated close (session end, Task Manager End Task,
+            // logoff, shutdown) raises ApplicationStopping. Hook it before the
+            // awaited startup chain below so a close during startup still
+            // reaches the window.
+            var appLifetime = Host.Services.GetRequiredService<IHostApplicationLifetime>();
+            appLifetime.ApplicationStopping.Register(() =>
+            {
+                if (_uiInitiatedShutdown) return; // a window ending the host asked for it
+
+                RecordExitReason(ExitReason.HostStopping);
+                // Only the first stop signal closes the window; later ones return here.
+                if (Interlocked.Exchange(ref _closeRequested, 1) != 0) return;
+                // Posted without waiting, so the thread that is stopping the host is never held by the
+                // UI thread.
+                Current?.Dispatcher?.BeginInvoke(() =>
+                {
+                    var app = Application.Current;
+                    if (app == null) return;
+
+                    var mainWindow = app.MainWindow;
+                    // Closing the main window lets its own close handling run; without a loaded
+                    // window, the application is shut down directly.
+                    if (mainWindow != null && mainWindow.IsLoaded &&
+                        !mainWindow.Dispatcher.HasShutdownStarted)
+                    {
+                        mainWindow.Close();
+                    }
+                    else if (!app.Dispatcher.HasShutdownStarted)
+                    {
+                        app.Shutdown();
+                    }
+                });
+            });
+            logger.LogInformation("Lifetime bridge registered");
+
+            LogExpoStartup(logger);
+
             // Service 1: Initialize core (settings, logging, device manager)
             var appCore = Host.Services.GetRequiredService<ApplicationCore>();
             logger.LogInformation("Initialize Application Core");
@@ -822,7 +822,7 @@ public partial class App : Application, IDisposable
         catch (Exception ex)
         {
             RecordExitReason(ExitReason.StartupFailure, ex.GetType().Name);
-            logger.LogError($"Startup failed after lifetime bridge registration: {ex}");
+            logger.LogError($"Startup failed: {ex}");
             Sentry.SentrySdk.CaptureException(ex);
 
             // Flush the Sentry event queue before shutting down
