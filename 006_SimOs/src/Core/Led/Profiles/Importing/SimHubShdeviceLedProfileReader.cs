@@ -533,19 +533,19 @@ public static partial class SimHubShdeviceLedProfileReader
             return TryParseNCalc(ifWrapper.Groups[1].Value, out condition, out reason);
         }
 
-        // Top-level && is split before ||, so in "a || b && c" the outer node is And over "a || b"
-        // and "c". Changing the order of these two splits changes how every mixed formula is
+        // Top-level || is split before &&, so in "a || b && c" the outer node is Or over "a" and
+        // "b && c". Changing the order of these two splits changes how every mixed formula is
         // grouped.
-        var andParts = SplitTopLevel(text, "&&");
-        if (andParts.Count > 1)
-        {
-            return TryCombine(andParts, LogicOp.And, out condition, out reason);
-        }
-
         var orParts = SplitTopLevel(text, "||");
         if (orParts.Count > 1)
         {
             return TryCombine(orParts, LogicOp.Or, out condition, out reason);
+        }
+
+        var andParts = SplitTopLevel(text, "&&");
+        if (andParts.Count > 1)
+        {
+            return TryCombine(andParts, LogicOp.And, out condition, out reason);
         }
 
         // The negation check runs only after both splits. So "!a && b" becomes And(Not a, b)
