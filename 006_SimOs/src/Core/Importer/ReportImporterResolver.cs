@@ -28,7 +28,7 @@ public class ReportImporterResolver
 
     private void RegisterReportImporters()
     {
-        var assignableTypes = ReflectionHelper.GetAssignableTypesForAssembly<IReportImporter>(typeof(IReportImporter).Assembly);
+        var assignableTypes = AppDomain.CurrentDomain.GetAssemblies().SelectMany(assembly => ReflectionHelper.GetAssignableTypesForAssembly<IReportImporter>(assembly));
 
         foreach (var type in assignableTypes)
         {
