@@ -411,11 +411,29 @@ public partial class LedVisualizerMode : ObservableObject, IVisualizerMode
             {
                 var color = GradientEvaluator.Sample(definition.Stops, projections[i]);
                 var groupId = ledRegions[i].LedGroupId!;
-                // When two regions of the same group are selected, the later one's sampled color
-                // overwrites the earlier one in the stored colors, yet both entries stay in the
-                // changes list.
-                _ledColors[groupId] = color;
-                _ledColorsPerLed.Remove(groupId);
+                // A region for one LED of a group writes its sample into that group's per-LED
+                // colors, so several LEDs of one group keep their own samples and the group's
+                // other LEDs keep their color. A whole-group region writes the group color.
+                if (ledRegions[i].LedOffset is int offset && offset >= 0)
+                {
+                    if (!_ledColorsPerLed.TryGetValue(groupId, out var perLed) || offset >= perLed.Length)
+                    {
+                        var grown = Enumerable.Repeat(
+                            _ledColors.GetValueOrDefault(groupId, color),
+                            Math.Max(offset + 1, _ledPositions.GetValueOrDefault(groupId)?.Length ?? 0)).ToArray();
+                        perLed?.CopyTo(grown, 0);
+                        _ledColorsPerLed[groupId] = perLed = grown;
+                    }
+
+                    perLed[offset] = color;
+                    _ledColors.TryAdd(groupId, color);
+                }
+                else
+                {
+                    _ledColors[groupId] = color;
+                    _ledColorsPerLed.Remove(groupId);
+                }
+
                 changes.Add((groupId, color));
             }
         }
