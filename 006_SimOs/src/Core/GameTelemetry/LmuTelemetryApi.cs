@@ -376,7 +376,7 @@ public class LmuTelemetryApi : TelemetryApiBase
     {
         return flag switch
         {
-            0 => CompetitorFlagState.Yellow,
+            0 => CompetitorFlagState.Green,
             6 => CompetitorFlagState.Blue,
             _ => CompetitorFlagState.Green,
         };
