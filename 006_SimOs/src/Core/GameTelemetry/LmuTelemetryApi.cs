@@ -366,8 +366,8 @@ public class LmuTelemetryApi : TelemetryApiBase
         return pitState switch
         {
             1 or 2 => CompetitorPitState.EnteringPits,
-            3 => CompetitorPitState.EnteringPits,
-            4 => CompetitorPitState.InPitBox,
+            3 => CompetitorPitState.InPitBox,
+            4 => CompetitorPitState.ExitingPits,
             _ => CompetitorPitState.InPitLane,
         };
     }
