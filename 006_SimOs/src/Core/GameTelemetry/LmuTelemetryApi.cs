@@ -164,6 +164,8 @@ public class LmuTelemetryApi : TelemetryApiBase
             _smoothedGapAhead = data.GapAhead;
         }
 
+        data.AheadDriverName = null;
+        data.BehindDriverName = null;
         foreach (var veh in competitors)
         {
             // Neighbours are found by position, so the leader has no driver ahead and the last car
