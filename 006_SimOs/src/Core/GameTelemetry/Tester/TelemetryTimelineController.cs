@@ -36,10 +36,16 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
     /// what should drive a playhead so it stays true to whichever axis the
     /// scrubber is on.
     /// </summary>
-    private TimeSpan CurrentFrameTime =>
-        _frames.Count == 0
-            ? TimeSpan.Zero
-            : GetFrameTime(_frames[Math.Clamp(_currentIndex, 0, _frames.Count - 1)]);
+    private TimeSpan CurrentFrameTime
+    {
+        get
+        {
+            lock (_frames)
+                return _frames.Count == 0
+                    ? TimeSpan.Zero
+                    : GetFrameTime(_frames[Math.Clamp(_currentIndex, 0, _frames.Count - 1)]);
+        }
+    }
 
     /// <summary>
     /// Current playback position in the displayed timeline (live-relative when
@@ -49,8 +55,8 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
     /// </summary>
     public TimeSpan CurrentTime => CurrentFrameTime;
 
-    /// <summary>Read-only view of all loaded frames, independent of playback position.</summary>
-    public IReadOnlyList<TelemetryData> Frames => _frames.AsReadOnly();
+    /// <summary>Read-only copy of all loaded frames, independent of playback position.</summary>
+    public IReadOnlyList<TelemetryData> Frames { get { lock (_frames) return _frames.ToArray(); } }
 
     public TimeSpan Duration { get; private set; } = TimeSpan.Zero;
 
@@ -121,9 +127,12 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
 
         // Picks the first frame at or after the timestamp. A time past the end selects the last
         // frame instead of -1.
-        _currentIndex = _frames.FindIndex(f => GetFrameTime(f) >= timestamp);
-        if (_currentIndex < 0)
-            _currentIndex = _frames.Count - 1;
+        lock (_frames)
+        {
+            _currentIndex = _frames.FindIndex(f => GetFrameTime(f) >= timestamp);
+            if (_currentIndex < 0)
+                _currentIndex = _frames.Count - 1;
+        }
 
         TimelinePositionChanged?.Invoke(CurrentTime);
     }
@@ -134,7 +143,9 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
             return;
 
         _currentIndex = Math.Min(_currentIndex + 1, _frames.Count - 1);
-        var frame = _frames[_currentIndex];
+        TelemetryData frame;
+        lock (_frames)
+            frame = _frames[_currentIndex];
         FrameEmitted?.Invoke(frame);
         TimelinePositionChanged?.Invoke(GetFrameTime(frame));
         await Task.CompletedTask;
@@ -146,7 +157,9 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
             return;
 
         _currentIndex = Math.Max(_currentIndex - 1, 0);
-        var frame = _frames[_currentIndex];
+        TelemetryData frame;
+        lock (_frames)
+            frame = _frames[_currentIndex];
         FrameEmitted?.Invoke(frame);
         TimelinePositionChanged?.Invoke(GetFrameTime(frame));
         await Task.CompletedTask;
@@ -164,8 +177,12 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
 
         while (_currentIndex < _frames.Count - 1 && !ct.IsCancellationRequested)
         {
-            var frame = _frames[_currentIndex];
-            var nextFrame = _frames[_currentIndex + 1];
+            TelemetryData frame, nextFrame;
+            lock (_frames)
+            {
+                frame = _frames[_currentIndex];
+                nextFrame = _frames[_currentIndex + 1];
+            }
 
             // Each frame is shown before waiting its gap, so the final frame is sent only after
             // the loop, below.
@@ -196,7 +213,9 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
         // unsent.
         if (_currentIndex == _frames.Count - 1 && !ct.IsCancellationRequested)
         {
-            var lastFrame = _frames[_currentIndex];
+            TelemetryData lastFrame;
+            lock (_frames)
+                lastFrame = _frames[_currentIndex];
             _telemetryQueue.AddOrUpdate(lastFrame);
             TimelinePositionChanged?.Invoke(GetFrameTime(lastFrame));
         }
@@ -250,8 +269,8 @@ public sealed class TelemetryTimelineController : IAsyncDisposable
                     data.ElapsedTimeDelta = currentTime - _lastElapsedTime;
                     _lastElapsedTime = currentTime;
 
-                    // The list is locked only here. The other members read _frames without this
-                    // lock.
+                    // Seek, playback, stepping and Frames take the same lock, so none reads a
+                    // half-done append.
                     lock (_frames)
                     {
                         _frames.Add(data);
