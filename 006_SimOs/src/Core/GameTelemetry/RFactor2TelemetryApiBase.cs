@@ -890,7 +890,7 @@ public abstract class RFactor2TelemetryApiBase : TelemetryApiBase
         {
             1 or 2 => CompetitorPitState.EnteringPits,
             3 => CompetitorPitState.InPitBox,
-            4 => CompetitorPitState.InPitBox,
+            4 => CompetitorPitState.ExitingPits,
             _ => CompetitorPitState.EnteringPits
         };
     }
