@@ -89,6 +89,22 @@ public sealed class DashboardJobsTests : IDisposable
     }
 
     [Fact]
+    public void Single_value_pod_draws_its_unit_only_while_show_unit_is_on()
+    {
+        byte[] Draw(bool showUnit)
+        {
+            using var bitmap = new SkiaSharp.SKBitmap(120, 80);
+            using var canvas = new SkiaSharp.SKCanvas(bitmap);
+            new SimOs.Core.Dashboard.Rendering.Skia.Pods.SkiaSingleValuePodRenderer().Render(canvas, new SkiaSharp.SKRect(0, 0, 120, 80),
+                new SimOs.Core.Dashboard.Models.PodConfiguration { Type = SimOs.Core.Dashboard.Models.PodType.SingleValue, DataBinding = "FuelLevel",
+                    StyleOverrides = new SimOs.Core.Dashboard.Models.PodStyleOverrides { ShowUnit = showUnit } },
+                new TelemetryData { FuelLevel = 42 }, new SkiaDashboardRenderContext { Theme = new SimOs.Core.Dashboard.Models.DashboardTheme { Id = "t", Name = "T" } });
+            return bitmap.Bytes;
+        }
+        Assert.NotEqual(Draw(false), Draw(true));
+    }
+
+    [Fact]
     public void Conditional_rule_restyles_the_bar_and_condition_logic_holds()
     {
         Render(8000);

@@ -37,7 +37,8 @@ public sealed class SkiaSingleValuePodRenderer : SkiaRetainedPodRendererBase
         var label = SkiaPodRendererBase.GetLabel(config, binding);
         bool showLabel = overrides?.ShowLabel != false;
         bool showHeaderBar = overrides?.ShowHeaderBar == true;
-        var unit = overrides?.ShowUnit == false ? "" : SkiaPodRendererBase.GetUnit(binding);
+        // A converted value takes the unit it was converted to; other values keep the binding's own.
+        var unit = overrides?.ShowUnit == false ? "" : (value is float or double) ? SimOs.Core.Dashboard.Rendering.Pods.PodUnitDisplay.Resolve(binding, Convert.ToDouble(value), context.MeasurementPreferences).Unit : SkiaPodRendererBase.GetUnit(binding);
 
         // The label and value each take their own multiplier first, then the shared
         // FontSizeMultiplier, then 1.0, so either size can be tuned without the other.
@@ -78,6 +79,13 @@ public sealed class SkiaSingleValuePodRenderer : SkiaRetainedPodRendererBase
                 contentBounds.Top + labelFontSize * 1.5f);
             DashRenderKit.DrawCenteredText(canvas, label, labelBounds, labelFontSize, theme, null, isLabel: true);
         }
+
+        // Unit in a label-height band at the bottom of the content area, mirroring the label.
+        if (!string.IsNullOrEmpty(unit))
+        {
+            var unitBounds = new SKRect(contentBounds.Left, contentBounds.Bottom - labelFontSize * 1.5f, contentBounds.Right, contentBounds.Bottom);
+            DashRenderKit.DrawCenteredText(canvas, unit, unitBounds, labelFontSize, theme, null, isLabel: true);
+        }
     }
 
     protected override int ComputeRenderHash(
@@ -98,6 +106,7 @@ public sealed class SkiaSingleValuePodRenderer : SkiaRetainedPodRendererBase
         // Measurement preferences are part of the hash because a unit change alters the displayed
         // text while the raw value stays the same.
         hash.Add(context.MeasurementPreferences);
+        hash.Add(config.StyleOverrides?.ShowUnit);
         return hash.ToHashCode();
     }
 
