@@ -115,6 +115,7 @@ namespace SimOs.Core.Display
             }
 
             var disabled = new List<string>();
+            var attempted = 0;
             foreach (var device in matching)
             {
                 // Only instances reporting true are disabled; false or null ones were not switched
@@ -132,6 +133,7 @@ namespace SimOs.Core.Display
 
                 // A failed disable is left out of the record, so the return path never tries to
                 // re-enable an instance it never switched off.
+                attempted++;
                 if (await _deviceApi.SetDeviceEnabledAsync(device.InstanceId, enabled: false, cancellationToken).ConfigureAwait(false))
                 {
                     disabled.Add(device.InstanceId);
@@ -139,16 +141,23 @@ namespace SimOs.Core.Display
             }
 
             // Nothing newly disabled means nothing to record or settle; an earlier record for this
-            // wheel is left as it was.
+            // wheel is left as it was. When every disable failed, SimHub still holds the screen,
+            // which counts as SimHubUnavailable, as a total failure does on the return path.
             if (disabled.Count == 0)
             {
-                return SimHubScreenHandoffOutcome.AlreadyReleased;
+                return attempted > 0
+                    ? SimHubScreenHandoffOutcome.SimHubUnavailable
+                    : SimHubScreenHandoffOutcome.AlreadyReleased;
             }
 
             // The record is written before the settle delay, so a cancellation during the wait
-            // still leaves the instances recorded for restore.
-            _instancesDisabledBySimOs[wheelType] = disabled.ToArray();
-            _store.Save(wheelType, disabled);
+            // still leaves the instances recorded for restore. Instances still recorded from an
+            // earlier take stay in the record, so a later return re-enables them too.
+            var recorded = _instancesDisabledBySimOs.TryGetValue(wheelType, out var earlier)
+                ? earlier.Union(disabled, StringComparer.Ordinal).ToArray()
+                : disabled.ToArray();
+            _instancesDisabledBySimOs[wheelType] = recorded;
+            _store.Save(wheelType, recorded);
             _logger.LogInformation(
                 "Disabled {Count} SimHub instance(s) to take the {WheelType} screen",
                 disabled.Count,
